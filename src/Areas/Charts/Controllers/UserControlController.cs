@@ -1,0 +1,181 @@
+using BLL.Process;
+using EDMs;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+using BLL.Security;
+using BLL.Log;
+using BLL.Process.DataProvider;
+using System.Threading.Tasks;
+using System.Threading;
+using System.Diagnostics;
+using System.Web.Script.Serialization;
+
+namespace Web.Areas.Charts.Controllers
+{
+    public class UserControlController : Controller
+    {
+        [HttpPost]
+        public async Task<ActionResult> GetColumnMembers(ChartInfo ChartInfo, int chartId, CancellationToken cancellationToken, bool notEditMode = true)
+        {
+            if (chartId != -1)
+            {
+                ChartInfo = ChartInfo.GetChartInfo(chartId);
+            }
+
+            bool canEdit_ = false;
+
+            if (chartId != -1)
+            {
+                if (!Permissions.HasPermissionForAction(1, chartId, 1, User.Identity.Name))
+                {
+                    return Json(new { success = "false", Message = "Access Denied!" });
+                }
+                canEdit_ = Permissions.HasPermissionForAction(1, chartId, 2, User.Identity.Name);
+            }
+
+            var routeInfo = LogManager.GetRouteInfo(this);
+            var reloadData = BLL.Process.DataSources.CheckDisableDatasource(ChartInfo, notEditMode, canEdit_, routeInfo);
+            if (reloadData != null)
+            {
+                return Json(reloadData);
+            }
+
+            List<string> global_variables = new List<string>();
+            bool needServerData = true;
+            int type = -1;
+            try
+            {
+                var chartDetail = "";
+                if (chartId != -1)
+                {
+                    chartDetail = new EDMs.DashboardAppDataEntities().tbl_Charts.Find(chartId).Detail;
+                }
+                else
+                {
+                    chartDetail = ChartInfo.Detail;
+                }
+
+                dynamic detail = new JavaScriptSerializer().DeserializeObject(chartDetail);
+                try
+                {
+                    needServerData = (bool)detail["needServerData"];
+                }
+                catch (Exception)
+                {
+                }
+                
+                var userGlobalVariables = BLL.Security.Users.UsersDetail.GetUserGlobalVariables(User.Identity.Name);
+                if (userGlobalVariables != null && userGlobalVariables.Count > 0)
+                {
+                    foreach (var ugv in userGlobalVariables)
+                    {
+                        if (ugv.Key.Equals(type))
+                        {
+                            global_variables = ugv.Value;
+                            break;
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            //######### globa Variables #########
+            var source = new BLL.Process.DataSource.DataSourceAddMsOlap(ChartInfo.DataSourceId, routeInfo);
+            var global_variables_chart = BarChartController.GetGlobalVariableInChart(ChartInfo, source);
+
+
+            //######### Available Next Datasources #########
+            var dimensionName = ChartInfo.Hierarchies[0].Name;
+            List<int> list_adjusts = BLL.Process.DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew(ChartInfo.DataSourceId ?? -1);
+
+            //######### Columns in Filters #########
+            BLL.Security.UsersProperty global_filter = null;
+            List<HierarchyInfo> hi = new List<HierarchyInfo>();
+            if (ChartInfo.Hierarchies != null) { hi.AddRange(ChartInfo.Hierarchies); }
+            if (ChartInfo.SeriesLevel != null) { hi.AddRange(ChartInfo.SeriesLevel); }
+            if (ChartInfo.Where != null) { hi.AddRange(ChartInfo.Where); }
+
+            HierarchyInfo x = hi.First(m => m.Name.Equals(dimensionName));
+
+            if (type != -1)
+            {
+                list_adjusts.Clear();
+            }
+
+            if (global_filter != null && global_filter.ValuesType == 3)
+            {
+                var x1 = GlobalVariable.GetValueFromFunction(global_filter, "", "");
+                UsersProperty p1 = new UsersProperty() { ValuesType = 3 };
+                p1.Value = (x1.Parameters.Select((string[] m) => { return m[1]; })).ToList();
+                global_filter = p1;
+            }
+
+            //################### Canculate now ######################
+            var dataSourceId = ChartInfo.DataSourceId;
+            if (!needServerData)
+            {
+                return Json(new
+                {
+                    success = true,
+                    name = ChartInfo.Title,
+                    editMode = canEdit_,
+                    global_variables = global_variables,
+                    global_variables_chart = global_variables_chart,
+                    dataSourceId = dataSourceId,
+                    relatedList = list_adjusts.ToList(),
+                    dim = dimensionName,
+                    gvar = global_filter,
+                    chartId = chartId,
+                    columns = ChartInfo.Hierarchies.Select((BLL.Process.HierarchyInfo m) => { return m.Name; }).ToList()
+                });
+            }
+
+            IData mDataSource = null;
+            if (source.Type == 1 && source.Query == null)
+            {
+                mDataSource = new BLL.Process.DataProvider.OlapForm.GetOlapResult(User.Identity.Name, null);
+            }
+            else
+            {
+                mDataSource = new BLL.Process.GetTableResult(User.Identity.Name, null, null, notEditMode, false);
+            }
+
+            if (ChartInfo.SeriesLevel == null || ChartInfo.SeriesLevel.Count == 0)
+            {
+                ChartInfo.SeriesLevel = new List<BLL.Process.HierarchyInfo>() { new BLL.Process.HierarchyInfo() { Name = "fake", formula = "0", aggregation = "SUM" } };
+            }
+
+            mDataSource.SetChartInfo(ChartInfo, cancellationToken);
+
+            var exceptions = new JavaScriptSerializer().Deserialize<BLL.Process.DataProvider.FilterException>(ChartInfo.Detail);
+            if (!(exceptions?.filterException?.disableFilter ?? false))
+            {
+                var dims = exceptions?.filterException?.fields?.Select((HierarchyInfo m) => { return m.UniqueName; }).ToList();
+            }
+
+            var api = await mDataSource.getResult(new Stack<BLL.Process.KeyValue>(), null, routeInfo, null);
+
+            var dic = new JavaScriptSerializer().DeserializeObject(api) as System.Collections.Generic.Dictionary<string, object>;
+
+            if (((dic["isPivot"] as int?) ?? -1) > -1)
+            {
+                var matrixx = (dic["matrix"] as object[]).Select((object m) =>
+                {
+                    return new { Key = (m as object[])[1] as string, Value = (m as object[])[3] as string };
+                }).Take(200).ToList();
+
+                return Json(new { data = dic["command"], success = true, matrixx = matrixx, name = ChartInfo.Title, editMode = canEdit_, global_variables = global_variables, global_variables_chart = global_variables_chart, dataSourceId = dataSourceId, relatedList = list_adjusts.ToList(), dim = dimensionName, gvar = global_filter, chartId = chartId, columns = ChartInfo.Hierarchies.Select((BLL.Process.HierarchyInfo m) => { return m.Name; }).ToList() });
+            }
+            else
+            {
+                return Json(new { success = false, Message = "Error! Use Pivot Mode" });
+            }
+
+        }
+    }
+}

@@ -1,0 +1,287 @@
+using BLL.Language;
+using BLL.Log;
+using BLL.Process;
+using BLL.Process.DataSources;
+using BLL.Security;
+
+using System;
+using System.Collections.Generic;
+using EDMs;
+using System.Linq;
+using System.Web;
+using System.Web.Http;
+
+namespace Web.api
+{
+    public class PackageController : ApiController
+    {
+
+        [HttpGet, WebApiConfig.ValidateAntiForgeryToken]
+        public IHttpActionResult Get(int parent = 0, string q = null, int scope = 2)
+        {
+            var routeInfo = LogManager.GetRouteInfo(this);
+            int[] functions = new int[] { };
+
+            if (scope == 2)
+                functions = new int[] { 9, 11 };
+
+            if (scope == 3)
+                functions = new int[] { 9, 11 };
+
+            if (scope == 1)
+                functions = new int[] { 1, 3 };
+
+            Permissions.HasFunctionalPermissionWithException(functions, User.Identity.Name, routeInfo);
+            using (DashboardAppDataEntities db = new DashboardAppDataEntities())
+            {
+                var _PackagesQuery = db.tbl_Packages
+                    .Where(m => m.Scope == scope);
+
+                if (!String.IsNullOrEmpty(q))
+                {
+                    _PackagesQuery = _PackagesQuery
+                        .Where(m => m.Name.ToLower().Contains(q.ToLower()));
+                }
+                else
+                {
+                    _PackagesQuery = _PackagesQuery
+                        .Where(m => parent == 0 ? m.Parent == null || m.Parent == 0 : m.Parent == parent);
+                }
+
+                var childCount = db.Database.SqlQuery<PackageInfoModel.Item>(@" SELECT [Parent] as id, COUNT(*) as type
+                                                                          FROM [dbo].[tbl_Packages]
+                                                                          where Scope = @p0 
+                                                                          group by parent
+                                                                        ", scope).ToList();
+                var result = _PackagesQuery.ToList().Select(m => new dm<int, string, int, int>(
+                        1,
+                        m.Name,
+                        m.Id,
+                        childCount.FirstOrDefault(x => x.id == m.Id)?.type ?? 0)
+                ).ToList();
+
+                return Ok(new cs<bool, List<dm<int, string, int, int>>>(true, result));
+            }
+        }
+
+        [HttpPost, WebApiConfig.ValidateAntiForgeryToken]
+        public IHttpActionResult move(PackageInfoModel model)
+        {
+            var routeInfo = LogManager.GetRouteInfo(this);
+
+            var packages = model.ids.Where(m => m.type == 1).Select(m => m.id).ToList();
+
+            var childs = model.ids.Where(m => m.type == 2).Select(m => m.id).ToList();
+
+            using (DashboardAppDataEntities db = new DashboardAppDataEntities())
+            {
+                db.tbl_Packages.Where(m => packages.Contains(m.Id)).ToList().ForEach(m =>
+                {
+                    m.Parent = model.packageId;
+                });
+
+                if (model.scope == 3)
+                {
+                    db.tbl_DatasourceInterRelationMeta.Where(m => childs.Contains((int)m.Id)).ToList().ForEach(m =>
+                    {
+                        m.PackageId = model.packageId;
+                    });
+                }
+
+
+                if (model.scope == 4)
+                {
+                    db.tbl_Forms.Where(m => childs.Contains((int)m.Id)).ToList().ForEach(m =>
+                    {
+                        m.PackageId = model.packageId;
+                    });
+                }
+
+                db.SaveChanges();
+
+                return Ok(new dn<List<PackageInfoModel.Item>>(model.ids));
+            }
+        }
+
+        [HttpPost, WebApiConfig.ValidateAntiForgeryToken]
+        public IHttpActionResult delete(PackageInfoModel model)
+        {
+            var routeInfo = LogManager.GetRouteInfo(this);
+
+            using (DashboardAppDataEntities db = new DashboardAppDataEntities())
+            {
+
+                var list = new List<DeleteItemInfo>();
+
+                var parents = model.ids.Where(m => m.type == 2).Select(m => m.id.Value).ToList();
+                var deleteParents = Packages.DeleteContent(model.scope, parents, db, User.Identity.Name, true, routeInfo, "");
+
+                var deletedItem = Packages.DeletePackages(model.ids.Where(m => m.type == 1).Select(m => m.id.Value).ToList(), User.Identity.Name, db, true, routeInfo);
+
+                list.Add(deleteParents);
+                list.Add(deletedItem);
+
+                db.SaveChanges();
+
+                return Ok(new dp<List<PackageInfoModel.Item>, DeleteItemInfo>(model.ids, new DeleteItemInfo
+                {
+                    deleted = list.SelectMany(m => m.deleted).ToList(),
+                    errors = list.SelectMany(m => m.errors).ToList()
+                }));
+            }
+        }
+
+        [HttpPost, WebApiConfig.ValidateAntiForgeryToken]
+        public IHttpActionResult Create(PackageModel model)
+        {
+            using (DashboardAppDataEntities db = new DashboardAppDataEntities())
+            {
+                if (model.parentId.HasValue)
+                {
+                    if (db.tbl_Packages.Count(m => m.Id == model.parentId) == 0)
+                    {
+                        return Ok(new bo<bool, string>(false, "شناسه پدر اشتباه است"));
+                    }
+                }
+
+                var routeInfo = LogManager.GetRouteInfo(this);
+                Permissions.HasFunctionalPermissionWithException(new int[] { 9, 11, 1, 3 },
+                    User.Identity.Name, routeInfo);
+
+                var tbl = new tbl_Packages();
+                tbl.Name = model.name;
+                tbl.Scope = model.scope;
+                tbl.Parent = model.parentId;
+                tbl.Owner = Users.getUserByUsername(User.Identity.Name).Id;
+                db.tbl_Packages.Add(tbl);
+                db.SaveChanges();
+
+                if (model.permissions != null)
+                {
+                    foreach (string item in model.permissions)
+                    {
+                        string[] permInfo = item.Split('-');
+                        int perm = int.Parse(permInfo[0]);
+                        int grp = int.Parse(permInfo[1]);
+                        int tip = 7;
+                        Roles.AddPermissionToRole(grp, perm, tbl.Id, tip);
+                    }
+                }
+
+                return Ok(new dq<bool, cq<string, int>>(true, new cq<string, int>(tbl.Name, tbl.Id)));
+            }
+        }
+
+        [HttpPost, WebApiConfig.ValidateAntiForgeryToken]
+        public IHttpActionResult Edit(PackageModel model)
+        {
+            using (DashboardAppDataEntities db = new DashboardAppDataEntities())
+            {
+                var tbl = db.tbl_Packages.Find(model.id);
+                var routeInfo = LogManager.GetRouteInfo(this);
+                Permissions.HasFunctionalPermissionWithException(new int[] { 9, 11, 1, 3 },
+                    User.Identity.Name, routeInfo);
+
+                Packages.hasEditPermission(model.id, tbl.Scope, User.Identity.Name);
+
+                tbl.Name = model.name;
+                db.SaveChanges();
+                Messages.SetMessageForUser(6, model.id, model.name, User.Identity.Name);
+
+                //remove all previous permissions
+                db.security_PermissionsInRoles
+                    .Where(m =>
+                    m.ObjectType == 7
+                    && m.ObjectId == model.id
+                    )
+                    .ToList()
+                    .ForEach(n => { db.security_PermissionsInRoles.Remove(n); });
+                db.SaveChanges();
+
+                if (model.permissions != null)
+                {
+                    foreach (string item in model.permissions)
+                    {
+                        string[] permInfo = item.Split('-');
+                        int perm = int.Parse(permInfo[0]);
+                        int grp = int.Parse(permInfo[1]);
+                        int tip = 7;
+                        Roles.AddPermissionToRole(grp, perm, tbl.Id, tip);
+                    }
+                }
+                return Ok(new dq<bool, cq<string, int>>(
+                    true,
+                    new cq<string, int>(tbl.Name, tbl.Id)));
+            }
+        }
+
+        [HttpPost, WebApiConfig.ValidateAntiForgeryToken]
+        public IHttpActionResult Delete(int id)
+        {
+            using (DashboardAppDataEntities db = new DashboardAppDataEntities())
+            {
+                var routeInfo = LogManager.GetRouteInfo(this);
+                Permissions.HasFunctionalPermissionWithException(new int[] { 9, 11, 1, 3 },
+                    User.Identity.Name, routeInfo);
+
+                db.security_PermissionsInRoles
+                    .Where(m => m.ObjectType == 7
+                    && m.ObjectId == id)
+                    .ToList().ForEach(n => { db.security_PermissionsInRoles.Remove(n); });
+
+                db.tbl_Packages.Remove(db.tbl_Packages.Find(id));
+                db.SaveChanges();
+
+                return Ok(new bh<bool>(true));
+            }
+        }
+
+        private string chartTypeIcon(int i)
+        {
+            string src = "";
+            switch (i)
+            {
+                case 1:
+                    src = "Images/bar.png";
+                    break;
+                case 4:
+                    src = "Images/guage.png";
+                    break;
+                case 2:
+                    src = "Images/pie.png";
+                    break;
+                case 3:
+                    src = "Images/line.png";
+                    break;
+                case 5:
+                    src = "Images/table.png";
+                    break;
+                case 6:
+                    src = "Images/map.png";
+                    break;
+                case 7:
+                    src = "Images/combo_box.png";
+                    break;
+                case 8:
+                    src = "Images/radar_plot.png";
+                    break;
+                case 9:
+                    src = "Images/tree.png";
+                    break;
+            }
+            src = HttpRuntime.AppDomainAppVirtualPath + "/" + src;
+            src = src.Replace("//", "/");
+            return string.Format("<span><img style='margin-right: 5px;' width='18' src='{0}' /></span>", src);
+        }
+
+        public class PackageModel
+        {
+            public int id { get; set; }
+            public string name { get; set; }
+            public int scope { get; set; }
+            public int? parentId { get; set; }
+            public List<string> permissions { get; set; }
+        }
+
+    }
+}
