@@ -1,0 +1,33 @@
+#!/usr/bin/env bash
+# Builds the web application and starts, on 127.0.0.1 only: the SQL Server replacement
+# (stubs/sqlserver, port 14333), fastcgi-mono-server4 (port 9000) serving src/, and nginx
+# (port 8080). FRESH=1 starts on a new, empty database. Stop with host/stop.sh.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+ROOT="$(pwd)"
+mkdir -p .run
+bash host/stop.sh >/dev/null 2>&1 || true
+if [ "${FRESH:-0}" = "1" ]; then rm -rf .run/data; fi
+mkdir -p .run/data
+
+dotnet build stubs/sqlserver/SqlServerStub.csproj -nologo -v q
+dotnet build src/Web.csproj -nologo -v q
+
+nohup dotnet stubs/sqlserver/bin/SqlServerStub.dll --port 14333 --data .run/data \
+    --schema src/EDMs/Schema.sql >.run/sqlserver.log 2>&1 &
+echo $! >.run/sqlserver.pid
+
+export MONO_IOMAP=all
+nohup fastcgi-mono-server4 /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 \
+    /loglevels=Standard /logfile="$ROOT/.run/fastcgi.log" >.run/fastcgi.out 2>&1 &
+echo $! >.run/fastcgi.pid
+
+nginx -p "$ROOT/" -c host/nginx.conf
+
+for i in $(seq 1 120); do
+    code=$(curl -s -o /dev/null -w '%{http_code}' http://127.0.0.1:8080/api/SampleRestfull/get || true)
+    if [ "$code" = "200" ]; then echo "started: http://127.0.0.1:8080/"; exit 0; fi
+    sleep 1
+done
+echo "the site did not answer; see .run/*.log" >&2
+exit 1

@@ -1,0 +1,4 @@
+// Namespaces the first commit imports that hold no type yet.
+namespace BLL.Cms { }
+namespace BLL.Setting { }
+namespace BLL.Tools { }

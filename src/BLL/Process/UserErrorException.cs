@@ -1,0 +1,14 @@
+using System;
+
+namespace BLL.Process
+{
+    /// <summary>
+    /// A mistake of the user's that the program reports with its own message.
+    /// </summary>
+    public class UserErrorException : Exception
+    {
+        public UserErrorException(string message) : base(message)
+        {
+        }
+    }
+}
