@@ -6,7 +6,6 @@ cd "$(dirname "$0")/.."
 FRESH=1 bash host/start.sh || { tail -50 .run/*.log; exit 1; }
 dotnet build tests/Web.Tests/Web.Tests.csproj -nologo -v q || exit 1
 PKGS="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
-export MONO_IOMAP=all
 mono "$PKGS/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/Web.Tests/bin/Web.Tests.dll -parallel none | tee .run/tests.log
 rc=${PIPESTATUS[0]}

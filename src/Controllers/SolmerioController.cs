@@ -10,7 +10,7 @@ using BLL.Process;
 using BLL.Security;
 using EDMs;
 using Newtonsoft.Json;
-using Solmerio.Controllers;
+using Sadaf.Controllers;
 
 namespace Web.Controllers
 {
@@ -464,7 +464,7 @@ namespace Web.Controllers
                     // sessionTime is set to int.MaxValue before the cookie is built, so the guest
                     // session is not cut short by the usual session time.
                     _user2.sessionTime = int.MaxValue;
-                    HttpCookie cookie = Solmerio.Controllers.AccountController.GetCookie(_user2, false, c);
+                    HttpCookie cookie = Sadaf.Controllers.AccountController.GetCookie(_user2, false, c);
                     Response.Cookies.Add(cookie);
                     Response.Cookies.Add(new HttpCookie("solmerio-session-id", BLL.Process.CommonUtils.RandomString(24, true, true)));
                     // The current request's User is replaced straight away, so code later in this
@@ -529,7 +529,7 @@ namespace Web.Controllers
                         UserType = _user2.Type
                     };
                     _user2.sessionTime = int.MaxValue;
-                    HttpCookie cookie = Solmerio.Controllers.AccountController.GetCookie(_user2, false, c);
+                    HttpCookie cookie = Sadaf.Controllers.AccountController.GetCookie(_user2, false, c);
                     Response.Cookies.Add(cookie);
                     Response.Cookies.Add(new HttpCookie("solmerio-session-id", BLL.Process.CommonUtils.RandomString(24, true, true)));
                     var newUser = new System.Web.Security.RolePrincipal(new System.Web.Security.FormsIdentity(System.Web.Security.FormsAuthentication.Decrypt(cookie.Value)));

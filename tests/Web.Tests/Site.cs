@@ -13,6 +13,12 @@ namespace Web.Tests
     {
         public const string BaseUrl = "http://127.0.0.1:8080/";
 
+        /// <summary>
+        /// The repository root: the working folder of the running program (host/start.sh).
+        /// </summary>
+        public static readonly string Root = System.IO.Path.GetFullPath(System.IO.Path.Combine(
+            System.IO.Path.GetDirectoryName(new System.Uri(typeof(Site).Assembly.CodeBase).LocalPath), "..", "..", ".."));
+
         public static HttpClient Client(CookieContainer cookies = null)
         {
             var handler = new HttpClientHandler { CookieContainer = cookies ?? new CookieContainer(), AllowAutoRedirect = false };

@@ -95,27 +95,40 @@ namespace BLL.Log
             return LogAsync(GetRouteInfo(controller), subject, operation, result, entityType, detail);
         }
 
-        public async Task LogAsync(RouteInfo route, string subject, string operation, string result,
+        /// <summary>
+        /// Writes the row before returning (the task is already finished): under Mono, code that
+        /// resumes after an await on another thread has no HttpContext.Current, and callers read
+        /// it after logging.
+        /// </summary>
+        public Task LogAsync(RouteInfo route, string subject, string operation, string result,
             string entityType = null, string detail = null)
         {
             var now = DateTime.Now;
-            using (var db = new DashboardAppDataEntities())
+            try
             {
-                db.tbl_Logs.Add(new tbl_Logs
+                using (var db = new DashboardAppDataEntities())
                 {
-                    Date = now.Date,
-                    Time = now.TimeOfDay,
-                    Username = route?.username,
-                    ClientIp = route?.ip,
-                    ClientAgent = route?.agent,
-                    Subject = subject,
-                    Operation = operation,
-                    ResultCode = result,
-                    EntityType = entityType,
-                    Detail = detail
-                });
-                await db.SaveChangesAsync();
+                    db.tbl_Logs.Add(new tbl_Logs
+                    {
+                        Date = now.Date,
+                        Time = now.TimeOfDay,
+                        Username = route?.username,
+                        ClientIp = route?.ip,
+                        ClientAgent = route?.agent,
+                        Subject = subject,
+                        Operation = operation,
+                        ResultCode = result,
+                        EntityType = entityType,
+                        Detail = detail
+                    });
+                    db.SaveChanges();
+                }
             }
+            catch (Exception ex)
+            {
+                return Task.FromException(ex);
+            }
+            return Task.CompletedTask;
         }
     }
 }

@@ -1,4 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using BLL.Log;
+using EDMs;
+using Newtonsoft.Json;
 
 namespace BLL.Security
 {
@@ -15,5 +22,74 @@ namespace BLL.Security
             new[] { "chartdata", "export" },
             new[] { "demo", "createdemouser" }
         };
+
+        /// <summary>
+        /// security_Users.State of a user who may only open the profile page (1 is active, 0
+        /// inactive).
+        /// </summary>
+        public const int State_JustProfile = 2;
+
+        /// <summary>
+        /// The user, matched without regard to case; null when there is none. The entity stays
+        /// attached to its own context so its navigation properties load.
+        /// </summary>
+        public static security_Users getUserByUsername(string username)
+        {
+            if (string.IsNullOrEmpty(username))
+                return null;
+            var name = username.ToLower();
+            return new DashboardAppDataEntities().security_Users.FirstOrDefault(m => m.Username.ToLower() == name);
+        }
+
+        public static security_Users getUserByUserId(int id)
+        {
+            return new DashboardAppDataEntities().security_Users.Find(id);
+        }
+
+        public class VerifyResult
+        {
+            public bool IsValid { get; set; }
+            public string Error { get; set; }
+        }
+
+        /// <summary>
+        /// Checks a password against the stored one: Base64 SHA-256 of password + salt, as the
+        /// users' editor stores it. With type "Hash", pass is already the stored hash.
+        /// </summary>
+        public static VerifyResult Verify(string username, string pass, string type, LogManager.RouteInfo routeInfo)
+        {
+            if (string.IsNullOrEmpty(username))
+                return new VerifyResult { Error = "نام کاربری را وارد کنید" };
+            var user = getUserByUsername(username);
+            if (user == null)
+                return new VerifyResult { Error = "نام کاربری یا کلمه عبور اشتباه است" };
+
+            string hash;
+            if (string.Equals(type, "Hash", StringComparison.OrdinalIgnoreCase))
+                hash = pass;
+            else
+                using (var sha = SHA256.Create())
+                    hash = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(pass + user.PAsswordSalt)));
+
+            if (hash != user.Password)
+                return new VerifyResult { Error = "نام کاربری یا کلمه عبور اشتباه است" };
+            return new VerifyResult { IsValid = true };
+        }
+
+        /// <summary>
+        /// The user's own settings, kept as JSON in security_Users.Detail.
+        /// </summary>
+        public class UsersDetail
+        {
+            /// <summary>
+            /// 0 (or none) is Persian, right to left.
+            /// </summary>
+            public int? Language { get; set; }
+
+            public static UsersDetail Decode(string detail)
+            {
+                return JsonConvert.DeserializeObject<UsersDetail>(detail ?? "") ?? new UsersDetail();
+            }
+        }
     }
 }

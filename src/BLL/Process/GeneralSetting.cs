@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using BLL.Log;
+using EDMs;
+using Newtonsoft.Json;
+
+namespace BLL.Process
+{
+    /// <summary>
+    /// The program's general settings, kept as JSON in tbl_Settings.JsonProps and cached until
+    /// GetInstance(true) reloads them.
+    /// </summary>
+    public class GeneralSetting
+    {
+        private static GeneralSetting instance;
+
+        /// <summary>
+        /// Sign-in lifetime in minutes, for users without their own sessionTime.
+        /// </summary>
+        public int sessionTime { get; set; } = 60;
+
+        /// <summary>
+        /// What to do when a user row fails its integrity check.
+        /// </summary>
+        public List<IntegrityFailActions> integrityFailActions { get; set; }
+
+        public SendMessageByLogin sendMessageByLogin { get; set; }
+
+        public static GeneralSetting GetInstance(bool reload = false)
+        {
+            if (instance == null || reload)
+            {
+                using (var db = new DashboardAppDataEntities())
+                    instance = JsonConvert.DeserializeObject<GeneralSetting>(Settings.GetSettings(db).JsonProps ?? "{}")
+                        ?? new GeneralSetting();
+            }
+            return instance;
+        }
+
+        public enum IntegrityFailActions
+        {
+            BlockUser = 0
+        }
+
+        public class Login
+        {
+            public enum SMSLogin
+            {
+                Successful,
+                Failed
+            }
+        }
+
+        /// <summary>
+        /// The SMS sent to a user's mobile on each sign-in. The template may hold {username},
+        /// {ip}, {date}, {result} and {message}.
+        /// </summary>
+        public class SendMessageByLogin
+        {
+            public bool enable { get; set; }
+            public string template { get; set; }
+
+            /// <summary>
+            /// Sends the sign-in SMS when the setting is on and the user has a mobile number;
+            /// throws when the gateway doesn't take it.
+            /// </summary>
+            public static void SendMessage(security_Users user, Login.SMSLogin type, LogManager.RouteInfo routeInfo, string message)
+            {
+                var setting = GetInstance(false).sendMessageByLogin;
+                if (!(setting?.enable ?? false) || string.IsNullOrEmpty(user?.Mobile))
+                    return;
+
+                var pc = new PersianCalendar();
+                var now = DateTime.Now;
+                var text = (setting.template ?? "")
+                    .Replace("{username}", user.Username)
+                    .Replace("{ip}", routeInfo?.ip)
+                    .Replace("{date}", string.Format("{0}/{1:00}/{2:00} {3:00}:{4:00}", pc.GetYear(now), pc.GetMonth(now), pc.GetDayOfMonth(now), now.Hour, now.Minute))
+                    .Replace("{result}", type == Login.SMSLogin.Successful ? "موفق" : "ناموفق")
+                    .Replace("{message}", message);
+                if (!SmsUtils.SendSms(new List<string> { user.Mobile }, text, routeInfo))
+                    throw new Exception("ارسال پیامک ورود ناموفق بود");
+            }
+        }
+    }
+}

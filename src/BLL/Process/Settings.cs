@@ -1,0 +1,25 @@
+using System.Linq;
+using EDMs;
+
+namespace BLL.Process
+{
+    /// <summary>
+    /// The program's one settings row (tbl_Settings).
+    /// </summary>
+    public static class Settings
+    {
+        /// <summary>
+        /// The settings row, tracked by db; a new database gets an empty row on first use.
+        /// </summary>
+        public static tbl_Settings GetSettings(DashboardAppDataEntities db)
+        {
+            var settings = db.tbl_Settings.FirstOrDefault();
+            if (settings == null)
+            {
+                settings = db.tbl_Settings.Add(new tbl_Settings());
+                db.SaveChanges();
+            }
+            return settings;
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using BLL.Log;
+using EDMs;
+
+namespace BLL.Security
+{
+    /// <summary>
+    /// Detects user rows changed outside the program: security_Users.Sign holds a hash of the
+    /// row's security fields.
+    /// </summary>
+    public class Integrity
+    {
+        public static Integrity Instance { get; } = new Integrity();
+
+        /// <summary>
+        /// Base64 SHA-256 of Username|Password|PAsswordSalt|Type|AccessType|State.
+        /// </summary>
+        public string CalcSign(security_Users user)
+        {
+            var data = string.Join("|", user.Username, user.Password, user.PAsswordSalt, user.Type, user.AccessType, user.State);
+            using (var sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(data)));
+        }
+
+        /// <summary>
+        /// True when the row's Sign matches; a mismatch is logged.
+        /// </summary>
+        public bool CheckSign(security_Users user, LogManager.RouteInfo routeInfo)
+        {
+            var valid = user.Sign == CalcSign(user);
+            if (!valid)
+                LogManager.Instance.Log(routeInfo, "Integrity", "CheckSign", "Failed", "security_Users", user.Username);
+            return valid;
+        }
+    }
+}

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="WebServiceTest.asmx.cs" Class="Web.api.WebServiceTest" %>
