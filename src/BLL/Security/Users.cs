@@ -4,6 +4,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using BLL.Log;
+using BLL.Process;
 using EDMs;
 using Newtonsoft.Json;
 
@@ -46,6 +47,36 @@ namespace BLL.Security
             return new DashboardAppDataEntities().security_Users.Find(id);
         }
 
+        /// <summary>
+        /// Saves a new active user with full access; the password is stored as Verify checks it.
+        /// </summary>
+        public static security_Users AddUser(string username, string password, string firstName, string lastName,
+            string mobile, string email, UsersDetail detail, string properties, DateTime? expireTime)
+        {
+            var salt = CommonUtils.RandomString(16);
+            using (var db = new DashboardAppDataEntities())
+            using (var sha = SHA256.Create())
+            {
+                var user = new security_Users
+                {
+                    Username = username,
+                    PAsswordSalt = salt,
+                    Password = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(password + salt))),
+                    FirstName = firstName,
+                    LastName = lastName,
+                    Mobile = mobile,
+                    Email = email,
+                    Detail = JsonConvert.SerializeObject(detail),
+                    Properties = properties,
+                    ExpireTime = expireTime,
+                    State = 1
+                };
+                db.security_Users.Add(user);
+                db.SaveChanges();
+                return user;
+            }
+        }
+
         public class VerifyResult
         {
             public bool IsValid { get; set; }
@@ -85,6 +116,9 @@ namespace BLL.Security
             /// 0 (or none) is Persian, right to left.
             /// </summary>
             public int? Language { get; set; }
+            public int PageSwiching { get; set; }
+            public bool IsFullScreen { get; set; }
+            public List<UsersProperty> GlobalVariables { get; set; }
 
             public static UsersDetail Decode(string detail)
             {
