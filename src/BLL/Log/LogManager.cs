@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web;
 using System.Web.Http;
 using EDMs;
 
@@ -45,9 +44,7 @@ namespace BLL.Log
             {
                 username = controller.User?.Identity?.Name,
                 agent = request?.Headers?.UserAgent?.ToString(),
-                ip = request != null && request.Properties.ContainsKey("MS_HttpContext")
-                    ? ((HttpContextWrapper)request.Properties["MS_HttpContext"]).Request.UserHostAddress
-                    : null,
+                ip = Web.WebApiConfig.GetClientIp(request),
                 path = request?.RequestUri?.AbsolutePath,
                 method = request?.Method?.Method,
                 port = request?.RequestUri?.Port ?? 0,

@@ -55,13 +55,12 @@ namespace BLL.Security
         {
             var salt = CommonUtils.RandomString(16);
             using (var db = new DashboardAppDataEntities())
-            using (var sha = SHA256.Create())
             {
                 var user = new security_Users
                 {
                     Username = username,
                     PAsswordSalt = salt,
-                    Password = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(password + salt))),
+                    Password = HashPassword(password, salt),
                     FirstName = firstName,
                     LastName = lastName,
                     Mobile = mobile,
@@ -75,6 +74,15 @@ namespace BLL.Security
                 db.SaveChanges();
                 return user;
             }
+        }
+
+        /// <summary>
+        /// The stored form of a password: Base64 SHA-256 of password + salt.
+        /// </summary>
+        static string HashPassword(string password, string salt)
+        {
+            using (var sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(password + salt)));
         }
 
         public class VerifyResult
@@ -95,12 +103,9 @@ namespace BLL.Security
             if (user == null)
                 return new VerifyResult { Error = "نام کاربری یا کلمه عبور اشتباه است" };
 
-            string hash;
-            if (string.Equals(type, "Hash", StringComparison.OrdinalIgnoreCase))
-                hash = pass;
-            else
-                using (var sha = SHA256.Create())
-                    hash = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(pass + user.PAsswordSalt)));
+            var hash = string.Equals(type, "Hash", StringComparison.OrdinalIgnoreCase)
+                ? pass
+                : HashPassword(pass, user.PAsswordSalt);
 
             if (hash != user.Password)
                 return new VerifyResult { Error = "نام کاربری یا کلمه عبور اشتباه است" };
