@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds the web application and starts, on 127.0.0.1 only: the SQL Server replacement
-# (stubs/sqlserver, port 14333), the CAS/Authin stand-in (stubs/cas, port 8090),
+# (stubs/sqlserver, port 14333), the CAS/Authin stand-in (stubs/cas, port 8090), the SMS gateway
+# stand-in (stubs/sms, port 8095),
 # fastcgi-mono-server4 (port 9000) serving src/, and nginx (port 8080). FRESH=1 starts on a new, empty database. Stop with host/stop.sh.
 set -euo pipefail
 cd "$(dirname "$0")/.."
@@ -12,6 +13,7 @@ mkdir -p .run/data
 
 dotnet build stubs/sqlserver/SqlServerStub.csproj -nologo -v q
 dotnet build stubs/cas/CasStub.csproj -nologo -v q
+dotnet build stubs/sms/SmsStub.csproj -nologo -v q
 dotnet build src/Web.csproj -nologo -v q
 
 nohup dotnet stubs/sqlserver/bin/SqlServerStub.dll --port 14333 --data .run/data \
@@ -20,6 +22,9 @@ echo $! >.run/sqlserver.pid
 
 nohup dotnet stubs/cas/bin/CasStub.dll --port 8090 >.run/cas.log 2>&1 &
 echo $! >.run/cas.pid
+
+nohup dotnet stubs/sms/bin/SmsStub.dll --port 8095 --log .run/sms-messages.log >.run/sms.log 2>&1 &
+echo $! >.run/sms.pid
 
 export MONO_IOMAP=all
 nohup fastcgi-mono-server4 /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 \

@@ -2,3 +2,6 @@
 namespace BLL.Cms { }
 namespace BLL.Setting { }
 namespace BLL.Tools { }
+namespace BLL.Service { }
+namespace BLL.Telerik { }
+namespace Web.Models { }

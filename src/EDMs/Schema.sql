@@ -759,7 +759,7 @@ INSERT INTO [dbo].[security_Users] ([Username], [Password], [PAsswordSalt], [Fir
 VALUES (N'admin', N'zKsI5sJ97XORnuH3goF/ft9TNhmWmkjucR6GFgkiDyI=', N'hJjzSXoonW', N'admin', N'', 0, 1, 0, 0, 0, N'FeLCBLSlPqCkTnYoWEWP0hyv0yjLTZ65WJlns6C1gjI=')
 GO
 
-INSERT INTO [dbo].[security_Roles] ([RoleName], [ParentRole], [Type]) VALUES (N'Admin', 0, 0)
+INSERT INTO [dbo].[security_Roles] ([RoleName], [Detail], [ParentRole], [Type]) VALUES (N'Admin', N'{}', 0, 0)
 GO
 
 INSERT INTO [dbo].[security_UsersInRoles] ([UserId], [RoleId])
@@ -768,4 +768,14 @@ GO
 
 INSERT INTO [dbo].[security_RoleAdmins] ([UserId], [RoleId])
 SELECT u.[Id], r.[Id] FROM [dbo].[security_Users] u, [dbo].[security_Roles] r WHERE u.[Username] = N'admin' AND r.[RoleName] = N'Admin'
+GO
+
+-- The role "Admin" holds every function (ids 1 to 49; ObjectType 5, see Permissions).
+INSERT INTO [dbo].[security_PermissionsInRoles] ([RoleId], [ObjectType], [ObjectId], [Action])
+SELECT r.[Id], 5, t.[d] * 10 + u.[d], 1
+FROM (SELECT 0 AS [d] UNION ALL SELECT 1 UNION ALL SELECT 2 UNION ALL SELECT 3 UNION ALL SELECT 4) t,
+     (SELECT 0 AS [d] UNION ALL SELECT 1 UNION ALL SELECT 2 UNION ALL SELECT 3 UNION ALL SELECT 4
+      UNION ALL SELECT 5 UNION ALL SELECT 6 UNION ALL SELECT 7 UNION ALL SELECT 8 UNION ALL SELECT 9) u,
+     [dbo].[security_Roles] r
+WHERE r.[RoleName] = N'Admin' AND t.[d] * 10 + u.[d] BETWEEN 1 AND 49
 GO

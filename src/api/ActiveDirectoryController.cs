@@ -12,7 +12,7 @@ using System.Net.Http.Headers;
 using System.Web.UI;
 using BLL.Process;
 using Web.Models;
-using WebApiConfig;
+using static Web.WebApiConfig;
 using BLL.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

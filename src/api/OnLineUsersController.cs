@@ -6,6 +6,7 @@ using EDMs;
 using System.Linq;
 using System.Web;
 using System.Web.Http;
+using static Web.WebApiConfig;
 
 namespace Web.api
 {
@@ -54,6 +55,14 @@ namespace Web.api
       HttpContext.Current.Session["IV"] = IV;
 
       return Ok(new { Info = info });
+    }
+
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    public IHttpActionResult Heartbeat()
+    {
+      OnlineUsersHelper.heartbeat(Users.getUserByUsername(User.Identity.Name).Id, HttpContext.Current.Request.UserAgent);
+      return Ok();
     }
 
     [HttpPost]

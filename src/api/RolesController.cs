@@ -3,10 +3,10 @@ namespace Web.api
     using BLL.ApplicationLicense;
     using BLL.Log;
     using BLL.Process;
-    using BLL.Process.CommonUtils;
+    using static BLL.Process.CommonUtils;
     using BLL.Process.NotificationMnagaer;
     using BLL.Security;
-    using BLL.Security.Roles;
+    using static BLL.Security.Roles;
     using EDMs;
     using Newtonsoft.Json;
     using RestSharp;
@@ -14,6 +14,7 @@ namespace Web.api
     using System.Collections.Generic;
     using System.Data.Entity;
     using System.Diagnostics;
+    using Debugger = BLL.Process.Debugger;
     using System.Linq;
     using System.Threading.Tasks;
     using System.Web;

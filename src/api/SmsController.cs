@@ -11,7 +11,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Web;
 using System.Web.Http;
 using System.Web.UI.WebControls;
-using WebApiConfig;
+using static Web.WebApiConfig;
 
 namespace Web.api
 {

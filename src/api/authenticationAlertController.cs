@@ -9,7 +9,7 @@ using System;
 using System.Linq;
 using System.Web;
 using System.Web.Http;
-using WebApiConfig;
+using static Web.WebApiConfig;
 
 namespace Web.api
 {

@@ -1,7 +1,10 @@
+using System.Collections.Generic;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.Net;
 using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
 
 namespace Web.Tests
 {
@@ -23,6 +26,40 @@ namespace Web.Tests
         {
             var handler = new HttpClientHandler { CookieContainer = cookies ?? new CookieContainer(), AllowAutoRedirect = false };
             return new HttpClient(handler) { BaseAddress = new System.Uri(BaseUrl) };
+        }
+
+        /// <summary>
+        /// A client signed in through the login page.
+        /// </summary>
+        public static HttpClient SignIn(string username, string password)
+        {
+            var client = Client();
+            var login = client.PostAsync("Account/Login", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                { "username", username }, { "password", password }, { "ReturnUrl", "/Profile/Index" }
+            })).Result;
+            if (login.StatusCode != HttpStatusCode.Found)
+                throw new System.Exception("sign-in failed for " + username);
+            return client;
+        }
+
+        /// <summary>
+        /// Posts body as JSON; the answer's status and its JSON (null when empty).
+        /// </summary>
+        public static JToken Post(HttpClient client, string url, object body, out HttpStatusCode status)
+        {
+            var response = client.PostAsync(url, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json")).Result;
+            status = response.StatusCode;
+            var text = response.Content.ReadAsStringAsync().Result;
+            return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
+        }
+
+        public static JToken Get(HttpClient client, string url, out HttpStatusCode status)
+        {
+            var response = client.GetAsync(url).Result;
+            status = response.StatusCode;
+            var text = response.Content.ReadAsStringAsync().Result;
+            return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
         }
 
         public static object Scalar(string sql, params SqlParameter[] parameters)

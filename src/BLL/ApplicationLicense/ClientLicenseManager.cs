@@ -27,6 +27,18 @@ namespace BLL.ApplicationLicense
         {
             public bool SecurityCert { get; set; }
             public bool CanUseMobileApp { get; set; }
+            public bool Theme { get; set; }
+            public bool HierarchicalRole { get; set; }
+            public bool CanUseUserVariable { get; set; }
+            public bool ActiveDirectory { get; set; }
+            /// <summary>
+            /// The most users with full access; 0 or less is no limit.
+            /// </summary>
+            public int UserCount { get; set; }
+            /// <summary>
+            /// The most read-only users; 0 or less is no limit.
+            /// </summary>
+            public int UserCountReadonly { get; set; }
         }
     }
 }

@@ -8,15 +8,25 @@ namespace BLL.Process
     /// </summary>
     public static class Debugger
     {
-        public static void LogException(Exception ex)
+        /// <summary>
+        /// Written as an error when important, else as a warning.
+        /// </summary>
+        public static void LogException(Exception ex, bool important = false)
         {
-            if (ex != null)
+            if (ex != null && important)
                 Trace.TraceError(ex.ToString());
+            else if (ex != null)
+                Trace.TraceWarning(ex.ToString());
         }
 
         public static void LogString(string text)
         {
             Trace.TraceInformation(text);
+        }
+
+        public static void LogString(string subject, string text)
+        {
+            Trace.TraceInformation(subject + ": " + text);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Globalization;
 using BLL.Log;
 using EDMs;
@@ -27,6 +28,11 @@ namespace BLL.Process
 
         public SendMessageByLogin sendMessageByLogin { get; set; }
 
+        /// <summary>
+        /// Hash of the SMS gateway certificate an administrator approved.
+        /// </summary>
+        public string smsApprovedHash { get; set; }
+
         public static GeneralSetting GetInstance(bool reload = false)
         {
             if (instance == null || reload)
@@ -36,6 +42,20 @@ namespace BLL.Process
                         ?? new GeneralSetting();
             }
             return instance;
+        }
+
+        /// <summary>
+        /// The SMS gateway: its address (appSettings "SmsUrl") and approved certificate hash.
+        /// </summary>
+        public class SmsInfo
+        {
+            public string url { get; set; }
+            public string approvedHash { get; set; }
+
+            public static SmsInfo GetFormWebConfig()
+            {
+                return new SmsInfo { url = ConfigurationManager.AppSettings["SmsUrl"], approvedHash = GetInstance(false).smsApprovedHash };
+            }
         }
 
         public enum IntegrityFailActions

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Security;
@@ -45,5 +46,50 @@ namespace BLL.Process
                 db.SaveChanges();
             }
         }
-    }
+    
+        /// <summary>
+        /// Removes sign-ins with no activity for longer than their user's session time (or the
+        /// general one).
+        /// </summary>
+        public static void cleanOnlineUsers()
+        {
+            var minutes = GeneralSetting.GetInstance().sessionTime;
+            using (var db = new DashboardAppDataEntities())
+            {
+                var now = DateTime.Now;
+                var stale = db.tbl_OnlineUsers.ToList()
+                    .Where(m => m.LastActivity.AddMinutes(m.security_Users?.sessionTime ?? minutes) < now).ToList();
+                db.tbl_OnlineUsers.RemoveRange(stale);
+                db.SaveChanges();
+            }
+        }
+
+        /// <summary>
+        /// The signed-in user's browser is still open: its sign-ins count as active now.
+        /// </summary>
+        public static void heartbeat(int userId, string agent)
+        {
+            using (var db = new DashboardAppDataEntities())
+            {
+                db.tbl_OnlineUsers.Where(m => m.UserId == userId && m.Agent == agent).ToList().ForEach(m => m.LastActivity = DateTime.Now);
+                db.SaveChanges();
+            }
+        }
+
+        /// <summary>
+        /// Ends all sign-ins of the users, logging the reason given.
+        /// </summary>
+        public static void kickUsers(List<int> userIds, string reason, LogManager.RouteInfo routeInfo)
+        {
+            if (userIds == null || userIds.Count == 0)
+                return;
+            using (var db = new DashboardAppDataEntities())
+            {
+                var rows = db.tbl_OnlineUsers.Where(m => userIds.Contains(m.UserId)).ToList();
+                db.tbl_OnlineUsers.RemoveRange(rows);
+                db.SaveChanges();
+                LogManager.Instance.Log(routeInfo, "OnlineUsers", "Kick", "Ok", string.Join(",", userIds), reason);
+            }
+        }
+}
 }

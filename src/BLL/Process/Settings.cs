@@ -9,14 +9,14 @@ namespace BLL.Process
     public static class Settings
     {
         /// <summary>
-        /// The settings row, tracked by db; a new database gets an empty row on first use.
+        /// The settings row, tracked by db; a new database gets a row with no settings set on first use.
         /// </summary>
         public static tbl_Settings GetSettings(DashboardAppDataEntities db)
         {
             var settings = db.tbl_Settings.FirstOrDefault();
             if (settings == null)
             {
-                settings = db.tbl_Settings.Add(new tbl_Settings());
+                settings = db.tbl_Settings.Add(new tbl_Settings { JsonProps = "{}" });
                 db.SaveChanges();
             }
             return settings;

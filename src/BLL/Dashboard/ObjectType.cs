@@ -1,0 +1,14 @@
+namespace BLL.Dashboard
+{
+    /// <summary>
+    /// The kinds of secured item, as kept in security_PermissionsInRoles.ObjectType.
+    /// </summary>
+    public enum ObjectType
+    {
+        DataSource = 1,
+        DashboardObject = 2,
+        Menu = 3,
+        MainMenu = 4,
+        User = 9
+    }
+}

@@ -1,0 +1,34 @@
+namespace BLL.Security
+{
+    /// <summary>
+    /// The program's functions (ids 1 to 49) that a role may be granted: a row of
+    /// security_PermissionsInRoles with ObjectType Permissions.FunctionObjectType and the id as
+    /// ObjectId.
+    /// </summary>
+    public enum FunctionalPermission
+    {
+        Setting = 16,
+        Users_ChangeData = 17,
+        Roles = 18,
+        Users_ChangeUser = 27,
+        Users_ChangePassword = 28,
+        Users_ViewList = 38,
+        ActiveDirectory = 39
+    }
+
+    /// <summary>
+    /// The same functions under the names the roles' editor uses.
+    /// </summary>
+    public enum FnId
+    {
+        Roles = FunctionalPermission.Roles
+    }
+
+    /// <summary>
+    /// The same functions under the names the settings pages use.
+    /// </summary>
+    public enum PermissionDefinition
+    {
+        setting = FunctionalPermission.Setting
+    }
+}

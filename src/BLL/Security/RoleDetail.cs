@@ -1,0 +1,24 @@
+using Newtonsoft.Json;
+
+namespace BLL.Security
+{
+    /// <summary>
+    /// A role's settings, kept as JSON in security_Roles.Detail: the password rules its members'
+    /// passwords must follow and the page they open first.
+    /// </summary>
+    public class RoleDetail
+    {
+        public bool passwordPolicy { get; set; }
+        public bool passwordPolicyChar { get; set; }
+        public bool passwordPolicyUpper { get; set; }
+        public bool passwordPolicyLower { get; set; }
+        public bool passwordPolicyDigit { get; set; }
+        public int passwordPolicyLength { get; set; }
+        public int? FirstMenuId { get; set; }
+
+        public static RoleDetail Decode(string detail)
+        {
+            return JsonConvert.DeserializeObject<RoleDetail>(detail ?? "") ?? new RoleDetail();
+        }
+    }
+}
