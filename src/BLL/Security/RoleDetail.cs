@@ -14,7 +14,7 @@ namespace BLL.Security
         public bool passwordPolicyLower { get; set; }
         public bool passwordPolicyDigit { get; set; }
         public int passwordPolicyLength { get; set; }
-        public int? FirstMenuId { get; set; }
+        public string FirstMenuId { get; set; }
 
         public static RoleDetail Decode(string detail)
         {
