@@ -5,3 +5,6 @@ namespace BLL.Tools { }
 namespace BLL.Service { }
 namespace BLL.Telerik { }
 namespace Web.Models { }
+namespace BLL.Exceptions { }
+namespace WebGrease.Css.Ast { }
+namespace WebGrease.Css.Extensions { }

@@ -8,7 +8,7 @@ using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
 using System.Web.UI;
-using WebApiConfig;
+using static Web.WebApiConfig;
 
 namespace Web.api
 {

@@ -1,7 +1,7 @@
 using BLL.ApplicationLicense;
 using BLL.Log;
 using BLL.Process;
-using BLL.Process.CommonUtils;
+using static BLL.Process.CommonUtils;
 using BLL.Security;
 using EDMs;
 using Newtonsoft.Json;
@@ -20,7 +20,7 @@ using System.Web.Http;
 using System.Web.Hosting;
 using System.Web.Security;
 using System.Web.Script.Serialization;
-using WebApiConfig;
+using static Web.WebApiConfig;
 
 namespace Web.api
 {

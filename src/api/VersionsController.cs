@@ -50,11 +50,11 @@ namespace Web.api
 
                 if (model.Type == 8)
                 {
-                    Permissions.HasPermissionForActionWithException(model.Type, id, (int)PermissionAction.Design, User.Identity.Name, routeInfo);
-                    Permissions.HasPermissionForActionWithException(model.Type, id, (int)PermissionAction.View, User.Identity.Name, routeInfo);
+                    Permissions.HasPermissionForActionWithException(model.Type, (int)model.ObjectId, (int)PermissionAction.Design, User.Identity.Name, routeInfo);
+                    Permissions.HasPermissionForActionWithException(model.Type, (int)model.ObjectId, (int)PermissionAction.View, User.Identity.Name, routeInfo);
                 }
                 else
-                    Permissions.HasPermissionForActionWithException(model.Type, id, (int)PermissionAction.Update, User.Identity.Name, routeInfo);
+                    Permissions.HasPermissionForActionWithException(model.Type, (int)model.ObjectId, (int)PermissionAction.Update, User.Identity.Name, routeInfo);
 
                 return model.Content;
             }

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
 namespace BLL.ApplicationLicense
 {
     /// <summary>
@@ -21,6 +25,16 @@ namespace BLL.ApplicationLicense
         }
 
         /// <summary>
+        /// Drops the licence held in memory (after its tbl_License row is removed): back to no
+        /// licence, every module off.
+        /// </summary>
+        public void clear()
+        {
+            Valid = false;
+            License = new LicenseInfo();
+        }
+
+        /// <summary>
         /// The modules and limits a licence grants.
         /// </summary>
         public class LicenseInfo
@@ -39,6 +53,24 @@ namespace BLL.ApplicationLicense
             /// The most read-only users; 0 or less is no limit.
             /// </summary>
             public int UserCountReadonly { get; set; }
+            public bool PublicSignin { get; set; }
+            public bool Log { get; set; }
+            public bool Alert { get; set; }
+            public bool Forms { get; set; }
+            public bool CanUseDynamicRelation { get; set; }
+            public bool CanUseDatasourcePartition { get; set; }
+            /// <summary>
+            /// The licence's last day; with no licence, the first day the Persian calendar holds
+            /// (long past).
+            /// </summary>
+            public DateTime EndTime { get; set; } = new PersianCalendar().MinSupportedDateTime;
+            public string CustomerId { get; set; }
+            public string Organization { get; set; }
+            public string OrganizationUnit { get; set; }
+            /// <summary>
+            /// The kinds of data source allowed (0 SQL Server, 1 MySQL, 2 file, 3 OLAP, 4 web service).
+            /// </summary>
+            public List<int> DataSourceTypes { get; set; } = new List<int>();
         }
     }
 }

@@ -14,6 +14,50 @@ namespace BLL.Log
     {
         public static LogManager Instance { get; } = new LogManager();
 
+        private Configuration.Log.Model settings;
+
+        /// <summary>
+        /// The audit log's settings (tbl_Settings.Log), read once until refreshSettings.
+        /// </summary>
+        public Configuration.Log.Model Settings
+        {
+            get
+            {
+                if (settings == null)
+                    refreshSettings();
+                return settings;
+            }
+        }
+
+        /// <summary>
+        /// Reads the audit log's settings again after they are saved.
+        /// </summary>
+        public void refreshSettings()
+        {
+            using (var db = new DashboardAppDataEntities())
+                settings = Configuration.Log.Model.Decode(BLL.Process.Settings.GetSettings(db).Log);
+        }
+
+        /// <summary>
+        /// Base64 SHA-256 of the row's fields (Date|Time|Username|ClientIp|ClientAgent|Subject|
+        /// Operation|ResultCode|EntityType|Detail), kept in Sign.
+        /// </summary>
+        public string CalcSign(tbl_Logs row)
+        {
+            var data = string.Join("|", row.Date?.ToString("yyyy-MM-dd"), row.Time?.ToString(@"hh\:mm\:ss"), row.Username,
+                row.ClientIp, row.ClientAgent, row.Subject, row.Operation, row.ResultCode, row.EntityType, row.Detail);
+            using (var sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(data)));
+        }
+
+        /// <summary>
+        /// True when the row's Sign matches its fields (it wasn't changed outside the program).
+        /// </summary>
+        public bool CheckSign(tbl_Logs row)
+        {
+            return row.Sign == CalcSign(row);
+        }
+
         /// <summary>
         /// Where a request came from: the fields every log row carries.
         /// </summary>
@@ -105,7 +149,7 @@ namespace BLL.Log
             {
                 using (var db = new DashboardAppDataEntities())
                 {
-                    db.tbl_Logs.Add(new tbl_Logs
+                    var row = db.tbl_Logs.Add(new tbl_Logs
                     {
                         Date = now.Date,
                         Time = now.TimeOfDay,
@@ -118,6 +162,7 @@ namespace BLL.Log
                         EntityType = entityType,
                         Detail = detail
                     });
+                    row.Sign = CalcSign(row);
                     db.SaveChanges();
                 }
             }

@@ -17,6 +17,50 @@ namespace BLL.Process
         private static GeneralSetting instance;
 
         /// <summary>
+        /// The program's name as shown to users (also kept in tbl_Settings.Brand).
+        /// </summary>
+        public string Brand { get; set; }
+
+        public int? Language { get; set; }
+
+        /// <summary>
+        /// The role given to users who sign up themselves.
+        /// </summary>
+        public int? defaultRole { get; set; }
+
+        /// <summary>
+        /// Whether visitors may sign up (needs the licence's public sign-in module).
+        /// </summary>
+        public bool publicSignup { get; set; }
+
+        /// <summary>
+        /// Failed sign-ins before a user is blocked (1 to 10, checked when the licence has SecurityCert).
+        /// </summary>
+        public int maxFailedLogin { get; set; }
+
+        /// <summary>
+        /// The largest upload in kilobytes, at least 1024.
+        /// </summary>
+        public int maxUploadLength { get; set; } = 102400;
+
+        /// <summary>
+        /// The most rows in an Excel export (checked when the licence has SecurityCert).
+        /// </summary>
+        public int exportDataMaxRow { get; set; }
+
+        /// <summary>
+        /// Background pictures of the login page (files in tbl_Files).
+        /// </summary>
+        public List<Picture> pics { get; set; }
+
+        /// <summary>
+        /// The logos as data URLs (data:mime;base64,...), kept when appSettings "uploadLogo" is true.
+        /// </summary>
+        public string logo { get; set; }
+
+        public string logoInverse { get; set; }
+
+        /// <summary>
         /// Sign-in lifetime in minutes, for users without their own sessionTime.
         /// </summary>
         public int sessionTime { get; set; } = 60;
@@ -56,6 +100,14 @@ namespace BLL.Process
             {
                 return new SmsInfo { url = ConfigurationManager.AppSettings["SmsUrl"], approvedHash = GetInstance(false).smsApprovedHash };
             }
+        }
+
+        /// <summary>
+        /// A picture chosen for the login page: name is its tbl_Files id.
+        /// </summary>
+        public class Picture
+        {
+            public int name { get; set; }
         }
 
         public enum IntegrityFailActions

@@ -12,8 +12,11 @@ namespace BLL.Security
         Roles = 18,
         Users_ChangeUser = 27,
         Users_ChangePassword = 28,
+        Logs = 29,
         Users_ViewList = 38,
-        ActiveDirectory = 39
+        ActiveDirectory = 39,
+        CreateTheme = 46,
+        پنل_پشتیبانی__لایسنس_سیستم = 47
     }
 
     /// <summary>
@@ -30,5 +33,21 @@ namespace BLL.Security
     public enum PermissionDefinition
     {
         setting = FunctionalPermission.Setting
+    }
+
+    /// <summary>
+    /// The same functions under the names the settings and packages pages use.
+    /// </summary>
+    public static class DeviceType
+    {
+        public const int MailSettings = (int)FunctionalPermission.Setting;
+    }
+
+    /// <summary>
+    /// The same functions under the names the themes' editor uses.
+    /// </summary>
+    public enum FunctionalOperation
+    {
+        createTheme = FunctionalPermission.CreateTheme
     }
 }

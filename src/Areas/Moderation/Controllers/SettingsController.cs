@@ -25,7 +25,7 @@ namespace Web.Areas.Moderation.Controllers
             System.Security.Cryptography.X509Certificates.X509Certificate2 cert = null;
             try
             {
-                BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), out cert);
+                BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), ref cert);
             }
             catch (BLL.Process.SolmerioException ex)
             {
@@ -101,7 +101,7 @@ namespace Web.Areas.Moderation.Controllers
             System.Security.Cryptography.X509Certificates.X509Certificate2 cert = null;
             try
             {
-                BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), out cert);
+                BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), ref cert);
             }
             catch (BLL.Process.SolmerioException)
             {
@@ -156,7 +156,7 @@ namespace Web.Areas.Moderation.Controllers
                            ssl = model.ssl,
                            timeout = model.timeout,
                            username = model.username,
-                           x500 = new
+                           x500 = cert == null ? null : new
                            {
                                FriendlyName = cert.FriendlyName,
                                Issuer = cert.Issuer,

@@ -1,0 +1,320 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Web.Tests
+{
+    /// <summary>
+    /// General and mail settings, the licence page, themes, login-page logos, the audit log and
+    /// versions, through the running program.
+    /// </summary>
+    public class SettingsTests
+    {
+        static byte[] Png(int width, int height)
+        {
+            using (var bitmap = new Bitmap(width, height))
+            using (var ms = new MemoryStream())
+            {
+                bitmap.Save(ms, ImageFormat.Png);
+                return ms.ToArray();
+            }
+        }
+
+        static string DataUrl(byte[] png) => "data:image/png;base64," + Convert.ToBase64String(png);
+
+        static int AddFile(byte[] data) => Convert.ToInt32(Site.Scalar(
+            "insert into tbl_Files (FileName, Type, Data) values ('test.png', 1, @d); select cast(scope_identity() as int)", new SqlParameter("d", data)));
+
+        /// <summary>
+        /// A signed-in user with no role, hence no function.
+        /// </summary>
+        static HttpClient PlainUser(HttpClient admin, string username)
+        {
+            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = username, Password = "pass-" + username, PasswordRepeat = "pass-" + username,
+                FirstName = username, LastName = "Test", Properties = "[]", Roles = new int[0], active = true }, out var status);
+            Assert.Equal(HttpStatusCode.NoContent, status);
+            return Site.SignIn(username, "pass-" + username);
+        }
+
+        /// <summary>
+        /// A mail server on a free port that greets, offers AUTH LOGIN and takes the password "secret".
+        /// </summary>
+        sealed class FakeSmtp : IDisposable
+        {
+            readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            public readonly List<string> Passwords = new List<string>();
+            public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+            public FakeSmtp()
+            {
+                listener.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                            using (var client = listener.AcceptTcpClient())
+                            using (var reader = new StreamReader(client.GetStream()))
+                            using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                            {
+                                writer.WriteLine("220 ready");
+                                string line, step = null;
+                                while ((line = reader.ReadLine()) != null)
+                                {
+                                    if (line.StartsWith("EHLO")) writer.Write("250-hello\r\n250 AUTH LOGIN\r\n");
+                                    else if (line == "AUTH LOGIN") { step = "user"; writer.WriteLine("334 VXNlcm5hbWU6"); }
+                                    else if (step == "user") { step = "pass"; writer.WriteLine("334 UGFzc3dvcmQ6"); }
+                                    else if (step == "pass")
+                                    {
+                                        var password = Encoding.UTF8.GetString(Convert.FromBase64String(line));
+                                        lock (Passwords) Passwords.Add(password);
+                                        writer.WriteLine(password == "secret" ? "235 ok" : "535 authentication failed");
+                                        step = null;
+                                    }
+                                    else if (line == "QUIT") { writer.WriteLine("221 bye"); break; }
+                                }
+                            }
+                    }
+                    catch (Exception) { }
+                }) { IsBackground = true }.Start();
+            }
+
+            public void Dispose() => listener.Stop();
+        }
+
+        [Fact]
+        public void AdminReadsAndSavesGeneralSettingsWithLoginPictures()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                int big = AddFile(Png(800, 600)), small = AddFile(Png(40, 30));
+                var info = Site.Get(admin, "api/Settings/GetGeneralInfo", out var status);
+                Assert.False((bool)info["cert"]);
+                var general = (JObject)info["general"];
+                general["Brand"] = "Test brand";
+                general["sessionTime"] = 120;
+                general["maxUploadLength"] = 4096;
+                general["maxFailedLogin"] = 50; // out of 1..10, checked only with the licence's SecurityCert
+                general["pics"] = new JArray(new JObject { ["name"] = big }, new JObject { ["name"] = small });
+                var tooSmall = Site.Post(admin, "api/Settings/save", general, out status);
+                Assert.Equal(HttpStatusCode.InternalServerError, status);
+                Assert.Equal("عکس شماره 2 ابعاد کوچکی دارد. حداقل ابعاد عکس باید ۸۰۰x۶۰۰ باشد", (string)tooSmall["desc"]);
+
+                general["pics"] = new JArray(new JObject { ["name"] = big });
+                var saved = Site.Post(admin, "api/Settings/save", general, out status);
+                Assert.Equal("Test brand", (string)saved["brand"]);
+                Assert.Equal("Test brand", (string)Site.Scalar("select Brand from tbl_Settings"));
+                general = (JObject)Site.Get(admin, "api/Settings/GetGeneralInfo", out status)["general"];
+                Assert.Equal(new[] { 120, 4096, 50 }, new[] { (int)general["sessionTime"], (int)general["maxUploadLength"], (int)general["maxFailedLogin"] });
+
+                using (var anonymous = Site.Client())
+                {
+                    Assert.Equal(Png(800, 600).Length, anonymous.GetByteArrayAsync("api/Settings/GetBackgroud/" + big).Result.Length);
+                    Assert.Equal(HttpStatusCode.InternalServerError, anonymous.GetAsync("api/Settings/GetBackgroud/" + small).Result.StatusCode);
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(Site.Root, "src/images/logo_half.png")), anonymous.GetByteArrayAsync("api/Settings/GetLogo/0").Result);
+                }
+            }
+        }
+
+        [Fact]
+        public void AdminTestsSavesAndReadsMailSettings()
+        {
+            using (var smtp = new FakeSmtp())
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var wrong = Site.Post(admin, "api/Settings/Mail", new { host = "127.0.0.1", port = smtp.Port, username = "mailer", password = "guess", timeout = 5000 }, out var status);
+                Assert.False((bool)wrong["succss"]);
+                Assert.Contains("535 authentication failed", (string)wrong["message"]);
+
+                Assert.True((bool)Site.Post(admin, "api/Settings/Mail", new { host = "127.0.0.1", port = smtp.Port, username = "mailer", password = "secret", timeout = 5000 }, out status)["success"]);
+                var stored = JObject.Parse((string)Site.Scalar("select Mail from tbl_Settings"));
+                Assert.Equal("mailer", (string)stored["username"]);
+                Assert.NotEqual("secret", (string)stored["password"]);
+                var shown = Site.Get(admin, "api/Settings/GetMailInfo", out status);
+                Assert.Equal(new[] { "127.0.0.1", "********" }, new[] { (string)shown["host"], (string)shown["password"] });
+
+                // The mask stands for the stored password, both in a test and on saving again.
+                Assert.True((bool)Site.Post(admin, "api/Settings/Test", new { host = "127.0.0.1", port = smtp.Port, username = "mailer", password = "********" }, out status)["success"]);
+                Assert.True((bool)Site.Post(admin, "api/Settings/Mail", new { host = "127.0.0.1", port = smtp.Port, username = "mailer", password = "********" }, out status)["success"]);
+                Assert.Equal(new[] { "guess", "secret", "secret", "secret" }, smtp.Passwords.Take(4));
+                Assert.Contains("mailer", admin.GetStringAsync("Settings/Mail").Result);
+                var page = admin.PostAsync("Settings/Mail", new FormUrlEncodedContent(new Dictionary<string, string>
+                    { { "host", "127.0.0.1" }, { "port", smtp.Port.ToString() }, { "username", "mailer" }, { "password", "guess" } })).Result;
+                Assert.Contains("535 authentication failed", page.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        [Fact]
+        public void LicencePageShowsNoLicenceAndClearRemovesTheRow()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                Site.Scalar("insert into tbl_License (Data) values ('not a signed licence')");
+                var page = Site.Get(admin, "api/Licence/Get", out var status);
+                Assert.Equal(HttpStatusCode.OK, status);
+                Assert.Equal(new[] { "1 فروردین ماه 1", "نامحدود", "نامحدود", "ندارد", "" },
+                    new[] { 3, 4, 5, 6, 7 }.Select(i => (string)page["Item" + i]));
+                Assert.Empty(page["Item10"]);
+
+                Assert.Equal(HttpStatusCode.NoContent, admin.PostAsync("api/Licence/Clear", null).Result.StatusCode);
+                Assert.Equal(0, (int)Site.Scalar("select count(*) from tbl_License"));
+                Assert.Equal(HttpStatusCode.NoContent, admin.PostAsync("api/Licence/Clear", null).Result.StatusCode);
+            }
+        }
+
+        [Fact]
+        public void ThemesAreRefusedWithoutTheThemeModule()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                foreach (var answer in new[]
+                {
+                    Site.Get(admin, "api/Themes/Get", out var status),
+                    Site.Get(admin, "api/Themes/getNames", out status),
+                    Site.Post(admin, "api/Themes/Save", new { name = "test-theme-a", logo = DataUrl(Png(10, 10)) }, out status),
+                    Site.Post(admin, "api/Themes/delete/1", new { }, out status)
+                })
+                    Assert.Equal("ماژول مدیریت پوسته‌ها را ندارید", (string)answer["desc"]);
+                Assert.Equal(0, (int)Site.Scalar("select count(*) from tbl_Themes where Name = 'test-theme-a'"));
+            }
+        }
+
+        [Fact]
+        public void LoginPageLogosAreAddedListedEditedAndDeleted()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var first = Site.Post(admin, "api/LoginPageLogo/Save", new { name = "http://one.test", loginText = "first", logo = DataUrl(Png(20, 20)) }, out var status);
+                var second = Site.Post(admin, "api/LoginPageLogo/Save", new { name = "http://two.test", loginText = "second", logo = DataUrl(Png(30, 30)) }, out status);
+                var notPicture = Site.Post(admin, "api/LoginPageLogo/Save", new { name = "http://three.test", logo = "data:text/html;base64,PGI+PC9iPg==" }, out status);
+                Assert.Equal(HttpStatusCode.InternalServerError, status);
+                Assert.StartsWith("نوع فایل مجاز نیست", (string)notPicture["desc"]);
+
+                var items = Site.Get(admin, "api/LoginPageLogo/Get", out status)["items"].Where(m => ((string)m["name"]).EndsWith(".test")).ToList();
+                Assert.Equal(new[] { "first", "second" }, items.Select(m => (string)m["loginText"]));
+                int firstId = (int)first["id"], oldLogo = (int)items[0]["logoId"];
+
+                Site.Post(admin, "api/LoginPageLogo/Save", new { id = firstId, name = "http://one.test", loginText = "first, edited", logo = DataUrl(Png(25, 25)), logoId = oldLogo }, out status);
+                Assert.Equal(0, (int)Site.Scalar("select count(*) from tbl_Files where Id = " + oldLogo));
+                var newLogo = (int)Site.Scalar("select LogoId from tbl_LoginPageLogo where Id = " + firstId);
+                Assert.Equal(Png(25, 25), (byte[])Site.Scalar("select Data from tbl_Files where Id = " + newLogo));
+
+                Assert.Equal(HttpStatusCode.NoContent, admin.PostAsync("api/LoginPageLogo/delete/" + (int)second["id"], null).Result.StatusCode);
+                items = Site.Get(admin, "api/LoginPageLogo/Get", out status)["items"].Where(m => ((string)m["name"]).EndsWith(".test")).ToList();
+                Assert.Equal(new[] { "first, edited" }, items.Select(m => (string)m["loginText"]));
+            }
+        }
+
+        [Fact]
+        public void LogsAreRefusedWithoutTheLogModule()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                foreach (var answer in new[]
+                {
+                    Site.Get(admin, "api/Logs/Get", out var status),
+                    Site.Post(admin, "api/Logs/Save", new { management = true, maxRecordNumber = 20000 }, out status),
+                    Site.Post(admin, "api/Logs/GetRecords", new { page = 0, rowCount = 10, username = "admin", sortKeys = new[] { new { name = "date", order = "desc" } } }, out status)
+                })
+                    Assert.Equal("برای استفاده از امکان لاگ باید ماژول مربوطه را خریداری کنید", (string)answer["desc"]);
+                Assert.Equal(DBNull.Value, Site.Scalar("select Log from tbl_Settings"));
+            }
+        }
+
+        [Fact]
+        public void VersionsOfAnItemAreListedNewestFirst()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                foreach (var (date, content) in new[] { ("2024-01-01 10:00:00", "v-old"), ("2024-02-01 10:00:00", "v-new") })
+                    Site.Scalar("insert into tbl_Versions (Type, ObjectId, ObjectSubId, Action, [user], date, Content) values (6, 7001, 0, 1, 1, @d, @c)",
+                        new SqlParameter("d", DateTime.Parse(date)), new SqlParameter("c", content));
+                Site.Scalar("insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) select Id, 6, 7001, 2 from security_Roles where RoleName = 'Admin'");
+
+                var list = Site.Get(admin, "api/Versions/Get?id=7001&type=6&subId=0", out var status)["list"];
+                Assert.Equal(new[] { "admin", "admin" }, list.Select(m => (string)m["username"]));
+                double Ms(string date) => (DateTime.Parse(date).ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+                Assert.Equal(new[] { Ms("2024-02-01 10:00:00"), Ms("2024-01-01 10:00:00") }, list.Select(m => (double)m["timestamp"]));
+                Assert.Equal("\"v-new\"", admin.GetStringAsync("api/Versions/detail/" + (int)list[0]["id"]).Result);
+
+                var refused = Site.Get(admin, "api/Versions/Get?id=7002&type=6&subId=0", out status);
+                Assert.Equal("رد دسترسی", (string)refused["title"]);
+            }
+        }
+
+        [Fact]
+        public void SettingsLicenceAndLoginLogosNeedTheirFunctions()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            using (var plain = PlainUser(admin, "settings.plain"))
+            {
+                foreach (var url in new[] { "api/Settings/GetGeneralInfo", "api/Settings/GetMailInfo", "api/Licence/Get", "api/LoginPageLogo/Get" })
+                    Assert.Equal("رد دسترسی", (string)Site.Get(plain, url, out var status)["title"]);
+                Assert.Equal("رد دسترسی", (string)Site.Post(plain, "api/Settings/save", new { Brand = "not allowed" }, out var s)["title"]);
+                Assert.Equal(HttpStatusCode.InternalServerError, plain.GetAsync("Settings/GeneralSettings").Result.StatusCode);
+            }
+        }
+
+        [Fact]
+        public void SavingSettingsChecksSessionUploadSignupAndLoginMessage()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var general = (JObject)Site.Get(admin, "api/Settings/GetGeneralInfo", out var status)["general"];
+                var brand = (string)Site.Scalar("select Brand from tbl_Settings");
+                foreach (var (field, value, message) in new (string, JToken, string)[]
+                {
+                    ("sessionTime", 0, "حداقل زمان نشست باید یک دقیقه باشد"),
+                    ("maxUploadLength", 1000, "حداقل میزان آپلود باید ۱۰۲۴ کیلو بایت باشد"),
+                    ("publicSignup", true, "ماژول ثبت نام باید به برنامه اضافه شود"),
+                    ("sendMessageByLogin", new JObject { ["enable"] = true, ["template"] = "" }, "متن قالب پیام در قسمت ارسال پیام زمان ورود نمی‌تواند خالی باشد"),
+                })
+                {
+                    var model = (JObject)general.DeepClone();
+                    model["Brand"] = "rejected";
+                    model[field] = value;
+                    Assert.Equal(message, (string)Site.Post(admin, "api/Settings/save", model, out status)["desc"]);
+                }
+                Assert.Equal(brand, (string)Site.Scalar("select Brand from tbl_Settings"));
+                Assert.True((int)Site.Scalar("select count(*) from tbl_Logs where Subject = 'Settings' and Operation = 'Save' and ResultCode = 'Failed'") >= 4);
+            }
+        }
+
+        [Fact]
+        public void UpdateAppRaisesTheAppVersion()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                Assert.Equal(HttpStatusCode.OK, admin.PostAsync("api/Settings/updateApp", null).Result.StatusCode);
+                var before = int.Parse((string)Site.Scalar("select version from tbl_Version"));
+                admin.PostAsync("api/Settings/updateApp", null).Wait();
+                Assert.Equal(before + 1, int.Parse((string)Site.Scalar("select version from tbl_Version")));
+            }
+        }
+
+        [Fact]
+        public void LogRowsCarryASignThatChangesWithTheirFields()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+                Site.Get(admin, "api/Licence/Get", out var status);
+            using (var db = new EDMs.DashboardAppDataEntities())
+            {
+                var row = db.tbl_Logs.Where(m => m.Subject == "Permission").OrderByDescending(m => m.Id).First();
+                Assert.True(BLL.Log.LogManager.Instance.CheckSign(row));
+                row.ResultCode = "changed";
+                Assert.False(BLL.Log.LogManager.Instance.CheckSign(row));
+            }
+        }
+    }
+}
