@@ -5,3 +5,6 @@ namespace BLL.Tools { }
 namespace BLL.Service { }
 namespace BLL.Telerik { }
 namespace Web.Models { }
+namespace BLL.Resource { }
+namespace BLL.Charting { }
+namespace BLL.Config { }

@@ -8,6 +8,8 @@ namespace EDMs
         public tbl_DataSources()
         {
             this.tbl_Charts = new HashSet<tbl_Charts>();
+            // A source a user defines; the program's own kinds set theirs (6 a calendar source).
+            this.SystemType = 1;
         }
 
         public long Id { get; set; }

@@ -14,7 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
-using WebApiConfig;
+using static Web.WebApiConfig;
 
 namespace Web.api
 {

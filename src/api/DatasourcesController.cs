@@ -23,7 +23,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using System.Web.Script.Serialization;
-using WebApiConfig;
+using static Web.WebApiConfig;
 using DataSource = BLL.Process.DataSource;
 using Security = BLL.Security;
 

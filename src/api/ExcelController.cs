@@ -21,7 +21,7 @@ using BLL.Process.DataSource;
 using BLL.Security;
 using EDMs;
 using Newtonsoft.Json;
-using WebApiConfig;
+using static Web.WebApiConfig;
 using Helper = BLL.Process.DataSource.Helper;
 
 namespace Web.api

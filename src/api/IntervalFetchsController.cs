@@ -1,6 +1,6 @@
 using BLL.Log;
 using BLL.Process;
-using BLL.Process.CommonUtils;
+using static BLL.Process.CommonUtils;
 using BLL.Process.DataSource;
 using BLL.Process.OLAP;
 using BLL.Security;
@@ -15,7 +15,8 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
-using WebApiConfig;
+using static Web.WebApiConfig;
+using DataSource = BLL.Process.DataSource;
 
 namespace Web.api
 {
@@ -292,7 +293,7 @@ namespace Web.api
                             {
                                 var result = await Add(newModel);
 
-                                dynamic res = result.Content;
+                                dynamic res = ((dynamic)result).Content;
 
                                 lock (results)
                                 {

@@ -367,7 +367,7 @@ namespace Web.api
                 if (model.isSchedule)
                 {
                     var md5 = DatasourcesController.getPreLink(ActionContext.Request.RequestUri, "joindatasource/saverelation", "datasources/refresh");
-                    DatasourcesController.deleteAndSetSchedule(ds, urlPart: md5, userName: User.Identity.Name);
+                    DatasourcesController.deleteAndSetSchedule(ds, md5, User.Identity.Name);
                 }
 
 

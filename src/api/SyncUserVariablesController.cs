@@ -12,7 +12,7 @@ using BLL.Process.DataSource;
 using BLL.Security;
 using EDMs;
 using Newtonsoft.Json;
-using WebApiConfig;
+using static Web.WebApiConfig;
 using static BLL.Security.Users;
 
 namespace Web.api

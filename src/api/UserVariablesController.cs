@@ -18,7 +18,6 @@ using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Microsoft.AnalysisServices.Tabular;
 using MySql.Data.MySqlClient;
-using Web.api.Security;
 using System.Web;
 using static BLL.Security.Permissions.Resource;
 using System.Web.SessionState;

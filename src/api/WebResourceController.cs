@@ -1,12 +1,12 @@
 using Newtonsoft.Json;
-using solmerio.BLL.Helper;
-using solmerio.BLL.Log;
-using solmerio.BLL.OLAP;
+using BLL.Process;
+using BLL.Log;
+using BLL.Process.OLAP;
 using solmerio.BLL.Process;
-using solmerio.BLL.Process.DataSource;
-using solmerio.BLL.Process.DataProvider.TableForm;
-using solmerio.BLL.Process.OLAP;
-using solmerio.BLL.Security;
+using BLL.Process.DataSource;
+using BLL.Process.DataProvider.TableForm;
+using BLL.Process.OLAP;
+using BLL.Security;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -276,7 +276,7 @@ namespace Web.api
 
             try
             {
-                DataSourceColumns.Instance.Reset(ds.Id);
+                DatasourceColumns.Instance.Reset(ds.Id);
             }
             catch (Exception)
             {

@@ -13,6 +13,21 @@ namespace BLL.ApplicationLicense
 
         public LicenseInfo License { get; private set; } = new LicenseInfo();
 
+        /// <summary>
+        /// Whether OLAP sources and the analytical model may be used.
+        /// </summary>
+        public bool CanUseOlap => Valid && License.Olap;
+
+        /// <summary>
+        /// Whether large sources may be split into parts.
+        /// </summary>
+        public bool CanUseDatasourcePartition => Valid && License.CanUseDatasourcePartition;
+
+        /// <summary>
+        /// Whether relations between sources may be defined.
+        /// </summary>
+        public bool CanUseDynamicRelation => Valid && License.CanUseDynamicRelation;
+
         public static ClientLicenseManager GetInstance(bool reload = false)
         {
             if (instance == null || reload)
@@ -31,6 +46,9 @@ namespace BLL.ApplicationLicense
             public bool HierarchicalRole { get; set; }
             public bool CanUseUserVariable { get; set; }
             public bool ActiveDirectory { get; set; }
+            public bool Olap { get; set; }
+            public bool CanUseDatasourcePartition { get; set; }
+            public bool CanUseDynamicRelation { get; set; }
             /// <summary>
             /// The most users with full access; 0 or less is no limit.
             /// </summary>

@@ -86,6 +86,15 @@ namespace BLL.Log
             return LogAsync(route, subject, operation, result, entityType, detail);
         }
 
+        /// <summary>
+        /// Logs with a detail object written as JSON.
+        /// </summary>
+        public Task Log(RouteInfo route, string subject, string operation, string result,
+            string entityType, object detail)
+        {
+            return LogAsync(route, subject, operation, result, entityType, Newtonsoft.Json.JsonConvert.SerializeObject(detail));
+        }
+
         public Task LogAsync(ApiController controller, string subject, string operation, string result,
             string entityType = null, string detail = null)
         {

@@ -10,5 +10,19 @@ namespace BLL.Process
         public UserErrorException(string message) : base(message)
         {
         }
+
+        /// <summary>
+        /// Reports a failure with the message of its innermost cause.
+        /// </summary>
+        public UserErrorException(Exception cause) : base(Innermost(cause).Message, cause)
+        {
+        }
+
+        private static Exception Innermost(Exception e)
+        {
+            while (e.InnerException != null && !(e is UserErrorException) && !(e is SadafException))
+                e = e.InnerException;
+            return e;
+        }
     }
 }

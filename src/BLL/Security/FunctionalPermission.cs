@@ -7,6 +7,14 @@ namespace BLL.Security
     /// </summary>
     public enum FunctionalPermission
     {
+        DataSourceList = 8,
+        DataSourceAdd = 9,
+        DataSourceDelete = 10,
+        DataSourceEdit = 11,
+        DataSourceRelation = 12,
+        UploadFile = 13,
+        Pictures = 14,
+        DataSourceHistory = 15,
         Setting = 16,
         Users_ChangeData = 17,
         Roles = 18,

@@ -25,6 +25,27 @@ namespace BLL.Security
         }
 
         /// <summary>
+        /// Base64 SHA-256 of a data source's Name|TableName|Type|Detail|Owner|PackageId|UniqueId.
+        /// </summary>
+        public string CalcSign(tbl_DataSources ds)
+        {
+            var data = string.Join("|", ds.Name, ds.TableName, ds.Type, ds.Detail, ds.Owner, ds.PackageId, ds.UniqueId);
+            using (var sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(data)));
+        }
+
+        /// <summary>
+        /// True when the data source's Sign matches; a mismatch is logged.
+        /// </summary>
+        public bool CheckSign(tbl_DataSources ds, LogManager.RouteInfo routeInfo)
+        {
+            var valid = ds.Sign == CalcSign(ds);
+            if (!valid)
+                LogManager.Instance.Log(routeInfo, "Integrity", "CheckSign", "Failed", "tbl_DataSources", ds.Name);
+            return valid;
+        }
+
+        /// <summary>
         /// True when the row's Sign matches; a mismatch is logged.
         /// </summary>
         public bool CheckSign(security_Users user, LogManager.RouteInfo routeInfo)

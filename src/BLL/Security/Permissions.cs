@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using BLL.Dashboard;
@@ -34,6 +35,65 @@ namespace BLL.Security
         {
             ActiveDirectory = FunctionalPermission.ActiveDirectory
         }
+
+        /// <summary>
+        /// One user's rights on one item, as the lists of items show them.
+        /// </summary>
+        public class ObjectPemission
+        {
+            public int Id { get; set; }
+            public bool ViewPermission { get; set; }
+            public bool EditPermission { get; set; }
+            public bool DeletePermission { get; set; }
+            public bool ChangePermission { get; set; }
+        }
+
+        /// <summary>
+        /// An item and a role's action on it (also a chart's id and name where charts are listed).
+        /// </summary>
+        public class RoleAction
+        {
+            public int id { get; set; }
+            public string name { get; set; }
+            public int action { get; set; }
+        }
+
+        /// <summary>
+        /// The kinds of item under the names the interval fetch pages use.
+        /// </summary>
+        public enum Page
+        {
+            FetchDatasource = ObjectType.DataSource
+        }
+
+        /// <summary>
+        /// Actions under the names the interval fetch pages use.
+        /// </summary>
+        public enum Actions
+        {
+            View = PermissionType.View
+        }
+
+        /// <summary>
+        /// The scope (tbl_Packages.Scope) of the folders of data sources.
+        /// </summary>
+        public static class ScopeAccess
+        {
+            public const int Personal = 2;
+        }
+
+        /// <summary>
+        /// Actions under the names the user variables page uses.
+        /// </summary>
+        public static class Resource
+        {
+            public const int Resource_Control_7_Reports = (int)PermissionType.View;
+        }
+
+        /// <summary>
+        /// The function that lets a user see every user, not only those of the roles they administer.
+        /// </summary>
+        public const int binding_PUG_LimitUserCreatorToGroup_Functional = (int)FunctionalPermission.Users_ChangeData;
 
         private static List<int> RoleIds(string username)
         {
@@ -83,6 +143,99 @@ namespace BLL.Security
         public static void HasPermissionForActionWithException(ObjectType type, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
         {
             Check(HasPermissionForAction(type, objectId, action, username), type + " " + objectId + " " + action, routeInfo);
+        }
+
+        public static bool HasPermissionForAction(int type, long objectId, int action, string username)
+        {
+            return HasPermissionForAction((ObjectType)type, (int)objectId, action, username);
+        }
+
+        public static bool HasPermissionForAction(int type, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
+        {
+            return HasPermissionForAction((ObjectType)type, objectId, action, username);
+        }
+
+        /// <summary>
+        /// The ids among the given items on which one of the user's roles holds the action.
+        /// </summary>
+        public static List<int> HasPermissionForAction(int type, List<int> objectIds, int action, string username)
+        {
+            var roles = RoleIds(username);
+            using (var db = new DashboardAppDataEntities())
+                return db.security_PermissionsInRoles.Where(m => m.ObjectType == type && objectIds.Contains(m.ObjectId)
+                    && (m.Action & action) == action && roles.Contains(m.RoleId)).Select(m => m.ObjectId).Distinct().ToList();
+        }
+
+        public static void HasPermissionForActionWithException(int type, long objectId, int action, string username, LogManager.RouteInfo routeInfo)
+        {
+            HasPermissionForActionWithException((ObjectType)type, (int)objectId, action, username, routeInfo);
+        }
+
+        /// <summary>
+        /// Throws unless the user holds the action on every one of the items.
+        /// </summary>
+        public static void HasPermissionForActionWithException(int type, List<int> objectIds, int action, string username, LogManager.RouteInfo routeInfo = null)
+        {
+            var allowed = HasPermissionForAction(type, objectIds, action, username);
+            Check(objectIds.All(allowed.Contains), type + " " + string.Join(",", objectIds) + " " + action, routeInfo);
+        }
+
+        /// <summary>
+        /// The user's rights on each of the items of one type that they may at least view.
+        /// </summary>
+        public static List<ObjectPemission> getObjectPemissions(int type, List<int> objectIds, string username)
+        {
+            return getObjectPemissions(type, objectIds, RoleIds(username), 0);
+        }
+
+        /// <summary>
+        /// The rights the given roles (and, with depth other than 0, nothing more) hold on each
+        /// of the items of one type that they may at least view.
+        /// </summary>
+        public static List<ObjectPemission> getObjectPemissions(int type, List<int> objectIds, List<int> roleIds, int depth)
+        {
+            using (var db = new DashboardAppDataEntities())
+            {
+                var rows = db.security_PermissionsInRoles.Where(m => m.ObjectType == type && objectIds.Contains(m.ObjectId)
+                    && roleIds.Contains(m.RoleId)).Select(m => new { m.ObjectId, m.Action }).ToList();
+                return rows.GroupBy(m => m.ObjectId).Select(g =>
+                {
+                    var sum = g.Aggregate(0, (a, m) => a | m.Action);
+                    return new ObjectPemission
+                    {
+                        Id = g.Key,
+                        ViewPermission = (sum & (int)PermissionType.View) != 0,
+                        EditPermission = (sum & (int)PermissionType.Edit) != 0,
+                        DeletePermission = (sum & (int)PermissionType.Delete) != 0,
+                        ChangePermission = (sum & (int)PermissionType.ModifyObject) != 0
+                    };
+                }).Where(m => m.ViewPermission).ToList();
+            }
+        }
+
+        /// <summary>
+        /// Replaces the roles' rights on an item with the given ones, each "roleId-actions" where
+        /// actions is a sum of PermissionType flags (one row is kept per flag). Null leaves the
+        /// rights as they are.
+        /// </summary>
+        public static void AddRoleActios(List<string> rolesActions, int objectId, int objectType)
+        {
+            if (rolesActions == null)
+                return;
+            using (var db = new DashboardAppDataEntities())
+            {
+                db.security_PermissionsInRoles.RemoveRange(db.security_PermissionsInRoles.Where(m => m.ObjectType == objectType && m.ObjectId == objectId));
+                foreach (var item in rolesActions.Where(m => !string.IsNullOrEmpty(m)))
+                {
+                    var parts = item.Split('-');
+                    var roleId = int.Parse(parts[0]);
+                    var actions = int.Parse(parts[1]);
+                    foreach (PermissionType flag in Enum.GetValues(typeof(PermissionType)))
+                        if ((actions & (int)flag) != 0)
+                            db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = roleId, ObjectType = objectType, ObjectId = objectId, Action = (int)flag });
+                }
+                db.SaveChanges();
+            }
         }
 
         private static void Check(bool allowed, string subject, LogManager.RouteInfo routeInfo)

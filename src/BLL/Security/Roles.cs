@@ -76,7 +76,7 @@ namespace BLL.Security
         /// The members of the given roles and of the roles below them; a role other than 0
         /// keeps only its own members.
         /// </summary>
-        public static List<int> GetManageableUsers(DashboardAppDataEntities db, List<int> roleIds, int role)
+        public static List<int> GetManageableUsers(DashboardAppDataEntities db, List<int> roleIds, int role = 0)
         {
             var all = roleIds.Union(getSubRoleAdmin(db, roleIds)).ToList();
             var users = db.security_Roles.Where(r => all.Contains(r.Id)).SelectMany(r => r.security_Users).Select(u => u.Id);

@@ -131,6 +131,11 @@ namespace BLL.Security
             return new DashboardAppDataEntities().security_Users.FirstOrDefault(m => m.Username.ToLower() == name);
         }
 
+        public static security_Users getUserByUserId(int? id)
+        {
+            return id.HasValue ? getUserByUserId(id.Value) : null;
+        }
+
         public static security_Users getUserByUserId(int id)
         {
             return new DashboardAppDataEntities().security_Users.Find(id);
@@ -302,6 +307,14 @@ namespace BLL.Security
                     public string host { get; set; }
                     public int role { get; set; }
                 }
+            }
+
+            /// <summary>
+            /// The user's language (0 Persian, 1 English).
+            /// </summary>
+            public int GetLanguage()
+            {
+                return Language ?? 0;
             }
 
             public string Encode()

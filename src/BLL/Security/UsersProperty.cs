@@ -10,5 +10,9 @@ namespace BLL.Security
         public string Key { get; set; }
         public string Caption { get; set; }
         public List<string> Value { get; set; }
+        /// <summary>
+        /// How the values are read: 0 a choice of values, 1 a range of numbers, 2 a range of dates.
+        /// </summary>
+        public int ValuesType { get; set; }
     }
 }

@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace BLL.Process.DataCompare
+{
+    /// <summary>
+    /// Copies tables of the program's database to another database of the same version: rows
+    /// the destination lacks are inserted, rows it has that the source lacks (or holds
+    /// otherwise) are deleted, rows being told apart by their first column (the key).
+    /// </summary>
+    public static class ComparerUtils
+    {
+        public class ForeignKey
+        {
+            public string name { get; set; }
+            public string column { get; set; }
+            public string refTable { get; set; }
+            public string refColumn { get; set; }
+        }
+
+        public class ResultInfo
+        {
+            public string table { get; set; }
+            public long time { get; set; }
+            public List<DataRow> delete { get; set; } = new List<DataRow>();
+            public List<DataRow> insert { get; set; } = new List<DataRow>();
+        }
+
+        private static string Q(string name) => "[" + name.Replace("]", "]]") + "]";
+
+        /// <summary>
+        /// The database's version (the newest row of tbl_Version); null when it has none.
+        /// </summary>
+        public static string getVersion(SqlConnection conn, SqlTransaction tran)
+        {
+            using (var cmd = new SqlCommand("SELECT TOP 1 [version] FROM dbo.tbl_Version ORDER BY Id DESC", conn, tran))
+                return cmd.ExecuteScalar() as string;
+        }
+
+        public static List<ForeignKey> getForiegnKey(string table, SqlConnection conn, SqlTransaction tran)
+        {
+            var sql = @"SELECT fk.CONSTRAINT_NAME, fk.COLUMN_NAME, pk.TABLE_NAME, pk.COLUMN_NAME
+                FROM INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS rc
+                JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE fk ON fk.CONSTRAINT_NAME = rc.CONSTRAINT_NAME
+                JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE pk ON pk.CONSTRAINT_NAME = rc.UNIQUE_CONSTRAINT_NAME AND pk.ORDINAL_POSITION = fk.ORDINAL_POSITION
+                WHERE fk.TABLE_NAME = @table";
+            var keys = new List<ForeignKey>();
+            using (var cmd = new SqlCommand(sql, conn, tran))
+            {
+                cmd.Parameters.AddWithValue("@table", table);
+                using (var r = cmd.ExecuteReader())
+                    while (r.Read())
+                        keys.Add(new ForeignKey { name = r.GetString(0), column = r.GetString(1), refTable = r.GetString(2), refColumn = r.GetString(3) });
+            }
+            return keys;
+        }
+
+        public static void deleteForeigKeys(string table, string schema, List<ForeignKey> keys, SqlConnection conn, SqlTransaction tran)
+        {
+            foreach (var k in keys)
+                using (var cmd = new SqlCommand("ALTER TABLE " + Q(schema) + "." + Q(table) + " DROP CONSTRAINT " + Q(k.name), conn, tran))
+                    cmd.ExecuteNonQuery();
+        }
+
+        public static void createForeigKeys(string table, string schema, List<ForeignKey> keys, SqlConnection conn, SqlTransaction tran)
+        {
+            foreach (var k in keys)
+                using (var cmd = new SqlCommand("ALTER TABLE " + Q(schema) + "." + Q(table) + " WITH NOCHECK ADD CONSTRAINT " + Q(k.name)
+                    + " FOREIGN KEY (" + Q(k.column) + ") REFERENCES " + Q(schema) + "." + Q(k.refTable) + " (" + Q(k.refColumn) + ")", conn, tran))
+                    cmd.ExecuteNonQuery();
+        }
+
+        private static bool Exists(string table, SqlConnection conn, SqlTransaction tran)
+        {
+            using (var cmd = new SqlCommand("SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @t", conn, tran))
+            {
+                cmd.Parameters.AddWithValue("@t", table);
+                return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
+            }
+        }
+
+        private static DataTable Read(string schema, string table, SqlConnection conn, SqlTransaction tran)
+        {
+            var data = new DataTable(table);
+            using (var cmd = new SqlCommand("SELECT * FROM " + Q(schema) + "." + Q(table), conn, tran) { CommandTimeout = 3600 })
+            using (var r = cmd.ExecuteReader())
+                data.Load(r);
+            return data;
+        }
+
+        private static string RowText(DataRow r) => string.Join("\u0001", r.ItemArray.Select(v => v is byte[] b ? Convert.ToBase64String(b) : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)));
+
+        /// <summary>
+        /// Makes the destination's table hold the source's rows. A table that neither database
+        /// has holds nothing to copy.
+        /// </summary>
+        public static ResultInfo syncTable(string schema, string table, SqlConnection sConn, SqlConnection dConn, SqlTransaction sTrans, SqlTransaction dTrans)
+        {
+            var watch = Stopwatch.StartNew();
+            var info = new ResultInfo { table = table };
+            var inSource = Exists(table, sConn, sTrans);
+            var inDest = Exists(table, dConn, dTrans);
+            if (!inSource && !inDest)
+                return info;
+            if (inSource != inDest)
+                throw new UserErrorException("جدول " + table + " تنها در یکی از دو پایگاه داده هست");
+            var source = Read(schema, table, sConn, sTrans);
+            var dest = Read(schema, table, dConn, dTrans);
+            var sourceRows = new HashSet<string>(source.AsEnumerable().Select(RowText));
+            var destRows = new HashSet<string>(dest.AsEnumerable().Select(RowText));
+            info.delete = dest.AsEnumerable().Where(r => !sourceRows.Contains(RowText(r))).ToList();
+            info.insert = source.AsEnumerable().Where(r => !destRows.Contains(RowText(r))).ToList();
+            var key = dest.Columns[0].ColumnName;
+            foreach (var r in info.delete)
+                using (var cmd = new SqlCommand("DELETE FROM " + Q(schema) + "." + Q(table) + " WHERE " + Q(key) + " = @k", dConn, dTrans))
+                {
+                    cmd.Parameters.AddWithValue("@k", r[0]);
+                    cmd.ExecuteNonQuery();
+                }
+            if (info.insert.Count > 0)
+            {
+                var cols = source.Columns.Cast<DataColumn>().ToList();
+                var identity = cols[0].ColumnName == "Id" || cols[0].ColumnName == "id";
+                var insert = "INSERT INTO " + Q(schema) + "." + Q(table) + " (" + string.Join(", ", cols.Select(c => Q(c.ColumnName))) + ") VALUES ("
+                    + string.Join(", ", cols.Select((c, i) => "@c" + i)) + ")";
+                if (identity)
+                    insert = "SET IDENTITY_INSERT " + Q(schema) + "." + Q(table) + " ON; " + insert + "; SET IDENTITY_INSERT " + Q(schema) + "." + Q(table) + " OFF";
+                foreach (var r in info.insert)
+                    using (var cmd = new SqlCommand(insert, dConn, dTrans))
+                    {
+                        for (int i = 0; i < cols.Count; i++)
+                            cmd.Parameters.AddWithValue("@c" + i, r[i] ?? DBNull.Value);
+                        cmd.ExecuteNonQuery();
+                    }
+            }
+            info.time = watch.ElapsedMilliseconds;
+            return info;
+        }
+
+        /// <summary>
+        /// Removes from the destination the items the model lists ("table:id").
+        /// </summary>
+        public static void deleteObject(SqlConnection conn, SqlTransaction tran, CompareModel model)
+        {
+            foreach (var item in model.deleteObjects ?? new List<string>())
+            {
+                var m = Regex.Match(item ?? "", @"^(\w+):(\d+)$");
+                if (!m.Success)
+                    throw new UserErrorException("مورد «" + item + "» باید به صورت table:id باشد");
+                using (var cmd = new SqlCommand("DELETE FROM dbo." + Q(m.Groups[1].Value) + " WHERE Id = @id", conn, tran))
+                {
+                    cmd.Parameters.AddWithValue("@id", long.Parse(m.Groups[2].Value));
+                    cmd.ExecuteNonQuery();
+                }
+            }
+        }
+    }
+}

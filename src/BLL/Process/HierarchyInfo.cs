@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace BLL.Process
+{
+    /// <summary>
+    /// A level of a chart (tbl_Charts.Hierarchies, SeriesLevel, Provisions): the user variables
+    /// it is filtered by; its other settings are carried as they are.
+    /// </summary>
+    public class HierarchyInfo
+    {
+        public List<string> UserProperties { get; set; }
+
+        [JsonExtensionData]
+        public IDictionary<string, JToken> Settings { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace BLL.Process
+{
+    /// <summary>
+    /// Kinds of folder (tbl_Packages.Scope).
+    /// </summary>
+    public enum ScopeList
+    {
+        DATA_SOURCE = 2,
+        USER_DEFINED_RELATION = 5
+    }
+}

@@ -1,0 +1,74 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using BLL.Log;
+
+namespace BLL.Security
+{
+    /// <summary>
+    /// Keeps stored secrets (data sources' passwords) unreadable: AES with a key made from
+    /// appSettings "ObfuscatorKey".
+    /// </summary>
+    public static class Obfuscator
+    {
+        private static byte[] Key()
+        {
+            using (var sha = SHA256.Create())
+                return sha.ComputeHash(Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["ObfuscatorKey"] ?? ""));
+        }
+
+        /// <summary>
+        /// Base64 of a random IV followed by the encrypted text; null stays null.
+        /// </summary>
+        public static string Obfuscate(string text, LogManager.RouteInfo routeInfo)
+        {
+            if (text == null)
+                return null;
+            using (var aes = Aes.Create())
+            {
+                aes.Key = Key();
+                aes.GenerateIV();
+                using (var ms = new MemoryStream())
+                {
+                    ms.Write(aes.IV, 0, aes.IV.Length);
+                    using (var cs = new CryptoStream(ms, aes.CreateEncryptor(), CryptoStreamMode.Write))
+                    {
+                        var bytes = Encoding.UTF8.GetBytes(text);
+                        cs.Write(bytes, 0, bytes.Length);
+                    }
+                    return Convert.ToBase64String(ms.ToArray());
+                }
+            }
+        }
+
+        /// <summary>
+        /// The clear text of Obfuscate's result; a text that isn't one is logged and given back as
+        /// it is.
+        /// </summary>
+        public static string DeObfuscate(string text, LogManager.RouteInfo routeInfo)
+        {
+            if (string.IsNullOrEmpty(text))
+                return text;
+            try
+            {
+                var data = Convert.FromBase64String(text);
+                using (var aes = Aes.Create())
+                {
+                    aes.Key = Key();
+                    var iv = new byte[16];
+                    Array.Copy(data, iv, 16);
+                    aes.IV = iv;
+                    using (var dec = aes.CreateDecryptor())
+                        return Encoding.UTF8.GetString(dec.TransformFinalBlock(data, 16, data.Length - 16));
+                }
+            }
+            catch (Exception e) when (e is FormatException || e is CryptographicException || e is ArgumentException)
+            {
+                LogManager.Instance.Log(routeInfo, "Obfuscator", "DeObfuscate", "Failed", null, e.Message);
+                return text;
+            }
+        }
+    }
+}
