@@ -78,8 +78,15 @@ public sealed class Engine : ISqlContext, IDisposable
                  "__typelen(COALESCE(s.type, p.type)) AS CHARACTER_MAXIMUM_LENGTH FROM main.sqlite_master m JOIN pragma_table_info(m.name) p " +
                  "LEFT JOIN main.__stub_coltypes s ON s.tbl = m.name AND s.col = p.name " +
                  "WHERE m.type IN ('table','view') AND m.name NOT LIKE 'sqlite!_%' ESCAPE '!' AND m.name NOT LIKE '!_!_stub!_%' ESCAPE '!'");
+            // foreign keys: constraint FK_{table}_{n} referencing the primary key PK_{table} of the other table
+            Exec("CREATE TEMP VIEW __is_referential_constraints AS SELECT DISTINCT 'FK_' || m.name || '_' || f.id AS CONSTRAINT_NAME, " +
+                 "'PK_' || f.\"table\" AS UNIQUE_CONSTRAINT_NAME FROM main.sqlite_master m JOIN pragma_foreign_key_list(m.name) f WHERE m.type = 'table'");
+            Exec("CREATE TEMP VIEW __is_key_column_usage AS SELECT 'FK_' || m.name || '_' || f.id AS CONSTRAINT_NAME, m.name COLLATE NOCASE AS TABLE_NAME, " +
+                 "f.\"from\" AS COLUMN_NAME, f.seq + 1 AS ORDINAL_POSITION FROM main.sqlite_master m JOIN pragma_foreign_key_list(m.name) f WHERE m.type = 'table' " +
+                 "UNION ALL SELECT 'PK_' || m.name, m.name, p.name, p.pk FROM main.sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table' AND p.pk > 0");
             if (fresh && SchemaPath != null && !File.Exists(SchemaPath)) Console.Error.WriteLine($"[sqlstub] schema {SchemaPath} not found: {file} starts empty");
-            else if (fresh && SchemaPath != null && string.Equals(name, SchemaDb, StringComparison.OrdinalIgnoreCase))
+            else if (fresh && SchemaPath != null && (string.Equals(name, SchemaDb, StringComparison.OrdinalIgnoreCase)
+                     || name.StartsWith(SchemaDb + "_", StringComparison.OrdinalIgnoreCase)))   // copies of the main database (data compare) get the schema too
             {
                 Console.Error.WriteLine($"[sqlstub] creating {file} from {SchemaPath}");
                 foreach (var batch in System.Text.RegularExpressions.Regex.Split(File.ReadAllText(SchemaPath), @"^\s*GO\s*;?\s*$",

@@ -178,7 +178,14 @@ namespace BLL.Process.DataSource
                     }
                     else
                     {
-                        var data = await Read(ds, username, partitionIndex, prm, routeInfo);
+                        var interval = ds.Type == (int)DataSourceType.WebService ? WebResourceDetail.Decode(ds.Detail, routeInfo).intervalFetch : DataSourceDetailNew.Decode(ds.Detail).intervalFetch;
+                        var data = await Read(ds, username, partitionIndex, prm ?? (interval?.enable == true ? IntervalFetchHelper.getRequest(id, interval, routeInfo) : null), routeInfo);
+                        if (prm == null && interval?.enable == true)
+                        {
+                            // An interval-fetched source gets its rows by intervals: a refresh only makes its (empty) table.
+                            data = data.Clone();
+                            prm = new IntervalFetchParameter();
+                        }
                         using (var tran = conn.BeginTransaction())
                         {
                             if (prm != null)
@@ -186,7 +193,13 @@ namespace BLL.Process.DataSource
                                 data.Columns.Add(IntervalColumn, typeof(int));
                                 foreach (DataRow r in data.Rows)
                                     r[IntervalColumn] = prm.Id;
-                                if (!TableStore.Exists(conn, tran, ds.TableName))
+                                var exists = TableStore.Exists(conn, tran, ds.TableName);
+                                if (exists && !TableStore.HasColumn(conn, tran, ds.TableName, IntervalColumn))
+                                {
+                                    TableStore.Drop(conn, tran, ds.TableName);
+                                    exists = false;
+                                }
+                                if (!exists)
                                     TableStore.Create(conn, tran, ds.TableName, data);
                                 else
                                     using (var del = new SqlCommand("DELETE FROM " + TableStore.Full(ds.TableName) + " WHERE " + TableStore.Quote(IntervalColumn) + " = @id", conn, tran))

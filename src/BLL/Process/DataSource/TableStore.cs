@@ -53,6 +53,16 @@ namespace BLL.Process.DataSource
             }
         }
 
+        public static bool HasColumn(SqlConnection conn, SqlTransaction tran, string table, string column)
+        {
+            using (var cmd = new SqlCommand("SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @name AND COLUMN_NAME = @column", conn, tran))
+            {
+                cmd.Parameters.AddWithValue("@name", table);
+                cmd.Parameters.AddWithValue("@column", column);
+                return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
+            }
+        }
+
         public static void Drop(SqlConnection conn, SqlTransaction tran, string table)
         {
             if (Exists(conn, tran, table))
