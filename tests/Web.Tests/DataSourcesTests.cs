@@ -310,6 +310,24 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void MapDataIsUploadedListedRenamedAndRemoved()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var form = new MultipartFormDataContent { { new StringContent("provinces"), "name" }, { new ByteArrayContent(Encoding.UTF8.GetBytes("{\"type\":\n\"FeatureCollection\"}")), "file", "p.json" } };
+                var up = JToken.Parse(admin.PostAsync("Moderation/Map/Upload", form).Result.Content.ReadAsStringAsync().Result);
+                Assert.Equal("{\"type\":\"FeatureCollection\"}", (string)up["data"]);
+                var id = (int)up["id"];
+                var empty = JToken.Parse(admin.PostAsync("Moderation/Map/Upload", new MultipartFormDataContent { { new StringContent("none"), "name" } }).Result.Content.ReadAsStringAsync().Result);
+                Assert.Equal(0, (int)empty["id"]);
+                Site.Post(admin, "Moderation/Map/edit", new { id, name = "provinces-2" }, out var status);
+                Assert.Contains(Site.Get(admin, "Moderation/Map/GetList", out status)["list"], m => (int)m["id"] == id && (string)m["name"] == "provinces-2");
+                Site.Post(admin, "Moderation/Map/remove", new { Id = id }, out status);
+                Assert.False((bool)Site.Get(admin, "Moderation/Map/Get?Id=" + id, out status)["success"]);
+            }
+        }
+
+        [Fact]
         public void RulesOnRightsQueriesSchedulesAndTools()
         {
             using (var admin = Site.SignIn("admin", "admin"))

@@ -95,6 +95,12 @@ namespace BLL.Log
             return LogAsync(route, subject, operation, result, entityType, Newtonsoft.Json.JsonConvert.SerializeObject(detail));
         }
 
+        public Task LogAsync(System.Web.Mvc.Controller controller, string subject, string operation, string result,
+            string entityType = null, string detail = null)
+        {
+            return LogAsync(GetRouteInfo(controller), subject, operation, result, entityType, detail);
+        }
+
         public Task LogAsync(ApiController controller, string subject, string operation, string result,
             string entityType = null, string detail = null)
         {
