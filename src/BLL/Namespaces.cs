@@ -8,3 +8,6 @@ namespace Web.Models { }
 namespace BLL.Exceptions { }
 namespace WebGrease.Css.Ast { }
 namespace WebGrease.Css.Extensions { }
+namespace BLL.Resource { }
+namespace BLL.Charting { }
+namespace BLL.Config { }

@@ -17,6 +17,21 @@ namespace BLL.ApplicationLicense
 
         public LicenseInfo License { get; private set; } = new LicenseInfo();
 
+        /// <summary>
+        /// Whether OLAP sources and the analytical model may be used.
+        /// </summary>
+        public bool CanUseOlap => Valid && License.Olap;
+
+        /// <summary>
+        /// Whether large sources may be split into parts.
+        /// </summary>
+        public bool CanUseDatasourcePartition => Valid && License.CanUseDatasourcePartition;
+
+        /// <summary>
+        /// Whether relations between sources may be defined.
+        /// </summary>
+        public bool CanUseDynamicRelation => Valid && License.CanUseDynamicRelation;
+
         public static ClientLicenseManager GetInstance(bool reload = false)
         {
             if (instance == null || reload)
@@ -45,6 +60,9 @@ namespace BLL.ApplicationLicense
             public bool HierarchicalRole { get; set; }
             public bool CanUseUserVariable { get; set; }
             public bool ActiveDirectory { get; set; }
+            public bool Olap { get; set; }
+            public bool CanUseDatasourcePartition { get; set; }
+            public bool CanUseDynamicRelation { get; set; }
             /// <summary>
             /// The most users with full access; 0 or less is no limit.
             /// </summary>
@@ -57,8 +75,6 @@ namespace BLL.ApplicationLicense
             public bool Log { get; set; }
             public bool Alert { get; set; }
             public bool Forms { get; set; }
-            public bool CanUseDynamicRelation { get; set; }
-            public bool CanUseDatasourcePartition { get; set; }
             /// <summary>
             /// The licence's last day; with no licence, the first day the Persian calendar holds
             /// (long past).

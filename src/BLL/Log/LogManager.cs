@@ -130,6 +130,21 @@ namespace BLL.Log
             return LogAsync(route, subject, operation, result, entityType, detail);
         }
 
+        /// <summary>
+        /// Logs with a detail object written as JSON.
+        /// </summary>
+        public Task Log(RouteInfo route, string subject, string operation, string result,
+            string entityType, object detail)
+        {
+            return LogAsync(route, subject, operation, result, entityType, Newtonsoft.Json.JsonConvert.SerializeObject(detail));
+        }
+
+        public Task LogAsync(System.Web.Mvc.Controller controller, string subject, string operation, string result,
+            string entityType = null, string detail = null)
+        {
+            return LogAsync(GetRouteInfo(controller), subject, operation, result, entityType, detail);
+        }
+
         public Task LogAsync(ApiController controller, string subject, string operation, string result,
             string entityType = null, string detail = null)
         {

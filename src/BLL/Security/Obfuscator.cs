@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -7,15 +8,19 @@ using BLL.Log;
 namespace BLL.Security
 {
     /// <summary>
-    /// Hides stored secrets (e.g. the mail password) from plain reading: AES with the program's
-    /// own key and a random IV, as Base64. Anyone holding the program can reverse it.
+    /// Keeps stored secrets (data sources' passwords) unreadable: AES with a key made from
+    /// appSettings "ObfuscatorKey".
     /// </summary>
     public static class Obfuscator
     {
-        private static readonly byte[] Key = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("BLL.Security.Obfuscator"));
+        private static byte[] Key()
+        {
+            using (var sha = SHA256.Create())
+                return sha.ComputeHash(Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["ObfuscatorKey"] ?? ""));
+        }
 
         /// <summary>
-        /// Base64 of IV + ciphertext of the text; null stays null.
+        /// Base64 of a random IV followed by the encrypted text; null stays null.
         /// </summary>
         public static string Obfuscate(string text, LogManager.RouteInfo routeInfo)
         {
@@ -23,7 +28,7 @@ namespace BLL.Security
                 return null;
             using (var aes = Aes.Create())
             {
-                aes.Key = Key;
+                aes.Key = Key();
                 aes.GenerateIV();
                 using (var ms = new MemoryStream())
                 {
@@ -39,29 +44,30 @@ namespace BLL.Security
         }
 
         /// <summary>
-        /// The text Obfuscate hid; a value it didn't make is logged and throws.
+        /// The clear text of Obfuscate's result; a text that isn't one is logged and given back as
+        /// it is.
         /// </summary>
         public static string DeObfuscate(string text, LogManager.RouteInfo routeInfo)
         {
-            if (text == null)
-                return null;
+            if (string.IsNullOrEmpty(text))
+                return text;
             try
             {
                 var data = Convert.FromBase64String(text);
                 using (var aes = Aes.Create())
                 {
-                    aes.Key = Key;
-                    var iv = new byte[aes.BlockSize / 8];
-                    Array.Copy(data, iv, iv.Length);
+                    aes.Key = Key();
+                    var iv = new byte[16];
+                    Array.Copy(data, iv, 16);
                     aes.IV = iv;
-                    using (var decryptor = aes.CreateDecryptor())
-                        return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, iv.Length, data.Length - iv.Length));
+                    using (var dec = aes.CreateDecryptor())
+                        return Encoding.UTF8.GetString(dec.TransformFinalBlock(data, 16, data.Length - 16));
                 }
             }
-            catch (Exception ex) when (ex is FormatException || ex is CryptographicException || ex is ArgumentException)
+            catch (Exception e) when (e is FormatException || e is CryptographicException || e is ArgumentException)
             {
-                LogManager.Instance.Log(routeInfo, "Obfuscator", "DeObfuscate", "Failed", null, ex.Message);
-                throw;
+                LogManager.Instance.Log(routeInfo, "Obfuscator", "DeObfuscate", "Failed", null, e.Message);
+                return text;
             }
         }
     }
