@@ -5,3 +5,8 @@ namespace BLL.Tools { }
 namespace BLL.Service { }
 namespace BLL.Telerik { }
 namespace Web.Models { }
+namespace BLL.Cartable { }
+namespace BLL.Utility { }
+namespace BLL.Process.CRMHelper { }
+namespace BLL.Process.ETLHelper { }
+namespace BLL.Process.Alert { }

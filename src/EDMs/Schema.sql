@@ -524,6 +524,7 @@ CREATE TABLE [dbo].[tbl_Notifications] (
     [Color] NVARCHAR(MAX) NULL,
     [DateTime] DATETIME NOT NULL,
     [Readed] BIT NOT NULL,
+    [Data] NVARCHAR(MAX) NULL,
     CONSTRAINT [PK_tbl_Notifications] PRIMARY KEY ([Id])
 )
 GO

@@ -14,5 +14,6 @@ namespace EDMs
         public string Color { get; set; }
         public DateTime DateTime { get; set; }
         public bool Readed { get; set; }
+        public string Data { get; set; }
     }
 }

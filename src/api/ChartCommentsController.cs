@@ -9,7 +9,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
-using WebApiConfig;
+using static Web.WebApiConfig;
 
 namespace Web.api{ 
     public class ChartCommentsController : ApiController
@@ -27,7 +27,7 @@ namespace Web.api{
         {
             CheckLicense();
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasPermissionForActionWithException((int)ObjectType.Chart, model.chartId, (int)Action.Operation, User.Identity.Name, routeInfo);
+            Permissions.HasPermissionForActionWithException((int)ObjectType.Chart, model.chartId, (int)Permissions.Action.Operation, User.Identity.Name, routeInfo);
 
             EDMs.tbl_Comments old = null;
             EDMs.tbl_Comments cmt;

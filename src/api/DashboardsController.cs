@@ -24,7 +24,7 @@ using BLL.ApplicationLicense;
 using BLL.Log;
 using BLL.Security;
 using Security = BLL.Security;
-using WebApiConfig;
+using static Web.WebApiConfig;
 
 namespace Web.api
 {

@@ -9,7 +9,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
-using WebApiConfig;
+using static Web.WebApiConfig;
 
 namespace Web.api
 {

@@ -170,7 +170,7 @@ namespace Web.api
         }
 
         [HttpPost]
-        [Web.api.WebApiConfig.ValidateAntiForgeryToken]
+        [Web.WebApiConfig.ValidateAntiForgeryToken]
         public Model save(Model model)
         {
             checkPermission(model.id, Permissions.PermissionActions.AddAndEditSelection);
@@ -220,7 +220,7 @@ namespace Web.api
         }
 
         [HttpPost]
-        [Web.api.WebApiConfig.ValidateAntiForgeryToken]
+        [Web.WebApiConfig.ValidateAntiForgeryToken]
         public void savePermissions(int id, [FromBody] List<BLL.Security.Permissions.RoleAction> model)
         {
             checkPermission(id, Permissions.PermissionActions.AddAndEditSelection);
@@ -276,7 +276,7 @@ namespace Web.api
         }
 
         [HttpPost]
-        [Web.api.WebApiConfig.ValidateAntiForgeryToken]
+        [Web.WebApiConfig.ValidateAntiForgeryToken]
         public void delete(int id)
         {
             checkPermission(id, Permissions.PermissionActions.DeleteSelection);
@@ -322,7 +322,7 @@ namespace Web.api
             public int y { get; set; }
         }
         [HttpPost]
-        [Web.api.WebApiConfig.ValidateAntiForgeryToken]
+        [Web.WebApiConfig.ValidateAntiForgeryToken]
         public IHttpActionResult saveLayout(int id, List<LayoutModel> list)
         {
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())

@@ -12,7 +12,7 @@ using BLL.Process.NotificationMnagaer;
 using BLL.Security;
 using EDMs;
 using Newtonsoft.Json;
-using WebApiConfig;
+using static Web.WebApiConfig;
 using static BLL.Security.Permissions;
 using static BLL.Security.Users;
 
@@ -873,7 +873,7 @@ namespace Web.api
 
                 db.SaveChanges();
 
-                var permissions = db.security_PermissionsInRoles.Where(m => m.ObjectType == 2 &&
+                var permissions = db.security_PermissionsInRoles.Where(m => m.ObjectType == 3 &&
                                     m.ObjectId == menu.Id).ToList()
                                     .Select(m => new security_PermissionsInRoles()
                                     {
@@ -990,9 +990,7 @@ namespace Web.api
                 using (var db = new DashboardAppDataEntities())
                 {
                     rolesAction = db.security_PermissionsInRoles.Where(r => r.ObjectId == id &&
-                        (r.ObjectType == (int)OBJECTPERMISIION_OBJECTTYPE.menu
-                        || r.ObjectType == 4
-                        || r.ObjectType == (int)OBJECTPERMISIION_OBJECTTYPE.category)).Select(r => new
+                        (r.ObjectType == (int)OBJECTPERMISIION_OBJECTTYPE.menu)).Select(r => new
                         {
                             roleId = r.RoleId,
                             action = r.Action

@@ -1,7 +1,7 @@
 using BLL.Language;
 using BLL.Log;
 using BLL.Process;
-using BLL.Process.DataSources;
+using static BLL.Process.DataSources;
 using BLL.Security;
 
 using System;

@@ -3,7 +3,7 @@ using BLL.Process;
 using BLL.Process.Alert;
 using BLL.Process.NotificationMnagaer;
 using BLL.Security;
-using BLL.Security.Permissions;
+using static BLL.Security.Permissions;
 using BLL.Workflow;
 using EDMs;
 using System;

@@ -93,6 +93,13 @@ sealed class Session
     readonly Engine eng = new();
     int packetSize = 4096; string loginDb = "master"; long tranId;
 
+    // MARS: when the PRELOGIN asks for it, every TDS packet after the login travels in an SMP packet
+    // of one session (SID); requests of the sessions are answered one at a time, each in its session.
+    bool mars, marsAsked; ushort sid;
+    sealed class Smp { public MemoryStream Buf = new(); public byte Type, Status; public bool Started; public uint Received, Sent; }
+    readonly Dictionary<ushort, Smp> smp = new();
+    const byte SmpSyn = 0x01, SmpAck = 0x02, SmpFin = 0x04, SmpData = 0x08;
+
     public Session(TcpClient c) { client = c; ns = c.GetStream(); client.NoDelay = true; }
 
     public void Run()
@@ -107,15 +114,15 @@ sealed class Session
                 var w = new TdsWriter();
                 switch (type)
                 {
-                    case 0x12: Prelogin(w); break;
-                    case 0x10: Login(p, w); w.Send(ns, 0x04, 4096); continue;
+                    case 0x12: marsAsked = Prelogin(p, w); break;
+                    case 0x10: Login(p, w); w.Send(ns, 0x04, 4096); mars = marsAsked; continue;   // SMP starts after the login
                     case 0x01: WriteResults(w, eng.Run(Encoding.Unicode.GetString(p, SkipHeaders(p), p.Length - SkipHeaders(p)), null), false, true); break;
                     case 0x03: Rpc(p, w); break;
                     case 0x0E: Tm(p, w); break;
                     case 0x06: Done(w, TokDone, DoneAttn, 0, 0); break;
                     default: Error(w, 50000, $"Unsupported TDS packet type 0x{type:X2}"); Done(w, TokDone, DoneError, 0, 0); break;
                 }
-                w.Send(ns, 0x04, packetSize);
+                w.Send(Out, 0x04, packetSize);
             }
         }
         catch (IOException) { }
@@ -123,8 +130,75 @@ sealed class Session
         finally { eng.Dispose(); client.Close(); }
     }
 
+    Stream Out => mars ? new SmpOut(this, sid) : ns;
+
+    /// <summary>Writes each TDS packet as one SMP DATA packet of a session.</summary>
+    sealed class SmpOut : Stream
+    {
+        readonly Session s; readonly ushort id;
+        public SmpOut(Session s, ushort id) { this.s = s; this.id = id; }
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            var st = s.smp[id];
+            s.SmpHeader(SmpData, id, count, ++st.Sent, st.Received + 4, buffer.AsSpan(offset, count));
+        }
+        public override void Flush() => s.ns.Flush();
+        public override bool CanRead => false; public override bool CanSeek => false; public override bool CanWrite => true;
+        public override long Length => throw new NotSupportedException(); public override long Position { get => 0; set => throw new NotSupportedException(); }
+        public override int Read(byte[] b, int o, int c) => throw new NotSupportedException();
+        public override long Seek(long o, SeekOrigin so) => throw new NotSupportedException();
+        public override void SetLength(long v) => throw new NotSupportedException();
+    }
+
+    void SmpHeader(byte flags, ushort id, int payload, uint seq, uint window, ReadOnlySpan<byte> data)
+    {
+        var pkt = new byte[16 + payload];
+        pkt[0] = 0x53; pkt[1] = flags;
+        BinaryPrimitives.WriteUInt16LittleEndian(pkt.AsSpan(2), id);
+        BinaryPrimitives.WriteUInt32LittleEndian(pkt.AsSpan(4), (uint)pkt.Length);
+        BinaryPrimitives.WriteUInt32LittleEndian(pkt.AsSpan(8), seq);
+        BinaryPrimitives.WriteUInt32LittleEndian(pkt.AsSpan(12), window);
+        data.CopyTo(pkt.AsSpan(16));
+        ns.Write(pkt);
+    }
+
+    /// <summary>The next whole TDS message of any MARS session; sid names its session.</summary>
+    (byte, byte, byte[]?) ReadSmpMessage()
+    {
+        var h = new byte[16];
+        while (true)
+        {
+            if (!ReadExact(h, 16)) return (0, 0, null);
+            byte flags = h[1]; ushort id = BinaryPrimitives.ReadUInt16LittleEndian(h.AsSpan(2));
+            int len = (int)BinaryPrimitives.ReadUInt32LittleEndian(h.AsSpan(4)) - 16;
+            var data = new byte[Math.Max(0, len)];
+            if (len > 0 && !ReadExact(data, len)) return (0, 0, null);
+            if (!smp.TryGetValue(id, out var st)) smp[id] = st = new Smp();
+            if ((flags & SmpFin) != 0) { smp.Remove(id); continue; }
+            if ((flags & SmpData) == 0) continue;                       // SYN, ACK
+            st.Received++;
+            SmpHeader(SmpAck, id, 0, st.Sent, st.Received + 4, ReadOnlySpan<byte>.Empty);
+            ns.Flush();
+            for (int off = 0; off + 8 <= data.Length;)
+            {
+                int plen = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(off + 2));
+                if (!st.Started) { st.Type = data[off]; st.Status = data[off + 1]; st.Started = true; }
+                st.Buf.Write(data, off + 8, plen - 8);
+                bool eom = (data[off + 1] & 1) != 0;
+                off += plen;
+                if (eom)
+                {
+                    var msg = (st.Type, st.Status, st.Buf.ToArray());
+                    st.Buf = new MemoryStream(); st.Started = false; sid = id;
+                    return msg;
+                }
+            }
+        }
+    }
+
     (byte, byte, byte[]?) ReadMessage()
     {
+        if (mars) return ReadSmpMessage();
         var body = new MemoryStream(); byte type = 0, first = 0; bool start = true; var h = new byte[8];
         while (true)
         {
@@ -158,10 +232,17 @@ sealed class Session
     static int SkipHeaders(byte[] p) => p.Length >= 4 ? BinaryPrimitives.ReadInt32LittleEndian(p) : 0;
 
     // ---------------------------------------------------------------- login
-    static void Prelogin(TdsWriter w)
+    /// <summary>Answers PRELOGIN; true when the client asks for MARS (granted).</summary>
+    static bool Prelogin(byte[] p, TdsWriter w)
     {
+        bool wantMars = false;
+        for (int o = 0; o + 5 <= p.Length && p[o] != 0xFF; o += 5)
+        {
+            int at = (p[o + 1] << 8) | p[o + 2], len = (p[o + 3] << 8) | p[o + 4];
+            if (p[o] == 4 && len >= 1 && at < p.Length) wantMars = p[at] == 1;
+        }
         // options: VERSION(6) ENCRYPTION(1)=NOT_SUP INSTOPT(1) THREADID(0) MARS(1)
-        byte[][] data = { new byte[] { 13, 0, 0x0F, 0xA1, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, Array.Empty<byte>(), new byte[] { 0 } };
+        byte[][] data = { new byte[] { 13, 0, 0x0F, 0xA1, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, Array.Empty<byte>(), new byte[] { (byte)(wantMars ? 1 : 0) } };
         int off = data.Length * 5 + 1;
         for (int i = 0; i < data.Length; i++)
         {
@@ -170,6 +251,7 @@ sealed class Session
         }
         w.B(0xFF);
         foreach (var d in data) w.Bytes(d);
+        return wantMars;
     }
 
     void Login(byte[] p, TdsWriter w)

@@ -21,6 +21,15 @@ namespace BLL.ApplicationLicense
         }
 
         /// <summary>
+        /// Throws unless the licence is valid.
+        /// </summary>
+        public void ExceptionIfNotValid()
+        {
+            if (!Valid)
+                throw new BLL.Process.SolmerioException("خطای مجوز", "مجوز استفاده از برنامه معتبر نیست");
+        }
+
+        /// <summary>
         /// The modules and limits a licence grants.
         /// </summary>
         public class LicenseInfo
@@ -31,6 +40,18 @@ namespace BLL.ApplicationLicense
             public bool HierarchicalRole { get; set; }
             public bool CanUseUserVariable { get; set; }
             public bool ActiveDirectory { get; set; }
+            public bool DatasourceMetadata { get; set; }
+            public bool ShareDashboard { get; set; }
+            public bool CommentOnChart { get; set; }
+            public bool KpiManagement { get; set; }
+            public bool FormWorkflow { get; set; }
+            public bool CanUseDynamicRelation { get; set; }
+            public bool CustomChart { get; set; }
+            public bool Log { get; set; }
+            /// <summary>
+            /// When the licence ends.
+            /// </summary>
+            public System.DateTime EndTime { get; set; }
             /// <summary>
             /// The most users with full access; 0 or less is no limit.
             /// </summary>

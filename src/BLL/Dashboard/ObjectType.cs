@@ -9,6 +9,9 @@ namespace BLL.Dashboard
         DashboardObject = 2,
         Menu = 3,
         MainMenu = 4,
-        User = 9
+        Package = 7,
+        Form = 8,
+        User = 9,
+        MenuCategory = 10
     }
 }

@@ -33,13 +33,22 @@ namespace BLL.Process
         /// </summary>
         public string smsApprovedHash { get; set; }
 
+        /// <summary>
+        /// The name the program shows as its own (tbl_Settings.Brand).
+        /// </summary>
+        public string Brand { get; set; }
+
         public static GeneralSetting GetInstance(bool reload = false)
         {
             if (instance == null || reload)
             {
                 using (var db = new DashboardAppDataEntities())
-                    instance = JsonConvert.DeserializeObject<GeneralSetting>(Settings.GetSettings(db).JsonProps ?? "{}")
+                {
+                    var settings = Settings.GetSettings(db);
+                    instance = JsonConvert.DeserializeObject<GeneralSetting>(settings.JsonProps ?? "{}")
                         ?? new GeneralSetting();
+                    instance.Brand = settings.Brand;
+                }
             }
             return instance;
         }

@@ -11,7 +11,7 @@ namespace BLL.Process.NotificationMnagaer
     /// ObjectId of 0 is any item of the type), the events of it to watch, who is told (its users
     /// and the members of its roles) and how (its alert types).
     /// </summary>
-    public class NotificationEventManager
+    public partial class NotificationEventManager
     {
         public static NotificationEventManager Instance { get; } = new NotificationEventManager();
 
@@ -44,6 +44,12 @@ namespace BLL.Process.NotificationMnagaer
         {
             public string title { get; set; }
             public string content { get; set; }
+
+            /// <summary>
+            /// The dashboard page and chart the message is about (0: none).
+            /// </summary>
+            public int menuId { get; set; }
+            public int chartId { get; set; }
         }
 
         public interface IGetMesssage
@@ -119,6 +125,8 @@ namespace BLL.Process.NotificationMnagaer
                         AlertTitle = info.title,
                         Content = info.content,
                         Color = color,
+                        MenuId = info.menuId,
+                        ChartId = info.chartId,
                         DateTime = DateTime.Now
                     }));
                 }

@@ -10,5 +10,12 @@ namespace BLL.Process
         public UserErrorException(string message) : base(message)
         {
         }
+
+        /// <summary>
+        /// Reports a failure with the message of the error behind it.
+        /// </summary>
+        public UserErrorException(Exception inner) : base(inner.Message, inner)
+        {
+        }
     }
 }

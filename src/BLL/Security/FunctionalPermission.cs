@@ -7,13 +7,22 @@ namespace BLL.Security
     /// </summary>
     public enum FunctionalPermission
     {
+        ChartAdd = 1,
+        ChartEdit = 3,
+        Dashboard = 5,
+        MenuCategories = 6,
+        DashboardDuplicate = 7,
+        DataSourceAdd = 9,
+        DataSourceEdit = 11,
         Setting = 16,
         Users_ChangeData = 17,
         Roles = 18,
+        MainMenu = 19,
         Users_ChangeUser = 27,
         Users_ChangePassword = 28,
         Users_ViewList = 38,
-        ActiveDirectory = 39
+        ActiveDirectory = 39,
+        UserInterface = 30
     }
 
     /// <summary>
@@ -29,6 +38,45 @@ namespace BLL.Security
     /// </summary>
     public enum PermissionDefinition
     {
-        setting = FunctionalPermission.Setting
+        setting = FunctionalPermission.Setting,
+        /// <summary>
+        /// The item kind of a dashboard page (BLL.Dashboard.ObjectType.Menu).
+        /// </summary>
+        conducted = BLL.Dashboard.ObjectType.Menu
+    }
+
+    /// <summary>
+    /// Functions and item kinds under the names the menu categories use.
+    /// </summary>
+    public enum FeatureName
+    {
+        MenuCategories = FunctionalPermission.MenuCategories,
+        NewMenuCategory = FunctionalPermission.MainMenu,
+        Menu = BLL.Dashboard.ObjectType.Menu,
+        MenuCategory = BLL.Dashboard.ObjectType.MenuCategory
+    }
+
+    /// <summary>
+    /// Functions and item kinds under the names the dashboard page editor uses.
+    /// </summary>
+    public enum Modules
+    {
+        Charts = BLL.Dashboard.ObjectType.DashboardObject,
+        Pages = BLL.Dashboard.ObjectType.Menu,
+        MainMenu = BLL.Dashboard.ObjectType.MainMenu,
+        Divider = BLL.Dashboard.ObjectType.MenuCategory,
+        PagesManagement = FunctionalPermission.Dashboard,
+        MenuManagement = FunctionalPermission.MainMenu
+    }
+
+    /// <summary>
+    /// Functions under the names the package editor uses.
+    /// </summary>
+    public enum DeviceType
+    {
+        Chart = FunctionalPermission.ChartAdd,
+        Reporting = FunctionalPermission.ChartEdit,
+        Datasource = FunctionalPermission.DataSourceAdd,
+        Package = FunctionalPermission.DataSourceEdit
     }
 }

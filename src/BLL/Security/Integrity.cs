@@ -7,8 +7,8 @@ using EDMs;
 namespace BLL.Security
 {
     /// <summary>
-    /// Detects user rows changed outside the program: security_Users.Sign holds a hash of the
-    /// row's security fields.
+    /// Detects rows changed outside the program: security_Users.Sign and tbl_Menus.Sign hold a
+    /// hash of the row's security fields.
     /// </summary>
     public class Integrity
     {
@@ -32,6 +32,27 @@ namespace BLL.Security
             var valid = user.Sign == CalcSign(user);
             if (!valid)
                 LogManager.Instance.Log(routeInfo, "Integrity", "CheckSign", "Failed", "security_Users", user.Username);
+            return valid;
+        }
+
+        /// <summary>
+        /// Base64 SHA-256 of a dashboard page's Id|Name|Type|Link|Detail|Active|ShowWhenInactive.
+        /// </summary>
+        public string CalcSign(tbl_Menus menu)
+        {
+            var data = string.Join("|", menu.Id, menu.Name, menu.Type, menu.Link, menu.Detail, menu.Active, menu.ShowWhenInactive);
+            using (var sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(data)));
+        }
+
+        /// <summary>
+        /// True when the page's Sign matches; a mismatch is logged.
+        /// </summary>
+        public bool CheckSign(tbl_Menus menu, LogManager.RouteInfo routeInfo)
+        {
+            var valid = menu.Sign == CalcSign(menu);
+            if (!valid)
+                LogManager.Instance.Log(routeInfo, "Integrity", "CheckSign", "Failed", "tbl_Menus", menu.Id + "");
             return valid;
         }
     }

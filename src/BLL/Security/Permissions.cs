@@ -12,7 +12,7 @@ namespace BLL.Security
     /// security_PermissionsInRoles: functions (ObjectType FunctionObjectType, ObjectId the function
     /// id) and actions on items (ObjectType, ObjectId, Action, one flag of PermissionType per row).
     /// </summary>
-    public static class Permissions
+    public static partial class Permissions
     {
         /// <summary>
         /// security_PermissionsInRoles.ObjectType of a function granted to a role.
@@ -70,17 +70,14 @@ namespace BLL.Security
         }
 
         /// <summary>
-        /// True when one of the user's roles holds the action on the item.
+        /// True when the user holds the action on the item (see getObjectPemissions).
         /// </summary>
-        public static bool HasPermissionForAction(ObjectType type, int objectId, int action, string username)
+        public static bool HasPermissionForAction(Dashboard.ObjectType type, int objectId, int action, string username)
         {
-            var roles = RoleIds(username);
-            using (var db = new DashboardAppDataEntities())
-                return db.security_PermissionsInRoles.Any(m => m.ObjectType == (int)type && m.ObjectId == objectId
-                    && (m.Action & action) == action && roles.Contains(m.RoleId));
+            return HasPermissionForAction((int)type, objectId, action, username);
         }
 
-        public static void HasPermissionForActionWithException(ObjectType type, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
+        public static void HasPermissionForActionWithException(Dashboard.ObjectType type, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
         {
             Check(HasPermissionForAction(type, objectId, action, username), type + " " + objectId + " " + action, routeInfo);
         }

@@ -193,5 +193,19 @@ namespace BLL.Security
                         .Select(m => m.ObjectId).Distinct().ToList();
             }
         }
+
+        /// <summary>
+        /// Gives the role the action's flags on an item (one row per flag it doesn't hold yet).
+        /// </summary>
+        public static void AddPermissionToRole(int roleId, int action, int objectId, int objectType)
+        {
+            using (var db = new DashboardAppDataEntities())
+            {
+                for (var flag = 1; flag <= action; flag <<= 1)
+                    if ((action & flag) != 0 && !db.security_PermissionsInRoles.Any(m => m.RoleId == roleId && m.ObjectType == objectType && m.ObjectId == objectId && m.Action == flag))
+                        db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = roleId, ObjectType = objectType, ObjectId = objectId, Action = flag });
+                db.SaveChanges();
+            }
+        }
     }
 }

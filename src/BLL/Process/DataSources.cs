@@ -1,0 +1,9 @@
+namespace BLL.Process
+{
+    /// <summary>
+    /// Data sources (tbl_DataSources).
+    /// </summary>
+    public static partial class DataSources
+    {
+    }
+}

@@ -1,0 +1,352 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BLL.Log;
+using EDMs;
+
+namespace BLL.Security
+{
+    /// <summary>
+    /// Rights on items (menus, main menus, menu categories, charts, packages, forms): the same
+    /// rules as the rest of Permissions, for item kinds and actions given as numbers or under the
+    /// names the menu and dashboard code uses.
+    /// </summary>
+    public static partial class Permissions
+    {
+        /// <summary>
+        /// Item kinds under the names the dashboard view uses.
+        /// </summary>
+        public enum ObjectType
+        {
+            Chart = Dashboard.ObjectType.DashboardObject,
+            Menu = Dashboard.ObjectType.Menu,
+            Form = Dashboard.ObjectType.Form
+        }
+
+        /// <summary>
+        /// Item kinds under the names the menu editor uses.
+        /// </summary>
+        public enum OBJECTPERMISIION_OBJECTTYPE
+        {
+            chart = Dashboard.ObjectType.DashboardObject,
+            menu = Dashboard.ObjectType.Menu,
+            category = Dashboard.ObjectType.MenuCategory
+        }
+
+        /// <summary>
+        /// Actions on an item under the names the dashboard view uses.
+        /// </summary>
+        public enum ActionType
+        {
+            View = PermissionType.View,
+            Edit = PermissionType.Edit
+        }
+
+        /// <summary>
+        /// Actions on a chart beyond the four of PermissionType (kept one per row, as they are).
+        /// </summary>
+        public enum Action
+        {
+            /// <summary>
+            /// Taking part in a chart: commenting on it.
+            /// </summary>
+            Operation = 16
+        }
+
+        /// <summary>
+        /// Functions under the names the dashboard view uses.
+        /// </summary>
+        public enum ModuleItems
+        {
+            Chart = FunctionalPermission.ChartAdd,
+            Dashboard = FunctionalPermission.Dashboard
+        }
+
+        /// <summary>
+        /// Functions under the names the main menu uses.
+        /// </summary>
+        public enum ApplicationFunctionalFeature
+        {
+            EditMainMenu = FunctionalPermission.MainMenu,
+            EditUserUI = FunctionalPermission.UserInterface
+        }
+
+        /// <summary>
+        /// The item kind of the menus listed under a main menu.
+        /// </summary>
+        public enum ApplicationActions
+        {
+            ViewMenus = Dashboard.ObjectType.Menu
+        }
+
+        /// <summary>
+        /// The main menu's choices: ManagePermissions is the item kind of a main menu,
+        /// AddAndEditSelection that of a menu (dashboard page); as the action a main menu edit
+        /// asks for, the three selections mean edit, delete and view.
+        /// </summary>
+        public enum PermissionActions
+        {
+            ViewSelection = 1,
+            DeleteSelection = 2,
+            AddAndEditSelection = Dashboard.ObjectType.Menu,
+            ManagePermissions = Dashboard.ObjectType.MainMenu
+        }
+
+        /// <summary>
+        /// The view action, as a number.
+        /// </summary>
+        public const int PermissionTypeView = (int)PermissionType.View;
+
+        /// <summary>
+        /// What a user may do with one item.
+        /// </summary>
+        public class ObjectPemission
+        {
+            public int Id { get; set; }
+            public bool ViewPermission { get; set; }
+            public bool EditPermission { get; set; }
+            public bool DeletePermission { get; set; }
+            public bool ChangePermission { get; set; }
+        }
+
+        /// <summary>
+        /// The actions (sum of flags) a role holds on an item.
+        /// </summary>
+        public class RoleAction
+        {
+            public int id { get; set; }
+            public int action { get; set; }
+        }
+
+        /// <summary>
+        /// The functions of one user, read once and then answered from memory.
+        /// </summary>
+        public class FunctionalPermissionManager
+        {
+            private readonly List<int> functions;
+
+            public FunctionalPermissionManager(string username)
+            {
+                var roles = RoleIds(username);
+                using (var db = new DashboardAppDataEntities())
+                    functions = db.security_PermissionsInRoles.Where(m => m.ObjectType == FunctionObjectType && roles.Contains(m.RoleId))
+                        .Select(m => m.ObjectId).Distinct().ToList();
+            }
+
+            public bool HasFunctionalPermission(int functionId, string username)
+            {
+                return functions.Contains(functionId);
+            }
+
+            /// <summary>
+            /// True when the user holds any of the functions.
+            /// </summary>
+            public bool HasFunctionalPermission(int[] functionIds, string username)
+            {
+                return functionIds.Any(functions.Contains);
+            }
+        }
+
+        public static bool HasFunctionalPermission(int functionId, string username, LogManager.RouteInfo routeInfo)
+        {
+            return HasFunctionalPermission(functionId, username);
+        }
+
+        public static bool HasFunctionalPermission(Enum function, string username, LogManager.RouteInfo routeInfo = null)
+        {
+            return HasFunctionalPermission(Convert.ToInt32(function), username);
+        }
+
+        public static void HasFunctionalPermissionWithException(Enum function, string username, LogManager.RouteInfo routeInfo)
+        {
+            HasFunctionalPermissionWithException(Convert.ToInt32(function), username, routeInfo);
+        }
+
+        /// <summary>
+        /// Logs the check and throws when the user holds none of the functions.
+        /// </summary>
+        public static void HasFunctionalPermissionWithException<T>(T[] functions, string username, LogManager.RouteInfo routeInfo) where T : Enum
+        {
+            HasFunctionalPermissionWithException(functions.Select(f => Convert.ToInt32(f)).ToArray(), username, routeInfo);
+        }
+
+        /// <summary>
+        /// True when one of the user's roles holds the action (all its flags) on the item.
+        /// </summary>
+        public static bool HasPermissionForAction(int objectType, int objectId, int action, string username, LogManager.RouteInfo routeInfo = null)
+        {
+            return HasPermissionForAction(objectType, new List<int> { objectId }, action, username).Count > 0;
+        }
+
+        public static bool HasPermissionForAction(Enum objectType, int objectId, int action, string username, LogManager.RouteInfo routeInfo = null)
+        {
+            return HasPermissionForAction(Convert.ToInt32(objectType), objectId, action, username);
+        }
+
+        /// <summary>
+        /// The ids, among the given ones, of the items on which the user holds the action.
+        /// </summary>
+        public static List<int> HasPermissionForAction(int objectType, List<int> objectIds, int action, string username, LogManager.RouteInfo routeInfo = null)
+        {
+            return getObjectPemissions(objectType, objectIds, username)
+                .Where(m => (Actions(m) & action) == action && Actions(m) != 0).Select(m => m.Id).ToList();
+        }
+
+        public static List<int> HasPermissionForAction(Enum objectType, List<int> objectIds, int action, string username, LogManager.RouteInfo routeInfo = null)
+        {
+            return HasPermissionForAction(Convert.ToInt32(objectType), objectIds, action, username);
+        }
+
+        public static List<int> HasPermissionForAction(Enum objectType, List<int> objectIds, Enum action, string username, LogManager.RouteInfo routeInfo = null)
+        {
+            return HasPermissionForAction(Convert.ToInt32(objectType), objectIds, Convert.ToInt32(action), username);
+        }
+
+        /// <summary>
+        /// Logs the check and throws when the user lacks the action on the item.
+        /// </summary>
+        public static void HasPermissionForActionWithException(int objectType, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
+        {
+            Check(HasPermissionForAction(objectType, objectId, action, username), objectType + " " + objectId + " " + action, routeInfo);
+        }
+
+        public static void HasPermissionForActionWithException(Enum objectType, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
+        {
+            HasPermissionForActionWithException(Convert.ToInt32(objectType), objectId, action, username, routeInfo);
+        }
+
+        public static void HasPermissionForActionWithException(Enum objectType, int objectId, Enum action, string username, LogManager.RouteInfo routeInfo)
+        {
+            HasPermissionForActionWithException(Convert.ToInt32(objectType), objectId, Convert.ToInt32(action), username, routeInfo);
+        }
+
+        private static int Actions(ObjectPemission p)
+        {
+            return (p.ViewPermission ? 1 : 0) | (p.EditPermission ? 2 : 0) | (p.DeletePermission ? 4 : 0) | (p.ChangePermission ? 8 : 0);
+        }
+
+        /// <summary>
+        /// What the user may do with each of the given items (one entry per id, all false when
+        /// the user's roles hold nothing on it). The owner of a main menu, menu or package (its
+        /// Owner column) holds every right on it.
+        /// </summary>
+        public static List<ObjectPemission> getObjectPemissions(int objectType, List<int> objectIds, string username)
+        {
+            var held = RoleActions(objectType, objectIds, RoleIds(username));
+            var owned = Owned(objectType, objectIds, username);
+            return (objectIds ?? new List<int>()).Distinct()
+                .Select(id => ToPermission(id, owned.Contains(id) ? 15 : held.TryGetValue(id, out var a) ? a : 0)).ToList();
+        }
+
+        private static List<int> Owned(int objectType, List<int> objectIds, string username)
+        {
+            var userId = Users.getUserByUsername(username)?.Id;
+            var ids = objectIds ?? new List<int>();
+            if (userId == null || ids.Count == 0)
+                return new List<int>();
+            using (var db = new DashboardAppDataEntities())
+            {
+                if (objectType == (int)Dashboard.ObjectType.MainMenu)
+                    return db.tbl_MainMenus.Where(m => ids.Contains(m.Id) && m.Owner == userId).Select(m => m.Id).ToList();
+                if (objectType == (int)Dashboard.ObjectType.Menu)
+                    return db.tbl_Menus.Where(m => ids.Contains(m.Id) && m.Owner == userId).Select(m => m.Id).ToList();
+                if (objectType == (int)Dashboard.ObjectType.Package)
+                    return db.tbl_Packages.Where(m => ids.Contains(m.Id) && m.Owner == userId).Select(m => m.Id).ToList();
+                return new List<int>();
+            }
+        }
+
+        public static List<ObjectPemission> getObjectPemissions(Enum objectType, List<int> objectIds, string username)
+        {
+            return getObjectPemissions(Convert.ToInt32(objectType), objectIds, username);
+        }
+
+        /// <summary>
+        /// What the given roles may do with the given items: only the items on which they hold
+        /// every flag of action (0: anything at all).
+        /// </summary>
+        public static List<ObjectPemission> getObjectPemissions(int objectType, List<int> objectIds, List<int> roleIds, int action)
+        {
+            return RoleActions(objectType, objectIds, roleIds ?? new List<int>())
+                .Where(m => m.Value != 0 && (m.Value & action) == action)
+                .Select(m => ToPermission(m.Key, m.Value)).ToList();
+        }
+
+        private static Dictionary<int, int> RoleActions(int objectType, List<int> objectIds, List<int> roleIds)
+        {
+            var ids = objectIds ?? new List<int>();
+            using (var db = new DashboardAppDataEntities())
+                return db.security_PermissionsInRoles
+                    .Where(m => m.ObjectType == objectType && ids.Contains(m.ObjectId) && roleIds.Contains(m.RoleId))
+                    .Select(m => new { m.ObjectId, m.Action }).ToList()
+                    .GroupBy(m => m.ObjectId)
+                    .ToDictionary(g => g.Key, g => g.Aggregate(0, (all, m) => all | m.Action));
+        }
+
+        private static ObjectPemission ToPermission(int id, int actions)
+        {
+            return new ObjectPemission
+            {
+                Id = id,
+                ViewPermission = (actions & (int)PermissionType.View) != 0,
+                EditPermission = (actions & (int)PermissionType.Edit) != 0,
+                DeletePermission = (actions & (int)PermissionType.Delete) != 0,
+                ChangePermission = (actions & (int)PermissionType.ModifyObject) != 0
+            };
+        }
+
+        /// <summary>
+        /// Replaces the rights on an item: each "action-roleId" entry gives the role the action's
+        /// flags, one row per flag.
+        /// </summary>
+        public static void AddRoleActios(List<string> roleActions, int objectId, int objectType)
+        {
+            using (var db = new DashboardAppDataEntities())
+            {
+                db.security_PermissionsInRoles.RemoveRange(db.security_PermissionsInRoles.Where(m => m.ObjectType == objectType && m.ObjectId == objectId));
+                foreach (var item in roleActions ?? new List<string>())
+                {
+                    var parts = item.Split('-');
+                    var action = int.Parse(parts[0]);
+                    var roleId = int.Parse(parts[1]);
+                    for (var flag = 1; flag <= action; flag <<= 1)
+                        if ((action & flag) != 0)
+                            db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = roleId, ObjectType = objectType, ObjectId = objectId, Action = flag });
+                }
+                db.SaveChanges();
+            }
+        }
+
+        public static void AddRoleActios(List<string> roleActions, int objectId, Enum objectType)
+        {
+            AddRoleActios(roleActions, objectId, Convert.ToInt32(objectType));
+        }
+
+        /// <summary>
+        /// Gives each of the user's roles every right (view, edit, delete, change rights) on an
+        /// item the user has just made that has no owner.
+        /// </summary>
+        public static void GrantCreator(string username, int objectId, int objectType)
+        {
+            var roles = RoleIds(username);
+            using (var db = new DashboardAppDataEntities())
+            {
+                foreach (var roleId in roles)
+                    foreach (var flag in new[] { 1, 2, 4, 8 })
+                        db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = roleId, ObjectType = objectType, ObjectId = objectId, Action = flag });
+                db.SaveChanges();
+            }
+        }
+
+        /// <summary>
+        /// Whether the user sees the administration menu: one of their roles holds a function.
+        /// </summary>
+        public static bool showAdminMenu(security_Users user, DashboardAppDataEntities db)
+        {
+            if (user == null)
+                return false;
+            var roles = user.security_Roles.Select(m => m.Id).ToList();
+            return db.security_PermissionsInRoles.Any(m => m.ObjectType == FunctionObjectType && roles.Contains(m.RoleId));
+        }
+    }
+}
