@@ -44,13 +44,29 @@ namespace Web.Tests
             return id;
         }
 
+        static int AddUser(HttpClient admin, string username, int[] roles = null)
+        {
+            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = username, Password = "pass", PasswordRepeat = "pass", FirstName = username, LastName = "T", Properties = "[]", Roles = roles ?? new int[0], active = true }, out var status);
+            return Scalar("select Id from security_Users where Username = @u", new SqlParameter("u", username));
+        }
+
+        static int AddRole(HttpClient admin, string name, int[] users, int[] functions)
+        {
+            return (int)Site.Post(admin, "api/Roles/Edit", new { Id = 0, RoleName = name, ParentRole = 0, Users = users, Functionals = functions }, out var status);
+        }
+
+        static JToken PostForm(HttpClient client, string url, params (string, string)[] fields)
+        {
+            var text = client.PostAsync(url, new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)))).Result.Content.ReadAsStringAsync().Result;
+            return JToken.Parse(text);
+        }
+
         [Fact]
         public void MainMenuTreeIsBuiltLaidOutSearchedAndDeleted()
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                var top = Site.Post(admin, "api/MainMenus/save", new { id = 0, name = "tree-top", parent = 0 }, out var status);
-                var topId = (int)top["id"];
+                var topId = (int)Site.Post(admin, "api/MainMenus/save", new { id = 0, name = "tree-top", parent = 0 }, out var status)["id"];
                 var childId = (int)Site.Post(admin, "api/MainMenus/save", new { id = 0, name = "tree-child", parent = topId, detail = new { pic = "data:image/png;base64,iVBORw0KGgo=" } }, out status)["id"];
                 var picId = (int)JObject.Parse((string)Site.Scalar("select Detail from tbl_MainMenus where Id = " + childId))["picId"];
                 Assert.Equal(8, Scalar("select datalength(Data) from tbl_Files where Id = " + picId));
@@ -70,7 +86,7 @@ namespace Web.Tests
                 Site.Post(admin, "api/MainMenus/saveLayout/" + topId, new[] { new { i = "a", x = 0, y = 0, w = 2, h = 1 }, new { i = "b", x = 2, y = 0, w = 2, h = 1 } }, out status);
                 Assert.Equal(new[] { "a", "b" }, Site.Get(admin, "api/MainMenus/Get/" + topId, out status)["layout"].Select(m => (string)m["i"]));
 
-                var pages = AddApp(admin, "tree-app", "tree-page-one", "tree-page-two");
+                AddApp(admin, "tree-app", "tree-page-one", "tree-page-two");
                 Assert.Equal(2, Site.Get(admin, "api/MainMenus/search/tree-page", out status).Count());
 
                 Site.Post(admin, "api/MainMenus/delete/" + topId, new { }, out status);
@@ -86,8 +102,7 @@ namespace Web.Tests
                 var app = AddApp(admin, "menus-app", "menus-first");
                 var cat2 = (int)Site.Post(admin, "api/DashboardPage/addMenu", new { menuName = "menus-cat2", mainMenu = app.app }, out var status)["ITEM"]["Id"];
                 var rights = new[] { new { id = AdminRole, action = 15 } };
-                var saved = Site.Post(admin, "api/Menus/save", new { id = 0, name = "menus-second", parentIds = new[] { app.cat, cat2 }, rolesAction = rights, active = true }, out status);
-                var second = (int)saved["id"];
+                var second = (int)Site.Post(admin, "api/Menus/save", new { id = 0, name = "menus-second", parentIds = new[] { app.cat, cat2 }, rolesAction = rights, active = true }, out status)["id"];
                 var noName = Site.Post(admin, "api/Menus/save", new { id = 0, name = "", parentIds = new[] { app.cat }, rolesAction = rights }, out status);
                 Assert.Equal("نام را وارد کنید", (string)noName["desc"]);
 
@@ -230,6 +245,228 @@ namespace Web.Tests
                 var recent = Site.Get(admin, "api/MostRecentMenus/get", out status)["data"].Where(m => (int)m["mainmenuId"] == app.app).ToList();
                 Assert.Equal(new[] { "fav-one", "fav-three" }, recent.Select(m => (string)m["name"]));
                 Assert.Equal(new[] { 2, 1 }, recent.Select(m => (int)m["count"]));
+            }
+        }
+
+        [Fact]
+        public void OlderPageEditorAddsRenamesOrdersAndDeletesMenus()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var app = AddApp(admin, "older-app");
+                var ids = new[] { "older-one", "older-two" }.Select(n => (int)PostForm(admin, "Charts/DashboardPage/addMenu", ("menuName", n), ("menuCategory", app.cat.ToString()), ("isDashboardPage", "true"))["result"]["Id"]).ToArray();
+                Assert.Equal("older-one-renamed", (string)PostForm(admin, "Charts/DashboardPage/editMenu", ("menuName", "older-one-renamed"), ("menuId", ids[0].ToString()))["Name"]);
+                var empty = admin.PostAsync("Charts/DashboardPage/editMenu", new FormUrlEncodedContent(new Dictionary<string, string> { { "menuName", "" }, { "menuId", ids[0].ToString() } })).Result;
+                Assert.Equal(HttpStatusCode.InternalServerError, empty.StatusCode);
+                Assert.True((bool)PostForm(admin, "Charts/DashboardPage/SetChartsOrder", ("pageId", ids[0].ToString()), ("pageLayout", "rows"))["result"]);
+                Assert.Equal("rows", (string)JObject.Parse((string)Site.Scalar("select Detail from tbl_Menus where Id = " + ids[0]))["pageLayout"]);
+                var chart = AddChart("older-chart");
+                Assert.Contains(PostForm(admin, "Charts/DashboardPage/getChartList", ("type", "1")), m => (string)m["Name"] == "older-chart");
+                Assert.Equal("older-chart", (string)PostForm(admin, "Charts/DashboardPage/getChartDetails", ("chartId", chart.ToString()))["Name"]);
+
+                var master = admin.GetStringAsync("Charts/DashboardPage/MenuCategories/" + app.app).Result;
+                Assert.Contains("older-one-renamed", master);
+                PostForm(admin, "Charts/DashboardPage/deleteMenu", ("menuId", ids[1].ToString()), ("deletePermanent", "true"));
+                Assert.Equal(0, Scalar("select count(*) from tbl_Menus where Id = " + ids[1]));
+            }
+        }
+
+        [Fact]
+        public void PackagesAreMadeListedMovedAndDeleted()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var rights = new[] { "15-" + AdminRole };
+                int Create(string name, int? parent) => (int)Site.Post(admin, "api/Package/Create", new { name, scope = 3, parentId = parent, permissions = rights }, out var s)["data"]["id"];
+                int one = Create("pkg-one", null), two = Create("pkg-two", one), three = Create("pkg-three", null);
+                var wrongParent = Site.Post(admin, "api/Package/Create", new { name = "pkg-bad", scope = 3, parentId = 987654 }, out var status);
+                Assert.False((bool)wrongParent["result"]);
+                Assert.Equal("شناسه پدر اشتباه است", (string)wrongParent["message"]);
+
+                var root = Site.Get(admin, "api/Package/Get?scope=3", out status)["data"];
+                Assert.Equal(1, (int)root.Single(m => (string)m["name"] == "pkg-one")["childs"]);
+                Assert.Equal(new[] { "pkg-two" }, Site.Get(admin, $"api/Package/Get?parent={one}&scope=3", out status)["data"].Select(m => (string)m["name"]));
+                Site.Post(admin, "api/Package/Edit", new { id = two, name = "pkg-two-renamed", permissions = rights }, out status);
+                Assert.Equal(new[] { "pkg-two-renamed" }, Site.Get(admin, "api/Package/Get?q=PKG-TWO&scope=3", out status)["data"].Select(m => (string)m["name"]));
+
+                // Two data source relations and a package go into the first package.
+                var relations = new[] { "pkg-rel-one", "pkg-rel-two" }.Select(n => Scalar("insert into tbl_DatasourceInterRelationMeta (Name) values (@n); select scope_identity()", new SqlParameter("n", n))).ToArray();
+                Site.Post(admin, "api/Package/move", new { scope = 3, packageId = one, ids = new object[] { new { id = three, type = 1 }, new { id = relations[0], type = 2 }, new { id = relations[1], type = 2 } } }, out status);
+                Assert.Equal(one, Scalar("select Parent from tbl_Packages where Id = " + three));
+                Assert.Equal(2, Scalar($"select count(*) from tbl_DatasourceInterRelationMeta where PackageId = {one}"));
+
+                var deleted = Site.Post(admin, "api/Package/delete", new { scope = 3, ids = new object[] { new { id = relations[0], type = 2 }, new { id = three, type = 1 } } }, out status)["info"];
+                Assert.Equal(new[] { "pkg-rel-one", "pkg-three" }, deleted["deleted"].Select(m => (string)m).OrderBy(m => m));
+                Site.Post(admin, "api/Package/Delete/" + one, new { }, out status);
+                Assert.Equal(0, Scalar($"select count(*) from tbl_Packages where Id in ({one}, {three})"));
+
+                // The administration page's package editor.
+                var made = PostForm(admin, "Moderation/Package/Create", ("name", "pkg-mvc"), ("scope", "1"), ("permissions[0]", "15-" + AdminRole));
+                var mvc = (int)made["value"]["id"];
+                PostForm(admin, "Moderation/Package/Edit", ("id", mvc.ToString()), ("name", "pkg-mvc-renamed"), ("permissions[0]", "1-" + AdminRole));
+                var info = PostForm(admin, "Moderation/Package/GetInfo", ("id", mvc.ToString()));
+                Assert.Equal("pkg-mvc-renamed", (string)info["package"]["name"]);
+                Assert.Equal(1, (int)info["package"]["permissions"].Single()["Action"]);
+                Assert.True((bool)PostForm(admin, "Moderation/Package/Delete", ("id", mvc.ToString()))["iserr"]);
+                Assert.False((bool)PostForm(admin, "Moderation/Package/Create", ("name", "pkg-mvc-bad"), ("scope", "1"), ("parentId", "987654"))["iserr"]);
+            }
+        }
+
+        [Fact]
+        public void CommentsOnChartsAndPublishingAreRefusedWithoutTheirLicence()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var app = AddApp(admin, "licence-app", "licence-page");
+                var chart = AddChart("licence-chart");
+                var save = Site.Post(admin, "api/ChartComments/Save", new { chartId = chart, dashboardId = app.pages[0], comment = "high", label = "Jan", measure = "sum", value = 3 }, out var status);
+                Assert.Equal("ماژول کامنت روی نمودار باید به برنامه اضافه شود", (string)save["desc"]);
+                Assert.Equal("ماژول کامنت روی نمودار باید به برنامه اضافه شود", (string)Site.Post(admin, "api/ChartComments/Delete/1", new { }, out status)["desc"]);
+                Assert.Equal(0, Scalar("select count(*) from tbl_Comments"));
+                var publish = Site.Post(admin, "api/Dashboards/Publish", new { id = app.pages[0] }, out status);
+                Assert.Equal("ماژول انتشار عمومی داشبورد باید به برنامه اضافه شود", (string)publish["desc"]);
+                Assert.Equal("مجوز استفاده از برنامه معتبر نیست", (string)Site.Get(admin, "api/Menus/MenuCategories/" + app.app, out status)["desc"]);
+
+                // Behind the check: the same filters in another order hash alike, and a page is
+                // published once per user.
+                var where = new List<UsersProperty> { new UsersProperty { Key = "b", Value = new List<string> { "2", "1" } }, new UsersProperty { Key = "a", Value = new List<string> { "x" } } };
+                var reordered = new List<UsersProperty> { where[1], new UsersProperty { Key = "b", Value = new List<string> { "1", "2" } } };
+                Assert.Equal(CommentUtils.getHashFromWhere(CommentUtils.SortWhereList(where)), CommentUtils.getHashFromWhere(CommentUtils.SortWhereList(reordered)));
+                Assert.NotEqual(CommentUtils.getHashFromWhere(CommentUtils.SortWhereList(where)), CommentUtils.getHashFromWhere(CommentUtils.SortWhereList(where.Take(1).ToList())));
+                var url = DashboardPublishHelper.publishDashboard(new DashboardPublishHelper.SaveModel { id = app.pages[0] }, "admin");
+                Assert.Equal(url, DashboardPublishHelper.publishDashboard(new DashboardPublishHelper.SaveModel { id = app.pages[0] }, "admin"));
+                Assert.Equal(url, (string)Site.Get(admin, "api/Dashboards/Get/" + app.pages[0], out status)["url"]);
+            }
+        }
+
+        [Fact]
+        public void UsersCommentOnWorkflowsAndAreNotified()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var userId = AddUser(admin, "uc-reader");
+                var role = AddRole(admin, "uc-role", new[] { userId }, new int[0]);
+                var form = Scalar("insert into tbl_Forms (Name, SystemType, Publish) values ('uc-form', 0, 0); select scope_identity()");
+                var flow = Scalar($"insert into wrk_Workflows (Name, Form, Owner) values ('uc-flow', {form}, 1); select scope_identity()");
+                Site.Scalar($"insert into wrk_WorkflowInitiators (ProcessId, RoleId) values ({flow}, {role})");
+                var instance = Scalar($"insert into wrk_WorkflowInstances (FormId, FormRowId, StateType) values ({form}, 1, 1); select scope_identity()");
+                Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({AdminRole}, 8, {form}, 1), ({role}, 8, {form}, 1)");
+
+                foreach (var text in new[] { "first note", "second note" })
+                    Assert.True((bool)Site.Post(admin, "api/UserComments/send", new { scope = 5, objectId = instance, message = text }, out var s)["value"]);
+                Assert.Equal(2, Scalar($"select count(*) from tbl_Notifications where UserId = {userId} and Type = 10 and Readed = 0"));
+                using (var reader = Site.SignIn("uc-reader", "pass"))
+                {
+                    var got = Site.Get(reader, $"api/UserComments/get?scope=5&objectId={instance}&skip=0&take=10", out var status);
+                    Assert.Equal(new[] { "first note", "second note" }, got["comments"].Select(m => (string)m["Message"]));
+                    Assert.Equal("admin", (string)got["comments"][0]["ownerUsername"]);
+                    Assert.Equal(0, Scalar($"select count(*) from tbl_Notifications where UserId = {userId} and Readed = 0"));
+                    // Someone else's comment can't be edited.
+                    var commentId = Scalar($"select min(Id) from tbl_UserComments where ObjectId = {instance}");
+                    var edit = Site.Post(reader, "api/UserComments/send", new { id = commentId, scope = 5, objectId = instance, message = "changed" }, out status);
+                    Assert.Equal("Access Denied", (string)edit["desc"]);
+                }
+                // Without the view right on the form, the comments are closed.
+                Site.Scalar($"delete from security_PermissionsInRoles where RoleId = {role} and ObjectType = 8");
+                using (var reader = Site.SignIn("uc-reader", "pass"))
+                    Assert.Equal("Access Denied", (string)Site.Get(reader, $"api/UserComments/get?scope=5&objectId={instance}&skip=0&take=10", out var status)["desc"]);
+            }
+        }
+
+        [Fact]
+        public void NotificationsAreListedReadAndDeleted()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var userId = AddUser(admin, "nt-user");
+                var app = AddApp(admin, "nt-app");
+                var rights = new[] { new { id = AdminRole, action = 15 } };
+                var notify = new { enable = true, items = new[] { new { types = new[] { 0 }, events = new[] { 3, 4 }, users = new[] { userId }, color = "blue" } } };
+                var page = (int)Site.Post(admin, "api/Menus/save", new { id = 0, name = "nt-page", parentIds = new[] { app.cat }, rolesAction = rights, active = false, notifications = notify }, out var status)["id"];
+                foreach (var active in new[] { true, false, true })
+                    Site.Post(admin, "api/Menus/save", new { id = page, name = "nt-page", parentIds = new[] { app.cat }, rolesAction = rights, active, notifications = notify }, out status);
+
+                using (var user = Site.SignIn("nt-user", "pass"))
+                {
+                    var list = Site.Get(user, "api/Notification/Get", out status)["notification"];
+                    Assert.Equal(3, list.Count());
+                    Assert.All(list, m => Assert.Equal(page, (int)m["MenuId"]));
+                    var first = (int)list.Last()["Id"];
+                    Site.Post(user, $"api/Notification/Read?id={first}&read=true", new { }, out status);
+                    Assert.True((bool)Site.Get(user, "api/Notification/Get", out status)["notification"].Single(m => (int)m["Id"] == first)["Readed"]);
+                    Assert.Equal(2, (int)Site.Get(user, "api/MainMenus/Get/0", out status)["notificationCount"]);
+                    Assert.Single(Site.Get(user, "api/Notification/Get?offset=2", out status)["notification"]);
+
+                    // Someone else's notification is not theirs to read.
+                    var refused = Site.Post(admin, $"api/Notification/Read?id={first}&read=false", new { }, out status);
+                    Assert.Equal("رد دسترسی", (string)refused["desc"]);
+
+                    Site.Post(user, "api/Notification/readAll", new { }, out status);
+                    Assert.Equal(0, Scalar($"select count(*) from tbl_Notifications where UserId = {userId} and Readed = 0"));
+                    Site.Post(user, "api/Notification/delete/" + first, new { }, out status);
+                    Assert.Equal(2, Site.Get(user, "api/Notification/Get", out status)["notification"].Count());
+                    Site.Post(user, "api/Notification/deleteAll", new { }, out status);
+                    Assert.Empty(Site.Get(user, "api/Notification/Get", out status)["notification"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void RightsOnItemsDecideWhatAnotherUserSeesAndChanges()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var userId = AddUser(admin, "rt-user");
+                var role = AddRole(admin, "rt-role", new[] { userId }, new[] { 1, 5, 19, 30 });
+                var app = AddApp(admin, "rt-app", "rt-page");
+                var package = (int)Site.Post(admin, "api/Package/Create", new { name = "rt-package", scope = 1 }, out var status)["data"]["id"];
+                using (var user = Site.SignIn("rt-user", "pass"))
+                {
+                    Assert.DoesNotContain(Site.Get(user, "api/Menus/Get", out status), m => (int)m["id"] == app.pages[0]);
+                    Assert.Equal("رد دسترسی", (string)Site.Get(user, "api/Dashboards/Get/" + app.pages[0], out status)["title"]);
+                    Assert.Equal("رد دسترسی", (string)Site.Post(user, "api/DashboardPage/editMenu", new { menuName = "x", menuId = app.pages[0] }, out status)["title"]);
+                    Assert.Equal("Access Denied!", (string)Site.Post(user, "api/MainMenus/save", new { id = app.app, name = "x", parent = 0 }, out status)["title"]);
+                    Assert.Equal("شما اجازه ویرایش این بسته را ندارید", (string)Site.Post(user, "api/Package/Edit", new { id = package, name = "x" }, out status)["desc"]);
+
+                    // With the view right on the page and its category it is listed and opens, not editable.
+                    Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 3, {app.pages[0]}, 1), ({role}, 10, {app.cat}, 1)");
+                    Assert.Contains(Site.Get(user, "api/Menus/Get", out status), m => (int)m["id"] == app.pages[0]);
+                    Assert.False((bool)Site.Get(user, "api/Dashboards/Get/" + app.pages[0], out status)["edit"]);
+                    Assert.Empty(Site.Get(user, "api/Menus/Get?JustEdit=true", out status).Where(m => (int)m["id"] == app.pages[0]));
+                    // What a user makes is theirs.
+                    var own = (int)Site.Post(user, "api/MainMenus/save", new { id = 0, name = "rt-own", parent = 0 }, out status)["id"];
+                    Assert.Equal("rt-own-renamed", (string)Site.Post(user, "api/MainMenus/save", new { id = own, name = "rt-own-renamed", parent = 0 }, out status)["name"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void InactiveAndChangedPagesAndPageEventsAreHandled()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var userId = AddUser(admin, "ev-user");
+                var app = AddApp(admin, "ev-app");
+                var rights = new[] { new { id = AdminRole, action = 15 } };
+                var notify = new { enable = true, items = new[] { new { types = new[] { 0 }, events = new[] { 2 }, users = new[] { userId }, color = "green" } } };
+                var page = (int)Site.Post(admin, "api/Menus/save", new { id = 0, name = "ev-page", parentIds = new[] { app.cat }, rolesAction = rights, active = false, notifications = notify }, out var status)["id"];
+                Assert.Equal("داشبورد مورد نظر غیر فعال است", (string)Site.Get(admin, "api/Dashboards/Get/" + page, out status)["desc"]);
+
+                Site.Post(admin, "api/Menus/save", new { id = page, name = "ev-page", parentIds = new[] { app.cat }, rolesAction = rights, active = true, notifications = notify }, out status);
+                var chart = AddChart("ev-chart");
+                var inPage = (int)Site.Post(admin, "api/Dashboards/addChartToPage", new { chartId = chart, pageId = page }, out status)["pageId"];
+                Site.Post(admin, "api/DashboardPage/removeChartFromPage", new { ChartInPageId = inPage, pageId = page }, out status);
+                // Only the linked-chart events reach the subscriber, not the page switched on.
+                var contents = Enumerable.Range(0, 2).Select(i => (string)Site.Scalar($"select Content from tbl_Notifications where UserId = {userId} order by Id limit 1 offset {i}")).ToArray();
+                Assert.Equal(2, Scalar($"select count(*) from tbl_Notifications where UserId = {userId}"));
+                Assert.Contains("ev-chart", contents[0]);
+                Assert.Contains("قرار گرفت", contents[0]);
+                Assert.Contains("برداشته شد", contents[1]);
+
+                // A page changed outside the program fails its signature but still opens.
+                Site.Scalar($"update tbl_Menus set Name = 'ev-page-changed' where Id = {page}");
+                Assert.False((bool)Site.Get(admin, "api/Menus/GetMenu/" + page, out status)["signed"]);
+                Assert.Equal("ev-page-changed", (string)Site.Get(admin, "api/Dashboards/Get/" + page, out status)["title"]);
             }
         }
     }
