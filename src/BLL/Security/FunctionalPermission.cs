@@ -11,7 +11,6 @@ namespace BLL.Security
         ChartEdit = 3,
         Dashboard = 5,
         MenuCategories = 6,
-        DashboardDuplicate = 7,
         DataSourceAdd = 9,
         DataSourceEdit = 11,
         Setting = 16,
@@ -20,9 +19,9 @@ namespace BLL.Security
         MainMenu = 19,
         Users_ChangeUser = 27,
         Users_ChangePassword = 28,
+        UserInterface = 30,
         Users_ViewList = 38,
-        ActiveDirectory = 39,
-        UserInterface = 30
+        ActiveDirectory = 39
     }
 
     /// <summary>
