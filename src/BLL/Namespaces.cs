@@ -11,3 +11,8 @@ namespace WebGrease.Css.Extensions { }
 namespace BLL.Resource { }
 namespace BLL.Charting { }
 namespace BLL.Config { }
+namespace BLL.Cartable { }
+namespace BLL.Utility { }
+namespace BLL.Process.CRMHelper { }
+namespace BLL.Process.ETLHelper { }
+namespace BLL.Process.Alert { }

@@ -20,7 +20,7 @@ namespace Web.Tests
     /// </summary>
     public class DataSourcesTests
     {
-        const string AllRights = "1-15";
+        const string AllRights = "15-1";
 
         static void SqlServer(string database, string sql)
         {

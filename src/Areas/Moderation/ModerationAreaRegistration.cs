@@ -2,17 +2,20 @@ using System.Web.Mvc;
 
 namespace Web.Areas.Moderation
 {
-    public class ModerationAreaRegistration : AreaRegistration 
+    /// <summary>
+    /// The administration pages: Moderation/{controller}/{action}/{id}.
+    /// </summary>
+    public class ModerationAreaRegistration : AreaRegistration
     {
-        public override string AreaName 
+        public override string AreaName
         {
-            get 
+            get
             {
                 return "Moderation";
             }
         }
 
-        public override void RegisterArea(AreaRegistrationContext context) 
+        public override void RegisterArea(AreaRegistrationContext context)
         {
             context.MapRoute(
                 "Moderation_default",

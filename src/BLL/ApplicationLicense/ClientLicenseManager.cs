@@ -50,6 +50,15 @@ namespace BLL.ApplicationLicense
         }
 
         /// <summary>
+        /// Throws unless the licence is valid.
+        /// </summary>
+        public void ExceptionIfNotValid()
+        {
+            if (!Valid)
+                throw new BLL.Process.SolmerioException("خطای مجوز", "مجوز استفاده از برنامه معتبر نیست");
+        }
+
+        /// <summary>
         /// The modules and limits a licence grants.
         /// </summary>
         public class LicenseInfo
@@ -63,6 +72,12 @@ namespace BLL.ApplicationLicense
             public bool Olap { get; set; }
             public bool CanUseDatasourcePartition { get; set; }
             public bool CanUseDynamicRelation { get; set; }
+            public bool DatasourceMetadata { get; set; }
+            public bool ShareDashboard { get; set; }
+            public bool CommentOnChart { get; set; }
+            public bool KpiManagement { get; set; }
+            public bool FormWorkflow { get; set; }
+            public bool CustomChart { get; set; }
             /// <summary>
             /// The most users with full access; 0 or less is no limit.
             /// </summary>

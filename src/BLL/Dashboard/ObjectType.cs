@@ -9,7 +9,10 @@ namespace BLL.Dashboard
         DashboardObject = 2,
         Menu = 3,
         MainMenu = 4,
+        Package = 7,
+        Form = 8,
         User = 9,
+        MenuCategory = 10,
         Theme = 12
     }
 }

@@ -77,13 +77,18 @@ namespace BLL.Process
         /// </summary>
         public string smsApprovedHash { get; set; }
 
+
         public static GeneralSetting GetInstance(bool reload = false)
         {
             if (instance == null || reload)
             {
                 using (var db = new DashboardAppDataEntities())
-                    instance = JsonConvert.DeserializeObject<GeneralSetting>(Settings.GetSettings(db).JsonProps ?? "{}")
+                {
+                    var settings = Settings.GetSettings(db);
+                    instance = JsonConvert.DeserializeObject<GeneralSetting>(settings.JsonProps ?? "{}")
                         ?? new GeneralSetting();
+                    instance.Brand = settings.Brand;
+                }
             }
             return instance;
         }

@@ -7,6 +7,10 @@ namespace BLL.Security
     /// </summary>
     public enum FunctionalPermission
     {
+        ChartAdd = 1,
+        ChartEdit = 3,
+        Dashboard = 5,
+        MenuCategories = 6,
         DataSourceList = 8,
         DataSourceAdd = 9,
         DataSourceDelete = 10,
@@ -18,9 +22,11 @@ namespace BLL.Security
         Setting = 16,
         Users_ChangeData = 17,
         Roles = 18,
+        MainMenu = 19,
         Users_ChangeUser = 27,
         Users_ChangePassword = 28,
         Logs = 29,
+        UserInterface = 30,
         Users_ViewList = 38,
         ActiveDirectory = 39,
         CreateTheme = 46,
@@ -40,7 +46,35 @@ namespace BLL.Security
     /// </summary>
     public enum PermissionDefinition
     {
-        setting = FunctionalPermission.Setting
+        setting = FunctionalPermission.Setting,
+        /// <summary>
+        /// The item kind of a dashboard page (BLL.Dashboard.ObjectType.Menu).
+        /// </summary>
+        conducted = BLL.Dashboard.ObjectType.Menu
+    }
+
+    /// <summary>
+    /// Functions and item kinds under the names the menu categories use.
+    /// </summary>
+    public enum FeatureName
+    {
+        MenuCategories = FunctionalPermission.MenuCategories,
+        NewMenuCategory = FunctionalPermission.MainMenu,
+        Menu = BLL.Dashboard.ObjectType.Menu,
+        MenuCategory = BLL.Dashboard.ObjectType.MenuCategory
+    }
+
+    /// <summary>
+    /// Functions and item kinds under the names the dashboard page editor uses.
+    /// </summary>
+    public enum Modules
+    {
+        Charts = BLL.Dashboard.ObjectType.DashboardObject,
+        Pages = BLL.Dashboard.ObjectType.Menu,
+        MainMenu = BLL.Dashboard.ObjectType.MainMenu,
+        Divider = BLL.Dashboard.ObjectType.MenuCategory,
+        PagesManagement = FunctionalPermission.Dashboard,
+        MenuManagement = FunctionalPermission.MainMenu
     }
 
     /// <summary>
@@ -48,6 +82,10 @@ namespace BLL.Security
     /// </summary>
     public static class DeviceType
     {
+        public const int Chart = (int)FunctionalPermission.ChartAdd;
+        public const int Reporting = (int)FunctionalPermission.ChartEdit;
+        public const int Datasource = (int)FunctionalPermission.DataSourceAdd;
+        public const int Package = (int)FunctionalPermission.DataSourceEdit;
         public const int MailSettings = (int)FunctionalPermission.Setting;
     }
 

@@ -13,7 +13,7 @@ namespace BLL.Security
     /// security_PermissionsInRoles: functions (ObjectType FunctionObjectType, ObjectId the function
     /// id) and actions on items (ObjectType, ObjectId, Action, one flag of PermissionType per row).
     /// </summary>
-    public static class Permissions
+    public static partial class Permissions
     {
         /// <summary>
         /// security_PermissionsInRoles.ObjectType of a function granted to a role.
@@ -45,42 +45,11 @@ namespace BLL.Security
         }
 
         /// <summary>
-        /// Actions on an item under the names the themes' editor uses.
-        /// </summary>
-        public enum ActionType
-        {
-            edit = PermissionType.Edit,
-            delete = PermissionType.Delete
-        }
-
-        /// <summary>
-        /// A user's rights on one item.
-        /// </summary>
-        public class ObjectPemission
-        {
-            public int Id { get; set; }
-            public bool ViewPermission { get; set; }
-            public bool EditPermission { get; set; }
-            public bool DeletePermission { get; set; }
-            public bool ChangePermission { get; set; }
-        }
-
-        /// <summary>
-        /// An item and a role's action on it (also a chart's id and name where charts are listed).
-        /// </summary>
-        public class RoleAction
-        {
-            public int id { get; set; }
-            public string name { get; set; }
-            public int action { get; set; }
-        }
-
-        /// <summary>
         /// The kinds of item under the names the interval fetch pages use.
         /// </summary>
         public enum Page
         {
-            FetchDatasource = ObjectType.DataSource
+            FetchDatasource = Dashboard.ObjectType.DataSource
         }
 
         /// <summary>
@@ -133,14 +102,6 @@ namespace BLL.Security
                     && functionIds.Contains(m.ObjectId) && roles.Contains(m.RoleId));
         }
 
-        /// <summary>
-        /// The same check for callers that hold the request's route; it is not logged.
-        /// </summary>
-        public static bool HasFunctionalPermission(int functionId, string username, LogManager.RouteInfo routeInfo)
-        {
-            return HasFunctionalPermission(functionId, username);
-        }
-
         public static void HasFunctionalPermissionWithException(int functionId, string username)
         {
             HasFunctionalPermissionWithException(functionId, username, null);
@@ -160,45 +121,26 @@ namespace BLL.Security
         }
 
         /// <summary>
-        /// True when one of the user's roles holds the action on the item.
+        /// True when the user holds the action on the item (see getObjectPemissions).
         /// </summary>
-        public static bool HasPermissionForAction(ObjectType type, int objectId, int action, string username)
+        public static bool HasPermissionForAction(Dashboard.ObjectType type, int objectId, int action, string username)
         {
-            var roles = RoleIds(username);
-            using (var db = new DashboardAppDataEntities())
-                return db.security_PermissionsInRoles.Any(m => m.ObjectType == (int)type && m.ObjectId == objectId
-                    && (m.Action & action) == action && roles.Contains(m.RoleId));
+            return HasPermissionForAction((int)type, objectId, action, username);
         }
 
-        public static void HasPermissionForActionWithException(ObjectType type, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
+        public static void HasPermissionForActionWithException(Dashboard.ObjectType type, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
         {
             Check(HasPermissionForAction(type, objectId, action, username), type + " " + objectId + " " + action, routeInfo);
         }
 
         public static bool HasPermissionForAction(int type, long objectId, int action, string username)
         {
-            return HasPermissionForAction((ObjectType)type, (int)objectId, action, username);
-        }
-
-        public static bool HasPermissionForAction(int type, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
-        {
-            return HasPermissionForAction((ObjectType)type, objectId, action, username);
-        }
-
-        /// <summary>
-        /// The ids among the given items on which one of the user's roles holds the action.
-        /// </summary>
-        public static List<int> HasPermissionForAction(int type, List<int> objectIds, int action, string username)
-        {
-            var roles = RoleIds(username);
-            using (var db = new DashboardAppDataEntities())
-                return db.security_PermissionsInRoles.Where(m => m.ObjectType == type && objectIds.Contains(m.ObjectId)
-                    && (m.Action & action) == action && roles.Contains(m.RoleId)).Select(m => m.ObjectId).Distinct().ToList();
+            return HasPermissionForAction(type, (int)objectId, action, username);
         }
 
         public static void HasPermissionForActionWithException(int type, long objectId, int action, string username, LogManager.RouteInfo routeInfo)
         {
-            HasPermissionForActionWithException((ObjectType)type, (int)objectId, action, username, routeInfo);
+            HasPermissionForActionWithException(type, (int)objectId, action, username, routeInfo);
         }
 
         /// <summary>
@@ -208,64 +150,6 @@ namespace BLL.Security
         {
             var allowed = HasPermissionForAction(type, objectIds, action, username);
             Check(objectIds.All(allowed.Contains), type + " " + string.Join(",", objectIds) + " " + action, routeInfo);
-        }
-
-        /// <summary>
-        /// The user's rights on each of the items of one type that they may at least view.
-        /// </summary>
-        public static List<ObjectPemission> getObjectPemissions(int type, List<int> objectIds, string username)
-        {
-            return getObjectPemissions(type, objectIds, RoleIds(username), 0);
-        }
-
-        /// <summary>
-        /// The rights the given roles (and, with depth other than 0, nothing more) hold on each
-        /// of the items of one type that they may at least view.
-        /// </summary>
-        public static List<ObjectPemission> getObjectPemissions(int type, List<int> objectIds, List<int> roleIds, int depth)
-        {
-            using (var db = new DashboardAppDataEntities())
-            {
-                var rows = db.security_PermissionsInRoles.Where(m => m.ObjectType == type && objectIds.Contains(m.ObjectId)
-                    && roleIds.Contains(m.RoleId)).Select(m => new { m.ObjectId, m.Action }).ToList();
-                return rows.GroupBy(m => m.ObjectId).Select(g =>
-                {
-                    var sum = g.Aggregate(0, (a, m) => a | m.Action);
-                    return new ObjectPemission
-                    {
-                        Id = g.Key,
-                        ViewPermission = (sum & (int)PermissionType.View) != 0,
-                        EditPermission = (sum & (int)PermissionType.Edit) != 0,
-                        DeletePermission = (sum & (int)PermissionType.Delete) != 0,
-                        ChangePermission = (sum & (int)PermissionType.ModifyObject) != 0
-                    };
-                }).Where(m => m.ViewPermission).ToList();
-            }
-        }
-
-        /// <summary>
-        /// Replaces the roles' rights on an item with the given ones, each "roleId-actions" where
-        /// actions is a sum of PermissionType flags (one row is kept per flag). Null leaves the
-        /// rights as they are.
-        /// </summary>
-        public static void AddRoleActios(List<string> rolesActions, int objectId, int objectType)
-        {
-            if (rolesActions == null)
-                return;
-            using (var db = new DashboardAppDataEntities())
-            {
-                db.security_PermissionsInRoles.RemoveRange(db.security_PermissionsInRoles.Where(m => m.ObjectType == objectType && m.ObjectId == objectId));
-                foreach (var item in rolesActions.Where(m => !string.IsNullOrEmpty(m)))
-                {
-                    var parts = item.Split('-');
-                    var roleId = int.Parse(parts[0]);
-                    var actions = int.Parse(parts[1]);
-                    foreach (PermissionType flag in Enum.GetValues(typeof(PermissionType)))
-                        if ((actions & (int)flag) != 0)
-                            db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = roleId, ObjectType = objectType, ObjectId = objectId, Action = (int)flag });
-                }
-                db.SaveChanges();
-            }
         }
 
         private static void Check(bool allowed, string subject, LogManager.RouteInfo routeInfo)
