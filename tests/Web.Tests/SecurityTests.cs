@@ -132,7 +132,7 @@ namespace Web.Tests
                 var user = AddUser(admin, "hadi", "pass");
                 using (var hadi = Site.SignIn("hadi", "pass"))
                 {
-                    foreach (var url in new[] { "api/OnLineUsers/Get", "api/LocationIp/get", "api/Permissions/GetMenuPermissions/7" })
+                    foreach (var url in new[] { "api/OnLineUsers/Get", "api/LocationIp/get", "api/Permissions/GetMenuPermissions/9007" })
                     {
                         var refused = Site.Get(hadi, url, out var status);
                         Assert.Equal(HttpStatusCode.InternalServerError, status);
@@ -142,11 +142,11 @@ namespace Web.Tests
                     Assert.Equal(1, (int)Site.Scalar("select count(*) from security_Users where Id = " + user));
                     Assert.True((int)Site.Scalar("select count(*) from tbl_Logs where Username = 'hadi' and Subject = 'Permission' and ResultCode = 'Failed'") >= 4);
 
-                    // ModifyObject (8) on menu 7 through a role of his; menu and main-menu rows add up.
+                    // ModifyObject (8) on menu 9007 through a role of his; menu and main-menu rows add up.
                     var role = AddRole(admin, "MenuEditors", new[] { user }, new int[0]);
-                    Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 3, 7, 8), ({role}, 3, 7, 1), ({role}, 4, 7, 2)");
-                    var rights = Site.Get(hadi, "api/Permissions/GetMenuPermissions/7", out var s3)["roles"];
-                    Assert.Equal(11, (int)rights.Single()["actionSum"]);
+                    Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 3, 9007, 8), ({role}, 3, 9007, 1), ({role}, 4, 9007, 2)");
+                    var rights = Site.Get(hadi, "api/Permissions/GetMenuPermissions/9007", out var s3)["roles"];
+                    Assert.Equal(11, (int)rights.Single(m => (int)m["roleId"] == role)["actionSum"]);
                 }
             }
         }

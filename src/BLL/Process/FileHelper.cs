@@ -6,7 +6,7 @@ using EDMs;
 namespace BLL.Process
 {
     /// <summary>
-    /// Pictures sent as data URLs and kept in tbl_Files.
+    /// Files (pictures) sent as base64 and kept in tbl_Files.
     /// </summary>
     public static class FileHelper
     {
@@ -22,19 +22,24 @@ namespace BLL.Process
         }
 
         /// <summary>
-        /// Stores a picture given as a data URL (data:mime;base64,...) in tbl_Files under the
-        /// user's name and the owner type, and saves db so the row has its id.
+        /// Stores a file given as base64, bare or as a data URL of a picture
+        /// (data:mime;base64,...), in tbl_Files under the user's name and the owner type, and
+        /// saves db so the row has its id.
         /// </summary>
         public static tbl_Files saveFileFromBase64(string data, DashboardAppDataEntities db, string username, int type = 0)
         {
             var match = Regex.Match(data ?? "", @"^data:(.*?);base64,(.*)$", RegexOptions.Singleline);
-            checkName(match.Success ? match.Groups[1].Value : null);
+            if (match.Success)
+                checkName(match.Groups[1].Value);
+            byte[] bytes;
+            try { bytes = Convert.FromBase64String(match.Success ? match.Groups[2].Value : data ?? ""); }
+            catch (FormatException) { throw new UserErrorException("فایل ارسال شده معتبر نیست"); }
             var guid = Guid.NewGuid();
             var file = db.tbl_Files.Add(new tbl_Files
             {
-                FileName = guid + "." + match.Groups[1].Value.Split('/').Last(),
+                FileName = guid + (match.Success ? "." + match.Groups[1].Value.Split('/').Last() : ""),
                 Type = type,
-                Data = Convert.FromBase64String(match.Groups[2].Value),
+                Data = bytes,
                 Username = username,
                 DateTime = DateTime.Now,
                 GUID = guid

@@ -233,17 +233,16 @@ namespace BLL.Security
         }
 
         /// <summary>
-        /// What the user may do with each of the given items on which they hold any right (items
-        /// with none are left out). The owner of a main menu, menu or package (its Owner column)
-        /// holds every right on it.
+        /// What the user may do with each of the given items (one entry per id, all false when
+        /// the user's roles hold nothing on it). The owner of a main menu, menu or package (its
+        /// Owner column) holds every right on it.
         /// </summary>
         public static List<ObjectPemission> getObjectPemissions(int objectType, List<int> objectIds, string username)
         {
             var held = RoleActions(objectType, objectIds, RoleIds(username));
             var owned = Owned(objectType, objectIds, username);
             return (objectIds ?? new List<int>()).Distinct()
-                .Select(id => ToPermission(id, owned.Contains(id) ? 15 : held.TryGetValue(id, out var a) ? a : 0))
-                .Where(m => Flags(m) != 0).ToList();
+                .Select(id => ToPermission(id, owned.Contains(id) ? 15 : held.TryGetValue(id, out var a) ? a : 0)).ToList();
         }
 
         private static List<int> Owned(int objectType, List<int> objectIds, string username)
