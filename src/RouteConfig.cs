@@ -18,11 +18,11 @@ namespace Web
                 new { controller = "Account", action = "LoginCas" }
             );
 
-            // An empty path lands on Sadaf/Index.
+            // An empty path lands on Solmerio/Index.
             routes.MapRoute(
                 "Default",
                 "{controller}/{action}/{id}",
-                new { controller = "Sadaf", action = "Index", id = UrlParameter.Optional });
+                new { controller = "Solmerio", action = "Index", id = UrlParameter.Optional });
         }
 
     }

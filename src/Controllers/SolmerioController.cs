@@ -416,7 +416,7 @@ namespace Web.Controllers
 
 
 
-        [AllowAnonymous, HttpGet, HttpPost]//AllowAnonymous به دلیل اضافه شدن کد قبل و بعد از کالبک
+        [AllowAnonymous, AcceptVerbs(HttpVerbs.Get | HttpVerbs.Post)]//AllowAnonymous به دلیل اضافه شدن کد قبل و بعد از کالبک
         public ActionResult Error(string msg)
         {
             ViewBag.msg = msg;

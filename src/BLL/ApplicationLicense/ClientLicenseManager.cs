@@ -50,6 +50,14 @@ namespace BLL.ApplicationLicense
         }
 
         /// <summary>
+        /// The licence's modules and limits as JSON, for the pages' scripts.
+        /// </summary>
+        public static string getSerializedForUi()
+        {
+            return Newtonsoft.Json.JsonConvert.SerializeObject(GetInstance().License);
+        }
+
+        /// <summary>
         /// Throws unless the licence is valid.
         /// </summary>
         public void ExceptionIfNotValid()

@@ -77,6 +77,29 @@ namespace BLL.Process
         /// </summary>
         public string smsApprovedHash { get; set; }
 
+        /// <summary>
+        /// Scripts the pages load from other sites.
+        /// </summary>
+        public CDN cdn { get; set; }
+
+        /// <summary>
+        /// The support link the main page shows (none when empty), with its title and text.
+        /// </summary>
+        public string supportLink { get; set; }
+        public string supportTitle { get; set; }
+        public string supportDesc { get; set; }
+
+        public class CDN
+        {
+            public List<CdnItem> items { get; set; }
+
+            public class CdnItem
+            {
+                public string name { get; set; }
+                public string url { get; set; }
+            }
+        }
+
 
         public static GeneralSetting GetInstance(bool reload = false)
         {

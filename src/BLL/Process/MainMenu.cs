@@ -12,9 +12,9 @@ namespace BLL.Process
     {
         /// <summary>
         /// A main menu's settings, kept as JSON in tbl_MainMenus.Detail: its picture (a tbl_Files
-        /// row; pic carries a new picture as base64 until it is saved).
+        /// row; pic carries a new picture as base64 until it is saved) and its theme.
         /// </summary>
-        public class Detail
+        public class Detail : MainMenuModel
         {
             public string pic { get; set; }
             public int picId { get; set; }
@@ -46,5 +46,14 @@ namespace BLL.Process
                 return main;
             }
         }
+    }
+
+    /// <summary>
+    /// What the main page reads of a main menu: the theme (tbl_Themes id, 0 for none) its pages
+    /// show.
+    /// </summary>
+    public class MainMenuModel
+    {
+        public int theme { get; set; }
     }
 }

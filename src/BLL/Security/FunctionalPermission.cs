@@ -96,4 +96,12 @@ namespace BLL.Security
     {
         createTheme = FunctionalPermission.CreateTheme
     }
+
+    /// <summary>
+    /// Functions under the names the main page uses: ChangeLog arranges the main dashboard.
+    /// </summary>
+    public enum Permission_FunctionalInterface
+    {
+        ChangeLog = FunctionalPermission.MainMenu
+    }
 }

@@ -4,7 +4,7 @@ namespace BLL.Security
 {
     /// <summary>
     /// A role's settings, kept as JSON in security_Roles.Detail: the password rules its members'
-    /// passwords must follow and the page they open first.
+    /// passwords must follow, the page they open first and their theme.
     /// </summary>
     public class RoleDetail
     {
@@ -15,6 +15,10 @@ namespace BLL.Security
         public bool passwordPolicyDigit { get; set; }
         public int passwordPolicyLength { get; set; }
         public string FirstMenuId { get; set; }
+        /// <summary>
+        /// The theme (tbl_Themes id, 0 for none) of the role's members.
+        /// </summary>
+        public int activeTheme { get; set; }
 
         public static RoleDetail Decode(string detail)
         {

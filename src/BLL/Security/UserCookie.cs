@@ -18,6 +18,16 @@ namespace BLL.Security
         public int UserId { get; set; }
         public int UserType { get; set; }
 
+        /// <summary>
+        /// Signed in by a published link (as its guest user), not by a password.
+        /// </summary>
+        public bool? IsLoginByLink { get; set; }
+
+        /// <summary>
+        /// The pages are shown without their frame (menus and header).
+        /// </summary>
+        public bool NoFrame { get; set; }
+
         public string Encode()
         {
             return JsonConvert.SerializeObject(this);
