@@ -11,3 +11,7 @@ namespace WebGrease.Css.Extensions { }
 namespace BLL.Resource { }
 namespace BLL.Charting { }
 namespace BLL.Config { }
+namespace DTO.MessageModels { }
+namespace DTO.ResultModel { }
+namespace BLL.cube { }
+namespace BLL.Filter { }

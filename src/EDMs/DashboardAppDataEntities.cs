@@ -24,6 +24,7 @@ namespace EDMs
         public virtual DbSet<security_RoleAdmins> security_RoleAdmins { get; set; }
         public virtual DbSet<security_Roles> security_Roles { get; set; }
         public virtual DbSet<security_Users> security_Users { get; set; }
+        public virtual DbSet<tbl_Alerts> tbl_Alerts { get; set; }
         public virtual DbSet<tbl_AppsLayout> tbl_AppsLayout { get; set; }
         public virtual DbSet<tbl_Cache> tbl_Cache { get; set; }
         public virtual DbSet<tbl_Cache_Datasource> tbl_Cache_Datasource { get; set; }

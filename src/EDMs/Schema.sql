@@ -50,6 +50,19 @@ CREATE TABLE [dbo].[kpi_Projects] (
 )
 GO
 
+-- An indicator's values (from its chart, see KpiManagementController): one row per value,
+-- with a column of its own for each dimension (kpi_Dimentions.Name), added and dropped with it.
+CREATE TABLE [dbo].[kpi_Values] (
+    [Id] INT IDENTITY(1,1) NOT NULL,
+    [KpiId] INT NOT NULL,
+    [Value] FLOAT NULL,
+    [PersianDate] NVARCHAR(10) NULL,
+    [Date] DATETIME NULL,
+    [Time] NVARCHAR(8) NULL,
+    CONSTRAINT [PK_kpi_Values] PRIMARY KEY ([Id])
+)
+GO
+
 CREATE TABLE [dbo].[security_PermissionsInRoles] (
     [Id] INT IDENTITY(1,1) NOT NULL,
     [RoleId] INT NOT NULL,
@@ -467,6 +480,21 @@ CREATE TABLE [dbo].[tbl_Menus] (
     [UpdateDate] DATETIME NULL,
     [Sign] NVARCHAR(MAX) NULL,
     CONSTRAINT [PK_tbl_Menus] PRIMARY KEY ([Id])
+)
+GO
+
+-- The scheduled alerts of the charts (tbl_Charts.Detail chartProp.alerts), one row per alert
+-- with a schedule, and the job that checks it.
+CREATE TABLE [dbo].[tbl_Alerts] (
+    [Id] INT IDENTITY(1,1) NOT NULL,
+    [ChartId] INT NOT NULL,
+    [AlertId] INT NOT NULL,
+    [Title] NVARCHAR(MAX) NULL,
+    [Type] NVARCHAR(50) NULL,
+    [Schedule] NVARCHAR(MAX) NULL,
+    [JobGuid] NVARCHAR(50) NULL,
+    [Date] DATETIME NOT NULL,
+    CONSTRAINT [PK_tbl_Alerts] PRIMARY KEY ([Id])
 )
 GO
 

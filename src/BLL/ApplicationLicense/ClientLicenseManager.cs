@@ -74,6 +74,10 @@ namespace BLL.ApplicationLicense
             public bool PublicSignin { get; set; }
             public bool Log { get; set; }
             public bool Alert { get; set; }
+            /// <summary>
+            /// Alerts sent to contacts taken from the chart's data.
+            /// </summary>
+            public bool SmsChartDatePartition { get; set; }
             public bool Forms { get; set; }
             /// <summary>
             /// The licence's last day; with no licence, the first day the Persian calendar holds

@@ -200,6 +200,17 @@ namespace BLL.Process
         }
 
         /// <summary>
+        /// Replaces a job of its own (jobGuid, none for a new one) by the schedule calling address
+        /// and gives the new job's id; with no schedule the job is only dropped (null). name names
+        /// the job in the log; curlPath is the command line tool where the system scheduler calls.
+        /// </summary>
+        public static string DropAndSaveSchedule_v2(string name, JobManager.ScheduleInfo schedule, string jobGuid, string address, string curlPath)
+        {
+            JobManager.DropJob(jobGuid);
+            return schedule == null ? null : JobManager.AddJob(name, schedule, address);
+        }
+
+        /// <summary>
         /// The global variables (tbl_GlobalVariables) a query names as @{name}.
         /// </summary>
         public static List<string> GetGloabalVariablesInQuery(string query)

@@ -24,6 +24,14 @@ namespace BLL.Process
             Trace.TraceInformation(text);
         }
 
+        /// <summary>
+        /// Written as JSON.
+        /// </summary>
+        public static void LogString(object value)
+        {
+            Trace.TraceInformation(Newtonsoft.Json.JsonConvert.SerializeObject(value));
+        }
+
         public static void LogString(string subject, string text)
         {
             Trace.TraceInformation(subject + ": " + text);

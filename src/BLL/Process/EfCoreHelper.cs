@@ -8,9 +8,10 @@ namespace solmerio.BLL.Process
     public static class EfCoreHelper
     {
         /// <summary>
-        /// The rows of a raw query, each as column name to value (DBNull as null).
+        /// The rows of a raw query, each as column name to value (DBNull as null); parameters are
+        /// DbParameters (e.g. SqlParameter) the query names.
         /// </summary>
-        public static List<Dictionary<string, object>> RawSqlQueryDic(string sql, DashboardAppDataEntities db)
+        public static List<Dictionary<string, object>> RawSqlQueryDic(string sql, DashboardAppDataEntities db, params object[] parameters)
         {
             var rows = new List<Dictionary<string, object>>();
             var connection = db.Database.Connection;
@@ -21,6 +22,8 @@ namespace solmerio.BLL.Process
                 using (DbCommand command = connection.CreateCommand())
                 {
                     command.CommandText = sql;
+                    foreach (DbParameter parameter in parameters)
+                        command.Parameters.Add(parameter);
                     using (var reader = command.ExecuteReader())
                         while (reader.Read())
                         {

@@ -95,6 +95,14 @@ namespace BLL.Process.NotificationMnagaer
         }
 
         /// <summary>
+        /// Tells the users (each once) the message by each alert type.
+        /// </summary>
+        public void sendNotify(IGetMesssage message, List<security_Users> users, List<int> alertTypes, string color, LogManager.RouteInfo routeInfo)
+        {
+            sendNotify(message, users.Where(u => u != null).Select(u => u.Id).Distinct().ToList(), alertTypes, color, routeInfo);
+        }
+
+        /// <summary>
         /// Tells the users the message by each alert type: a tbl_Notifications row, or an SMS to
         /// their mobile numbers.
         /// </summary>

@@ -23,6 +23,8 @@ namespace BLL.Security
         Logs = 29,
         Users_ViewList = 38,
         ActiveDirectory = 39,
+        KPIs = 44,
+        KPI_Management = 45,
         CreateTheme = 46,
         پنل_پشتیبانی__لایسنس_سیستم = 47
     }

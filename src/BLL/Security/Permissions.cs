@@ -49,8 +49,20 @@ namespace BLL.Security
         /// </summary>
         public enum ActionType
         {
+            View = PermissionType.View,
+            Edit = PermissionType.Edit,
             edit = PermissionType.Edit,
             delete = PermissionType.Delete
+        }
+
+        /// <summary>
+        /// The kinds of item under the names the alerts use; DynamicFilter is the chart type
+        /// (tbl_Charts.Type) of a page's filter control.
+        /// </summary>
+        public enum securityObjectType
+        {
+            Chart = ObjectType.DashboardObject,
+            DynamicFilter = 7
         }
 
         /// <summary>
@@ -173,6 +185,11 @@ namespace BLL.Security
         public static void HasPermissionForActionWithException(ObjectType type, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
         {
             Check(HasPermissionForAction(type, objectId, action, username), type + " " + objectId + " " + action, routeInfo);
+        }
+
+        public static void HasPermissionForActionWithException(securityObjectType type, int objectId, ActionType action, string username, LogManager.RouteInfo routeInfo)
+        {
+            HasPermissionForActionWithException((ObjectType)type, objectId, (int)action, username, routeInfo);
         }
 
         public static bool HasPermissionForAction(int type, long objectId, int action, string username)

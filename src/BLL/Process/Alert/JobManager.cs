@@ -54,6 +54,7 @@ namespace BLL.Process.Alert
 
         private class Job
         {
+            public string Name;
             public long DatasourceId;
             public int Partition;
             public string Address;
@@ -74,6 +75,34 @@ namespace BLL.Process.Alert
         {
             var info = JsonConvert.DeserializeObject<ScheduleInfo>(schedule ?? "") ?? throw new UserErrorException("زمان‌بندی تعریف نشده است");
             jobs[Key(datasourceId, partition)] = new Job { DatasourceId = datasourceId, Partition = partition, Address = address, Schedule = info, NextRun = info.Next(DateTime.Now) };
+        }
+
+        /// <summary>
+        /// Schedules the address as a job of its own (an indicator's or an alert's, named by name
+        /// in the log) and gives the job's id.
+        /// </summary>
+        public static string AddJob(string name, ScheduleInfo schedule, string address)
+        {
+            var jobGuid = Guid.NewGuid().ToString();
+            jobs["job:" + jobGuid] = new Job { Name = name, DatasourceId = -1, Partition = -1, Address = address, Schedule = schedule, NextRun = schedule.Next(DateTime.Now) };
+            return jobGuid;
+        }
+
+        /// <summary>
+        /// Drops a job that AddJob made; an unknown or empty id does nothing.
+        /// </summary>
+        public static void DropJob(string jobGuid)
+        {
+            if (!string.IsNullOrEmpty(jobGuid))
+                jobs.TryRemove("job:" + jobGuid, out _);
+        }
+
+        /// <summary>
+        /// Whether a job that AddJob made is scheduled.
+        /// </summary>
+        public static bool HasJob(string jobGuid)
+        {
+            return !string.IsNullOrEmpty(jobGuid) && jobs.ContainsKey("job:" + jobGuid);
         }
 
         /// <summary>
@@ -108,11 +137,11 @@ namespace BLL.Process.Alert
                 try
                 {
                     http.GetAsync(job.Address).ContinueWith(t => LogManager.Instance.Log((LogManager.RouteInfo)null, "JobManager", "Run",
-                            t.IsFaulted ? "Failed" : ((int)t.Result.StatusCode).ToString(), job.DatasourceId.ToString(), job.Address));
+                            t.IsFaulted ? "Failed" : ((int)t.Result.StatusCode).ToString(), job.Name ?? job.DatasourceId.ToString(), job.Address));
                 }
                 catch (Exception e)
                 {
-                    LogManager.Instance.Log((LogManager.RouteInfo)null, "JobManager", "Run", "Failed", job.DatasourceId.ToString(), e.Message);
+                    LogManager.Instance.Log((LogManager.RouteInfo)null, "JobManager", "Run", "Failed", job.Name ?? job.DatasourceId.ToString(), e.Message);
                 }
             }
         }

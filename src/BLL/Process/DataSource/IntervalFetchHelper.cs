@@ -71,6 +71,8 @@ namespace BLL.Process.DataSource
             {
                 var at = format.IndexOf(token, StringComparison.Ordinal);
                 if (at < 0) return -1;
+                // A date without its time ("1402/01/15" read as "yyyy/MM/dd HH:mm") is midnight.
+                if (text != null && at >= text.Length && (token == "HH" || token == "mm" || token == "ss")) return -1;
                 if (text == null || at + token.Length > text.Length || !int.TryParse(text.Substring(at, token.Length), out var v))
                     throw new FormatException("تاریخ «" + text + "» با قالب " + format + " خوانده نمی‌شود");
                 return v;

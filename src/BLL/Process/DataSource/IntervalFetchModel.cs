@@ -7,14 +7,14 @@ namespace BLL.Process.DataSource
     /// </summary>
     public class IntervalFetchModel
     {
-        public const int Gregorian = 0;
-        public const int Persian = 1;
+        public const string Gregorian = "date";
+        public const string Persian = "jalali-date";
 
         public bool enable { get; set; }
         /// <summary>
-        /// Calendar of the bounds: 0 Gregorian, 1 Persian.
+        /// Calendar of the bounds: "date" Gregorian, "jalali-date" Persian.
         /// </summary>
-        public int dateType { get; set; }
+        public string dateType { get; set; }
         /// <summary>
         /// Format of the bounds in the query, e.g. "yyyy/MM/dd HH:mm" (the default).
         /// </summary>
