@@ -280,6 +280,34 @@ public static class TSql
             }
             i--;
         }
+        // CROSS APPLY (query) AS x  ->  , json_each((SELECT json_group_array(json_array(its columns)) FROM (query))) AS x__j, and
+        // every x.col becomes json_extract(x__j.value, '$[i]'): a table-valued function may read the tables before it, and the
+        // query, as a scalar subquery, may refer to them at any depth (EF's nested collections).
+        for (int i = 0; i + 2 < t.Count; i++)
+        {
+            if (!(t[i].Is("CROSS") && t[i + 1].Is("APPLY") && t[i + 2].Sym("("))) continue;
+            int m = Match(t, i + 2), a = m + 1;
+            if (a < t.Count && t[a].Is("AS")) a++;
+            var body = t.GetRange(i + 3, m - i - 3);
+            if (a >= t.Count || !t[a].IsName || body.Count < 2 || !body[0].Is("SELECT")) continue;
+            int from = 1, d = 0;
+            for (; from < body.Count && !(d == 0 && body[from].Is("FROM")); from++) d += body[from].Sym("(") ? 1 : body[from].Sym(")") ? -1 : 0;
+            var cols = SplitCommas(body, 1, from).Select(x => SplitAlias(x).Alias).ToList();
+            if (cols.Any(c => c == null)) continue;
+            string alias = t[a].S, json = alias + "__j";
+            var rep = Lex(", json_each((SELECT json_group_array(json_array(" + string.Join(", ", cols.Select(c => "[__ax].[" + c + "]")) + ")) FROM (");
+            rep.AddRange(body);
+            rep.AddRange(Lex(") AS [__ax])) AS [" + json + "]"));
+            t.RemoveRange(i, a - i + 1); t.InsertRange(i, rep);
+            for (int j = 0; j + 2 < t.Count; j++)
+            {
+                if (!(t[j].IsName && t[j].S.Equals(alias, StringComparison.OrdinalIgnoreCase) && t[j + 1].Sym(".") && t[j + 2].IsName)) continue;
+                int at = cols.FindIndex(c => c.Equals(t[j + 2].S, StringComparison.OrdinalIgnoreCase));
+                if (at < 0) continue;
+                var sub = Lex("json_extract([" + json + "].[value], '$[" + at + "]')");
+                t.RemoveRange(j, 3); t.InsertRange(j, sub); j += sub.Count - 1;
+            }
+        }
         var tables = t.Where(x => x.IsName && ctx.TableExists(x.S)).Select(x => x.S).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         for (int i = 0; i < t.Count; i++)
         {
