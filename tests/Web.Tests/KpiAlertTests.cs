@@ -185,6 +185,13 @@ namespace Web.Tests
                 Site.Post(admin, "api/Kpis/removeKpiAllValue", new { id = kpi }, out status);
                 Assert.Empty(Site.Get(admin, "api/Kpis/sampleData/" + kpi, out status)["values"]);
                 Assert.Equal(JTokenType.Null, Site.Get(admin, "api/Kpis/kpi/" + kpi, out status)["data"]["value"].Type);
+
+                // A schedule gets a job that reads the chart again through scheduleData.
+                var scheduled = new { detail.chartId, detail.columnMap, schedule = new { every = 60 } };
+                Site.Post(admin, "api/Kpis/AddKpi", new { model = new { id = kpi, name = "Sales", project, aggregation = "sum", period = "monthly", dims = new[] { new { id = city } } }, detail = scheduled }, out status);
+                Assert.NotNull((string)Site.Get(admin, "api/Kpis/kpiDetail/" + kpi, out status)["schedule"]["jobGuid"]);
+                Assert.True((bool)Site.Get(admin, "api/Kpis/scheduleData?id=" + kpi + "&username=admin", out status)["data"]);
+                Assert.Equal(3, Site.Get(admin, "api/Kpis/sampleData/" + kpi, out status)["values"].Count());
             }
         }
 
