@@ -305,7 +305,7 @@ namespace Web.Tests
                 var chart = Chart("Sales for mail alert");
                 var user = AddUser(admin, "alertmail", null, "reader@example.org");
                 var role = AddRole(admin, "Alert mail readers", new[] { user });
-                Assert.True((bool)Site.Post(admin, "api/Settings/Mail", new { host = "127.0.0.1", port = smtp.Port, timeout = 5000 }, out var status)["success"]);
+                Assert.True((bool)Site.Post(admin, "api/Settings/Mail", new { host = "127.0.0.1", port = smtp.Port, password = "none", timeout = 5000 }, out var status)["success"]);
 
                 var alert = JObject.FromObject(SalesAlert("email", role, "10"));
                 alert["sendDataAsFile"] = true;
