@@ -16,3 +16,7 @@ namespace BLL.Utility { }
 namespace BLL.Process.CRMHelper { }
 namespace BLL.Process.ETLHelper { }
 namespace BLL.Process.Alert { }
+namespace DTO.MessageModels { }
+namespace DTO.ResultModel { }
+namespace BLL.cube { }
+namespace BLL.Filter { }

@@ -45,6 +45,15 @@ namespace BLL.Process
             return Task.FromResult(condition);
         }
 
+        /// <summary>
+        /// The same for a viewer (username) and the owner of the variables (variableUsername):
+        /// the functions give the same dates for everyone.
+        /// </summary>
+        public static Task<Condition> GetValueFromFunction(UsersProperty row, string username, string variableUsername)
+        {
+            return GetValueFromFunction(row);
+        }
+
         private static DateTime Back(string unit, string count)
         {
             int.TryParse(count, out var n);

@@ -45,6 +45,16 @@ namespace BLL.Security
         }
 
         /// <summary>
+        /// The kinds of item under the names the alerts use; DynamicFilter is the chart type
+        /// (tbl_Charts.Type) of a page's filter control.
+        /// </summary>
+        public enum securityObjectType
+        {
+            Chart = Dashboard.ObjectType.DashboardObject,
+            DynamicFilter = 7
+        }
+
+        /// <summary>
         /// The kinds of item under the names the interval fetch pages use.
         /// </summary>
         public enum Page
@@ -131,6 +141,11 @@ namespace BLL.Security
         public static void HasPermissionForActionWithException(Dashboard.ObjectType type, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
         {
             Check(HasPermissionForAction(type, objectId, action, username), type + " " + objectId + " " + action, routeInfo);
+        }
+
+        public static void HasPermissionForActionWithException(securityObjectType type, int objectId, ActionType action, string username, LogManager.RouteInfo routeInfo)
+        {
+            HasPermissionForActionWithException((int)type, objectId, (int)action, username, routeInfo);
         }
 
         public static bool HasPermissionForAction(int type, long objectId, int action, string username)
