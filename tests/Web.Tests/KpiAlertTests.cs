@@ -29,7 +29,7 @@ namespace Web.Tests
             }
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                var model = new { Name = "KpiAlertSales", Host = "127.0.0.1", Port = 14333, Database = "KpiAlertSales", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "select city, amount from sales", RolesActions = new[] { "1-15" } };
+                var model = new { Name = "KpiAlertSales", Host = "127.0.0.1", Port = 14333, Database = "KpiAlertSales", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "select city, amount from sales", RolesActions = new[] { "15-1" } };
                 var answer = Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model }, out var status);
                 Assert.True(status == HttpStatusCode.OK, answer?.ToString());
             }
