@@ -4,7 +4,7 @@ namespace EDMs
     {
         View = 1,
         Edit = 2,
-        Delete = 3
+        Delete = 4
     }
 
     public enum DatasourceTypes
@@ -21,6 +21,7 @@ namespace EDMs
 
     public enum VersionObjectType
     {
+        Chart = 2,
         Datasource = 6,
         Form = 8
     }

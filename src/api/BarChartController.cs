@@ -33,7 +33,7 @@ using BLL.Process.Session;
 using BLL.Process.Tasks;
 using System.Globalization;
 using Web.api.Product;
-using static Web.api.LogController;
+using static Web.api.LogsController;
 using System.Diagnostics;
 
 using WebGrease.Css.Extensions;
@@ -51,6 +51,7 @@ using System.IO;
 using System.Web;
 using BLL.Process.DataSource;
 using BLL.Language;
+using Messages = BLL.Language.Messages;
 using System.Net.Mail;
 
 namespace Web.api

@@ -20,7 +20,7 @@ using EDMs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Web.Services;
-using ValidateAntiForgeryTokenAttribute = WebApiConfig.ValidateAntiForgeryTokenAttribute;
+using ValidateAntiForgeryTokenAttribute = Web.WebApiConfig.ValidateAntiForgeryTokenAttribute;
 using FromBodyAttribute = System.Web.Http.FromBodyAttribute;
 
 namespace Web.api
@@ -71,7 +71,7 @@ namespace Web.api
             }
 
             result =
-                (new BLL.Process.AnalysisHelper(dataSource, User.Identity.Name, LogManager.GetRouteInfo(this))).GetMember(buildy.CubeName, exp, 500, query, sortby, order,
+                (new BLL.Utilities.AnalysisHelper(dataSource, User.Identity.Name, LogManager.GetRouteInfo(this))).GetMember(buildy.CubeName, exp, 500, query, sortby, order,
                     additionalWhere, expParam);
 
             var orgDim = hierarchies.Where(m =>

@@ -79,7 +79,7 @@ namespace Web.api
                             tmpList?.ForEach(cc =>
                             {
                                 List<HierarchyInfo> hierarchies = (List<HierarchyInfo>)serializer.Deserialize(cc.Hierarchies, typeof(List<HierarchyInfo>));
-                                addToGlobalFilter(other, gf, hierarchies, cc, isOlap, cubeName);
+                                addRelatedFilterToGlobalFilter(other, gf, hierarchies, cc, isOlap, cubeName);
                             });
 
                         }
@@ -161,7 +161,7 @@ namespace Web.api
         /// Turns one linked-chart filter into a global filter entry when the chart has the filtered
         /// dimension. Charts on another cube are ignored on OLAP.
         /// </summary>
-        private static void addToGlobalFilter(BLL.Process.Filter other, List<UsersProperty> gf, List<HierarchyInfo> hierarchies, EDMs.tbl_Charts cc, bool isOlap = false, string cubeName = "")
+        private static void addRelatedFilterToGlobalFilter(BLL.Process.Filter other, List<UsersProperty> gf, List<HierarchyInfo> hierarchies, EDMs.tbl_Charts cc, bool isOlap = false, string cubeName = "")
         {
             FilterException fex = other.filterException;
             var h = hierarchies.FirstOrDefault(hi => hi.Name.Equals(other.dimensionName));

@@ -14,7 +14,7 @@ using System.Web;
 using Newtonsoft.Json;
 using System.Text.RegularExpressions;
 using System.Text;
-using BLL.Security.Roles;
+using static BLL.Security.Roles;
 using BLL.ApplicationLicense;
 using BLL.Log;
 using System.Threading.Tasks;
@@ -695,7 +695,7 @@ namespace Web.api
                     var packageId = (int?)null;
                     var compress = "";
                     byte[] file = null;
-                    int chartId = await OlapChartDesignController.saveChartImpl((int?)dsId, isNew, action, type, isCustom, chartName, chartDescription, cubeName, hierarchies, measures, kpis, provisions, seriesLevels, permissions, extraPermissions, fileTItle, chartDetail, description, packageId, compress, file, routeInfo,User.Identity.Name, null,null);
+                    int chartId = await OlapChartDesignController.saveChartImpl((int?)dsId, isNew, action, type, isCustom, chartName, chartDescription, cubeName, hierarchies, measures, kpis, provisions, seriesLevels, permissions, extraPermissions, fileTItle, chartDetail, description, packageId, compress, null, routeInfo,User.Identity.Name, null,null);
 
                     ids.Add(new { id = chartId, oldChartInPageId = chart.ChartInPageId });
                 }

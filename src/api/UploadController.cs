@@ -18,7 +18,7 @@ using Web.api;
 
 namespace Web.api
 {
-    public class UploadController : ApiController
+    public partial class UploadController : ApiController
     {
         public class Model
         {

@@ -76,6 +76,15 @@ namespace BLL.ApplicationLicense
             public bool Alert { get; set; }
             public bool Forms { get; set; }
             /// <summary>
+            /// Charts' data exported through the public API.
+            /// </summary>
+            public bool Api { get; set; }
+            /// <summary>
+            /// Charts' results kept and reused until their sources change.
+            /// </summary>
+            public bool Cache { get; set; }
+            public bool CommentOnChart { get; set; }
+            /// <summary>
             /// The licence's last day; with no licence, the first day the Persian calendar holds
             /// (long past).
             /// </summary>

@@ -124,6 +124,15 @@ namespace BLL.Log
             return LogAsync(GetRouteInfo(controller), subject, operation, result, entityType, detail);
         }
 
+        /// <summary>
+        /// Logs with a detail and the data before the change (added to the detail when given).
+        /// </summary>
+        public Task Log(ApiController controller, string subject, string operation, string result,
+            string entityType, string detail, string previous)
+        {
+            return LogAsync(GetRouteInfo(controller), subject, operation, result, entityType, previous == null ? detail : detail + " " + previous);
+        }
+
         public Task Log(RouteInfo route, string subject, string operation, string result,
             string entityType = null, string detail = null)
         {
@@ -139,10 +148,14 @@ namespace BLL.Log
             return LogAsync(route, subject, operation, result, entityType, Newtonsoft.Json.JsonConvert.SerializeObject(detail));
         }
 
-        public Task LogAsync(System.Web.Mvc.Controller controller, string subject, string operation, string result,
-            string entityType = null, string detail = null)
+        /// <summary>
+        /// Logs for an MVC action: routename as subject, method as operation, text as entity and
+        /// data as detail.
+        /// </summary>
+        public Task LogAsync(System.Web.Mvc.Controller controller, string routename, string method, string result,
+            string text = null, string data = null)
         {
-            return LogAsync(GetRouteInfo(controller), subject, operation, result, entityType, detail);
+            return LogAsync(GetRouteInfo(controller), routename, method, result, text, data);
         }
 
         public Task LogAsync(ApiController controller, string subject, string operation, string result,

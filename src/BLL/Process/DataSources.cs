@@ -23,7 +23,7 @@ namespace BLL.Process
     /// The data sources (tbl_DataSources): finding, deleting and copying them, their schedules,
     /// previews of queries and files, and the rules on the queries users write over them.
     /// </summary>
-    public static class DataSources
+    public static partial class DataSources
     {
         /// <summary>
         /// Most rows a preview returns.

@@ -8,7 +8,7 @@ namespace BLL.Process
     /// <summary>
     /// Pictures sent as data URLs and kept in tbl_Files.
     /// </summary>
-    public static class FileHelper
+    public static partial class FileHelper
     {
         private static readonly string[] ImageTypes = { "image/png", "image/jpeg", "image/jpg", "image/gif", "image/bmp", "image/x-icon" };
 

@@ -112,7 +112,8 @@ namespace BLL.Process
 
         public enum IntegrityFailActions
         {
-            BlockUser = 0
+            BlockUser = 0,
+            NoDraw = 1
         }
 
         public class Login

@@ -9,7 +9,7 @@ namespace BLL.Process
     /// <summary>
     /// Folders (tbl_Packages) that hold data sources and other items; Scope tells which kind.
     /// </summary>
-    public static class Packages
+    public static partial class Packages
     {
         /// <summary>
         /// The folder and the folders above it, the topmost first.
@@ -39,7 +39,8 @@ namespace BLL.Process
             {
                 var p = db.tbl_Packages.Find(id) ?? throw new UserErrorException("پوشه یافت نشد");
                 var user = Users.getUserByUsername(username);
-                if (p.Owner != user?.Id && !Permissions.HasFunctionalPermission((int)FunctionalPermission.DataSourceEdit, username))
+                var function = p.Scope == (int)ScopeList.CHART ? FunctionalPermission.ChartDesign : FunctionalPermission.DataSourceEdit;
+                if (p.Owner != user?.Id && !Permissions.HasFunctionalPermission((int)function, username))
                     throw new SadafException("رد دسترسی", "شما اجازه ویرایش پوشه «" + p.Name + "» را ندارید");
             }
         }
@@ -48,7 +49,7 @@ namespace BLL.Process
         /// A copy of a folder (named "... - copy", owned by the user) under the given parent, with
         /// copies of the data sources and folders in it.
         /// </summary>
-        public static tbl_Packages ClonePackage(int id, int? parent, int scope, string username)
+        public static tbl_Packages ClonePackage(int id, int? parent, int scope, string username, bool makeCopy = true)
         {
             using (var db = new DashboardAppDataEntities())
             {
@@ -56,6 +57,12 @@ namespace BLL.Process
                 var copy = new tbl_Packages { Name = p.Name + " - copy", Scope = scope, Parent = parent, Owner = Users.getUserByUsername(username)?.Id };
                 db.tbl_Packages.Add(copy);
                 db.SaveChanges();
+                foreach (var chartId in scope == (int)ScopeList.CHART ? db.tbl_Charts.Where(m => m.PackageId == id && !m.Trash).Select(m => m.Id).ToList() : new List<int>())
+                {
+                    var chart = db.tbl_Charts.Find(Chart.Clone(chartId).Id);
+                    chart.PackageId = copy.Id;
+                    chart.Sign = Integrity.Instance.CalcSign(chart);
+                }
                 foreach (var dsId in db.tbl_DataSources.Where(m => m.PackageId == id && !m.Trash).Select(m => m.Id).ToList())
                 {
                     var ds = DataSources.Clone((int)dsId, username);
@@ -90,6 +97,8 @@ namespace BLL.Process
                 DeletePackages(db.tbl_Packages.Where(m => m.Parent == id).Select(m => m.Id).ToList(), username, db, saveVersion, routeInfo);
                 foreach (var dsId in db.tbl_DataSources.Where(m => m.PackageId == id).Select(m => m.Id).ToList())
                     DataSources.DeleteDataSource((int)dsId, username, saveVersion, routeInfo);
+                foreach (var chartId in db.tbl_Charts.Where(m => m.PackageId == id).Select(m => m.Id).ToList())
+                    Chart.Delete(chartId, username, saveVersion, routeInfo);
                 db.tbl_Packages.Remove(p);
                 db.SaveChanges();
             }

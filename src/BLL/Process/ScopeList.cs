@@ -5,6 +5,7 @@ namespace BLL.Process
     /// </summary>
     public enum ScopeList
     {
+        CHART = 1,
         DATA_SOURCE = 2,
         USER_DEFINED_RELATION = 5
     }

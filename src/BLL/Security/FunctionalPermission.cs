@@ -7,6 +7,11 @@ namespace BLL.Security
     /// </summary>
     public enum FunctionalPermission
     {
+        /// <summary>
+        /// Design charts (the same number as the kind of item of a chart, ObjectType.DashboardObject).
+        /// </summary>
+        ChartDesign = 2,
+        ChartImport = 4,
         DataSourceList = 8,
         DataSourceAdd = 9,
         DataSourceDelete = 10,

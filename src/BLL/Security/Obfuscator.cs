@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Configuration;
 using System.IO;
 using System.Security.Cryptography;
@@ -68,6 +69,42 @@ namespace BLL.Security
             {
                 LogManager.Instance.Log(routeInfo, "Obfuscator", "DeObfuscate", "Failed", null, e.Message);
                 return text;
+            }
+        }
+
+        /// <summary>
+        /// Bytes obfuscated as text is: a random IV followed by the encrypted bytes.
+        /// </summary>
+        public static byte[] Obfuscate(byte[] data, LogManager.RouteInfo routeInfo)
+        {
+            using (var aes = Aes.Create())
+            {
+                aes.Key = Key();
+                aes.GenerateIV();
+                using (var enc = aes.CreateEncryptor())
+                    return aes.IV.Concat(enc.TransformFinalBlock(data, 0, data.Length)).ToArray();
+            }
+        }
+
+        /// <summary>
+        /// The bytes Obfuscate was given; bytes that aren't its result are refused.
+        /// </summary>
+        public static byte[] DeObfuscate(byte[] data, LogManager.RouteInfo routeInfo)
+        {
+            try
+            {
+                using (var aes = Aes.Create())
+                {
+                    aes.Key = Key();
+                    aes.IV = data.Take(16).ToArray();
+                    using (var dec = aes.CreateDecryptor())
+                        return dec.TransformFinalBlock(data, 16, data.Length - 16);
+                }
+            }
+            catch (Exception e) when (e is CryptographicException || e is ArgumentException)
+            {
+                LogManager.Instance.Log(routeInfo, "Obfuscator", "DeObfuscate", "Failed", null, e.Message);
+                throw new Process.UserErrorException("فایل معتبر نیست");
             }
         }
     }

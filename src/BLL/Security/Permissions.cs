@@ -13,7 +13,7 @@ namespace BLL.Security
     /// security_PermissionsInRoles: functions (ObjectType FunctionObjectType, ObjectId the function
     /// id) and actions on items (ObjectType, ObjectId, Action, one flag of PermissionType per row).
     /// </summary>
-    public static class Permissions
+    public static partial class Permissions
     {
         /// <summary>
         /// security_PermissionsInRoles.ObjectType of a function granted to a role.
@@ -50,7 +50,11 @@ namespace BLL.Security
         public enum ActionType
         {
             edit = PermissionType.Edit,
-            delete = PermissionType.Delete
+            delete = PermissionType.Delete,
+            View = PermissionType.View,
+            Edit = PermissionType.Edit,
+            Modify = PermissionType.Edit,
+            Delete = PermissionType.Delete
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Newtonsoft.Json;
 
 namespace BLL.Security
@@ -15,6 +16,25 @@ namespace BLL.Security
         public bool passwordPolicyDigit { get; set; }
         public int passwordPolicyLength { get; set; }
         public string FirstMenuId { get; set; }
+        /// <summary>
+        /// User variables that filter the charts of some dashboards for the role's users.
+        /// </summary>
+        public List<DashboardVariable> dashboardVariables { get; set; }
+
+        public class DashboardVariable
+        {
+            public List<int> dashboards { get; set; }
+            public List<UserVariable> userVariables { get; set; }
+        }
+
+        /// <summary>
+        /// A user variable (name) and the formula of the charts' column it filters.
+        /// </summary>
+        public class UserVariable
+        {
+            public string name { get; set; }
+            public string formula { get; set; }
+        }
 
         public static RoleDetail Decode(string detail)
         {

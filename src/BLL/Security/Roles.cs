@@ -10,7 +10,7 @@ namespace BLL.Security
     /// The role tree (security_Roles.ParentRole, 0 for a role at the root), its members, the
     /// users who administer each role (security_RoleAdmins) and the functions it holds.
     /// </summary>
-    public static class Roles
+    public static partial class Roles
     {
         /// <summary>
         /// A pair of related roles: for getParents, ParentId is an ancestor of RoleId; for

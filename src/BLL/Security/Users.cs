@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 
 namespace BLL.Security
 {
-    public static class Users
+    public static partial class Users
     {
         /// <summary>
         /// API paths (controller, action; lower case) that are posted without an anti-forgery
@@ -271,7 +271,7 @@ namespace BLL.Security
         /// <summary>
         /// The user's own settings, kept as JSON in security_Users.Detail.
         /// </summary>
-        public class UsersDetail
+        public partial class UsersDetail
         {
             /// <summary>
             /// 0 (or none) is Persian, right to left.

@@ -1,4 +1,6 @@
 using BLL.Language;
+using Messages = BLL.Language.Messages;
+using Filter = BLL.Process.Filter;
 using BLL.Log;
 using BLL.Process;
 using BLL.Process.DataProvider;
@@ -176,7 +178,7 @@ namespace Web.Areas.Charts.Controllers
 
             if (model.GlobalVariableInQuery != null)
             {
-                foreach (long item in model.GlobalVariableInQuery)
+                foreach (var item in model.GlobalVariableInQuery)
                 {
                     if (GlobalVariableInChart.FindIndex(k => k.Equals(item.ToString())) == -1)
                     {

@@ -69,7 +69,20 @@ namespace BLL.Process.DataSource
         }
 
         public DataSourceAddMsOlap(int id, LogManager.RouteInfo routeInfo)
+            : this(new DashboardAppDataEntities().tbl_DataSources.Find((long)id), routeInfo)
+        {
+        }
+
+        public DataSourceAddMsOlap(long id, LogManager.RouteInfo routeInfo)
             : this(new DashboardAppDataEntities().tbl_DataSources.Find(id), routeInfo)
+        {
+        }
+
+        /// <summary>
+        /// The model of a stored source; a source that doesn't exist is refused.
+        /// </summary>
+        public DataSourceAddMsOlap(int? DataSourceId, LogManager.RouteInfo routeInfo)
+            : this(new DashboardAppDataEntities().tbl_DataSources.Find((long)(DataSourceId ?? 0)) ?? throw new UserErrorException("منبع داده یافت نشد"), routeInfo)
         {
         }
 
@@ -109,6 +122,11 @@ namespace BLL.Process.DataSource
         /// one whatever the Type; otherwise by Type (for OLAP the number is the locale). A source
         /// that uses the program's own database (metainfo.useDefaultDb) gets its connection string.
         /// </summary>
+        public string GetConnectionString(int? language)
+        {
+            return GetConnectionString(language ?? 0);
+        }
+
         public string GetConnectionString(int connectionType = 0)
         {
             if (metainfo?.useDefaultDb == true)

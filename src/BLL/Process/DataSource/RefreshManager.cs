@@ -37,6 +37,11 @@ namespace BLL.Process.DataSource
             public string ExceptionMessage { get; set; }
         }
 
+        public Task<Request> Refresh(Request request, LogManager.RouteInfo RouteInfo)
+        {
+            return Refresh(request, false, RouteInfo);
+        }
+
         public async Task<Request> Refresh(Request request, bool forceRefresh, LogManager.RouteInfo routeInfo)
         {
             var gate = locks.GetOrAdd(request.DatasourceId, _ => new SemaphoreSlim(1, 1));

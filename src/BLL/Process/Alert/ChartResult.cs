@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using BLL.Process.DataProvider;
+using BLL.Security;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace BLL.Process.Alert
+{
+    /// <summary>
+    /// A chart's result as read back from its JSON: the rows (matrix), the measures (series),
+    /// a plain table (nonPivotMatrix and headers) and the filters used; the rest (e.g.
+    /// errorMessage) is in org.
+    /// </summary>
+    public class ChartResult
+    {
+        public bool result { get; set; }
+        public int isPivot { get; set; } = -1;
+        public List<DimensionInfo> matrix { get; set; }
+        public SeriesInfoResult series { get; set; }
+        public List<string> CurrentDimName { get; set; }
+        public List<List<string>> nonPivotMatrix { get; set; }
+        public List<string> headers { get; set; }
+        public List<UsersProperty> FinalWhereList { get; set; }
+        public List<dynamic> data { get; set; }
+
+        [JsonExtensionData]
+        public IDictionary<string, JToken> org { get; set; } = new Dictionary<string, JToken>();
+
+        public class SeriesInfoResult
+        {
+            public List<string> labels { get; set; }
+            public List<List<string>> data { get; set; }
+        }
+    }
+}

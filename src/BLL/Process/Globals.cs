@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+using System.Linq;
+using BLL.Security;
+using EDMs;
+using Newtonsoft.Json;
+
+namespace BLL.Process
+{
+    /// <summary>
+    /// A user's variables as JSON, for the pages that filter by them.
+    /// </summary>
+    public static class Globals
+    {
+        /// <summary>
+        /// The user's (by id or username) variables of a kind as a JSON list of UsersProperty:
+        /// global variables (VariableTypes.GlobalFilter) or user variables.
+        /// </summary>
+        public static string getUserProps(string uid, int type)
+        {
+            security_Users user;
+            using (var db = new DashboardAppDataEntities())
+                user = int.TryParse(uid, out var id) ? db.security_Users.FirstOrDefault(m => m.Id == id) : null;
+            user = user ?? Users.getUserByUsername(uid);
+            if (user == null)
+                throw new UserErrorException("کاربر یافت نشد");
+            var list = type == (int)VariableTypes.GlobalFilter
+                ? Users.UsersDetail.GetUserGlobalVariables(user)
+                : Users.GetUserProperties(user, true);
+            return JsonConvert.SerializeObject(list ?? new List<UsersProperty>());
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.Linq;
+using EDMs;
+using Newtonsoft.Json;
+
+namespace BLL.Security
+{
+    public static partial class Users
+    {
+        public partial class UsersDetail
+        {
+            public static List<UsersProperty> GetUserGlobalVariables(string username)
+            {
+                return GetUserGlobalVariables(getUserByUsername(username));
+            }
+
+            /// <summary>
+            /// The values of the global variables for a user (Key the variable's id): those the
+            /// user set, otherwise each variable's default (tbl_GlobalVariables.DefaultValue).
+            /// </summary>
+            public static List<UsersProperty> GetUserGlobalVariables(security_Users user)
+            {
+                var own = user == null ? new List<UsersProperty>() : Decode(user.Detail).GlobalVariables ?? new List<UsersProperty>();
+                using (var db = new DashboardAppDataEntities())
+                {
+                    var list = new List<UsersProperty>();
+                    foreach (var v in db.tbl_GlobalVariables.ToList())
+                    {
+                        var set = own.FirstOrDefault(m => m.Key == v.Id.ToString());
+                        list.Add(new UsersProperty
+                        {
+                            Key = v.Id.ToString(),
+                            Caption = v.Name,
+                            Value = set?.Value ?? JsonConvert.DeserializeObject<List<string>>(string.IsNullOrEmpty(v.DefaultValue) ? "[]" : v.DefaultValue),
+                            ValuesType = set?.ValuesType ?? v.ValuesType
+                        });
+                    }
+                    return list;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Drops the values the user set for global variables: the defaults hold again.
+        /// </summary>
+        public static void ResetGlobalVariables(string username)
+        {
+            using (var db = new DashboardAppDataEntities())
+            {
+                var user = db.security_Users.FirstOrDefault(m => m.Username.ToLower() == username.ToLower());
+                if (user == null)
+                    return;
+                var detail = UsersDetail.Decode(user.Detail);
+                if (detail.GlobalVariables == null)
+                    return;
+                detail.GlobalVariables = null;
+                user.Detail = UsersDetail.Encode(detail);
+                db.SaveChanges();
+            }
+        }
+    }
+}

@@ -1,0 +1,66 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Http;
+using BLL.Process;
+using BLL.Process.DataProvider;
+using BLL.Security;
+
+namespace Web.api
+{
+    public partial class ChartDataController : ApiController
+    {
+        /// <summary>
+        /// The provider of the last chart computed for the pages (replaced by the kind a new
+        /// chart needs), and the values picked in results.
+        /// </summary>
+        public static GetTableResult result = new GetTableResult(null, null, null);
+        public static List<ResultRow> results = new List<ResultRow>();
+
+        /// <summary>
+        /// Numbers the chart data uses, by name.
+        /// </summary>
+        public static class enums
+        {
+            public enum ModuleName { chart = BLL.Dashboard.ObjectType.DashboardObject }
+            public enum EnumAction { view = Permissions.PermissionType.View, dashboard = Permissions.PermissionType.Edit }
+            public enum DataSource { olap = BLL.Process.DataSource.DataSourceType.Olap }
+            public enum DataSourceModelType { Sql = 0, Pivot = 2 }
+            public enum ValueType { formula = UsersProperty.ValuesTypeEnum.Formula }
+            public enum Chart { other = 0 }
+            public enum Translate { chart = BLL.Process.Messages.ObjectType.Chart }
+        }
+
+        /// <summary>
+        /// getData for callers that have no cancellation token.
+        /// </summary>
+        [NonAction]
+        public Task<Dictionary<string, object>> getData(ChartDataModel dataModel)
+        {
+            return getData(dataModel, CancellationToken.None);
+        }
+
+        public static List<UsersProperty> getGlobalFilters(List<Filter> otherFilters, List<UserControlFilter> userControlFilter,
+            bool isOlap, ChartInfo chartInfo, int ChartInPageId, string username, FilterException fex)
+        {
+            return getGlobalFilters(otherFilters, userControlFilter, isOlap, chartInfo, ChartInPageId, username, fex, null);
+        }
+
+        /// <summary>
+        /// The members of a filter control's column from its result: each row's caption (Key)
+        /// and value, with the chart's title and source.
+        /// </summary>
+        public static object getColumnMembers(UserControlModel data)
+        {
+            var rows = data.chartResult?.data ?? new List<List<string>>();
+            return new
+            {
+                result = true,
+                title = data.ChartInfo?.Title,
+                dataSourceId = data.ChartInfo?.DataSourceId,
+                fields = rows.Where(m => m.Count > 0).Select(m => new KeyValueUpper { Key = m[0], Value = m[0] }).ToList()
+            };
+        }
+    }
+}
