@@ -17,6 +17,7 @@ namespace Web.api
         /// Rejects in order: licence without API access, chart not allowing export, key mismatch;
         /// each failure throws UserErrorException before any filter work.
         /// </summary>
+        [ActionName("ExportParams")]
         public async Task<HttpResponseMessage> Export(ExportModel model)
         {
             if (!ClientLicenseManager.GetInstance(false).License.Api)

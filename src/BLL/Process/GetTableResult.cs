@@ -18,7 +18,8 @@ namespace BLL.Process
     /// A chart of a relational source computed in SQL on the source's table in the program's
     /// database: its levels grouped (Hierarchies, after the drill-down steps), its measures
     /// aggregated (SeriesLevel), filtered by its members, the viewer's user and global
-    /// variables and the page's filters. Without measures it is a plain table of its levels.
+    /// variables and the page's filters. Without measures it is a plain table of its levels
+    /// (their distinct values when drawn as a chart, isChart).
     /// </summary>
     public class GetTableResult : IData
     {
@@ -199,8 +200,17 @@ namespace BLL.Process
                     list.Add(new UsersProperty { Key = h.formula, Caption = h.Name, Value = new List<string> { step.Value }, ValuesType = UsersProperty.ValuesTypeEnum.KeyValueList });
             }
 
+            // Filters of the page on one formula add up: any of their values passes.
             list.AddRange((globalFilters ?? new List<UsersProperty>()).Concat(userVariable ?? new List<UsersProperty>())
-                .Where(m => m != null && !string.IsNullOrEmpty(m.Key) && !m.isExceptFilter));
+                .Where(m => m != null && !string.IsNullOrEmpty(m.Key) && !m.isExceptFilter)
+                .GroupBy(m => new { m.Key, m.ValuesType })
+                .Select(g => g.Count() == 1 ? g.First() : new UsersProperty
+                {
+                    Key = g.Key.Key,
+                    Caption = g.First().Caption,
+                    ValuesType = g.Key.ValuesType,
+                    Value = g.SelectMany(m => m.Value ?? new List<string>()).Distinct().ToList()
+                }));
             return list;
         }
 
@@ -358,7 +368,7 @@ namespace BLL.Process
                     var key = string.IsNullOrEmpty(h.sortKey) || h.sortKey == "NONE" ? h.formula : h.sortKey == "CUSTOM_FORMULA" ? h.sortFormula : h.sortKey;
                     return key + (string.Equals(h.sortOrder, "desc", StringComparison.OrdinalIgnoreCase) ? " DESC" : " ASC");
                 }).ToList();
-                var sql = "SELECT " + (limit > 0 ? "TOP (" + limit + ") " : "") + string.Join(", ", select)
+                var sql = "SELECT " + (measures.Count == 0 && isChart ? "DISTINCT " : "") + (limit > 0 ? "TOP (" + limit + ") " : "") + string.Join(", ", select)
                     + " FROM " + TableFromPivot.FromClause(sources, db)
                     + (where.Count > 0 ? " WHERE " + string.Join(" AND ", where) : "");
                 if (measures.Count > 0 && levels.Count > 0)

@@ -29,11 +29,11 @@ namespace Web.Areas.Charts.Controllers
 
             if (chartId != -1)
             {
-                if (!Permissions.HasPermissionForAction(1, chartId, 1, User.Identity.Name))
+                if (!Permissions.HasPermissionForAction(2, chartId, 1, User.Identity.Name))
                 {
                     return Json(new { success = "false", Message = "Access Denied!" });
                 }
-                canEdit_ = Permissions.HasPermissionForAction(1, chartId, 2, User.Identity.Name);
+                canEdit_ = Permissions.HasPermissionForAction(2, chartId, 2, User.Identity.Name);
             }
 
             var routeInfo = LogManager.GetRouteInfo(this);
@@ -166,7 +166,7 @@ namespace Web.Areas.Charts.Controllers
             {
                 var matrixx = (dic["matrix"] as object[]).Select((object m) =>
                 {
-                    return new { Key = (m as object[])[1] as string, Value = (m as object[])[3] as string };
+                    return new { Key = ((m as Dictionary<string, object>)["captions"] as object[])[0] as string, Value = ((m as Dictionary<string, object>)["values"] as object[])[0] as string };
                 }).Take(200).ToList();
 
                 return Json(new { data = dic["command"], success = true, matrixx = matrixx, name = ChartInfo.Title, editMode = canEdit_, global_variables = global_variables, global_variables_chart = global_variables_chart, dataSourceId = dataSourceId, relatedList = list_adjusts.ToList(), dim = dimensionName, gvar = global_filter, chartId = chartId, columns = ChartInfo.Hierarchies.Select((BLL.Process.HierarchyInfo m) => { return m.Name; }).ToList() });

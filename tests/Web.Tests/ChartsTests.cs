@@ -1,0 +1,165 @@
+using System;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Web.Tests
+{
+    /// <summary>
+    /// Charts: their list and keeping, their data computed from a source's rows (group,
+    /// aggregate, filter, drill), exports, bar charts (trees), filter controls and report
+    /// templates, through the running program.
+    /// </summary>
+    public class ChartsTests
+    {
+        static readonly Lazy<int> Source = new Lazy<int>(() =>
+        {
+            using (var c = new SqlConnection("Data Source=127.0.0.1,14333;Initial Catalog=ChartShop;User ID=sa;Password=sa;Encrypt=False"))
+            using (var cmd = new SqlCommand("CREATE TABLE sales (ObjectId int, city nvarchar(50), region nvarchar(50), amount int, parent int); " +
+                "INSERT INTO sales VALUES (1, N'Tehran', N'North', 10, NULL), (2, N'Tehran', N'North', 5, 1), (3, N'Shiraz', N'South', 20, 1), (4, N'Qom', N'North', 7, 2)", c))
+            {
+                c.Open();
+                cmd.ExecuteNonQuery();
+            }
+            var model = new { Name = "chart-shop", Host = "127.0.0.1", Port = 14333, Database = "ChartShop", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT * FROM sales", RolesActions = new[] { "1-15" } };
+            Site.Post(Site.SignIn("admin", "admin"), "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model }, out var status);
+            Assert.Equal(HttpStatusCode.OK, status);
+            return Convert.ToInt32(Site.Scalar("select Id from tbl_DataSources where Name = 'chart-shop'"));
+        });
+
+        static string F(string column) => "[id" + Source.Value + "].[" + column + "]";
+
+        /// <summary>
+        /// A chart on the shop's sales, every right on it for the role Admin.
+        /// </summary>
+        static int AddChart(string name, object hierarchies, object series, object where = null, string detail = "{}", int? package = null)
+        {
+            var id = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Charts (Name, Uniquename, Type, IsCustom, Detail, Hierarchies, SeriesLevel, Provisions, Kpis, Measurs, DatasourceId, PackageId, PublicId, Version, Trash, ExportApi) " +
+                "VALUES (@n, @n, 1, 0, @d, @h, @s, @w, '[]', '[]', @ds, @p, @k, 1, 0, 0); SELECT CAST(scope_identity() AS int)",
+                new SqlParameter("n", name), new SqlParameter("d", detail), new SqlParameter("h", JToken.FromObject(hierarchies).ToString()),
+                new SqlParameter("s", JToken.FromObject(series).ToString()), new SqlParameter("w", JToken.FromObject(where ?? new object[0]).ToString()),
+                new SqlParameter("ds", Source.Value), new SqlParameter("p", (object)package ?? DBNull.Value), new SqlParameter("k", Guid.NewGuid().ToString())));
+            Site.Scalar("INSERT INTO tbl_DataSource_Chart (DataSourceId, ChartId) VALUES (@ds, @c); INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 2, @c, 1), (1, 2, @c, 2), (1, 2, @c, 4), (1, 2, @c, 8)",
+                new SqlParameter("ds", Source.Value), new SqlParameter("c", id));
+            return id;
+        }
+
+        static object Level(string name, string column) => new { Name = name, UniqueName = name, formula = F(column), sortKey = "NONE", sortOrder = "asc" };
+        static object Sum(string name) => new { Name = name, formula = "sum(" + F("amount") + ")", aggregation = "SUM" };
+
+        [Fact]
+        public void Chart_data_groups_and_sums_the_rows_of_the_source()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var id = AddChart("sales-by-city", new[] { Level("city", "city") }, new[] { Sum("total") });
+            var answer = Site.Post(admin, "api/ChartData/getData", new { chartId = id, ChartInfo = new { Id = id } }, out var status);
+            Assert.True(status == HttpStatusCode.OK, answer?.ToString());
+            Assert.True((bool)answer["result"], answer.ToString());
+            var rows = answer["matrix"].Select((m, i) => (string)m["captions"][0] + "=" + (string)answer["series"]["data"][i][0]).ToList();
+            Assert.Equal(new[] { "Qom=7", "Shiraz=20", "Tehran=15" }, rows);
+        }
+
+        /// <summary>
+        /// A dashboard page with the chart on it; the chart's place (tbl_Menu_Chart id).
+        /// </summary>
+        static int OnPage(int chartId, string page)
+        {
+            var menu = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Menus (Name, Type, Link, Detail, [Order], MenuCategoryId, Active, ShowWhenInactive, showTitle, showTitleFullscreen) VALUES (@n, 4, '#', '{}', 0, 0, 1, 0, 1, 1); SELECT CAST(scope_identity() AS int)", new SqlParameter("n", page)));
+            return Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Menu_Chart (MenuId, ChartId) VALUES (@m, @c); SELECT CAST(scope_identity() AS int)", new SqlParameter("m", menu), new SqlParameter("c", chartId)));
+        }
+
+        static JToken Mvc(HttpClient client, string url, object body, out HttpStatusCode status) => Site.Post(client, url, body, out status);
+
+        static string Rows(JToken answer) => string.Join(",", answer["matrix"].Select((m, i) => string.Join("/", m["captions"]) + "=" + string.Join("/", answer["series"]["data"][i])));
+
+        [Fact]
+        public void Chart_data_ids_chart_members_and_drill()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var id = AddChart("sales-by-region", new[] { Level("region", "region"), Level("city", "city") }, new[] { Sum("total") });
+
+            var ids = Site.Post(admin, "api/ChartData/getIds", new { chartId = id, ChartInfo = new { Id = id, DataSourceId = Source.Value } }, out var status);
+            Assert.Equal(new[] { "1", "2", "3", "4" }, ids["list"].Select(m => (string)m).OrderBy(m => m));
+
+            var chart = Site.Get(admin, "api/ChartData/GetChart?Id=" + id + "&ChartInPageId=-1", out status);
+            Assert.True(status == HttpStatusCode.OK, chart?.ToString());
+            Assert.Equal("sales-by-region", (string)chart["title"]);
+            Assert.Equal("North/Qom=7,North/Tehran=15,South/Shiraz=20", Rows(chart));
+
+            var drill = Site.Post(admin, "api/ChartData/Drill", new { chartId = id, drillDown = new[] { new { key = "[\"region\"]", value = "[\"North\"]" } }, selectedItem = "North" }, out status);
+            Assert.True(status == HttpStatusCode.OK, drill?.ToString());
+            Assert.Equal("Qom=7,Tehran=15", Rows(drill));
+            Assert.Equal(new[] { "city" }, drill["CurrentDimName"].Select(m => (string)m));
+            Assert.True((bool)drill["EditPermission"]);
+            Assert.Contains(drill["FinalWhereList"], m => (string)m["Key"] == F("region") && (string)m["Value"][0] == "North");
+
+            var members = Site.Get(admin, "api/ChartData/GetMemberOfFilterHierarchy?Uniquename=" + Uri.EscapeDataString(F("city")) + "&Id=" + id + "&query=a", out status);
+            Assert.True(status == HttpStatusCode.OK, members?.ToString());
+            Assert.Equal(new[] { "Shiraz:1", "Tehran:2" }, members.Select(m => (string)m["UNIQUE_NAME"] + ":" + (int)m["Count"]));
+
+            var column = Site.Post(admin, "api/ChartData/GetColumnMembers", new { id, ChartInfo = new { Hierarchies = new[] { Level("city", "city") }, DataSourceId = Source.Value, Detail = "{}" } }, out status);
+            Assert.Equal(new[] { "Qom", "Shiraz", "Tehran" }, column["fields"].Select(m => (string)m["Key"]));
+        }
+
+        [Fact]
+        public void Combined_kpi_gives_the_total_and_its_percentage()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var id = AddChart("total-kpi", new object[0], new[] { Sum("total") });
+            var answer = Site.Post(admin, "api/ChartData/Drill", new { chartId = id, type = "combo-kpi" }, out var status);
+            Assert.True(status == HttpStatusCode.OK, answer?.ToString());
+            Assert.Equal("42", (string)answer["data"][0][0]);
+            Assert.Equal(100.0, (double)answer["percent"][0][0]);
+        }
+
+        [Fact]
+        public void Page_filters_and_user_controls_reach_the_charts()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var id = AddChart("filtered", new[] { Level("city", "city") }, new[] { Sum("total") });
+            var place = OnPage(id, "filters-page");
+            var control = new
+            {
+                chartInPageId = place,
+                detail = new JObject { ["data"] = JArray.FromObject(new[] { Level("city", "city") }) }.ToString(),
+                drillDown = new[] { new { key = "[\"city\"]", value = "[\"Qom\"]" }, new { key = "[\"city\"]", value = "[\"Shiraz\"]" } }
+            };
+            var data = Site.Post(admin, "api/ChartData/Drill", new { chartId = id, ChartInPageId = place, userControlFilter = new[] { control } }, out var status);
+            Assert.True(status == HttpStatusCode.OK, data?.ToString());
+            Assert.Equal("Qom=7,Shiraz=20", Rows(data));
+
+            var filter = new { chartInPageId = place, datasourceId = Source.Value, dimensionName = "city", variableType = 0, values = new[] { "Qom", "Shiraz" } };
+            var global = Site.Post(admin, "api/ChartData/getGlobalFilterData", new { token = Token("admin"), datasourceId = Source.Value, relatedFilters = new[] { filter }, userControlFilters = new[] { new { chartInPageId = -5, variableType = 8, localVariableName = "picked", values = new[] { "1" } } } }, out status);
+            Assert.Contains(global["Result"], m => (string)m["Key"] == F("city") && m["Value"].Count() == 2);
+            Assert.Contains(global["Result"], m => (string)m["Key"] == "picked");
+            var bad = Site.Post(admin, "api/ChartData/getGlobalFilterData", new { token = "not-a-token", datasourceId = Source.Value }, out status);
+            Assert.Null(bad["Result"]);
+
+            Site.Post(admin, "api/ChartData/logUserControl", new { chartInPageId = place, values = new[] { "Qom", "Shiraz" } }, out status);
+            Assert.Equal(1, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Logs where Subject = 'Filter' and EntityType like '%filters-page / filtered / Qom, Shiraz%'")));
+            Site.Post(admin, "api/ChartData/logUserControl", new { chartInPageId = -1, values = new[] { "x" } }, out status);
+            Assert.Equal(HttpStatusCode.InternalServerError, status);
+        }
+
+        /// <summary>
+        /// A token of a user as Obfuscator makes it (with the program's ObfuscatorKey).
+        /// </summary>
+        static string Token(string username)
+        {
+            var config = System.Xml.Linq.XDocument.Load(System.IO.Path.Combine(Site.Root, "src", "Web.config"));
+            var key = config.Descendants("add").First(m => (string)m.Attribute("key") == "ObfuscatorKey").Attribute("value").Value;
+            using (var aes = System.Security.Cryptography.Aes.Create())
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+            {
+                aes.Key = sha.ComputeHash(Encoding.UTF8.GetBytes(key));
+                aes.GenerateIV();
+                var data = Encoding.UTF8.GetBytes(username);
+                return Convert.ToBase64String(aes.IV.Concat(aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length)).ToArray());
+            }
+        }
+    }
+}
