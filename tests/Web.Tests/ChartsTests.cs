@@ -161,5 +161,75 @@ namespace Web.Tests
                 return Convert.ToBase64String(aes.IV.Concat(aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length)).ToArray());
             }
         }
+
+        [Fact]
+        public void Exports_need_the_api_licence_module_and_the_data_api_filters()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var id = AddChart("exported", new[] { Level("city", "city") }, new[] { Sum("total") });
+            var key = (string)Site.Scalar("select PublicId from tbl_Charts where Id = " + id);
+            var anonymous = Site.Client();
+            var page = anonymous.GetAsync("api/ChartData/export?id=" + id + "&key=" + key).Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("شامل این امکان نمی‌باشد", page);
+            page = anonymous.PostAsync("api/ChartData/export", new StringContent("{\"id\":" + id + ",\"key\":\"" + key + "\"}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("شامل این امکان نمی‌باشد", page);
+            var refused = Site.Post(admin, "api/ChartData/ExportParams", new { id, key }, out var status);
+            Assert.Contains("شامل این امکان نمی", (string)refused["desc"]);
+
+            var api = Site.Post(admin, "api/ChartData/getDataApi", new { chart = id, filters = new[] { new { formula = F("city"), values = new[] { "Tehran", "Qom" }, type = 0 } } }, out status);
+            Assert.Equal(new[] { "city", "total" }, api["header"].Select(m => (string)m));
+            Assert.Equal("Qom=7,Tehran=15", string.Join(",", api["data"].Select(m => m["city"] + "=" + m["total"])));
+        }
+
+        [Fact]
+        public void Bar_chart_exports_to_excel_and_downloads()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var id = AddChart("excel-chart", new[] { Level("city", "city") }, new[] { Sum("total") });
+            foreach (var (export, download, field) in new[] { ("api/BarChart/ExportToExcel", "api/BarChart/Download", "response"), ("Charts/BarChart/ExportToExcel", "Charts/BarChart/Download", "guid") })
+            {
+                var answer = Site.Post(admin, export, new { ChartInfo = new { Id = id }, ChartId = id }, out var status);
+                Assert.True(status == HttpStatusCode.OK, answer?.ToString());
+                var file = admin.GetAsync(download + "?name=" + answer[field]).Result.Content.ReadAsByteArrayAsync().Result;
+                using (var zip = new System.IO.Compression.ZipArchive(new System.IO.MemoryStream(file)))
+                {
+                    var sheet = new System.IO.StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml").Open()).ReadToEnd();
+                    Assert.Contains("<t>Shiraz</t>", sheet);
+                    Assert.Contains("<v>20</v>", sheet);
+                }
+            }
+            var other = Site.SignIn("admin", "admin");
+            Assert.Equal(HttpStatusCode.InternalServerError, other.GetAsync("api/BarChart/Download?name=" + Guid.NewGuid()).Result.StatusCode);
+        }
+
+        [Fact]
+        public void Tree_charts_list_children_and_descendants()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var detail = "{\"chartProp\":{\"dimensions\":[{\"name\":\"id\",\"type\":\"id\"},{\"name\":\"parent\",\"type\":\"parent\"},{\"name\":\"name\",\"type\":\"name\"}],\"info\":{}}}";
+            var id = AddChart("tree", new[] { Level("id", "ObjectId"), Level("parent", "parent"), Level("name", "city") }, new object[0], detail: detail);
+            var root = Site.Post(admin, "api/BarChart/getTreeData", new { chartId = id }, out var status);
+            Assert.True(status == HttpStatusCode.OK, root?.ToString());
+            Assert.Equal(new[] { "1||Tehran|2" }, root["treeData"].Select(r => string.Join("|", r)));
+            Assert.Equal(new[] { "1-1", "1-2", "1-3", "1-4" }, root["treeData2"].Select(r => r[0] + "-" + r[1]).OrderBy(m => m));
+            var children = Mvc(admin, "Charts/BarChart/getTreeData", new { chartId = id, parent = "1" }, out status);
+            Assert.True(status == HttpStatusCode.OK, children?.ToString());
+            Assert.Equal(new[] { "2|1|Tehran|1", "3|1|Shiraz|0" }, children["ds"].Select(r => string.Join("|", r)));
+
+            var missing = AddChart("tree-without-parent", new[] { Level("id", "ObjectId") }, new object[0], detail: detail);
+            Assert.False((bool)Site.Post(admin, "api/BarChart/getTreeData", new { chartId = missing }, out status)["hasData"]);
+        }
+
+        [Fact]
+        public void User_control_lists_the_members_of_its_column()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var id = AddChart("city-control", new[] { Level("city", "city") }, new object[0]);
+            var answer = Mvc(admin, "Charts/UserControl/GetColumnMembers", new { chartId = id }, out var status);
+            Assert.True(status == HttpStatusCode.OK, answer?.ToString());
+            Assert.Equal(new[] { "Qom", "Shiraz", "Tehran" }, answer["matrixx"].Select(m => (string)m["Key"]));
+            Assert.Equal("city", (string)answer["dim"]);
+            Assert.Equal("<div class=\"bar-chart\">", admin.GetAsync("Charts/BarChart/Index").Result.Content.ReadAsStringAsync().Result.Trim().Split('\n')[0].Trim());
+        }
     }
 }
