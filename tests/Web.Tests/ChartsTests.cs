@@ -231,5 +231,114 @@ namespace Web.Tests
             Assert.Equal("city", (string)answer["dim"]);
             Assert.Equal("<div class=\"bar-chart\">", admin.GetAsync("Charts/BarChart/Index").Result.Content.ReadAsStringAsync().Result.Trim().Split('\n')[0].Trim());
         }
+
+        static int Folder(string name) => Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Packages (Name, Scope, Owner, Trash) VALUES (@n, 1, 1, 0); SELECT CAST(scope_identity() AS int)", new SqlParameter("n", name)));
+
+        static object ChartCount(string name) => Site.Scalar("select count(*) from tbl_Charts where Name = @n", new SqlParameter("n", name));
+
+        [Fact]
+        public void Chart_list_rename_copy_move_and_delete()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            int folder = Folder("list-folder"), other = Folder("list-other");
+            int a = AddChart("list-a", new[] { Level("city", "city") }, new[] { Sum("total") }, package: folder), b = AddChart("list-b", new[] { Level("city", "city") }, new[] { Sum("total") }, package: folder);
+            var list = Site.Get(admin, "api/Charts/GetList?packageId=" + folder, out var status);
+            Assert.True(status == HttpStatusCode.OK, list?.ToString());
+            Assert.Equal(new[] { "list-a", "list-b" }, list["d"].Where(m => (int)m["type"] == 2).Select(m => (string)m["name"]).OrderBy(m => m));
+            Assert.Equal("list-folder", (string)list["path"][0]["pageName"]);
+
+            Site.Post(admin, "api/Charts/update", new { id = a, name = "list-a2" }, out status);
+            Assert.Equal("list-a2", (string)Site.Get(admin, "api/Charts/Get/" + a, out status)["Name"]);
+            var editor = Site.Get(admin, "api/Charts/GetEditor/" + a, out status);
+            Assert.Equal(Source.Value, (int)editor["dataSourceId"]);
+            Assert.Equal((string)Site.Scalar("select PublicId from tbl_Charts where Id = " + a), (string)editor["guid"]);
+            Assert.False((bool)editor["api"]);
+            Assert.True((bool)Site.Get(admin, "api/Charts/checkPerrmission", out status)["canAccessAddChart"]);
+
+            var page = Convert.ToInt32(Site.Scalar("select MenuId from tbl_Menu_Chart where Id = " + OnPage(b, "list-page")));
+            Assert.Equal(new[] { page }, Site.Get(admin, "api/Charts/GetChartMenus/" + b, out status).Select(m => (int)m));
+            var copy = Site.Post(admin, "api/Charts/CloneChart", new { Id = b, PageId = page }, out status);
+            Assert.Equal(page, Convert.ToInt32(Site.Scalar("select MenuId from tbl_Menu_Chart where Id = " + (int)copy["chartInPageId"])));
+            var copies = Site.Post(admin, "api/Charts/CloneCharts", new[] { "ChartId-" + b, "PackageId-" + other }, out status);
+            Assert.Equal("list-b - copy", (string)copies["data"][0]["name"]);
+            Assert.Equal("list-other - copy", (string)copies["addedPackages"][0]["name"]);
+            Assert.Equal(2, Convert.ToInt32(ChartCount("list-b - copy")));
+
+            Assert.True((bool)Site.Post(admin, "api/Charts/MoveToPackage", new { Ids = new[] { "ChartId-" + a }, packageId = other }, out status)["success"]);
+            Assert.Equal(other, Convert.ToInt32(Site.Scalar("select PackageId from tbl_Charts where Id = " + a)));
+            Assert.False((bool)Site.Post(admin, "api/Charts/MoveToPackage", new { Ids = new[] { "PackageId-" + folder }, packageId = folder }, out status)["success"]);
+
+            var deleted = Site.Post(admin, "api/Charts/DeleteCharts", new { Ids = new[] { "ChartId-" + (int)copy["chartId"], "PackageId-" + other } }, out status);
+            Assert.Equal(2, deleted["ids"].Count());
+            Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Charts where Id in (" + a + ", " + (int)copy["chartId"] + ")")));
+            Site.Post(admin, "api/Charts/Delete/" + b, new { }, out status);
+            Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from security_PermissionsInRoles where ObjectType = 2 and ObjectId = " + b)));
+        }
+
+        [Fact]
+        public void Dashboard_charts_export_to_a_file_and_import()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var id = AddChart("exported-page-chart", new[] { Level("city", "city") }, new[] { Sum("total") }, detail: "{\"datasourceId\":" + Source.Value + "}");
+            var page = Convert.ToInt32(Site.Scalar("select MenuId from tbl_Menu_Chart where Id = " + OnPage(id, "exported-page")));
+            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 2, @p, 2)", new SqlParameter("p", page));
+            var file = admin.GetAsync("api/Charts/exportByDashboard/" + page).Result.Content.ReadAsByteArrayAsync().Result;
+
+            JToken Upload(string name, byte[] bytes) => JToken.Parse(admin.PostAsync("api/Charts/processFile", new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", name } }).Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal("فرمت فایل انتخابی صحیح نیست", (string)Upload("page.txt", file)["desc"]);
+            var read = Upload("page.dat", file);
+            Assert.Equal("exported-page", (string)read["name"]);
+            Assert.Equal("chart-shop", (string)read["datasource"][0]["Name"]);
+
+            var imported = Site.Post(admin, "api/Charts/import", new
+            {
+                filename = (string)read["file"],
+                dashboardName = "imported-page",
+                dashboards = new int[0],
+                datasources = new object[0],
+                charts = new[] { new { Id = id, check = true, Type = 1, Datasources = new[] { new { id = Source.Value, oldId = Source.Value, isChanged = false } } } }
+            }, out var status);
+            Assert.True(status == HttpStatusCode.OK, imported?.ToString());
+            Assert.Equal(2, Convert.ToInt32(ChartCount("exported-page-chart")));
+            var copy = Convert.ToInt32(Site.Scalar("select mc.ChartId from tbl_Menu_Chart mc join tbl_Menus m on m.Id = mc.MenuId where m.Name = 'imported-page'"));
+            Assert.Equal("Qom=7,Shiraz=20,Tehran=15", Rows(Site.Post(admin, "api/ChartData/getData", new { chartId = copy, ChartInfo = new { Id = copy } }, out status)));
+        }
+
+        static string Token(HttpClient client, string url)
+        {
+            var html = client.GetAsync(url).Result.Content.ReadAsStringAsync().Result;
+            return System.Text.RegularExpressions.Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        }
+
+        [Fact]
+        public void Older_chart_list_edits_copies_moves_and_deletes()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var id = AddChart("moderated", new[] { Level("city", "city") }, new[] { Sum("total") });
+            var page = Convert.ToInt32(Site.Scalar("select MenuId from tbl_Menu_Chart where Id = " + OnPage(id, "moderated-page")));
+            var token = Token(admin, "Moderation/Charts/Edit?Id=" + id);
+            Assert.NotEmpty(token);
+            FormUrlEncodedContent Form(string name) => new FormUrlEncodedContent(new[] { ("__RequestVerificationToken", token), ("Id", id.ToString()), ("Name", name), ("Desc", "by city"), ("RolesActions", "1-15") }
+                .Select(m => new System.Collections.Generic.KeyValuePair<string, string>(m.Item1, m.Item2)));
+            var saved = JToken.Parse(admin.PostAsync("Moderation/Charts/Edit", Form("moderated-2")).Result.Content.ReadAsStringAsync().Result);
+            Assert.True((bool)saved["Success"], saved.ToString());
+            Assert.Equal("by city", (string)Site.Scalar("select Description from tbl_Charts where Id = " + id));
+            Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Menu_Chart where ChartId = " + id)));
+            Assert.Contains("نام نمی‌تواند خالی باشد", admin.PostAsync("Moderation/Charts/Edit", Form("")).Result.Content.ReadAsStringAsync().Result);
+
+            var copy = Mvc(admin, "Moderation/Charts/CloneChart", new { Id = id, PageId = page }, out var status);
+            Assert.True((bool)copy["Success"], copy.ToString());
+            Assert.True((bool)Site.Get(admin, $"Moderation/Charts/CheckColumns?chartId={id}&fromDatasource={Source.Value}&toDatasource={Source.Value}", out status)["Success"]);
+            Assert.True((bool)Site.Get(admin, $"Moderation/Charts/ChangeDatasource?chartId={id}&fromDatasource={Source.Value}&toDatasource={Source.Value}", out status)["Success"]);
+            var folder = Folder("moderated-folder");
+            Assert.True((bool)Mvc(admin, "Moderation/Charts/MoveToPackage", new { Ids = new[] { "ChartId-" + id }, packageId = folder }, out status)["Success"]);
+            Assert.Equal(folder, Convert.ToInt32(Site.Scalar("select PackageId from tbl_Charts where Id = " + id)));
+            var copies = Mvc(admin, "Moderation/Charts/CloneCharts", new { Ids = new[] { "ChartId-" + id } }, out status);
+            Assert.Equal("moderated-2", (string)copies["items"][0]["Name"]);
+            var deleted = Mvc(admin, "Moderation/Charts/DeleteCharts", new { Ids = new[] { "ChartId-" + (int)copy["Id"], "ChartId-" + (int)copies["items"][0]["thisId"] } }, out status);
+            Assert.Equal(2, deleted["DeletedIds"].Count());
+            Assert.True((bool)Mvc(admin, "Moderation/Charts/Delete", new { Id = id }, out status)["Success"]);
+            Assert.Equal(0, Convert.ToInt32(ChartCount("moderated-2")));
+        }
     }
 }
