@@ -340,5 +340,82 @@ namespace Web.Tests
             Assert.True((bool)Mvc(admin, "Moderation/Charts/Delete", new { Id = id }, out status)["Success"]);
             Assert.Equal(0, Convert.ToInt32(ChartCount("moderated-2")));
         }
+
+        [Fact]
+        public void Report_templates_of_a_form_print_its_rows()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            Site.Scalar("CREATE TABLE frm_people ([_id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY, fname NVARCHAR(50) NULL, fcity NVARCHAR(50) NULL); INSERT INTO frm_people (fname, fcity) VALUES (N'Ali', N'Qom')");
+            var form = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Forms (Name, TableName, Detail, SystemType, Publish) VALUES (N'people', N'frm_people', @d, 0, 1); SELECT CAST(scope_identity() AS int)",
+                new SqlParameter("d", "{\"controls\":[{\"name\":\"c1\",\"caption\":\"Name\",\"columnName\":\"fname\"},{\"name\":\"c2\",\"caption\":\"City\",\"columnName\":\"fcity\"}]}")));
+            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 8, @f, 1), (1, 8, @f, 2)", new SqlParameter("f", form));
+
+            var frx = admin.GetAsync($"api/ReportManager/getDefaultFrx?id={form}&scope=4").Result.Content.ReadAsStringAsync().Result;
+            Assert.Contains("[frm_people.fcity]", frx);
+            JToken Upload(string name, string content) => JToken.Parse(admin.PostAsync("api/ReportManager/uploadFrx", new MultipartFormDataContent
+            {
+                { new StringContent("0"), "id" }, { new StringContent(form.ToString()), "formId" }, { new StringContent("people-card"), "name" },
+                { new ByteArrayContent(Encoding.UTF8.GetBytes(content)), "file", name }
+            }).Result.Content.ReadAsStringAsync().Result);
+            Assert.Equal("فرمت فایل انتخابی صحیح نیست", (string)Upload("card.txt", frx)["desc"]);
+            Assert.Equal("فایل ارسال شده آلوده است", (string)Upload("card.frx", "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*")["desc"]);
+            var template = (int)Upload("card.frx", frx.Replace("<Dictionary>", "<Dictionary><Old/>"))["id"];
+
+            var list = Site.Get(admin, $"api/ReportManager/getTemplates?id={form}&scope=4", out var status)["templates"];
+            Assert.Equal("people-card|admin", string.Join(",", list.Select(m => m["Name"] + "|" + m["Owner"])));
+            Site.Post(admin, "api/ReportManager/saveChange", new { id = template, name = "people-card-2" }, out status);
+            var stored = admin.GetAsync("api/ReportManager/getFrx/" + template).Result;
+            Assert.Equal("people-card-2.frx", stored.Content.Headers.ContentDisposition.FileName.Trim('"'));
+            Assert.DoesNotContain("<Old", stored.Content.ReadAsStringAsync().Result);
+
+            var pdf = admin.GetAsync($"api/ReportManager/ExportPdfFromForm?templateId={template}&formId={form}&rowId=1").Result.Content.ReadAsByteArrayAsync().Result;
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+            var missing = Site.Get(admin, $"api/ReportManager/ExportPdfFromForm?templateId={template}&formId={form}&rowId=99", out status);
+            Assert.Equal("ردیف 99 در فرم وجود ندارد", (string)missing["desc"]);
+            Site.Post(admin, "api/ReportManager/deleteFrx/" + template, new { }, out status);
+            Assert.Empty(Site.Get(admin, $"api/ReportManager/getTemplates?id={form}&scope=4", out status)["templates"]);
+        }
+
+        [Fact]
+        public void Filters_read_their_values_by_kind_and_the_viewer_variables()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var id = AddChart("kinds", new[] { Level("city", "city") }, new[] { Sum("total") });
+            string Api(int type, params string[] values) => string.Join(",", Site.Post(admin, "api/ChartData/getDataApi", new { chart = id, filters = new[] { new { formula = type == 1 ? F("amount") : F("city"), values, type } } }, out _)["data"].Select(m => (string)m["city"]));
+            Assert.Equal("Qom,Tehran", Api(1, "6", "12"));
+            Assert.Equal("Shiraz", Api(1, "11", ""));
+            Assert.Equal("Tehran", Api(7, "ehr"));
+            Assert.Equal("", Api(0));
+
+            var variable = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_GlobalVariables (Name, Scope, ValuesType, DefaultValue) VALUES (N'gv-city', 0, 0, N'[\"Shiraz\"]'); SELECT CAST(scope_identity() AS int)"));
+            var global = AddChart("by-global-variable", new[] { new { Name = "city", formula = F("city"), sortKey = "NONE", GlobalViariable = new[] { variable.ToString() } } }, new[] { Sum("total") });
+            Assert.Equal("Shiraz=20", Rows(Site.Post(admin, "api/ChartData/Drill", new { chartId = global }, out var status)));
+
+            var own = AddChart("by-user-variable", new[] { new { Name = "city", formula = F("city"), sortKey = "NONE", UserProperties = new[] { "firstname" } } }, new[] { Sum("total") });
+            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "chart-viewer", FirstName = "Qom", Password = "pass-1", PasswordRepeat = "pass-1", Properties = "[]", Roles = new[] { 1 }, active = true }, out status);
+            Assert.Equal("Qom=7", Rows(Site.Post(Site.SignIn("chart-viewer", "pass-1"), "api/ChartData/Drill", new { chartId = own }, out status)));
+            Assert.Equal("", Rows(Site.Post(admin, "api/ChartData/Drill", new { chartId = own }, out status)));
+        }
+
+        [Fact]
+        public void Charts_refuse_viewers_without_rights_and_report_bad_formulas()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            var id = AddChart("guarded", new[] { Level("city", "city") }, new[] { Sum("total") });
+            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "chart-stranger", Password = "pass-1", PasswordRepeat = "pass-1", Properties = "[]", Roles = new int[0], active = true }, out var status);
+            var stranger = Site.SignIn("chart-stranger", "pass-1");
+            Assert.Equal("رد دسترسی", (string)Site.Get(stranger, "api/ChartData/GetChart?Id=" + id + "&ChartInPageId=-1", out status)["title"]);
+            Assert.Equal("رد دسترسی", (string)Site.Post(stranger, "api/ChartData/Drill", new { chartId = id }, out status)["title"]);
+            Assert.Equal("Access Denied!", (string)Site.Post(stranger, "api/BarChart/getTreeData", new { chartId = id }, out status)["message"]);
+
+            var broken = AddChart("broken", new[] { Level("city", "no_such_column") }, new[] { Sum("total") });
+            var answer = Site.Post(admin, "api/ChartData/getData", new { chartId = broken, ChartInfo = new { Id = broken } }, out status);
+            Assert.False((bool)answer["result"]);
+            Assert.Contains("no_such_column", (string)answer["errorMessage"]);
+
+            var run = Site.Post(admin, "api/ChartData/run", new { query = "EVALUATE sales" }, out status);
+            Assert.Equal("مدل تحلیلی تعریف نشده است", (string)run["desc"]);
+            Assert.Equal("پرس و جو خالی است", (string)Site.Post(admin, "api/ChartData/run", new { query = "" }, out status)["desc"]);
+        }
     }
 }
