@@ -387,7 +387,7 @@ namespace Web.Tests
             Assert.Equal("Tehran", Api(7, "ehr"));
             Assert.Equal("", Api(0));
 
-            var variable = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_GlobalVariables (Name, Scope, ValuesType, DefaultValue) VALUES (N'gv-city', 0, 0, N'[\"Shiraz\"]'); SELECT CAST(scope_identity() AS int)"));
+            var variable = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_GlobalVariables (Name, Scope, ValuesType, DefaultValue) VALUES (N'chart-variable', 0, 0, N'[\"Shiraz\"]'); SELECT CAST(scope_identity() AS int)"));
             var global = AddChart("by-global-variable", new[] { new { Name = "city", formula = F("city"), sortKey = "NONE", GlobalViariable = new[] { variable.ToString() } } }, new[] { Sum("total") });
             Assert.Equal("Shiraz=20", Rows(Site.Post(admin, "api/ChartData/Drill", new { chartId = global }, out var status)));
 

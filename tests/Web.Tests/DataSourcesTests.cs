@@ -300,6 +300,9 @@ namespace Web.Tests
             {
                 Site.Post(admin, "api/GlobalVariable/Add", new { Name = "cmpVar", Scope = 0, DefaultValue = new[] { "1" } }, out var status);
                 var model = new { host = "127.0.0.1,14333", database = "DashboardAppData_copy", user = "sa", pass = "sa" };
+                // The copy is of the program's version, which another test may have raised.
+                var version = Site.Scalar("SELECT TOP 1 version FROM tbl_Version ORDER BY Id DESC");
+                SqlServer("DashboardAppData_copy", "DELETE FROM tbl_Version" + (version is string v ? "; INSERT INTO tbl_Version (version) VALUES (N'" + v + "')" : ""));
                 var first = Site.Post(admin, "api/DataCompare/compare", model, out status);
                 Assert.True((bool)first["success"], first.ToString());
                 Assert.Contains(first["info"], m => (string)m["table"] == "tbl_GlobalVariables" && m["insertObj"].Any(o => (string)o == Site.Scalar("select Id from tbl_GlobalVariables where Name = 'cmpVar'").ToString()));
