@@ -9,6 +9,7 @@ namespace BLL.Process
     /// expression of its source ([id{n}].[column]), how it is sorted, the members it is limited
     /// to, and the user and global variables it is filtered by; other settings are carried as they are.
     /// </summary>
+    [JsonObject(ItemNullValueHandling = NullValueHandling.Ignore)]
     public class HierarchyInfo
     {
         public string Name { get; set; }
@@ -49,10 +50,12 @@ namespace BLL.Process
         public bool Refrence { get; set; }
         public string OrgDimensionName { get; set; }
         public string OrgHierarchyName { get; set; }
+        [JsonProperty("OrgFormula")]
         private string orgFormula;
         /// <summary>
         /// The formula the level had in the saved chart (its own formula when not set).
         /// </summary>
+        [JsonIgnore]
         public string OrgFormula { get => orgFormula ?? formula; set => orgFormula = value; }
         public object OrgRelated { get; set; }
         public object embedded { get; set; }
