@@ -1,4 +1,5 @@
 using BLL.Language;
+using Messages = BLL.Language.Messages;
 using BLL.Log;
 using BLL.Process;
 using static BLL.Process.DataSources;

@@ -6,11 +6,12 @@ using Newtonsoft.Json.Linq;
 namespace BLL.Process
 {
     /// <summary>
-    /// A chart's settings (tbl_Charts.Detail, JSON): chartProp holds its alerts; the rest is
-    /// carried as it is.
+    /// The settings of a chart kept in tbl_Charts.Detail that the program reads: its kind, the
+    /// parameters its public export takes and its alerts; the rest is carried as it is.
     /// </summary>
     public class ChartDetail
     {
+        public string chartType { get; set; }
         public ChartProp chartProp { get; set; }
 
         [JsonExtensionData]
@@ -18,6 +19,8 @@ namespace BLL.Process
 
         public class ChartProp
         {
+            public Info info { get; set; }
+
             /// <summary>
             /// The alerts defined on the chart.
             /// </summary>
@@ -25,6 +28,29 @@ namespace BLL.Process
 
             [JsonExtensionData]
             public IDictionary<string, JToken> Settings { get; set; }
+        }
+
+        public class Info
+        {
+            public bool exportApi { get; set; }
+            public string selectable { get; set; }
+            public bool transpose { get; set; }
+            public List<ExportApiParam> exportApiParams { get; set; }
+        }
+
+        /// <summary>
+        /// A named parameter of the public export: its values filter each of its columns.
+        /// </summary>
+        public class ExportApiParam
+        {
+            public string name { get; set; }
+            public int type { get; set; }
+            public List<Column> columns { get; set; }
+        }
+
+        public class Column
+        {
+            public string formula { get; set; }
         }
     }
 }

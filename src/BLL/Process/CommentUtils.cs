@@ -44,6 +44,25 @@ namespace BLL.Process
         }
 
         /// <summary>
+        /// The hash comments of a chart are kept under for the filters in force.
+        /// </summary>
+        public static string WhereHash(List<UsersProperty> where)
+        {
+            return getHashFromWhere(SortWhereList(where));
+        }
+
+        /// <summary>
+        /// The comments on a chart under the filters in force, oldest first.
+        /// </summary>
+        public static List<CommentInfo> getComment(int chartId, List<UsersProperty> where)
+        {
+            var hash = WhereHash(where);
+            using (var db = new DashboardAppDataEntities())
+                return db.tbl_Comments.Where(m => m.ChartId == chartId && m.WhereHash == hash).OrderBy(m => m.CreateDate).ToList()
+                    .Select(m => new CommentInfo(m)).ToList();
+        }
+
+        /// <summary>
         /// A comment as the chart view shows it.
         /// </summary>
         public class CommentInfo
@@ -64,6 +83,10 @@ namespace BLL.Process
             public string ownerName { get; set; }
             public string createDate { get; set; }
             public string editedDate { get; set; }
+            public int? owner { get; set; }
+            public string date { get; set; }
+
+            public CommentInfo() { }
 
             public CommentInfo(tbl_Comments comment)
             {
@@ -83,6 +106,8 @@ namespace BLL.Process
                 ownerName = ((comment.security_Users1?.FirstName ?? "") + " " + (comment.security_Users1?.LastName ?? "")).Trim();
                 createDate = CommonUtils.PersianDateTimeString(comment.CreateDate);
                 editedDate = CommonUtils.PersianDateTimeString(comment.EditedDate);
+                owner = comment.Owner;
+                date = comment.CreateDate.ToString("s");
             }
         }
     }

@@ -1,77 +1,55 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.Threading.Tasks;
+using System.Linq;
 using BLL.Process.DataProvider.TableForm;
 using BLL.Security;
 
 namespace BLL.Process
 {
     /// <summary>
-    /// Global variables: values shared by the filters of every chart.
+    /// Values of global variables and filter controls that come from a function of today's date.
     /// </summary>
     public static class GlobalVariable
     {
         /// <summary>
-        /// The value of a default function for a column (Key, its formula). Value holds the
-        /// function and its settings: name, date format, first unit, second unit, first count,
-        /// second count. TODAY gives today; AGO the date a count of units (day, week, month,
-        /// year) back; BETWEEN the dates both counts back; NONE nothing. Dates are Persian,
-        /// in the format (yyyy/MM/dd when none).
+        /// The dates a function (Value[0]: TODAY, YESTERDAY, THIS_WEEK, THIS_MONTH, THIS_YEAR,
+        /// LAST_7_DAYS, LAST_30_DAYS) gives, as a range from-to in Value[1]'s calendar
+        /// ("gregorian" yyyy-MM-dd, otherwise Persian yyyy/MM/dd), as a condition on the
+        /// formula (Key); Parameters hold the two dates.
         /// </summary>
-        public static Task<Condition> GetValueFromFunction(UsersProperty row)
+        public static Condition GetValueFromFunction(UsersProperty row)
         {
-            var values = row.Value ?? new List<string>();
-            string At(int i) => values.Count > i ? values[i] : null;
-            var condition = new Condition();
-            var format = string.IsNullOrEmpty(At(1)) ? "yyyy/MM/dd" : At(1);
-            switch ((At(0) ?? "NONE").ToUpperInvariant())
+            return GetValueFromFunction(row, "", null);
+        }
+
+        public static Condition GetValueFromFunction(UsersProperty row, string prefix, string username)
+        {
+            var function = (row.Value?.ElementAtOrDefault(0) ?? "").ToUpperInvariant();
+            var gregorian = string.Equals(row.Value?.ElementAtOrDefault(1), "gregorian", StringComparison.OrdinalIgnoreCase);
+            var today = DateTime.Today;
+            var pc = new System.Globalization.PersianCalendar();
+            DateTime from;
+            DateTime to = today;
+            switch (function)
             {
-                case "NONE":
-                    break;
-                case "TODAY":
-                    condition.Parameters.Add(new[] { row.Key, Persian(DateTime.Today, format) });
-                    break;
-                case "AGO":
-                    condition.Parameters.Add(new[] { row.Key, Persian(Back(At(2), At(4)), format) });
-                    break;
-                case "BETWEEN":
-                    condition.Parameters.Add(new[] { row.Key, Persian(Back(At(2), At(4)), format) });
-                    condition.Parameters.Add(new[] { row.Key, Persian(Back(At(3), At(5)), format) });
-                    break;
-                default:
-                    throw new UserErrorException("تابع «" + At(0) + "» شناخته نیست");
+                case "TODAY": from = today; break;
+                case "YESTERDAY": from = to = today.AddDays(-1); break;
+                case "THIS_WEEK": from = today.AddDays(-(((int)today.DayOfWeek + 1) % 7)); break;
+                case "THIS_MONTH": from = gregorian ? new DateTime(today.Year, today.Month, 1) : pc.ToDateTime(pc.GetYear(today), pc.GetMonth(today), 1, 0, 0, 0, 0); break;
+                case "THIS_YEAR": from = gregorian ? new DateTime(today.Year, 1, 1) : pc.ToDateTime(pc.GetYear(today), 1, 1, 0, 0, 0, 0); break;
+                case "LAST_7_DAYS": from = today.AddDays(-6); break;
+                case "LAST_30_DAYS": from = today.AddDays(-29); break;
+                default: throw new UserErrorException("تابع «" + function + "» شناخته نشده است");
             }
-            return Task.FromResult(condition);
-        }
-
-        /// <summary>
-        /// The same for a viewer (username) and the owner of the variables (variableUsername):
-        /// the functions give the same dates for everyone.
-        /// </summary>
-        public static Task<Condition> GetValueFromFunction(UsersProperty row, string username, string variableUsername)
-        {
-            return GetValueFromFunction(row);
-        }
-
-        private static DateTime Back(string unit, string count)
-        {
-            int.TryParse(count, out var n);
-            switch ((unit ?? "day").ToLowerInvariant())
-            {
-                case "week": return DateTime.Today.AddDays(-7 * n);
-                case "month": return new PersianCalendar().AddMonths(DateTime.Today, -n);
-                case "year": return new PersianCalendar().AddYears(DateTime.Today, -n);
-                default: return DateTime.Today.AddDays(-n);
-            }
-        }
-
-        private static string Persian(DateTime date, string format)
-        {
-            var pc = new PersianCalendar();
-            return format.Replace("yyyy", pc.GetYear(date).ToString("0000"))
-                .Replace("MM", pc.GetMonth(date).ToString("00"))
-                .Replace("dd", pc.GetDayOfMonth(date).ToString("00"));
+            string text(DateTime d) => gregorian ? d.ToString("yyyy-MM-dd") : CommonUtils.PersianDateString(d);
+            var c = new Condition();
+            var p1 = new[] { "@gv" + prefix + "0", text(from) };
+            var p2 = new[] { "@gv" + prefix + "1", text(to) };
+            c.Parameters.Add(p1);
+            c.Parameters.Add(p2);
+            c.list.Add(row.Key + " >= " + p1[0]);
+            c.list.Add(row.Key + " <= " + p2[0]);
+            return c;
         }
     }
 }

@@ -13,12 +13,12 @@ namespace BLL.Process
         public List<NotificationItem> items { get; set; } = new List<NotificationItem>();
 
         /// <summary>
-        /// The rules registered on a dashboard page (enable when there is one).
+        /// The rules registered on a chart (enable when there is one).
         /// </summary>
-        public static NotificationData getFromDb(int menuId, DashboardAppDataEntities db)
+        public static NotificationData getFromDb(int chartId, DashboardAppDataEntities db)
         {
-            var type = (int)NotificationMnagaer.NotificationEventManager.ObjectType.Dasboard;
-            var items = db.tbl_NotificationEvents.Where(m => m.ObjectType == type && m.ObjectId == menuId).ToList()
+            var type = (int)NotificationMnagaer.NotificationEventManager.NotifyIdsEnum.Chart;
+            var items = db.tbl_NotificationEvents.Where(m => m.ObjectType == type && m.ObjectId == chartId).ToList()
                 .Select(m => new NotificationItem
                 {
                     color = m.color,

@@ -12,7 +12,7 @@ namespace BLL.Process
     /// (1 charts, 2 data sources, 3 data source relations, 4 forms) through their PackageId.
     /// Rights on a package are rows of item kind 7.
     /// </summary>
-    public static class Packages
+    public static partial class Packages
     {
         /// <summary>
         /// An item of a tree and one item at or below it (from a recursive query).
@@ -46,7 +46,7 @@ namespace BLL.Process
         /// A copy of a folder (named "... - copy", owned by the user) under the given parent, with
         /// copies of the data sources and folders in it.
         /// </summary>
-        public static tbl_Packages ClonePackage(int id, int? parent, int scope, string username)
+        public static tbl_Packages ClonePackage(int id, int? parent, int scope, string username, bool makeCopy = true)
         {
             using (var db = new DashboardAppDataEntities())
             {
@@ -54,6 +54,12 @@ namespace BLL.Process
                 var copy = new tbl_Packages { Name = p.Name + " - copy", Scope = scope, Parent = parent, Owner = Users.getUserByUsername(username)?.Id };
                 db.tbl_Packages.Add(copy);
                 db.SaveChanges();
+                foreach (var chartId in scope == (int)ScopeList.CHART ? db.tbl_Charts.Where(m => m.PackageId == id && !m.Trash).Select(m => m.Id).ToList() : new List<int>())
+                {
+                    var chart = db.tbl_Charts.Find(Chart.Clone(chartId).Id);
+                    chart.PackageId = copy.Id;
+                    chart.Sign = Integrity.Instance.CalcSign(chart);
+                }
                 foreach (var dsId in db.tbl_DataSources.Where(m => m.PackageId == id && !m.Trash).Select(m => m.Id).ToList())
                 {
                     var ds = DataSources.Clone((int)dsId, username);

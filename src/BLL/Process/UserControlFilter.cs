@@ -3,26 +3,21 @@ using System.Collections.Generic;
 namespace BLL.Process
 {
     /// <summary>
-    /// A filter control on a dashboard page (a chart of type 7 or 9): the dimension of a data
-    /// source it filters and its starting values.
+    /// A filter control on a dashboard page (a chart of type 7 or 9): the level of a data source
+    /// it filters and the values picked.
     /// </summary>
-    public class UserControlFilter
+    public class UserControlFilter : Filter
     {
-        public int chartInPageId { get; set; }
-        public int datasourceId { get; set; }
-        public string dimensionName { get; set; }
         /// <summary>
         /// The global variable it sets (-1: none).
         /// </summary>
         public int id { get; set; }
-        public int variableType { get; set; }
-        public List<string> values { get; set; }
         public List<string> valuesCaption { get; set; }
-        /// <summary>
-        /// The values its default function gave.
-        /// </summary>
         public List<string> defaultValue { get; set; }
         public bool disableClear { get; set; }
+        /// <summary>
+        /// The name its values go by on a page without charts of the source (variableType 8).
+        /// </summary>
         public string localVariableName { get; set; }
     }
 }

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 namespace BLL.Process
 {
     /// <summary>
-    /// A filter control's settings (chartProp.info of its chart's Detail).
+    /// The settings of a filter control (chartProp.info of its Detail): its kind, the global
+    /// variable it sets and that variable's default, and its date limits.
     /// </summary>
     public class UserControlProperties
     {
@@ -15,30 +16,28 @@ namespace BLL.Process
         public bool? useLocalVariable { get; set; }
         public string localVariable { get; set; }
         public bool disableClear { get; set; }
-        public DefaultValue variableDefault { get; set; }
-        /// <summary>
-        /// "NONE", "function" or the kind of a stored default.
-        /// </summary>
         public string variableDefaultType { get; set; }
-        /// <summary>
-        /// The default function (see GlobalVariable.GetValueFromFunction), "NONE" for none.
-        /// </summary>
-        public string variableDefaultFunction { get; set; }
+        public string variableDefaultFunction { get; set; } = "NONE";
         public string functionDateFormat { get; set; }
         public string functionUnitAgo { get; set; }
         public string functionUnitAgoTwo { get; set; }
         public string functionUnitAgoOffset { get; set; }
         public string functionUnitAgoTwoOffset { get; set; }
         public string dateOp { get; set; }
+        public DefaultValue variableDefault { get; set; }
+        public DateLimit dateLimit { get; set; }
 
-        /// <summary>
-        /// A default: its kind (Parameter.Types) and values.
-        /// </summary>
         public class DefaultValue
         {
             public int type { get; set; }
             public List<string> values { get; set; }
             public List<string> valuesCaption { get; set; }
+        }
+
+        public class DateLimit
+        {
+            public bool enable { get; set; }
+            public bool useDataMinMax { get; set; }
         }
     }
 }

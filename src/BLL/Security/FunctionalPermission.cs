@@ -8,7 +8,12 @@ namespace BLL.Security
     public enum FunctionalPermission
     {
         ChartAdd = 1,
+        /// <summary>
+        /// Design charts (the same number as the kind of item of a chart, ObjectType.DashboardObject).
+        /// </summary>
+        ChartDesign = 2,
         ChartEdit = 3,
+        ChartImport = 4,
         Dashboard = 5,
         MenuCategories = 6,
         DataSourceList = 8,

@@ -10,7 +10,7 @@ namespace BLL.Security
     /// Detects rows changed outside the program: security_Users.Sign and tbl_Menus.Sign hold a
     /// hash of the row's security fields.
     /// </summary>
-    public class Integrity
+    public partial class Integrity
     {
         public static Integrity Instance { get; } = new Integrity();
 

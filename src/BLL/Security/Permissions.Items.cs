@@ -41,7 +41,9 @@ namespace BLL.Security
             View = PermissionType.View,
             Edit = PermissionType.Edit,
             edit = PermissionType.Edit,
-            delete = PermissionType.Delete
+            delete = PermissionType.Delete,
+            Modify = PermissionType.Edit,
+            Delete = PermissionType.Delete
         }
 
         /// <summary>

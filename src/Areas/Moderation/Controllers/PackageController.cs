@@ -10,6 +10,7 @@ using BLL.Security;
 using BLL.Log;
 using Newtonsoft.Json;
 using BLL.Language;
+using Messages = BLL.Language.Messages;
 
 namespace Web.Areas.Moderation.Controllers
 {

@@ -1,38 +1,36 @@
 using System.Collections.Generic;
 using BLL.Process.DataProvider;
 using BLL.Security;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace BLL.Process.Alert
 {
     /// <summary>
-    /// A chart's data as the chart data service gives it (read back from its JSON): a pivot
-    /// result has one matrix row (the members of the dimensions, CurrentDimName) per row of
-    /// series.data (a value per series label); a plain table has headers and nonPivotMatrix.
+    /// A chart's result as read back from its JSON: the rows (matrix), the measures (series),
+    /// a plain table (nonPivotMatrix and headers) and the filters used; the rest (e.g.
+    /// errorMessage) is in org.
     /// </summary>
     public class ChartResult
     {
         public bool result { get; set; }
+        public int isPivot { get; set; } = -1;
         public string title { get; set; }
-        public List<DimensionInfo> matrix { get; set; }
-        public SeriesInfoResult series { get; set; }
 
         /// <summary>
         /// The series labels as shown.
         /// </summary>
         public List<string> seriesLablesCaptions { get; set; }
+        public List<DimensionInfo> matrix { get; set; }
+        public SeriesInfoResult series { get; set; }
         public List<string> CurrentDimName { get; set; }
-        public List<string> headers { get; set; }
         public List<List<string>> nonPivotMatrix { get; set; }
-
-        /// <summary>
-        /// The filters the data was read with: Key the level, Value its values.
-        /// </summary>
+        public List<string> headers { get; set; }
         public List<UsersProperty> FinalWhereList { get; set; }
+        public List<dynamic> data { get; set; }
 
-        /// <summary>
-        /// The answer as the service gave it.
-        /// </summary>
-        public Dictionary<string, object> org { get; set; }
+        [JsonExtensionData]
+        public Dictionary<string, object> org { get; set; } = new Dictionary<string, object>();
 
         public class SeriesInfoResult
         {

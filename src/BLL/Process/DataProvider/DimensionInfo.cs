@@ -3,8 +3,7 @@ using System.Collections.Generic;
 namespace BLL.Process.DataProvider
 {
     /// <summary>
-    /// A row of a chart's result: the members of its dimensions, as shown (captions) and as
-    /// stored (values).
+    /// A row of a chart's result: the members of its levels as shown (captions) and as values.
     /// </summary>
     public class DimensionInfo
     {

@@ -6,13 +6,12 @@ namespace BLL.Process.DataProvider.TableForm
     public static class TableFormParameters
     {
         /// <summary>
-        /// Where a filter control's default value comes from (UserControlProperties.DefaultValue.type).
+        /// Where a filter control's starting values come from.
         /// </summary>
         public enum FilterDefaultValueFrom
         {
-            /// <summary>
-            /// A default function (see GlobalVariable.GetValueFromFunction).
-            /// </summary>
+            None = 0,
+            Values = 1,
             FromFunction = 3
         }
     }
