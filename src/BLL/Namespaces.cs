@@ -16,3 +16,8 @@ namespace BLL.Utility { }
 namespace BLL.Process.CRMHelper { }
 namespace BLL.Process.ETLHelper { }
 namespace BLL.Process.Alert { }
+namespace Web.Process { }
+namespace BLL.Process.AnalysisHelper.Proccessor { }
+namespace BLL.Process.DataCalculation { }
+namespace BLL.Process.DataProvider.DTO { }
+namespace Utilities.Enums { }

@@ -27,15 +27,21 @@ namespace EDMs
 
     public static partial class Output
     {
+        /// <summary>
+        /// The functions of adding and editing a data source (BLL.Security.FunctionalPermission).
+        /// </summary>
         public enum Datasource
         {
-            NewBackup = 3,
-            EditBackup = 4
+            NewBackup = BLL.Security.FunctionalPermission.DataSourceAdd,
+            EditBackup = BLL.Security.FunctionalPermission.DataSourceEdit
         }
 
+        /// <summary>
+        /// The item kind of a data source (BLL.Dashboard.ObjectType).
+        /// </summary>
         public enum _TblActions
         {
-            datasource = 6
+            datasource = BLL.Dashboard.ObjectType.DataSource
         }
 
         public enum TblRolesAction
@@ -50,9 +56,12 @@ namespace EDMs
             WEB = 5
         }
 
+        /// <summary>
+        /// The function of giving roles rights on any data source.
+        /// </summary>
         public enum Setting
         {
-            ManageDatasourcesRoleActions = 21
+            ManageDatasourcesRoleActions = BLL.Security.FunctionalPermission.Users_ChangeData
         }
     }
 }

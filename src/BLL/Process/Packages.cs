@@ -222,6 +222,19 @@ namespace BLL.Process
             return info;
         }
 
+        /// <summary>
+        /// The same in its own context, saved at once.
+        /// </summary>
+        public static DeleteItemInfo DeletePackages(List<int> ids, string username, bool withContent = true)
+        {
+            using (var db = new DashboardAppDataEntities())
+            {
+                var info = DeletePackages(ids, username, db, withContent, null);
+                db.SaveChanges();
+                return info;
+            }
+        }
+
         private static List<int> ContentIds(int scope, int? packageId, DashboardAppDataEntities db)
         {
             switch (scope)

@@ -105,3 +105,49 @@ namespace BLL.Security
         ChangeLog = FunctionalPermission.MainMenu
     }
 }
+
+namespace BLL.Security
+{
+    public static partial class Permissions
+    {
+        /// <summary>
+        /// The data-source functions under the names the older data source page uses.
+        /// </summary>
+        public enum FunctionalRoles
+        {
+            DataSourceAdd = FunctionalPermission.DataSourceAdd,
+            DataSourceEdit = FunctionalPermission.DataSourceEdit,
+            DataSourceDelete = FunctionalPermission.DataSourceDelete,
+            PermissionGrant = FunctionalPermission.Users_ChangeData
+        }
+
+        /// <summary>
+        /// The same functions under the names the older file source page uses.
+        /// </summary>
+        public enum Function
+        {
+            CreateNewDataSource = FunctionalPermission.DataSourceAdd,
+            ModifyDataSource = FunctionalPermission.DataSourceEdit,
+            ModeratorDataSources = FunctionalPermission.Users_ChangeData,
+            DeleteModifyHistory = FunctionalPermission.DataSourceHistory
+        }
+
+        /// <summary>
+        /// The item kind of a data source under the name the older data source page uses.
+        /// </summary>
+        public enum SubjectType
+        {
+            DataSou = Dashboard.ObjectType.DataSource
+        }
+    }
+
+    /// <summary>
+    /// The item kind of a data source and the relations' function under the names the older
+    /// relations page uses.
+    /// </summary>
+    public static class Functionalities
+    {
+        public const Dashboard.ObjectType CanChangeDatasourceDefinition = Dashboard.ObjectType.DataSource;
+        public const FunctionalPermission CanDefineDatasourceRelation = FunctionalPermission.DataSourceRelation;
+    }
+}

@@ -45,10 +45,17 @@ namespace BLL.Security
         }
 
         /// <summary>
-        /// Actions on a chart beyond the four of PermissionType (kept one per row, as they are).
+        /// Actions on an item under the names the older data source pages use, and one on a
+        /// chart beyond the four of PermissionType (kept one per row, as they are).
         /// </summary>
         public enum Action
         {
+            Edit = PermissionType.Edit,
+            /// <summary>
+            /// The edit right, as the older file source page names it.
+            /// </summary>
+            Modify = PermissionType.Edit,
+            Delete = PermissionType.Delete,
             /// <summary>
             /// Taking part in a chart: commenting on it.
             /// </summary>
@@ -197,6 +204,15 @@ namespace BLL.Security
         {
             return getObjectPemissions(objectType, objectIds, username)
                 .Where(m => (Flags(m) & action) == action && Flags(m) != 0).Select(m => m.Id).ToList();
+        }
+
+        /// <summary>
+        /// The same for items with long ids (data sources).
+        /// </summary>
+        public static List<long> HasPermissionForAction(int objectType, List<long> objectIds, int action, string username, LogManager.RouteInfo routeInfo = null)
+        {
+            return HasPermissionForAction(objectType, (objectIds ?? new List<long>()).Select(m => (int)m).ToList(), action, username)
+                .Select(m => (long)m).ToList();
         }
 
         public static List<int> HasPermissionForAction(Enum objectType, List<int> objectIds, int action, string username, LogManager.RouteInfo routeInfo = null)

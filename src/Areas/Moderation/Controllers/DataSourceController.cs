@@ -19,6 +19,9 @@ using MySql;
 using BLL.Process;
 using BLL.Log;
 using Web.Process;
+using DataSource = BLL.Process.DataSource;
+using OLAP = BLL.Process.OLAP;
+using Alert = BLL.Process.Alert;
 
 namespace Web.Areas.Moderation.Controllers {
     public class DataSourceController : Controller {
@@ -42,7 +45,7 @@ namespace Web.Areas.Moderation.Controllers {
                 var dataSourcesPermited = Permissions.HasPermissionForAction((int)Permissions.SubjectType.DataSou, dataSources.Select(d => d.Id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
                 var resultDatasource = db.tbl_DataSources.Where(d => dataSourcesPermited.Contains(d.Id)).ToList().Select(m => new {
                     charts = m.tbl_Charts.Select(n => new { title = n.Name, id = n.Id }).ToList(),
-                    id = m.Id,
+                    id = (int)m.Id,
                     type = 2,
                     name = m.Name,
                     source = m.Type,
@@ -60,7 +63,7 @@ namespace Web.Areas.Moderation.Controllers {
             var dataSourcesPermitedQ = Permissions.HasPermissionForAction((int)Permissions.SubjectType.DataSou, dataSourcesQuery.Select(d => d.Id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
             var resultDatasourceSearch = db.tbl_DataSources.Where(m => dataSourcesPermitedQ.Contains(m.Id)).ToList().Select(m => new {
                 charts = m.tbl_Charts.Select(n => new { title = n.Name, id = n.Id }).ToList(),
-                id = m.Id,
+                id = (int)m.Id,
                 type = 2,
                 name = m.Name,
                 source = m.Type,
@@ -574,7 +577,7 @@ namespace Web.Areas.Moderation.Controllers {
             var result = new List<String>();
             if (Ids != null) {
                 var chartIds = nIds.Where(m => m.type == 2).Select(m => m.id).ToList();
-                result = db.tbl_DataSources.Where(m => chartIds.Contains(m.Id)).Select(m => m.Name).ToList();
+                result = db.tbl_DataSources.Where(m => chartIds.Contains((int)m.Id)).Select(m => m.Name).ToList();
                 var t = $"<ul><li>{string.Join("</li><li>", result)}</li></ul>";
                 foreach (var Id in chartIds) {
                     Ids.ForEach(m => {

@@ -105,6 +105,14 @@ namespace BLL.Process.DataSource
         }
 
         /// <summary>
+        /// The same, for OLAP with the user's language (locale) when one is set.
+        /// </summary>
+        public string GetConnectionString(int? locale)
+        {
+            return GetConnectionString(locale ?? 0);
+        }
+
+        /// <summary>
         /// The connection string of the source: with DataSourceConnectionType.sql a SQL Server
         /// one whatever the Type; otherwise by Type (for OLAP the number is the locale). A source
         /// that uses the program's own database (metainfo.useDefaultDb) gets its connection string.

@@ -59,6 +59,14 @@ namespace BLL.Process.OLAP
         }
 
         /// <summary>
+        /// Removes a relation between two multidimensional sources from the model.
+        /// </summary>
+        public static void DeleteRelationWithProcess(tbl_DatasourceInterRelation relation)
+        {
+            ModelInUse(null, "DeleteRelationWithProcess", relation?.LeftColumnName + " " + relation?.RightColumnName);
+        }
+
+        /// <summary>
         /// A database error's message with the sources' table names ([dsc_...]) left out.
         /// </summary>
         public static string replaceErrorDatasource(string message)

@@ -1,0 +1,18 @@
+/// <summary>
+/// Four values kept together, like a tuple (e.g. the detail of a log entry).
+/// </summary>
+public class jh<T1, T2, T3, T4>
+{
+    public T1 Item1 { get; }
+    public T2 Item2 { get; }
+    public T3 Item3 { get; }
+    public T4 Item4 { get; }
+
+    public jh(T1 item1, T2 item2, T3 item3, T4 item4)
+    {
+        Item1 = item1;
+        Item2 = item2;
+        Item3 = item3;
+        Item4 = item4;
+    }
+}
