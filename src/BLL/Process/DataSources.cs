@@ -192,10 +192,16 @@ namespace BLL.Process
         /// <summary>
         /// Schedules the refresh of a source (or of one of its parts): the address is called as
         /// the schedule says (see JobManager); curlPath is the command line tool that calls it
-        /// where the system scheduler does the calling.
+        /// where the system scheduler does the calling. Without a schedule the source (part) has
+        /// no job.
         /// </summary>
         public static void SaveSchedule(long id, string schedule, string address, string curlPath, int partitionIndex = -1)
         {
+            if (string.IsNullOrWhiteSpace(schedule) || schedule.Trim() == "null")
+            {
+                JobManager.DropJob(id, partitionIndex);
+                return;
+            }
             JobManager.AddJob(id, partitionIndex, schedule, address);
         }
 

@@ -280,7 +280,7 @@ namespace Web.Areas.Moderation.Controllers
             BLL.Process.Alert.JobManager.DropAllDatasourceJobs(ds.Id);
             if (model.isSchedule)
             {
-                String curlAddress = Url.Action("Refresh", "DataSource", new { area = "Moderation", unique = ds.UniqueId, userName = User.Identity.Name }, Request.Url.Scheme);
+                String curlAddress = Url.Action("Refresh", "DataSource", new { area = "Moderation", id = ds.UniqueId, userName = User.Identity.Name }, Request.Url.Scheme);
                 var filePath = Server.MapPath("~/curl/curl.exe");
                 DataSources.SaveSchedule(ds.Id, ds.Schedule, curlAddress, filePath);
             }

@@ -105,7 +105,7 @@ namespace Web.Areas.Moderation.Controllers
                         throw new BLL.Process.UserErrorException(ex);
                     }
                 }
-                string callbackUrl = Url.Action("Refresh", "DataSource", new { area = "Moderation", unique = DataSource.UniqueId, hashKey = User.Identity.Name }, protocol: Request.Url.Scheme);
+                string callbackUrl = Url.Action("Refresh", "DataSource", new { area = "Moderation", id = DataSource.UniqueId, username = User.Identity.Name }, protocol: Request.Url.Scheme);
                 string curlPath = Server.MapPath("~/curl/curl.exe");
                 BLL.Process.DataSources.SaveSchedule(DataSource.Id, DataSource.Schedule, callbackUrl, curlPath);
                 var user2 = db.security_Users.Where(m => m.Username.ToLower().Equals(User.Identity.Name.ToLower())).FirstOrDefault();

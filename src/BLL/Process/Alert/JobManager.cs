@@ -84,6 +84,11 @@ namespace BLL.Process.Alert
             return jobs.Values.Where(j => j.DatasourceId == datasourceId).Select(j => j.NextRun).ToList();
         }
 
+        public static void DropJob(long datasourceId, int partition)
+        {
+            jobs.TryRemove(Key(datasourceId, partition), out _);
+        }
+
         public static void DropAllDatasourceJobs(long datasourceId)
         {
             foreach (var key in jobs.Where(j => j.Value.DatasourceId == datasourceId).Select(j => j.Key).ToList())
