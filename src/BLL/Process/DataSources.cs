@@ -192,15 +192,19 @@ namespace BLL.Process
         /// <summary>
         /// Schedules the refresh of a source (or of one of its parts): the address is called as
         /// the schedule says (see JobManager); curlPath is the command line tool that calls it
-        /// where the system scheduler does the calling. Without a schedule the source (part) has
-        /// no job.
+        /// where the system scheduler does the calling. Only a source refreshed on its schedule
+        /// (AutoReresh -1, or -2 by parts) has a job; for any other its job is dropped.
         /// </summary>
         public static void SaveSchedule(long id, string schedule, string address, string curlPath, int partitionIndex = -1)
         {
-            if (string.IsNullOrWhiteSpace(schedule) || schedule.Trim() == "null")
+            using (var db = new DashboardAppDataEntities())
             {
-                JobManager.DropJob(id, partitionIndex);
-                return;
+                var autoRefresh = db.tbl_DataSources.Where(m => m.Id == id).Select(m => (int?)m.AutoReresh).FirstOrDefault();
+                if (autoRefresh != -1 && autoRefresh != -2)
+                {
+                    JobManager.DropJob(id, partitionIndex);
+                    return;
+                }
             }
             JobManager.AddJob(id, partitionIndex, schedule, address);
         }

@@ -1,0 +1,232 @@
+using System;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Web.Tests
+{
+    /// <summary>
+    /// The older data source pages of the Moderation area (database, file, web-service and join
+    /// sources, relations), through the running program.
+    /// </summary>
+    public class DataSourcePagesTests
+    {
+        const string Two = "SELECT 1 AS k, N'one' AS name UNION ALL SELECT 2, N'two'";
+
+        static object Model(string query) => new { Type = 2, Name = "t", Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "sa", Query = query };
+
+        static int Add(HttpClient admin, string name, string query, string[] rights = null)
+        {
+            var answer = Site.Post(admin, "Moderation/DataSource/AddMsOlap", new { Type = 2, IsEdit = false, model = new { Name = name, Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "sa", AutoRefresh = "0", Query = query, RolesActions = rights ?? new[] { "15-1" } } }, out var status);
+            Assert.True((bool)answer["status"]);
+            return Id(name);
+        }
+
+        static int Id(string name) => Convert.ToInt32(Site.Scalar("select Id from tbl_DataSources where Name = @n", new SqlParameter("n", name)));
+
+        /// <summary>
+        /// The answer's text (an error page for a refusal) and status.
+        /// </summary>
+        static string Send(HttpClient client, string url, object body, out HttpStatusCode status)
+        {
+            var response = body == null ? client.GetAsync(url).Result
+                : client.PostAsync(url, new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json")).Result;
+            status = response.StatusCode;
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        static string Rows(HttpClient client, int id) => Site.Post(client, "Moderation/JoinDataSource/ExploreDatasource", new { Id = id.ToString() }, out _)["result"].ToString(Formatting.None);
+
+        static string Upload(HttpClient client, string type, string fileName, byte[] bytes, out HttpStatusCode status)
+        {
+            var response = client.PostAsync("Moderation/Excel/UploadFiles", new MultipartFormDataContent { { new StringContent(type), "type" }, { new ByteArrayContent(bytes), "file", fileName } }).Result;
+            status = response.StatusCode;
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        [Fact]
+        public void SqlServerSourceIsTestedAddedRefreshedEditedAndDeleted()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                Assert.Contains("/Moderation/DataSource/AddMsOlap?Type=3", admin.GetStringAsync("Moderation/DataSource/AddDataSource").Result);
+                Assert.Contains("name=\"model.Query\"", admin.GetStringAsync("Moderation/DataSource/AddMsOlap?Type=2").Result);
+                var test = Site.Post(admin, "Moderation/DataSource/TestMsOlap", Model(Two), out var status);
+                Assert.Equal("[[\"k\",\"name\"],[\"1\",\"one\"],[\"2\",\"two\"]]", test["result"].ToString(Formatting.None));
+                Assert.Equal("[\"k\",\"name\"]", Site.Post(admin, "Moderation/DataSource/GetColumnList", Model(Two), out status)["columns"].ToString(Formatting.None));
+                Send(admin, "Moderation/DataSource/TestMsOlap", Model("SELECT * FROM pg_nothing"), out status);
+                Assert.Equal(HttpStatusCode.InternalServerError, status);
+
+                var id = Add(admin, "pg-sql", Two);
+                var edit = admin.GetStringAsync("Moderation/DataSource/EditDataSource/" + id).Result;
+                Assert.Contains("name=\"model.Password\" value=\"********\"", edit);
+                var unique = Regex.Match(edit, "data-unique-id=\"(\\w+)\"").Groups[1].Value;
+                Assert.True((bool)Site.Get(Site.Client(), "Moderation/DataSource/Refresh/" + unique + "?username=admin", out status)["status"]);
+
+                var model = new { Id = id, Name = "pg-sql-2", Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "********", AutoRefresh = "0", Query = "SELECT 5 AS k", saveData = true };
+                Assert.True((bool)Site.Post(admin, "Moderation/DataSource/AddMsOlap", new { Type = 2, IsEdit = true, model }, out status)["status"]);
+                Assert.Equal("[[\"k\"],[\"5\"]]", Rows(admin, id));
+                Assert.True((bool)Site.Get(admin, "Moderation/DataSource/DeleteDataSource/" + id, out status)["status"]);
+                Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Id = @i", new SqlParameter("i", id))));
+            }
+        }
+
+        [Fact]
+        public void SourcesAreCopiedMovedToFoldersSearchedAndDeleted()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var id = Add(admin, "pg-copy-src", "SELECT 1 AS one");
+                var folder = (int)Site.Post(admin, "api/Package/Create", new { name = "pg-folder", scope = 2, permissions = new[] { "15-1" } }, out var status)["data"]["id"];
+                var copy = (int)Site.Post(admin, "Moderation/DataSource/Clone", new { Ids = new[] { new[] { id, 2 } } }, out status)["dataSources"][0]["id"];
+                Site.Post(admin, "Moderation/DataSource/MoveToPackage", new { Ids = new[] { new[] { copy, 2 } }, packageId = folder }, out status);
+                var inFolder = Site.Get(admin, "Moderation/DataSource/Index?packageId=" + folder, out status);
+                Assert.Equal(new[] { "pg-copy-src - copy" }, inFolder["model"].Select(m => (string)m["name"]));
+                Assert.Equal("pg-folder", (string)inFolder["openPackages"][0]["title"]);
+                Assert.Equal(2, Site.Get(admin, "Moderation/DataSource/Index?q=pg-copy-src", out status)["model"].Count());
+
+                var self = Site.Post(admin, "Moderation/DataSource/MoveToPackage", new { Ids = new[] { new[] { folder, 1 } }, packageId = folder }, out status);
+                Assert.Equal("امکان انتقال وجود ندارد", (string)self["message"]);
+                Assert.Equal("pg-folder - copy", (string)Site.Post(admin, "Moderation/DataSource/Clone", new { Ids = new[] { new[] { folder, 1 } } }, out status)["packages"][0]["title"]);
+                var deleted = Site.Post(admin, "Moderation/DataSource/Delete", new { Ids = new[] { new[] { id, 2 }, new[] { folder, 1 } } }, out status);
+                Assert.Equal(2, deleted["deletedIds"].Count());
+                Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Name = 'pg-copy-src'")));
+            }
+        }
+
+        [Fact]
+        public void JoinOfTwoSourcesOnTheOlderPage()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var a = Add(admin, "pg-join-a", Two);
+                var b = Add(admin, "pg-join-b", "SELECT 1 AS k, 100 AS price");
+                Assert.Contains(Site.Get(admin, "Moderation/JoinDataSource/GetDatasourceList", out var status), m => (int)m["Id"] == b && m["cols"].Count() == 2);
+                var model = new JObject { ["name"] = "pg-joined", ["relationType"] = "JOIN", ["selectedDs"] = new JArray(a + "-0", b + "-0"), ["relationsList"] = new JArray(), ["RolesActions"] = new JArray("15-1") };
+                Assert.Contains("pg-join-b", (string)Site.Post(admin, "Moderation/JoinDataSource/Test", model, out status)["error"]);
+
+                model["relationsList"] = new JArray(new JObject { ["left"] = "[id" + a + "].[k]", ["right"] = "[id" + b + "].[k]", ["joinType"] = "LEFT" });
+                Assert.Contains("LEFT JOIN", (string)Site.Post(admin, "Moderation/JoinDataSource/GetScript", model, out status)["script"]);
+                Assert.Equal(3, Site.Post(admin, "Moderation/JoinDataSource/Test", model, out status)["result"].Count());
+                Assert.True((bool)Site.Post(admin, "Moderation/JoinDataSource/SaveRelation", model, out status)["success"]);
+                var id = Id("pg-joined");
+                Assert.Equal("[[\"k\",\"name\",\"k_" + b + "\",\"price\"],[\"1\",\"one\",\"1\",\"100\"],[\"2\",\"two\",\"\",\"\"]]", Rows(admin, id));
+                Send(admin, "Moderation/DataSource/EditDataSource/" + id, null, out status);
+                Assert.Equal(HttpStatusCode.Found, status);
+                Assert.Contains("\"name\":\"pg-joined\"", admin.GetStringAsync("Moderation/JoinDataSource/Index/" + id).Result);
+                Assert.True((bool)Site.Post(admin, "Moderation/JoinDataSource/Delete", new { id }, out status)["success"]);
+                Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Id = @i", new SqlParameter("i", id))));
+            }
+        }
+
+        [Fact]
+        public void FileSourceIsUploadedSavedAndSampled()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                Assert.Contains("csv - xls - xlsx", Upload(admin, "CSV", "notes.txt", Encoding.UTF8.GetBytes("a"), out var status));
+                Assert.Equal(HttpStatusCode.InternalServerError, status);
+                Assert.Equal("{err : invalidFileType}", Upload(admin, "XLS", "pg.csv", Encoding.UTF8.GetBytes("a,b\n1,2\n"), out status));
+                var xlsx = (byte[])typeof(DataSourcesTests).GetMethod("Xlsx", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { new[] { "region", "total" }, new[] { "North", "12" } } });
+                Assert.Equal("[\"Sales\"]", Upload(admin, "XLS", "pg-sales.xlsx", xlsx, out status));
+                Assert.Equal("[[\"region\",\"total\"],[\"North\",\"12\"]]", Site.Get(admin, "Moderation/Excel/Data?sheetName=Sales", out status).ToString(Formatting.None));
+
+                var rows = JArray.Parse(Upload(admin, "CSV", "pg-cities.csv", Encoding.UTF8.GetBytes("city,people\nTehran,9000\nKaraj,2000\n"), out status));
+                Assert.Equal(3, rows.Count);
+                Assert.True((bool)Site.Post(admin, "Moderation/Excel/Save", new { DataSourceName = "pg-file", RolesActions = new[] { "15-1" } }, out status)["Item1"]);
+                var id = Id("pg-file");
+                Assert.Equal("[[\"city\",\"people\"],[\"Tehran\",\"9000\"],[\"Karaj\",\"2000\"]]", Site.Get(admin, "Moderation/Excel/Sample?id=" + id, out status).ToString(Formatting.None));
+                Assert.Contains("value=\"pg-file\"", admin.GetStringAsync("Moderation/Excel/Index/" + id).Result);
+                Assert.Contains("ابتدا باید فایل را آپلود نمایید", Send(admin, "Moderation/Excel/Save", new { Id = 0, DataSourceName = "pg-file-2" }, out status));
+            }
+        }
+
+        [Fact]
+        public void WebServiceSourceIsTestedAndSaved()
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:8098/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                    try
+                    {
+                        var ctx = listener.GetContext();
+                        var body = Encoding.UTF8.GetBytes("{\"data\":{\"items\":[{\"city\":\"Tabriz\",\"n\":1},{\"city\":\"Yazd\",\"n\":2}]}}");
+                        ctx.Response.OutputStream.Write(body, 0, body.Length);
+                        ctx.Response.Close();
+                    }
+                    catch (HttpListenerException) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                using (var admin = Site.SignIn("admin", "admin"))
+                {
+                    var model = new JObject { ["id"] = 0, ["name"] = "pg-web", ["url"] = "http://127.0.0.1:8098/", ["path"] = "data.items", ["isTest"] = true, ["RolesActions"] = new JArray("15-1") };
+                    Assert.Equal("[[\"city\",\"n\"],[\"Tabriz\",\"1\"],[\"Yazd\",\"2\"]]", Site.Post(admin, "Moderation/WebResource/Add", model, out var status)["data"].ToString(Formatting.None));
+                    model["path"] = "data.rows";
+                    Send(admin, "Moderation/WebResource/Add", model, out status);
+                    Assert.Equal(HttpStatusCode.InternalServerError, status);
+                    model["path"] = "data.items";
+                    model["isTest"] = false;
+                    model["saveData"] = true;
+                    Assert.True((bool)Site.Post(admin, "Moderation/WebResource/Add", model, out status)["success"]);
+                    Assert.Equal("[[\"city\",\"n\"],[\"Tabriz\",\"1\"],[\"Yazd\",\"2\"]]", Rows(admin, Id("pg-web")));
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void RelationsPageAndLicensedModulesAreRefused()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                Assert.Contains("id=\"relations\"", admin.GetStringAsync("Moderation/DatasourceInterRelation/Index").Result);
+                var none = Site.Post(admin, "Moderation/DatasourceInterRelation/Save", new { left = 1, right = 2, conditions = new object[0] }, out var status);
+                Assert.Equal("حداقل یک شرط باید تعریف شده باشد", (string)none["message"]);
+                Assert.Contains("ماژول ارتباط بین منابع داده", Send(admin, "Moderation/DatasourceInterRelation/Save", new { left = 1, right = 2, conditions = new[] { new { op = "=" } } }, out status));
+                Assert.Contains("ماژول ارتباط بین منابع داده", Send(admin, "Moderation/DatasourceInterRelation/Get", null, out status));
+                Assert.Contains("ماژول ارتباط بین منابع داده", Send(admin, "Moderation/DatasourceInterRelation/Delete", new { Ids = new[] { 1 } }, out status));
+                Assert.Contains("جواز استفاده از برنامه", Send(admin, "Moderation/DataSource/AddMsOlap", new { Type = 1, IsEdit = false, model = Model("x") }, out status));
+                var partition = new { Type = 2, Name = "t", Host = "h", Port = 1, Database = "d", Username = "u", Password = "p", Query = "SELECT 1", AutoRefresh = "-2" };
+                Assert.Contains("ماژول تقسیم کردن", Send(admin, "Moderation/DataSource/TestMsOlap", partition, out status));
+            }
+        }
+
+        [Fact]
+        public void PagesKeepTheRightsOnFunctionsAndSources()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var id = Add(admin, "pg-hidden", "SELECT 7 AS seven", new string[0]);
+                Assert.DoesNotContain(Site.Get(admin, "Moderation/DataSource/Index", out var status)["model"], m => (int)m["id"] == id);
+                Assert.Equal("رد دسترسی!", (string)Site.Post(admin, "Moderation/JoinDataSource/ExploreDatasource", new { Id = id.ToString() }, out status)["error"]);
+                Assert.Contains("اجازه دسترسی", Send(admin, "Moderation/DataSource/EditDataSource/" + id, null, out status));
+                Assert.Contains("اجازه دسترسی", Send(admin, "Moderation/Excel/Sample?id=" + id, null, out status));
+
+                Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "pg-plain", Password = "pass", PasswordRepeat = "pass", FirstName = "pg", LastName = "T", Properties = "[]", Roles = new int[0], active = true }, out status);
+                using (var plain = Site.SignIn("pg-plain", "pass"))
+                {
+                    Assert.False((bool)Site.Get(plain, "Moderation/DataSource/Index", out status)["status"]);
+                    Assert.Contains("اجازه دسترسی", Send(plain, "Moderation/DataSource/AddMsOlap?Type=2", null, out status));
+                    Assert.Equal(HttpStatusCode.InternalServerError, status);
+                    Assert.False((bool)Site.Get(plain, "Moderation/JoinDataSource/GetDatasourceList", out status)["success"]);
+                    Assert.Contains("اجازه دسترسی", Upload(plain, "CSV", "pg.csv", Encoding.UTF8.GetBytes("a\n1\n"), out status));
+                }
+            }
+        }
+    }
+}
