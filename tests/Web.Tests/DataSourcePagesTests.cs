@@ -116,8 +116,11 @@ namespace Web.Tests
                 model["relationsList"] = new JArray(new JObject { ["left"] = "[id" + a + "].[k]", ["right"] = "[id" + b + "].[k]", ["joinType"] = "LEFT" });
                 Assert.Contains("LEFT JOIN", (string)Site.Post(admin, "Moderation/JoinDataSource/GetScript", model, out status)["script"]);
                 Assert.Equal(3, Site.Post(admin, "Moderation/JoinDataSource/Test", model, out status)["result"].Count());
+                model["isSchedule"] = true;
+                model["schedule"] = new JObject { ["every"] = 30 };
                 Assert.True((bool)Site.Post(admin, "Moderation/JoinDataSource/SaveRelation", model, out status)["success"]);
                 var id = Id("pg-joined");
+                Assert.Equal(30, (int)JObject.Parse((string)Site.Scalar("select Schedule from tbl_DataSources where Id = @i", new SqlParameter("i", id)))["every"]);
                 Assert.Equal("[[\"k\",\"name\",\"k_" + b + "\",\"price\"],[\"1\",\"one\",\"1\",\"100\"],[\"2\",\"two\",\"\",\"\"]]", Rows(admin, id));
                 Send(admin, "Moderation/DataSource/EditDataSource/" + id, null, out status);
                 Assert.Equal(HttpStatusCode.Found, status);

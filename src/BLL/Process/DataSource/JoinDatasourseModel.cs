@@ -41,7 +41,10 @@ namespace BLL.Process.DataSource
         public List<string> columns { get; set; }
         public int? packageId { get; set; }
         public bool isSchedule { get; set; }
-        public object schedule { get; set; }
+        /// <summary>
+        /// When the view is refreshed (with isSchedule), as JobManager reads it.
+        /// </summary>
+        public Alert.JobManager.ScheduleInfo schedule { get; set; }
         public int modelType { get; set; }
         public string script { get; set; }
         public List<PartitionMetaData> partitions { get; set; }
