@@ -44,3 +44,8 @@ namespace DTO.ResultModel { }
 namespace BLL.cube { }
 namespace BLL.Filter { }
 namespace BLL.Process.DataProvider.Exceptions { }
+namespace Web.Process { }
+namespace BLL.Process.AnalysisHelper.Proccessor { }
+namespace BLL.Process.DataCalculation { }
+namespace BLL.Process.DataProvider.DTO { }
+namespace Utilities.Enums { }

@@ -25,7 +25,7 @@ namespace Web.api
             else
             {
                 var parts = string.Format(command, "\"" + fileName + "\"").Split(new[] { ' ' }, 2);
-                using (var p = Process.Start(new ProcessStartInfo(parts[0], parts.Length > 1 ? parts[1] : "") { UseShellExecute = false, RedirectStandardOutput = true }))
+                using (var p = System.Diagnostics.Process.Start(new ProcessStartInfo(parts[0], parts.Length > 1 ? parts[1] : "") { UseShellExecute = false, RedirectStandardOutput = true }))
                 {
                     p.StandardOutput.ReadToEnd();
                     p.WaitForExit();

@@ -23,12 +23,6 @@ namespace BLL.Process
             hasEditPermission(id, (int)scope, username);
         }
 
-        public static void DeletePackages(List<int> ids, string username, bool saveVersion)
-        {
-            using (var db = new DashboardAppDataEntities())
-                DeletePackages(ids, username, db, saveVersion, null);
-        }
-
         /// <summary>
         /// False when a folder would go into itself or a folder under it.
         /// </summary>
