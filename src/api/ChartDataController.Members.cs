@@ -3,8 +3,10 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
+using System.Web.Script.Serialization;
 using BLL.Process;
 using BLL.Process.DataProvider;
+using BLL.Process.DataProvider.OlapForm;
 using BLL.Security;
 
 namespace Web.api
@@ -33,12 +35,23 @@ namespace Web.api
         }
 
         /// <summary>
-        /// getData for callers that have no cancellation token.
+        /// getData for callers that have no cancellation token. A chart named only by its id
+        /// (chartId, no ChartInfo) is computed as stored for variableUsername, with the filters
+        /// given (globalFilters) and at most rowCount rows.
         /// </summary>
         [NonAction]
-        public Task<Dictionary<string, object>> getData(ChartDataModel dataModel)
+        public async Task<Dictionary<string, object>> getData(ChartDataModel dataModel)
         {
-            return getData(dataModel, CancellationToken.None);
+            if (dataModel.ChartInfo != null || dataModel.chartId == -1)
+                return await getData(dataModel, CancellationToken.None);
+            var info = ChartInfo.GetChartInfo(dataModel.chartId);
+            var provider = info.selectedOption == 1 ? new GetOlapResult(dataModel.variableUsername, null) : new GetTableResult(dataModel.variableUsername, null, null);
+            provider.SetChartInfo(info, CancellationToken.None);
+            provider.SetGlobalFilters(dataModel.globalFilters);
+            var output = (Dictionary<string, object>)new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(
+                await provider.getResult(new Stack<KeyValue>(), null, null, dataModel));
+            output["title"] = info.Title;
+            return output;
         }
 
         public static List<UsersProperty> getGlobalFilters(List<Filter> otherFilters, List<UserControlFilter> userControlFilter,

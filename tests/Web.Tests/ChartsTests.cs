@@ -25,7 +25,7 @@ namespace Web.Tests
                 c.Open();
                 cmd.ExecuteNonQuery();
             }
-            var model = new { Name = "chart-shop", Host = "127.0.0.1", Port = 14333, Database = "ChartShop", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT * FROM sales", RolesActions = new[] { "1-15" } };
+            var model = new { Name = "chart-shop", Host = "127.0.0.1", Port = 14333, Database = "ChartShop", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT * FROM sales", RolesActions = new[] { "15-1" } };
             Site.Post(Site.SignIn("admin", "admin"), "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model }, out var status);
             Assert.Equal(HttpStatusCode.OK, status);
             return Convert.ToInt32(Site.Scalar("select Id from tbl_DataSources where Name = 'chart-shop'"));
@@ -34,12 +34,13 @@ namespace Web.Tests
         static string F(string column) => "[id" + Source.Value + "].[" + column + "]";
 
         /// <summary>
-        /// A chart on the shop's sales, every right on it for the role Admin.
+        /// A chart on the shop's sales made by admin (with its settings, chartProp, as the
+        /// designer saves them), every right on it for the role Admin.
         /// </summary>
-        static int AddChart(string name, object hierarchies, object series, object where = null, string detail = "{}", int? package = null)
+        static int AddChart(string name, object hierarchies, object series, object where = null, string detail = "{\"chartProp\":{}}", int? package = null)
         {
-            var id = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Charts (Name, Uniquename, Type, IsCustom, Detail, Hierarchies, SeriesLevel, Provisions, Kpis, Measurs, DatasourceId, PackageId, PublicId, Version, Trash, ExportApi) " +
-                "VALUES (@n, @n, 1, 0, @d, @h, @s, @w, '[]', '[]', @ds, @p, @k, 1, 0, 0); SELECT CAST(scope_identity() AS int)",
+            var id = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Charts (Name, Uniquename, Type, IsCustom, Detail, Hierarchies, SeriesLevel, Provisions, Kpis, Measurs, DatasourceId, PackageId, PublicId, Version, Trash, ExportApi, UserId) " +
+                "VALUES (@n, @n, 1, 0, @d, @h, @s, @w, '[]', '[]', @ds, @p, @k, 1, 0, 0, (SELECT Id FROM security_Users WHERE Username = N'admin')); SELECT CAST(scope_identity() AS int)",
                 new SqlParameter("n", name), new SqlParameter("d", detail), new SqlParameter("h", JToken.FromObject(hierarchies).ToString()),
                 new SqlParameter("s", JToken.FromObject(series).ToString()), new SqlParameter("w", JToken.FromObject(where ?? new object[0]).ToString()),
                 new SqlParameter("ds", Source.Value), new SqlParameter("p", (object)package ?? DBNull.Value), new SqlParameter("k", Guid.NewGuid().ToString())));
@@ -270,7 +271,8 @@ namespace Web.Tests
 
             var deleted = Site.Post(admin, "api/Charts/DeleteCharts", new { Ids = new[] { "ChartId-" + (int)copy["chartId"], "PackageId-" + other } }, out status);
             Assert.Equal(2, deleted["ids"].Count());
-            Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Charts where Id in (" + a + ", " + (int)copy["chartId"] + ")")));
+            Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Charts where Id = " + (int)copy["chartId"])));
+            Assert.True(Convert.ToBoolean(Site.Scalar("select Trash from tbl_Charts where Id = " + a))); // a deleted folder's charts go to the trash
             Site.Post(admin, "api/Charts/Delete/" + b, new { }, out status);
             Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from security_PermissionsInRoles where ObjectType = 2 and ObjectId = " + b)));
         }
@@ -318,7 +320,7 @@ namespace Web.Tests
             var page = Convert.ToInt32(Site.Scalar("select MenuId from tbl_Menu_Chart where Id = " + OnPage(id, "moderated-page")));
             var token = Token(admin, "Moderation/Charts/Edit?Id=" + id);
             Assert.NotEmpty(token);
-            FormUrlEncodedContent Form(string name) => new FormUrlEncodedContent(new[] { ("__RequestVerificationToken", token), ("Id", id.ToString()), ("Name", name), ("Desc", "by city"), ("RolesActions", "1-15") }
+            FormUrlEncodedContent Form(string name) => new FormUrlEncodedContent(new[] { ("__RequestVerificationToken", token), ("Id", id.ToString()), ("Name", name), ("Desc", "by city"), ("RolesActions", "15-1") }
                 .Select(m => new System.Collections.Generic.KeyValuePair<string, string>(m.Item1, m.Item2)));
             var saved = JToken.Parse(admin.PostAsync("Moderation/Charts/Edit", Form("moderated-2")).Result.Content.ReadAsStringAsync().Result);
             Assert.True((bool)saved["Success"], saved.ToString());

@@ -9,6 +9,7 @@ using BLL.Process.DataProvider;
 using BLL.Process.DataProvider.OlapForm;
 using BLL.Security;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace BLL.Process
 {
@@ -93,7 +94,7 @@ namespace BLL.Process
             var json = await Provider(-1).getResult(new Stack<KeyValue>(), null, null);
             var result = JsonConvert.DeserializeObject<Alert.ChartResult>(json);
             if (!result.result)
-                throw new UserErrorException(result.org.TryGetValue("errorMessage", out var message) ? message.ToString() : "خطا در اجرای نمودار");
+                throw new UserErrorException(JObject.Parse(json).Value<string>("errorMessage") ?? "خطا در اجرای نمودار");
             return new DataProvider.ChartResult
             {
                 headers = result.headers ?? new List<string>(),

@@ -408,6 +408,7 @@ namespace BLL.Process
                     var data = rows.Select(r => r.Skip(nd).ToList()).ToList();
                     output["isPivot"] = 1;
                     output["series"] = new { labels = measures.Select(m => m.Name).ToList(), data };
+                    output["seriesLablesCaptions"] = measures.Select(m => m.Name).ToList();
                     output["data"] = data;
                 }
                 else

@@ -1,15 +1,13 @@
 using System.Collections.Generic;
 using BLL.Process.DataProvider;
 using BLL.Security;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace BLL.Process.Alert
 {
     /// <summary>
     /// A chart's result as read back from its JSON: the rows (matrix), the measures (series),
-    /// a plain table (nonPivotMatrix and headers) and the filters used; the rest (e.g.
-    /// errorMessage) is in org.
+    /// a plain table (nonPivotMatrix and headers) and the filters used; org keeps the answer
+    /// as the service gave it (e.g. its errorMessage).
     /// </summary>
     public class ChartResult
     {
@@ -29,8 +27,10 @@ namespace BLL.Process.Alert
         public List<UsersProperty> FinalWhereList { get; set; }
         public List<dynamic> data { get; set; }
 
-        [JsonExtensionData]
-        public Dictionary<string, object> org { get; set; } = new Dictionary<string, object>();
+        /// <summary>
+        /// The answer as the service gave it.
+        /// </summary>
+        public Dictionary<string, object> org { get; set; }
 
         public class SeriesInfoResult
         {
