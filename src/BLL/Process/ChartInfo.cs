@@ -89,7 +89,6 @@ namespace BLL.Process
         {
             return string.IsNullOrEmpty(json) ? new List<HierarchyInfo>() : JsonConvert.DeserializeObject<List<HierarchyInfo>>(json) ?? new List<HierarchyInfo>();
         }
-    
 
         /// <summary>
         /// Every level of the chart: its dimensions, measures and filters.
@@ -98,5 +97,5 @@ namespace BLL.Process
         {
             return (Hierarchies ?? new List<HierarchyInfo>()).Concat(SeriesLevel ?? new List<HierarchyInfo>()).Concat(Where ?? new List<HierarchyInfo>()).ToList();
         }
-}
+    }
 }
