@@ -11,3 +11,6 @@ namespace WebGrease.Css.Extensions { }
 namespace BLL.Resource { }
 namespace BLL.Charting { }
 namespace BLL.Config { }
+namespace BLL.Email { }
+namespace BLL.FormManager { }
+namespace BLL.Integrations { }

@@ -76,6 +76,8 @@ namespace EDMs
         public virtual DbSet<tbl_Versions> tbl_Versions { get; set; }
         public virtual DbSet<wrk_WorkflowInitiators> wrk_WorkflowInitiators { get; set; }
         public virtual DbSet<wrk_WorkflowInstances> wrk_WorkflowInstances { get; set; }
+        public virtual DbSet<wrk_WorkflowInstancesHistory> wrk_WorkflowInstancesHistory { get; set; }
+        public virtual DbSet<wrk_WorkflowAssignees> wrk_WorkflowAssignees { get; set; }
         public virtual DbSet<wrk_Workflows> wrk_Workflows { get; set; }
 
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
@@ -186,6 +188,11 @@ namespace EDMs
                 .HasRequired(e => e.security_Users)
                 .WithMany()
                 .HasForeignKey(e => e.UserId);
+
+            modelBuilder.Entity<wrk_WorkflowInitiators>()
+                .HasRequired(e => e.wrk_Workflows)
+                .WithMany(e => e.wrk_WorkflowInitiators)
+                .HasForeignKey(e => e.ProcessId);
 
             modelBuilder.Entity<tbl_Versions>()
                 .HasRequired(e => e.security_Users)

@@ -132,7 +132,7 @@ CREATE TABLE [dbo].[tbl_CancelQuery] (
     [dataSourceId] INT NOT NULL,
     [MSOLAP] NVARCHAR(MAX) NULL,
     [Query] NVARCHAR(MAX) NULL,
-    [ProcessId] INT NOT NULL,
+    [ProcessId] BIGINT NOT NULL,
     CONSTRAINT [PK_tbl_CancelQuery] PRIMARY KEY ([Id])
 )
 GO
@@ -686,7 +686,7 @@ GO
 
 CREATE TABLE [dbo].[wrk_WorkflowInitiators] (
     [Id] INT IDENTITY(1,1) NOT NULL,
-    [ProcessId] INT NOT NULL,
+    [ProcessId] BIGINT NOT NULL,
     [RoleId] INT NULL,
     [UserId] INT NULL,
     CONSTRAINT [PK_wrk_WorkflowInitiators] PRIMARY KEY ([Id])
@@ -698,15 +698,48 @@ CREATE TABLE [dbo].[wrk_WorkflowInstances] (
     [FormId] INT NULL,
     [FormRowId] BIGINT NULL,
     [StateType] INT NULL,
+    [WorkflowId] BIGINT NULL,
+    [State] NVARCHAR(MAX) NULL,
+    [StateName] NVARCHAR(MAX) NULL,
+    [Owner] INT NULL,
+    [CreateDate] DATETIME NULL,
+    [EditDate] DATETIME NULL,
     CONSTRAINT [PK_wrk_WorkflowInstances] PRIMARY KEY ([Id])
 )
 GO
 
+CREATE TABLE [dbo].[wrk_WorkflowInstancesHistory] (
+    [Id] BIGINT IDENTITY(1,1) NOT NULL,
+    [InstanceId] BIGINT NOT NULL,
+    [State] NVARCHAR(MAX) NULL,
+    [StateName] NVARCHAR(MAX) NULL,
+    [ToState] NVARCHAR(MAX) NULL,
+    [ToStateName] NVARCHAR(MAX) NULL,
+    [StateType] INT NULL,
+    [UserId] INT NULL,
+    [Date] DATETIME NULL,
+    [Hamesh] NVARCHAR(MAX) NULL,
+    [VersionId] INT NULL,
+    CONSTRAINT [PK_wrk_WorkflowInstancesHistory] PRIMARY KEY ([Id])
+)
+GO
+
+CREATE TABLE [dbo].[wrk_WorkflowAssignees] (
+    [Id] BIGINT IDENTITY(1,1) NOT NULL,
+    [InstanceId] BIGINT NOT NULL,
+    [State] NVARCHAR(MAX) NULL,
+    [UserId] INT NOT NULL,
+    [Seen] BIT NOT NULL,
+    [SeenDate] DATETIME NULL,
+    CONSTRAINT [PK_wrk_WorkflowAssignees] PRIMARY KEY ([Id])
+)
+GO
+
 CREATE TABLE [dbo].[wrk_Workflows] (
-    [Id] INT IDENTITY(1,1) NOT NULL,
+    [Id] BIGINT IDENTITY(1,1) NOT NULL,
     [Name] NVARCHAR(MAX) NULL,
     [Model] NVARCHAR(MAX) NULL,
-    [Form] INT NOT NULL,
+    [Form] INT NULL,
     [Datasource] INT NULL,
     [DatasourceUniversal] INT NULL,
     [Owner] INT NULL,

@@ -2,7 +2,6 @@ using BLL.Forms;
 using BLL.Process.DataCompare;
 using EDMs;
 using Newtonsoft.Json;
-using static Web.api.GridConfigController;
 using System.Collections.Generic;
 using System.Web.Http;
 using System.Linq;

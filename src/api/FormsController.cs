@@ -660,7 +660,7 @@ namespace Web.api
                         var kpi = await ChartDataController.GetColumnMembers_impl(chartModel , cancellationToken, User.Identity.Name, routeInfo);
 
                         dynamic kk = kpi;
-                        var fields = kk.GetType().GetProperty("fields").GetValue(kk, null);
+                        object fields = kk.GetType().GetProperty("fields").GetValue(kk, null);
 
                         var objects = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(Newtonsoft.Json.JsonConvert.SerializeObject(fields), new[] { new { Key = "", Value = "" } });
 

@@ -75,6 +75,7 @@ namespace BLL.ApplicationLicense
             public bool Log { get; set; }
             public bool Alert { get; set; }
             public bool Forms { get; set; }
+            public bool ShareDashboard { get; set; }
             /// <summary>
             /// The licence's last day; with no licence, the first day the Persian calendar holds
             /// (long past).

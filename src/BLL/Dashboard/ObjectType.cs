@@ -9,6 +9,7 @@ namespace BLL.Dashboard
         DashboardObject = 2,
         Menu = 3,
         MainMenu = 4,
+        Form = 8,
         User = 9,
         Theme = 12
     }

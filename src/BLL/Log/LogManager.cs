@@ -10,7 +10,7 @@ namespace BLL.Log
     /// <summary>
     /// Writes the audit log (tbl_Logs): who did what, from where, and with what result.
     /// </summary>
-    public class LogManager
+    public partial class LogManager
     {
         public static LogManager Instance { get; } = new LogManager();
 

@@ -25,12 +25,13 @@ namespace BLL.Process
         }
 
         /// <summary>
-        /// Reads the active relations again.
+        /// Reads the active relations again (through the given context, else a new one).
         /// </summary>
-        public void CalculateRules()
+        public void CalculateRules(DashboardAppDataEntities context = null)
         {
-            using (var db = new DashboardAppDataEntities())
+            using (var own = context == null ? new DashboardAppDataEntities() : null)
             {
+                var db = context ?? own;
                 var pairs = db.tbl_DatasourceInterRelation.Where(m => m.IsActive).Select(m => new { m.LeftDatasourceId, m.RightDatasourceId }).ToList();
                 links = pairs.SelectMany(p => new[] { new { a = p.LeftDatasourceId, b = p.RightDatasourceId }, new { a = p.RightDatasourceId, b = p.LeftDatasourceId } })
                     .GroupBy(p => p.a).ToDictionary(g => g.Key, g => g.Select(p => p.b).Distinct().ToList());

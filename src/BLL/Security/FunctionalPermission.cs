@@ -18,6 +18,8 @@ namespace BLL.Security
         Setting = 16,
         Users_ChangeData = 17,
         Roles = 18,
+        FormManagement = 20,
+        Forms = 21,
         Users_ChangeUser = 27,
         Users_ChangePassword = 28,
         Logs = 29,

@@ -10,7 +10,7 @@ namespace BLL.Security
     /// Detects user rows changed outside the program: security_Users.Sign holds a hash of the
     /// row's security fields.
     /// </summary>
-    public class Integrity
+    public partial class Integrity
     {
         public static Integrity Instance { get; } = new Integrity();
 

@@ -13,7 +13,7 @@ namespace BLL.Security
     /// security_PermissionsInRoles: functions (ObjectType FunctionObjectType, ObjectId the function
     /// id) and actions on items (ObjectType, ObjectId, Action, one flag of PermissionType per row).
     /// </summary>
-    public static class Permissions
+    public static partial class Permissions
     {
         /// <summary>
         /// security_PermissionsInRoles.ObjectType of a function granted to a role.

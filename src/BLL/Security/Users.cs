@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 
 namespace BLL.Security
 {
-    public static class Users
+    public static partial class Users
     {
         /// <summary>
         /// API paths (controller, action; lower case) that are posted without an anti-forgery

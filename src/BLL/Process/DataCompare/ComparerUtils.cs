@@ -75,6 +75,32 @@ namespace BLL.Process.DataCompare
                     cmd.ExecuteNonQuery();
         }
 
+        /// <summary>
+        /// The foreign keys of a table, read on the context's connection and transaction.
+        /// </summary>
+        public static List<ForeignKey> getForiegnKey(string table, EDMs.DashboardAppDataEntities db)
+        {
+            return getForiegnKey(table, Open(db), (SqlTransaction)db.Database.CurrentTransaction?.UnderlyingTransaction);
+        }
+
+        public static void deleteForeigKeys(string table, string schema, List<ForeignKey> keys, EDMs.DashboardAppDataEntities db)
+        {
+            deleteForeigKeys(table, schema, keys, Open(db), (SqlTransaction)db.Database.CurrentTransaction?.UnderlyingTransaction);
+        }
+
+        public static void createForeigKeys(string table, string schema, List<ForeignKey> keys, EDMs.DashboardAppDataEntities db)
+        {
+            createForeigKeys(table, schema, keys, Open(db), (SqlTransaction)db.Database.CurrentTransaction?.UnderlyingTransaction);
+        }
+
+        private static SqlConnection Open(EDMs.DashboardAppDataEntities db)
+        {
+            var conn = (SqlConnection)db.Database.Connection;
+            if (conn.State != ConnectionState.Open)
+                conn.Open();
+            return conn;
+        }
+
         private static bool Exists(string table, SqlConnection conn, SqlTransaction tran)
         {
             using (var cmd = new SqlCommand("SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @t", conn, tran))

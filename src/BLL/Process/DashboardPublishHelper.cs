@@ -1,0 +1,65 @@
+using System.Linq;
+using BLL.Security;
+using EDMs;
+
+namespace BLL.Process
+{
+    /// <summary>
+    /// Public publication of pages and forms: a published item is opened without signing in, as
+    /// a system user of its own that may only view that item.
+    /// </summary>
+    public static partial class DashboardPublishHelper
+    {
+        /// <summary>
+        /// The system user (Type 2, no password to sign in with) an item (id, of the kind type,
+        /// a PackageType) published by userId is opened as: a role of its own holds the view right
+        /// on the item.
+        /// </summary>
+        public static security_Users createAlternateuser(int id, int userId, int type)
+        {
+            using (var db = new DashboardAppDataEntities())
+            {
+                var name = "public_" + type + "_" + id + "_" + CommonUtils.RandomString(8, true, false, true);
+                var role = new security_Roles { RoleName = name };
+                var user = new security_Users
+                {
+                    Username = name,
+                    Password = CommonUtils.RandomString(32),
+                    PAsswordSalt = CommonUtils.RandomString(16),
+                    Type = 2,
+                    FirstName = "public",
+                    LastName = userId.ToString()
+                };
+                user.security_Roles.Add(role);
+                db.security_Users.Add(user);
+                db.SaveChanges();
+                var objectType = type == (int)PackageType.Forms ? (int)Dashboard.ObjectType.Form : (int)Dashboard.ObjectType.Menu;
+                db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = role.Id, ObjectType = objectType, ObjectId = id, Action = (int)Permissions.PermissionType.View });
+                user.Sign = Integrity.Instance.CalcSign(user);
+                db.SaveChanges();
+                return user;
+            }
+        }
+
+        /// <summary>
+        /// Removes a publication's system user (if still there) and its own role.
+        /// </summary>
+        public static void removeAlternateUser(int? userId)
+        {
+            if (userId == null)
+                return;
+            using (var db = new DashboardAppDataEntities())
+            {
+                var user = db.security_Users.Find(userId.Value);
+                if (user == null)
+                    return;
+                var roles = user.security_Roles.Where(r => r.RoleName == user.Username).ToList();
+                var roleIds = roles.Select(r => r.Id).ToList();
+                db.security_PermissionsInRoles.RemoveRange(db.security_PermissionsInRoles.Where(m => roleIds.Contains(m.RoleId)));
+                db.security_Roles.RemoveRange(roles);
+                db.security_Users.Remove(user);
+                db.SaveChanges();
+            }
+        }
+    }
+}

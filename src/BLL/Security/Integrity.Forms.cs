@@ -1,0 +1,32 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using BLL.Log;
+using EDMs;
+
+namespace BLL.Security
+{
+    public partial class Integrity
+    {
+        /// <summary>
+        /// Base64 SHA-256 of a form's Name|TableName|Detail|SystemType.
+        /// </summary>
+        public string CalcSign(tbl_Forms form)
+        {
+            var data = string.Join("|", form.Name, form.TableName, form.Detail, form.SystemType);
+            using (var sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(data)));
+        }
+
+        /// <summary>
+        /// True when the form's Sign matches; a mismatch is logged.
+        /// </summary>
+        public bool CheckSign(tbl_Forms form, LogManager.RouteInfo routeInfo)
+        {
+            var valid = form.Sign == CalcSign(form);
+            if (!valid)
+                LogManager.Instance.Log(routeInfo, "Integrity", "CheckSign", "Failed", "tbl_Forms", form.Name);
+            return valid;
+        }
+    }
+}
