@@ -256,12 +256,119 @@ public sealed class Engine : ISqlContext, IDisposable
                 }
             case "EXEC" or "EXECUTE": res.Add(ExecProc(t)); return;
             case "CREATE": case "ALTER": case "DROP": Ddl(kw, t, res); schemaVer = -2; return;
-            case "MERGE" or "WHILE": throw new SqlError(50000, kw + " is not supported by the SQLite stand-in.");
+            case "MERGE": res.Add(Merge(t)); return;
+            case "WHILE": throw new SqlError(50000, kw + " is not supported by the SQLite stand-in.");
         }
+        if (kw is "SELECT" && SelectInto(t, res)) return;
         if (kw is "SELECT" && t.Count > 2 && t[1].T == TT.Var && t[2].Sym("="))
             throw new SqlError(50000, "SELECT @variable = ... is not supported by the SQLite stand-in.");
         var ti = TSql.Analyze(t, this);
         res.Add(Query(TSql.Rewrite(t, this), ti, kw));
+    }
+
+    /// <summary>SELECT .. INTO t FROM ..  ->  CREATE [TEMP] TABLE t AS SELECT .. FROM .. (T-SQL types of plain columns kept).</summary>
+    bool SelectInto(List<Tok> t, List<Result> res)
+    {
+        int d = 0, into = -1;
+        for (int i = 1; i < t.Count; i++)
+        {
+            if (t[i].Sym("(")) d++; else if (t[i].Sym(")")) d--;
+            else if (d == 0 && t[i].Is("FROM")) break;
+            else if (d == 0 && t[i].Is("INTO")) { into = i; break; }
+        }
+        if (into < 0 || into + 1 >= t.Count) return false;
+        var name = t[into + 1];
+        var select = t.GetRange(0, into); select.AddRange(t.GetRange(into + 2, t.Count - into - 2));
+        var ti = TSql.Analyze(select, this);
+        bool temp = name.S.StartsWith("#");
+        Rows($"CREATE {(temp ? "TEMP " : "")}TABLE {Ident(name.S)} AS {TSql.Rewrite(select, this)}", true);
+        if (!temp)
+            for (int i = 0; ti.Items != null && i < ti.Items.Count; i++)
+                if (ti.Items[i] != null && ti.Names![i] != "")
+                    Exec($"INSERT OR REPLACE INTO __stub_coltypes VALUES ('{name.S.Replace("'", "''")}', '{ti.Names[i].Replace("'", "''")}', '{ti.Items[i]!.Replace("'", "''")}')");
+        schemaVer = -2;
+        RowCount = raw.sqlite3_changes(db);
+        res.Add(new Result { Count = RowCount });
+        return true;
+    }
+
+    static string Ident(string name) => "[" + name.Replace("]", "]]") + "]";
+
+    /// <summary>
+    /// MERGE [INTO] target [AS] t USING (query) [AS] src ON cond WHEN NOT MATCHED [BY TARGET] THEN INSERT (cols) VALUES (..)
+    /// [OUTPUT items [INTO table]]: each source row that no target row matches is inserted, one at a time, and its
+    /// OUTPUT (over src and inserted) written to the table or returned.
+    /// </summary>
+    Result Merge(List<Tok> t)
+    {
+        int i = 1;
+        if (i < t.Count && t[i].Is("INTO")) i++;
+        var target = t[i++].S;
+        string targetAlias = target;
+        if (i < t.Count && t[i].Is("AS")) i++;
+        if (i < t.Count && t[i].IsName && !t[i].Is("USING")) targetAlias = t[i++].S;
+        if (i >= t.Count || !t[i].Is("USING") || !t[i + 1].Sym("(")) throw new SqlError(102, "Incorrect syntax near MERGE.");
+        int close = TSql.Match(t, i + 1);
+        var source = t.GetRange(i + 2, close - i - 2);
+        i = close + 1;
+        if (i < t.Count && t[i].Is("AS")) i++;
+        var srcAlias = t[i++].S;
+        int when = t.FindIndex(i, x => x.Is("WHEN"));
+        if (when < 0 || !t[i].Is("ON")) throw new SqlError(102, "Incorrect syntax near MERGE.");
+        var on = t.GetRange(i + 1, when - i - 1);
+        int ins = t.FindIndex(when, x => x.Is("INSERT"));
+        if (ins < 0 || !t[when + 1].Is("NOT") || !t[when + 2].Is("MATCHED")) throw new SqlError(50000, "Only MERGE .. WHEN NOT MATCHED THEN INSERT is supported by the SQLite stand-in.");
+        int colsEnd = TSql.Match(t, ins + 1), vals = t.FindIndex(colsEnd, x => x.Is("VALUES")), valsEnd = TSql.Match(t, vals + 1);
+        var cols = t.GetRange(ins + 2, colsEnd - ins - 2);
+        var values = t.GetRange(vals + 2, valsEnd - vals - 2);
+        List<(string? Alias, List<Tok> Expr)>? output = null; string? outInto = null; List<Tok>? outCols = null;
+        int o = valsEnd + 1;
+        if (o < t.Count && t[o].Is("OUTPUT"))
+        {
+            int intoAt = t.FindIndex(o, x => x.Is("INTO")), end = intoAt < 0 ? t.Count : intoAt;
+            output = TSql.SplitCommas(t, o + 1, end).Select(TSql.SplitAlias).ToList();
+            if (intoAt >= 0)
+            {
+                outInto = Ident(t[intoAt + 1].S);
+                if (intoAt + 2 < t.Count && t[intoAt + 2].Sym("(")) outCols = t.GetRange(intoAt + 3, TSql.Match(t, intoAt + 2) - intoAt - 3);
+            }
+        }
+        string Sub(List<Tok> e, string alias, string name)
+        {   // refer to the target under its own alias and to src as the merge's source rows
+            var x = e.Select(k => k.IsName && k.S.Equals(alias, StringComparison.OrdinalIgnoreCase) ? new Tok(TT.Ident, name) : k).ToList();
+            return TSql.Rewrite(x, this);
+        }
+        Exec("DROP TABLE IF EXISTS temp.__merge_src");
+        Rows("CREATE TEMP TABLE __merge_src AS SELECT ROW_NUMBER() OVER () AS __n, q.* FROM (" + TSql.Rewrite(source, this) + ") q", true);
+        var result = new Result { Cols = output == null || outInto != null ? null : new List<Col>(), Rows = new List<object?[]>() };
+        long count = 0;
+        try
+        {
+            var ns = Rows("SELECT __n FROM __merge_src ORDER BY __n", false).Select(r => (long)r[0]!).ToList();
+            bool always = on.Count == 3 && on[0].T == TT.Num && on[1].Sym("=") && on[2].T == TT.Num && on[0].S != on[2].S;
+            foreach (var n in ns)
+            {
+                if (!always && Rows($"SELECT EXISTS (SELECT 1 FROM {Ident(target)} AS {Ident(targetAlias)}, __merge_src AS {Ident(srcAlias)} WHERE {Ident(srcAlias)}.__n = {n} AND ({TSql.Rewrite(on, this)}))", true)[0][0] is long e && e == 1)
+                    continue;
+                Rows($"INSERT INTO {Ident(target)} ({TSql.Emit(cols)}) SELECT {Sub(values, srcAlias, "__merge_src")} FROM __merge_src WHERE __n = {n}", true);
+                var rowid = raw.sqlite3_last_insert_rowid(db);
+                count++;
+                if (output == null) continue;
+                var select = $"SELECT {string.Join(", ", output.Select(x => TSql.Emit(x.Expr)))} FROM {Ident(target)} AS [inserted], __merge_src AS {Ident(srcAlias)} WHERE [inserted].rowid = {rowid} AND {Ident(srcAlias)}.__n = {n}";
+                if (outInto != null) Rows($"INSERT INTO {outInto} {(outCols == null ? "" : "(" + TSql.Emit(outCols) + ")")} {select}", true);
+                else result.Rows!.AddRange(Rows(select, true));
+            }
+        }
+        finally { Exec("DROP TABLE IF EXISTS temp.__merge_src"); }
+        if (result.Cols != null)
+        {
+            for (int c = 0; c < output!.Count; c++) { var col = FromValues(result.Rows!, c); col.Name = output[c].Alias ?? ""; result.Cols.Add(col); }
+            foreach (var row in result.Rows!) for (int c = 0; c < row.Length; c++) row[c] = ToClr(row[c], result.Cols[c]);
+            result.IsSelect = true; result.Count = result.Rows.Count;
+        }
+        else { result.Rows = null; result.Count = count; }
+        RowCount = count;
+        return result;
     }
 
     object? Scalar(List<Tok> expr)

@@ -171,6 +171,7 @@ public static class TSql
             if (t[i].Sym("{") && i + 3 < t.Count && t[i + 1].T == TT.Word && t[i + 2].T == TT.Str && t[i + 3].Sym("}"))
             { var lit = t[i + 2].S; t.RemoveRange(i, 4); t.Insert(i, Str(lit)); continue; }
             if (t[i].Is("CURRENT_TIMESTAMP")) { t[i] = W("GETDATE"); t.InsertRange(i + 1, new[] { new Tok(TT.Sym, "("), new Tok(TT.Sym, ")") }); }
+            if (t[i].T == TT.Word && t[i].S.StartsWith("#")) t[i] = Ident(t[i].S);   // #temp table: a temporary table of the session
         }
     }
 
@@ -232,6 +233,7 @@ public static class TSql
                 {
                     var prev = t[i - 1];
                     bool cont = prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT") || prev.Is("AS") || prev.Is("ON")
+                        || (u == "IF" && (prev.Is("TABLE") || prev.Is("VIEW") || prev.Is("INDEX")))
                         || k == "ALTER" || k == "MERGE"
                         || (u == "WITH" && i + 1 < t.Count && t[i + 1].Sym("("));
                     if (!cont && k == "WITH" && !seenMain && u is "SELECT" or "INSERT" or "UPDATE" or "DELETE" or "MERGE") { seenMain = true; k = u; cont = true; }
@@ -279,6 +281,24 @@ public static class TSql
                 t.RemoveRange(j, 3); t.InsertRange(j, sub); j += sub.Count - 1;
             }
             i--;
+        }
+        // (VALUES (..), (..)) AS a(x, y)  ->  (SELECT column1 AS x, column2 AS y FROM (VALUES (..), (..))) AS a
+        for (int i = 0; i + 1 < t.Count; i++)
+        {
+            if (!(t[i].Sym("(") && t[i + 1].Is("VALUES"))) continue;
+            int m = Match(t, i), a = m + 1;
+            if (a < t.Count && t[a].Is("AS")) a++;
+            if (a + 1 >= t.Count || !t[a].IsName || !t[a + 1].Sym("(")) continue;
+            int n = Match(t, a + 1);
+            var names = SplitCommas(t, a + 2, n);
+            var rep = new List<Tok> { new(TT.Sym, "("), W("SELECT") };
+            for (int k = 0; k < names.Count; k++)
+            {
+                if (k > 0) rep.Add(new(TT.Sym, ","));
+                rep.Add(W("column" + (k + 1))); rep.Add(W("AS")); rep.AddRange(names[k]);
+            }
+            rep.Add(W("FROM")); rep.AddRange(t.GetRange(i, m - i + 1)); rep.Add(new(TT.Sym, ")")); rep.Add(t[a]);
+            t.RemoveRange(i, n - i + 1); t.InsertRange(i, rep); i += rep.Count - 1;
         }
         var tables = t.Where(x => x.IsName && ctx.TableExists(x.S)).Select(x => x.S).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         for (int i = 0; i < t.Count; i++)
@@ -677,7 +697,7 @@ public static class TSql
         return ti;
     }
 
-    static (string? Alias, List<Tok> Expr) SplitAlias(List<Tok> item)
+    public static (string? Alias, List<Tok> Expr) SplitAlias(List<Tok> item)
     {
         int n = item.Count;
         if (n >= 3 && item[0].IsName && item[1].Sym("=") && !item[0].Is("CASE")) return (item[0].S, item.GetRange(2, n - 2));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Newtonsoft.Json;
 using BLL.Process;
 
 namespace BLL.Forms
@@ -12,6 +13,7 @@ namespace BLL.Forms
     /// {"accept": ["image/*", ".pdf"]} for a file field), the controls it holds, and, when a row
     /// is shown or sent, its value and the row it belongs to (rowId, 0 for a new row).
     /// </summary>
+    [JsonObject(ItemNullValueHandling = NullValueHandling.Ignore)]
     public class Control
     {
         /// <summary>
@@ -185,11 +187,11 @@ namespace BLL.Forms
             public List<string> groups { get; set; }
 
             /// <summary>
-            /// The column that holds the bare counter of the control.
+            /// The column that holds the bare counter of the control (named after the control).
             /// </summary>
             public string getCounterFieldName(Control control)
             {
-                return control.columnName + "_counter";
+                return control.name + "_counter";
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
 using System.Threading.Tasks;
 using BLL.Log;
 using BLL.Process;
@@ -12,6 +13,7 @@ namespace BLL.Forms
     /// controls) and its settings; a row sent to be saved carries the same model with values, and
     /// with the workflow step (process) or the rows picked on a chart (filters) it applies to.
     /// </summary>
+    [JsonObject(ItemNullValueHandling = NullValueHandling.Ignore)]
     public class Model
     {
         public string name { get; set; }
