@@ -13,8 +13,8 @@ namespace BLL.Workflow
     /// (wrk_WorkflowInstances: a row of the form going through the workflow), as seen by a user:
     /// starting an instance, moving it to its next step, rejecting, withdrawing or resetting it.
     /// Each move is kept in wrk_WorkflowInstancesHistory and the new step is assigned to its
-    /// users (wrk_WorkflowAssignees); moves are saved at once, in the caller's transaction if
-    /// it has one.
+    /// users (wrk_WorkflowAssignees); moves (with a new instance) are saved at once, in the
+    /// caller's transaction if it has one.
     /// </summary>
     public class ProccessEngine
     {
@@ -53,7 +53,7 @@ namespace BLL.Workflow
         /// Takes the instance instanceId of the workflow, or, for 0, starts a new instance of the
         /// form formId (the workflow's) at the start event start (or the first one the user's
         /// roles may use) for a user who may start it. True when a new instance was started: it
-        /// is at its start event and goes on with NextState.
+        /// is at its start event and goes on with NextState (which saves it).
         /// </summary>
         public bool getInstance(long instanceId, int formId, string hamesh, bool goNext, string start)
         {
@@ -86,7 +86,6 @@ namespace BLL.Workflow
                 CreateDate = DateTime.Now
             };
             db.wrk_WorkflowInstances.Add(processInstance);
-            db.SaveChanges();
             return true;
         }
 
@@ -155,6 +154,8 @@ namespace BLL.Workflow
 
         private void Move(string state, string name, TaskType type, string hamesh)
         {
+            if (processInstance.Id == 0)
+                db.SaveChanges();
             db.wrk_WorkflowInstancesHistory.Add(new wrk_WorkflowInstancesHistory
             {
                 InstanceId = processInstance.Id,
