@@ -239,7 +239,7 @@ namespace Web.Tests
             }
         }
 
-        static string Workflow(int form, string task2 = "Approve") => JsonConvert.SerializeObject(new
+        static string Workflow(int form, string task2 = "Approve", int approvers = 1) => JsonConvert.SerializeObject(new
         {
             xml = "<bpmn:definitions xmlns:bpmn=\"http://www.omg.org/spec/BPMN/20100524/MODEL\"><bpmn:process id=\"P\">"
                 + "<bpmn:startEvent id=\"Start_1\" name=\"start\"/><bpmn:userTask id=\"Task_1\" name=\"Request\"/><bpmn:exclusiveGateway id=\"Gate_1\"/>"
@@ -250,7 +250,7 @@ namespace Web.Tests
             settings = new JObject
             {
                 ["main_process"] = JObject.FromObject(new { form, initiators = new { roles = new[] { 1 } } }),
-                ["Task_2"] = JObject.FromObject(new { assignees = new { roles = new[] { 1 } } }),
+                ["Task_2"] = JObject.FromObject(new { assignees = new { roles = new[] { approvers } } }),
                 ["F3"] = JObject.FromObject(new { condition = new { field = "field-2", op = "=", value = "Tehran" } })
             }
         });
@@ -282,7 +282,8 @@ namespace Web.Tests
             using (var admin = Site.SignIn("admin", "admin"))
             {
                 var form = PeopleForm(admin, "f-wf-run", "Ali Tehran", "Reza Shiraz", "Sara Tehran");
-                var wf = (long)Site.Post(admin, "api/Workflows/save", new { id = 0, name = "wf-run", model = Workflow(form) }, out var status)["id"];
+                var approvers = (int)Site.Post(admin, "api/Roles/Edit", new { Id = 0, RoleName = "f-approvers", ParentRole = 0, Users = new int[0] }, out var status);
+                var wf = (long)Site.Post(admin, "api/Workflows/save", new { id = 0, name = "wf-run", model = Workflow(form, "Approve", approvers) }, out status)["id"];
                 long Instance(int row) => (long)Site.Scalar("select max(Id) from wrk_WorkflowInstances where WorkflowId = " + wf + " and FormRowId = " + row);
                 string State(int row) => (string)Site.Scalar("select StateName from wrk_WorkflowInstances where Id = " + Instance(row));
 
@@ -295,8 +296,13 @@ namespace Web.Tests
                 // Tehran goes on to Approve; a row of another city ends at once.
                 Submit(admin, form, new { controls = Values(new[] { "Ali", "Tehran" }, 1), process = new { id = wf, enable = true, instance = Instance(1), goNext = true, hamesh = "please" } });
                 Assert.Equal("Approve", State(1));
+                // The step is its role's: a user who joins the role is assigned it.
+                Assert.Equal(0, (int)Site.Scalar("select count(*) from wrk_WorkflowAssignees where InstanceId = " + Instance(1)));
+                Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "f-approver", Password = "pass-1", PasswordRepeat = "pass-1", Properties = "[]", Roles = new[] { approvers }, active = true }, out status);
+                Assert.Equal("f-approver", (string)Site.Scalar("select u.Username from wrk_WorkflowAssignees a join security_Users u on u.Id = a.UserId where a.InstanceId = " + Instance(1)));
                 Assert.False((bool)Site.Post(admin, "api/FormsSubmit/RejectProcess", new { id = Instance(1), type = "reject" }, out status)["success"]);
-                Site.Post(admin, "api/FormsSubmit/RejectProcess", new { id = Instance(1), type = "reject", hamesh = "no" }, out status);
+                Assert.False((bool)Site.Post(admin, "api/FormsSubmit/RejectProcess", new { id = Instance(1), type = "reject", hamesh = "no" }, out status)["success"]);
+                Assert.True((bool)Site.Post(admin, "api/FormsSubmit/RejectProcess", new { id = Instance(1), type = "withdraw", hamesh = "no" }, out status)["success"]);
                 Assert.Equal(6, (int)Site.Scalar("select StateType from wrk_WorkflowInstances where Id = " + Instance(1)));
                 Site.Post(admin, "api/FormsSubmit/ResetProcess", new { id = Instance(1) }, out status);
                 Assert.Equal("Request", State(1));

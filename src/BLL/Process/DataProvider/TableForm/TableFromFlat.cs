@@ -22,13 +22,14 @@ namespace BLL.Process.DataProvider.TableForm
     {
         private readonly ChartInfo chartInfo;
         private readonly CancellationToken cancellationToken;
-        private readonly bool isChart;
 
+        /// <summary>
+        /// The table of a chart (isChart) or of another reader of its rows: both read the same.
+        /// </summary>
         public TableFromFlat(ChartInfo chartInfo, CancellationToken cancellationToken, bool isChart)
         {
             this.chartInfo = chartInfo;
             this.cancellationToken = cancellationToken;
-            this.isChart = isChart;
         }
 
         /// <summary>
