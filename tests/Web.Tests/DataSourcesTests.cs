@@ -300,6 +300,16 @@ namespace Web.Tests
             {
                 Site.Post(admin, "api/GlobalVariable/Add", new { Name = "cmpVar", Scope = 0, DefaultValue = new[] { "1" } }, out var status);
                 var model = new { host = "127.0.0.1,14333", database = "DashboardAppData_copy", user = "sa", pass = "sa" };
+                // The copy starts at the schema's version; the settings tests may have raised this one's (updateApp).
+                var cs = new SqlConnectionStringBuilder(System.Configuration.ConfigurationManager.ConnectionStrings["DashboardAppDataEntities"].ConnectionString) { InitialCatalog = model.database };
+                var version = Site.Scalar("select top 1 version from tbl_Version order by Id desc") as string;
+                using (var copy = new SqlConnection(cs.ConnectionString))
+                using (var align = new SqlCommand("delete from tbl_Version" + (version == null ? "" : "; insert into tbl_Version (version) values (@v)"), copy))
+                {
+                    align.Parameters.AddWithValue("v", version ?? "");
+                    copy.Open();
+                    align.ExecuteNonQuery();
+                }
                 var first = Site.Post(admin, "api/DataCompare/compare", model, out status);
                 Assert.True((bool)first["success"], first.ToString());
                 Assert.Contains(first["info"], m => (string)m["table"] == "tbl_GlobalVariables" && m["insertObj"].Any(o => (string)o == Site.Scalar("select Id from tbl_GlobalVariables where Name = 'cmpVar'").ToString()));
