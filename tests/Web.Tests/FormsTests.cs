@@ -268,6 +268,7 @@ namespace Web.Tests
                 Assert.Contains(Site.Get(admin, "api/Workflows/getForCreate?q=wf-def", out status)["items"], m => (long)m["id"] == id && (int)m["form"] == form);
                 Assert.Equal("wf-define", (string)Site.Get(admin, "api/Workflows/get/" + id, out status)["name"]);
                 Assert.Equal(1, (int)Site.Scalar("select count(*) from tbl_DataSources where TableName = 'wrk_cartable_" + id + "'"));
+                Assert.Contains("در گردش کار به کار رفته است", (string)Site.Post(admin, "api/Forms/Delete/" + form, "", out status)["desc"]);
 
                 var copy = Site.Post(admin, "api/Workflows/copy/" + id, "", out status);
                 Assert.Equal("تکرار wf-define", (string)copy["name"]);
