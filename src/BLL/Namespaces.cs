@@ -44,8 +44,9 @@ namespace DTO.ResultModel { }
 namespace BLL.cube { }
 namespace BLL.Filter { }
 namespace BLL.Process.DataProvider.Exceptions { }
-namespace Web.Process { }
 namespace BLL.Process.AnalysisHelper.Proccessor { }
 namespace BLL.Process.DataCalculation { }
 namespace BLL.Process.DataProvider.DTO { }
 namespace Utilities.Enums { }
+namespace BLL.Email { }
+namespace BLL.Integrations { }

@@ -28,6 +28,8 @@ namespace BLL.Security
         Users_ChangeData = 17,
         Roles = 18,
         MainMenu = 19,
+        FormManagement = 20,
+        Forms = 21,
         Users_ChangeUser = 27,
         Users_ChangePassword = 28,
         Logs = 29,

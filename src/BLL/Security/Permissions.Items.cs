@@ -61,7 +61,16 @@ namespace BLL.Security
             /// <summary>
             /// Taking part in a chart: commenting on it.
             /// </summary>
-            Operation = 16
+            Operation = 16,
+            /// <summary>
+            /// Rights on a form's rows (flags of AccessPermissionAction): adding rows (and sending
+            /// a form), editing them, deleting and copying them, and its workflows.
+            /// </summary>
+            INSERT_ROW = AccessPermissionAction.InsertData,
+            EXCUTE = AccessPermissionAction.InsertData,
+            EDIT_ROW = AccessPermissionAction.EditData,
+            EDIT_PERMISSION = AccessPermissionAction.DeleteData,
+            EDIT_WORKFLOW = AccessPermissionAction.Workflow
         }
 
         /// <summary>
@@ -187,11 +196,12 @@ namespace BLL.Security
         }
 
         /// <summary>
-        /// True when one of the user's roles holds the action (all its flags) on the item.
+        /// True when one of the user's roles holds the action (all its flags) on the item: menuId is
+        /// the kind of item, formId the item and actionId the action, as the form code names them.
         /// </summary>
-        public static bool HasPermissionForAction(int objectType, int objectId, int action, string username, LogManager.RouteInfo routeInfo = null)
+        public static bool HasPermissionForAction(int menuId, int formId, int actionId, string username, LogManager.RouteInfo routeInfo = null)
         {
-            return HasPermissionForAction(objectType, new List<int> { objectId }, action, username).Count > 0;
+            return HasPermissionForAction(menuId, new List<int> { formId }, actionId, username).Count > 0;
         }
 
         public static bool HasPermissionForAction(Enum objectType, int objectId, int action, string username, LogManager.RouteInfo routeInfo = null)
@@ -230,9 +240,9 @@ namespace BLL.Security
         /// <summary>
         /// Logs the check and throws when the user lacks the action on the item.
         /// </summary>
-        public static void HasPermissionForActionWithException(int objectType, int objectId, int action, string username, LogManager.RouteInfo routeInfo)
+        public static void HasPermissionForActionWithException(int menuId, int formId, int actionId, string username, LogManager.RouteInfo routeInfo)
         {
-            Check(HasPermissionForAction(objectType, objectId, action, username), objectType + " " + objectId + " " + action, routeInfo);
+            Check(HasPermissionForAction(menuId, formId, actionId, username), menuId + " " + formId + " " + actionId, routeInfo);
         }
 
         public static void HasPermissionForActionWithException(Enum objectType, int objectId, int action, string username, LogManager.RouteInfo routeInfo)

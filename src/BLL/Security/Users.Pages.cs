@@ -7,17 +7,6 @@ namespace BLL.Security
     public static partial class Users
     {
         /// <summary>
-        /// The user, matched without regard to case and tracked by db; null when there is none.
-        /// </summary>
-        public static security_Users getUserByUsername(string username, DashboardAppDataEntities db)
-        {
-            if (string.IsNullOrEmpty(username))
-                return null;
-            var name = username.ToLower();
-            return db.security_Users.FirstOrDefault(m => m.Username.ToLower() == name);
-        }
-
-        /// <summary>
         /// The page the user opens first and its main menu: the first page (RoleDetail.FirstMenuId)
         /// of the user's main role, else of their first role that names one; 0 where there is none.
         /// </summary>

@@ -18,7 +18,6 @@ using MySql;
 
 using BLL.Process;
 using BLL.Log;
-using Web.Process;
 using DataSource = BLL.Process.DataSource;
 using OLAP = BLL.Process.OLAP;
 using Alert = BLL.Process.Alert;
