@@ -210,12 +210,15 @@ namespace BLL.Security
         }
 
         /// <summary>
-        /// The ids, among the given ones, of the items on which the user holds the action.
+        /// The ids, among the given ones, of the items on which the user holds the action (every
+        /// flag of it, among all that their roles hold; the owner holds them all).
         /// </summary>
         public static List<int> HasPermissionForAction(int objectType, List<int> objectIds, int action, string username, LogManager.RouteInfo routeInfo = null)
         {
-            return getObjectPemissions(objectType, objectIds, username)
-                .Where(m => (Flags(m) & action) == action && Flags(m) != 0).Select(m => m.Id).ToList();
+            var held = RoleActions(objectType, objectIds, RoleIds(username));
+            var owned = Owned(objectType, objectIds, username);
+            return (objectIds ?? new List<int>()).Distinct()
+                .Where(id => owned.Contains(id) || (held.TryGetValue(id, out var a) && a != 0 && (a & action) == action)).ToList();
         }
 
         /// <summary>
@@ -253,11 +256,6 @@ namespace BLL.Security
         public static void HasPermissionForActionWithException(Enum objectType, int objectId, Enum action, string username, LogManager.RouteInfo routeInfo)
         {
             HasPermissionForActionWithException(Convert.ToInt32(objectType), objectId, Convert.ToInt32(action), username, routeInfo);
-        }
-
-        private static int Flags(ObjectPemission p)
-        {
-            return (p.ViewPermission ? 1 : 0) | (p.EditPermission ? 2 : 0) | (p.DeletePermission ? 4 : 0) | (p.ChangePermission ? 8 : 0);
         }
 
         /// <summary>
