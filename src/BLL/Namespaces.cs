@@ -45,7 +45,10 @@ namespace BLL.cube { }
 namespace BLL.Filter { }
 namespace BLL.Process.DataProvider.Exceptions { }
 namespace Web.Process { }
-namespace BLL.Process.AnalysisHelper.Proccessor { }
+namespace BLL.Utilities { }
 namespace BLL.Process.DataCalculation { }
 namespace BLL.Process.DataProvider.DTO { }
 namespace Utilities.Enums { }
+namespace BLL.Identity { }
+namespace BLL.Process.Json { }
+namespace BLL.Services { }

@@ -71,7 +71,7 @@ namespace Web.api
             }
 
             result =
-                (new BLL.Utilities.AnalysisHelper(dataSource, User.Identity.Name, LogManager.GetRouteInfo(this))).GetMember(buildy.CubeName, exp, 500, query, sortby, order,
+                (new AnalysisHelper(dataSource, User.Identity.Name, LogManager.GetRouteInfo(this))).GetMember(buildy.CubeName, exp, 500, query, sortby, order,
                     additionalWhere, expParam);
 
             var orgDim = hierarchies.Where(m =>

@@ -1,4 +1,4 @@
-using BLL.Process.AnalysisHelper.DataObjects;
+using static BLL.Process.AnalysisHelper.DataObjects;
 using BLL.Process.DataSource;
 using BLL.Security;
 using Newtonsoft.Json;

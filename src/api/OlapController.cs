@@ -15,7 +15,9 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
-using WebApiConfig;
+using static Web.WebApiConfig;
+using DataProvider = BLL.Process.DataProvider;
+using DataSource = BLL.Process.DataSource;
 
 namespace Web.api
 {

@@ -111,6 +111,10 @@ namespace BLL.ApplicationLicense
             /// </summary>
             public bool Cache { get; set; }
             /// <summary>
+            /// The analytical model (DAX calculated columns, measures and tables, its rebuild).
+            /// </summary>
+            public bool Dax { get; set; }
+            /// <summary>
             /// The licence's last day; with no licence, the first day the Persian calendar holds
             /// (long past).
             /// </summary>

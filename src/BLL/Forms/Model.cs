@@ -8,5 +8,14 @@ namespace BLL.Forms
     public class Model
     {
         public List<Control> controls { get; set; } = new List<Control>();
+        /// <summary>
+        /// The table the form's rows are kept in, and the sources (ids) that read it.
+        /// </summary>
+        public MapTable mapTable { get; set; }
+
+        public class MapTable
+        {
+            public List<int> datasources { get; set; }
+        }
     }
 }

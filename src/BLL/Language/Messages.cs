@@ -31,6 +31,14 @@ namespace BLL.Language
         }
 
         /// <summary>
+        /// The kind of item whose name the older chart designer stores: a chart.
+        /// </summary>
+        public enum Type
+        {
+            Updated = Process.Messages.ObjectType.Chart
+        }
+
+        /// <summary>
         /// Kinds of item under the names the bar charts use.
         /// </summary>
         public enum MessagesEnum
@@ -82,6 +90,11 @@ namespace BLL.Language
         public static void SetMessage(int lang, Process.Messages.ObjectType objectType, int objectId, string message)
         {
             SetMessage(lang, (int)objectType, objectId, message);
+        }
+
+        public static void SetMessage(int lang, Module module, int objectId, string message)
+        {
+            SetMessage(lang, (int)module, objectId, message);
         }
 
         public static void SetMessage(int lang, int type, int objectId, string message)

@@ -37,6 +37,10 @@ namespace BLL.Process
         public List<UsersProperty> globalFilters { get; set; }
         public List<UsersProperty> userVariable { get; set; }
         public FilterHierarchy filterHierarchy { get; set; }
+        /// <summary>
+        /// The map a chart's symbols are asked for (api/Map/getSymbols).
+        /// </summary>
+        public MapModel mapModel { get; set; }
         public List<DecimalFilter> DecimalFilters { get; set; }
         public List<AggregationFilter> Aggregations { get; set; }
 

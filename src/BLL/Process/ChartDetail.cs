@@ -33,6 +33,10 @@ namespace BLL.Process
         public class Info
         {
             public bool exportApi { get; set; }
+            /// <summary>
+            /// The chart is switched off (not shown on its pages).
+            /// </summary>
+            public bool disable { get; set; }
             public string selectable { get; set; }
             public bool transpose { get; set; }
             public List<ExportApiParam> exportApiParams { get; set; }

@@ -21,6 +21,26 @@ namespace BLL.Process
         }
 
         /// <summary>
+        /// Gives the roles of the chart's owner (else of the given user) every right on the chart
+        /// (view, edit, delete, change rights), after its rights were cleared.
+        /// </summary>
+        public static void resetPersmissions(int chartId, int userId)
+        {
+            using (var db = new DashboardAppDataEntities())
+            {
+                var ownerId = db.tbl_Charts.Where(m => m.Id == chartId).Select(m => m.OwnerUser).FirstOrDefault() ?? userId;
+                var type = (int)Dashboard.ObjectType.DashboardObject;
+                var roles = db.security_Users.Where(m => m.Id == ownerId).SelectMany(m => m.security_Roles).Select(m => m.Id).ToList();
+                var held = db.security_PermissionsInRoles.Where(m => m.ObjectType == type && m.ObjectId == chartId).ToList();
+                foreach (var role in roles)
+                    foreach (var action in new[] { 1, 2, 4, 8 })
+                        if (!held.Any(m => m.RoleId == role && m.Action == action))
+                            db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = role, ObjectType = type, ObjectId = chartId, Action = action });
+                db.SaveChanges();
+            }
+        }
+
+        /// <summary>
         /// Publishes the page for the user (again, if it was) and returns its public address.
         /// </summary>
         public static string publishDashboard(SaveModel model, string username)

@@ -106,6 +106,22 @@ namespace BLL.Process
             this.top = top;
         }
 
+        /// <summary>
+        /// A formula over a source ([id{n}].[column], or [id{n}].[k] for the k-th column of the
+        /// schema) written over the source's table alone ([column], as the schema names it).
+        /// </summary>
+        public static string replaceIndexByName(string formula, System.Data.DataTable schema)
+        {
+            var names = schema == null ? new List<string>() : schema.Rows.Cast<System.Data.DataRow>().Where(r => !r.IsNull("ColumnName")).Select(r => r["ColumnName"].ToString()).ToList();
+            return Regex.Replace(formula ?? "", @"\[id\d+\]\.\[([^\]]*)\]", m =>
+            {
+                var column = m.Groups[1].Value;
+                var name = names.FirstOrDefault(n => string.Equals(n, column, StringComparison.OrdinalIgnoreCase))
+                    ?? (int.TryParse(column, out var k) && k >= 0 && k < names.Count ? names[k] : column);
+                return "[" + name.Replace("]", "]]") + "]";
+            });
+        }
+
         public static bool IsAggregate(string formula)
         {
             return formula != null && Aggregate.IsMatch(formula);

@@ -34,7 +34,11 @@ namespace BLL.Process
         public List<string> Members { get; set; }
         public bool IsNumeric { get; set; }
         public string NumericFilter { get; set; }
-        public string applyLevel { get; set; }
+        public int? applyLevel { get; set; }
+        /// <summary>
+        /// A level the program sets itself (e.g. a map's grid), which the viewer can't change.
+        /// </summary>
+        public bool? preventChangeByUser { get; set; }
         /// <summary>
         /// The number of rows kept, by the sort of the level (0 or none: all).
         /// </summary>

@@ -56,6 +56,20 @@ namespace BLL.Process
         }
 
         /// <summary>
+        /// The dashboard pages (id, name) on which the user holds the edit right on items of the
+        /// given kind, by name.
+        /// </summary>
+        public static List<KeyValuePair<int, string>> GetDashboardMenus(string username, int objectType)
+        {
+            using (var db = new DashboardAppDataEntities())
+            {
+                var pages = db.tbl_Menus.Where(m => m.Type == 4).Select(m => new { m.Id, m.Name }).ToList();
+                var allowed = Permissions.HasPermissionForAction(objectType, pages.Select(m => m.Id).ToList(), (int)Permissions.PermissionType.Edit, username);
+                return pages.Where(m => allowed.Contains(m.Id)).OrderBy(m => m.Name).Select(m => new KeyValuePair<int, string>(m.Id, m.Name)).ToList();
+            }
+        }
+
+        /// <summary>
         /// The menu, or null when there is none.
         /// </summary>
         public static tbl_Menus GetMenu(int id)

@@ -100,12 +100,20 @@ namespace BLL.Process.NotificationMnagaer
         /// </summary>
         public void ClearEvents(int menuId)
         {
+            ClearEvents(menuId, ObjectType.Dasboard);
+        }
+
+        /// <summary>
+        /// Removes the rules registered on an item (a dashboard page or a chart).
+        /// </summary>
+        public void ClearEvents(int objectId, ObjectType objectType)
+        {
             using (var db = new DashboardAppDataEntities())
             {
-                var type = (int)ObjectType.Dasboard;
+                var type = (int)objectType;
                 var events = db.tbl_NotificationEvents.Include(m => m.tbl_NotificationEvents_AlertTypes).Include(m => m.tbl_NotificationEvents_EventsTypes)
                     .Include(m => m.security_Users).Include(m => m.security_Roles)
-                    .Where(m => m.ObjectType == type && m.ObjectId == menuId).ToList();
+                    .Where(m => m.ObjectType == type && m.ObjectId == objectId).ToList();
                 foreach (var ev in events)
                 {
                     ev.security_Users.Clear();

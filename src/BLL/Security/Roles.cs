@@ -53,7 +53,7 @@ namespace BLL.Security
             {
                 var up = db.security_Roles.Where(m => m.ParentRole != null && m.ParentRole != 0).ToList()
                     .ToDictionary(m => m.Id, m => new List<int> { (int)m.ParentRole });
-                return Walk(up, ids);
+                return Walk(up, ids ?? new List<int>());
             }
         }
 

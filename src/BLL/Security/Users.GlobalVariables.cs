@@ -7,6 +7,16 @@ namespace BLL.Security
 {
     public static partial class Users
     {
+        /// <summary>
+        /// The keys of every user variable: the system ones and those users hold.
+        /// </summary>
+        public static List<string> GetAllUserPropertiesKey()
+        {
+            using (var db = new DashboardAppDataEntities())
+                return SystemUserVaribale.Concat(db.security_Users.Where(m => m.Properties != null && m.Properties != "").ToList()
+                    .SelectMany(m => GetUserProperties(m, false)).Select(m => m.Key)).Where(m => !string.IsNullOrEmpty(m)).Distinct().ToList();
+        }
+
         public partial class UsersDetail
         {
             public static List<UsersProperty> GetUserGlobalVariables(string username)

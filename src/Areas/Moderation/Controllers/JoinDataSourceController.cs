@@ -1,6 +1,6 @@
 using BLL.Log;
 using BLL.Process;
-using BLL.Process.AnalysisHelper.Proccessor;
+using static BLL.Process.AnalysisHelper.Proccessor;
 using BLL.Process.DataCalculation;
 using BLL.Process.DataProvider.TableForm;
 using BLL.Process.DataSource;

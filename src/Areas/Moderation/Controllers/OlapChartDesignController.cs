@@ -19,6 +19,8 @@ using static BLL.Process.AnalysisHelper.DataObjects;
 using BLL.Process.Alert;
 using static BLL.Process.UserControlProperties;
 using BLL.Process.NotificationMnagaer;
+using DataSource = BLL.Process.DataSource;
+using CubeInfo = BLL.Process.AnalysisHelper.DataObjects.CubeInfo;
 
 namespace Web.Areas.Moderation.Controllers
 {
@@ -126,7 +128,7 @@ namespace Web.Areas.Moderation.Controllers
 			try {
 
 				var param = new BLL.Process.DataSource.DataSourceAddMsOlap(DataSourceId, LogManager.GetRouteInfo(this));
-				if (param.Type != BLL.Process.DataSource.DataSourceType.cube || param.Query != null)
+				if (param.Type != (int)BLL.Process.DataSource.DataSourceType.cube || param.Query != null)
 				{
 					var datasource = new EDMs.DashboardAppDataEntities().tbl_DataSources.Find(DataSourceId);
 					var ds = new System.Data.DataSet();
@@ -396,7 +398,7 @@ namespace Web.Areas.Moderation.Controllers
 
                 var langId = BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(username)?.Detail)?.Language ?? (int)BLL.Language.Language.LanguageType.Persian;
 
-				EDMs.tbl_Charts savedChart = null;
+				Chart savedChart = null;
 				if(editMode) {
 					savedChart = Chart.Update(id, xTitleFarsi, Desc, xChartType, isCustom, JsonConvert.SerializeObject(measures), JsonConvert.SerializeObject(seriesLevel), JsonConvert.SerializeObject(kpis), JsonConvert.SerializeObject(hierarchy), JsonConvert.SerializeObject(where), cubeName, detail, user?.Id, DataSourceId, exportApi);
 					BLL.Language.Messages.SetMessage(langId, (int)BLL.Language.Messages.Type.Updated, id, xTitleFarsi);

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Configuration;
+using System.Text.RegularExpressions;
+using EDMs;
 using Microsoft.AnalysisServices.AdomdClient;
 
 namespace BLL.Process.DataProvider
@@ -41,6 +43,27 @@ namespace BLL.Process.DataProvider
                 }
             }
             return rows;
+        }
+
+        /// <summary>
+        /// A formula over the sources ([id{n}].[column], [id{n}]) written in DAX over the
+        /// analytical model's tables ('table'[column], 'table'), a table being named as the
+        /// source's table.
+        /// </summary>
+        public static string replaceToDaxFormat(string formula, DashboardAppDataEntities db)
+        {
+            var own = db == null;
+            db = db ?? new DashboardAppDataEntities();
+            try
+            {
+                string table(string id) => "'" + (db.tbl_DataSources.Find(long.Parse(id))?.TableName ?? "id" + id).Replace("'", "''") + "'";
+                return Regex.Replace(formula ?? "", @"\[id(\d+)\](\.\[([^\]]*)\])?", m => table(m.Groups[1].Value) + (m.Groups[2].Success ? "[" + m.Groups[3].Value + "]" : ""));
+            }
+            finally
+            {
+                if (own)
+                    db.Dispose();
+            }
         }
     }
 }

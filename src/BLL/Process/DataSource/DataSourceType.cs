@@ -7,6 +7,10 @@ namespace BLL.Process.DataSource
     public enum DataSourceType
     {
         Olap = 1,
+        /// <summary>
+        /// An OLAP source, as the older chart designer names it.
+        /// </summary>
+        cube = Olap,
         SqlServer = 2,
         MySql = 3,
         File = 4,
@@ -25,6 +29,14 @@ namespace BLL.Process.DataSource
         BasedOnHtml = 10,
         SubForm = 11,
         BasedOnOtherSource = 12
+    }
+
+    /// <summary>
+    /// SystemType of a source kept only for management (not offered for charts).
+    /// </summary>
+    public enum SystemDataSourceType
+    {
+        ManagementOnly = 3
     }
 
     /// <summary>

@@ -329,5 +329,43 @@ namespace BLL.Process.DataSource
                 }
             }
         }
+
+        /// <summary>
+        /// Whether a SQL type name (a schema's DataTypeName) is a number type.
+        /// </summary>
+        public static bool InNumber(string typeName)
+        {
+            switch ((typeName ?? "").Split('(')[0].Trim().ToLowerInvariant())
+            {
+                case "int": case "bigint": case "smallint": case "tinyint": case "float": case "real":
+                case "decimal": case "numeric": case "money": case "smallmoney":
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// The Tabular data type number of a SQL type name: 6 whole number, 8 real, 10 decimal,
+        /// 9 date, 11 true/false, 2 text.
+        /// </summary>
+        public static int GetDaxType(string typeName)
+        {
+            switch ((typeName ?? "").Split('(')[0].Trim().ToLowerInvariant())
+            {
+                case "int": case "bigint": case "smallint": case "tinyint":
+                    return 6;
+                case "float": case "real":
+                    return 8;
+                case "decimal": case "numeric": case "money": case "smallmoney":
+                    return 10;
+                case "date": case "datetime": case "datetime2": case "smalldatetime": case "datetimeoffset":
+                    return 9;
+                case "bit":
+                    return 11;
+                default:
+                    return 2;
+            }
+        }
     }
 }

@@ -1,8 +1,13 @@
 using System.Collections.Generic;
+using System.Configuration;
+using System.Data.Common;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using BLL.ApplicationLicense;
 using BLL.Log;
 using EDMs;
+using Microsoft.AnalysisServices.Tabular;
 
 namespace BLL.Process.OLAP
 {
@@ -72,6 +77,195 @@ namespace BLL.Process.OLAP
         public static string replaceErrorDatasource(string message)
         {
             return Regex.Replace(message ?? "", @"\[?dbo\]?\.\[?dsc_[A-Za-z0-9]+\]?|\[?dsc_[A-Za-z0-9]+\]?", "«منبع داده»");
+        }
+
+        /// <summary>
+        /// The language of a calculated column's formula (tbl_OlapCalculatedColumn.FormulaType):
+        /// SQL on the source's table, or DAX in the analytical model.
+        /// </summary>
+        public enum ColumnType
+        {
+            sql = CalculateColumnHelper.FormulaType.Datasource,
+            dax = CalculateColumnHelper.FormulaType.ColOrMes
+        }
+
+        /// <summary>
+        /// A calculated column or a measure (tbl_OlapCalculatedColumn.ColumnType).
+        /// </summary>
+        public enum columnTypeEnum
+        {
+            column = 0,
+            measure = 1
+        }
+
+        /// <summary>
+        /// A calculated column, measure or table asked for (id 0 a new one).
+        /// </summary>
+        public class AddColumnModel
+        {
+            public int id { get; set; }
+            public int datasourceId { get; set; }
+            public string name { get; set; }
+            public string formula { get; set; }
+            public bool isMeasure { get; set; }
+        }
+
+        /// <summary>
+        /// Throws unless the licence grants the analytical model (the Dax module).
+        /// </summary>
+        public static void checkModule()
+        {
+            var licence = ClientLicenseManager.GetInstance(false);
+            if (!(licence.Valid && licence.License.Dax))
+                throw new UserErrorException("ماژول استفاده از مدل داده‌ای برای شما فعال نیست.");
+        }
+
+        /// <summary>
+        /// Connects to the analytical model's server (appSettings olapConnectionString) and
+        /// returns its database (the connection string's Catalog), made when missing, with the
+        /// program's database as the data source its tables read.
+        /// </summary>
+        public static Database getDatabase(Server server, DashboardAppDataEntities db)
+        {
+            var connectionString = ConfigurationManager.AppSettings["olapConnectionString"];
+            if (string.IsNullOrEmpty(connectionString))
+                throw new UserErrorException("مدل تحلیلی تعریف نشده است");
+            server.Connect(connectionString);
+            var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
+            var name = (builder.ContainsKey("Catalog") ? builder["Catalog"] : builder.ContainsKey("Initial Catalog") ? builder["Initial Catalog"] : null)?.ToString() ?? "DashboardModel";
+            var database = server.Databases.Find(name);
+            if (database == null)
+            {
+                database = new Database { Name = name, ID = name, CompatibilityLevel = 1200, Model = new Model { Name = name }, Server = server };
+                server.Databases.Add(database);
+            }
+            if (!database.Model.DataSources.Contains(ModelDataSource))
+                database.Model.DataSources.Add(new ProviderDataSource { Name = ModelDataSource, ConnectionString = db.Database.Connection.ConnectionString });
+            return database;
+        }
+
+        private const string ModelDataSource = "DashboardAppData";
+
+        /// <summary>
+        /// Builds the analytical model again from the sources: a table for each source of the
+        /// analytical model (its rows read from its table in the program's database, its
+        /// calculated columns and measures), the relations between them, the calculated tables;
+        /// then processes it all.
+        /// </summary>
+        public static void RebuildModel(LogManager.RouteInfo routeInfo)
+        {
+            using (var db = new DashboardAppDataEntities())
+            using (var server = new Server())
+            {
+                var database = getDatabase(server, db);
+                database.Model.Relationships.Clear();
+                database.Model.Tables.Clear();
+                var sources = db.tbl_DataSources.Where(m => m.ModelType == (int)EnumData.ModelType.analytical).ToList();
+                foreach (var ds in sources)
+                    AddModelTable(db, database, ds);
+                foreach (var ds in sources)
+                    DeleteAndAddRelations(db, database, (int)ds.Id);
+                foreach (var table in db.tbl_OlapCalculatedTables.ToList())
+                    AddCalculatedTable(db, database, table);
+                database.Model.RequestRefresh(RefreshType.Full);
+                database.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
+                LogManager.Instance.Log(routeInfo, "Olap", "Rebuild", "Ok", database.Name, sources.Count + " tables");
+            }
+        }
+
+        private static void AddModelTable(DashboardAppDataEntities db, Database database, tbl_DataSources ds)
+        {
+            var table = new Table { Name = ds.TableName };
+            table.Partitions.Add(new Partition
+            {
+                Name = ds.TableName,
+                Source = new QueryPartitionSource { DataSource = database.Model.DataSources[ModelDataSource], Query = "SELECT * FROM [" + DataSource.Helper.schema + "].[" + ds.TableName + "]" }
+            });
+            foreach (var column in DataProvider.TableForm.DatasourceColumns.Instance.Get(ds.Id))
+                table.Columns.Add(new DataColumn { Name = column, SourceColumn = column });
+            foreach (var calculated in db.tbl_OlapCalculatedColumn.Where(m => m.DatasourceId == ds.Id && m.FormulaType == (int)ColumnType.dax).ToList())
+            {
+                var expression = DataProvider.DaxUtils.replaceToDaxFormat(calculated.Formula, db);
+                if (calculated.ColumnType == (int)columnTypeEnum.measure)
+                    table.Measures.Add(new Measure { Name = calculated.Name, Expression = expression });
+                else
+                    table.Columns.Add(new CalculatedColumn { Name = calculated.Name, Expression = expression });
+            }
+            database.Model.Tables.Add(table);
+        }
+
+        private static void AddCalculatedTable(DashboardAppDataEntities db, Database database, tbl_OlapCalculatedTables calculated)
+        {
+            var name = calculated.Id + "_" + calculated.Name;
+            var found = database.Model.Tables.Find(name);
+            if (found != null)
+                database.Model.Tables.Remove(found);
+            var table = new Table { Name = name };
+            table.Partitions.Add(new Partition { Name = name, Source = new CalculatedPartitionSource { Expression = DataProvider.DaxUtils.replaceToDaxFormat(calculated.Formula, db) } });
+            database.Model.Tables.Add(table);
+        }
+
+        /// <summary>
+        /// Takes out of the model the relationships of the source's table (nothing processed).
+        /// </summary>
+        public static void DeleteRelationsWithoutProcess(DashboardAppDataEntities db, Database database, long datasourceId)
+        {
+            var tableName = db.tbl_DataSources.Find(datasourceId)?.TableName;
+            var table = tableName == null ? null : database.Model.Tables.Find(tableName);
+            if (table == null)
+                return;
+            foreach (var relationship in database.Model.Relationships.OfType<SingleColumnRelationship>()
+                .Where(m => table.Columns.Contains(m.FromColumn) || table.Columns.Contains(m.ToColumn)).ToList())
+                database.Model.Relationships.Remove(relationship);
+        }
+
+        /// <summary>
+        /// Puts in the model again the relations (tbl_DatasourceInterRelation) of the source with
+        /// the other sources of the model.
+        /// </summary>
+        public static void DeleteAndAddRelations(DashboardAppDataEntities db, Database database, long datasourceId)
+        {
+            DeleteRelationsWithoutProcess(db, database, datasourceId);
+            var id = (int)datasourceId;
+            foreach (var relation in db.tbl_DatasourceInterRelation.Where(m => m.IsActive && (m.LeftDatasourceId == id || m.RightDatasourceId == id)).ToList())
+            {
+                var from = database.Model.Tables.Find(db.tbl_DataSources.Find((long)relation.LeftDatasourceId)?.TableName ?? "")?.Columns.Find(relation.LeftColumnName);
+                var to = database.Model.Tables.Find(db.tbl_DataSources.Find((long)relation.RightDatasourceId)?.TableName ?? "")?.Columns.Find(relation.RightColumnName);
+                var name = "relation_" + relation.Id;
+                if (from != null && to != null && !database.Model.Relationships.Contains(name))
+                    database.Model.Relationships.Add(new SingleColumnRelationship { Name = name, FromColumn = from, ToColumn = to, IsActive = relation.IsActive });
+            }
+        }
+
+        /// <summary>
+        /// Adds (id 0) or changes a calculated table of the analytical model (a DAX table
+        /// expression, kept in tbl_OlapCalculatedTables for the source) and processes it;
+        /// returns it with the error the model reports for it.
+        /// </summary>
+        public static object addCalculatedTableImpl(AddColumnModel model, string username)
+        {
+            checkModule();
+            if (string.IsNullOrWhiteSpace(model?.name) || string.IsNullOrWhiteSpace(model.formula))
+                throw new UserErrorException("نام و فرمول جدول را وارد کنید");
+            using (var db = new DashboardAppDataEntities())
+            using (var server = new Server())
+            {
+                var database = getDatabase(server, db);
+                var table = model.id == 0 ? db.tbl_OlapCalculatedTables.Add(new tbl_OlapCalculatedTables { DatasourceId = model.datasourceId })
+                    : db.tbl_OlapCalculatedTables.Find(model.id) ?? throw new UserErrorException("شناسه نامعتبر است");
+                var old = database.Model.Tables.Find(table.Id + "_" + table.Name);
+                if (old != null)
+                    database.Model.Tables.Remove(old);
+                table.Name = model.name;
+                table.Formula = model.formula;
+                db.SaveChanges();
+                AddCalculatedTable(db, database, table);
+                var added = database.Model.Tables[table.Id + "_" + table.Name];
+                added.RequestRefresh(RefreshType.Full);
+                database.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
+                LogManager.Instance.Log(username, null, null, "Olap", "AddTable", "Ok", table.Name, table.Formula);
+                return new { id = table.Id, name = table.Name, formula = table.Formula, messageError = added.Partitions.FirstOrDefault()?.ErrorMessage };
+            }
         }
     }
 }
