@@ -327,6 +327,7 @@ namespace Web.api
             var watch = Stopwatch.StartNew();
             try
             {
+                ChartActions = ChartActions ?? new List<string>(); chartExtraActions = chartExtraActions ?? new List<BLL.Security.Roles.ExtraPermission>();
                 if (id > 0)
                 {
                     BLL.Security.Permissions.HasPermissionForActionWithException(BLL.Security.ObjType.Chart, id, BLL.Security.Permissions.ActionList.Edit, username, routeInfo);
@@ -421,7 +422,7 @@ namespace Web.api
 
 
                 log.Add($"3={watch.ElapsedMilliseconds / 1000}");
-                var roles = db.security_PermissionsInRoles.Where(m => m.ObjectType == 1 && m.ObjectId == id).ToList();
+                var roles = db.security_PermissionsInRoles.Where(m => m.ObjectType == (int)BLL.Security.ObjType.Chart && m.ObjectId == id).ToList();
                 db.security_PermissionsInRoles.RemoveRange(roles);
                 db.SaveChanges();
 
@@ -464,7 +465,7 @@ namespace Web.api
                            Action = m,
                            RoleId = r,
                            ObjectId = id,
-                           ObjectType = 1
+                           ObjectType = (int)BLL.Security.ObjType.Chart
                        }).ToList()).ToList();
                    }).ToList();
                 Actions = Actions?.GroupBy(m => new { m.Action, m.ObjectId, m.ObjectType, m.RoleId })
@@ -487,7 +488,7 @@ namespace Web.api
                                 Action = p,
                                 RoleId = r,
                                 ObjectId = id,
-                                ObjectType = 1
+                                ObjectType = (int)BLL.Security.ObjType.Chart
                             }
                             ).ToList())
                             .Where(m => m != null)
@@ -502,7 +503,7 @@ namespace Web.api
                 log.Add($"6={watch.ElapsedMilliseconds / 1000}");
                 //extra end
 
-                var roles1 = db.security_PermissionsInRoles.Where(m => m.ObjectType == 1 && m.ObjectId == id).ToList();
+                var roles1 = db.security_PermissionsInRoles.Where(m => m.ObjectType == (int)BLL.Security.ObjType.Chart && m.ObjectId == id).ToList();
 
 
                 BLL.Security.Roles.removeFromChildeRoles(db, roles, roles1);
@@ -537,7 +538,7 @@ namespace Web.api
                 log.Add($"9={watch.ElapsedMilliseconds / 1000}");
 
                 var notificationData = managementOnly?.notifications;
-                BLL.Process.NotificationMnagaer.NotificationEventManager.Instance.ClearEvents(id);
+                BLL.Process.NotificationMnagaer.NotificationEventManager.Instance.ClearEvents(id, BLL.Process.NotificationMnagaer.NotificationEventManager.ObjectType.Chart);
                 if (notificationData?.enable == true)
                 {
                     notificationData.items?.ForEach(item =>

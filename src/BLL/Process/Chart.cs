@@ -74,8 +74,13 @@ namespace BLL.Process
             };
         }
 
+        /// <summary>
+        /// The chart (throws when there is none); null for an id below 1 (a chart not yet saved).
+        /// </summary>
         public static Chart GetChart(int id)
         {
+            if (id <= 0)
+                return null;
             using (var db = new DashboardAppDataEntities())
             {
                 var chart = db.tbl_Charts.Find(id);

@@ -333,7 +333,7 @@ namespace BLL.Process
         /// Runs the chart's query and lays out its result: levels as matrix rows (captions and
         /// values), measures as series (labels and data), or rows of a plain table.
         /// </summary>
-        protected async Task<Dictionary<string, object>> Compute(Stack<KeyValue> drillDown, List<UsersProperty> userVariable, int rowCount)
+        protected virtual async Task<Dictionary<string, object>> Compute(Stack<KeyValue> drillDown, List<UsersProperty> userVariable, int rowCount)
         {
             var output = new Dictionary<string, object>();
             var levels = (chartInfo.Hierarchies ?? new List<HierarchyInfo>()).Where(m => !string.IsNullOrEmpty(m.formula)).ToList();

@@ -488,7 +488,7 @@ namespace Web.Areas.Moderation.Controllers
 
 					var notify = managementOnly?.notifications;
 					// remove and add all items
-					NotificationEventManager.Instance.ClearEvents(id);
+					NotificationEventManager.Instance.ClearEvents(id, NotificationEventManager.ObjectType.Chart);
 					if (notify?.enable == true)
 					{
 						notify.items?.ForEach(item =>
