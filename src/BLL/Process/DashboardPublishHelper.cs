@@ -21,21 +21,21 @@ namespace BLL.Process
         }
 
         /// <summary>
-        /// Gives the roles of the chart's owner (else of the given user) every right on the chart
-        /// (view, edit, delete, change rights), after its rights were cleared.
+        /// After a chart's rights were cleared: gives back the view right on it to the roles of
+        /// the guest users of the enabled dashboards the user published that show the chart.
         /// </summary>
         public static void resetPersmissions(int chartId, int userId)
         {
             using (var db = new DashboardAppDataEntities())
             {
-                var ownerId = db.tbl_Charts.Where(m => m.Id == chartId).Select(m => m.OwnerUser).FirstOrDefault() ?? userId;
                 var type = (int)Dashboard.ObjectType.DashboardObject;
-                var roles = db.security_Users.Where(m => m.Id == ownerId).SelectMany(m => m.security_Roles).Select(m => m.Id).ToList();
-                var held = db.security_PermissionsInRoles.Where(m => m.ObjectType == type && m.ObjectId == chartId).ToList();
-                foreach (var role in roles)
-                    foreach (var action in new[] { 1, 2, 4, 8 })
-                        if (!held.Any(m => m.RoleId == role && m.Action == action))
-                            db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = role, ObjectType = type, ObjectId = chartId, Action = action });
+                var view = (int)Permissions.PermissionType.View;
+                var pages = db.tbl_Menu_Chart.Where(m => m.ChartId == chartId).Select(m => m.MenuId).ToList();
+                var guests = db.tbl_PublishDashboard.Where(m => m.UserId == userId && m.Enable && pages.Contains(m.MenuId) && m.AlternateSystemUser != null)
+                    .Select(m => m.AlternateSystemUser.Value).ToList();
+                var roles = db.security_Users.Where(m => guests.Contains(m.Id)).SelectMany(m => m.security_Roles).Select(m => m.Id).Distinct().ToList();
+                foreach (var role in roles.Where(r => !db.security_PermissionsInRoles.Any(m => m.RoleId == r && m.ObjectType == type && m.ObjectId == chartId && m.Action == view)))
+                    db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = role, ObjectType = type, ObjectId = chartId, Action = view });
                 db.SaveChanges();
             }
         }

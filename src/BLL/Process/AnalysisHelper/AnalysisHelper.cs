@@ -66,9 +66,8 @@ namespace BLL.Process
         {
             if (!IsOlapCube())
                 return source == null ? new List<string[]>() : new List<string[]> { new[] { tableName, source.Name } };
-            using (var connection = new AdomdConnection(olapCs))
+            using (var connection = Connect(olapCs))
             {
-                connection.Open();
                 return connection.Cubes.Cast<CubeDef>().Where(m => m.Type == CubeType.Cube).Select(m => new[] { m.Name, m.Caption }).ToList();
             }
         }
@@ -81,9 +80,8 @@ namespace BLL.Process
         {
             if (IsOlapCube())
             {
-                using (var connection = new AdomdConnection(olapCs))
+                using (var connection = Connect(olapCs))
                 {
-                    connection.Open();
                     var cube = connection.Cubes.Find(cubeName);
                     return cube != null && cube.Measures.Cast<Measure>().Any(m => m.UniqueName == uniqueName);
                 }
@@ -123,9 +121,8 @@ namespace BLL.Process
             var desc = string.Equals(orderType, "desc", StringComparison.OrdinalIgnoreCase);
             if (IsOlapCube())
             {
-                using (var connection = new AdomdConnection(olapCs))
+                using (var connection = Connect(olapCs))
                 {
-                    connection.Open();
                     var members = LevelMembers(connection, cubeName, expression, count, where);
                     return (desc ? members.OrderByDescending(m => m.CAPTION) : members.OrderBy(m => m.CAPTION)).ToList();
                 }
@@ -176,9 +173,8 @@ namespace BLL.Process
             {
                 if (reset)
                     CubeCacher.Instance.ClearCache(dataSourceId, cubeName);
-                using (var connection = new AdomdConnection(olapCs))
+                using (var connection = Connect(olapCs))
                 {
-                    connection.Open();
                     return await CubeCacher.Instance.getCube(connection, dataSourceId, cubeName, username, routeInfo);
                 }
             }
@@ -223,6 +219,26 @@ namespace BLL.Process
             return levels[0].GetMembers().Cast<Member>()
                 .Where(m => string.IsNullOrEmpty(contains) || (m.Caption ?? "").IndexOf(contains, StringComparison.OrdinalIgnoreCase) >= 0)
                 .Take(count).Select(Proccessor.Member).ToList();
+        }
+
+        /// <summary>
+        /// An open connection to an OLAP source's server. AdomdClient that can't start on this
+        /// platform (TypeInitializationException) is a connection refused like any other.
+        /// </summary>
+        public static AdomdConnection Connect(string connectionString)
+        {
+            AdomdConnection connection = null;
+            try
+            {
+                connection = new AdomdConnection(connectionString);
+                connection.Open();
+                return connection;
+            }
+            catch (TypeInitializationException e)
+            {
+                connection?.Dispose();
+                throw new UserErrorException("اتصال به منبع داده با مشکل مواجه شد. مشخصات اتصال خود را بررسی کنید (" + (e.InnerException ?? e).Message + ")");
+            }
         }
 
         /// <summary>

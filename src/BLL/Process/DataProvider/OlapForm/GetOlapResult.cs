@@ -22,6 +22,17 @@ namespace BLL.Process.DataProvider.OlapForm
         {
         }
 
+        /// <summary>
+        /// The chart; a stored chart given by its id alone also takes its cube.
+        /// </summary>
+        public override void SetChartInfo(ChartInfo chartInfo, System.Threading.CancellationToken cancellationToken, bool isCombo = false)
+        {
+            var byId = chartInfo?.Hierarchies == null && chartInfo?.SeriesLevel == null && chartInfo?.Id > 0;
+            base.SetChartInfo(chartInfo, cancellationToken, isCombo);
+            if (byId && string.IsNullOrEmpty(chartInfo.CubeName))
+                chartInfo.CubeName = ChartInfo.GetChartInfo(chartInfo.Id).CubeName;
+        }
+
         protected override async Task<Dictionary<string, object>> Compute(Stack<KeyValue> drillDown, List<UsersProperty> userVariable, int rowCount)
         {
             var source = new DataSourceAddMsOlap(chartInfo.DataSourceId, null);
@@ -48,9 +59,8 @@ namespace BLL.Process.DataProvider.OlapForm
             var data = new List<List<string>>();
             try
             {
-                using (var connection = new AdomdConnection(source.GetConnectionString(0)))
+                using (var connection = AnalysisHelper.Connect(source.GetConnectionString(0)))
                 {
-                    connection.Open();
                     var cells = new AdomdCommand(mdx, connection).ExecuteCellSet();
                     var positions = levels.Count > 0 && cells.Axes.Count > 1 ? cells.Axes[1].Positions.Cast<Position>().ToList() : new List<Position> { null };
                     for (var r = 0; r < positions.Count; r++)
@@ -65,7 +75,7 @@ namespace BLL.Process.DataProvider.OlapForm
                     }
                 }
             }
-            catch (AdomdException e)
+            catch (System.Exception e) when (e is AdomdException || e is UserErrorException)
             {
                 output["result"] = false;
                 output["errorMessage"] = e.Message;
