@@ -599,6 +599,13 @@ public sealed class Engine : ISqlContext, IDisposable
         F("GETDATE", _ => Fmt(DateTime.Now)); F("SYSDATETIME", _ => Fmt(DateTime.Now));
         F("GETUTCDATE", _ => Fmt(DateTime.UtcNow)); F("SYSUTCDATETIME", _ => Fmt(DateTime.UtcNow));
         F("NEWID", _ => Guid.NewGuid().ToString("D").ToUpperInvariant());
+        F("__mod", a =>
+        {
+            if (a[0] is null or DBNull || a[1] is null or DBNull) return null;
+            if (a[0] is long x && a[1] is long y) return y == 0 ? null : x % y;
+            double p = Convert.ToDouble(a[0], CultureInfo.InvariantCulture), q = Convert.ToDouble(a[1], CultureInfo.InvariantCulture);
+            return q == 0 ? null : p % q;
+        });
         F("DB_NAME", _ => DbName);
         F("SERVERPROPERTY", a => S(a[0])?.ToLowerInvariant() switch
         {

@@ -422,6 +422,15 @@ public static class TSql
             var rep = new List<Tok> { W("LIMIT") }; rep.AddRange(y ?? new List<Tok> { Num(-1) }); rep.Add(W("OFFSET")); rep.AddRange(x);
             t.InsertRange(i, rep); i += rep.Count - 1;
         }
+        // a % b  ->  __mod(a, b): SQL Server's remainder also of decimals (SQLite's % takes integers)
+        for (int i = 1; i < t.Count - 1; i++)
+        {
+            if (!t[i].Sym("%")) continue;
+            int ls = OperandStart(t, i - 1), re = OperandEnd(t, i + 1);
+            var rep = new List<Tok> { W("__mod"), new(TT.Sym, "(") };
+            rep.AddRange(t.GetRange(ls, i - ls)); rep.Add(new(TT.Sym, ",")); rep.AddRange(t.GetRange(i + 1, re - i)); rep.Add(new(TT.Sym, ")"));
+            t.RemoveRange(ls, re - ls + 1); t.InsertRange(ls, rep); i = ls;
+        }
         // string concatenation with '+'
         for (int i = 1; i < t.Count - 1; i++)
         {
