@@ -39,7 +39,7 @@ namespace Web.api
         public IHttpActionResult CubeList(int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             try
             { var Helper = GetAnalysisHelper(DataSourceId);
                 return Ok(new { result = true, data = Helper.CubeList() });
@@ -58,7 +58,7 @@ namespace Web.api
         public IHttpActionResult GetMember(MemberClass model)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, model.DataSourceId, BLL.Security.Permissions.ActionList.View,
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, model.DataSourceId, BLL.Security.Permissions.ActionList.View,
                 User.Identity.Name, routeInfo);
             var Helper = GetAnalysisHelper(model.DataSourceId);
 
@@ -84,7 +84,7 @@ namespace Web.api
         public IHttpActionResult GetSchema(string CubeName, int DataSourceId, string Uniquename, List<string[]> CalculatedFields = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
 
             try
             {
@@ -134,7 +134,7 @@ namespace Web.api
         public async System.Threading.Tasks.Task<IHttpActionResult> GetCubeInnerData(string CubeName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
 
             var Helper = GetAnalysisHelper(DataSourceId);
             if (!Helper.IsOlapCube())
@@ -154,7 +154,7 @@ namespace Web.api
         public async System.Threading.Tasks.Task<IHttpActionResult> ResetCube(string CubeName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
 
 
             CubeCacher.Instance.ClearCache(DataSourceId ?? 0, CubeName);
@@ -176,7 +176,7 @@ namespace Web.api
         public async Task<IHttpActionResult> CubeInformation(int? DataSourceId = null, string CubeName = "")
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             var Helper = GetAnalysisHelper(DataSourceId);
             var db = new EDMs.DashboardAppDataEntities();
             var globalVariables = db.tbl_GlobalVariables.Select(m => new { m.Id, m.Name }).ToList();
@@ -220,7 +220,7 @@ namespace Web.api
         public IHttpActionResult GetRelatedDatasource(int DataSourceId)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             var db = new EDMs.DashboardAppDataEntities();
             var data = BLL.Process.DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew(DataSourceId);
             data.Remove(DataSourceId);
@@ -243,7 +243,7 @@ namespace Web.api
         public IHttpActionResult MemberList(string CubeName, string DimensionName, string HierarchyName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
 
             var Helper = GetAnalysisHelper(DataSourceId);
             using (AdomdConnection Connection = new AdomdConnection(Helper.olapCs))
@@ -260,7 +260,7 @@ namespace Web.api
         public IHttpActionResult UserHierarchyMemberList(string CubeName, string LevelUniqueName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             AnalysisHelper Helper = GetAnalysisHelper(DataSourceId);
             using (AdomdConnection Connection = new AdomdConnection(Helper.olapCs))
             {

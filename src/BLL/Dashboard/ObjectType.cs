@@ -9,10 +9,6 @@ namespace BLL.Dashboard
         DashboardObject = 2,
         Menu = 3,
         MainMenu = 4,
-        /// <summary>
-        /// A data source opened in the chart designer: its rights are those on the data source.
-        /// </summary>
-        OlapForm = 6,
         Package = 7,
         Form = 8,
         User = 9,

@@ -9,14 +9,14 @@ namespace BLL.Process
     public static partial class Enums
     {
         /// <summary>
-        /// Kinds of item: a chart, a dashboard page, and a source opened in the designer (whose
-        /// rights are those on the data source).
+        /// Kinds of item: a chart, a dashboard page, and a source opened in the designer (the
+        /// rights on it are those on the data source).
         /// </summary>
         public enum ObjectType
         {
             Chart = BLL.Dashboard.ObjectType.DashboardObject,
             Dashboard = BLL.Dashboard.ObjectType.Menu,
-            OlapForm = BLL.Dashboard.ObjectType.OlapForm
+            OlapForm = BLL.Dashboard.ObjectType.DataSource
         }
 
         /// <summary>

@@ -300,8 +300,6 @@ namespace BLL.Security
         private static Dictionary<int, int> RoleActions(int objectType, List<int> objectIds, List<int> roleIds)
         {
             var ids = objectIds ?? new List<int>();
-            if (objectType == (int)Dashboard.ObjectType.OlapForm)
-                objectType = (int)Dashboard.ObjectType.DataSource;
             using (var db = new DashboardAppDataEntities())
                 return db.security_PermissionsInRoles
                     .Where(m => m.ObjectType == objectType && ids.Contains(m.ObjectId) && roleIds.Contains(m.RoleId))
