@@ -13,9 +13,7 @@ namespace Microsoft.AnalysisServices
     /// <summary>How far an update of a database reaches.</summary>
     public enum UpdateOptions
     {
-        Default = 0,
-        ExpandFull = 1,
-        AlterDependents = 2
+        ExpandFull = 1
     }
 
     /// <summary>No Analysis Services server could be reached.</summary>
@@ -27,31 +25,18 @@ namespace Microsoft.AnalysisServices
 
 namespace Microsoft.AnalysisServices.Tabular
 {
-    /// <summary>The data type of a column or measure (the Tabular numbers).</summary>
+    /// <summary>The data type of a column or measure (the Tabular numbers: 2 text, 6 whole number,
+    /// 8 real, 9 date, 10 decimal, 11 true/false); until the server computes it, Automatic.</summary>
     public enum DataType
     {
-        Automatic = 1,
-        String = 2,
-        Int64 = 6,
-        Double = 8,
-        DateTime = 9,
-        Decimal = 10,
-        Boolean = 11,
-        Binary = 17,
-        Unknown = 19,
-        Variant = 20
+        Automatic = 1
     }
 
     /// <summary>What processing a table or model asks for.</summary>
     public enum RefreshType
     {
         Full = 1,
-        ClearValues = 2,
-        Calculate = 3,
-        DataOnly = 4,
-        Automatic = 5,
-        Add = 7,
-        Defragment = 8
+        Automatic = 5
     }
 
     /// <summary>An object of the model known by its name.</summary>

@@ -141,10 +141,12 @@ namespace Web.Tests
         }
 
         [Fact]
-        public void The_analytical_model_is_refused_without_the_Dax_module()
+        public void OLAP_sources_and_the_analytical_model_are_refused_by_the_licence()
         {
             var admin = Site.SignIn("admin", "admin");
-            Assert.Equal(NoDax, (string)Site.Post(admin, "api/Olap/Rebuild", new { }, out var status)["desc"]);
+            var olap = Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 1, IsEdit = false, model = new { Name = "olap-refused", Host = "127.0.0.1", Database = "Sales" } }, out var status);
+            Assert.Equal("جواز استفاده از برنامه استفاده از این منبع داده را محدود کرده است.", (string)olap["desc"]);
+            Assert.Equal(NoDax, (string)Site.Post(admin, "api/Olap/Rebuild", new { }, out status)["desc"]);
             Assert.Equal(NoDax, (string)Site.Post(admin, "api/Olap/addTable", new { datasourceId = Source.Value, name = "t", formula = "x" }, out status)["desc"]);
             var model = Row("olap-model", 2, 1);
             Assert.Equal(NoDax, (string)Site.Post(admin, "api/Olap/addColumn", new { datasourceId = model, name = "m", formula = "1" }, out status)["desc"]);
