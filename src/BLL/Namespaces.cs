@@ -44,9 +44,12 @@ namespace DTO.ResultModel { }
 namespace BLL.cube { }
 namespace BLL.Filter { }
 namespace BLL.Process.DataProvider.Exceptions { }
-namespace BLL.Process.AnalysisHelper.Proccessor { }
 namespace BLL.Process.DataCalculation { }
 namespace BLL.Process.DataProvider.DTO { }
 namespace Utilities.Enums { }
 namespace BLL.Email { }
 namespace BLL.Integrations { }
+namespace BLL.Utilities { }
+namespace BLL.Identity { }
+namespace BLL.Process.Json { }
+namespace BLL.Services { }

@@ -74,6 +74,26 @@ namespace BLL.Process
         }
 
         /// <summary>
+        /// After a chart's rights were cleared: gives back the view right on it to the roles of
+        /// the guest users of the enabled dashboards the user published that show the chart.
+        /// </summary>
+        public static void resetPersmissions(int chartId, int userId)
+        {
+            using (var db = new DashboardAppDataEntities())
+            {
+                var type = (int)Dashboard.ObjectType.DashboardObject;
+                var view = (int)Permissions.PermissionType.View;
+                var pages = db.tbl_Menu_Chart.Where(m => m.ChartId == chartId).Select(m => m.MenuId).ToList();
+                var guests = db.tbl_PublishDashboard.Where(m => m.UserId == userId && m.Enable && pages.Contains(m.MenuId) && m.AlternateSystemUser != null)
+                    .Select(m => m.AlternateSystemUser.Value).ToList();
+                var roles = db.security_Users.Where(m => guests.Contains(m.Id)).SelectMany(m => m.security_Roles).Select(m => m.Id).Distinct().ToList();
+                foreach (var role in roles.Where(r => !db.security_PermissionsInRoles.Any(m => m.RoleId == r && m.ObjectType == type && m.ObjectId == chartId && m.Action == view)))
+                    db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = role, ObjectType = type, ObjectId = chartId, Action = view });
+                db.SaveChanges();
+            }
+        }
+
+        /// <summary>
         /// Publishes the page for the user (again, if it was) and returns its public address.
         /// </summary>
         public static string publishDashboard(SaveModel model, string username)
