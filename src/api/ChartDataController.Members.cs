@@ -8,6 +8,7 @@ using BLL.Process;
 using BLL.Process.DataProvider;
 using BLL.Process.DataProvider.OlapForm;
 using BLL.Security;
+using Newtonsoft.Json;
 
 namespace Web.api
 {
@@ -37,7 +38,8 @@ namespace Web.api
         /// <summary>
         /// getData for callers that have no cancellation token. A chart named only by its id
         /// (chartId, no ChartInfo) is computed as stored for variableUsername, with the filters
-        /// given (globalFilters) and at most rowCount rows.
+        /// given (globalFilters) and at most rowCount rows; on a form's data source, with the ids
+        /// of the rows it shows (formIds).
         /// </summary>
         [NonAction]
         public async Task<Dictionary<string, object>> getData(ChartDataModel dataModel)
@@ -51,7 +53,31 @@ namespace Web.api
             var output = (Dictionary<string, object>)new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(
                 await provider.getResult(new Stack<KeyValue>(), null, null, dataModel));
             output["title"] = info.Title;
+            using (var db = new EDMs.DashboardAppDataEntities())
+                if (db.tbl_DataSources.Find((long)(info.DataSourceId ?? 0))?.SystemType != BLL.Forms.Tables.FormDataSourceSystemType)
+                    return output;
+            output["formIds"] = await FormIds(info, dataModel);
             return output;
+        }
+
+        /// <summary>
+        /// The ids ([_id]) of the rows of a form's data source that a chart on it shows, behind
+        /// the page's filters on its levels (otherFilters, userControlFilter: values picked on
+        /// a level of the chart, by its name) and the filters given (globalFilters).
+        /// </summary>
+        private static async Task<object[]> FormIds(ChartInfo info, ChartDataModel dataModel)
+        {
+            var levels = info.GetAllHierarchyInfo().Where(m => m.Name != null).ToList();
+            var filters = (dataModel.globalFilters ?? new List<UsersProperty>()).ToList();
+            foreach (var f in (dataModel.otherFilters ?? new List<Filter>()).Concat(dataModel.userControlFilter ?? new List<UserControlFilter>()).Where(m => m.values?.Count > 0))
+                addRelatedFilterToGlobalFilter(f, filters, levels, null);
+            var rows = new GetTableResult(dataModel.variableUsername, null, null);
+            rows.SetChartInfo(new ChartInfo { Id = info.Id, DataSourceId = info.DataSourceId, Where = levels,
+                Hierarchies = new List<HierarchyInfo> { new HierarchyInfo { Name = "_id", formula = "[id" + info.DataSourceId + "].[_id]" } } }, CancellationToken.None);
+            rows.SetGlobalFilters(filters);
+            var json = await rows.getResult(new Stack<KeyValue>(), null, null, dataModel);
+            return JsonConvert.DeserializeAnonymousType(json, new { nonPivotMatrix = new List<List<string>>() }).nonPivotMatrix?
+                .Select(r => (object)int.Parse(r[0])).Distinct().ToArray() ?? new object[0];
         }
 
         public static List<UsersProperty> getGlobalFilters(List<Filter> otherFilters, List<UserControlFilter> userControlFilter,

@@ -40,10 +40,12 @@ namespace BLL.Process
         public int Version { get; set; }
 
         /// <summary>
-        /// The chart of the id as stored (an empty chart when there is none).
+        /// The chart of the id as stored (an empty chart for no id, 0 or less).
         /// </summary>
         public static ChartInfo GetChartInfo(int id)
         {
+            if (id <= 0)
+                return new ChartInfo { Id = id };
             using (var db = new DashboardAppDataEntities())
             {
                 var chart = db.tbl_Charts.Find(id);

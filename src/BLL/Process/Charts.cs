@@ -87,7 +87,8 @@ namespace BLL.Process
         }
 
         /// <summary>
-        /// The chart's result as a table: column names and rows.
+        /// The chart's result as a table: column names and rows (of a chart drawn as such without
+        /// measures, its members: each row's captions, then its values).
         /// </summary>
         public async Task<DataProvider.ChartResult> getChartResult()
         {
@@ -100,6 +101,7 @@ namespace BLL.Process
                 headers = result.headers ?? new List<string>(),
                 data = result.isPivot > -1
                     ? result.matrix.Select((m, i) => m.captions.Concat(result.series.data[i]).ToList()).ToList()
+                    : isChart ? result.matrix.Select(m => m.captions.Concat(m.values).ToList()).ToList()
                     : result.nonPivotMatrix ?? new List<List<string>>()
             };
         }

@@ -29,7 +29,8 @@ namespace BLL.Workflow
 
         /// <summary>
         /// The engine of an instance (byInstance, id its wrk_WorkflowInstances id) or of a
-        /// workflow (id its wrk_Workflows id).
+        /// workflow (id its wrk_Workflows id). An instance without its workflow's id is of its
+        /// form's workflow.
         /// </summary>
         public ProccessEngine(DashboardAppDataEntities db, long id, security_Users user, bool byInstance)
         {
@@ -38,7 +39,7 @@ namespace BLL.Workflow
             if (byInstance)
             {
                 processInstance = db.wrk_WorkflowInstances.Find(id) ?? throw new UserErrorException("گردش کار مورد نظر وجود ندارد");
-                process = db.wrk_Workflows.Find(processInstance.WorkflowId ?? 0L);
+                process = db.wrk_Workflows.Find(processInstance.WorkflowId ?? 0L) ?? db.wrk_Workflows.FirstOrDefault(m => m.Form == processInstance.FormId);
             }
             else
                 process = db.wrk_Workflows.Find(id);
