@@ -347,7 +347,7 @@ namespace Web.Tests
         public void Report_templates_of_a_form_print_its_rows()
         {
             var admin = Site.SignIn("admin", "admin");
-            Site.Scalar("CREATE TABLE frm_people ([_id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY, fname NVARCHAR(50) NULL, fcity NVARCHAR(50) NULL); INSERT INTO frm_people (fname, fcity) VALUES (N'Ali', N'Qom')");
+            Site.Scalar("CREATE TABLE frm_people ([_id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY, Username NVARCHAR(MAX) NULL, UsernameEdit NVARCHAR(MAX) NULL, InsertDate NVARCHAR(MAX) NULL, InsertTime NVARCHAR(MAX) NULL, EditDate NVARCHAR(MAX) NULL, EditTime NVARCHAR(MAX) NULL, fname NVARCHAR(50) NULL, fcity NVARCHAR(50) NULL); INSERT INTO frm_people (fname, fcity) VALUES (N'Ali', N'Qom')");
             var form = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Forms (Name, TableName, Detail, SystemType, Publish) VALUES (N'people', N'frm_people', @d, 0, 1); SELECT CAST(scope_identity() AS int)",
                 new SqlParameter("d", "{\"controls\":[{\"name\":\"c1\",\"caption\":\"Name\",\"columnName\":\"fname\"},{\"name\":\"c2\",\"caption\":\"City\",\"columnName\":\"fcity\"}]}")));
             Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 8, @f, 1), (1, 8, @f, 2)", new SqlParameter("f", form));
