@@ -346,7 +346,7 @@ namespace Web.Tests
             {
                 var userId = AddUser(admin, "uc-reader");
                 var role = AddRole(admin, "uc-role", new[] { userId }, new int[0]);
-                var form = Scalar("insert into tbl_Forms (Name, SystemType, Publish) values ('uc-form', 0, 0); select scope_identity()");
+                var form = (int)Site.Post(admin, "api/Forms/Save/0", new { name = "uc-form", controls = new[] { new { name = "field-1", label = "Note", type = 1 } } }, out var saved);
                 var flow = Scalar($"insert into wrk_Workflows (Name, Form, Owner) values ('uc-flow', {form}, 1); select scope_identity()");
                 Site.Scalar($"insert into wrk_WorkflowInitiators (ProcessId, RoleId) values ({flow}, {role})");
                 var instance = Scalar($"insert into wrk_WorkflowInstances (FormId, FormRowId, StateType) values ({form}, 1, 1); select scope_identity()");
