@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
 using EDMs;
@@ -44,10 +42,8 @@ namespace BLL.Log
         /// </summary>
         public string CalcSign(tbl_Logs row)
         {
-            var data = string.Join("|", row.Date?.ToString("yyyy-MM-dd"), row.Time?.ToString(@"hh\:mm\:ss"), row.Username,
+            return Security.Integrity.Hash(row.Date?.ToString("yyyy-MM-dd"), row.Time?.ToString(@"hh\:mm\:ss"), row.Username,
                 row.ClientIp, row.ClientAgent, row.Subject, row.Operation, row.ResultCode, row.EntityType, row.Detail);
-            using (var sha = SHA256.Create())
-                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(data)));
         }
 
         /// <summary>
@@ -76,8 +72,7 @@ namespace BLL.Log
             /// </summary>
             public string GetHash()
             {
-                using (var sha = SHA256.Create())
-                    return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(username + "|" + agent + "|" + ip)));
+                return Security.Integrity.Hash(username, agent, ip);
             }
         }
 

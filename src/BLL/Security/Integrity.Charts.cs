@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 using BLL.Log;
 using BLL.Process;
 using EDMs;
@@ -26,10 +24,8 @@ namespace BLL.Security
         /// </summary>
         public string CalcSign(tbl_Charts chart)
         {
-            var data = string.Join("|", chart.Name, chart.Type, chart.IsCustom, chart.Detail, chart.Hierarchies, chart.SeriesLevel,
+            return Hash(chart.Name, chart.Type, chart.IsCustom, chart.Detail, chart.Hierarchies, chart.SeriesLevel,
                 chart.Provisions, chart.CubeName, chart.PackageId, chart.OwnerUser, chart.ExportApi);
-            using (var sha = SHA256.Create())
-                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(data)));
         }
 
         /// <summary>
@@ -44,8 +40,7 @@ namespace BLL.Security
                 case tbl_DataSources ds: return CalcSign(ds);
                 case security_Users user: return CalcSign(user);
             }
-            using (var sha = SHA256.Create())
-                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(row))));
+            return Hash(JsonConvert.SerializeObject(row));
         }
 
         /// <summary>

@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 using BLL.Log;
 using EDMs;
 
@@ -13,9 +11,7 @@ namespace BLL.Security
         /// </summary>
         public string CalcSign(tbl_Forms form)
         {
-            var data = string.Join("|", form.Name, form.TableName, form.Detail, form.SystemType);
-            using (var sha = SHA256.Create())
-                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(data)));
+            return Hash(form.Name, form.TableName, form.Detail, form.SystemType);
         }
 
         /// <summary>

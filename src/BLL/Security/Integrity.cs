@@ -15,13 +15,20 @@ namespace BLL.Security
         public static Integrity Instance { get; } = new Integrity();
 
         /// <summary>
+        /// Base64 SHA-256 of the fields joined by "|": the form every sign and hash here takes.
+        /// </summary>
+        public static string Hash(params object[] fields)
+        {
+            using (var sha = SHA256.Create())
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(string.Join("|", fields))));
+        }
+
+        /// <summary>
         /// Base64 SHA-256 of Username|Password|PAsswordSalt|Type|AccessType|State.
         /// </summary>
         public string CalcSign(security_Users user)
         {
-            var data = string.Join("|", user.Username, user.Password, user.PAsswordSalt, user.Type, user.AccessType, user.State);
-            using (var sha = SHA256.Create())
-                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(data)));
+            return Hash(user.Username, user.Password, user.PAsswordSalt, user.Type, user.AccessType, user.State);
         }
 
         /// <summary>
@@ -29,9 +36,7 @@ namespace BLL.Security
         /// </summary>
         public string CalcSign(tbl_DataSources ds)
         {
-            var data = string.Join("|", ds.Name, ds.TableName, ds.Type, ds.Detail, ds.Owner, ds.PackageId, ds.UniqueId);
-            using (var sha = SHA256.Create())
-                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(data)));
+            return Hash(ds.Name, ds.TableName, ds.Type, ds.Detail, ds.Owner, ds.PackageId, ds.UniqueId);
         }
 
         /// <summary>
@@ -61,9 +66,7 @@ namespace BLL.Security
         /// </summary>
         public string CalcSign(tbl_Menus menu)
         {
-            var data = string.Join("|", menu.Id, menu.Name, menu.Type, menu.Link, menu.Detail, menu.Active, menu.ShowWhenInactive);
-            using (var sha = SHA256.Create())
-                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(data)));
+            return Hash(menu.Id, menu.Name, menu.Type, menu.Link, menu.Detail, menu.Active, menu.ShowWhenInactive);
         }
 
         /// <summary>
