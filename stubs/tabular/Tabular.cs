@@ -36,6 +36,7 @@ namespace Microsoft.AnalysisServices.Tabular
     public enum RefreshType
     {
         Full = 1,
+        Calculate = 3,
         Automatic = 5
     }
 

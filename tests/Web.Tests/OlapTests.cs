@@ -157,6 +157,31 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void Sources_of_the_analytical_model_are_refused_on_save_and_refresh()
+        {
+            var admin = Site.SignIn("admin", "admin");
+            object Model(string name, int modelType) => new { Name = name, Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT 1 AS one", RolesActions = new[] { "15-1" }, ModelType = modelType };
+            int Number(string sql, string name) => Convert.ToInt32(Site.Scalar(sql, new SqlParameter("n", name)));
+
+            var refused = Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model = Model("olap-analytical", 1) }, out var status);
+            Assert.Equal(NoDax, (string)refused["desc"]);
+            Assert.Equal(0, Number("select count(*) from tbl_DataSources where Name = @n", "olap-analytical"));
+
+            Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model = Model("olap-report", 0) }, out status);
+            Assert.Equal(HttpStatusCode.OK, status);
+            var id = Number("select Id from tbl_DataSources where Name = @n", "olap-report");
+            var unique = (string)Site.Scalar("select UniqueId from tbl_DataSources where Id = " + id);
+            Assert.True((bool)Site.Get(Site.Client(), "api/Datasources/Refresh?id=" + unique + "&username=admin", out status)["success"]);
+            Assert.Equal(0, Number("select count(*) from tbl_Logs where Subject = 'Olap' and EntityType = @n", "olap-report"));
+
+            var edit = Site.Get(admin, "api/Datasources/GetInfo?type=2&id=" + id, out status)["model"];
+            edit["ModelType"] = 1;
+            Assert.Equal(NoDax, (string)Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = true, model = edit }, out status)["desc"]);
+            Site.Scalar("update tbl_DataSources set ModelType = 1 where Id = " + id);
+            Assert.Equal(NoDax, (string)Site.Get(Site.Client(), "api/Datasources/Refresh?id=" + unique + "&username=admin", out status)["desc"]);
+        }
+
+        [Fact]
         public void An_OLAP_cube_source_and_its_charts_are_refused_by_the_missing_server()
         {
             var admin = Site.SignIn("admin", "admin");

@@ -139,8 +139,8 @@ namespace BLL.Process.DataSource
         /// <summary>
         /// Reads a source from its origin into its table (a join: rebuilds its view; a file: its
         /// table is the file's, nothing to read) and keeps its schema and refresh time. With an
-        /// interval, the interval's rows replace those of the same interval and the interval's
-        /// duration and row count are recorded.
+        /// interval, the interval's rows replace those of the same interval, the interval's
+        /// duration and row count are recorded and its partition of the analytical model is processed.
         /// </summary>
         public static async Task RefreshDataTable(long id, string username, bool forceRefresh, int? partitionIndex = null,
             IntervalFetchParameter prm = null, LogManager.RouteInfo routeInfo = null)
@@ -233,6 +233,8 @@ namespace BLL.Process.DataSource
                 db.SaveChanges();
                 QueryCache.ClearCache(id);
                 DatasourceColumns.Instance.Reset(id);
+                if (prm != null && prm.Id > 0)
+                    OLAP.OlapHelper.RequestRefresh(db, new List<tbl_DataSources> { ds }, routeInfo);
                 await LogManager.Instance.Log(routeInfo, "Datasources", "RefreshDataTable", "Ok", ds.Name,
                     JsonConvert.SerializeObject(new { id, duration = timer.ElapsedMilliseconds, username }));
             }

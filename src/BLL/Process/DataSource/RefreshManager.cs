@@ -12,7 +12,8 @@ namespace BLL.Process.DataSource
     /// <summary>
     /// Runs refreshes of data sources one at a time per source: a request for a source that is
     /// being refreshed waits for that refresh; without forceRefresh, a source refreshed within its
-    /// refresh period (AutoReresh minutes, when above 0) is not read again.
+    /// refresh period (AutoReresh minutes, when above 0) is not read again. A source of the
+    /// analytical model has its table in the model processed again after it is read.
     /// </summary>
     public class RefreshManager
     {
@@ -63,6 +64,8 @@ namespace BLL.Process.DataSource
                     }
                 }
                 await Helper.RefreshDataTable(request.DatasourceId, request.SessionUsername, forceRefresh, request.PartitionIndex, null, routeInfo);
+                using (var db = new DashboardAppDataEntities())
+                    OLAP.OlapHelper.RequestRefresh(db, new List<tbl_DataSources> { db.tbl_DataSources.Find(request.DatasourceId) }, routeInfo);
                 request.Times.Add("refresh=" + timer.ElapsedMilliseconds);
                 return request;
             }

@@ -12,63 +12,145 @@ using Microsoft.AnalysisServices.Tabular;
 namespace BLL.Process.OLAP
 {
     /// <summary>
-    /// Keeps the analytical model (the OLAP module's tabular model over the sources' tables) in
-    /// step with the sources. The model exists only with the licensed OLAP module: without it
-    /// there is no model to change and these steps are logged and skipped.
+    /// Keeps the analytical model (a tabular model over the sources' tables) in step with the
+    /// sources of that model (ModelType analytical); a source of the report model is left alone.
+    /// The model is the licence's Dax module: without it these steps are refused (checkModule).
     /// </summary>
     public static class OlapHelper
     {
-        private static bool ModelInUse(LogManager.RouteInfo routeInfo, string step, string subject)
-        {
-            if (ClientLicenseManager.GetInstance(false).CanUseOlap)
-                throw new UserErrorException("مدل تحلیلی در این نسخه در دسترس نیست");
-            LogManager.Instance.Log(routeInfo, "Olap", step, "Skipped", subject, "no analytical model (OLAP module not licensed)");
-            return false;
-        }
+        private static bool InModel(tbl_DataSources ds) => ds?.ModelType == (int)EnumData.ModelType.analytical;
+
+        private static bool InModel(DashboardAppDataEntities db, tbl_DatasourceInterRelation relation) => relation != null
+            && InModel(db.tbl_DataSources.Find((long)relation.LeftDatasourceId)) && InModel(db.tbl_DataSources.Find((long)relation.RightDatasourceId));
 
         /// <summary>
         /// Adds (or updates) the source's table in the analytical model and processes it.
         /// </summary>
         public static void AddTableWithProcess(DashboardAppDataEntities db, tbl_DataSources ds, LogManager.RouteInfo routeInfo)
         {
-            ModelInUse(routeInfo, "AddTableWithProcess", ds?.Name);
+            if (!InModel(ds))
+                return;
+            checkModule();
+            using (var server = new Server())
+            {
+                var database = getDatabase(server, db);
+                DeleteRelationsWithoutProcess(db, database, ds.Id);
+                var old = database.Model.Tables.Find(ds.TableName);
+                if (old != null)
+                    database.Model.Tables.Remove(old);
+                AddModelTable(db, database, ds);
+                DeleteAndAddRelations(db, database, ds.Id);
+                database.Model.Tables[ds.TableName].RequestRefresh(RefreshType.Full);
+                database.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
+                LogManager.Instance.Log(routeInfo, "Olap", "AddTableWithProcess", "Ok", ds.Name, ds.TableName);
+            }
         }
 
         public static void AddTableWithProcess(tbl_DataSources ds, LogManager.RouteInfo routeInfo)
         {
-            ModelInUse(routeInfo, "AddTableWithProcess", ds?.Name);
+            using (var db = new DashboardAppDataEntities())
+                AddTableWithProcess(db, ds, routeInfo);
         }
 
         /// <summary>
-        /// Removes the partition of one fetched interval of the source from the model.
+        /// Removes the partition of one fetched interval of the source from the model (a table
+        /// left with none gets the partition of its whole table).
         /// </summary>
         public static void DeletePartition(tbl_DataSources ds, LogManager.RouteInfo routeInfo, int intervalId)
         {
-            ModelInUse(routeInfo, "DeletePartition", ds?.Name + " " + intervalId);
+            if (!InModel(ds))
+                return;
+            checkModule();
+            using (var db = new DashboardAppDataEntities())
+            using (var server = new Server())
+            {
+                var database = getDatabase(server, db);
+                var table = database.Model.Tables.Find(ds.TableName);
+                var partition = table?.Partitions.Find(NewPartition(database, ds, intervalId).Name);
+                if (partition == null)
+                    return;
+                table.Partitions.Remove(partition);
+                if (table.Partitions.Count == 0)
+                    table.Partitions.Add(NewPartition(database, ds, null));
+                table.RequestRefresh(RefreshType.Automatic);
+                database.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
+                LogManager.Instance.Log(routeInfo, "Olap", "DeletePartition", "Ok", ds.Name, partition.Name);
+            }
         }
 
         /// <summary>
-        /// Processes the sources' tables of the model again.
+        /// Processes the sources' tables of the model again (a table not yet in the model is added).
         /// </summary>
         public static void RequestRefresh(DashboardAppDataEntities db, List<tbl_DataSources> sources, LogManager.RouteInfo routeInfo)
         {
-            ModelInUse(routeInfo, "RequestRefresh", string.Join(", ", sources.ConvertAll(m => m?.Name)));
+            var inModel = sources.Where(InModel).ToList();
+            if (inModel.Count == 0)
+                return;
+            checkModule();
+            using (var server = new Server())
+            {
+                var database = getDatabase(server, db);
+                foreach (var ds in inModel)
+                {
+                    var table = database.Model.Tables.Find(ds.TableName);
+                    if (table == null)
+                    {
+                        AddModelTable(db, database, ds);
+                        DeleteAndAddRelations(db, database, ds.Id);
+                        table = database.Model.Tables[ds.TableName];
+                    }
+                    else
+                        SetPartitions(db, database, table, ds);
+                    table.RequestRefresh(RefreshType.Full);
+                }
+                database.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
+                LogManager.Instance.Log(routeInfo, "Olap", "RequestRefresh", "Ok", string.Join(", ", inModel.ConvertAll(m => m.Name)));
+            }
         }
 
         /// <summary>
-        /// Adds a relation between two multidimensional sources to the model.
+        /// Adds a relation between two sources of the model to the model.
         /// </summary>
         public static void AddRelationWithProcess(tbl_DatasourceInterRelation relation)
         {
-            ModelInUse(null, "AddRelationWithProcess", relation?.LeftColumnName + " " + relation?.RightColumnName);
+            using (var db = new DashboardAppDataEntities())
+            {
+                if (!InModel(db, relation))
+                    return;
+                checkModule();
+                using (var server = new Server())
+                {
+                    var database = getDatabase(server, db);
+                    AddRelation(db, database, relation);
+                    database.Model.RequestRefresh(RefreshType.Calculate);
+                    database.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
+                    LogManager.Instance.Log((LogManager.RouteInfo)null, "Olap", "AddRelationWithProcess", "Ok", RelationName(relation), relation.LeftColumnName + " " + relation.RightColumnName);
+                }
+            }
         }
 
         /// <summary>
-        /// Removes a relation between two multidimensional sources from the model.
+        /// Removes a relation between two sources of the model from the model.
         /// </summary>
         public static void DeleteRelationWithProcess(tbl_DatasourceInterRelation relation)
         {
-            ModelInUse(null, "DeleteRelationWithProcess", relation?.LeftColumnName + " " + relation?.RightColumnName);
+            using (var db = new DashboardAppDataEntities())
+            {
+                if (!InModel(db, relation))
+                    return;
+                checkModule();
+                using (var server = new Server())
+                {
+                    var database = getDatabase(server, db);
+                    var relationship = database.Model.Relationships.Find(RelationName(relation));
+                    if (relationship == null)
+                        return;
+                    database.Model.Relationships.Remove(relationship);
+                    database.Model.RequestRefresh(RefreshType.Calculate);
+                    database.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
+                    LogManager.Instance.Log((LogManager.RouteInfo)null, "Olap", "DeleteRelationWithProcess", "Ok", relationship.Name, relation.LeftColumnName + " " + relation.RightColumnName);
+                }
+            }
         }
 
         /// <summary>
@@ -176,11 +258,7 @@ namespace BLL.Process.OLAP
         private static void AddModelTable(DashboardAppDataEntities db, Database database, tbl_DataSources ds)
         {
             var table = new Table { Name = ds.TableName };
-            table.Partitions.Add(new Partition
-            {
-                Name = ds.TableName,
-                Source = new QueryPartitionSource { DataSource = database.Model.DataSources[ModelDataSource], Query = "SELECT * FROM [" + DataSource.Helper.schema + "].[" + ds.TableName + "]" }
-            });
+            SetPartitions(db, database, table, ds);
             foreach (var column in DataProvider.TableForm.DatasourceColumns.Instance.Get(ds.Id))
                 table.Columns.Add(new DataColumn { Name = column, SourceColumn = column });
             foreach (var calculated in db.tbl_OlapCalculatedColumn.Where(m => m.DatasourceId == ds.Id && m.FormulaType == (int)ColumnType.dax).ToList())
@@ -192,6 +270,40 @@ namespace BLL.Process.OLAP
                     table.Columns.Add(new CalculatedColumn { Name = calculated.Name, Expression = expression });
             }
             database.Model.Tables.Add(table);
+        }
+
+        /// <summary>
+        /// Gives the source's table its partitions: one per fetched interval when its table is
+        /// kept by intervals (its _IntervalId column), else one of the whole table; drops the others.
+        /// </summary>
+        private static void SetPartitions(DashboardAppDataEntities db, Database database, Table table, tbl_DataSources ds)
+        {
+            var id = (int)ds.Id;
+            var partitions = !DataProvider.TableForm.DatasourceColumns.Instance.Get(ds.Id).Contains(DataSource.Helper.IntervalColumn) ? new List<Partition>()
+                : db.tbl_IntervalFetchHistory.Where(m => m.DatasourceId == id).Select(m => m.Id).ToList().ConvertAll(m => NewPartition(database, ds, m));
+            if (partitions.Count == 0)
+                partitions.Add(NewPartition(database, ds, null));
+            foreach (var partition in table.Partitions.Where(m => !partitions.Any(p => p.Name == m.Name)).ToList())
+                table.Partitions.Remove(partition);
+            foreach (var partition in partitions.Where(m => !table.Partitions.Contains(m.Name)))
+                table.Partitions.Add(partition);
+        }
+
+        /// <summary>
+        /// A partition reading the source's table in the program's database, or its rows of one interval.
+        /// </summary>
+        private static Partition NewPartition(Database database, tbl_DataSources ds, int? intervalId)
+        {
+            var query = "SELECT * FROM [" + DataSource.Helper.schema + "].[" + ds.TableName + "]";
+            return new Partition
+            {
+                Name = intervalId == null ? ds.TableName : ds.TableName + "_" + intervalId,
+                Source = new QueryPartitionSource
+                {
+                    DataSource = database.Model.DataSources[ModelDataSource],
+                    Query = intervalId == null ? query : query + " WHERE [" + DataSource.Helper.IntervalColumn + "] = " + intervalId
+                }
+            };
         }
 
         private static void AddCalculatedTable(DashboardAppDataEntities db, Database database, tbl_OlapCalculatedTables calculated)
@@ -228,13 +340,23 @@ namespace BLL.Process.OLAP
             DeleteRelationsWithoutProcess(db, database, datasourceId);
             var id = (int)datasourceId;
             foreach (var relation in db.tbl_DatasourceInterRelation.Where(m => m.IsActive && (m.LeftDatasourceId == id || m.RightDatasourceId == id)).ToList())
-            {
-                var from = database.Model.Tables.Find(db.tbl_DataSources.Find((long)relation.LeftDatasourceId)?.TableName ?? "")?.Columns.Find(relation.LeftColumnName);
-                var to = database.Model.Tables.Find(db.tbl_DataSources.Find((long)relation.RightDatasourceId)?.TableName ?? "")?.Columns.Find(relation.RightColumnName);
-                var name = "relation_" + relation.Id;
-                if (from != null && to != null && !database.Model.Relationships.Contains(name))
-                    database.Model.Relationships.Add(new SingleColumnRelationship { Name = name, FromColumn = from, ToColumn = to, IsActive = relation.IsActive });
-            }
+                AddRelation(db, database, relation);
+        }
+
+        private static string RelationName(tbl_DatasourceInterRelation relation) => "relation_" + relation.Id;
+
+        /// <summary>
+        /// Puts a relation in the model as a relationship of the two columns its sides name
+        /// ([id{n}].[column]) when both tables have them.
+        /// </summary>
+        private static void AddRelation(DashboardAppDataEntities db, Database database, tbl_DatasourceInterRelation relation)
+        {
+            Column Find(int datasourceId, string side) => database.Model.Tables.Find(db.tbl_DataSources.Find((long)datasourceId)?.TableName ?? "")
+                ?.Columns.Find(Regex.Match(side ?? "", @"^\[id\d+\]\.\[([^\]]*)\]$").Groups[1].Value);
+            var from = Find(relation.LeftDatasourceId, relation.LeftColumnName);
+            var to = Find(relation.RightDatasourceId, relation.RightColumnName);
+            if (from != null && to != null && !database.Model.Relationships.Contains(RelationName(relation)))
+                database.Model.Relationships.Add(new SingleColumnRelationship { Name = RelationName(relation), FromColumn = from, ToColumn = to, IsActive = relation.IsActive });
         }
 
         /// <summary>
