@@ -9,6 +9,8 @@ namespace EDMs
         {
             this.tbl_Menu_Chart = new HashSet<tbl_Menu_Chart>();
             this.tbl_Menu_MenuCategory = new HashSet<tbl_Menu_MenuCategory>();
+            // A new dashboard page (api/Menus/save) starts with an empty layout, as addMenu gives it.
+            this.Detail = "{}";
         }
 
         public int Id { get; set; }

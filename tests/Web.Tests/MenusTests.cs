@@ -103,6 +103,7 @@ namespace Web.Tests
                 var cat2 = (int)Site.Post(admin, "api/DashboardPage/addMenu", new { menuName = "menus-cat2", mainMenu = app.app }, out var status)["ITEM"]["Id"];
                 var rights = new[] { new { id = AdminRole, action = 15 } };
                 var second = (int)Site.Post(admin, "api/Menus/save", new { id = 0, name = "menus-second", parentIds = new[] { app.cat, cat2 }, rolesAction = rights, active = true }, out status)["id"];
+                Assert.Contains("data-page-id=\"" + second + "\"", admin.GetStringAsync("Charts/DashboardPage/Index?menuId=" + second).Result);
                 var noName = Site.Post(admin, "api/Menus/save", new { id = 0, name = "", parentIds = new[] { app.cat }, rolesAction = rights }, out status);
                 Assert.Equal("نام را وارد کنید", (string)noName["desc"]);
 
