@@ -717,7 +717,7 @@ namespace Web.api
                 string where = $@"{tableName} in (";
                 var sqlParams = model.values.Select((m, i) =>
                  {
-                     where += "@w" + i;
+                     where += (i > 0 ? ", " : "") + "@w" + i;
                      return new SqlParameter("w" + i, SqlDbType.NVarChar)
                      {
                          Value = m

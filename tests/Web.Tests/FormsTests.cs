@@ -175,7 +175,7 @@ namespace Web.Tests
                 Assert.Equal("Reza,Shiraz", string.Join(",", bound.Select(m => (string)m["value"])));
                 Assert.Equal(new[] { "1", "3" }, Site.Post(admin, "api/Forms/getFormLookupIds/" + people, new[] { new { label = "field-2", value = "Tehran" } }, out status).Select(m => (string)m));
                 Assert.Equal("Sara", Labels(Site.Post(admin, "api/Forms/getTableLookup", new { tableLookup = new { id = people, type = "form", resultField = "field-1" }, values = new[] { "3" } }, out status)));
-                Assert.Equal("Reza", Labels(Site.Post(admin, "api/Forms/getTableLookup", new { tableLookup = new { id = ds, type = "datasource", lookupField = "City", resultField = "Name" }, values = new[] { "Shiraz" } }, out status)));
+                Assert.Equal("Ali,Reza,Sara", Labels(Site.Post(admin, "api/Forms/getTableLookup", new { tableLookup = new { id = ds, type = "datasource", lookupField = "City", resultField = "Name" }, values = new[] { "Shiraz", "Tehran" } }, out status)));
                 Assert.Equal("ALI", Labels(Site.Post(admin, "api/Forms/getTableLookup", new { tableLookup = new { id = people, type = "form", resultField = "سفارشی...", resultFieldFormula = "upper([id" + ds + "].[field-1])" }, values = new[] { "1" } }, out status)));
                 Assert.Equal("Shiraz,Tehran", Labels(Site.Get(admin, "api/Forms/GetDropDownData/" + orders + "?name=field-2&query=", out status)["value"]));
                 Assert.Equal("Shiraz", Labels(Site.Get(admin, "api/Forms/GetDropDownDataDefault/" + orders + "?name=field-2&values=Shiraz", out status)["value"]));
