@@ -119,8 +119,10 @@ namespace Web.Tests
 
                 var renamed = Site.Post(admin, "api/Datasources/changeTableName?id=" + id, new { name = "sales_" + id }, out status);
                 Assert.Equal("dsc_sales_" + id, (string)renamed["tableName"]);
-                var deleted = Site.Post(admin, "api/Datasources/Delete", new[] { new[] { id, 2 } }, out status);
+                var folder = (int)Site.Post(admin, "api/Package/Create", new { name = "ds-sales-folder", scope = 2 }, out status)["data"]["id"];
+                var deleted = Site.Post(admin, "api/Datasources/Delete", new[] { new[] { id, 2 }, new[] { folder, 1 } }, out status);
                 Assert.True((bool)deleted["success"]);
+                Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Packages where Id = " + folder)));
                 Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from INFORMATION_SCHEMA.TABLES where TABLE_NAME = @t", new SqlParameter("t", "dsc_sales_" + id))));
             }
         }
