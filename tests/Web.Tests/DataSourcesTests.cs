@@ -266,14 +266,17 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                var city = Site.Post(admin, "api/GlobalVariable/Add", new { Name = "gvCity", Scope = 0, DefaultValue = new[] { "Tehran", "Qom" } }, out var status);
+                var city = Site.Post(admin, "api/GlobalVariable/Add", new { Name = "gvCity", Scope = 0, DefaultValue = new[] { "Tehran", "Qom", "O'Brien\\" } }, out var status);
                 Site.Post(admin, "api/GlobalVariable/Add", new { Name = "gvYear", Scope = 1, DefaultValue = new[] { "1402" } }, out status);
                 var dup = Site.Post(admin, "api/GlobalVariable/Add", new { Name = "gvCity", Scope = 0 }, out status);
                 Assert.Equal("متغیری با این نام قبلا ثبت شده است", (string)dup["desc"]);
                 Assert.Equal(2, Site.Get(admin, "api/GlobalVariable/GetList", out status).Count(m => ((string)m["Name"]).StartsWith("gv")));
 
-                var id = AddSource(admin, "gv-src", 2, Source("gv-src", 2, "DashboardAppData", "SELECT COUNT(*) AS n FROM (SELECT N'Tehran' AS c UNION ALL SELECT N'Karaj') x WHERE c IN (@{gvCity})"));
-                Assert.Equal("1", (string)Rows(admin, id)[1][1]);
+                // The values go to the query as parameters, a quote or backslash in them as it is.
+                var id = AddSource(admin, "gv-src", 2, Source("gv-src", 2, "DashboardAppData", "SELECT COUNT(*) AS n FROM (SELECT N'Tehran' AS c UNION ALL SELECT N'Karaj' UNION ALL SELECT N'O''Brien\\') x WHERE c IN (@{gvCity})"));
+                Assert.Equal("2", (string)Rows(admin, id)[1][1]);
+                var my = AddSource(admin, "gv-my", 3, Source("gv-my", 3, "mysql", "SELECT COUNT(*) AS n FROM (SELECT 'Tehran' AS c UNION ALL SELECT 'Karaj' UNION ALL SELECT 'O''Brien\\\\') x WHERE c IN (@{gvCity})", "dashboard", "dashboard", 3306));
+                Assert.Equal("2", (string)Rows(admin, my)[1][1]);
                 Assert.True((bool)Site.Post(admin, "api/GlobalVariable/SetValueForUser", new { Id = (int)city["Id"], Values = new[] { "Qom" } }, out status)["success"]);
                 Assert.True((bool)Site.Post(admin, "api/GlobalVariable/Delete?Id=" + (int)city["Id"], new { }, out status)["success"]);
             }

@@ -235,9 +235,10 @@ namespace BLL.Process
 
         /// <summary>
         /// Puts the values of the global variables a query names (their value, else their
-        /// default) in place of @{name}, as a list of quoted texts.
+        /// default) in place of @{name}, as a list of parameters (@gv0, @gv1 ...) whose values
+        /// it adds to parameters.
         /// </summary>
-        public static string ReplaceGlobalVariables(string query)
+        public static string ReplaceGlobalVariables(string query, Dictionary<string, string> parameters)
         {
             var names = GetGloabalVariablesInQuery(query);
             if (names.Count == 0)
@@ -246,7 +247,7 @@ namespace BLL.Process
                 foreach (var v in db.tbl_GlobalVariables.Where(m => names.Contains(m.Name)).ToList())
                 {
                     var values = JsonConvert.DeserializeObject<List<string>>(string.IsNullOrEmpty(v.Value) ? (v.DefaultValue ?? "[]") : v.Value) ?? new List<string>();
-                    query = query.Replace("@{" + v.Name + "}", string.Join(", ", values.Select(x => "N'" + (x ?? "").Replace("'", "''") + "'")));
+                    query = query.Replace("@{" + v.Name + "}", string.Join(", ", values.Select(x => { var name = "@gv" + parameters.Count; parameters.Add(name, x ?? ""); return name; })));
                 }
             return query;
         }
@@ -273,7 +274,8 @@ namespace BLL.Process
 
         private static List<List<string>> Preview(string connectionString, string query, int rows, int timeout, bool generateRowNumbers)
         {
-            var table = Helper.ReadQuery((int)DataSourceType.SqlServer, connectionString, ReplaceGlobalVariables(query), 0, rows, timeout);
+            var parameters = new Dictionary<string, string>();
+            var table = Helper.ReadQuery((int)DataSourceType.SqlServer, connectionString, ReplaceGlobalVariables(query, parameters), 0, rows, timeout, parameters);
             return ToLists(table, generateRowNumbers);
         }
 
@@ -298,7 +300,8 @@ namespace BLL.Process
         /// </summary>
         public static List<string> GetColumnListOfQuery(string connectionString, string query, string sessionUsername, bool windowsAuth)
         {
-            return Helper.ReadQuery((int)DataSourceType.SqlServer, connectionString, ReplaceGlobalVariables(query), 0, 1)
+            var parameters = new Dictionary<string, string>();
+            return Helper.ReadQuery((int)DataSourceType.SqlServer, connectionString, ReplaceGlobalVariables(query, parameters), 0, 1, parameters: parameters)
                 .Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
         }
 

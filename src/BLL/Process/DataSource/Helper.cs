@@ -263,7 +263,8 @@ namespace BLL.Process.DataSource
             var model = new DataSourceAddMsOlap(ds, routeInfo);
             if (model.Disable)
                 throw new UserErrorException(string.IsNullOrEmpty(model.DisableMessage) ? "این منبع داده غیرفعال است" : model.DisableMessage);
-            var query = DataSources.ReplaceGlobalVariables(model.Query);
+            var parameters = new Dictionary<string, string>();
+            var query = DataSources.ReplaceGlobalVariables(model.Query, parameters);
             if (!string.IsNullOrEmpty(model.schedulePartition))
             {
                 var parts = JsonConvert.DeserializeObject<List<PartitionMetaData>>(model.schedulePartition);
@@ -274,12 +275,12 @@ namespace BLL.Process.DataSource
                 query = prm.replacePatterns(query);
             var connectionString = model.GetConnectionString(0);
             if (model.fetchLoop?.enable != true)
-                return ReadQuery(ds.Type, connectionString, query, model.IsolationLevel, 0);
+                return ReadQuery(ds.Type, connectionString, query, model.IsolationLevel, 0, parameters: parameters);
             DataTable all = null;
             for (int page = 0; page < model.fetchLoop.maxPages; page++)
             {
                 var q = query.Replace("@{offset}", (page * model.fetchLoop.limit).ToString()).Replace("@{limit}", model.fetchLoop.limit.ToString());
-                var part = ReadQuery(ds.Type, connectionString, q, model.IsolationLevel, 0);
+                var part = ReadQuery(ds.Type, connectionString, q, model.IsolationLevel, 0, parameters: parameters);
                 if (all == null) all = part; else all.Merge(part);
                 if (part.Rows.Count < model.fetchLoop.limit)
                     break;
@@ -288,9 +289,10 @@ namespace BLL.Process.DataSource
         }
 
         /// <summary>
-        /// Runs a query on a SQL Server or MySQL source; at most maxRows rows when above 0.
+        /// Runs a query on a SQL Server or MySQL source, with the given parameters; at most
+        /// maxRows rows when above 0.
         /// </summary>
-        internal static DataTable ReadQuery(int type, string connectionString, string query, int isolationLevel, int maxRows, int timeout = 3600)
+        internal static DataTable ReadQuery(int type, string connectionString, string query, int isolationLevel, int maxRows, int timeout = 3600, Dictionary<string, string> parameters = null)
         {
             DbConnection conn = type == (int)DataSourceType.MySql ? (DbConnection)new MySqlConnection(connectionString) : new SqlConnection(connectionString);
             using (conn)
@@ -302,6 +304,13 @@ namespace BLL.Process.DataSource
                     cmd.Transaction = tran;
                     cmd.CommandText = query;
                     cmd.CommandTimeout = timeout;
+                    foreach (var p in parameters ?? new Dictionary<string, string>())
+                    {
+                        var prm = cmd.CreateParameter();
+                        prm.ParameterName = p.Key;
+                        prm.Value = p.Value;
+                        cmd.Parameters.Add(prm);
+                    }
                     var table = new DataTable();
                     using (var reader = cmd.ExecuteReader())
                     {
