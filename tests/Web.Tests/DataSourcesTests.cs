@@ -119,8 +119,10 @@ namespace Web.Tests
 
                 var renamed = Site.Post(admin, "api/Datasources/changeTableName?id=" + id, new { name = "sales_" + id }, out status);
                 Assert.Equal("dsc_sales_" + id, (string)renamed["tableName"]);
-                var deleted = Site.Post(admin, "api/Datasources/Delete", new[] { new[] { id, 2 } }, out status);
+                var folder = (int)Site.Post(admin, "api/Package/Create", new { name = "ds-sales-folder", scope = 2 }, out status)["data"]["id"];
+                var deleted = Site.Post(admin, "api/Datasources/Delete", new[] { new[] { id, 2 }, new[] { folder, 1 } }, out status);
                 Assert.True((bool)deleted["success"]);
+                Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Packages where Id = " + folder)));
                 Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from INFORMATION_SCHEMA.TABLES where TABLE_NAME = @t", new SqlParameter("t", "dsc_sales_" + id))));
             }
         }
@@ -264,16 +266,31 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                var city = Site.Post(admin, "api/GlobalVariable/Add", new { Name = "gvCity", Scope = 0, DefaultValue = new[] { "Tehran", "Qom" } }, out var status);
+                var city = Site.Post(admin, "api/GlobalVariable/Add", new { Name = "gvCity", Scope = 0, DefaultValue = new[] { "Tehran", "Qom", "O'Brien\\" } }, out var status);
                 Site.Post(admin, "api/GlobalVariable/Add", new { Name = "gvYear", Scope = 1, DefaultValue = new[] { "1402" } }, out status);
                 var dup = Site.Post(admin, "api/GlobalVariable/Add", new { Name = "gvCity", Scope = 0 }, out status);
                 Assert.Equal("متغیری با این نام قبلا ثبت شده است", (string)dup["desc"]);
                 Assert.Equal(2, Site.Get(admin, "api/GlobalVariable/GetList", out status).Count(m => ((string)m["Name"]).StartsWith("gv")));
 
-                var id = AddSource(admin, "gv-src", 2, Source("gv-src", 2, "DashboardAppData", "SELECT COUNT(*) AS n FROM (SELECT N'Tehran' AS c UNION ALL SELECT N'Karaj') x WHERE c IN (@{gvCity})"));
-                Assert.Equal("1", (string)Rows(admin, id)[1][1]);
+                // The values go to the query as parameters, a quote or backslash in them as it is.
+                var id = AddSource(admin, "gv-src", 2, Source("gv-src", 2, "DashboardAppData", "SELECT COUNT(*) AS n FROM (SELECT N'Tehran' AS c UNION ALL SELECT N'Karaj' UNION ALL SELECT N'O''Brien\\') x WHERE c IN (@{gvCity})"));
+                Assert.Equal("2", (string)Rows(admin, id)[1][1]);
+                var my = AddSource(admin, "gv-my", 3, Source("gv-my", 3, "mysql", "SELECT COUNT(*) AS n FROM (SELECT 'Tehran' AS c UNION ALL SELECT 'Karaj' UNION ALL SELECT 'O''Brien\\\\') x WHERE c IN (@{gvCity})", "dashboard", "dashboard", 3306));
+                Assert.Equal("2", (string)Rows(admin, my)[1][1]);
                 Assert.True((bool)Site.Post(admin, "api/GlobalVariable/SetValueForUser", new { Id = (int)city["Id"], Values = new[] { "Qom" } }, out status)["success"]);
                 Assert.True((bool)Site.Post(admin, "api/GlobalVariable/Delete?Id=" + (int)city["Id"], new { }, out status)["success"]);
+            }
+        }
+
+        [Fact]
+        public void CalendarSourceIsDeletedByItsMaker()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var id = (int)Site.Get(admin, "api/Datasources/createDatetimeDatasource?name=cal-own&pId=0&type=1&id=0", out var status)["id"];
+                var deleted = Site.Post(admin, "api/Datasources/Delete", new[] { new[] { id, 2 } }, out status);
+                Assert.True(status == HttpStatusCode.OK, deleted?.ToString());
+                Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Id = " + id)));
             }
         }
 
