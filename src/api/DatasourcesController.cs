@@ -1028,6 +1028,7 @@ namespace Web.api
                     var packageIds = list.Where(m => m.type ==1).ToList();
                     packageLi = string.Join("", db.tbl_Packages.ToList().Where(m => packageIds.Select(n => n.id).ToList().Contains(m.Id)).Select(m => "<li>پوشه <b>" + m.Name + "</b></li>").ToList());
                     Packages.DeletePackages(packageIds.Select(n => n.id).ToList(), User.Identity.Name, db, true, routeInfo);
+                    db.SaveChanges();
                     deletedIds.AddRange(packageIds);
                 }
                 var message = "موارد زیر با موفقیت حذف شدند <ul>" + chartLi + packageLi + "</ul>";

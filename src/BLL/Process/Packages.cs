@@ -179,7 +179,8 @@ namespace BLL.Process
         /// <summary>
         /// Deletes packages with the packages below them and their rights; with withContent
         /// their contents are deleted too (DeleteContent), otherwise moved to the root. A package
-        /// the user may not edit is listed as an error and kept. Changes are saved.
+        /// the user may not edit is listed as an error and kept. Changes are left for the caller
+        /// to save.
         /// </summary>
         public static DeleteItemInfo DeletePackages(List<int> ids, string username, DashboardAppDataEntities db, bool withContent, LogManager.RouteInfo routeInfo)
         {
@@ -224,7 +225,6 @@ namespace BLL.Process
                 }
                 LogManager.Instance.Log(routeInfo, "Package", "Delete", "Ok", package.Name, new { id, packages = tree });
             }
-            db.SaveChanges();
             return info;
         }
 
