@@ -287,7 +287,7 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                var id = (int)Site.Get(admin, "api/Datasources/createDatetimeDatasource?name=cal-own&pId=0&type=1&id=0", out var status)["id"];
+                var id = (int)Site.Get(admin, "api/Datasources/createDatetimeDatasource?name=cal-own&pId=0&type=0&id=0", out var status)["id"];
                 var deleted = Site.Post(admin, "api/Datasources/Delete", new[] { new[] { id, 2 } }, out status);
                 Assert.True(status == HttpStatusCode.OK, deleted?.ToString());
                 Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Id = " + id)));
