@@ -7,7 +7,7 @@ namespace EDMs
         public int Id { get; set; }
         public int Type { get; set; }
         public long ObjectId { get; set; }
-        public int? ObjectSubId { get; set; }
+        public int ObjectSubId { get; set; }
         public int Action { get; set; }
         public int user { get; set; }
         public DateTime date { get; set; }

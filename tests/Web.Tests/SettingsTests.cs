@@ -237,18 +237,21 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                foreach (var (date, content) in new[] { ("2024-01-01 10:00:00", "v-old"), ("2024-02-01 10:00:00", "v-new") })
-                    Site.Scalar("insert into tbl_Versions (Type, ObjectId, ObjectSubId, Action, [user], date, Content) values (6, 7001, 0, 1, 1, @d, @c)",
-                        new SqlParameter("d", DateTime.Parse(date)), new SqlParameter("c", content));
-                Site.Scalar("insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) select Id, 6, 7001, 2 from security_Roles where RoleName = 'Admin'");
-
-                var list = Site.Get(admin, "api/Versions/Get?id=7001&type=6&subId=0", out var status)["list"];
+                // A menu saved three times keeps its two earlier states, a form design saved twice both.
+                var rights = new[] { new { id = (int)Site.Scalar("select Id from security_Roles where RoleName = 'Admin'"), action = 15 } };
+                var menu = (int)Site.Post(admin, "api/Menus/save", new { id = 0, name = "ver-one", parentIds = new int[0], rolesAction = rights }, out var status)["id"];
+                foreach (var name in new[] { "ver-two", "ver-three" })
+                    Site.Post(admin, "api/Menus/save", new { id = menu, name, parentIds = new int[0], rolesAction = rights }, out status);
+                var list = Site.Get(admin, $"api/Versions/Get?id={menu}&type=3&subId=0", out status)["list"];
                 Assert.Equal(new[] { "admin", "admin" }, list.Select(m => (string)m["username"]));
-                double Ms(string date) => (DateTime.Parse(date).ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-                Assert.Equal(new[] { Ms("2024-02-01 10:00:00"), Ms("2024-01-01 10:00:00") }, list.Select(m => (double)m["timestamp"]));
-                Assert.Equal("\"v-new\"", admin.GetStringAsync("api/Versions/detail/" + (int)list[0]["id"]).Result);
+                Assert.Equal(new[] { "ver-two", "ver-one" }, list.Select(m => (string)JObject.Parse((string)JToken.Parse(admin.GetStringAsync("api/Versions/detail/" + (int)m["id"]).Result))["name"]));
 
-                var refused = Site.Get(admin, "api/Versions/Get?id=7002&type=6&subId=0", out status);
+                var form = new { name = "ver-form", controls = new[] { new { name = "field-1", label = "Note", type = 1 } } };
+                var formId = (int)Site.Post(admin, "api/Forms/Save/0", form, out status);
+                Site.Post(admin, "api/Forms/Save/" + formId, form, out status);
+                Assert.Equal(2, Site.Get(admin, $"api/Versions/Get?id={formId}&type=8&subId=0", out status)["list"].Count());
+
+                var refused = Site.Get(admin, "api/Versions/Get?id=987654&type=3&subId=0", out status);
                 Assert.Equal("رد دسترسی", (string)refused["title"]);
             }
         }
