@@ -45,9 +45,10 @@ namespace BLL.Process.NotificationMnagaer
             private readonly int chartId;
 
             /// <summary>
-            /// For a linked-chart event: whether the chart was put on the page or taken off.
+            /// For a linked-chart event: whether the chart was put on the page or taken off
+            /// (neither given: the page changed).
             /// </summary>
-            public bool IsAdd { get; set; } = true;
+            public bool? IsAdd { get; set; }
 
             public GetDashboardMessage(int menuId, int chartId)
             {
@@ -62,10 +63,10 @@ namespace BLL.Process.NotificationMnagaer
                     var menu = db.tbl_Menus.Find(menuId)?.Name;
                     var chart = chartId == 0 ? null : db.tbl_Charts.Find(chartId)?.Name;
                     string content;
-                    if (chart == null)
+                    if (chart == null || IsAdd == null)
                         content = $"داشبورد «{menu}» تغییر کرد";
                     else
-                        content = IsAdd ? $"نمودار «{chart}» در داشبورد «{menu}» قرار گرفت" : $"نمودار «{chart}» از داشبورد «{menu}» برداشته شد";
+                        content = IsAdd == true ? $"نمودار «{chart}» در داشبورد «{menu}» قرار گرفت" : $"نمودار «{chart}» از داشبورد «{menu}» برداشته شد";
                     return new MessageInfo { title = "تغییر داشبورد", content = content, menuId = menuId, chartId = chartId };
                 }
             }
