@@ -448,7 +448,7 @@ namespace Web.Tests
                 var userId = AddUser(admin, "ev-user");
                 var app = AddApp(admin, "ev-app");
                 var rights = new[] { new { id = AdminRole, action = 15 } };
-                var notify = new { enable = true, items = new[] { new { types = new[] { 0 }, events = new[] { 2 }, users = new[] { userId }, color = "green" } } };
+                var notify = new { enable = true, items = new[] { new { types = new[] { 0 }, events = new[] { 1, 2 }, users = new[] { userId }, color = "green" } } };
                 var page = (int)Site.Post(admin, "api/Menus/save", new { id = 0, name = "ev-page", parentIds = new[] { app.cat }, rolesAction = rights, active = false, notifications = notify }, out var status)["id"];
                 Assert.Equal("داشبورد مورد نظر غیر فعال است", (string)Site.Get(admin, "api/Dashboards/Get/" + page, out status)["desc"]);
 
@@ -456,12 +456,14 @@ namespace Web.Tests
                 var chart = AddChart("ev-chart");
                 var inPage = (int)Site.Post(admin, "api/Dashboards/addChartToPage", new { chartId = chart, pageId = page }, out status)["pageId"];
                 Site.Post(admin, "api/DashboardPage/removeChartFromPage", new { ChartInPageId = inPage, pageId = page }, out status);
-                // Only the linked-chart events reach the subscriber, not the page switched on.
-                var contents = Enumerable.Range(0, 2).Select(i => (string)Site.Scalar($"select Content from tbl_Notifications where UserId = {userId} order by Id limit 1 offset {i}")).ToArray();
-                Assert.Equal(2, Scalar($"select count(*) from tbl_Notifications where UserId = {userId}"));
-                Assert.Contains("ev-chart", contents[0]);
-                Assert.Contains("قرار گرفت", contents[0]);
-                Assert.Contains("برداشته شد", contents[1]);
+                inPage = (int)Site.Post(admin, "api/Dashboards/addChartToPage", new { chartId = chart, pageId = page }, out status)["pageId"];
+                admin.PostAsync("Charts/DashboardPage/removeChartFromPage", new FormUrlEncodedContent(new Dictionary<string, string> { { "ChartInPageId", inPage.ToString() }, { "pageId", page.ToString() } })).Wait();
+                // The chart events (2: put on or taken off, then 1: the page changed) reach the
+                // subscriber, not the page switched on.
+                var contents = Enumerable.Range(0, 8).Select(i => (string)Site.Scalar($"select Content from tbl_Notifications where UserId = {userId} order by Id limit 1 offset {i}")).ToArray();
+                Assert.Equal(8, Scalar($"select count(*) from tbl_Notifications where UserId = {userId}"));
+                Assert.Equal(new[] { "نمودار «ev-chart» در داشبورد «ev-page» قرار گرفت", "داشبورد «ev-page» تغییر کرد", "نمودار «ev-chart» از داشبورد «ev-page» برداشته شد", "داشبورد «ev-page» تغییر کرد" }, contents.Take(4));
+                Assert.Equal(contents.Take(4), contents.Skip(4));
 
                 // A page changed outside the program fails its signature but still opens.
                 Site.Scalar($"update tbl_Menus set Name = 'ev-page-changed' where Id = {page}");
