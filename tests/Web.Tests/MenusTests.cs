@@ -385,6 +385,10 @@ namespace Web.Tests
                 var page = (int)Site.Post(admin, "api/Menus/save", new { id = 0, name = "nt-page", parentIds = new[] { app.cat }, rolesAction = rights, active = false, notifications = notify }, out var status)["id"];
                 foreach (var active in new[] { true, false, true })
                     Site.Post(admin, "api/Menus/save", new { id = page, name = "nt-page", parentIds = new[] { app.cat }, rolesAction = rights, active, notifications = notify }, out status);
+                var rules = Site.Get(admin, "api/Menus/GetMenu/" + page, out status)["menu"]["notifications"];
+                Assert.True((bool)rules["enable"]);
+                Assert.Equal(new[] { 3, 4 }, rules["items"].Single()["events"].Select(m => (int)m).OrderBy(m => m));
+                Assert.Equal(new[] { userId }, rules["items"].Single()["users"].Select(m => (int)m));
 
                 using (var user = Site.SignIn("nt-user", "pass"))
                 {

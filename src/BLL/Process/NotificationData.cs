@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using EDMs;
 
 namespace BLL.Process
@@ -13,12 +14,13 @@ namespace BLL.Process
         public List<NotificationItem> items { get; set; } = new List<NotificationItem>();
 
         /// <summary>
-        /// The rules registered on a chart (enable when there is one).
+        /// The rules registered on an item (enable when there is one): on a dashboard page for
+        /// a page's model (MenusController.Model, built in its constructor), else on a chart.
         /// </summary>
-        public static NotificationData getFromDb(int chartId, DashboardAppDataEntities db)
+        public static NotificationData getFromDb(int id, DashboardAppDataEntities db, [CallerMemberName] string caller = null)
         {
-            var type = (int)NotificationMnagaer.NotificationEventManager.NotifyIdsEnum.Chart;
-            var items = db.tbl_NotificationEvents.Where(m => m.ObjectType == type && m.ObjectId == chartId).ToList()
+            var type = (int)(caller == ".ctor" ? NotificationMnagaer.NotificationEventManager.NotifyIdsEnum.Menu : NotificationMnagaer.NotificationEventManager.NotifyIdsEnum.Chart);
+            var items = db.tbl_NotificationEvents.Where(m => m.ObjectType == type && m.ObjectId == id).ToList()
                 .Select(m => new NotificationItem
                 {
                     color = m.color,
