@@ -81,7 +81,7 @@ namespace Web.api
 
 
         [HttpGet]
-        public IHttpActionResult GetSchema(string CubeName, int DataSourceId, string Uniquename, List<string[]> CalculatedFields = null)
+        public IHttpActionResult GetSchema(string CubeName, int DataSourceId, string Uniquename, [FromUri] List<string[]> CalculatedFields = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
             BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);

@@ -79,6 +79,12 @@ namespace Web.Tests
             Assert.True((bool)Site.Post(admin, "api/OlapChartDesign/GetMember", new { DataSourceId = Source.Value, Uniquename = F("amount") }, out status)["IsNumeric"]);
             var schema = Site.Post(admin, "Moderation/OlapChartDesign/GetSchema", new { CubeName = Table, DataSourceId = Source.Value, CalculatedFields = new[] { new[] { "t", "T", F("amount") + " * 2" }, new[] { "c", "C", F("city") } } }, out status);
             Assert.Equal(new[] { "True", "False" }, schema["data"].Select(m => (string)m[3]));
+            var query = "api/OlapChartDesign/GetSchema?CubeName=" + Table + "&DataSourceId=" + Source.Value + "&Uniquename=";
+            var fields = new[] { new[] { "t", "T", F("amount") + " * 2" }, new[] { "c", "C", F("city") } };
+            schema = Site.Get(admin, query + string.Concat(fields.SelectMany((f, i) => f.Select((v, j) => $"&CalculatedFields[{i}][{j}]=" + Uri.EscapeDataString(v)))), out status);
+            Assert.Equal(new[] { "True", "False" }, schema["CalculatedFields"].Select(m => (string)m[3]));
+            Site.Get(admin, query, out status);
+            Assert.Equal(HttpStatusCode.OK, status);
             Assert.Contains("data-datasource-id=\"" + Source.Value + "\"", admin.GetAsync("Moderation/OlapChartDesign/Index?DataSourceId=" + Source.Value).Result.Content.ReadAsStringAsync().Result);
 
             var other = Site.Get(admin, "api/OlapChartDesign/CubeList?DataSourceId=987654", out status);
