@@ -85,6 +85,9 @@ namespace Web.Tests
 
             var ids = Site.Post(admin, "api/ChartData/getIds", new { chartId = id, ChartInfo = new { Id = id, DataSourceId = Source.Value } }, out var status);
             Assert.Equal(new[] { "1", "2", "3", "4" }, ids["list"].Select(m => (string)m).OrderBy(m => m));
+            var tehran = new[] { new { Key = F("city"), Value = new[] { "Tehran" } } };
+            ids = Site.Post(admin, "api/ChartData/getIds", new { chartId = id, ChartInfo = new { Id = id, DataSourceId = Source.Value }, globalFilters = tehran }, out status);
+            Assert.Equal(new[] { "1", "2" }, ids["list"].Select(m => (string)m).OrderBy(m => m));
 
             var chart = Site.Get(admin, "api/ChartData/GetChart?Id=" + id + "&ChartInPageId=-1", out status);
             Assert.True(status == HttpStatusCode.OK, chart?.ToString());
@@ -115,6 +118,8 @@ namespace Web.Tests
             Assert.True(status == HttpStatusCode.OK, answer?.ToString());
             Assert.Equal("42", (string)answer["data"][0][0]);
             Assert.Equal(100.0, (double)answer["percent"][0][0]);
+            var filtered = Site.Post(admin, "api/ChartData/Drill", new { chartId = id, type = "combo-kpi", globalFilters = new[] { new { Key = F("city"), Value = new[] { "Tehran" } } } }, out status);
+            Assert.Equal("15", (string)filtered["data"][0][0]);
         }
 
         [Fact]

@@ -127,6 +127,10 @@ namespace Web.Tests
             var symbols = Site.Post(admin, "api/Map/getSymbols", new { ChartInfo = new { DataSourceId = Source.Value, Hierarchies = new object[0], SeriesLevel = new object[0] }, mapModel = map }, out var status);
             Assert.True(status == HttpStatusCode.OK, symbols?.ToString());
             Assert.Equal(new[] { "2", "1", "1" }, symbols["series"]["data"].Select(m => (string)m[2]).OrderByDescending(m => m));
+            // Shown east to 52: Shiraz (52.5) is left out.
+            var west = new { map.lat, map.lng, bounds = new { map.bounds._southWest, _northEast = new { lat = 40, lng = 52 } }, map.zoomLevel, map.maxSymbol };
+            symbols = Site.Post(admin, "api/Map/getSymbols", new { ChartInfo = new { DataSourceId = Source.Value, Hierarchies = new object[0], SeriesLevel = new object[0] }, mapModel = west }, out status);
+            Assert.Equal(new[] { "2", "1" }, symbols["series"]["data"].Select(m => (string)m[2]).OrderByDescending(m => m));
         }
 
         [Fact]

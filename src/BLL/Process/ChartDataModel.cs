@@ -12,7 +12,11 @@ namespace BLL.Process
     {
         public int id { get; set; }
         public int chartId { get; set; } = -1;
-        public ChartInfo ChartInfo { get; set; }
+        /// <summary>
+        /// The chart, carrying the filters given (globalFilters) to the chart engine.
+        /// </summary>
+        public ChartInfo ChartInfo { get => chartInfo; set { chartInfo = value; if (value != null) value.globalFilters = filters; } }
+        private ChartInfo chartInfo;
         public int ChartInPageId { get; set; } = -1;
         public int chartInPageId { get; set; } = -1;
         public string username { get; set; }
@@ -34,7 +38,8 @@ namespace BLL.Process
         public List<Filter> otherFilters { get; set; }
         public List<UserControlFilter> userControlFilter { get; set; }
         public List<EtcFilter> etcFilters { get; set; }
-        public List<UsersProperty> globalFilters { get; set; }
+        public List<UsersProperty> globalFilters { get => filters; set { filters = value; if (chartInfo != null) chartInfo.globalFilters = value; } }
+        private List<UsersProperty> filters;
         public List<UsersProperty> userVariable { get; set; }
         public FilterHierarchy filterHierarchy { get; set; }
         /// <summary>

@@ -37,6 +37,10 @@ namespace BLL.Process
         /// </summary>
         public string Aggregation { get; set; }
         public string Callback { get; set; }
+        /// <summary>
+        /// The filters of the page the chart is computed with (those of its ChartDataModel).
+        /// </summary>
+        public List<Security.UsersProperty> globalFilters { get; set; }
         public int Version { get; set; }
 
         /// <summary>

@@ -65,7 +65,7 @@ namespace BLL.Process
                 Key = m.key,
                 Value = new List<string> { m.value },
                 ValuesType = UsersProperty.ValuesTypeEnum.KeyValueList
-            }).ToList());
+            }).Concat(chartInfo.globalFilters ?? new List<UsersProperty>()).ToList());
             return provider;
         }
 
