@@ -132,7 +132,8 @@ namespace Sadaf.Controllers
 
         /// <summary>
         /// The checks before the password, as the mobile login makes them: the row's integrity
-        /// (with the licence's SecurityCert) and the account's expiry. Null when they pass.
+        /// (with the licence's SecurityCert), the account's expiry and that it is active. Null
+        /// when they pass.
         /// </summary>
         private async Task<string> checkUser(security_Users user, LogManager.RouteInfo routeInfo, string mode)
         {
@@ -158,6 +159,12 @@ namespace Sadaf.Controllers
                     BLL.Process.Debugger.LogException(ex);
                 }
                 return msg;
+            }
+
+            if (user != null && user.State == Users.State_Inactive)
+            {
+                await LogManager.Instance.LogAsync(routeInfo, "Account", "Login", "Failed", null, JsonConvert.SerializeObject(new { user.Username, Mode = mode, ErrorMessage = Users.InactiveError }));
+                return Users.InactiveError;
             }
             return null;
         }

@@ -818,7 +818,7 @@ GO
 -- The first administrator: user "admin", password "admin" (Password = Base64 SHA-256 of password + salt,
 -- Sign = Integrity.CalcSign), member and administrator of the role "Admin".
 INSERT INTO [dbo].[security_Users] ([Username], [Password], [PAsswordSalt], [FirstName], [LastName], [Type], [State], [AccessType], [ForceChangePass], [PasswordPolicy], [Sign])
-VALUES (N'admin', N'zKsI5sJ97XORnuH3goF/ft9TNhmWmkjucR6GFgkiDyI=', N'hJjzSXoonW', N'admin', N'', 0, 1, 0, 0, 0, N'FeLCBLSlPqCkTnYoWEWP0hyv0yjLTZ65WJlns6C1gjI=')
+VALUES (N'admin', N'zKsI5sJ97XORnuH3goF/ft9TNhmWmkjucR6GFgkiDyI=', N'hJjzSXoonW', N'admin', N'', 0, 0, 0, 0, 0, N'Im3zaM02XTQnUSDcwQG9wQ5sQ1Fjkr/LfGOdGfcYHzU=')
 GO
 
 INSERT INTO [dbo].[security_Roles] ([RoleName], [Detail], [ParentRole], [Type]) VALUES (N'Admin', N'{}', 0, 0)

@@ -60,7 +60,7 @@ namespace Web.Tests
                 Site.Post(admin, "api/Users/Edit", info, out status);
                 Assert.Equal(HttpStatusCode.NoContent, status);
                 Assert.Equal(new DateTime(2021, 3, 21), (DateTime)Site.Scalar("select ExpireTime from security_Users where Id = " + u1));
-                Assert.Equal(0, (int)Site.Scalar("select State from security_Users where Id = " + u1));
+                Assert.Equal(1, (int)Site.Scalar("select State from security_Users where Id = " + u1));
                 Assert.Throws<Exception>(() => Site.SignIn("ali", "pass-1"));
 
                 var adminRefused = Site.Post(admin, "api/Users/Delete", new[] { 1 }, out status);

@@ -75,6 +75,29 @@ namespace Web.Tests
         }
 
         [Fact]
+        public void InactiveUserIsRefusedAndBulkAddedUserSignsIn()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "si-inactive", Password = "pass-1", PasswordRepeat = "pass-1", Properties = "[]", Roles = new int[0], active = false }, out var status);
+                Assert.Equal(HttpStatusCode.NoContent, status);
+                var bulk = Site.Post(admin, "api/Users/BulkInsert", new { users = new[] { new { name = "si", family = "bulk", username = "si-bulk", password = "pass-2" } }, roles = new object[0] }, out status);
+                Assert.Equal("si-bulk", (string)bulk["added"][0]["username"]);
+            }
+            var cookies = new CookieContainer();
+            using (var client = Site.Client(cookies))
+            {
+                var refused = PostLogin(client, "si-inactive", "pass-1");
+                Assert.Equal(HttpStatusCode.OK, refused.StatusCode);
+                Assert.Contains("حساب کاربری شما غیرفعال است", refused.Content.ReadAsStringAsync().Result);
+                Assert.Null(cookies.GetCookies(new Uri(Site.BaseUrl))[".SADAFAUTH"]);
+            }
+            Assert.Equal(1, (int)Site.Scalar("select count(*) from tbl_Logs where Username = 'si-inactive' and Subject = 'Account' and Operation = 'Login' and ResultCode = 'Failed'"));
+            using (var added = Site.SignIn("si-bulk", "pass-2"))
+                Assert.Equal("si", (string)Site.Get(added, "api/Users/GetCurrent", out var status)["name"]);
+        }
+
+        [Fact]
         public void CasSignInGivesTheCookie()
         {
             var cookies = new CookieContainer();

@@ -25,12 +25,17 @@ namespace BLL.Security
         };
 
         /// <summary>
-        /// security_Users.State of a user who may only open the profile page (1 is active, 0
-        /// inactive).
+        /// security_Users.State of a user who may only open the profile page (0 is active, as a
+        /// user added without a state is, 1 inactive).
         /// </summary>
         public const int State_JustProfile = 2;
-        public const int State_Active = 1;
-        public const int State_Inactive = 0;
+        public const int State_Active = 0;
+        public const int State_Inactive = 1;
+
+        /// <summary>
+        /// The sign-in's refusal of an inactive user.
+        /// </summary>
+        public const string InactiveError = "حساب کاربری شما غیرفعال است";
 
         /// <summary>
         /// security_Users.AccessType; the licence counts each kind apart.
@@ -162,7 +167,7 @@ namespace BLL.Security
                     Detail = JsonConvert.SerializeObject(detail),
                     Properties = properties,
                     ExpireTime = expireTime,
-                    State = 1
+                    State = State_Active
                 };
                 db.security_Users.Add(user);
                 db.SaveChanges();
@@ -249,7 +254,8 @@ namespace BLL.Security
 
         /// <summary>
         /// Checks a password against the stored one: Base64 SHA-256 of password + salt, as the
-        /// users' editor stores it. With type "Hash", pass is already the stored hash.
+        /// users' editor stores it. With type "Hash", pass is already the stored hash. An
+        /// inactive user is refused.
         /// </summary>
         public static VerifyResult Verify(string username, string pass, string type, LogManager.RouteInfo routeInfo)
         {
@@ -265,6 +271,8 @@ namespace BLL.Security
 
             if (hash != user.Password)
                 return new VerifyResult { Error = "نام کاربری یا کلمه عبور اشتباه است" };
+            if (user.State == State_Inactive)
+                return new VerifyResult { Error = InactiveError };
             return new VerifyResult { IsValid = true };
         }
 
