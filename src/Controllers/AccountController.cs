@@ -109,7 +109,8 @@ namespace Sadaf.Controllers
 
         /// <summary>
         /// The forms-authentication cookie of a sign-in; its ticket lasts the user's sessionTime
-        /// or else the setting's (minutes) and carries userCookie as its UserData.
+        /// or else the setting's (minutes) and carries userCookie, with a Session of its own, as
+        /// its UserData.
         /// </summary>
         public static HttpCookie GetCookie(security_Users user, bool isPersistent, UserCookie userCookie, bool httpOnly = true)
         {
@@ -117,6 +118,7 @@ namespace Sadaf.Controllers
             var minutes = user.sessionTime > 0 ? user.sessionTime.Value : GeneralSetting.GetInstance(false).sessionTime;
             // int.MaxValue (a published link's guest) would pass DateTime's range.
             var expiration = now.AddMinutes(Math.Min(minutes, (DateTime.MaxValue.AddYears(-1) - now).TotalMinutes));
+            userCookie.Session = CommonUtils.RandomString(24);
             var ticket = new FormsAuthenticationTicket(1, user.Username, now, expiration, isPersistent,
                 userCookie.Encode(), FormsAuthentication.FormsCookiePath);
             var cookie = new HttpCookie(FormsAuthentication.FormsCookieName, FormsAuthentication.Encrypt(ticket))

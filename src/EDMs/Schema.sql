@@ -585,6 +585,8 @@ CREATE TABLE [dbo].[tbl_OnlineUsers] (
     [Agent] NVARCHAR(MAX) NULL,
     [LastLogin] DATETIME NOT NULL,
     [LastActivity] DATETIME NOT NULL,
+    [Session] NVARCHAR(MAX) NULL,
+    [KickReason] NVARCHAR(MAX) NULL,
     CONSTRAINT [PK_tbl_OnlineUsers] PRIMARY KEY ([Id])
 )
 GO

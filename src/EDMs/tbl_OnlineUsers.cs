@@ -10,6 +10,14 @@ namespace EDMs
         public string Agent { get; set; }
         public DateTime LastLogin { get; set; }
         public DateTime LastActivity { get; set; }
+        /// <summary>
+        /// UserCookie.Session of the sign-in.
+        /// </summary>
+        public string Session { get; set; }
+        /// <summary>
+        /// Why the sign-in was kicked (OnlineUsersHelper.kickUsers); null while it stands.
+        /// </summary>
+        public string KickReason { get; set; }
 
         public virtual security_Users security_Users { get; set; }
     }

@@ -166,8 +166,17 @@ namespace Web.Tests
                     Assert.Contains(users, m => (string)m["Username"] == "sina");
                     Assert.Contains(users, m => (string)m["Username"] == "admin");
                     Site.Post(admin, "api/OnLineUsers/Kick/" + id, new { }, out status);
-                    Assert.Equal(0, (int)Site.Scalar("select count(*) from tbl_OnlineUsers where UserId = " + id));
+                    // The kicked sign-in is told why and is signed out; the admin's goes on.
+                    var kicked = Site.Get(sina, "api/Users/GetCurrent", out status);
+                    Assert.Equal(HttpStatusCode.InternalServerError, status);
+                    Assert.Equal("خروج توسط مدیر سیستم", (string)kicked["desc"]);
+                    Assert.True((bool)kicked["forceSignout"]);
+                    Assert.Contains("/Account/Login", sina.GetAsync("Profile/Index").Result.Headers.Location.ToString());
+                    Site.Get(admin, "api/Users/GetCurrent", out status);
+                    Assert.Equal(HttpStatusCode.OK, status);
                 }
+                using (var again = Site.SignIn("sina", "pass"))
+                    Assert.Equal("sina", (string)Site.Get(again, "api/Users/GetCurrent", out var status)["name"]);
                 // Without a heartbeat for longer than the session time a sign-in is dropped.
                 Site.Scalar("update tbl_OnlineUsers set LastActivity = '2020-01-01' where UserId = 1");
                 Site.Get(admin, "api/OnLineUsers/Get", out var s);

@@ -25,7 +25,8 @@ namespace BLL.Process
                     Type = (int)type,
                     Agent = agent,
                     LastLogin = now,
-                    LastActivity = now
+                    LastActivity = now,
+                    Session = session.Session
                 });
                 db.SaveChanges();
             }
@@ -47,6 +48,18 @@ namespace BLL.Process
             }
         }
     
+        /// <summary>
+        /// Why the sign-in of the identity was kicked; null when it was not.
+        /// </summary>
+        public static string kickReason(FormsIdentity identity)
+        {
+            if (identity == null)
+                return null;
+            var session = UserCookie.DecodeUserData(identity.Ticket.UserData).Session;
+            using (var db = new DashboardAppDataEntities())
+                return db.tbl_OnlineUsers.Where(m => m.Session == session && m.KickReason != null).Select(m => m.KickReason).FirstOrDefault();
+        }
+
         /// <summary>
         /// Removes sign-ins with no activity for longer than their user's session time (or the
         /// general one).
@@ -77,7 +90,8 @@ namespace BLL.Process
         }
 
         /// <summary>
-        /// Ends all sign-ins of the users, logging the reason given.
+        /// Ends all sign-ins of the users, logging the reason given: their rows keep it, and
+        /// each of those sign-ins is answered as signed out with it (kickReason).
         /// </summary>
         public static void kickUsers(List<int> userIds, string reason, LogManager.RouteInfo routeInfo)
         {
@@ -86,7 +100,7 @@ namespace BLL.Process
             using (var db = new DashboardAppDataEntities())
             {
                 var rows = db.tbl_OnlineUsers.Where(m => userIds.Contains(m.UserId)).ToList();
-                db.tbl_OnlineUsers.RemoveRange(rows);
+                rows.ForEach(m => m.KickReason = reason);
                 db.SaveChanges();
                 LogManager.Instance.Log(routeInfo, "OnlineUsers", "Kick", "Ok", string.Join(",", userIds), reason);
             }

@@ -14,6 +14,11 @@ namespace BLL.Security
         /// </summary>
         public string RouteInfoHash { get; set; }
 
+        /// <summary>
+        /// Tells this sign-in from the user's others; its tbl_OnlineUsers row carries it.
+        /// </summary>
+        public string Session { get; set; }
+
         public string Name { get; set; }
         public int UserId { get; set; }
         public int UserType { get; set; }
