@@ -786,6 +786,7 @@ static class Typer
         if (depth > 8 || e.Count == 0) return null;
         while (e.Count > 2 && e[0].Sym("(") && TSql.Match(e, 0) == e.Count - 1) e = e.GetRange(1, e.Count - 2);
         var f = e[0];
+        if (f.Is("SELECT")) return TSql.Analyze(e, ti.Ctx).ItemType(0);   // a scalar subquery: its one column
         if (e.Count == 1)
         {
             switch (f.T)
