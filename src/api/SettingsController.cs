@@ -259,7 +259,7 @@ namespace Web.api
             X509Certificate2 Cert = null;
             try
             {
-                Settings.TestEmail(model, LogManager.GetRouteInfo(this), ref Cert);
+                Settings.TestEmail(model, LogManager.GetRouteInfo(this), out Cert);
             }
             catch (SolmerioException e)
             {
@@ -310,7 +310,7 @@ namespace Web.api
             X509Certificate2 Cert = null;
             try
             {
-                Settings.TestEmail(model, LogManager.GetRouteInfo(this), ref Cert);
+                Settings.TestEmail(model, LogManager.GetRouteInfo(this), out Cert);
             }
             catch (SolmerioException e)
             {

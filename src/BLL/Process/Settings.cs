@@ -38,8 +38,9 @@ namespace BLL.Process
         /// is left in cert and throws SolmerioException of type 2; any other failure throws with
         /// the server's answer.
         /// </summary>
-        public static void TestEmail(MailModel model, LogManager.RouteInfo routeInfo, ref X509Certificate2 cert)
+        public static void TestEmail(MailModel model, LogManager.RouteInfo routeInfo, out X509Certificate2 cert)
         {
+            cert = null;
             var password = model.password;
             if (password == "********")
             {

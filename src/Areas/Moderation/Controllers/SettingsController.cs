@@ -25,7 +25,7 @@ namespace Web.Areas.Moderation.Controllers
             System.Security.Cryptography.X509Certificates.X509Certificate2 cert = null;
             try
             {
-                BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), ref cert);
+                BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), out cert);
             }
             catch (BLL.Process.SolmerioException ex)
             {
@@ -101,7 +101,7 @@ namespace Web.Areas.Moderation.Controllers
             System.Security.Cryptography.X509Certificates.X509Certificate2 cert = null;
             try
             {
-                BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), ref cert);
+                BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), out cert);
             }
             catch (BLL.Process.SolmerioException)
             {
