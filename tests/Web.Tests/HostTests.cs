@@ -9,15 +9,15 @@ namespace Web.Tests
         [Fact]
         public void AnonymousApiCallIsServedAndLoggedBeginAndEnd()
         {
+            const string count = "select count(*) from tbl_Logs where Subject = @s and Operation = @o and ResultCode in ('Begin', 'End')";
+            var before = (int)Site.Scalar(count, new SqlParameter("@s", "SampleRestfull"), new SqlParameter("@o", "Get"));
             using (var client = Site.Client())
             {
                 var response = client.GetAsync("api/SampleRestfull/get?probe=host1").Result;
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 Assert.Contains("items", response.Content.ReadAsStringAsync().Result);
             }
-            var rows = Site.Scalar("select count(*) from tbl_Logs where Subject = @s and Operation = @o and ResultCode in ('Begin', 'End')",
-                new SqlParameter("@s", "SampleRestfull"), new SqlParameter("@o", "Get"));
-            Assert.True((int)rows >= 2);
+            Assert.Equal(before + 2, (int)Site.Scalar(count, new SqlParameter("@s", "SampleRestfull"), new SqlParameter("@o", "Get")));
         }
     }
 }

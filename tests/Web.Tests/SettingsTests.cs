@@ -273,6 +273,7 @@ namespace Web.Tests
             {
                 var general = (JObject)Site.Get(admin, "api/Settings/GetGeneralInfo", out var status)["general"];
                 var brand = (string)Site.Scalar("select Brand from tbl_Settings");
+                var failed = (int)Site.Scalar("select count(*) from tbl_Logs where Subject = 'Settings' and Operation = 'Save' and ResultCode = 'Failed'");
                 foreach (var (field, value, message) in new (string, JToken, string)[]
                 {
                     ("sessionTime", 0, "حداقل زمان نشست باید یک دقیقه باشد"),
@@ -287,7 +288,8 @@ namespace Web.Tests
                     Assert.Equal(message, (string)Site.Post(admin, "api/Settings/save", model, out status)["desc"]);
                 }
                 Assert.Equal(brand, (string)Site.Scalar("select Brand from tbl_Settings"));
-                Assert.True((int)Site.Scalar("select count(*) from tbl_Logs where Subject = 'Settings' and Operation = 'Save' and ResultCode = 'Failed'") >= 4);
+                // Each refused save is logged twice: by the save and by the error reply.
+                Assert.Equal(failed + 8, (int)Site.Scalar("select count(*) from tbl_Logs where Subject = 'Settings' and Operation = 'Save' and ResultCode = 'Failed'"));
             }
         }
 

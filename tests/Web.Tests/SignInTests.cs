@@ -26,6 +26,7 @@ namespace Web.Tests
         [Fact]
         public void AdminSignsInReachesProfileAndLogsOff()
         {
+            var signIns = (int)Site.Scalar("select count(*) from tbl_LoginHistory where username = 'admin'");
             var cookies = new CookieContainer();
             using (var client = Site.Client(cookies))
             {
@@ -45,7 +46,7 @@ namespace Web.Tests
                 Assert.Equal(HttpStatusCode.Found, logOff.StatusCode);
                 Assert.Equal(HttpStatusCode.Found, client.GetAsync("Profile/Index").Result.StatusCode);
             }
-            Assert.True((int)Site.Scalar("select count(*) from tbl_LoginHistory where username = 'admin'") >= 1);
+            Assert.Equal(signIns + 1, (int)Site.Scalar("select count(*) from tbl_LoginHistory where username = 'admin'"));
         }
 
         [Fact]
@@ -66,12 +67,13 @@ namespace Web.Tests
         [Fact]
         public void ApiCallWithoutSignInIsRefusedWith401AndLogged()
         {
+            var logged = (int)Site.Scalar("select count(*) from tbl_Logs where Subject = 'Account' and Operation = 'Logoff' and ResultCode = 'End'");
             using (var client = Site.Client())
             {
                 var response = client.PostAsync("api/account/logoff", new StringContent("")).Result;
                 Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
             }
-            Assert.True((int)Site.Scalar("select count(*) from tbl_Logs where Subject = 'Account' and Operation = 'Logoff' and ResultCode = 'End'") >= 1);
+            Assert.Equal(logged + 1, (int)Site.Scalar("select count(*) from tbl_Logs where Subject = 'Account' and Operation = 'Logoff' and ResultCode = 'End'"));
         }
 
         [Fact]
