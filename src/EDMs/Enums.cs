@@ -21,7 +21,7 @@ namespace EDMs
 
     public enum VersionObjectType
     {
-        Chart = 2,
+        Chart = 1,
         Datasource = 6,
         Form = 8
     }

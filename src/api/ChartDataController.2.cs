@@ -32,7 +32,7 @@ namespace Web.api
         {
             var secondUniquename = Uniquename;
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasPermissionForActionWithException(2, Id, 1, User.Identity.Name, routeInfo);
+            Permissions.HasPermissionForActionWithException(1, Id, 1, User.Identity.Name, routeInfo);
             var buildy = ChartInfo.GetChartInfo(Id);
             var dataSource = new EDMs.DashboardAppDataEntities().tbl_Charts.Find(Id).tbl_DataSources.First().Id;
 
@@ -148,7 +148,7 @@ namespace Web.api
                 var chartInPage = db.tbl_Menu_Chart.Find(data.chartInPageId);
                 var menu = chartInPage?.tbl_Menus?.Name;
                 var chart = chartInPage?.tbl_Charts?.Name;
-                BLL.Security.Permissions.HasPermissionForActionWithException(2, chartInPage?.tbl_Charts?.Id ?? 0, 1, User.Identity.Name, routeInfo);
+                BLL.Security.Permissions.HasPermissionForActionWithException(1, chartInPage?.tbl_Charts?.Id ?? 0, 1, User.Identity.Name, routeInfo);
                 await LogManager.Instance.Log(this, "Filter", "View", "Ok", menu + " / " + chart + " / " + String.Join(", ", data.values), JsonConvert.SerializeObject(new
                 {
                     key = "user control",

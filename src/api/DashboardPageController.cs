@@ -27,7 +27,7 @@ namespace Web.api
             // menu; the first field that is not -1 wins.
             if (model.menuId != -1)//منو
             {
-                Permissions.HasPermissionForActionWithException(3, model.menuId, 4, User.Identity.Name, route);
+                Permissions.HasPermissionForActionWithException(2, model.menuId, 4, User.Identity.Name, route);
                 if (model.deletePermanent)
                 {
                     tbl_Menus menu = db.tbl_Menus.Find(model.menuId);
@@ -57,7 +57,7 @@ namespace Web.api
             {
                 if (model.menuCategory != -1)//گروه منو
                 {
-                    Permissions.HasPermissionForActionWithException(10, model.menuCategory, 4, User.Identity.Name, route);
+                    Permissions.HasPermissionForActionWithException(3, model.menuCategory, 4, User.Identity.Name, route);
                     tbl_MenuCategories item = db.tbl_MenuCategories.Find(model.menuCategory);
                     db.tbl_MenuCategories.Remove(item);
                     db.SaveChanges();
@@ -124,7 +124,7 @@ namespace Web.api
 
             if (model.menuId != -1)//منو
             {
-                Permissions.HasPermissionForActionWithException(3, model.menuId, 2, User.Identity.Name, route);
+                Permissions.HasPermissionForActionWithException(2, model.menuId, 2, User.Identity.Name, route);
 
                 var item = Menu.EditMenu(model.menuName, model.menuId, route);
 
@@ -135,7 +135,7 @@ namespace Web.api
             {
                 if (model.menuCategory != -1)//گروه منو
                 {
-                    Permissions.HasPermissionForActionWithException(10, model.menuCategory, 2, User.Identity.Name, route);
+                    Permissions.HasPermissionForActionWithException(3, model.menuCategory, 2, User.Identity.Name, route);
 
                     var item1 = MenuCategory.Edit(model.menuName, model.menuCategory, route);
 
@@ -164,7 +164,7 @@ namespace Web.api
         {
             // This check returns false instead of throwing, so a missing permission ends in the
             // message below rather than in an exception.
-            if (Permissions.HasPermissionForAction(3, model.pageId, 2, User.Identity.Name))
+            if (Permissions.HasPermissionForAction(2, model.pageId, 2, User.Identity.Name))
             {
                 try
                 {
@@ -238,7 +238,7 @@ namespace Web.api
             LogManager.RouteInfo route = LogManager.GetRouteInfo(this);
             // Changing charts on a page needs the same permission that editing the page menu
             // needs.
-            Permissions.HasPermissionForActionWithException(3, model.pageId, 2, User.Identity.Name, route);
+            Permissions.HasPermissionForActionWithException(2, model.pageId, 2, User.Identity.Name, route);
             int removedId = Chart.removeChartToPage(model.ChartInPageId, model.pageId);
             // Subscribers on channel 2 get a message marked as a removal; channel 1 subscribers
             // get a plain dashboard message for the same chart.

@@ -179,7 +179,7 @@ namespace Web.api
         [HttpGet]
         public IHttpActionResult Sample(int id)
         {
-            Permissions.HasPermissionForActionWithException(1, id, 1, User.Identity.Name, LogManager.GetRouteInfo(this));
+            Permissions.HasPermissionForActionWithException(6, id, 1, User.Identity.Name, LogManager.GetRouteInfo(this));
             var db = new DashboardAppDataEntities();
             var ds = db.tbl_DataSources.Find(id);
             string query = $"SELECT * FROM [{ds.TableName}]";
@@ -280,7 +280,7 @@ namespace Web.api
                         // this data source; without the action right the method returns a failure
                         // body rather than throwing.
                         Permissions.HasFunctionalPermissionWithException(11, User.Identity.Name, LogManager.GetRouteInfo(this));
-                        if (!Permissions.HasPermissionForAction(1, model.Id, 2, User.Identity.Name))
+                        if (!Permissions.HasPermissionForAction(6, model.Id, 2, User.Identity.Name))
                         {
                             return Ok(new
                             {

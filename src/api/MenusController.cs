@@ -76,7 +76,7 @@ namespace Web.api
                     throw new Exception("invalid id");
 
                 var per = Permissions.getObjectPemissions((int)OBJECTPERMISIION_OBJECTTYPE.menu, new List<int>() { menu.Id }, User.Identity.Name);
-                if (per.FirstOrDefault().EditPermission == false)
+                if (per.FirstOrDefault()?.EditPermission != true)
                     throw new Exception("Access Denied");
 
                 var pe = per.FirstOrDefault(p => p.Id == menu.Id);
@@ -873,7 +873,7 @@ namespace Web.api
 
                 db.SaveChanges();
 
-                var permissions = db.security_PermissionsInRoles.Where(m => m.ObjectType == 3 &&
+                var permissions = db.security_PermissionsInRoles.Where(m => m.ObjectType == 2 &&
                                     m.ObjectId == menu.Id).ToList()
                                     .Select(m => new security_PermissionsInRoles()
                                     {
@@ -990,7 +990,9 @@ namespace Web.api
                 using (var db = new DashboardAppDataEntities())
                 {
                     rolesAction = db.security_PermissionsInRoles.Where(r => r.ObjectId == id &&
-                        (r.ObjectType == (int)OBJECTPERMISIION_OBJECTTYPE.menu)).Select(r => new
+                        (r.ObjectType == (int)OBJECTPERMISIION_OBJECTTYPE.menu
+                        || r.ObjectType == 4
+                        || r.ObjectType == (int)OBJECTPERMISIION_OBJECTTYPE.category)).Select(r => new
                         {
                             roleId = r.RoleId,
                             action = r.Action

@@ -39,7 +39,7 @@ namespace Web.api
         public IHttpActionResult CubeList(int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             try
             { var Helper = GetAnalysisHelper(DataSourceId);
                 return Ok(new { result = true, data = Helper.CubeList() });
@@ -58,7 +58,7 @@ namespace Web.api
         public IHttpActionResult GetMember(MemberClass model)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, model.DataSourceId, BLL.Security.Permissions.ActionList.View,
+            BLL.Security.Permissions.HasPermissionForActionWithException(6, model.DataSourceId, BLL.Security.Permissions.ActionList.View,
                 User.Identity.Name, routeInfo);
             var Helper = GetAnalysisHelper(model.DataSourceId);
 
@@ -84,7 +84,7 @@ namespace Web.api
         public IHttpActionResult GetSchema(string CubeName, int DataSourceId, string Uniquename, List<string[]> CalculatedFields = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
 
             try
             {
@@ -134,7 +134,7 @@ namespace Web.api
         public async System.Threading.Tasks.Task<IHttpActionResult> GetCubeInnerData(string CubeName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
 
             var Helper = GetAnalysisHelper(DataSourceId);
             if (!Helper.IsOlapCube())
@@ -154,7 +154,7 @@ namespace Web.api
         public async System.Threading.Tasks.Task<IHttpActionResult> ResetCube(string CubeName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
 
 
             CubeCacher.Instance.ClearCache(DataSourceId ?? 0, CubeName);
@@ -176,7 +176,7 @@ namespace Web.api
         public async Task<IHttpActionResult> CubeInformation(int? DataSourceId = null, string CubeName = "")
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             var Helper = GetAnalysisHelper(DataSourceId);
             var db = new EDMs.DashboardAppDataEntities();
             var globalVariables = db.tbl_GlobalVariables.Select(m => new { m.Id, m.Name }).ToList();
@@ -220,7 +220,7 @@ namespace Web.api
         public IHttpActionResult GetRelatedDatasource(int DataSourceId)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             var db = new EDMs.DashboardAppDataEntities();
             var data = BLL.Process.DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew(DataSourceId);
             data.Remove(DataSourceId);
@@ -243,7 +243,7 @@ namespace Web.api
         public IHttpActionResult MemberList(string CubeName, string DimensionName, string HierarchyName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
 
             var Helper = GetAnalysisHelper(DataSourceId);
             using (AdomdConnection Connection = new AdomdConnection(Helper.olapCs))
@@ -260,7 +260,7 @@ namespace Web.api
         public IHttpActionResult UserHierarchyMemberList(string CubeName, string LevelUniqueName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             AnalysisHelper Helper = GetAnalysisHelper(DataSourceId);
             using (AdomdConnection Connection = new AdomdConnection(Helper.olapCs))
             {
@@ -422,7 +422,7 @@ namespace Web.api
 
 
                 log.Add($"3={watch.ElapsedMilliseconds / 1000}");
-                var roles = db.security_PermissionsInRoles.Where(m => m.ObjectType == (int)BLL.Security.ObjType.Chart && m.ObjectId == id).ToList();
+                var roles = db.security_PermissionsInRoles.Where(m => m.ObjectType == 1 && m.ObjectId == id).ToList();
                 db.security_PermissionsInRoles.RemoveRange(roles);
                 db.SaveChanges();
 
@@ -465,7 +465,7 @@ namespace Web.api
                            Action = m,
                            RoleId = r,
                            ObjectId = id,
-                           ObjectType = (int)BLL.Security.ObjType.Chart
+                           ObjectType = 1
                        }).ToList()).ToList();
                    }).ToList();
                 Actions = Actions?.GroupBy(m => new { m.Action, m.ObjectId, m.ObjectType, m.RoleId })
@@ -488,7 +488,7 @@ namespace Web.api
                                 Action = p,
                                 RoleId = r,
                                 ObjectId = id,
-                                ObjectType = (int)BLL.Security.ObjType.Chart
+                                ObjectType = 1
                             }
                             ).ToList())
                             .Where(m => m != null)
@@ -503,7 +503,7 @@ namespace Web.api
                 log.Add($"6={watch.ElapsedMilliseconds / 1000}");
                 //extra end
 
-                var roles1 = db.security_PermissionsInRoles.Where(m => m.ObjectType == (int)BLL.Security.ObjType.Chart && m.ObjectId == id).ToList();
+                var roles1 = db.security_PermissionsInRoles.Where(m => m.ObjectType == 1 && m.ObjectId == id).ToList();
 
 
                 BLL.Security.Roles.removeFromChildeRoles(db, roles, roles1);

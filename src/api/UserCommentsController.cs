@@ -174,7 +174,7 @@ namespace Web.api
                 }).FirstOrDefault(m => m.Id == objectId).FormId; 
                 var userFormPemission = Permissions.getObjectPemissions(8, new List<int>() { (int)formId.Value }, routeinfo.username)
                 .FirstOrDefault();
-                if (!userFormPemission.ViewPermission)
+                if (userFormPemission?.ViewPermission != true)
                 {
                     throw new UserErrorException("Access Denied");
                 }

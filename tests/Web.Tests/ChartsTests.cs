@@ -44,7 +44,7 @@ namespace Web.Tests
                 new SqlParameter("n", name), new SqlParameter("d", detail), new SqlParameter("h", JToken.FromObject(hierarchies).ToString()),
                 new SqlParameter("s", JToken.FromObject(series).ToString()), new SqlParameter("w", JToken.FromObject(where ?? new object[0]).ToString()),
                 new SqlParameter("ds", Source.Value), new SqlParameter("p", (object)package ?? DBNull.Value), new SqlParameter("k", Guid.NewGuid().ToString())));
-            Site.Scalar("INSERT INTO tbl_DataSource_Chart (DataSourceId, ChartId) VALUES (@ds, @c); INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 2, @c, 1), (1, 2, @c, 2), (1, 2, @c, 4), (1, 2, @c, 8)",
+            Site.Scalar("INSERT INTO tbl_DataSource_Chart (DataSourceId, ChartId) VALUES (@ds, @c); INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 1, @c, 1), (1, 1, @c, 2), (1, 1, @c, 4), (1, 1, @c, 8)",
                 new SqlParameter("ds", Source.Value), new SqlParameter("c", id));
             return id;
         }
@@ -274,7 +274,7 @@ namespace Web.Tests
             Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Charts where Id = " + (int)copy["chartId"])));
             Assert.True(Convert.ToBoolean(Site.Scalar("select Trash from tbl_Charts where Id = " + a))); // a deleted folder's charts go to the trash
             Site.Post(admin, "api/Charts/Delete/" + b, new { }, out status);
-            Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from security_PermissionsInRoles where ObjectType = 2 and ObjectId = " + b)));
+            Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from security_PermissionsInRoles where ObjectType = 1 and ObjectId = " + b)));
         }
 
         [Fact]
@@ -283,7 +283,7 @@ namespace Web.Tests
             var admin = Site.SignIn("admin", "admin");
             var id = AddChart("exported-page-chart", new[] { Level("city", "city") }, new[] { Sum("total") }, detail: "{\"datasourceId\":" + Source.Value + "}");
             var page = Convert.ToInt32(Site.Scalar("select MenuId from tbl_Menu_Chart where Id = " + OnPage(id, "exported-page")));
-            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 2, @p, 2)", new SqlParameter("p", page));
+            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 1, @p, 2)", new SqlParameter("p", page));
             var file = admin.GetAsync("api/Charts/exportByDashboard/" + page).Result.Content.ReadAsByteArrayAsync().Result;
 
             JToken Upload(string name, byte[] bytes) => JToken.Parse(admin.PostAsync("api/Charts/processFile", new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", name } }).Result.Content.ReadAsStringAsync().Result);

@@ -336,12 +336,12 @@ namespace Web.Tests
             using (var admin = Site.SignIn("admin", "admin"))
             {
                 var id = AddSource(admin, "rules-src", 2, new { Name = "rules-src", Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "sa", AutoRefresh = "-1", Schedule = "{\"every\":5}", Query = "SELECT 1 AS one", RolesActions = new[] { AllRights } });
+                Assert.Equal(4, Convert.ToInt32(Site.Scalar("select count(*) from security_PermissionsInRoles where ObjectType = 6 and ObjectId = " + id)));
                 var set = Site.Post(admin, "api/Datasources/setAllDatasourceSchedule", new { }, out var status);
                 Assert.Contains(set["results"], m => (string)m["name"] == "rules-src" && (string)m["message"] == "هر 5 دقیقه");
 
                 var hidden = AddSource(admin, "rules-hidden", 2, new { Name = "rules-hidden", Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT 2 AS two", RolesActions = new string[0] });
-                var listed = Site.Get(admin, "api/Datasources/Get", out status)["datasources"].First(m => (string)m["name"] == "rules-hidden");
-                Assert.False((bool)listed["permissions"]["ViewPermission"]);
+                Assert.DoesNotContain(Site.Get(admin, "api/Datasources/Get", out status)["datasources"], m => (string)m["name"] == "rules-hidden");
                 var join = new JObject { ["name"] = "x", ["relationType"] = "UNION", ["selectedDs"] = new JArray(id, hidden), ["relationsList"] = new JArray() };
                 var refused = Site.Post(admin, "api/JoinDataSource/Test", join, out status);
                 Assert.Equal("رد دسترسی!", (string)refused["message"]);

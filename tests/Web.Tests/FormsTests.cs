@@ -336,9 +336,11 @@ namespace Web.Tests
                 {
                     Assert.Equal("رد دسترسی", (string)Site.Post(user, "api/Forms/Save/0", new { name = "f-not-mine", controls = new object[0] }, out status)["title"]);
                     Assert.Equal("رد دسترسی", (string)Site.Get(user, "api/Forms/Get/" + form, out status)["title"]);
+                    Assert.Empty(Site.Get(user, "api/Forms/Get?all=true", out status)["forms"]);
                     foreach (var flag in new[] { 1, 16 })
                         Site.Scalar("insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values (" + role + ", 8, " + form + ", " + flag + ")");
                     Assert.Equal("f-rights", (string)Site.Get(user, "api/Forms/Get/" + form, out status)["model"]["name"]);
+                    Assert.Equal(new[] { "f-rights" }, Site.Get(user, "api/Forms/Get?all=true", out status)["forms"].Select(m => (string)m["name"]));
                     Submit(user, form, new { controls = Values(new[] { "Reza", "Shiraz" }) });
                     Assert.Equal("رد دسترسی", (string)Site.Post(user, "api/FormsSubmit/Delete/" + form, 1, out status)["title"]);
                     Assert.Equal("رد دسترسی", (string)Site.Post(user, "api/Forms/AddFormToDashboard/1", new[] { form }, out status)["title"]);

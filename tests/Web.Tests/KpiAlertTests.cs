@@ -50,7 +50,7 @@ namespace Web.Tests
                 new SqlParameter("h", "[{\"Name\":\"City\",\"formula\":\"[id" + ds + "].[city]\"}]"),
                 new SqlParameter("s", "[{\"Name\":\"Amount\",\"formula\":\"[id" + ds + "].[amount]\",\"aggregation\":\"SUM\"},{\"Name\":\"Count\",\"formula\":\"count([id" + ds + "].[amount])\"}]"));
             var id = Convert.ToInt32(Site.Scalar("select max(Id) from tbl_Charts where Name = @n", new SqlParameter("n", name)));
-            Site.Scalar("insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) select Id, 2, @c, 15 from security_Roles where RoleName = N'Admin'", new SqlParameter("c", id));
+            Site.Scalar("insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) select Id, 1, @c, 15 from security_Roles where RoleName = N'Admin'", new SqlParameter("c", id));
             return id;
         }
 

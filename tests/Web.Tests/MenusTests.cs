@@ -40,7 +40,7 @@ namespace Web.Tests
         static int AddChart(string name)
         {
             var id = Scalar("insert into tbl_Charts (Name, Type, IsCustom, Detail, Version, Trash, ExportApi) values (@n, 1, 0, '{\"chartProp\":{}}', 1, 0, 0); select scope_identity()", new SqlParameter("n", name));
-            Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({AdminRole}, 2, {id}, 1), ({AdminRole}, 2, {id}, 2), ({AdminRole}, 2, {id}, 4)");
+            Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({AdminRole}, 1, {id}, 1), ({AdminRole}, 1, {id}, 2), ({AdminRole}, 1, {id}, 4)");
             return id;
         }
 
@@ -79,6 +79,7 @@ namespace Web.Tests
                 var tree = Site.Get(admin, "api/MainMenus/Get/" + topId, out status);
                 Assert.Equal(new[] { "tree-child" }, tree["mainMenu"].Select(m => (string)m["name"]));
                 Assert.Equal(new[] { "tree-top" }, tree["breadcrumb"].Select(m => (string)m["name"]));
+                Assert.Equal(new[] { "tree-child", "tree-top" }, Site.Get(admin, "api/MainMenus/Get/" + childId, out status)["breadcrumb"].Select(m => (string)m["name"]).OrderBy(m => m));
                 var all = Site.Get(admin, "api/MainMenus/Get/0", out status)["mainMenu"];
                 Assert.True((bool)all.Single(m => (int)m["id"] == topId)["hasChild"]);
                 Assert.Contains(Site.Get(admin, "api/MainMenus/GetAll", out status)["mainMenu"], m => (string)m["name"] == "tree-child");
@@ -103,6 +104,7 @@ namespace Web.Tests
                 var cat2 = (int)Site.Post(admin, "api/DashboardPage/addMenu", new { menuName = "menus-cat2", mainMenu = app.app }, out var status)["ITEM"]["Id"];
                 var rights = new[] { new { id = AdminRole, action = 15 } };
                 var second = (int)Site.Post(admin, "api/Menus/save", new { id = 0, name = "menus-second", parentIds = new[] { app.cat, cat2 }, rolesAction = rights, active = true }, out status)["id"];
+                Assert.Equal(4, Scalar($"select count(*) from security_PermissionsInRoles where ObjectType = 2 and ObjectId = {second}"));
                 var noName = Site.Post(admin, "api/Menus/save", new { id = 0, name = "", parentIds = new[] { app.cat }, rolesAction = rights }, out status);
                 Assert.Equal("نام را وارد کنید", (string)noName["desc"]);
 
@@ -114,7 +116,7 @@ namespace Web.Tests
                 menu["name"] = "menus-second-renamed";
                 menu["parentIds"] = new JArray(cat2);
                 Site.Post(admin, "api/Menus/save", menu, out status);
-                Assert.Equal(1, Scalar($"select count(*) from tbl_Versions where Type = 3 and ObjectId = {second}"));
+                Assert.Equal(1, Scalar($"select count(*) from tbl_Versions where Type = 2 and ObjectId = {second}"));
                 Assert.Equal(cat2, Scalar($"select MenuCategoryId from tbl_Menu_MenuCategory where MenuId = {second}"));
 
                 // Moved back into the first category, before the first page.
@@ -166,6 +168,7 @@ namespace Web.Tests
             {
                 var app = AddApp(admin, "pages-app", "pages-one", "pages-two");
                 Assert.Equal(2, Scalar($"select count(*) from tbl_Menu_MenuCategory where MenuCategoryId = {app.cat}"));
+                Assert.Equal(4, Scalar($"select count(*) from security_PermissionsInRoles where ObjectType = 3 and ObjectId = {app.cat} and RoleId = {AdminRole}"));
                 var renamed = Site.Post(admin, "api/DashboardPage/editMenu", new { menuName = "  pages-one-renamed ", menuId = app.pages[0] }, out var status);
                 Assert.Equal("pages-one-renamed", (string)renamed["Name"]);
                 Assert.Equal("pages-one-renamed", (string)Site.Scalar($"select Message from tbl_Messages where ObjectType = 0 and ObjectId = {app.pages[0]}"));
@@ -429,7 +432,7 @@ namespace Web.Tests
                     Assert.Equal("شما اجازه ویرایش این بسته را ندارید", (string)Site.Post(user, "api/Package/Edit", new { id = package, name = "x" }, out status)["desc"]);
 
                     // With the view right on the page and its category it is listed and opens, not editable.
-                    Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 3, {app.pages[0]}, 1), ({role}, 10, {app.cat}, 1)");
+                    Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 2, {app.pages[0]}, 1), ({role}, 3, {app.cat}, 1)");
                     Assert.Contains(Site.Get(user, "api/Menus/Get", out status), m => (int)m["id"] == app.pages[0]);
                     Assert.False((bool)Site.Get(user, "api/Dashboards/Get/" + app.pages[0], out status)["edit"]);
                     Assert.Empty(Site.Get(user, "api/Menus/Get?JustEdit=true", out status).Where(m => (int)m["id"] == app.pages[0]));

@@ -90,22 +90,36 @@ namespace Web.Tests
         {
             var admin = Site.SignIn("admin", "admin");
             var page = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Menus (Name, Type, Link, Detail, [Order], MenuCategoryId, Active, ShowWhenInactive, showTitle, showTitleFullscreen) VALUES ('olap-page', 4, '#', '{}', 0, 0, 1, 0, 1, 1); SELECT CAST(scope_identity() AS int)"));
-            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 3, @p, 1), (1, 3, @p, 2)", new SqlParameter("p", page));
-            object Chart(int id, string name, string rights, int[] pages) => new
+            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 2, @p, 1), (1, 2, @p, 2)", new SqlParameter("p", page));
+            object Chart(int id, string name, int[] pages, params string[] actions) => new
             {
                 DataSourceId = Source.Value, editMode = id > 0, id, xTitleFarsi = name, cubeName = Table, detail = "{}",
                 hierarchy = new[] { new { Name = "city", formula = F("city") } }, seriesLevel = new[] { new { Name = "total", formula = "sum(" + F("amount") + ")" } },
-                ChartActions = new[] { "1-" + rights }, chartExtraActions = new object[0], Menus = pages.Select(p => p.ToString())
+                ChartActions = actions, chartExtraActions = new object[0], Menus = pages.Select(p => p.ToString())
             };
-            string Rights(int chart) => string.Join(",", new[] { 1, 2, 4, 8 }.Where(a => Convert.ToInt32(Site.Scalar($"select count(*) from security_PermissionsInRoles where RoleId = 1 and ObjectType = 2 and ObjectId = {chart} and Action = {a}")) > 0));
+            string Rights(int chart) => string.Join(",", new[] { 1, 2, 4, 8 }.Where(a => Convert.ToInt32(Site.Scalar($"select count(*) from security_PermissionsInRoles where RoleId = 1 and ObjectType = 1 and ObjectId = {chart} and Action = {a}")) > 0));
 
-            var saved = (int)Site.Post(admin, "api/OlapChartDesign/SaveChart", Chart(-1, "olap-saved", "2", new[] { page }), out var status)["id"];
+            var saved = (int)Site.Post(admin, "api/OlapChartDesign/SaveChart", Chart(-1, "olap-saved", new[] { page }, "1-2"), out var status)["id"];
             Assert.Equal("1,2", Rights(saved));
             Assert.Equal(page, Convert.ToInt32(Site.Scalar("select MenuId from tbl_Menu_Chart where ChartId = " + saved)));
             var data = Site.Post(admin, "api/ChartData/getData", new { chartId = saved, ChartInfo = new { Id = saved } }, out status);
             Assert.Equal(new[] { "Qom=7", "Shiraz=20", "Tehran=15" }, data["matrix"].Select((m, i) => (string)m["captions"][0] + "=" + (string)data["series"]["data"][i][0]));
 
-            Site.Post(admin, "api/OlapChartDesign/SaveChart", Chart(saved, "olap-renamed", "4", new int[0]), out status);
+            // Another user's role given view on a second chart of the page: he sees that chart and
+            // its data, not the first; the maker (not holding right 8) reads the chart's rights.
+            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "olap-viewer", Password = "pass-1", PasswordRepeat = "pass-1", Properties = "[]", Roles = new int[0], active = true }, out status);
+            var role = (int)Site.Post(admin, "api/Roles/Edit", new { Id = 0, RoleName = "olap-viewers", ParentRole = 0, Users = new[] { Convert.ToInt32(Site.Scalar("select Id from security_Users where Username = 'olap-viewer'")) }, Functionals = new int[0] }, out status);
+            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (@r, 2, @p, 1)", new SqlParameter("r", role), new SqlParameter("p", page));
+            var seen = (int)Site.Post(admin, "api/OlapChartDesign/SaveChart", Chart(-1, "olap-seen", new[] { page }, "1-2", role + "-1"), out status)["id"];
+            var viewer = Site.SignIn("olap-viewer", "pass-1");
+            Assert.Equal(new[] { "olap-seen" }, Site.Get(viewer, "api/Dashboards/Get/" + page, out status)["charts"].Select(m => (string)m["title"]));
+            Assert.Equal(3, Site.Get(viewer, "api/ChartData/GetChart?ChartInPageId=-1&Id=" + seen, out status)["matrix"].Count());
+            Assert.Equal("رد دسترسی", (string)Site.Get(viewer, "api/ChartData/GetChart?ChartInPageId=-1&Id=" + saved, out status)["title"]);
+            Assert.Equal("رد دسترسی", (string)Site.Get(viewer, "api/Permissions/GetChartPermissions/" + seen, out status)["title"]);
+            var rights = Site.Get(admin, "api/Permissions/GetChartPermissions/" + seen, out status)["roles"];
+            Assert.Equal("1:3," + role + ":1", string.Join(",", rights.Select(m => (int)m["roleId"] + ":" + (int)m["actionSum"]).OrderBy(m => m)));
+
+            Site.Post(admin, "api/OlapChartDesign/SaveChart", Chart(saved, "olap-renamed", new int[0], "1-4"), out status);
             Assert.Equal("olap-renamed", (string)Site.Scalar("select Name from tbl_Charts where Id = " + saved));
             Assert.Equal("1,2,4", Rights(saved));
             Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Menu_Chart where ChartId = " + saved)));
@@ -161,7 +175,7 @@ namespace Web.Tests
         {
             var admin = Site.SignIn("admin", "admin");
             var cube = Row("olap-cube", 1, 0, "{\"Host\":\"127.0.0.1:2399\",\"Database\":\"Sales\"}");
-            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 1, @c, 1)", new SqlParameter("c", cube));
+            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 6, @c, 1)", new SqlParameter("c", cube));
             Assert.StartsWith("اتصال به منبع داده با مشکل مواجه شد", (string)Site.Get(admin, "api/OlapChartDesign/CubeList?DataSourceId=" + cube, out var status)["desc"]);
             Assert.Contains("data-calculated-fields=\"false\"", admin.GetAsync("Moderation/OlapChartDesign/Index?DataSourceId=" + cube).Result.Content.ReadAsStringAsync().Result);
 

@@ -140,11 +140,11 @@ namespace Web.Tests
                     }
                     Site.Post(hadi, "api/Users/Delete", new[] { user }, out var s2);
                     Assert.Equal(1, (int)Site.Scalar("select count(*) from security_Users where Id = " + user));
-                    Assert.True((int)Site.Scalar("select count(*) from tbl_Logs where Username = 'hadi' and Subject = 'Permission' and ResultCode = 'Failed'") >= 4);
+                    Assert.Equal(4, (int)Site.Scalar("select count(*) from tbl_Logs where Username = 'hadi' and Subject = 'Permission' and ResultCode = 'Failed'"));
 
                     // ModifyObject (8) on menu 9007 through a role of his; menu and main-menu rows add up.
                     var role = AddRole(admin, "MenuEditors", new[] { user }, new int[0]);
-                    Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 3, 9007, 8), ({role}, 3, 9007, 1), ({role}, 4, 9007, 2)");
+                    Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 2, 9007, 8), ({role}, 2, 9007, 1), ({role}, 4, 9007, 2)");
                     var rights = Site.Get(hadi, "api/Permissions/GetMenuPermissions/9007", out var s3)["roles"];
                     Assert.Equal(11, (int)rights.Single(m => (int)m["roleId"] == role)["actionSum"]);
                 }

@@ -5,14 +5,14 @@ namespace BLL.Dashboard
     /// </summary>
     public enum ObjectType
     {
-        DataSource = 1,
-        DashboardObject = 2,
-        Menu = 3,
+        DashboardObject = 1,
+        Menu = 2,
+        MenuCategory = 3,
         MainMenu = 4,
+        DataSource = 6,
         Package = 7,
         Form = 8,
         User = 9,
-        MenuCategory = 10,
         Theme = 12
     }
 }

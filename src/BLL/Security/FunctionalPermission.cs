@@ -7,10 +7,10 @@ namespace BLL.Security
     /// </summary>
     public enum FunctionalPermission
     {
-        ChartAdd = 1,
         /// <summary>
-        /// Design charts (the same number as the kind of item of a chart, ObjectType.DashboardObject).
+        /// Add and design charts (the same number as the kind of item of a chart, ObjectType.DashboardObject).
         /// </summary>
+        ChartAdd = 1,
         ChartDesign = 2,
         ChartEdit = 3,
         ChartImport = 4,

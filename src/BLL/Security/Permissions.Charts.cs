@@ -7,12 +7,12 @@ namespace BLL.Security
     {
         /// <summary>
         /// Charts under the names the chart list uses: Design is both the kind of item of a
-        /// chart (ObjectType.DashboardObject) and the function of designing charts (the same id),
+        /// chart (ObjectType.DashboardObject) and the function of adding charts (the same id),
         /// ImportChart the function of importing charts, ExportChart the kind of item exported.
         /// </summary>
         public static class BaseAccess
         {
-            public const int Design = (int)FunctionalPermission.ChartDesign;
+            public const int Design = (int)Dashboard.ObjectType.DashboardObject;
             public const int ImportChart = (int)FunctionalPermission.ChartImport;
             public const int ExportChart = (int)Dashboard.ObjectType.DashboardObject;
         }
@@ -69,12 +69,12 @@ namespace BLL.Security
 
     /// <summary>
     /// Charts under the names the older chart list uses: Managefiles is both the kind of item of
-    /// a chart and the function of designing charts; fileEdit the same function.
+    /// a chart and the function of adding charts; fileEdit the same function.
     /// </summary>
     public static class permissions
     {
-        public const int Managefiles = (int)FunctionalPermission.ChartDesign;
-        public const int fileEdit = (int)FunctionalPermission.ChartDesign;
+        public const int Managefiles = (int)Dashboard.ObjectType.DashboardObject;
+        public const int fileEdit = (int)FunctionalPermission.ChartAdd;
     }
 
     /// <summary>

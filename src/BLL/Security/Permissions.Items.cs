@@ -107,7 +107,7 @@ namespace BLL.Security
         public enum PermissionActions
         {
             ViewSelection = 1,
-            DeleteSelection = 2,
+            DeleteSelection = 3,
             AddAndEditSelection = Dashboard.ObjectType.Menu,
             ManagePermissions = Dashboard.ObjectType.MainMenu
         }
@@ -259,16 +259,17 @@ namespace BLL.Security
         }
 
         /// <summary>
-        /// What the user may do with each of the given items (one entry per id, all false when
-        /// the user's roles hold nothing on it). The owner of a main menu, menu or package (its
-        /// Owner column) holds every right on it.
+        /// What the user may do with each of the given items on which they hold a right (no entry
+        /// for the others). The owner of a main menu, menu or package (its Owner column) and the
+        /// maker of a chart (tbl_Charts.UserId) hold every right on it.
         /// </summary>
         public static List<ObjectPemission> getObjectPemissions(int objectType, List<int> objectIds, string username)
         {
             var held = RoleActions(objectType, objectIds, RoleIds(username));
             var owned = Owned(objectType, objectIds, username);
             return (objectIds ?? new List<int>()).Distinct()
-                .Select(id => ToPermission(id, owned.Contains(id) ? 15 : held.TryGetValue(id, out var a) ? a : 0)).ToList();
+                .Where(id => owned.Contains(id) || (held.TryGetValue(id, out var a) && a != 0))
+                .Select(id => ToPermission(id, owned.Contains(id) ? 15 : held[id])).ToList();
         }
 
         private static List<int> Owned(int objectType, List<int> objectIds, string username)
@@ -285,6 +286,8 @@ namespace BLL.Security
                     return db.tbl_Menus.Where(m => ids.Contains(m.Id) && m.Owner == userId).Select(m => m.Id).ToList();
                 if (objectType == (int)Dashboard.ObjectType.Package)
                     return db.tbl_Packages.Where(m => ids.Contains(m.Id) && m.Owner == userId).Select(m => m.Id).ToList();
+                if (objectType == (int)Dashboard.ObjectType.DashboardObject)
+                    return db.tbl_Charts.Where(m => ids.Contains(m.Id) && m.UserId == userId).Select(m => m.Id).ToList();
                 return new List<int>();
             }
         }

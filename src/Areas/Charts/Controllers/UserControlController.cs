@@ -29,11 +29,11 @@ namespace Web.Areas.Charts.Controllers
 
             if (chartId != -1)
             {
-                if (!Permissions.HasPermissionForAction(2, chartId, 1, User.Identity.Name))
+                if (!Permissions.HasPermissionForAction(1, chartId, 1, User.Identity.Name))
                 {
                     return Json(new { success = "false", Message = "Access Denied!" });
                 }
-                canEdit_ = Permissions.HasPermissionForAction(2, chartId, 2, User.Identity.Name);
+                canEdit_ = Permissions.HasPermissionForAction(1, chartId, 2, User.Identity.Name);
             }
 
             var routeInfo = LogManager.GetRouteInfo(this);
