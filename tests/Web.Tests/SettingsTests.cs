@@ -242,7 +242,7 @@ namespace Web.Tests
                 var menu = (int)Site.Post(admin, "api/Menus/save", new { id = 0, name = "ver-one", parentIds = new int[0], rolesAction = rights }, out var status)["id"];
                 foreach (var name in new[] { "ver-two", "ver-three" })
                     Site.Post(admin, "api/Menus/save", new { id = menu, name, parentIds = new int[0], rolesAction = rights }, out status);
-                var list = Site.Get(admin, $"api/Versions/Get?id={menu}&type=3&subId=0", out status)["list"];
+                var list = Site.Get(admin, $"api/Versions/Get?id={menu}&type=2&subId=0", out status)["list"];
                 Assert.Equal(new[] { "admin", "admin" }, list.Select(m => (string)m["username"]));
                 Assert.Equal(new[] { "ver-two", "ver-one" }, list.Select(m => (string)JObject.Parse((string)JToken.Parse(admin.GetStringAsync("api/Versions/detail/" + (int)m["id"]).Result))["name"]));
 
@@ -251,7 +251,7 @@ namespace Web.Tests
                 Site.Post(admin, "api/Forms/Save/" + formId, form, out status);
                 Assert.Equal(2, Site.Get(admin, $"api/Versions/Get?id={formId}&type=8&subId=0", out status)["list"].Count());
 
-                var refused = Site.Get(admin, "api/Versions/Get?id=987654&type=3&subId=0", out status);
+                var refused = Site.Get(admin, "api/Versions/Get?id=987654&type=2&subId=0", out status);
                 Assert.Equal("رد دسترسی", (string)refused["title"]);
             }
         }
