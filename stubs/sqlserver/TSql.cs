@@ -705,17 +705,7 @@ public static class TSql
             if (t[i].Sym("(")) { depth++; continue; }
             if (t[i].Sym(")")) { depth--; continue; }
             if (!t[i].Is("SELECT")) continue;
-            int j = i + 1;
-            if (j < t.Count && (t[j].Is("DISTINCT") || t[j].Is("ALL"))) j++;
-            if (j < t.Count && t[j].Is("TOP")) { j++; j = j < t.Count && t[j].Sym("(") ? Match(t, j) + 1 : j + 1; if (j < t.Count && t[j].Is("PERCENT")) j++; }
-            int end = j, d = 0;
-            for (; end < t.Count; end++)
-            {
-                if (t[end].Sym("(")) d++;
-                else if (t[end].Sym(")")) { if (d == 0) break; d--; }
-                else if (d == 0 && (t[end].Is("FROM") || t[end].Is("INTO") || t[end].Is("WHERE") || t[end].Is("UNION") || t[end].Is("ORDER") || t[end].Is("GROUP") || t[end].Sym(";"))) break;
-            }
-            var items = SplitCommas(t, j, end).Select(SplitAlias).ToList();
+            var items = SelectItems(t, i);
             ti.All.AddRange(items);
             if (i > 0 && t[i - 1].Sym("("))
             {
@@ -732,6 +722,22 @@ public static class TSql
             ti.Names = topItems.Select(x => x.Alias ?? "").ToList();
         }
         return ti;
+    }
+
+    /// <summary>The select list of the SELECT at t[i]: each item's alias and expression.</summary>
+    public static List<(string? Alias, List<Tok> Expr)> SelectItems(List<Tok> t, int i)
+    {
+        int j = i + 1;
+        if (j < t.Count && (t[j].Is("DISTINCT") || t[j].Is("ALL"))) j++;
+        if (j < t.Count && t[j].Is("TOP")) { j++; j = j < t.Count && t[j].Sym("(") ? Match(t, j) + 1 : j + 1; if (j < t.Count && t[j].Is("PERCENT")) j++; }
+        int end = j, d = 0;
+        for (; end < t.Count; end++)
+        {
+            if (t[end].Sym("(")) d++;
+            else if (t[end].Sym(")")) { if (d == 0) break; d--; }
+            else if (d == 0 && (t[end].Is("FROM") || t[end].Is("INTO") || t[end].Is("WHERE") || t[end].Is("UNION") || t[end].Is("ORDER") || t[end].Is("GROUP") || t[end].Sym(";"))) break;
+        }
+        return SplitCommas(t, j, end).Select(SplitAlias).ToList();
     }
 
     public static (string? Alias, List<Tok> Expr) SplitAlias(List<Tok> item)
@@ -786,6 +792,11 @@ static class Typer
         if (depth > 8 || e.Count == 0) return null;
         while (e.Count > 2 && e[0].Sym("(") && TSql.Match(e, 0) == e.Count - 1) e = e.GetRange(1, e.Count - 2);
         var f = e[0];
+        if (f.Is("SELECT"))
+        {   // a scalar subquery: the type of its one select item
+            var items = TSql.SelectItems(e, 0);
+            return items.Count == 1 ? TypeOf(ti, items[0].Expr, depth + 1) : null;
+        }
         if (e.Count == 1)
         {
             switch (f.T)

@@ -44,6 +44,35 @@ namespace Web.Tests
             return id;
         }
 
+        /// <summary>
+        /// A chart saved by the chart designer on a source made through its page (a table of the
+        /// replacement's database MenuShop), with view, edit and delete for the role Admin.
+        /// </summary>
+        static int DesignerChart(HttpClient admin, string name)
+        {
+            var source = Source.Value;
+            var table = (string)Site.Scalar("select TableName from tbl_DataSources where Id = " + source);
+            return (int)Site.Post(admin, "api/OlapChartDesign/SaveChart", new
+            {
+                DataSourceId = source, editMode = false, id = -1, xTitleFarsi = name, cubeName = table, detail = "{\"chartProp\":{}}",
+                hierarchy = new[] { new { Name = "city", formula = "[id" + source + "].[city]" } }, seriesLevel = new[] { new { Name = "total", formula = "sum([id" + source + "].[amount])" } },
+                ChartActions = new[] { AdminRole + "-4" }, chartExtraActions = new object[0], Menus = new string[0]
+            }, out var status)["id"];
+        }
+
+        static readonly Lazy<int> Source = new Lazy<int>(() =>
+        {
+            using (var c = new SqlConnection("Data Source=127.0.0.1,14333;Initial Catalog=MenuShop;User ID=sa;Password=sa;Encrypt=False"))
+            using (var cmd = new SqlCommand("CREATE TABLE sales (city nvarchar(50), amount int); INSERT INTO sales VALUES (N'Tehran', 10), (N'Qom', 7)", c))
+            {
+                c.Open();
+                cmd.ExecuteNonQuery();
+            }
+            var model = new { Name = "menu-shop", Host = "127.0.0.1", Port = 14333, Database = "MenuShop", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT * FROM sales", RolesActions = new[] { "15-" + AdminRole } };
+            Site.Post(Site.SignIn("admin", "admin"), "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model }, out var status);
+            return Scalar("select Id from tbl_DataSources where Name = 'menu-shop'");
+        });
+
         static int AddUser(HttpClient admin, string username, int[] roles = null)
         {
             Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = username, Password = "pass", PasswordRepeat = "pass", FirstName = username, LastName = "T", Properties = "[]", Roles = roles ?? new int[0], active = true }, out var status);
@@ -200,7 +229,7 @@ namespace Web.Tests
             using (var admin = Site.SignIn("admin", "admin"))
             {
                 var app = AddApp(admin, "charts-app", "charts-page");
-                int c1 = AddChart("charts-one"), c2 = AddChart("charts-two");
+                int c1 = DesignerChart(admin, "charts-one"), c2 = AddChart("charts-two");
                 var added = Site.Post(admin, "api/Dashboards/addChartToPage", new { chartId = c1, pageId = app.pages[0] }, out var status);
                 Assert.Equal("charts-one", (string)added["title"]);
                 Site.Post(admin, "api/Dashboards/addChartToPage", new { chartId = c2, pageId = app.pages[0] }, out status);
