@@ -18,13 +18,6 @@ CREATE TABLE [dbo].[kpi_Dimentions] (
 )
 GO
 
-CREATE TABLE [dbo].[kpi_Kpi_Dimention] (
-    [kpiId] INT NOT NULL,
-    [DimentionId] INT NOT NULL,
-    CONSTRAINT [PK_kpi_Kpi_Dimention] PRIMARY KEY ([kpiId], [DimentionId])
-)
-GO
-
 CREATE TABLE [dbo].[kpi_Kpis] (
     [Id] INT IDENTITY(1,1) NOT NULL,
     [Name] NVARCHAR(MAX) NULL,
@@ -40,6 +33,15 @@ CREATE TABLE [dbo].[kpi_Kpis] (
     [End] DATETIME NULL,
     [Detail] NVARCHAR(MAX) NULL,
     CONSTRAINT [PK_kpi_Kpis] PRIMARY KEY ([Id])
+)
+GO
+
+CREATE TABLE [dbo].[kpi_Kpi_Dimention] (
+    [kpiId] INT NOT NULL,
+    [DimentionId] INT NOT NULL,
+    CONSTRAINT [PK_kpi_Kpi_Dimention] PRIMARY KEY ([kpiId], [DimentionId]),
+    CONSTRAINT [FK_kpi_Kpi_Dimention_kpi_Kpis] FOREIGN KEY ([kpiId]) REFERENCES [dbo].[kpi_Kpis] ([Id]) ON DELETE CASCADE,
+    CONSTRAINT [FK_kpi_Kpi_Dimention_kpi_Dimentions] FOREIGN KEY ([DimentionId]) REFERENCES [dbo].[kpi_Dimentions] ([Id]) ON DELETE CASCADE
 )
 GO
 
@@ -585,7 +587,8 @@ CREATE TABLE [dbo].[tbl_OnlineUsers] (
     [Agent] NVARCHAR(MAX) NULL,
     [LastLogin] DATETIME NOT NULL,
     [LastActivity] DATETIME NOT NULL,
-    CONSTRAINT [PK_tbl_OnlineUsers] PRIMARY KEY ([Id])
+    CONSTRAINT [PK_tbl_OnlineUsers] PRIMARY KEY ([Id]),
+    CONSTRAINT [FK_tbl_OnlineUsers_security_Users] FOREIGN KEY ([UserId]) REFERENCES [dbo].[security_Users] ([Id]) ON DELETE CASCADE
 )
 GO
 

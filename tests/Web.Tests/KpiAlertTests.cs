@@ -132,7 +132,8 @@ namespace Web.Tests
 
                 var root = (int)Site.Post(admin, "api/Kpis/AddKpi", new { model = new { id = 0, name = "Treeroot", project, start = "1400/01/01" }, detail = new { chartId = 0 } }, out status)["id"];
                 var leaf = (int)Site.Post(admin, "api/Kpis/AddKpi", new { model = new { id = 0, name = "Treeleaf", project, parent = root } }, out status)["id"];
-                Site.Post(admin, "api/Kpis/AddKpi", new { model = new { id = 0, name = "Treeleaf two", project, parent = root } }, out status);
+                var dim = (int)Site.Post(admin, "api/KpiDimentions/save", new { id = 0, name = "treeDim" }, out status)["id"];
+                Site.Post(admin, "api/Kpis/AddKpi", new { model = new { id = 0, name = "Treeleaf two", project, parent = root, dims = new[] { new { id = dim } } } }, out status);
                 Site.Post(admin, "api/Kpis/AddKpi", new { model = new { id = leaf, name = "Treeleaf one", project, parent = root } }, out status);
 
                 var tree = Site.Get(admin, "api/Kpis/kpiTree/" + project, out status);
@@ -146,6 +147,9 @@ namespace Web.Tests
 
                 Site.Post(admin, "api/Kpis/deleteKpi/" + root, new { }, out status);
                 Assert.Equal(0, Count("select count(*) from kpi_Kpis where Project = @p", new SqlParameter("p", project)));
+                // The KPIs' links to their dimension went with them: the dimension is no longer in use.
+                Site.Post(admin, "api/KpiDimentions/delete/" + dim, new { }, out status);
+                Assert.Equal(HttpStatusCode.NoContent, status);
             }
         }
 

@@ -65,8 +65,12 @@ namespace Web.Tests
 
                 var adminRefused = Site.Post(admin, "api/Users/Delete", new[] { 1 }, out status);
                 Assert.Equal("کاربر Admin را نمی‌توان حذف کرد", (string)adminRefused["desc"]);
+                Site.SignIn("alireza", "pass-2").Dispose();
                 Assert.Equal(new[] { u1, u2 }, Site.Post(admin, "api/Users/Delete", new[] { u1, u2 }, out status).Select(m => (int)m).OrderBy(m => m));
                 Assert.Equal(0, (int)Site.Scalar("select count(*) from security_Users where Username like 'ali%'"));
+                // A deleted user's sign-ins go with him: the online users' list still answers.
+                Site.Get(admin, "api/OnLineUsers/Get", out status);
+                Assert.Equal(HttpStatusCode.OK, status);
             }
         }
 
