@@ -63,8 +63,13 @@ public static class TSql
             }
             if ((c == 'N' || c == 'n') && i + 1 < n && s[i + 1] == '\'') { i++; c = '\''; }
             if (c == '\'') { r.Add(new Tok(TT.Str, Quoted(s, ref i, '\''))); continue; }
-            if (c == '[') { r.Add(new Tok(TT.Ident, Quoted(s, ref i, ']'))); continue; }
-            if (c == '"') { r.Add(new Tok(TT.Ident, Quoted(s, ref i, '"'))); continue; }
+            if (c is '[' or '"')
+            {
+                var name = Quoted(s, ref i, c == '[' ? ']' : '"');
+                if (name == "") throw new SqlError(1038, "An object or column name is missing or empty. For SELECT INTO statements, verify each column has a name. " +
+                    "For other statements, look for empty alias names. Aliases defined as \"\" or [] are not allowed. Change the alias to a valid name.");
+                r.Add(new Tok(TT.Ident, name)); continue;
+            }
             int j = i + 1;
             if (char.IsDigit(c) || (c == '.' && j < n && char.IsDigit(s[j])))
             {
