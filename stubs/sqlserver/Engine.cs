@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
+using System.Runtime.InteropServices;
 using SQLitePCL;
 
 namespace SqlServerStub;
@@ -29,17 +30,22 @@ public sealed class Engine : ISqlContext, IDisposable
     static readonly object OpenLock = new();
     const string DateFmt = "yyyy-MM-dd HH:mm:ss.fff";
 
-    // SQLite has one writer per file. A session that opens a transaction becomes the file's owner (BEGIN IMMEDIATE);
-    // while it is open, other sessions' writing batches run on the owner's connection and their own transactions
-    // become savepoints inside it (instead of waiting on the lock: the app often logs through a second connection
-    // while a transaction is open). Their writes therefore commit or roll back with the owner's transaction.
-    static readonly Dictionary<string, Engine> Owners = new(StringComparer.OrdinalIgnoreCase);
-    static int seq;
-    readonly int id = Interlocked.Increment(ref seq);
-    SqliteConnection? conn; sqlite3 own = null!;
-    Engine? host, route;            // host: our transaction is a savepoint in host's; route: connection used by the current batch
-    int txGen, hostGen;             // txGen counts our own transactions; hostGen: the host transaction we joined
-    sqlite3 db => (route ?? this).own;
+    // Each session has its own SQLite connection and its own transactions, as on SQL Server. SQLite has one writer per
+    // file: a transaction takes the file's write lock at BEGIN (BEGIN IMMEDIATE) and holds it until COMMIT or ROLLBACK.
+    // A session that must write meanwhile waits; when the transaction's session stays idle (its client may be waiting for
+    // this very write: the program logs through a second connection inside a transaction), its transaction is set aside:
+    // its changes so far are kept (SQLite's session extension) and undone, and are applied again, in a new transaction,
+    // before its next statement. Identity values it took stay taken, as on SQL Server, and so do the changes to its
+    // temporary tables (only it sees them). A transaction that changed the schema or holds a savepoint is not set aside:
+    // the other session waits for it.
+    static readonly Dictionary<string, Engine> Writers = new(StringComparer.OrdinalIgnoreCase);
+    static readonly TimeSpan BusyTimeout = TimeSpan.FromSeconds(15), IdleGrace = TimeSpan.FromMilliseconds(50);
+    SqliteConnection? conn; sqlite3 db = null!;
+    IntPtr changes;                 // the session extension's record of our transaction's changes
+    byte[]? aside;                  // the changes of our transaction while it is set aside
+    bool pinned;                    // our transaction can't be set aside
+    readonly Native.Busy onBusy; DateTime busySince;
+    public Engine() { onBusy = OnBusy; }
     public string DbName = "";
     public long RowCount { get; set; }
     bool fmtOnly, showPlan;
@@ -47,8 +53,8 @@ public sealed class Engine : ISqlContext, IDisposable
     Dictionary<string, Dictionary<string, string>> schema = new(StringComparer.OrdinalIgnoreCase);
     long schemaVer = -2;
 
-    public bool InTran => host != null || OwnTran;
-    bool OwnTran => conn != null && raw.sqlite3_get_autocommit(own) == 0;
+    public bool InTran => OwnTran || aside != null;
+    bool OwnTran => conn != null && raw.sqlite3_get_autocommit(db) == 0;
     public bool TableExists(string name) { EnsureSchema(); return schema.ContainsKey(name); }
     public string? ColumnType(string table, string column)
     { EnsureSchema(); return schema.TryGetValue(table, out var c) && c.TryGetValue(column, out var t) && t != "" ? t : null; }
@@ -64,8 +70,8 @@ public sealed class Engine : ISqlContext, IDisposable
         {
             bool fresh = !File.Exists(file);
             conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString());
-            conn.Open(); own = conn.Handle!; DbName = name; schemaVer = -2;
-            raw.sqlite3_busy_timeout(db, 15000);
+            conn.Open(); db = conn.Handle!; DbName = name; schemaVer = -2;
+            Native.sqlite3_busy_handler(db.DangerousGetHandle(), onBusy, IntPtr.Zero);
             Exec("PRAGMA journal_mode=WAL"); Exec("PRAGMA foreign_keys=ON");
             Exec("CREATE TABLE IF NOT EXISTS __stub_coltypes (tbl TEXT COLLATE NOCASE, col TEXT COLLATE NOCASE, type TEXT, PRIMARY KEY (tbl, col))");
             RegisterFunctions();
@@ -99,30 +105,23 @@ public sealed class Engine : ISqlContext, IDisposable
 
     public void Dispose()
     {
-        try { if (host != null) Rollback(); } catch (SqlError) { }
-        host = null;
-        lock (Owners) if (Owners.TryGetValue(DbName, out var o) && o == this) Owners.Remove(DbName);
-        lock (this) { conn?.Dispose(); conn = null; }
+        lock (this)
+        {
+            try { Rollback(); } catch (SqlError) { }
+            conn?.Dispose(); conn = null;
+        }
     }
 
     // ---------------------------------------------------------------- transactions (TDS transaction manager requests)
     public void ResetSession(bool keepTran) { if (!keepTran) Rollback(); fmtOnly = showPlan = false; }
+
     public void Begin()
     {
-        while (!InTran)
+        lock (this)
         {
-            Engine? owner;
-            lock (Owners)
-                if (!Owners.TryGetValue(DbName, out owner) || owner == this || !owner.OwnTran) { Owners[DbName] = this; owner = null; }
-            if (owner == null)
-            {
-                try { OnConn(this, () => Exec("BEGIN IMMEDIATE")); txGen++; }
-                finally { if (!OwnTran) Disown(); }
-                return;
-            }
-            lock (owner)
-                if (owner.conn != null && owner.OwnTran)
-                { OnConn(owner, () => Exec($"SAVEPOINT __guest{id}")); host = owner; hostGen = owner.txGen; }
+            if (InTran) return;
+            Exec("BEGIN IMMEDIATE");
+            Record();
         }
     }
 
@@ -131,34 +130,99 @@ public sealed class Engine : ISqlContext, IDisposable
 
     void End(bool commit)
     {
-        if (host != null)
+        lock (this)
         {
-            var h = host; host = null;
-            // (a concurrent guest's savepoint may be nested in ours and already gone: ignore)
-            OnLive(h, hostGen, () => { try { if (!commit) Exec($"ROLLBACK TO __guest{id}"); Exec($"RELEASE __guest{id}"); } catch (SqlError) { } }, ownFallback: false);
-            return;
+            if (commit) Resume();
+            aside = null;
+            try { if (OwnTran) Exec(commit ? "COMMIT" : "ROLLBACK"); }
+            finally { if (!OwnTran) Forget(); }
         }
-        try { if (OwnTran) OnConn(this, () => Exec(commit ? "COMMIT" : "ROLLBACK")); }
-        finally { if (!OwnTran) Disown(); }
     }
 
-    void Disown() { lock (Owners) if (Owners.TryGetValue(DbName, out var o) && o == this) Owners.Remove(DbName); }
+    public void Save(string name) { lock (this) { Begin(); Resume(); pinned = true; Exec($"SAVEPOINT [{name}]"); } }
+    public void RollbackTo(string name) { lock (this) if (InTran) { Resume(); Exec($"ROLLBACK TO [{name}]"); } }
 
-    public void Save(string name) { Begin(); OnLive(host, hostGen, () => Exec($"SAVEPOINT [{name}]")); }
-    public void RollbackTo(string name) { if (InTran) OnLive(host, hostGen, () => Exec($"ROLLBACK TO [{name}]")); }
-
-    /// <summary>Runs a on h's connection while h still has the transaction (generation gen) we joined, else on our own.</summary>
-    void OnLive(Engine? h, int gen, Action a, bool ownFallback = true)
+    /// <summary>Our transaction holds the file's write lock: record its changes.</summary>
+    void Record()
     {
-        if (h != null && h != this)
-            lock (h)
-                if (h.conn != null && h.OwnTran && h.txGen == gen) { OnConn(h, a); return; }
-        if (ownFallback) OnConn(this, a);
+        Forget();
+        var h = db.DangerousGetHandle();
+        int rowid = 1;   // tables without a primary key too, by rowid
+        if (Native.sqlite3session_create(h, "main", out changes) != 0 || Native.sqlite3session_object_config(changes, 2, ref rowid) != 0
+            || Native.sqlite3session_attach(changes, IntPtr.Zero) != 0) throw Err();
+        pinned = false;
+        lock (Writers) Writers[DbName] = this;
     }
 
-    void OnConn(Engine h, Action a)
+    void Forget()
     {
-        lock (h) { var prev = route; route = h == this ? null : h; try { a(); } finally { route = prev; } }
+        if (changes != IntPtr.Zero) { Native.sqlite3session_delete(changes); changes = IntPtr.Zero; }
+        lock (Writers) if (Writers.TryGetValue(DbName, out var w) && w == this) Writers.Remove(DbName);
+    }
+
+    /// <summary>
+    /// Sets our idle transaction aside (the caller holds our lock): its changes are kept and undone, and the identity
+    /// values it took are committed as taken.
+    /// </summary>
+    bool SetAside()
+    {
+        if (!OwnTran || pinned || changes == IntPtr.Zero) return false;
+        if (Native.sqlite3session_changeset(changes, out int n, out IntPtr p) != 0) return false;
+        var cs = new byte[n];
+        if (n > 0) { Marshal.Copy(p, cs, 0, n); Native.sqlite3_free(p); }
+        Apply(cs, invert: true);
+        Exec("COMMIT");
+        Forget();
+        aside = cs;
+        return true;
+    }
+
+    /// <summary>Takes our transaction up again where it was set aside.</summary>
+    void Resume()
+    {
+        if (aside == null) return;
+        Exec("BEGIN IMMEDIATE");
+        Record();
+        Apply(aside, invert: false);
+        aside = null;
+    }
+
+    void Apply(byte[] cs, bool invert)
+    {
+        // a row another session changed or deleted meanwhile: ours wins, as our lock would have kept it
+        Native.Conflict resolve = (_, kind, _) => kind is 1 or 3 ? 1 : 0;   // DATA, CONFLICT: REPLACE; otherwise OMIT
+        if (cs.Length > 0 && Native.sqlite3changeset_apply_v2(db.DangerousGetHandle(), cs.Length, cs, IntPtr.Zero, resolve, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, invert ? 2 : 0) != 0)
+            throw Err();
+        GC.KeepAlive(resolve);
+    }
+
+    /// <summary>SQLite's busy handler: waits for the writer, and sets its transaction aside when it stays idle.</summary>
+    int OnBusy(IntPtr _, int count)
+    {
+        if (count == 0) busySince = DateTime.UtcNow;
+        if (DateTime.UtcNow - busySince > BusyTimeout) return 0;
+        Engine? w;
+        lock (Writers) Writers.TryGetValue(DbName, out w);
+        if (w != null && w != this && DateTime.UtcNow - busySince > IdleGrace && Monitor.TryEnter(w))
+            try { if (w.conn != null && w.SetAside()) return 1; }
+            catch (Exception e) { Console.Error.WriteLine($"[sqlstub] setting a transaction aside failed: {e.Message}"); }
+            finally { Monitor.Exit(w); }
+        Thread.Sleep(count < 10 ? 1 : 5);
+        return 1;
+    }
+
+    static class Native
+    {
+        public delegate int Busy(IntPtr arg, int count);
+        public delegate int Conflict(IntPtr ctx, int kind, IntPtr iter);
+        [DllImport("e_sqlite3")] public static extern int sqlite3_busy_handler(IntPtr db, Busy handler, IntPtr arg);
+        [DllImport("e_sqlite3")] public static extern int sqlite3session_create(IntPtr db, [MarshalAs(UnmanagedType.LPUTF8Str)] string name, out IntPtr session);
+        [DllImport("e_sqlite3")] public static extern int sqlite3session_object_config(IntPtr session, int op, ref int value);
+        [DllImport("e_sqlite3")] public static extern int sqlite3session_attach(IntPtr session, IntPtr table);
+        [DllImport("e_sqlite3")] public static extern int sqlite3session_changeset(IntPtr session, out int size, out IntPtr changeset);
+        [DllImport("e_sqlite3")] public static extern void sqlite3session_delete(IntPtr session);
+        [DllImport("e_sqlite3")] public static extern int sqlite3changeset_apply_v2(IntPtr db, int size, byte[] changeset, IntPtr filter, Conflict conflict, IntPtr ctx, IntPtr rebase, IntPtr rebaseSize, int flags);
+        [DllImport("e_sqlite3")] public static extern void sqlite3_free(IntPtr p);
     }
 
     // ---------------------------------------------------------------- batches
@@ -173,17 +237,15 @@ public sealed class Engine : ISqlContext, IDisposable
         {
             var toks = TSql.Lex(sql); TSql.Normalize(toks);
             var stmts = TSql.Parse(toks);
-            Engine? h = host; int gen = hostGen;
-            if (h == null && !OwnTran && toks.Any(x => x.T == TT.Word && x.U is "INSERT" or "UPDATE" or "DELETE" or "CREATE" or "ALTER" or "DROP" or "TRUNCATE" or "EXEC" or "EXECUTE"))
-                lock (Owners) if (Owners.TryGetValue(DbName, out var o) && o != this) { h = o; gen = o.txGen; }
-            OnLive(h, gen, () =>
+            lock (this)
             {
+                Resume();
                 foreach (var s in stmts)
                 {
                     try { Exec(s, res); }
                     catch (SqlError e) when (keepGoing) { res.Add(new Result { ErrNo = e.No, ErrMsg = e.Message }); }
                 }
-            });
+            }
         }
         catch (SqlError e) { res.Add(new Result { ErrNo = e.No, ErrMsg = e.Message }); }
         catch (ReturnSignal) { }
@@ -209,6 +271,8 @@ public sealed class Engine : ISqlContext, IDisposable
     void ExecSimple(List<Tok> t, List<Result> res)
     {
         string kw = t[0].T == TT.Word ? t[0].U : "";
+        if (OwnTran && kw is "CREATE" or "ALTER" or "DROP" or "TRUNCATE" or "EXEC" or "EXECUTE" && !t.Any(x => x.IsName && x.S.StartsWith('#')))
+            pinned = true;   // the schema: setting the transaction aside would not undo it
         if (showPlan && kw != "SET")
         {   // SET SHOWPLAN_XML ON: no execution, one XML plan naming the tables the statement uses
             var objs = string.Concat(t.Where(x => x.IsName && TableExists(x.S)).Select(x => x.S).Distinct(StringComparer.OrdinalIgnoreCase)
@@ -277,6 +341,7 @@ public sealed class Engine : ISqlContext, IDisposable
             else if (d == 0 && t[i].Is("INTO")) { into = i; break; }
         }
         if (into < 0 || into + 1 >= t.Count) return false;
+        pinned |= OwnTran && !t[into + 1].S.StartsWith('#');
         var name = t[into + 1];
         var select = t.GetRange(0, into); select.AddRange(t.GetRange(into + 2, t.Count - into - 2));
         var ti = TSql.Analyze(select, this);
