@@ -104,11 +104,8 @@ namespace BLL.Process
             db.tbl_DataSources.Add(ds);
             db.SaveChanges();
             ds.Sign = Integrity.Instance.CalcSign(ds);
-            var roles = Users.getUserByUsername(username)?.security_Roles.Select(r => r.Id).ToList();
-            foreach (var role in roles ?? new System.Collections.Generic.List<int>())
-                foreach (var flag in new[] { 1, 2, 4, 8 })
-                    db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = role, ObjectType = (int)ObjectType.DataSource, ObjectId = (int)ds.Id, Action = flag });
             db.SaveChanges();
+            Permissions.GrantCreator(username, (int)ds.Id, (int)ObjectType.DataSource);
             OlapHelper.AddTableWithProcess(db, ds, routeInfo);
             return ds;
         }
