@@ -10,6 +10,8 @@ mkdir -p .run
 bash host/stop.sh >/dev/null 2>&1 || true
 if [ "${FRESH:-0}" = "1" ]; then rm -rf .run/data; fi
 mkdir -p .run/data
+# Uploads are written to App_Data, which ASP.NET sites ship with; git keeps no empty folder.
+mkdir -p src/App_Data
 
 dotnet build stubs/sqlserver/SqlServerStub.csproj -nologo -v q
 dotnet build stubs/cas/CasStub.csproj -nologo -v q
