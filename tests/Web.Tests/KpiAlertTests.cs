@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -255,49 +252,6 @@ namespace Web.Tests
                 Assert.StartsWith("هیچ شرط درستی در نمودار پیدا نشد", (string)none["errorMessage"]);
                 Assert.Single(SmsTo("09120000111"));
             }
-        }
-
-        sealed class FakeSmtp : IDisposable
-        {
-            readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            public readonly List<string> Mails = new List<string>();
-            public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-            public FakeSmtp()
-            {
-                listener.Start();
-                new Thread(() =>
-                {
-                    try
-                    {
-                        while (true)
-                            using (var client = listener.AcceptTcpClient())
-                            using (var reader = new StreamReader(client.GetStream()))
-                            using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
-                            {
-                                writer.WriteLine("220 ready");
-                                string line;
-                                while ((line = reader.ReadLine()) != null)
-                                {
-                                    if (line.StartsWith("EHLO") || line.StartsWith("HELO")) writer.WriteLine("250 hello");
-                                    else if (line == "DATA")
-                                    {
-                                        writer.WriteLine("354 go on");
-                                        var mail = new List<string>();
-                                        while ((line = reader.ReadLine()) != null && line != ".") mail.Add(line);
-                                        lock (Mails) Mails.Add(string.Join("\n", mail));
-                                        writer.WriteLine("250 queued");
-                                    }
-                                    else if (line == "QUIT") { writer.WriteLine("221 bye"); break; }
-                                    else writer.WriteLine("250 ok");
-                                }
-                            }
-                    }
-                    catch (Exception) { }
-                }) { IsBackground = true }.Start();
-            }
-
-            public void Dispose() => listener.Stop();
         }
 
         [Fact]
