@@ -204,7 +204,7 @@ public sealed class Engine : ISqlContext, IDisposable
         Engine? w;
         lock (Writers) Writers.TryGetValue(DbName, out w);
         if (w != null && w != this && DateTime.UtcNow - busySince > IdleGrace && Monitor.TryEnter(w))
-            try { if (w.conn != null && w.SetAside()) return 1; }
+            try { if (w.SetAside()) return 1; }
             catch (Exception e) { Console.Error.WriteLine($"[sqlstub] setting a transaction aside failed: {e.Message}"); }
             finally { Monitor.Exit(w); }
         Thread.Sleep(count < 10 ? 1 : 5);
@@ -333,19 +333,13 @@ public sealed class Engine : ISqlContext, IDisposable
     /// <summary>SELECT .. INTO t FROM ..  ->  CREATE [TEMP] TABLE t AS SELECT .. FROM .. (T-SQL types of plain columns kept).</summary>
     bool SelectInto(List<Tok> t, List<Result> res)
     {
-        int d = 0, into = -1;
-        for (int i = 1; i < t.Count; i++)
-        {
-            if (t[i].Sym("(")) d++; else if (t[i].Sym(")")) d--;
-            else if (d == 0 && t[i].Is("FROM")) break;
-            else if (d == 0 && t[i].Is("INTO")) { into = i; break; }
-        }
-        if (into < 0 || into + 1 >= t.Count) return false;
-        pinned |= OwnTran && !t[into + 1].S.StartsWith('#');
+        int into = TSql.FindWord(t, 1, "FROM", "INTO");
+        if (into < 0 || !t[into].Is("INTO") || into + 1 >= t.Count) return false;
         var name = t[into + 1];
+        bool temp = name.S.StartsWith("#");
+        pinned |= OwnTran && !temp;
         var select = t.GetRange(0, into); select.AddRange(t.GetRange(into + 2, t.Count - into - 2));
         var ti = TSql.Analyze(select, this);
-        bool temp = name.S.StartsWith("#");
         Rows($"CREATE {(temp ? "TEMP " : "")}TABLE {Ident(name.S)} AS {TSql.Rewrite(select, this)}", true);
         if (!temp)
             for (int i = 0; ti.Items != null && i < ti.Items.Count; i++)

@@ -297,8 +297,8 @@ public static class TSql
             if (a < t.Count && t[a].Is("AS")) a++;
             var body = t.GetRange(i + 3, m - i - 3);
             if (a >= t.Count || !t[a].IsName || body.Count < 2 || !body[0].Is("SELECT")) continue;
-            int from = 1, d = 0;
-            for (; from < body.Count && !(d == 0 && body[from].Is("FROM")); from++) d += body[from].Sym("(") ? 1 : body[from].Sym(")") ? -1 : 0;
+            int from = FindWord(body, 1, "FROM", "FROM");
+            if (from < 0) from = body.Count;
             var cols = SplitCommas(body, 1, from).Select(x => SplitAlias(x).Alias).ToList();
             if (cols.Any(c => c == null)) continue;
             string alias = t[a].S, json = alias + "__j";
@@ -466,7 +466,7 @@ public static class TSql
         return Emit(t);
     }
 
-    static int FindWord(List<Tok> t, int from, string a, string b)
+    public static int FindWord(List<Tok> t, int from, string a, string b)
     {
         int d = 0;
         for (int j = from; j < t.Count; j++)
