@@ -18,17 +18,10 @@ namespace Web.Tests
     {
         static readonly Lazy<int> Source = new Lazy<int>(() =>
         {
-            using (var c = new SqlConnection("Data Source=127.0.0.1,14333;Initial Catalog=ChartShop;User ID=sa;Password=sa;Encrypt=False"))
-            using (var cmd = new SqlCommand("CREATE TABLE sales (ObjectId int, city nvarchar(50), region nvarchar(50), amount int, parent int); " +
-                "INSERT INTO sales VALUES (1, N'Tehran', N'North', 10, NULL), (2, N'Tehran', N'North', 5, 1), (3, N'Shiraz', N'South', 20, 1), (4, N'Qom', N'North', 7, 2)", c))
-            {
-                c.Open();
-                cmd.ExecuteNonQuery();
-            }
+            DataSourcesTests.SqlServer("ChartShop", "CREATE TABLE sales (ObjectId int, city nvarchar(50), region nvarchar(50), amount int, parent int); " +
+                "INSERT INTO sales VALUES (1, N'Tehran', N'North', 10, NULL), (2, N'Tehran', N'North', 5, 1), (3, N'Shiraz', N'South', 20, 1), (4, N'Qom', N'North', 7, 2)");
             var model = new { Name = "chart-shop", Host = "127.0.0.1", Port = 14333, Database = "ChartShop", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT * FROM sales", RolesActions = new[] { "15-1" } };
-            Site.Post(Site.SignIn("admin", "admin"), "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model }, out var status);
-            Assert.Equal(HttpStatusCode.OK, status);
-            return Convert.ToInt32(Site.Scalar("select Id from tbl_DataSources where Name = 'chart-shop'"));
+            return DataSourcesTests.AddSource(Site.SignIn("admin", "admin"), "chart-shop", 2, model);
         });
 
         static string F(string column) => "[id" + Source.Value + "].[" + column + "]";

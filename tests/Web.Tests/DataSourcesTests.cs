@@ -22,7 +22,7 @@ namespace Web.Tests
     {
         const string AllRights = "15-1";
 
-        static void SqlServer(string database, string sql)
+        internal static void SqlServer(string database, string sql)
         {
             using (var c = new SqlConnection("Data Source=127.0.0.1,14333;Initial Catalog=" + database + ";User ID=sa;Password=sa;Encrypt=False"))
             using (var cmd = new SqlCommand(sql, c))
@@ -44,7 +44,7 @@ namespace Web.Tests
             return new { Name = name, Host = "127.0.0.1", Port = port, Database = database, Username = user, Password = pass, AutoRefresh = "0", Query = query, RolesActions = new[] { AllRights }, intervalFetch = interval };
         }
 
-        static int AddSource(HttpClient admin, string name, int type, object model)
+        internal static int AddSource(HttpClient admin, string name, int type, object model)
         {
             var answer = Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = type, IsEdit = false, model }, out var status);
             Assert.True(status == HttpStatusCode.OK, answer?.ToString());

@@ -18,19 +18,12 @@ namespace Web.Tests
         static readonly Lazy<int> sales = new Lazy<int>(() =>
         {
             // A SQL Server source of four sales rows, as the data source page adds one.
-            using (var c = new SqlConnection("Data Source=127.0.0.1,14333;Initial Catalog=KpiAlertSales;User ID=sa;Password=sa;Encrypt=False"))
-            using (var cmd = new SqlCommand("create table sales (city nvarchar(50), amount int); insert into sales values (N'Tehran', 100), (N'Tehran', 20), (N'Shiraz', 5), (N'Tabriz', 40)", c))
-            {
-                c.Open();
-                cmd.ExecuteNonQuery();
-            }
+            DataSourcesTests.SqlServer("KpiAlertSales", "create table sales (city nvarchar(50), amount int); insert into sales values (N'Tehran', 100), (N'Tehran', 20), (N'Shiraz', 5), (N'Tabriz', 40)");
             using (var admin = Site.SignIn("admin", "admin"))
             {
                 var model = new { Name = "KpiAlertSales", Host = "127.0.0.1", Port = 14333, Database = "KpiAlertSales", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "select city, amount from sales", RolesActions = new[] { "15-1" } };
-                var answer = Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model }, out var status);
-                Assert.True(status == HttpStatusCode.OK, answer?.ToString());
+                return DataSourcesTests.AddSource(admin, "KpiAlertSales", 2, model);
             }
-            return Convert.ToInt32(Site.Scalar("select Id from tbl_DataSources where Name = N'KpiAlertSales'"));
         });
 
         /// <summary>

@@ -62,15 +62,9 @@ namespace Web.Tests
 
         static readonly Lazy<int> Source = new Lazy<int>(() =>
         {
-            using (var c = new SqlConnection("Data Source=127.0.0.1,14333;Initial Catalog=MenuShop;User ID=sa;Password=sa;Encrypt=False"))
-            using (var cmd = new SqlCommand("CREATE TABLE sales (city nvarchar(50), amount int); INSERT INTO sales VALUES (N'Tehran', 10), (N'Qom', 7)", c))
-            {
-                c.Open();
-                cmd.ExecuteNonQuery();
-            }
+            DataSourcesTests.SqlServer("MenuShop", "CREATE TABLE sales (city nvarchar(50), amount int); INSERT INTO sales VALUES (N'Tehran', 10), (N'Qom', 7)");
             var model = new { Name = "menu-shop", Host = "127.0.0.1", Port = 14333, Database = "MenuShop", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT * FROM sales", RolesActions = new[] { "15-" + AdminRole } };
-            Site.Post(Site.SignIn("admin", "admin"), "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model }, out var status);
-            return Scalar("select Id from tbl_DataSources where Name = 'menu-shop'");
+            return DataSourcesTests.AddSource(Site.SignIn("admin", "admin"), "menu-shop", 2, model);
         });
 
         static int AddUser(HttpClient admin, string username, int[] roles = null)

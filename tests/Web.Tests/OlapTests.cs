@@ -21,17 +21,10 @@ namespace Web.Tests
         /// </summary>
         static readonly Lazy<int> Source = new Lazy<int>(() =>
         {
-            using (var c = new SqlConnection("Data Source=127.0.0.1,14333;Initial Catalog=OlapShop;User ID=sa;Password=sa;Encrypt=False"))
-            using (var cmd = new SqlCommand("CREATE TABLE shop (city nvarchar(50), amount int, lat float, lng float); " +
-                "INSERT INTO shop VALUES (N'Tehran', 10, 35.7, 51.4), (N'Tehran', 5, 35.71, 51.41), (N'Shiraz', 20, 29.6, 52.5), (N'Qom', 7, 34.6, 50.9)", c))
-            {
-                c.Open();
-                cmd.ExecuteNonQuery();
-            }
+            DataSourcesTests.SqlServer("OlapShop", "CREATE TABLE shop (city nvarchar(50), amount int, lat float, lng float); " +
+                "INSERT INTO shop VALUES (N'Tehran', 10, 35.7, 51.4), (N'Tehran', 5, 35.71, 51.41), (N'Shiraz', 20, 29.6, 52.5), (N'Qom', 7, 34.6, 50.9)");
             var model = new { Name = "olap-shop", Host = "127.0.0.1", Port = 14333, Database = "OlapShop", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT * FROM shop", RolesActions = new[] { "15-1" } };
-            Site.Post(Site.SignIn("admin", "admin"), "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model }, out var status);
-            Assert.Equal(HttpStatusCode.OK, status);
-            return Convert.ToInt32(Site.Scalar("select Id from tbl_DataSources where Name = 'olap-shop'"));
+            return DataSourcesTests.AddSource(Site.SignIn("admin", "admin"), "olap-shop", 2, model);
         });
 
         static string F(string column) => "[id" + Source.Value + "].[" + column + "]";
@@ -191,9 +184,7 @@ namespace Web.Tests
             Assert.Equal(NoDax, (string)refused["desc"]);
             Assert.Equal(0, Number("select count(*) from tbl_DataSources where Name = @n", "olap-analytical"));
 
-            Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model = Model("olap-report", 0) }, out status);
-            Assert.Equal(HttpStatusCode.OK, status);
-            var id = Number("select Id from tbl_DataSources where Name = @n", "olap-report");
+            var id = DataSourcesTests.AddSource(admin, "olap-report", 2, Model("olap-report", 0));
             var unique = (string)Site.Scalar("select UniqueId from tbl_DataSources where Id = " + id);
             Assert.True((bool)Site.Get(Site.Client(), "api/Datasources/Refresh?id=" + unique + "&username=admin", out status)["success"]);
             Assert.Equal(0, Number("select count(*) from tbl_Logs where Subject = 'Olap' and EntityType = @n", "olap-report"));
