@@ -39,7 +39,7 @@ namespace Web.Tests
             Assert.Equal(0, p.ExitCode);
         }
 
-        static object Source(string name, int type, string database, string query, string user = "sa", string pass = "sa", int port = 14333, object interval = null)
+        static object Source(string name, string database, string query, string user = "sa", string pass = "sa", int port = 14333, object interval = null)
         {
             return new { Name = name, Host = "127.0.0.1", Port = port, Database = database, Username = user, Password = pass, AutoRefresh = "0", Query = query, RolesActions = new[] { AllRights }, intervalFetch = interval };
         }
@@ -96,7 +96,7 @@ namespace Web.Tests
                 var bad = Site.Post(admin, "api/Datasources/TestMsOlap", new { Type = 2, Name = "t", Host = "127.0.0.1", Port = 14333, Database = "DsShop", Username = "sa", Password = "sa", Query = "SELECT * FROM nothing_here" }, out status);
                 Assert.Equal(HttpStatusCode.InternalServerError, status);
 
-                var id = AddSource(admin, "ds-sales", 2, Source("ds-sales", 2, "DsShop", "SELECT city, amount FROM sales"));
+                var id = AddSource(admin, "ds-sales", 2, Source("ds-sales", "DsShop", "SELECT city, amount FROM sales"));
                 Assert.Contains(Site.Get(admin, "api/Datasources/Get", out status)["datasources"], m => (string)m["name"] == "ds-sales");
                 var info = Site.Get(admin, "api/Datasources/GetInfo?type=2&id=" + id, out status);
                 Assert.Equal("********", (string)info["model"]["Password"]);
@@ -133,10 +133,10 @@ namespace Web.Tests
             MariaDb("CREATE DATABASE IF NOT EXISTS dsshop; CREATE TABLE IF NOT EXISTS dsshop.orders (id INT, city VARCHAR(50), amount DECIMAL(10,2)); INSERT INTO dsshop.orders VALUES (1,'Tabriz',1.5),(2,'Yazd',2.25);");
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                var wrong = Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 3, IsEdit = false, model = Source("my-bad", 3, "dsshop", "SELECT * FROM orders", "dashboard", "wrong", 3306) }, out var status);
+                var wrong = Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 3, IsEdit = false, model = Source("my-bad", "dsshop", "SELECT * FROM orders", "dashboard", "wrong", 3306) }, out var status);
                 Assert.Equal(HttpStatusCode.InternalServerError, status);
                 Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Name = 'my-bad'")));
-                var id = AddSource(admin, "my-orders", 3, Source("my-orders", 3, "dsshop", "SELECT city, amount FROM orders ORDER BY id", "dashboard", "dashboard", 3306));
+                var id = AddSource(admin, "my-orders", 3, Source("my-orders", "dsshop", "SELECT city, amount FROM orders ORDER BY id", "dashboard", "dashboard", 3306));
                 Assert.Equal("[[\"#\",\"city\",\"amount\"],[\"1\",\"Tabriz\",\"1.5000000000\"],[\"2\",\"Yazd\",\"2.2500000000\"]]", Rows(admin, id).ToString(Newtonsoft.Json.Formatting.None));
             }
         }
@@ -219,8 +219,8 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                var a = AddSource(admin, "join-left", 2, Source("join-left", 2, "DashboardAppData", "SELECT 1 AS k, N'one' AS name UNION ALL SELECT 2, N'two'"));
-                var b = AddSource(admin, "join-right", 2, Source("join-right", 2, "DashboardAppData", "SELECT 1 AS k, 100 AS price UNION ALL SELECT 3, 300"));
+                var a = AddSource(admin, "join-left", 2, Source("join-left", "DashboardAppData", "SELECT 1 AS k, N'one' AS name UNION ALL SELECT 2, N'two'"));
+                var b = AddSource(admin, "join-right", 2, Source("join-right", "DashboardAppData", "SELECT 1 AS k, 100 AS price UNION ALL SELECT 3, 300"));
                 var model = new JObject
                 {
                     ["name"] = "joined", ["relationType"] = "JOIN", ["selectedDs"] = new JArray(a + "-0", b + "-0"),
@@ -246,7 +246,7 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                var id = AddSource(admin, "interval-src", 2, Source("interval-src", 2, "DashboardAppData", "SELECT N'@{from}' AS f, N'@{to}' AS t", interval: new { enable = true, format = "yyyy/MM/dd" }));
+                var id = AddSource(admin, "interval-src", 2, Source("interval-src", "DashboardAppData", "SELECT N'@{from}' AS f, N'@{to}' AS t", interval: new { enable = true, format = "yyyy/MM/dd" }));
                 var first = Site.Post(admin, "api/IntervalFetchs/Add", new { id, from = "2024/01/01", to = "2024/01/31" }, out var status);
                 Assert.Equal(1, (int)first["effectedRows"]);
                 Site.Post(admin, "api/IntervalFetchs/Add", new { id, from = "2024/02/01", to = "2024/02/29" }, out status);
@@ -273,9 +273,9 @@ namespace Web.Tests
                 Assert.Equal(2, Site.Get(admin, "api/GlobalVariable/GetList", out status).Count(m => ((string)m["Name"]).StartsWith("gv")));
 
                 // The values go to the query as parameters, a quote or backslash in them as it is.
-                var id = AddSource(admin, "gv-src", 2, Source("gv-src", 2, "DashboardAppData", "SELECT COUNT(*) AS n FROM (SELECT N'Tehran' AS c UNION ALL SELECT N'Karaj' UNION ALL SELECT N'O''Brien\\') x WHERE c IN (@{gvCity})"));
+                var id = AddSource(admin, "gv-src", 2, Source("gv-src", "DashboardAppData", "SELECT COUNT(*) AS n FROM (SELECT N'Tehran' AS c UNION ALL SELECT N'Karaj' UNION ALL SELECT N'O''Brien\\') x WHERE c IN (@{gvCity})"));
                 Assert.Equal("2", (string)Rows(admin, id)[1][1]);
-                var my = AddSource(admin, "gv-my", 3, Source("gv-my", 3, "mysql", "SELECT COUNT(*) AS n FROM (SELECT 'Tehran' AS c UNION ALL SELECT 'Karaj' UNION ALL SELECT 'O''Brien\\\\') x WHERE c IN (@{gvCity})", "dashboard", "dashboard", 3306));
+                var my = AddSource(admin, "gv-my", 3, Source("gv-my", "mysql", "SELECT COUNT(*) AS n FROM (SELECT 'Tehran' AS c UNION ALL SELECT 'Karaj' UNION ALL SELECT 'O''Brien\\\\') x WHERE c IN (@{gvCity})", "dashboard", "dashboard", 3306));
                 Assert.Equal("2", (string)Rows(admin, my)[1][1]);
                 Assert.True((bool)Site.Post(admin, "api/GlobalVariable/SetValueForUser", new { Id = (int)city["Id"], Values = new[] { "Qom" } }, out status)["success"]);
                 Assert.True((bool)Site.Post(admin, "api/GlobalVariable/Delete?Id=" + (int)city["Id"], new { }, out status)["success"]);
