@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -138,7 +137,7 @@ namespace Web.Tests
                 Assert.Contains("csv - xls - xlsx", Upload(admin, "CSV", "notes.txt", Encoding.UTF8.GetBytes("a"), out var status));
                 Assert.Equal(HttpStatusCode.InternalServerError, status);
                 Assert.Equal("{err : invalidFileType}", Upload(admin, "XLS", "pg.csv", Encoding.UTF8.GetBytes("a,b\n1,2\n"), out status));
-                var xlsx = (byte[])typeof(DataSourcesTests).GetMethod("Xlsx", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { new[] { "region", "total" }, new[] { "North", "12" } } });
+                var xlsx = DataSourcesTests.Xlsx(new[] { new[] { "region", "total" }, new[] { "North", "12" } });
                 Assert.Equal("[\"Sales\"]", Upload(admin, "XLS", "pg-sales.xlsx", xlsx, out status));
                 Assert.Equal("[[\"region\",\"total\"],[\"North\",\"12\"]]", Site.Get(admin, "Moderation/Excel/Data?sheetName=Sales", out status).ToString(Formatting.None));
 

@@ -68,7 +68,7 @@ namespace Web.Tests
         /// <summary>
         /// A workbook of one sheet named Sales, its cells inline strings.
         /// </summary>
-        static byte[] Xlsx(string[][] rows)
+        internal static byte[] Xlsx(string[][] rows)
         {
             var ms = new MemoryStream();
             using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
