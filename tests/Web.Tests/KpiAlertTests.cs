@@ -56,13 +56,6 @@ namespace Web.Tests
             return (int)Site.Post(admin, "api/Roles/Edit", new { Id = 0, RoleName = name, ParentRole = 0, Users = users, Functionals = functions ?? new int[0] }, out _);
         }
 
-        static string[] SmsTo(string mobile)
-        {
-            using (var client = new HttpClient())
-                return JArray.Parse(client.GetStringAsync("http://127.0.0.1:8095/messages").Result)
-                    .Where(m => (string)m["to"] == mobile).Select(m => (string)m["text"]).ToArray();
-        }
-
         static int Count(string sql, params SqlParameter[] parameters) => Convert.ToInt32(Site.Scalar(sql, parameters));
 
         [Fact]
@@ -233,17 +226,17 @@ namespace Web.Tests
                 Assert.StartsWith("Big cities\nTabriz :: Amount:40\nTehran :: Amount:120\n", ((string)message["text"]).Replace("\r", ""));
                 Assert.Equal(new[] { "09120000111" }, message["recipients"].Select(r => (string)r));
                 Assert.False((bool)message["sent"]);
-                Assert.Empty(SmsTo("09120000111"));
+                Assert.Empty(SecurityTests.SmsTo("09120000111"));
 
                 var sent = Site.Post(admin, "api/Alert/preview", new { isPreview = false, id = chart, alert = SalesAlert("sms", role, "30") }, out status);
                 Assert.True((bool)sent["messages"][0]["sent"]);
-                Assert.Contains("Tehran :: Amount:120", SmsTo("09120000111").Single());
+                Assert.Contains("Tehran :: Amount:120", SecurityTests.SmsTo("09120000111").Single());
                 Assert.Equal(1, Count("select count(*) from tbl_Notifications where UserId = @u and ChartId = @c and AlertTitle = N'Big cities'", new SqlParameter("u", user), new SqlParameter("c", chart)));
 
                 var none = Site.Post(admin, "api/Alert/preview", new { isPreview = false, id = chart, alert = SalesAlert("sms", role, "1000") }, out status);
                 Assert.False((bool)none["result"]);
                 Assert.StartsWith("هیچ شرط درستی در نمودار پیدا نشد", (string)none["errorMessage"]);
-                Assert.Single(SmsTo("09120000111"));
+                Assert.Single(SecurityTests.SmsTo("09120000111"));
             }
         }
 
@@ -325,7 +318,7 @@ namespace Web.Tests
                 Site.Post(admin, "api/EventNotification/sendSingle", new { title = "Hello", content = "Read me", data = new { items = new[] { new { types = new[] { 0, 1 }, users = new[] { first, second }, roles = new[] { role } } } } }, out status);
                 Assert.Equal(HttpStatusCode.OK, status);
                 Assert.Equal(2, Count("select count(*) from tbl_Notifications where AlertTitle = N'Hello' and Content = N'Read me' and UserId in (@a, @b)", new SqlParameter("a", first), new SqlParameter("b", second)));
-                Assert.Equal(new[] { "Hello\nRead me" }, SmsTo("09120000222"));
+                Assert.Equal(new[] { "Hello\nRead me" }, SecurityTests.SmsTo("09120000222"));
 
                 // The rule fires when a user is edited (event 1 of users): its users and its role's members are told.
                 Site.Post(admin, "api/EventNotification/save/" + id, new { data = new { items = new[] { new { types = new[] { 0 }, events = new[] { 1 }, users = new[] { first }, roles = new[] { role } } } } }, out status);

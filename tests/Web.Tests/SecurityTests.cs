@@ -32,7 +32,7 @@ namespace Web.Tests
             return (int)id;
         }
 
-        static string[] SmsTo(string mobile)
+        internal static string[] SmsTo(string mobile)
         {
             using (var client = new HttpClient())
                 return JArray.Parse(client.GetStringAsync("http://127.0.0.1:8095/messages").Result)
