@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -42,18 +41,6 @@ namespace Web.Tests
             var id = Convert.ToInt32(Site.Scalar("select max(Id) from tbl_Charts where Name = @n", new SqlParameter("n", name)));
             Site.Scalar("insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) select Id, 1, @c, 15 from security_Roles where RoleName = N'Admin'", new SqlParameter("c", id));
             return id;
-        }
-
-        static int AddUser(HttpClient admin, string username, string mobile, string email = null)
-        {
-            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = username, Password = "Pass1234", PasswordRepeat = "Pass1234", FirstName = username, LastName = "Test", Mobile = mobile, Email = email, Properties = "[]", Roles = new int[0], active = true }, out var status);
-            Assert.Equal(HttpStatusCode.NoContent, status);
-            return (int)Site.Scalar("select Id from security_Users where Username = @u", new SqlParameter("u", username));
-        }
-
-        static int AddRole(HttpClient admin, string name, int[] users, int[] functions = null)
-        {
-            return (int)Site.Post(admin, "api/Roles/Edit", new { Id = 0, RoleName = name, ParentRole = 0, Users = users, Functionals = functions ?? new int[0] }, out _);
         }
 
         static int Count(string sql, params SqlParameter[] parameters) => Convert.ToInt32(Site.Scalar(sql, parameters));
@@ -187,7 +174,7 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                AddUser(admin, "kpiviewer", null);
+                SecurityTests.AddUser(admin, "kpiviewer", "Pass1234");
                 using (var viewer = Site.SignIn("kpiviewer", "Pass1234"))
                 {
                     Site.Get(viewer, "api/Kpis/kpis", out var status);
@@ -196,7 +183,7 @@ namespace Web.Tests
                     Assert.Equal(HttpStatusCode.InternalServerError, status);
                     Assert.Equal(0, Count("select count(*) from kpi_Projects where Name = N'Not mine'"));
                 }
-                AddRole(admin, "KPI editors", new[] { (int)Site.Scalar("select Id from security_Users where Username = N'kpiviewer'") }, new[] { 44 });
+                MenusTests.AddRole(admin, "KPI editors", new[] { (int)Site.Scalar("select Id from security_Users where Username = N'kpiviewer'") }, new[] { 44 });
                 using (var viewer = Site.SignIn("kpiviewer", "Pass1234"))
                 {
                     Site.Get(viewer, "api/Kpis/kpis", out var status);
@@ -217,8 +204,8 @@ namespace Web.Tests
             using (var admin = Site.SignIn("admin", "admin"))
             {
                 var chart = Chart("Sales for SMS alert");
-                var user = AddUser(admin, "alertsms", "09120000111");
-                var role = AddRole(admin, "Alert readers", new[] { user });
+                var user = SecurityTests.AddUser(admin, "alertsms", "Pass1234", mobile: "09120000111");
+                var role = MenusTests.AddRole(admin, "Alert readers", new[] { user }, new int[0]);
 
                 var preview = Site.Post(admin, "api/Alert/preview", new { isPreview = true, id = chart, alert = SalesAlert("sms", role, "30") }, out var status);
                 Assert.True((bool)preview["result"], preview.ToString());
@@ -247,8 +234,8 @@ namespace Web.Tests
             using (var admin = Site.SignIn("admin", "admin"))
             {
                 var chart = Chart("Sales for mail alert");
-                var user = AddUser(admin, "alertmail", null, "reader@example.org");
-                var role = AddRole(admin, "Alert mail readers", new[] { user });
+                var user = SecurityTests.AddUser(admin, "alertmail", "Pass1234", email: "reader@example.org");
+                var role = MenusTests.AddRole(admin, "Alert mail readers", new[] { user }, new int[0]);
                 Assert.True((bool)Site.Post(admin, "api/Settings/Mail", new { host = "127.0.0.1", port = smtp.Port, password = "none", timeout = 5000 }, out var status)["success"]);
 
                 var alert = JObject.FromObject(SalesAlert("email", role, "10"));
@@ -289,7 +276,7 @@ namespace Web.Tests
                 Assert.Equal(HttpStatusCode.InternalServerError, status);
                 Assert.Contains("شامل این امکان نمی‌باشد", (string)check["desc"]);
 
-                AddUser(admin, "alertstranger", null);
+                SecurityTests.AddUser(admin, "alertstranger", "Pass1234");
                 using (var stranger = Site.SignIn("alertstranger", "Pass1234"))
                 {
                     Site.Post(stranger, "api/Alert/preview", new { isPreview = true, id = chart, alert = SalesAlert("sms", 1, "30") }, out status);
@@ -303,9 +290,9 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                var first = AddUser(admin, "notified1", "09120000222");
-                var second = AddUser(admin, "notified2", null);
-                var role = AddRole(admin, "Notified role", new[] { second });
+                var first = SecurityTests.AddUser(admin, "notified1", "Pass1234", mobile: "09120000222");
+                var second = SecurityTests.AddUser(admin, "notified2", "Pass1234");
+                var role = MenusTests.AddRole(admin, "Notified role", new[] { second }, new int[0]);
                 var noChart = Site.Post(admin, "api/EventNotification/save/0", new { objectType = 2, objectId = 0, data = new { items = new[] { new { types = new[] { 0 } } } } }, out var status);
                 Assert.Equal("نمودار را انتخاب کنید", (string)noChart["desc"]);
 

@@ -67,13 +67,13 @@ namespace Web.Tests
             return DataSourcesTests.AddSource(Site.SignIn("admin", "admin"), "menu-shop", 2, model);
         });
 
-        static int AddUser(HttpClient admin, string username, int[] roles = null)
+        internal static int AddUser(HttpClient admin, string username, int[] roles = null)
         {
             Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = username, Password = "pass", PasswordRepeat = "pass", FirstName = username, LastName = "T", Properties = "[]", Roles = roles ?? new int[0], active = true }, out var status);
             return Scalar("select Id from security_Users where Username = @u", new SqlParameter("u", username));
         }
 
-        static int AddRole(HttpClient admin, string name, int[] users, int[] functions)
+        internal static int AddRole(HttpClient admin, string name, int[] users, int[] functions)
         {
             return (int)Site.Post(admin, "api/Roles/Edit", new { Id = 0, RoleName = name, ParentRole = 0, Users = users, Functionals = functions }, out var status);
         }

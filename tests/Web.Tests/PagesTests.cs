@@ -13,12 +13,6 @@ namespace Web.Tests
     /// </summary>
     public class PagesTests
     {
-        static int AddUser(HttpClient admin, string username, int[] roles = null)
-        {
-            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = username, Password = "pass", PasswordRepeat = "pass", FirstName = username, LastName = "T", Properties = "[]", Roles = roles ?? new int[0], active = true }, out var status);
-            return Convert.ToInt32(Site.Scalar("select Id from security_Users where Username = @u", new SqlParameter("u", username)));
-        }
-
         static JObject PageData(string html)
         {
             var start = html.IndexOf("window.page = ") + "window.page = ".Length;
@@ -49,8 +43,8 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                AddUser(admin, "pg-change");
-                AddUser(admin, "pg-system");
+                MenusTests.AddUser(admin, "pg-change");
+                MenusTests.AddUser(admin, "pg-system");
             }
             Site.Scalar("update security_Users set ForceChangePass = 1 where Username = 'pg-change'");
             using (var user = Site.SignIn("pg-change", "pass"))
@@ -76,7 +70,7 @@ namespace Web.Tests
             {
                 var role = (int)Site.Post(admin, "api/Roles/Edit", new { Id = 0, RoleName = "pg-themed", ParentRole = 0, Users = new int[0] }, out var status);
                 Site.Scalar("update security_Roles set Detail = @d where Id = " + role, new SqlParameter("d", "{\"activeTheme\":" + roleTheme + "}"));
-                AddUser(admin, "pg-theme", new[] { role });
+                MenusTests.AddUser(admin, "pg-theme", new[] { role });
                 var app = Convert.ToInt32(Site.Scalar("insert into tbl_MainMenus (Name, Detail, Type, Parent) values ('pg-app', @d, 2, 0); select scope_identity()", new SqlParameter("d", "{\"theme\":" + appTheme + "}")));
                 using (var user = Site.SignIn("pg-theme", "pass"))
                 {
@@ -91,7 +85,7 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                AddUser(admin, "pg-full");
+                MenusTests.AddUser(admin, "pg-full");
                 using (var user = Site.SignIn("pg-full", "pass"))
                 {
                     var answer = JObject.Parse(user.PostAsync("Solmerio/ToggleFullScreen?IsFullScreen=true", new StringContent("")).Result.Content.ReadAsStringAsync().Result);
@@ -107,7 +101,7 @@ namespace Web.Tests
         {
             int guest;
             using (var admin = Site.SignIn("admin", "admin"))
-                guest = AddUser(admin, "pg-guest");
+                guest = MenusTests.AddUser(admin, "pg-guest");
             Site.Scalar($"insert into tbl_PublishForm (FormId, UserId, Url, Enable, AlternateSystemUser) values (41, 1, 'pg-form', 1, {guest}), (42, 1, 'pg-off', 0, {guest}), (43, 1, 'pg-noguest', 1, 999999)");
             var menu = Convert.ToInt32(Site.Scalar("insert into tbl_Menus (Name, Type, [Order], MenuCategoryId, Active, ShowWhenInactive, showTitle, showTitleFullscreen) values ('pg-page', 4, 0, 0, 1, 0, 1, 1); select scope_identity()"));
             Site.Scalar($"insert into tbl_PublishDashboard (MenuId, UserId, Url, Enable, AlternateSystemUser) values ({menu}, 1, 'pg-dash', 1, {guest})");

@@ -14,12 +14,12 @@ namespace Web.Tests
     /// </summary>
     public class SecurityTests
     {
-        static int AddUser(HttpClient admin, string username, string password, object roles = null, string mobile = null)
+        internal static int AddUser(HttpClient admin, string username, string password, object roles = null, string mobile = null, string email = null)
         {
             var answer = Site.Post(admin, "api/Users/Edit", new
             {
                 Id = 0, Username = username, Password = password, PasswordRepeat = password, FirstName = username,
-                LastName = "Test", Mobile = mobile, Properties = "[]", Roles = roles ?? new int[0], active = true
+                LastName = "Test", Mobile = mobile, Email = email, Properties = "[]", Roles = roles ?? new int[0], active = true
             }, out var status);
             Assert.Equal(HttpStatusCode.NoContent, status);
             return (int)Site.Scalar("select Id from security_Users where Username = @u", new SqlParameter("u", username));

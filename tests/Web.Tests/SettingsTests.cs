@@ -38,9 +38,7 @@ namespace Web.Tests
         /// </summary>
         static HttpClient PlainUser(HttpClient admin, string username)
         {
-            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = username, Password = "pass-" + username, PasswordRepeat = "pass-" + username,
-                FirstName = username, LastName = "Test", Properties = "[]", Roles = new int[0], active = true }, out var status);
-            Assert.Equal(HttpStatusCode.NoContent, status);
+            SecurityTests.AddUser(admin, username, "pass-" + username);
             return Site.SignIn(username, "pass-" + username);
         }
 
