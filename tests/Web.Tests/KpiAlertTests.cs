@@ -43,8 +43,6 @@ namespace Web.Tests
             return id;
         }
 
-        static int Count(string sql, params SqlParameter[] parameters) => Convert.ToInt32(Site.Scalar(sql, parameters));
-
         [Fact]
         public void KpiProjectsAndAreasAreAddedRenamedListedAndDeleted()
         {
@@ -57,12 +55,12 @@ namespace Web.Tests
                 Assert.Contains("Sales KPIs", names);
                 Assert.Contains("People KPIs", names);
                 Site.Post(admin, "api/KpiManagement/deleteProject/" + second, new { }, out status);
-                Assert.Equal(0, Count("select count(*) from kpi_Projects where Id = @i", new SqlParameter("i", second)));
+                Assert.Equal(0, MenusTests.Scalar("select count(*) from kpi_Projects where Id = @i", new SqlParameter("i", second)));
 
                 var area = (int)Site.Post(admin, "api/KpiManagement/addArea", new { id = 0, name = "North", desc = "northern cities" }, out status)["id"];
                 Assert.Equal("northern cities", (string)Site.Scalar("select [Desc] from kpi_Areas where Id = @i", new SqlParameter("i", area)));
                 Site.Post(admin, "api/KpiManagement/deleteArea/" + area, new { }, out status);
-                Assert.Equal(0, Count("select count(*) from kpi_Areas where Id = @i", new SqlParameter("i", area)));
+                Assert.Equal(0, MenusTests.Scalar("select count(*) from kpi_Areas where Id = @i", new SqlParameter("i", area)));
                 Site.Post(admin, "api/KpiManagement/deleteproject", new { id = first }, out status);
                 Assert.Equal(HttpStatusCode.NoContent, status);
             }
@@ -116,7 +114,7 @@ namespace Web.Tests
                 Assert.Single(Site.Get(admin, "api/KpiManagement/Areas/" + project, out status)["result"]);
 
                 Site.Post(admin, "api/Kpis/deleteKpi/" + root, new { }, out status);
-                Assert.Equal(0, Count("select count(*) from kpi_Kpis where Project = @p", new SqlParameter("p", project)));
+                Assert.Equal(0, MenusTests.Scalar("select count(*) from kpi_Kpis where Project = @p", new SqlParameter("p", project)));
                 // The KPIs' links to their dimension went with them: the dimension is no longer in use.
                 Site.Post(admin, "api/KpiDimentions/delete/" + dim, new { }, out status);
                 Assert.Equal(HttpStatusCode.NoContent, status);
@@ -181,7 +179,7 @@ namespace Web.Tests
                     Assert.Equal(HttpStatusCode.InternalServerError, status);
                     Site.Post(viewer, "api/KpiManagement/AddProject", new { id = 0, name = "Not mine" }, out status);
                     Assert.Equal(HttpStatusCode.InternalServerError, status);
-                    Assert.Equal(0, Count("select count(*) from kpi_Projects where Name = N'Not mine'"));
+                    Assert.Equal(0, MenusTests.Scalar("select count(*) from kpi_Projects where Name = N'Not mine'"));
                 }
                 MenusTests.AddRole(admin, "KPI editors", new[] { (int)Site.Scalar("select Id from security_Users where Username = N'kpiviewer'") }, new[] { 44 });
                 using (var viewer = Site.SignIn("kpiviewer", "Pass1234"))
@@ -218,7 +216,7 @@ namespace Web.Tests
                 var sent = Site.Post(admin, "api/Alert/preview", new { isPreview = false, id = chart, alert = SalesAlert("sms", role, "30") }, out status);
                 Assert.True((bool)sent["messages"][0]["sent"]);
                 Assert.Contains("Tehran :: Amount:120", SecurityTests.SmsTo("09120000111").Single());
-                Assert.Equal(1, Count("select count(*) from tbl_Notifications where UserId = @u and ChartId = @c and AlertTitle = N'Big cities'", new SqlParameter("u", user), new SqlParameter("c", chart)));
+                Assert.Equal(1, MenusTests.Scalar("select count(*) from tbl_Notifications where UserId = @u and ChartId = @c and AlertTitle = N'Big cities'", new SqlParameter("u", user), new SqlParameter("c", chart)));
 
                 var none = Site.Post(admin, "api/Alert/preview", new { isPreview = false, id = chart, alert = SalesAlert("sms", role, "1000") }, out status);
                 Assert.False((bool)none["result"]);
@@ -304,7 +302,7 @@ namespace Web.Tests
 
                 Site.Post(admin, "api/EventNotification/sendSingle", new { title = "Hello", content = "Read me", data = new { items = new[] { new { types = new[] { 0, 1 }, users = new[] { first, second }, roles = new[] { role } } } } }, out status);
                 Assert.Equal(HttpStatusCode.OK, status);
-                Assert.Equal(2, Count("select count(*) from tbl_Notifications where AlertTitle = N'Hello' and Content = N'Read me' and UserId in (@a, @b)", new SqlParameter("a", first), new SqlParameter("b", second)));
+                Assert.Equal(2, MenusTests.Scalar("select count(*) from tbl_Notifications where AlertTitle = N'Hello' and Content = N'Read me' and UserId in (@a, @b)", new SqlParameter("a", first), new SqlParameter("b", second)));
                 Assert.Equal(new[] { "Hello\nRead me" }, SecurityTests.SmsTo("09120000222"));
 
                 // The rule fires when a user is edited (event 1 of users): its users and its role's members are told.
@@ -312,10 +310,10 @@ namespace Web.Tests
                 var info = Site.Get(admin, "api/Users/GetInfo/" + second, out status)["user"];
                 info["Email"] = "notified2@example.org";
                 Site.Post(admin, "api/Users/Edit", info, out status);
-                Assert.Equal(2, Count("select count(*) from tbl_Notifications where Content like N'%notified2%' and UserId in (@a, @b)", new SqlParameter("a", first), new SqlParameter("b", second)));
+                Assert.Equal(2, MenusTests.Scalar("select count(*) from tbl_Notifications where Content like N'%notified2%' and UserId in (@a, @b)", new SqlParameter("a", first), new SqlParameter("b", second)));
 
                 Site.Post(admin, "api/EventNotification/delete/" + id, new { }, out status);
-                Assert.Equal(0, Count("select count(*) from tbl_NotificationEvents where Id = @i", new SqlParameter("i", id)));
+                Assert.Equal(0, MenusTests.Scalar("select count(*) from tbl_NotificationEvents where Id = @i", new SqlParameter("i", id)));
             }
         }
     }

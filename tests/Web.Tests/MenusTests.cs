@@ -20,7 +20,7 @@ namespace Web.Tests
     {
         static int AdminRole => (int)Site.Scalar("select Id from security_Roles where RoleName = 'Admin'");
 
-        static int Scalar(string sql, params SqlParameter[] parameters) => Convert.ToInt32(Site.Scalar(sql, parameters));
+        internal static int Scalar(string sql, params SqlParameter[] parameters) => Convert.ToInt32(Site.Scalar(sql, parameters));
 
         /// <summary>
         /// A main menu, a category in it and pages in the category, made through the page editor

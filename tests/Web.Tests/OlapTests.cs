@@ -178,16 +178,15 @@ namespace Web.Tests
         {
             var admin = Site.SignIn("admin", "admin");
             object Model(string name, int modelType) => new { Name = name, Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT 1 AS one", RolesActions = new[] { "15-1" }, ModelType = modelType };
-            int Number(string sql, string name) => Convert.ToInt32(Site.Scalar(sql, new SqlParameter("n", name)));
 
             var refused = Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model = Model("olap-analytical", 1) }, out var status);
             Assert.Equal(NoDax, (string)refused["desc"]);
-            Assert.Equal(0, Number("select count(*) from tbl_DataSources where Name = @n", "olap-analytical"));
+            Assert.Equal(0, MenusTests.Scalar("select count(*) from tbl_DataSources where Name = @n", new SqlParameter("n", "olap-analytical")));
 
             var id = DataSourcesTests.AddSource(admin, "olap-report", 2, Model("olap-report", 0));
             var unique = (string)Site.Scalar("select UniqueId from tbl_DataSources where Id = " + id);
             Assert.True((bool)Site.Get(Site.Client(), "api/Datasources/Refresh?id=" + unique + "&username=admin", out status)["success"]);
-            Assert.Equal(0, Number("select count(*) from tbl_Logs where Subject = 'Olap' and EntityType = @n", "olap-report"));
+            Assert.Equal(0, MenusTests.Scalar("select count(*) from tbl_Logs where Subject = 'Olap' and EntityType = @n", new SqlParameter("n", "olap-report")));
 
             var edit = Site.Get(admin, "api/Datasources/GetInfo?type=2&id=" + id, out status)["model"];
             edit["ModelType"] = 1;
