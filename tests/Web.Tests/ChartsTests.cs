@@ -66,8 +66,6 @@ namespace Web.Tests
             return Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Menu_Chart (MenuId, ChartId) VALUES (@m, @c); SELECT CAST(scope_identity() AS int)", new SqlParameter("m", menu), new SqlParameter("c", chartId)));
         }
 
-        static JToken Mvc(HttpClient client, string url, object body, out HttpStatusCode status) => Site.Post(client, url, body, out status);
-
         static string Rows(JToken answer) => string.Join(",", answer["matrix"].Select((m, i) => string.Join("/", m["captions"]) + "=" + string.Join("/", answer["series"]["data"][i])));
 
         [Fact]
@@ -211,7 +209,7 @@ namespace Web.Tests
             Assert.True(status == HttpStatusCode.OK, root?.ToString());
             Assert.Equal(new[] { "1||Tehran|2" }, root["treeData"].Select(r => string.Join("|", r)));
             Assert.Equal(new[] { "1-1", "1-2", "1-3", "1-4" }, root["treeData2"].Select(r => r[0] + "-" + r[1]).OrderBy(m => m));
-            var children = Mvc(admin, "Charts/BarChart/getTreeData", new { chartId = id, parent = "1" }, out status);
+            var children = Site.Post(admin, "Charts/BarChart/getTreeData", new { chartId = id, parent = "1" }, out status);
             Assert.True(status == HttpStatusCode.OK, children?.ToString());
             Assert.Equal(new[] { "2|1|Tehran|1", "3|1|Shiraz|0" }, children["ds"].Select(r => string.Join("|", r)));
 
@@ -224,7 +222,7 @@ namespace Web.Tests
         {
             var admin = Site.SignIn("admin", "admin");
             var id = AddChart("city-control", new[] { Level("city", "city") }, new object[0]);
-            var answer = Mvc(admin, "Charts/UserControl/GetColumnMembers", new { chartId = id }, out var status);
+            var answer = Site.Post(admin, "Charts/UserControl/GetColumnMembers", new { chartId = id }, out var status);
             Assert.True(status == HttpStatusCode.OK, answer?.ToString());
             Assert.Equal(new[] { "Qom", "Shiraz", "Tehran" }, answer["matrixx"].Select(m => (string)m["Key"]));
             Assert.Equal("city", (string)answer["dim"]);
@@ -326,18 +324,18 @@ namespace Web.Tests
             Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Menu_Chart where ChartId = " + id)));
             Assert.Contains("نام نمی‌تواند خالی باشد", admin.PostAsync("Moderation/Charts/Edit", Form("")).Result.Content.ReadAsStringAsync().Result);
 
-            var copy = Mvc(admin, "Moderation/Charts/CloneChart", new { Id = id, PageId = page }, out var status);
+            var copy = Site.Post(admin, "Moderation/Charts/CloneChart", new { Id = id, PageId = page }, out var status);
             Assert.True((bool)copy["Success"], copy.ToString());
             Assert.True((bool)Site.Get(admin, $"Moderation/Charts/CheckColumns?chartId={id}&fromDatasource={Source.Value}&toDatasource={Source.Value}", out status)["Success"]);
             Assert.True((bool)Site.Get(admin, $"Moderation/Charts/ChangeDatasource?chartId={id}&fromDatasource={Source.Value}&toDatasource={Source.Value}", out status)["Success"]);
             var folder = Folder("moderated-folder");
-            Assert.True((bool)Mvc(admin, "Moderation/Charts/MoveToPackage", new { Ids = new[] { "ChartId-" + id }, packageId = folder }, out status)["Success"]);
+            Assert.True((bool)Site.Post(admin, "Moderation/Charts/MoveToPackage", new { Ids = new[] { "ChartId-" + id }, packageId = folder }, out status)["Success"]);
             Assert.Equal(folder, Convert.ToInt32(Site.Scalar("select PackageId from tbl_Charts where Id = " + id)));
-            var copies = Mvc(admin, "Moderation/Charts/CloneCharts", new { Ids = new[] { "ChartId-" + id } }, out status);
+            var copies = Site.Post(admin, "Moderation/Charts/CloneCharts", new { Ids = new[] { "ChartId-" + id } }, out status);
             Assert.Equal("moderated-2", (string)copies["items"][0]["Name"]);
-            var deleted = Mvc(admin, "Moderation/Charts/DeleteCharts", new { Ids = new[] { "ChartId-" + (int)copy["Id"], "ChartId-" + (int)copies["items"][0]["thisId"] } }, out status);
+            var deleted = Site.Post(admin, "Moderation/Charts/DeleteCharts", new { Ids = new[] { "ChartId-" + (int)copy["Id"], "ChartId-" + (int)copies["items"][0]["thisId"] } }, out status);
             Assert.Equal(2, deleted["DeletedIds"].Count());
-            Assert.True((bool)Mvc(admin, "Moderation/Charts/Delete", new { Id = id }, out status)["Success"]);
+            Assert.True((bool)Site.Post(admin, "Moderation/Charts/Delete", new { Id = id }, out status)["Success"]);
             Assert.Equal(0, Convert.ToInt32(ChartCount("moderated-2")));
         }
 
