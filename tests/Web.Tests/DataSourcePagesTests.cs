@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -154,21 +153,7 @@ namespace Web.Tests
         [Fact]
         public void WebServiceSourceIsTestedAndSaved()
         {
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:8098/");
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                    try
-                    {
-                        var ctx = listener.GetContext();
-                        var body = Encoding.UTF8.GetBytes("{\"data\":{\"items\":[{\"city\":\"Tabriz\",\"n\":1},{\"city\":\"Yazd\",\"n\":2}]}}");
-                        ctx.Response.OutputStream.Write(body, 0, body.Length);
-                        ctx.Response.Close();
-                    }
-                    catch (HttpListenerException) { }
-            }) { IsBackground = true }.Start();
+            var listener = DataSourcesTests.WebService("http://127.0.0.1:8098/", "{\"data\":{\"items\":[{\"city\":\"Tabriz\",\"n\":1},{\"city\":\"Yazd\",\"n\":2}]}}");
             try
             {
                 using (var admin = Site.SignIn("admin", "admin"))

@@ -66,6 +66,34 @@ namespace Web.Tests
         }
 
         /// <summary>
+        /// A web service at prefix that answers every request with json, its content type set
+        /// when one is given; the caller stops it.
+        /// </summary>
+        internal static HttpListener WebService(string prefix, string json, string contentType = null)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        var ctx = listener.GetContext();
+                        var body = Encoding.UTF8.GetBytes(json);
+                        if (contentType != null)
+                            ctx.Response.ContentType = contentType;
+                        ctx.Response.OutputStream.Write(body, 0, body.Length);
+                        ctx.Response.Close();
+                    }
+                    catch (HttpListenerException) { }
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
+        }
+
+        /// <summary>
         /// A workbook of one sheet named Sales, its cells inline strings.
         /// </summary>
         internal static byte[] Xlsx(string[][] rows)
@@ -170,25 +198,7 @@ namespace Web.Tests
         [Fact]
         public void WebServiceSourceCallsTheGivenUrl()
         {
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:8097/");
-            listener.Start();
-            var serving = new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        var ctx = listener.GetContext();
-                        var body = Encoding.UTF8.GetBytes("{\"data\":{\"items\":[{\"city\":\"Tehran\",\"n\":3},{\"city\":\"Qom\",\"n\":4}]}}");
-                        ctx.Response.ContentType = "application/json";
-                        ctx.Response.OutputStream.Write(body, 0, body.Length);
-                        ctx.Response.Close();
-                    }
-                    catch (HttpListenerException) { }
-                }
-            }) { IsBackground = true };
-            serving.Start();
+            var listener = WebService("http://127.0.0.1:8097/", "{\"data\":{\"items\":[{\"city\":\"Tehran\",\"n\":3},{\"city\":\"Qom\",\"n\":4}]}}", "application/json");
             try
             {
                 using (var admin = Site.SignIn("admin", "admin"))
