@@ -3,10 +3,8 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -138,7 +136,7 @@ namespace Web.Tests
                 Assert.Contains("csv - xls - xlsx", Upload(admin, "CSV", "notes.txt", Encoding.UTF8.GetBytes("a"), out var status));
                 Assert.Equal(HttpStatusCode.InternalServerError, status);
                 Assert.Equal("{err : invalidFileType}", Upload(admin, "XLS", "pg.csv", Encoding.UTF8.GetBytes("a,b\n1,2\n"), out status));
-                var xlsx = (byte[])typeof(DataSourcesTests).GetMethod("Xlsx", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { new[] { "region", "total" }, new[] { "North", "12" } } });
+                var xlsx = DataSourcesTests.Xlsx(new[] { new[] { "region", "total" }, new[] { "North", "12" } });
                 Assert.Equal("[\"Sales\"]", Upload(admin, "XLS", "pg-sales.xlsx", xlsx, out status));
                 Assert.Equal("[[\"region\",\"total\"],[\"North\",\"12\"]]", Site.Get(admin, "Moderation/Excel/Data?sheetName=Sales", out status).ToString(Formatting.None));
 
@@ -155,21 +153,7 @@ namespace Web.Tests
         [Fact]
         public void WebServiceSourceIsTestedAndSaved()
         {
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:8098/");
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                    try
-                    {
-                        var ctx = listener.GetContext();
-                        var body = Encoding.UTF8.GetBytes("{\"data\":{\"items\":[{\"city\":\"Tabriz\",\"n\":1},{\"city\":\"Yazd\",\"n\":2}]}}");
-                        ctx.Response.OutputStream.Write(body, 0, body.Length);
-                        ctx.Response.Close();
-                    }
-                    catch (HttpListenerException) { }
-            }) { IsBackground = true }.Start();
+            var listener = DataSourcesTests.WebService("http://127.0.0.1:8098/", "{\"data\":{\"items\":[{\"city\":\"Tabriz\",\"n\":1},{\"city\":\"Yazd\",\"n\":2}]}}");
             try
             {
                 using (var admin = Site.SignIn("admin", "admin"))

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -18,19 +17,12 @@ namespace Web.Tests
         static readonly Lazy<int> sales = new Lazy<int>(() =>
         {
             // A SQL Server source of four sales rows, as the data source page adds one.
-            using (var c = new SqlConnection("Data Source=127.0.0.1,14333;Initial Catalog=KpiAlertSales;User ID=sa;Password=sa;Encrypt=False"))
-            using (var cmd = new SqlCommand("create table sales (city nvarchar(50), amount int); insert into sales values (N'Tehran', 100), (N'Tehran', 20), (N'Shiraz', 5), (N'Tabriz', 40)", c))
-            {
-                c.Open();
-                cmd.ExecuteNonQuery();
-            }
+            DataSourcesTests.SqlServer("KpiAlertSales", "create table sales (city nvarchar(50), amount int); insert into sales values (N'Tehran', 100), (N'Tehran', 20), (N'Shiraz', 5), (N'Tabriz', 40)");
             using (var admin = Site.SignIn("admin", "admin"))
             {
                 var model = new { Name = "KpiAlertSales", Host = "127.0.0.1", Port = 14333, Database = "KpiAlertSales", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "select city, amount from sales", RolesActions = new[] { "15-1" } };
-                var answer = Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model }, out var status);
-                Assert.True(status == HttpStatusCode.OK, answer?.ToString());
+                return DataSourcesTests.AddSource(admin, "KpiAlertSales", 2, model);
             }
-            return Convert.ToInt32(Site.Scalar("select Id from tbl_DataSources where Name = N'KpiAlertSales'"));
         });
 
         /// <summary>
@@ -51,27 +43,6 @@ namespace Web.Tests
             return id;
         }
 
-        static int AddUser(HttpClient admin, string username, string mobile, string email = null)
-        {
-            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = username, Password = "Pass1234", PasswordRepeat = "Pass1234", FirstName = username, LastName = "Test", Mobile = mobile, Email = email, Properties = "[]", Roles = new int[0], active = true }, out var status);
-            Assert.Equal(HttpStatusCode.NoContent, status);
-            return (int)Site.Scalar("select Id from security_Users where Username = @u", new SqlParameter("u", username));
-        }
-
-        static int AddRole(HttpClient admin, string name, int[] users, int[] functions = null)
-        {
-            return (int)Site.Post(admin, "api/Roles/Edit", new { Id = 0, RoleName = name, ParentRole = 0, Users = users, Functionals = functions ?? new int[0] }, out _);
-        }
-
-        static string[] SmsTo(string mobile)
-        {
-            using (var client = new HttpClient())
-                return JArray.Parse(client.GetStringAsync("http://127.0.0.1:8095/messages").Result)
-                    .Where(m => (string)m["to"] == mobile).Select(m => (string)m["text"]).ToArray();
-        }
-
-        static int Count(string sql, params SqlParameter[] parameters) => Convert.ToInt32(Site.Scalar(sql, parameters));
-
         [Fact]
         public void KpiProjectsAndAreasAreAddedRenamedListedAndDeleted()
         {
@@ -84,12 +55,12 @@ namespace Web.Tests
                 Assert.Contains("Sales KPIs", names);
                 Assert.Contains("People KPIs", names);
                 Site.Post(admin, "api/KpiManagement/deleteProject/" + second, new { }, out status);
-                Assert.Equal(0, Count("select count(*) from kpi_Projects where Id = @i", new SqlParameter("i", second)));
+                Assert.Equal(0, MenusTests.Scalar("select count(*) from kpi_Projects where Id = @i", new SqlParameter("i", second)));
 
                 var area = (int)Site.Post(admin, "api/KpiManagement/addArea", new { id = 0, name = "North", desc = "northern cities" }, out status)["id"];
                 Assert.Equal("northern cities", (string)Site.Scalar("select [Desc] from kpi_Areas where Id = @i", new SqlParameter("i", area)));
                 Site.Post(admin, "api/KpiManagement/deleteArea/" + area, new { }, out status);
-                Assert.Equal(0, Count("select count(*) from kpi_Areas where Id = @i", new SqlParameter("i", area)));
+                Assert.Equal(0, MenusTests.Scalar("select count(*) from kpi_Areas where Id = @i", new SqlParameter("i", area)));
                 Site.Post(admin, "api/KpiManagement/deleteproject", new { id = first }, out status);
                 Assert.Equal(HttpStatusCode.NoContent, status);
             }
@@ -143,7 +114,7 @@ namespace Web.Tests
                 Assert.Single(Site.Get(admin, "api/KpiManagement/Areas/" + project, out status)["result"]);
 
                 Site.Post(admin, "api/Kpis/deleteKpi/" + root, new { }, out status);
-                Assert.Equal(0, Count("select count(*) from kpi_Kpis where Project = @p", new SqlParameter("p", project)));
+                Assert.Equal(0, MenusTests.Scalar("select count(*) from kpi_Kpis where Project = @p", new SqlParameter("p", project)));
                 // The KPIs' links to their dimension went with them: the dimension is no longer in use.
                 Site.Post(admin, "api/KpiDimentions/delete/" + dim, new { }, out status);
                 Assert.Equal(HttpStatusCode.NoContent, status);
@@ -201,16 +172,16 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                AddUser(admin, "kpiviewer", null);
+                SecurityTests.AddUser(admin, "kpiviewer", "Pass1234");
                 using (var viewer = Site.SignIn("kpiviewer", "Pass1234"))
                 {
                     Site.Get(viewer, "api/Kpis/kpis", out var status);
                     Assert.Equal(HttpStatusCode.InternalServerError, status);
                     Site.Post(viewer, "api/KpiManagement/AddProject", new { id = 0, name = "Not mine" }, out status);
                     Assert.Equal(HttpStatusCode.InternalServerError, status);
-                    Assert.Equal(0, Count("select count(*) from kpi_Projects where Name = N'Not mine'"));
+                    Assert.Equal(0, MenusTests.Scalar("select count(*) from kpi_Projects where Name = N'Not mine'"));
                 }
-                AddRole(admin, "KPI editors", new[] { (int)Site.Scalar("select Id from security_Users where Username = N'kpiviewer'") }, new[] { 44 });
+                MenusTests.AddRole(admin, "KPI editors", new[] { (int)Site.Scalar("select Id from security_Users where Username = N'kpiviewer'") }, new[] { 44 });
                 using (var viewer = Site.SignIn("kpiviewer", "Pass1234"))
                 {
                     Site.Get(viewer, "api/Kpis/kpis", out var status);
@@ -231,8 +202,8 @@ namespace Web.Tests
             using (var admin = Site.SignIn("admin", "admin"))
             {
                 var chart = Chart("Sales for SMS alert");
-                var user = AddUser(admin, "alertsms", "09120000111");
-                var role = AddRole(admin, "Alert readers", new[] { user });
+                var user = SecurityTests.AddUser(admin, "alertsms", "Pass1234", mobile: "09120000111");
+                var role = MenusTests.AddRole(admin, "Alert readers", new[] { user }, new int[0]);
 
                 var preview = Site.Post(admin, "api/Alert/preview", new { isPreview = true, id = chart, alert = SalesAlert("sms", role, "30") }, out var status);
                 Assert.True((bool)preview["result"], preview.ToString());
@@ -240,17 +211,17 @@ namespace Web.Tests
                 Assert.StartsWith("Big cities\nTabriz :: Amount:40\nTehran :: Amount:120\n", ((string)message["text"]).Replace("\r", ""));
                 Assert.Equal(new[] { "09120000111" }, message["recipients"].Select(r => (string)r));
                 Assert.False((bool)message["sent"]);
-                Assert.Empty(SmsTo("09120000111"));
+                Assert.Empty(SecurityTests.SmsTo("09120000111"));
 
                 var sent = Site.Post(admin, "api/Alert/preview", new { isPreview = false, id = chart, alert = SalesAlert("sms", role, "30") }, out status);
                 Assert.True((bool)sent["messages"][0]["sent"]);
-                Assert.Contains("Tehran :: Amount:120", SmsTo("09120000111").Single());
-                Assert.Equal(1, Count("select count(*) from tbl_Notifications where UserId = @u and ChartId = @c and AlertTitle = N'Big cities'", new SqlParameter("u", user), new SqlParameter("c", chart)));
+                Assert.Contains("Tehran :: Amount:120", SecurityTests.SmsTo("09120000111").Single());
+                Assert.Equal(1, MenusTests.Scalar("select count(*) from tbl_Notifications where UserId = @u and ChartId = @c and AlertTitle = N'Big cities'", new SqlParameter("u", user), new SqlParameter("c", chart)));
 
                 var none = Site.Post(admin, "api/Alert/preview", new { isPreview = false, id = chart, alert = SalesAlert("sms", role, "1000") }, out status);
                 Assert.False((bool)none["result"]);
                 Assert.StartsWith("هیچ شرط درستی در نمودار پیدا نشد", (string)none["errorMessage"]);
-                Assert.Single(SmsTo("09120000111"));
+                Assert.Single(SecurityTests.SmsTo("09120000111"));
             }
         }
 
@@ -261,8 +232,8 @@ namespace Web.Tests
             using (var admin = Site.SignIn("admin", "admin"))
             {
                 var chart = Chart("Sales for mail alert");
-                var user = AddUser(admin, "alertmail", null, "reader@example.org");
-                var role = AddRole(admin, "Alert mail readers", new[] { user });
+                var user = SecurityTests.AddUser(admin, "alertmail", "Pass1234", email: "reader@example.org");
+                var role = MenusTests.AddRole(admin, "Alert mail readers", new[] { user }, new int[0]);
                 Assert.True((bool)Site.Post(admin, "api/Settings/Mail", new { host = "127.0.0.1", port = smtp.Port, password = "none", timeout = 5000 }, out var status)["success"]);
 
                 var alert = JObject.FromObject(SalesAlert("email", role, "10"));
@@ -303,7 +274,7 @@ namespace Web.Tests
                 Assert.Equal(HttpStatusCode.InternalServerError, status);
                 Assert.Contains("شامل این امکان نمی‌باشد", (string)check["desc"]);
 
-                AddUser(admin, "alertstranger", null);
+                SecurityTests.AddUser(admin, "alertstranger", "Pass1234");
                 using (var stranger = Site.SignIn("alertstranger", "Pass1234"))
                 {
                     Site.Post(stranger, "api/Alert/preview", new { isPreview = true, id = chart, alert = SalesAlert("sms", 1, "30") }, out status);
@@ -317,9 +288,9 @@ namespace Web.Tests
         {
             using (var admin = Site.SignIn("admin", "admin"))
             {
-                var first = AddUser(admin, "notified1", "09120000222");
-                var second = AddUser(admin, "notified2", null);
-                var role = AddRole(admin, "Notified role", new[] { second });
+                var first = SecurityTests.AddUser(admin, "notified1", "Pass1234", mobile: "09120000222");
+                var second = SecurityTests.AddUser(admin, "notified2", "Pass1234");
+                var role = MenusTests.AddRole(admin, "Notified role", new[] { second }, new int[0]);
                 var noChart = Site.Post(admin, "api/EventNotification/save/0", new { objectType = 2, objectId = 0, data = new { items = new[] { new { types = new[] { 0 } } } } }, out var status);
                 Assert.Equal("نمودار را انتخاب کنید", (string)noChart["desc"]);
 
@@ -331,18 +302,18 @@ namespace Web.Tests
 
                 Site.Post(admin, "api/EventNotification/sendSingle", new { title = "Hello", content = "Read me", data = new { items = new[] { new { types = new[] { 0, 1 }, users = new[] { first, second }, roles = new[] { role } } } } }, out status);
                 Assert.Equal(HttpStatusCode.OK, status);
-                Assert.Equal(2, Count("select count(*) from tbl_Notifications where AlertTitle = N'Hello' and Content = N'Read me' and UserId in (@a, @b)", new SqlParameter("a", first), new SqlParameter("b", second)));
-                Assert.Equal(new[] { "Hello\nRead me" }, SmsTo("09120000222"));
+                Assert.Equal(2, MenusTests.Scalar("select count(*) from tbl_Notifications where AlertTitle = N'Hello' and Content = N'Read me' and UserId in (@a, @b)", new SqlParameter("a", first), new SqlParameter("b", second)));
+                Assert.Equal(new[] { "Hello\nRead me" }, SecurityTests.SmsTo("09120000222"));
 
                 // The rule fires when a user is edited (event 1 of users): its users and its role's members are told.
                 Site.Post(admin, "api/EventNotification/save/" + id, new { data = new { items = new[] { new { types = new[] { 0 }, events = new[] { 1 }, users = new[] { first }, roles = new[] { role } } } } }, out status);
                 var info = Site.Get(admin, "api/Users/GetInfo/" + second, out status)["user"];
                 info["Email"] = "notified2@example.org";
                 Site.Post(admin, "api/Users/Edit", info, out status);
-                Assert.Equal(2, Count("select count(*) from tbl_Notifications where Content like N'%notified2%' and UserId in (@a, @b)", new SqlParameter("a", first), new SqlParameter("b", second)));
+                Assert.Equal(2, MenusTests.Scalar("select count(*) from tbl_Notifications where Content like N'%notified2%' and UserId in (@a, @b)", new SqlParameter("a", first), new SqlParameter("b", second)));
 
                 Site.Post(admin, "api/EventNotification/delete/" + id, new { }, out status);
-                Assert.Equal(0, Count("select count(*) from tbl_NotificationEvents where Id = @i", new SqlParameter("i", id)));
+                Assert.Equal(0, MenusTests.Scalar("select count(*) from tbl_NotificationEvents where Id = @i", new SqlParameter("i", id)));
             }
         }
     }

@@ -20,7 +20,7 @@ namespace Web.Tests
     {
         static int AdminRole => (int)Site.Scalar("select Id from security_Roles where RoleName = 'Admin'");
 
-        static int Scalar(string sql, params SqlParameter[] parameters) => Convert.ToInt32(Site.Scalar(sql, parameters));
+        internal static int Scalar(string sql, params SqlParameter[] parameters) => Convert.ToInt32(Site.Scalar(sql, parameters));
 
         /// <summary>
         /// A main menu, a category in it and pages in the category, made through the page editor
@@ -62,24 +62,18 @@ namespace Web.Tests
 
         static readonly Lazy<int> Source = new Lazy<int>(() =>
         {
-            using (var c = new SqlConnection("Data Source=127.0.0.1,14333;Initial Catalog=MenuShop;User ID=sa;Password=sa;Encrypt=False"))
-            using (var cmd = new SqlCommand("CREATE TABLE sales (city nvarchar(50), amount int); INSERT INTO sales VALUES (N'Tehran', 10), (N'Qom', 7)", c))
-            {
-                c.Open();
-                cmd.ExecuteNonQuery();
-            }
+            DataSourcesTests.SqlServer("MenuShop", "CREATE TABLE sales (city nvarchar(50), amount int); INSERT INTO sales VALUES (N'Tehran', 10), (N'Qom', 7)");
             var model = new { Name = "menu-shop", Host = "127.0.0.1", Port = 14333, Database = "MenuShop", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT * FROM sales", RolesActions = new[] { "15-" + AdminRole } };
-            Site.Post(Site.SignIn("admin", "admin"), "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = false, model }, out var status);
-            return Scalar("select Id from tbl_DataSources where Name = 'menu-shop'");
+            return DataSourcesTests.AddSource(Site.SignIn("admin", "admin"), "menu-shop", 2, model);
         });
 
-        static int AddUser(HttpClient admin, string username, int[] roles = null)
+        internal static int AddUser(HttpClient admin, string username, int[] roles = null)
         {
             Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = username, Password = "pass", PasswordRepeat = "pass", FirstName = username, LastName = "T", Properties = "[]", Roles = roles ?? new int[0], active = true }, out var status);
             return Scalar("select Id from security_Users where Username = @u", new SqlParameter("u", username));
         }
 
-        static int AddRole(HttpClient admin, string name, int[] users, int[] functions)
+        internal static int AddRole(HttpClient admin, string name, int[] users, int[] functions)
         {
             return (int)Site.Post(admin, "api/Roles/Edit", new { Id = 0, RoleName = name, ParentRole = 0, Users = users, Functionals = functions }, out var status);
         }
