@@ -34,12 +34,12 @@ namespace BLL.FastReport
             return Tables.GetAllControls(model).Where(m => !string.IsNullOrEmpty(m.columnName)).ToList();
         }
 
-        private static XElement Dictionary(tbl_Forms form)
+        private static XElement Dictionary(tbl_Forms form, List<Control> columns)
         {
             return new XElement("Dictionary",
                 new XElement("TableDataSource", new XAttribute("Name", form.TableName), new XAttribute("ReferenceName", form.TableName), new XAttribute("TableName", form.TableName),
                     new XElement("Column", new XAttribute("Name", "_id"), new XAttribute("DataType", "System.Int32")),
-                    Columns(form).Select(c => new XElement("Column", new XAttribute("Name", c.columnName), new XAttribute("DataType", "System.String"), new XAttribute("Caption", c.caption ?? c.columnName)))));
+                    columns.Select(c => new XElement("Column", new XAttribute("Name", c.columnName), new XAttribute("DataType", "System.String"), new XAttribute("Caption", c.caption ?? c.columnName)))));
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace BLL.FastReport
                 throw new UserErrorException("فرم یافت نشد");
             var columns = Columns(form);
             var report = new XElement("Report", new XAttribute("ReportInfo.Name", form.Name ?? ""),
-                Dictionary(form),
+                Dictionary(form, columns),
                 new XElement("ReportPage", new XAttribute("Name", "Page1"),
                     new XElement("ReportTitleBand", new XAttribute("Name", "ReportTitle1"), new XAttribute("Height", "37.8"),
                         new XElement("TextObject", new XAttribute("Name", "Title"), new XAttribute("Left", "0"), new XAttribute("Top", "0"),
@@ -93,13 +93,13 @@ namespace BLL.FastReport
             using (var db = new DashboardAppDataEntities())
             {
                 var template = db.tbl_ReportTemplates.FirstOrDefault(m => m.Id == templateId && m.Scope == ScopeAccess.Form && m.ObjectId == form.Id);
-                frx = template == null ? createfrxBaseOnForm(routeInfo, form) : updateDataConnection(createfrxBaseOnForm(routeInfo, form), template.Data);
+                frx = template == null ? createfrxBaseOnForm(routeInfo, form) : template.Data;
             }
+            var doc = XDocument.Parse(Encoding.UTF8.GetString(frx).TrimStart('\uFEFF'));
             var table = TableFromPivot.Run("SELECT * FROM [" + form.TableName.Replace("]", "]]") + "] WHERE [_id] = @row", new List<string[]> { new[] { "@row", rowId.ToString(), "float" } });
             var row = table.Item2.FirstOrDefault() ?? throw new UserErrorException("ردیف " + rowId + " در فرم وجود ندارد");
             var values = table.Item1.Select((c, i) => new { c, v = row[i] }).ToDictionary(m => m.c, m => m.v, StringComparer.OrdinalIgnoreCase);
 
-            var doc = XDocument.Parse(Encoding.UTF8.GetString(frx).TrimStart('\uFEFF'));
             var pdf = new PdfDocument();
             pdf.Info.Title = form.Name;
             var font = new XFont("DejaVu Sans", 10, XFontStyle.Regular);
