@@ -81,7 +81,7 @@ namespace BLL.KPI
         /// </summary>
         public static object getKpiValue(string text)
         {
-            var normal = ToLatinDigits(text ?? "").Replace(",", "").Replace("٬", "").Trim();
+            var normal = Forms.Control.LatinDigits(text ?? "").Replace(",", "").Replace("٬", "").Trim();
             return double.TryParse(normal, NumberStyles.Any, CultureInfo.InvariantCulture, out var value) ? (object)value : DBNull.Value;
         }
 
@@ -93,7 +93,7 @@ namespace BLL.KPI
         /// </summary>
         public static string getDateValue(kpi_Kpis kpi, string date)
         {
-            var m = Regex.Match(ToLatinDigits(date ?? ""), @"(\d{4})\D(\d{1,2})\D(\d{1,2})");
+            var m = Regex.Match(Forms.Control.LatinDigits(date ?? ""), @"(\d{4})\D(\d{1,2})\D(\d{1,2})");
             if (!m.Success)
                 return date;
             int y = int.Parse(m.Groups[1].Value), mo = int.Parse(m.Groups[2].Value), d = int.Parse(m.Groups[3].Value);
@@ -124,17 +124,6 @@ namespace BLL.KPI
                     break;
             }
             return $"{y:0000}/{mo:00}/{d:00}";
-        }
-
-        private static string ToLatinDigits(string text)
-        {
-            var chars = text.ToCharArray();
-            for (int i = 0; i < chars.Length; i++)
-            {
-                if (chars[i] >= '۰' && chars[i] <= '۹') chars[i] = (char)('0' + chars[i] - '۰');
-                else if (chars[i] >= '٠' && chars[i] <= '٩') chars[i] = (char)('0' + chars[i] - '٠');
-            }
-            return new string(chars);
         }
     }
 }
