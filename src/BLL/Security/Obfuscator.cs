@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Configuration;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using BLL.Log;
@@ -25,23 +24,7 @@ namespace BLL.Security
         /// </summary>
         public static string Obfuscate(string text, LogManager.RouteInfo routeInfo)
         {
-            if (text == null)
-                return null;
-            using (var aes = Aes.Create())
-            {
-                aes.Key = Key();
-                aes.GenerateIV();
-                using (var ms = new MemoryStream())
-                {
-                    ms.Write(aes.IV, 0, aes.IV.Length);
-                    using (var cs = new CryptoStream(ms, aes.CreateEncryptor(), CryptoStreamMode.Write))
-                    {
-                        var bytes = Encoding.UTF8.GetBytes(text);
-                        cs.Write(bytes, 0, bytes.Length);
-                    }
-                    return Convert.ToBase64String(ms.ToArray());
-                }
-            }
+            return text == null ? null : Convert.ToBase64String(Obfuscate(Encoding.UTF8.GetBytes(text), routeInfo));
         }
 
         /// <summary>
@@ -55,15 +38,9 @@ namespace BLL.Security
             try
             {
                 var data = Convert.FromBase64String(text);
-                using (var aes = Aes.Create())
-                {
-                    aes.Key = Key();
-                    var iv = new byte[16];
-                    Array.Copy(data, iv, 16);
-                    aes.IV = iv;
-                    using (var dec = aes.CreateDecryptor())
-                        return Encoding.UTF8.GetString(dec.TransformFinalBlock(data, 16, data.Length - 16));
-                }
+                var iv = new byte[16];
+                Array.Copy(data, iv, 16);
+                return Encoding.UTF8.GetString(Decrypt(data, iv));
             }
             catch (Exception e) when (e is FormatException || e is CryptographicException || e is ArgumentException)
             {
@@ -93,18 +70,26 @@ namespace BLL.Security
         {
             try
             {
-                using (var aes = Aes.Create())
-                {
-                    aes.Key = Key();
-                    aes.IV = data.Take(16).ToArray();
-                    using (var dec = aes.CreateDecryptor())
-                        return dec.TransformFinalBlock(data, 16, data.Length - 16);
-                }
+                return Decrypt(data, data.Take(16).ToArray());
             }
             catch (Exception e) when (e is CryptographicException || e is ArgumentException)
             {
                 LogManager.Instance.Log(routeInfo, "Obfuscator", "DeObfuscate", "Failed", null, e.Message);
                 throw new Process.UserErrorException("فایل معتبر نیست");
+            }
+        }
+
+        /// <summary>
+        /// The clear bytes of data, its IV (iv) followed by the encrypted bytes.
+        /// </summary>
+        private static byte[] Decrypt(byte[] data, byte[] iv)
+        {
+            using (var aes = Aes.Create())
+            {
+                aes.Key = Key();
+                aes.IV = iv;
+                using (var dec = aes.CreateDecryptor())
+                    return dec.TransformFinalBlock(data, 16, data.Length - 16);
             }
         }
     }
