@@ -215,10 +215,7 @@ namespace BLL.Security
         /// </summary>
         public static List<int> HasPermissionForAction(int objectType, List<int> objectIds, int action, string username, LogManager.RouteInfo routeInfo = null)
         {
-            var held = RoleActions(objectType, objectIds, RoleIds(username));
-            var owned = Owned(objectType, objectIds, username);
-            return (objectIds ?? new List<int>()).Distinct()
-                .Where(id => owned.Contains(id) || (held.TryGetValue(id, out var a) && a != 0 && (a & action) == action)).ToList();
+            return UserActions(objectType, objectIds, username).Where(m => (m.Value & action) == action).Select(m => m.Key).ToList();
         }
 
         /// <summary>
@@ -265,16 +262,25 @@ namespace BLL.Security
         /// </summary>
         public static List<ObjectPemission> getObjectPemissions(int objectType, List<int> objectIds, string username)
         {
-            var held = RoleActions(objectType, objectIds, RoleIds(username));
-            var owned = Owned(objectType, objectIds, username);
-            return (objectIds ?? new List<int>()).Distinct()
-                .Where(id => owned.Contains(id) || (held.TryGetValue(id, out var a) && a != 0))
-                .Select(id => ToPermission(id, owned.Contains(id) ? 15 : held[id])).ToList();
+            return UserActions(objectType, objectIds, username).Select(m => ToPermission(m.Key, m.Value)).ToList();
         }
 
-        private static List<int> Owned(int objectType, List<int> objectIds, string username)
+        /// <summary>
+        /// The actions (sum of flags) the user holds on each of the given items on which they hold
+        /// any: those their roles hold, or every flag on an item they own.
+        /// </summary>
+        private static List<KeyValuePair<int, int>> UserActions(int objectType, List<int> objectIds, string username)
         {
-            var userId = Users.getUserByUsername(username)?.Id;
+            var user = Users.getUserByUsername(username);
+            var held = RoleActions(objectType, objectIds, user?.security_Roles.Select(m => m.Id).ToList() ?? new List<int>());
+            var owned = Owned(objectType, objectIds, user?.Id);
+            return (objectIds ?? new List<int>()).Distinct()
+                .Where(id => owned.Contains(id) || (held.TryGetValue(id, out var a) && a != 0))
+                .Select(id => new KeyValuePair<int, int>(id, owned.Contains(id) ? ~0 : held[id])).ToList();
+        }
+
+        private static List<int> Owned(int objectType, List<int> objectIds, int? userId)
+        {
             var ids = objectIds ?? new List<int>();
             if (userId == null || ids.Count == 0)
                 return new List<int>();
