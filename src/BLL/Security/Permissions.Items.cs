@@ -375,11 +375,19 @@ namespace BLL.Security
             var roles = RoleIds(username);
             using (var db = new DashboardAppDataEntities())
             {
-                foreach (var roleId in roles)
-                    foreach (var flag in new[] { 1, 2, 4, 8 })
-                        db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = roleId, ObjectType = objectType, ObjectId = objectId, Action = flag });
+                GrantCreator(db, roles, objectId, objectType, new[] { 1, 2, 4, 8 });
                 db.SaveChanges();
             }
+        }
+
+        /// <summary>
+        /// Adds to db (not saved) the rows giving each of the roles each of the flags on an item.
+        /// </summary>
+        public static void GrantCreator(DashboardAppDataEntities db, List<int> roleIds, int objectId, int objectType, int[] flags)
+        {
+            foreach (var roleId in roleIds)
+                foreach (var flag in flags)
+                    db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = roleId, ObjectType = objectType, ObjectId = objectId, Action = flag });
         }
 
         /// <summary>

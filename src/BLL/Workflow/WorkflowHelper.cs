@@ -388,9 +388,8 @@ namespace BLL.Workflow
             db.SaveChanges();
             ds.Sign = Integrity.Instance.CalcSign(ds);
             if (isNew)
-                foreach (var roleId in db.security_Users.Where(u => u.Id == userId).SelectMany(u => u.security_Roles).Select(r => r.Id).ToList())
-                    foreach (var flag in new[] { 1, 2, 4, 8 })
-                        db.security_PermissionsInRoles.Add(new security_PermissionsInRoles { RoleId = roleId, ObjectType = (int)ObjectType.DataSource, ObjectId = (int)ds.Id, Action = flag });
+                Permissions.GrantCreator(db, db.security_Users.Where(u => u.Id == userId).SelectMany(u => u.security_Roles).Select(r => r.Id).ToList(),
+                    (int)ds.Id, (int)ObjectType.DataSource, new[] { 1, 2, 4, 8 });
             db.SaveChanges();
             QueryCache.ClearCache(ds.Id);
             DatasourceColumns.Instance.Reset(ds.Id);
