@@ -2,7 +2,6 @@ using System;
 using BLL.Log;
 using BLL.Process;
 using EDMs;
-using Newtonsoft.Json;
 
 namespace BLL.Security
 {
@@ -29,18 +28,11 @@ namespace BLL.Security
         }
 
         /// <summary>
-        /// The sign of a row of a kind that has one (a user, data source or chart); otherwise of
-        /// the row's JSON.
+        /// The sign of a chart, for callers that name its type.
         /// </summary>
-        public string CalcSign<T>(T row)
+        public string CalcSign<T>(T row) where T : tbl_Charts
         {
-            switch (row)
-            {
-                case tbl_Charts chart: return CalcSign(chart);
-                case tbl_DataSources ds: return CalcSign(ds);
-                case security_Users user: return CalcSign(user);
-            }
-            return Hash(JsonConvert.SerializeObject(row));
+            return CalcSign((tbl_Charts)row);
         }
 
         /// <summary>
@@ -48,10 +40,7 @@ namespace BLL.Security
         /// </summary>
         public bool CheckSign(tbl_Charts chart, LogManager.RouteInfo routeInfo)
         {
-            var valid = chart.Sign == CalcSign(chart);
-            if (!valid)
-                LogManager.Instance.Log(routeInfo, "Integrity", "CheckSign", "Failed", "tbl_Charts", chart.Name);
-            return valid;
+            return CheckSign(chart.Sign, CalcSign(chart), "tbl_Charts", chart.Name, routeInfo);
         }
     }
 }

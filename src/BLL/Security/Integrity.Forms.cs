@@ -19,10 +19,7 @@ namespace BLL.Security
         /// </summary>
         public bool CheckSign(tbl_Forms form, LogManager.RouteInfo routeInfo)
         {
-            var valid = form.Sign == CalcSign(form);
-            if (!valid)
-                LogManager.Instance.Log(routeInfo, "Integrity", "CheckSign", "Failed", "tbl_Forms", form.Name);
-            return valid;
+            return CheckSign(form.Sign, CalcSign(form), "tbl_Forms", form.Name, routeInfo);
         }
     }
 }

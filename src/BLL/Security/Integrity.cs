@@ -44,10 +44,7 @@ namespace BLL.Security
         /// </summary>
         public bool CheckSign(tbl_DataSources ds, LogManager.RouteInfo routeInfo)
         {
-            var valid = ds.Sign == CalcSign(ds);
-            if (!valid)
-                LogManager.Instance.Log(routeInfo, "Integrity", "CheckSign", "Failed", "tbl_DataSources", ds.Name);
-            return valid;
+            return CheckSign(ds.Sign, CalcSign(ds), "tbl_DataSources", ds.Name, routeInfo);
         }
 
         /// <summary>
@@ -55,10 +52,7 @@ namespace BLL.Security
         /// </summary>
         public bool CheckSign(security_Users user, LogManager.RouteInfo routeInfo)
         {
-            var valid = user.Sign == CalcSign(user);
-            if (!valid)
-                LogManager.Instance.Log(routeInfo, "Integrity", "CheckSign", "Failed", "security_Users", user.Username);
-            return valid;
+            return CheckSign(user.Sign, CalcSign(user), "security_Users", user.Username, routeInfo);
         }
 
         /// <summary>
@@ -74,9 +68,18 @@ namespace BLL.Security
         /// </summary>
         public bool CheckSign(tbl_Menus menu, LogManager.RouteInfo routeInfo)
         {
-            var valid = menu.Sign == CalcSign(menu);
+            return CheckSign(menu.Sign, CalcSign(menu), "tbl_Menus", menu.Id + "", routeInfo);
+        }
+
+        /// <summary>
+        /// True when the row's sign is the one calculated; a mismatch is logged with the row's
+        /// table and name.
+        /// </summary>
+        private static bool CheckSign(string sign, string calculated, string table, string name, LogManager.RouteInfo routeInfo)
+        {
+            var valid = sign == calculated;
             if (!valid)
-                LogManager.Instance.Log(routeInfo, "Integrity", "CheckSign", "Failed", "tbl_Menus", menu.Id + "");
+                LogManager.Instance.Log(routeInfo, "Integrity", "CheckSign", "Failed", table, name);
             return valid;
         }
     }
