@@ -96,7 +96,7 @@ namespace BLL.FastReport
                 frx = template == null ? createfrxBaseOnForm(routeInfo, form) : template.Data;
             }
             var doc = XDocument.Parse(Encoding.UTF8.GetString(frx).TrimStart('\uFEFF'));
-            var table = TableFromPivot.Run("SELECT * FROM [" + form.TableName.Replace("]", "]]") + "] WHERE [_id] = @row", new List<string[]> { new[] { "@row", rowId.ToString(), "float" } });
+            var table = TableFromPivot.Run("SELECT * FROM " + Tables.Q(form.TableName) + " WHERE [_id] = @row", new List<string[]> { new[] { "@row", rowId.ToString(), "float" } });
             var row = table.Item2.FirstOrDefault() ?? throw new UserErrorException("ردیف " + rowId + " در فرم وجود ندارد");
             var values = table.Item1.Select((c, i) => new { c, v = row[i] }).ToDictionary(m => m.c, m => m.v, StringComparer.OrdinalIgnoreCase);
 

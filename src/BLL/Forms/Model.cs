@@ -192,9 +192,9 @@ namespace BLL.Forms
                     result.Add(c.name, "«" + caption + "» بیش از " + c.validations.maxLength + " نویسه است");
                 else if (c.validations?.unique == true && !string.IsNullOrEmpty(tableName))
                 {
-                    var idCol = model?.getColumnId() ?? "_id";
-                    var count = db.Database.SqlQuery<int>("SELECT COUNT(*) FROM [" + tableName.Replace("]", "]]") + "] WHERE [" + c.columnName.Replace("]", "]]")
-                        + "] = @p0 AND [" + idCol + "] <> @p1", value, c.rowId).First();
+                    var idCol = Tables.getColumnIdName(model);
+                    var count = db.Database.SqlQuery<int>("SELECT COUNT(*) FROM " + Tables.Q(tableName) + " WHERE " + Tables.Q(c.columnName)
+                        + " = @p0 AND [" + idCol + "] <> @p1", value, c.rowId).First();
                     if (count > 0)
                         result.Add(c.name, "«" + caption + "» با مقدار «" + value + "» پیش از این ثبت شده است");
                 }
