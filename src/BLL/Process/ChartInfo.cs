@@ -55,7 +55,7 @@ namespace BLL.Process
                 var chart = db.tbl_Charts.Find(id);
                 if (chart == null)
                     throw new UserErrorException("نمودار مورد نظر در سیستم وجود ندارد");
-                return GetChartInfo(chart, (int)(chart.tbl_DataSources.FirstOrDefault()?.Id ?? chart.DatasourceId ?? 0));
+                return GetChartInfo(db, chart, (int)(chart.tbl_DataSources.FirstOrDefault()?.Id ?? chart.DatasourceId ?? 0));
             }
         }
 
@@ -64,13 +64,18 @@ namespace BLL.Process
         /// </summary>
         public static ChartInfo GetChartInfo(tbl_Charts chart, int dataSourceId)
         {
-            int option = 0;
             using (var db = new DashboardAppDataEntities())
             {
-                var ds = db.tbl_DataSources.Find((long)dataSourceId);
-                if (ds != null && ds.Type == (int)DataSource.DataSourceType.Olap && string.IsNullOrEmpty(DataSource.DataSourceDetailNew.Decode(ds.Detail).Query))
-                    option = 1;
+                return GetChartInfo(db, chart, dataSourceId);
             }
+        }
+
+        private static ChartInfo GetChartInfo(DashboardAppDataEntities db, tbl_Charts chart, int dataSourceId)
+        {
+            int option = 0;
+            var ds = db.tbl_DataSources.Find((long)dataSourceId);
+            if (ds != null && ds.Type == (int)DataSource.DataSourceType.Olap && string.IsNullOrEmpty(DataSource.DataSourceDetailNew.Decode(ds.Detail).Query))
+                option = 1;
             return new ChartInfo
             {
                 Id = chart.Id,
