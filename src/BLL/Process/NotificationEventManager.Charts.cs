@@ -1,6 +1,4 @@
-using System.Linq;
 using BLL.Log;
-using EDMs;
 
 namespace BLL.Process.NotificationMnagaer
 {
@@ -48,18 +46,7 @@ namespace BLL.Process.NotificationMnagaer
         /// </summary>
         public void notifyEvent(int chartId, int eventType, GetChartMessage message, LogManager.RouteInfo routeInfo)
         {
-            using (var db = new DashboardAppDataEntities())
-            {
-                var type = (int)ObjectType.Chart;
-                var events = db.tbl_NotificationEvents.Where(m => m.ObjectType == type && (m.ObjectId == chartId || m.ObjectId == 0)
-                    && m.tbl_NotificationEvents_EventsTypes.Any(e => e.EventType == eventType)).ToList();
-                foreach (var ev in events)
-                {
-                    var users = ev.security_Users.Select(u => u.Id)
-                        .Union(ev.security_Roles.SelectMany(r => r.security_Users).Select(u => u.Id)).ToList();
-                    sendNotify(message, users, ev.tbl_NotificationEvents_AlertTypes.Select(a => a.AlertType).ToList(), ev.color, routeInfo);
-                }
-            }
+            notifyEvent(ObjectType.Chart, chartId, eventType, message, routeInfo);
         }
     }
 }

@@ -158,10 +158,19 @@ namespace BLL.Process.NotificationMnagaer
         /// </summary>
         public void notifyEvent(int menuId, int eventType, IGetMesssage message, LogManager.RouteInfo routeInfo)
         {
+            notifyEvent(ObjectType.Dasboard, menuId, eventType, message, routeInfo);
+        }
+
+        /// <summary>
+        /// Tells, by the rules registered on the item of the kind (or on every item of it,
+        /// ObjectId 0) that watch the event, their users and the members of their roles.
+        /// </summary>
+        private void notifyEvent(ObjectType objectType, int objectId, int eventType, IGetMesssage message, LogManager.RouteInfo routeInfo)
+        {
             using (var db = new DashboardAppDataEntities())
             {
-                var type = (int)ObjectType.Dasboard;
-                var events = db.tbl_NotificationEvents.Where(m => m.ObjectType == type && (m.ObjectId == menuId || m.ObjectId == 0)
+                var type = (int)objectType;
+                var events = db.tbl_NotificationEvents.Where(m => m.ObjectType == type && (m.ObjectId == objectId || m.ObjectId == 0)
                     && m.tbl_NotificationEvents_EventsTypes.Any(e => e.EventType == eventType)).ToList();
                 foreach (var ev in events)
                 {
