@@ -235,9 +235,10 @@ namespace BLL.Process
 
         /// <summary>
         /// A new chart with the same contents, source and rights as the given one (on no page);
-        /// as a copy its name says so. It gets its own public export key.
+        /// as a copy its name says so. It gets its own public export key, and is put in the given
+        /// package (none: the one of the chart).
         /// </summary>
-        public static tbl_Charts Clone(int chartId, bool asCopy = false)
+        public static tbl_Charts Clone(int chartId, bool asCopy = false, int? packageId = null)
         {
             using (var db = new DashboardAppDataEntities())
             {
@@ -259,7 +260,7 @@ namespace BLL.Process
                     Measurs = chart.Measurs,
                     CubeName = chart.CubeName,
                     DatasourceId = chart.DatasourceId,
-                    PackageId = chart.PackageId,
+                    PackageId = packageId ?? chart.PackageId,
                     UserId = chart.UserId,
                     OwnerUser = chart.OwnerUser,
                     PublicId = Guid.NewGuid().ToString(),

@@ -128,9 +128,9 @@ namespace BLL.Process
 
         /// <summary>
         /// A copy of a source (named "... - copy", owned by the user) with a copy of its rows and
-        /// its rights.
+        /// its rights, in the given package (none: the one of the source).
         /// </summary>
-        public static tbl_DataSources Clone(int id, string username)
+        public static tbl_DataSources Clone(int id, string username, int? packageId = null)
         {
             using (var db = new DashboardAppDataEntities())
             {
@@ -151,7 +151,7 @@ namespace BLL.Process
                     AutoReresh = ds.AutoReresh,
                     UniqueId = CommonUtils.RandomString(32, true, true, false),
                     Owner = Users.getUserByUsername(username)?.Id,
-                    PackageId = ds.PackageId,
+                    PackageId = packageId ?? ds.PackageId,
                     CreateDate = DateTime.Now,
                     LastRefresh = ds.LastRefresh,
                     TableName = string.IsNullOrEmpty(ds.TableName) ? null : Helper.GetRandomTableName()

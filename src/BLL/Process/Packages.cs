@@ -55,19 +55,9 @@ namespace BLL.Process
                 db.tbl_Packages.Add(copy);
                 db.SaveChanges();
                 foreach (var chartId in scope == (int)ScopeList.CHART ? db.tbl_Charts.Where(m => m.PackageId == id && !m.Trash).Select(m => m.Id).ToList() : new List<int>())
-                {
-                    var chart = db.tbl_Charts.Find(Chart.Clone(chartId).Id);
-                    chart.PackageId = copy.Id;
-                    chart.Sign = Integrity.Instance.CalcSign(chart);
-                }
+                    Chart.Clone(chartId, false, copy.Id);
                 foreach (var dsId in db.tbl_DataSources.Where(m => m.PackageId == id && !m.Trash).Select(m => m.Id).ToList())
-                {
-                    var ds = DataSources.Clone((int)dsId, username);
-                    var row = db.tbl_DataSources.Find(ds.Id);
-                    row.PackageId = copy.Id;
-                    row.Sign = Integrity.Instance.CalcSign(row);
-                }
-                db.SaveChanges();
+                    DataSources.Clone((int)dsId, username, copy.Id);
                 foreach (var child in db.tbl_Packages.Where(m => m.Parent == id && !m.Trash).Select(m => m.Id).ToList())
                     ClonePackage(child, copy.Id, scope, username);
                 return copy;
