@@ -225,12 +225,22 @@ namespace BLL.Process
         /// </summary>
         public static List<string> GetGloabalVariablesInQuery(string query)
         {
-            if (string.IsNullOrEmpty(query))
-                return new List<string>();
-            var names = Regex.Matches(query, @"@\{([^{}]+)\}").Cast<Match>().Select(m => m.Groups[1].Value)
-                .Where(n => !Reserved.Contains(n) && !Regex.IsMatch(n, @"^\d+$")).Distinct().ToList();
+            var names = NamesIn(query);
+            if (names.Count == 0)
+                return names;
             using (var db = new DashboardAppDataEntities())
                 return db.tbl_GlobalVariables.Where(m => names.Contains(m.Name)).Select(m => m.Name).ToList();
+        }
+
+        /// <summary>
+        /// The names a query writes as @{name}, but for the reserved words and numbers (paging).
+        /// </summary>
+        private static List<string> NamesIn(string query)
+        {
+            if (string.IsNullOrEmpty(query))
+                return new List<string>();
+            return Regex.Matches(query, @"@\{([^{}]+)\}").Cast<Match>().Select(m => m.Groups[1].Value)
+                .Where(n => !Reserved.Contains(n) && !Regex.IsMatch(n, @"^\d+$")).Distinct().ToList();
         }
 
         /// <summary>
@@ -240,7 +250,7 @@ namespace BLL.Process
         /// </summary>
         public static string ReplaceGlobalVariables(string query, Dictionary<string, string> parameters)
         {
-            var names = GetGloabalVariablesInQuery(query);
+            var names = NamesIn(query);
             if (names.Count == 0)
                 return query;
             using (var db = new DashboardAppDataEntities())
