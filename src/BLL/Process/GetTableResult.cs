@@ -188,8 +188,7 @@ namespace BLL.Process
             List<UsersProperty> globalFilters, List<UsersProperty> userVariable, List<int> datasources)
         {
             var list = new List<UsersProperty>();
-            var levels = (chartInfo.Hierarchies ?? new List<HierarchyInfo>()).Concat(chartInfo.SeriesLevel ?? new List<HierarchyInfo>())
-                .Concat(chartInfo.Where ?? new List<HierarchyInfo>()).Where(m => !string.IsNullOrEmpty(m.formula) && !IsAggregate(m.formula)).ToList();
+            var levels = chartInfo.GetAllHierarchyInfo().Where(m => !string.IsNullOrEmpty(m.formula) && !IsAggregate(m.formula)).ToList();
 
             foreach (var h in levels.Where(m => m.Members?.Count > 0))
                 list.Add(new UsersProperty { Key = h.formula, Caption = h.Name, Value = h.Members.ToList(), ValuesType = h.IsNumeric ? UsersProperty.ValuesTypeEnum.Number : UsersProperty.ValuesTypeEnum.KeyValueList });
