@@ -233,12 +233,7 @@ namespace BLL.Process
         /// A filter as SQL on its formula (key), by its kind (ValuesType): a list of values (no
         /// values: no row), a range, or a text searched; parameters are added to expParam.
         /// </summary>
-        public static Task<Condition> GetUserPropertyCondition(UsersProperty property, List<string[]> expParam, string key)
-        {
-            return Task.FromResult(GetUserPropertyCondition(property, expParam, key, ""));
-        }
-
-        public static Condition GetUserPropertyCondition(UsersProperty property, List<string[]> expParam, string key, string prefix)
+        public static Condition GetUserPropertyCondition(UsersProperty property, List<string[]> expParam, string key, string prefix = "")
         {
             var c = new Condition();
             var values = property.Value ?? new List<string>();
