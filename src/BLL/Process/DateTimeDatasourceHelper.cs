@@ -101,9 +101,8 @@ namespace BLL.Process
                 }
             }
             ds.LastRefresh = DateTime.Now;
-            db.tbl_DataSources.Add(ds);
-            db.SaveChanges();
             ds.Sign = Integrity.Instance.CalcSign(ds);
+            db.tbl_DataSources.Add(ds);
             db.SaveChanges();
             Permissions.GrantCreator(username, (int)ds.Id, (int)ObjectType.DataSource);
             OlapHelper.AddTableWithProcess(db, ds, routeInfo);
