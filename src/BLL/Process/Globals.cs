@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using System.Linq;
 using BLL.Security;
-using EDMs;
 using Newtonsoft.Json;
 
 namespace BLL.Process
@@ -17,9 +15,7 @@ namespace BLL.Process
         /// </summary>
         public static string getUserProps(string uid, int type)
         {
-            security_Users user;
-            using (var db = new DashboardAppDataEntities())
-                user = int.TryParse(uid, out var id) ? db.security_Users.FirstOrDefault(m => m.Id == id) : null;
+            var user = int.TryParse(uid, out var id) ? Users.getUserByUserId(id) : null;
             user = user ?? Users.getUserByUsername(uid);
             if (user == null)
                 throw new UserErrorException("کاربر یافت نشد");
