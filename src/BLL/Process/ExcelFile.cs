@@ -40,12 +40,7 @@ namespace BLL.Process
                 if (!reader.Read())
                     return table;
                 for (int i = 0; i < reader.FieldCount; i++)
-                {
-                    var name = Convert.ToString(reader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture)?.Trim();
-                    if (string.IsNullOrEmpty(name)) name = "Column" + (i + 1);
-                    while (table.Columns.Contains(name)) name += "_" + (i + 1);
-                    table.Columns.Add(name, typeof(string));
-                }
+                    AddColumn(table, Convert.ToString(reader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture), i);
                 while ((count <= 0 || table.Rows.Count < count) && reader.Read())
                 {
                     var values = Enumerable.Range(0, table.Columns.Count).Select(i =>
@@ -61,6 +56,18 @@ namespace BLL.Process
                 }
                 return table;
             }
+        }
+
+        /// <summary>
+        /// Adds the text column of the header of the i-th column: an empty header is named
+        /// "Column" and its number, a repeated one gets "_" and its number.
+        /// </summary>
+        internal static void AddColumn(DataTable table, string header, int i)
+        {
+            var name = header?.Trim();
+            if (string.IsNullOrEmpty(name)) name = "Column" + (i + 1);
+            while (table.Columns.Contains(name)) name += "_" + (i + 1);
+            table.Columns.Add(name, typeof(string));
         }
     }
 }

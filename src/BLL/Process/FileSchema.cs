@@ -57,11 +57,7 @@ namespace BLL.Process
                 var lines = DataSources.GetListOfCsvString(File.ReadAllText(path));
                 text = new DataTable();
                 foreach (var (h, i) in (lines.FirstOrDefault() ?? new System.Collections.Generic.List<string>()).Select((h, i) => (h, i)))
-                {
-                    var name = string.IsNullOrWhiteSpace(h) ? "Column" + (i + 1) : h.Trim();
-                    while (text.Columns.Contains(name)) name += "_" + (i + 1);
-                    text.Columns.Add(name, typeof(string));
-                }
+                    ExcelFile.AddColumn(text, h, i);
                 foreach (var l in lines.Skip(1).Where(l => l.Any(v => !string.IsNullOrEmpty(v))))
                     text.Rows.Add(Enumerable.Range(0, text.Columns.Count).Select(i => i < l.Count && l[i] != "" ? (object)l[i] : DBNull.Value).ToArray());
             }
