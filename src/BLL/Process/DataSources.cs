@@ -95,7 +95,7 @@ namespace BLL.Process
                     var kind = ds.Type == (int)DataSourceType.Join ? "VIEW" : "TABLE";
                     var exists = db.Database.SqlQuery<int>("SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @p0", ds.TableName).First() > 0;
                     if (exists && !db.tbl_DataSources.Any(m => m.Id != ds.Id && m.TableName == ds.TableName))
-                        db.Database.ExecuteSqlCommand("DROP " + kind + " " + Helper.schema + ".[" + ds.TableName.Replace("]", "]]") + "]");
+                        db.Database.ExecuteSqlCommand("DROP " + kind + " " + TableStore.Full(ds.TableName));
                 }
                 if (saveVersion)
                 {
