@@ -15,12 +15,7 @@ namespace BLL.Process
         {
             using (var db = new DashboardAppDataEntities())
             {
-                var cacheIds = db.tbl_Cache.Where(m => m.ChartId == chartId).Select(m => m.Id).ToList();
-                if (cacheIds.Count == 0)
-                    return;
-                db.tbl_Cache_Datasource.RemoveRange(db.tbl_Cache_Datasource.Where(m => cacheIds.Contains(m.CacheId)));
-                db.tbl_Cache.RemoveRange(db.tbl_Cache.Where(m => cacheIds.Contains(m.Id)));
-                db.SaveChanges();
+                QueryCache.Remove(db, db.tbl_Cache.Where(m => m.ChartId == chartId).Select(m => m.Id).ToList());
             }
         }
     }

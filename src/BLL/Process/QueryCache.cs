@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using EDMs;
 
@@ -15,13 +16,20 @@ namespace BLL.Process
         {
             using (var db = new DashboardAppDataEntities())
             {
-                var cacheIds = db.tbl_Cache_Datasource.Where(m => m.DatasourceId == datasourceId).Select(m => m.CacheId).ToList();
-                if (cacheIds.Count == 0)
-                    return;
-                db.tbl_Cache_Datasource.RemoveRange(db.tbl_Cache_Datasource.Where(m => cacheIds.Contains(m.CacheId)));
-                db.tbl_Cache.RemoveRange(db.tbl_Cache.Where(m => cacheIds.Contains(m.Id)));
-                db.SaveChanges();
+                Remove(db, db.tbl_Cache_Datasource.Where(m => m.DatasourceId == datasourceId).Select(m => m.CacheId).ToList());
             }
+        }
+
+        /// <summary>
+        /// Forgets the cached results of the ids, with their ties to sources.
+        /// </summary>
+        internal static void Remove(DashboardAppDataEntities db, List<int> cacheIds)
+        {
+            if (cacheIds.Count == 0)
+                return;
+            db.tbl_Cache_Datasource.RemoveRange(db.tbl_Cache_Datasource.Where(m => cacheIds.Contains(m.CacheId)));
+            db.tbl_Cache.RemoveRange(db.tbl_Cache.Where(m => cacheIds.Contains(m.Id)));
+            db.SaveChanges();
         }
     }
 }
