@@ -443,7 +443,7 @@ namespace BLL.Process
                 result.deleted.Add(id);
                 result.deletedNames.Add(meta.Name);
             }
-            DatasourceColumnsInterRelation.GetInstance().CalculateRules();
+            DatasourceColumnsInterRelation.GetInstance().CalculateRules(db);
             LogManager.Instance.Log(routeInfo, "DatasourceInterRelation", "Delete", "Ok", string.Join(", ", result.deletedNames));
             return result;
         }

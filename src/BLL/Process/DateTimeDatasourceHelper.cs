@@ -133,7 +133,7 @@ namespace BLL.Process
                 IsActive = true
             });
             db.SaveChanges();
-            DatasourceColumnsInterRelation.GetInstance().CalculateRules();
+            DatasourceColumnsInterRelation.GetInstance().CalculateRules(db);
         }
 
         /// <summary>
