@@ -95,7 +95,7 @@ namespace BLL.Process
                     var kind = ds.Type == (int)DataSourceType.Join ? "VIEW" : "TABLE";
                     var exists = db.Database.SqlQuery<int>("SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @p0", ds.TableName).First() > 0;
                     if (exists && !db.tbl_DataSources.Any(m => m.Id != ds.Id && m.TableName == ds.TableName))
-                        db.Database.ExecuteSqlCommand("DROP " + kind + " " + Helper.schema + ".[" + ds.TableName.Replace("]", "]]") + "]");
+                        db.Database.ExecuteSqlCommand("DROP " + kind + " " + TableStore.Full(ds.TableName));
                 }
                 if (saveVersion)
                 {
@@ -128,9 +128,9 @@ namespace BLL.Process
 
         /// <summary>
         /// A copy of a source (named "... - copy", owned by the user) with a copy of its rows and
-        /// its rights.
+        /// its rights, in the given package (none: the one of the source).
         /// </summary>
-        public static tbl_DataSources Clone(int id, string username)
+        public static tbl_DataSources Clone(int id, string username, int? packageId = null)
         {
             using (var db = new DashboardAppDataEntities())
             {
@@ -151,7 +151,7 @@ namespace BLL.Process
                     AutoReresh = ds.AutoReresh,
                     UniqueId = CommonUtils.RandomString(32, true, true, false),
                     Owner = Users.getUserByUsername(username)?.Id,
-                    PackageId = ds.PackageId,
+                    PackageId = packageId ?? ds.PackageId,
                     CreateDate = DateTime.Now,
                     LastRefresh = ds.LastRefresh,
                     TableName = string.IsNullOrEmpty(ds.TableName) ? null : Helper.GetRandomTableName()
@@ -225,12 +225,22 @@ namespace BLL.Process
         /// </summary>
         public static List<string> GetGloabalVariablesInQuery(string query)
         {
-            if (string.IsNullOrEmpty(query))
-                return new List<string>();
-            var names = Regex.Matches(query, @"@\{([^{}]+)\}").Cast<Match>().Select(m => m.Groups[1].Value)
-                .Where(n => !Reserved.Contains(n) && !Regex.IsMatch(n, @"^\d+$")).Distinct().ToList();
+            var names = NamesIn(query);
+            if (names.Count == 0)
+                return names;
             using (var db = new DashboardAppDataEntities())
                 return db.tbl_GlobalVariables.Where(m => names.Contains(m.Name)).Select(m => m.Name).ToList();
+        }
+
+        /// <summary>
+        /// The names a query writes as @{name}, but for the reserved words and numbers (paging).
+        /// </summary>
+        private static List<string> NamesIn(string query)
+        {
+            if (string.IsNullOrEmpty(query))
+                return new List<string>();
+            return Regex.Matches(query, @"@\{([^{}]+)\}").Cast<Match>().Select(m => m.Groups[1].Value)
+                .Where(n => !Reserved.Contains(n) && !Regex.IsMatch(n, @"^\d+$")).Distinct().ToList();
         }
 
         /// <summary>
@@ -240,7 +250,7 @@ namespace BLL.Process
         /// </summary>
         public static string ReplaceGlobalVariables(string query, Dictionary<string, string> parameters)
         {
-            var names = GetGloabalVariablesInQuery(query);
+            var names = NamesIn(query);
             if (names.Count == 0)
                 return query;
             using (var db = new DashboardAppDataEntities())
@@ -433,7 +443,7 @@ namespace BLL.Process
                 result.deleted.Add(id);
                 result.deletedNames.Add(meta.Name);
             }
-            DatasourceColumnsInterRelation.GetInstance().CalculateRules();
+            DatasourceColumnsInterRelation.GetInstance().CalculateRules(db);
             LogManager.Instance.Log(routeInfo, "DatasourceInterRelation", "Delete", "Ok", string.Join(", ", result.deletedNames));
             return result;
         }

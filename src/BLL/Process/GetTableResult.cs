@@ -188,8 +188,7 @@ namespace BLL.Process
             List<UsersProperty> globalFilters, List<UsersProperty> userVariable, List<int> datasources)
         {
             var list = new List<UsersProperty>();
-            var levels = (chartInfo.Hierarchies ?? new List<HierarchyInfo>()).Concat(chartInfo.SeriesLevel ?? new List<HierarchyInfo>())
-                .Concat(chartInfo.Where ?? new List<HierarchyInfo>()).Where(m => !string.IsNullOrEmpty(m.formula) && !IsAggregate(m.formula)).ToList();
+            var levels = chartInfo.GetAllHierarchyInfo().Where(m => !string.IsNullOrEmpty(m.formula) && !IsAggregate(m.formula)).ToList();
 
             foreach (var h in levels.Where(m => m.Members?.Count > 0))
                 list.Add(new UsersProperty { Key = h.formula, Caption = h.Name, Value = h.Members.ToList(), ValuesType = h.IsNumeric ? UsersProperty.ValuesTypeEnum.Number : UsersProperty.ValuesTypeEnum.KeyValueList });
@@ -234,12 +233,7 @@ namespace BLL.Process
         /// A filter as SQL on its formula (key), by its kind (ValuesType): a list of values (no
         /// values: no row), a range, or a text searched; parameters are added to expParam.
         /// </summary>
-        public static Task<Condition> GetUserPropertyCondition(UsersProperty property, List<string[]> expParam, string key)
-        {
-            return Task.FromResult(GetUserPropertyCondition(property, expParam, key, ""));
-        }
-
-        public static Condition GetUserPropertyCondition(UsersProperty property, List<string[]> expParam, string key, string prefix)
+        public static Condition GetUserPropertyCondition(UsersProperty property, List<string[]> expParam, string key, string prefix = "")
         {
             var c = new Condition();
             var values = property.Value ?? new List<string>();
