@@ -68,7 +68,7 @@ namespace BLL.Process
             this.isPrepare = isPrepare;
         }
 
-        public virtual void SetChartInfo(ChartInfo chartInfo, CancellationToken cancellationToken, bool isCombo = false)
+        public void SetChartInfo(ChartInfo chartInfo, CancellationToken cancellationToken, bool isCombo = false)
         {
             if (chartInfo == null)
                 throw new UserErrorException("نمودار مشخص نشده است");
@@ -79,6 +79,8 @@ namespace BLL.Process
                 chartInfo.SeriesLevel = stored.SeriesLevel;
                 chartInfo.Where = chartInfo.Where ?? stored.Where;
                 chartInfo.DataSourceId = chartInfo.DataSourceId ?? stored.DataSourceId;
+                if (string.IsNullOrEmpty(chartInfo.CubeName))
+                    chartInfo.CubeName = stored.CubeName;
             }
             this.chartInfo = chartInfo;
             this.cancellationToken = cancellationToken;

@@ -22,17 +22,6 @@ namespace BLL.Process.DataProvider.OlapForm
         {
         }
 
-        /// <summary>
-        /// The chart; a stored chart given by its id alone also takes its cube.
-        /// </summary>
-        public override void SetChartInfo(ChartInfo chartInfo, System.Threading.CancellationToken cancellationToken, bool isCombo = false)
-        {
-            var byId = chartInfo?.Hierarchies == null && chartInfo?.SeriesLevel == null && chartInfo?.Id > 0;
-            base.SetChartInfo(chartInfo, cancellationToken, isCombo);
-            if (byId && string.IsNullOrEmpty(chartInfo.CubeName))
-                chartInfo.CubeName = ChartInfo.GetChartInfo(chartInfo.Id).CubeName;
-        }
-
         protected override async Task<Dictionary<string, object>> Compute(Stack<KeyValue> drillDown, List<UsersProperty> userVariable, int rowCount)
         {
             var source = new DataSourceAddMsOlap(chartInfo.DataSourceId, null);
