@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using BLL.Log;
+using BLL.WebResource;
 using EDMs;
 
 namespace BLL.Process.DataSource
@@ -59,10 +60,7 @@ namespace BLL.Process.DataSource
             var format = string.IsNullOrEmpty(model?.format) ? DefaultFormat : model.format;
             if (model?.dateType != IntervalFetchModel.Persian)
                 return date.ToString(format, CultureInfo.InvariantCulture);
-            var pc = new PersianCalendar();
-            return format.Replace("yyyy", pc.GetYear(date).ToString("0000")).Replace("MM", pc.GetMonth(date).ToString("00"))
-                .Replace("dd", pc.GetDayOfMonth(date).ToString("00")).Replace("HH", date.Hour.ToString("00"))
-                .Replace("mm", date.Minute.ToString("00")).Replace("ss", date.Second.ToString("00"));
+            return WebAccessibleResource.DataMatchFunction.setInput("fa:" + format, date);
         }
 
         private static DateTime PersianToDate(string text, string format)
