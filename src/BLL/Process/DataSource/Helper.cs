@@ -346,14 +346,7 @@ namespace BLL.Process.DataSource
         /// </summary>
         public static bool InNumber(string typeName)
         {
-            switch ((typeName ?? "").Split('(')[0].Trim().ToLowerInvariant())
-            {
-                case "int": case "bigint": case "smallint": case "tinyint": case "float": case "real":
-                case "decimal": case "numeric": case "money": case "smallmoney":
-                    return true;
-                default:
-                    return false;
-            }
+            return AnalysisHelper.Proccessor.IsNumericType(GetDaxType(typeName));
         }
 
         /// <summary>
