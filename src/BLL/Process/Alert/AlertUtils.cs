@@ -5,7 +5,6 @@ using BLL.Log;
 using BLL.Process.DataProvider;
 using BLL.Security;
 using EDMs;
-using Newtonsoft.Json;
 
 namespace BLL.Process.Alert
 {
@@ -38,7 +37,7 @@ namespace BLL.Process.Alert
                 var users = db.security_Users.ToList().Select(u => new
                 {
                     user = u,
-                    props = JsonConvert.DeserializeObject<List<UsersProperty>>(string.IsNullOrEmpty(u.Properties) ? "[]" : u.Properties) ?? new List<UsersProperty>()
+                    props = Users.GetUserProperties(u, false)
                 }).ToList();
                 var contacts = (matrix ?? new List<DimensionInfo>())
                     .Select(row => indexes.Select(i => i >= 0 && i < row.captions.Count ? row.captions[i] : null).ToList())
