@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
+using BLL.Process.DataSource;
 
 namespace BLL.Process.DataCompare
 {
@@ -30,8 +31,6 @@ namespace BLL.Process.DataCompare
             public List<DataRow> delete { get; set; } = new List<DataRow>();
             public List<DataRow> insert { get; set; } = new List<DataRow>();
         }
-
-        private static string Q(string name) => "[" + name.Replace("]", "]]") + "]";
 
         /// <summary>
         /// The database's version (the newest row of tbl_Version); null when it has none.
@@ -63,15 +62,15 @@ namespace BLL.Process.DataCompare
         public static void deleteForeigKeys(string table, string schema, List<ForeignKey> keys, SqlConnection conn, SqlTransaction tran)
         {
             foreach (var k in keys)
-                using (var cmd = new SqlCommand("ALTER TABLE " + Q(schema) + "." + Q(table) + " DROP CONSTRAINT " + Q(k.name), conn, tran))
+                using (var cmd = new SqlCommand("ALTER TABLE " + TableStore.Quote(schema) + "." + TableStore.Quote(table) + " DROP CONSTRAINT " + TableStore.Quote(k.name), conn, tran))
                     cmd.ExecuteNonQuery();
         }
 
         public static void createForeigKeys(string table, string schema, List<ForeignKey> keys, SqlConnection conn, SqlTransaction tran)
         {
             foreach (var k in keys)
-                using (var cmd = new SqlCommand("ALTER TABLE " + Q(schema) + "." + Q(table) + " WITH NOCHECK ADD CONSTRAINT " + Q(k.name)
-                    + " FOREIGN KEY (" + Q(k.column) + ") REFERENCES " + Q(schema) + "." + Q(k.refTable) + " (" + Q(k.refColumn) + ")", conn, tran))
+                using (var cmd = new SqlCommand("ALTER TABLE " + TableStore.Quote(schema) + "." + TableStore.Quote(table) + " WITH NOCHECK ADD CONSTRAINT " + TableStore.Quote(k.name)
+                    + " FOREIGN KEY (" + TableStore.Quote(k.column) + ") REFERENCES " + TableStore.Quote(schema) + "." + TableStore.Quote(k.refTable) + " (" + TableStore.Quote(k.refColumn) + ")", conn, tran))
                     cmd.ExecuteNonQuery();
         }
 
@@ -101,19 +100,10 @@ namespace BLL.Process.DataCompare
             return conn;
         }
 
-        private static bool Exists(string table, SqlConnection conn, SqlTransaction tran)
-        {
-            using (var cmd = new SqlCommand("SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @t", conn, tran))
-            {
-                cmd.Parameters.AddWithValue("@t", table);
-                return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
-            }
-        }
-
         private static DataTable Read(string schema, string table, SqlConnection conn, SqlTransaction tran)
         {
             var data = new DataTable(table);
-            using (var cmd = new SqlCommand("SELECT * FROM " + Q(schema) + "." + Q(table), conn, tran) { CommandTimeout = 3600 })
+            using (var cmd = new SqlCommand("SELECT * FROM " + TableStore.Quote(schema) + "." + TableStore.Quote(table), conn, tran) { CommandTimeout = 3600 })
             using (var r = cmd.ExecuteReader())
                 data.Load(r);
             return data;
@@ -129,8 +119,8 @@ namespace BLL.Process.DataCompare
         {
             var watch = Stopwatch.StartNew();
             var info = new ResultInfo { table = table };
-            var inSource = Exists(table, sConn, sTrans);
-            var inDest = Exists(table, dConn, dTrans);
+            var inSource = TableStore.Exists(sConn, sTrans, table);
+            var inDest = TableStore.Exists(dConn, dTrans, table);
             if (!inSource && !inDest)
                 return info;
             if (inSource != inDest)
@@ -143,7 +133,7 @@ namespace BLL.Process.DataCompare
             info.insert = source.AsEnumerable().Where(r => !destRows.Contains(RowText(r))).ToList();
             var key = dest.Columns[0].ColumnName;
             foreach (var r in info.delete)
-                using (var cmd = new SqlCommand("DELETE FROM " + Q(schema) + "." + Q(table) + " WHERE " + Q(key) + " = @k", dConn, dTrans))
+                using (var cmd = new SqlCommand("DELETE FROM " + TableStore.Quote(schema) + "." + TableStore.Quote(table) + " WHERE " + TableStore.Quote(key) + " = @k", dConn, dTrans))
                 {
                     cmd.Parameters.AddWithValue("@k", r[0]);
                     cmd.ExecuteNonQuery();
@@ -152,10 +142,10 @@ namespace BLL.Process.DataCompare
             {
                 var cols = source.Columns.Cast<DataColumn>().ToList();
                 var identity = cols[0].ColumnName == "Id" || cols[0].ColumnName == "id";
-                var insert = "INSERT INTO " + Q(schema) + "." + Q(table) + " (" + string.Join(", ", cols.Select(c => Q(c.ColumnName))) + ") VALUES ("
+                var insert = "INSERT INTO " + TableStore.Quote(schema) + "." + TableStore.Quote(table) + " (" + string.Join(", ", cols.Select(c => TableStore.Quote(c.ColumnName))) + ") VALUES ("
                     + string.Join(", ", cols.Select((c, i) => "@c" + i)) + ")";
                 if (identity)
-                    insert = "SET IDENTITY_INSERT " + Q(schema) + "." + Q(table) + " ON; " + insert + "; SET IDENTITY_INSERT " + Q(schema) + "." + Q(table) + " OFF";
+                    insert = "SET IDENTITY_INSERT " + TableStore.Quote(schema) + "." + TableStore.Quote(table) + " ON; " + insert + "; SET IDENTITY_INSERT " + TableStore.Quote(schema) + "." + TableStore.Quote(table) + " OFF";
                 foreach (var r in info.insert)
                     using (var cmd = new SqlCommand(insert, dConn, dTrans))
                     {
@@ -178,7 +168,7 @@ namespace BLL.Process.DataCompare
                 var m = Regex.Match(item ?? "", @"^(\w+):(\d+)$");
                 if (!m.Success)
                     throw new UserErrorException("مورد «" + item + "» باید به صورت table:id باشد");
-                using (var cmd = new SqlCommand("DELETE FROM dbo." + Q(m.Groups[1].Value) + " WHERE Id = @id", conn, tran))
+                using (var cmd = new SqlCommand("DELETE FROM dbo." + TableStore.Quote(m.Groups[1].Value) + " WHERE Id = @id", conn, tran))
                 {
                     cmd.Parameters.AddWithValue("@id", long.Parse(m.Groups[2].Value));
                     cmd.ExecuteNonQuery();

@@ -50,8 +50,6 @@ namespace BLL.Process.DataSource
         public List<PartitionMetaData> partitions { get; set; }
         public List<string> RolesActions { get; set; }
 
-        private static string Q(string name) => "[" + name.Replace("]", "]]") + "]";
-
         /// <summary>
         /// The SELECT of the view: the sources' tables as [id{n}], joined on relationsList (or
         /// appended one after another), the same-named columns of later sources renamed name_{n}.
@@ -70,12 +68,12 @@ namespace BLL.Process.DataSource
             {
                 var cols = TableStore.Columns(ds.Schema);
                 if (columns != null && columns.Count > 0 && !isUnion)
-                    cols = cols.Where(c => columns.Contains("[id" + ds.Id + "]." + Q(c))).ToList();
+                    cols = cols.Where(c => columns.Contains("[id" + ds.Id + "]." + TableStore.Quote(c))).ToList();
                 return cols.Select(c =>
                 {
                     var alias = isUnion || taken.Add(c) ? c : c + "_" + ds.Id;
                     taken.Add(alias);
-                    return "[id" + ds.Id + "]." + Q(c) + " AS " + Q(alias);
+                    return "[id" + ds.Id + "]." + TableStore.Quote(c) + " AS " + TableStore.Quote(alias);
                 }).ToList();
             }).ToList();
             if (isUnion)
