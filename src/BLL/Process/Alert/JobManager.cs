@@ -97,22 +97,6 @@ namespace BLL.Process.Alert
                 jobs.TryRemove("job:" + jobGuid, out _);
         }
 
-        /// <summary>
-        /// Whether a job that AddJob made is scheduled.
-        /// </summary>
-        public static bool HasJob(string jobGuid)
-        {
-            return !string.IsNullOrEmpty(jobGuid) && jobs.ContainsKey("job:" + jobGuid);
-        }
-
-        /// <summary>
-        /// The times the jobs of a source run next.
-        /// </summary>
-        public static List<DateTime> NextRuns(long datasourceId)
-        {
-            return jobs.Values.Where(j => j.DatasourceId == datasourceId).Select(j => j.NextRun).ToList();
-        }
-
         public static void DropJob(long datasourceId, int partition)
         {
             jobs.TryRemove(Key(datasourceId, partition), out _);
