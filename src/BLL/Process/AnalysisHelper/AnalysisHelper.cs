@@ -248,33 +248,38 @@ namespace BLL.Process
         public static DataObjects.Dimension GetDatasourceDimention(int id)
         {
             using (var db = new DashboardAppDataEntities())
+                return GetDatasourceDimention(id, db.tbl_DataSources.Find((long)id), db);
+        }
+
+        /// <summary>
+        /// The dimension of source id, its row ds (null when there is none) read on db.
+        /// </summary>
+        public static DataObjects.Dimension GetDatasourceDimention(int id, tbl_DataSources ds, DashboardAppDataEntities db)
+        {
+            var dimension = new DataObjects.Dimension { Name = ds?.TableName, Caption = ds?.Name, UniqueName = "[id" + id + "]", DatasourceId = id };
+            if (!string.IsNullOrEmpty(ds?.Schema))
             {
-                var ds = db.tbl_DataSources.Find((long)id);
-                var dimension = new DataObjects.Dimension { Name = ds?.TableName, Caption = ds?.Name, UniqueName = "[id" + id + "]", DatasourceId = id };
-                if (!string.IsNullOrEmpty(ds?.Schema))
-                {
-                    var set = new DataSet();
-                    set.ReadXml(new StringReader(ds.Schema));
-                    var table = set.Tables["SchemaTable"];
-                    if (table != null)
-                        dimension.Hierarchies.AddRange(table.AsEnumerable().Where(r => !r.IsNull("ColumnName")).Select(r =>
+                var set = new DataSet();
+                set.ReadXml(new StringReader(ds.Schema));
+                var table = set.Tables["SchemaTable"];
+                if (table != null)
+                    dimension.Hierarchies.AddRange(table.AsEnumerable().Where(r => !r.IsNull("ColumnName")).Select(r =>
+                    {
+                        var name = r["ColumnName"].ToString();
+                        var type = table.Columns.Contains("DataTypeName") ? r["DataTypeName"]?.ToString() : null;
+                        return new DataObjects.Hierarchy
                         {
-                            var name = r["ColumnName"].ToString();
-                            var type = table.Columns.Contains("DataTypeName") ? r["DataTypeName"]?.ToString() : null;
-                            return new DataObjects.Hierarchy
-                            {
-                                Name = name,
-                                Caption = name,
-                                UniqueName = "[id" + id + "].[" + name + "]",
-                                Formula = "[id" + id + "].[" + name + "]",
-                                DataType = DataSource.Helper.GetDaxType(type),
-                                IsNumeric = DataSource.Helper.InNumber(type)
-                            };
-                        }));
-                }
-                dimension.Hierarchies.AddRange(db.tbl_OlapCalculatedColumn.Where(m => m.DatasourceId == id).ToList().Select(DataObjects.Hierarchy.getFromCalculate));
-                return dimension;
+                            Name = name,
+                            Caption = name,
+                            UniqueName = "[id" + id + "].[" + name + "]",
+                            Formula = "[id" + id + "].[" + name + "]",
+                            DataType = DataSource.Helper.GetDaxType(type),
+                            IsNumeric = DataSource.Helper.InNumber(type)
+                        };
+                    }));
             }
+            dimension.Hierarchies.AddRange(db.tbl_OlapCalculatedColumn.Where(m => m.DatasourceId == id).ToList().Select(DataObjects.Hierarchy.getFromCalculate));
+            return dimension;
         }
     }
 }

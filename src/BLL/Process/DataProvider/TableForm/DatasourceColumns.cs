@@ -55,7 +55,7 @@ namespace BLL.Process.DataProvider.TableForm
                     return db.tbl_DataSources.Where(m => m.Schema != null && m.Schema != "").ToList().Select(m => new DatasourceInfo
                     {
                         datasource = m,
-                        columns = AnalysisHelper.GetDatasourceDimention((int)m.Id).Hierarchies
+                        columns = AnalysisHelper.GetDatasourceDimention((int)m.Id, m, db).Hierarchies
                             .Select(h => new ColumnInfo { name = h.Name, caption = h.Caption, type = h.DataType }).ToList()
                     }).ToList();
             }
