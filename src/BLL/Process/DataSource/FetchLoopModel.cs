@@ -9,5 +9,13 @@ namespace BLL.Process.DataSource
         public bool enable { get; set; }
         public int limit { get; set; } = 1000;
         public int maxPages { get; set; } = 1000;
+
+        /// <summary>
+        /// Replaces @{offset} and @{limit} in a query or URL with those of page (counted from 0).
+        /// </summary>
+        public string replacePatterns(string text, int page)
+        {
+            return text.Replace("@{offset}", (page * limit).ToString()).Replace("@{limit}", limit.ToString());
+        }
     }
 }

@@ -281,7 +281,7 @@ namespace BLL.Process.DataSource
             DataTable all = null;
             for (int page = 0; page < model.fetchLoop.maxPages; page++)
             {
-                var q = query.Replace("@{offset}", (page * model.fetchLoop.limit).ToString()).Replace("@{limit}", model.fetchLoop.limit.ToString());
+                var q = model.fetchLoop.replacePatterns(query, page);
                 var part = ReadQuery(ds.Type, connectionString, q, model.IsolationLevel, 0, parameters: parameters);
                 if (all == null) all = part; else all.Merge(part);
                 if (part.Rows.Count < model.fetchLoop.limit)

@@ -60,7 +60,7 @@ namespace BLL.Process.DataSource
             if (request != null)
                 text = request.replacePatterns(text);
             if (loop != null)
-                text = text.Replace("@{offset}", (page * loop.limit).ToString()).Replace("@{limit}", loop.limit.ToString());
+                text = loop.replacePatterns(text, page);
             return text;
         }
 
