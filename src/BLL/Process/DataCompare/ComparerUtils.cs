@@ -127,11 +127,10 @@ namespace BLL.Process.DataCompare
                 throw new UserErrorException("جدول " + table + " تنها در یکی از دو پایگاه داده هست");
             var source = Read(schema, table, sConn, sTrans);
             var dest = Read(schema, table, dConn, dTrans);
-            var texts = source.AsEnumerable().Concat(dest.AsEnumerable()).ToDictionary(r => r, RowText);
-            var sourceRows = new HashSet<string>(source.AsEnumerable().Select(r => texts[r]));
-            var destRows = new HashSet<string>(dest.AsEnumerable().Select(r => texts[r]));
-            info.delete = dest.AsEnumerable().Where(r => !sourceRows.Contains(texts[r])).ToList();
-            info.insert = source.AsEnumerable().Where(r => !destRows.Contains(texts[r])).ToList();
+            var sourceRows = new HashSet<string>(source.AsEnumerable().Select(RowText));
+            var destRows = new HashSet<string>(dest.AsEnumerable().Select(RowText));
+            info.delete = dest.AsEnumerable().Where(r => !sourceRows.Contains(RowText(r))).ToList();
+            info.insert = source.AsEnumerable().Where(r => !destRows.Contains(RowText(r))).ToList();
             var key = dest.Columns[0].ColumnName;
             foreach (var r in info.delete)
                 using (var cmd = new SqlCommand("DELETE FROM " + TableStore.Quote(schema) + "." + TableStore.Quote(table) + " WHERE " + TableStore.Quote(key) + " = @k", dConn, dTrans))
