@@ -588,7 +588,6 @@ CREATE TABLE [dbo].[tbl_OnlineUsers] (
     [LastLogin] DATETIME NOT NULL,
     [LastActivity] DATETIME NOT NULL,
     [Session] NVARCHAR(MAX) NULL,
-    [KickReason] NVARCHAR(MAX) NULL,
     CONSTRAINT [PK_tbl_OnlineUsers] PRIMARY KEY ([Id]),
     CONSTRAINT [FK_tbl_OnlineUsers_security_Users] FOREIGN KEY ([UserId]) REFERENCES [dbo].[security_Users] ([Id]) ON DELETE CASCADE
 )

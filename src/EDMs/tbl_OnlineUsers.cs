@@ -14,10 +14,6 @@ namespace EDMs
         /// UserCookie.Session of the sign-in.
         /// </summary>
         public string Session { get; set; }
-        /// <summary>
-        /// Why the sign-in was kicked (OnlineUsersHelper.kickUsers); null while it stands.
-        /// </summary>
-        public string KickReason { get; set; }
 
         public virtual security_Users security_Users { get; set; }
     }

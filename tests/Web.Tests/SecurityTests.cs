@@ -161,26 +161,43 @@ namespace Web.Tests
             using (var admin = Site.SignIn("admin", "admin"))
             {
                 var id = AddUser(admin, "sina", "pass");
-                using (var sina = Site.SignIn("sina", "pass"))
+                using (var a = Site.SignIn("sina", "pass"))
+                using (var b = Site.SignIn("sina", "pass"))
+                using (var c = Site.SignIn("sina", "pass"))
                 {
                     Site.Scalar("update tbl_OnlineUsers set LastActivity = '2020-01-01' where UserId = " + id);
-                    Site.Post(sina, "api/OnLineUsers/Heartbeat", new { }, out var status);
+                    Site.Post(a, "api/OnLineUsers/Heartbeat", new { }, out var status);
                     Assert.Equal(HttpStatusCode.OK, status);
                     var users = Site.Get(admin, "api/OnLineUsers/Get", out status)["Users"];
-                    Assert.Contains(users, m => (string)m["Username"] == "sina");
+                    Assert.Equal(3, users.Count(m => (string)m["Username"] == "sina"));
                     Assert.Contains(users, m => (string)m["Username"] == "admin");
+
+                    // A ends B, one of the user's own sign-ins (listed in sign-in order).
+                    var sessions = Site.Get(a, "api/Users/getActiveSessions", out status).OrderBy(m => (int)m["Id"]).ToList();
+                    Site.Post(a, "api/Users/kick/" + (int)sessions[1]["Id"], new { }, out status);
+                    var ended = Site.Get(b, "api/Users/GetCurrent", out status);
+                    Assert.Equal(HttpStatusCode.InternalServerError, status);
+                    Assert.True((bool)ended["forceSignout"]);
+                    Assert.Contains("/Account/Login", b.GetAsync("Profile/Index").Result.Headers.Location.ToString());
+                    Assert.Equal(HttpStatusCode.OK, c.GetAsync("api/Users/GetCurrent").Result.StatusCode);
+
+                    // Logging off in C, from the same browser, ends C alone.
+                    c.GetAsync("Account/LogOff").Wait();
+                    Assert.Equal((int)sessions[0]["Id"], (int)Site.Get(a, "api/Users/getActiveSessions", out status).Single()["Id"]);
+
+                    // The administrator's kick: A is told why, and the user is no longer listed.
                     Site.Post(admin, "api/OnLineUsers/Kick/" + id, new { }, out status);
-                    // The kicked sign-in is told why and is signed out; the admin's goes on.
-                    var kicked = Site.Get(sina, "api/Users/GetCurrent", out status);
+                    var kicked = Site.Get(a, "api/Users/GetCurrent", out status);
                     Assert.Equal(HttpStatusCode.InternalServerError, status);
                     Assert.Equal("خروج توسط مدیر سیستم", (string)kicked["desc"]);
                     Assert.True((bool)kicked["forceSignout"]);
-                    Assert.Contains("/Account/Login", sina.GetAsync("Profile/Index").Result.Headers.Location.ToString());
-                    Site.Get(admin, "api/Users/GetCurrent", out status);
-                    Assert.Equal(HttpStatusCode.OK, status);
+                    Assert.DoesNotContain(Site.Get(admin, "api/OnLineUsers/Get", out status)["Users"], m => (string)m["Username"] == "sina");
                 }
                 using (var again = Site.SignIn("sina", "pass"))
+                {
                     Assert.Equal("sina", (string)Site.Get(again, "api/Users/GetCurrent", out var status)["name"]);
+                    Assert.Single(Site.Get(again, "api/Users/getActiveSessions", out status));
+                }
                 // Without a heartbeat for longer than the session time a sign-in is dropped.
                 Site.Scalar("update tbl_OnlineUsers set LastActivity = '2020-01-01' where UserId = 1");
                 Site.Get(admin, "api/OnLineUsers/Get", out var s);

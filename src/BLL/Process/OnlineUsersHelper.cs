@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web;
 using System.Web.Security;
 using BLL.Log;
 using BLL.Security;
@@ -14,6 +14,11 @@ namespace BLL.Process
     /// </summary>
     public static class OnlineUsersHelper
     {
+        /// <summary>
+        /// The reason kickUsers gave, by the Session of each sign-in it ended.
+        /// </summary>
+        static readonly ConcurrentDictionary<string, string> kicked = new ConcurrentDictionary<string, string>();
+
         public static void add(UserCookie session, string agent, security_Users user, UserLoginType type, LogManager.RouteInfo routeInfo)
         {
             using (var db = new DashboardAppDataEntities())
@@ -33,31 +38,32 @@ namespace BLL.Process
         }
 
         /// <summary>
-        /// Removes the sign-in that a log-off ends: the user's rows of the cookie's login type
-        /// from the current request's browser.
+        /// Removes the sign-in that a log-off ends: the user's row of the cookie's Session.
         /// </summary>
         public static void kickOnLogout(int userId, string cookieValue)
         {
             var ticket = string.IsNullOrEmpty(cookieValue) ? null : FormsAuthentication.Decrypt(cookieValue);
-            var type = (int)(UserCookie.DecodeUserData(ticket?.UserData).IsMobile ? UserLoginType.Mobile : UserLoginType.Web);
-            var agent = HttpContext.Current?.Request.UserAgent;
+            var session = UserCookie.DecodeUserData(ticket?.UserData).Session;
             using (var db = new DashboardAppDataEntities())
             {
-                db.tbl_OnlineUsers.RemoveRange(db.tbl_OnlineUsers.Where(m => m.UserId == userId && m.Type == type && m.Agent == agent));
+                db.tbl_OnlineUsers.RemoveRange(db.tbl_OnlineUsers.Where(m => m.UserId == userId && m.Session == session));
                 db.SaveChanges();
             }
         }
     
         /// <summary>
-        /// Why the sign-in of the identity was kicked; null when it was not.
+        /// Why the sign-in of the identity was ended; null while its row stands. A published
+        /// link's guest has no row and is never ended.
         /// </summary>
         public static string kickReason(FormsIdentity identity)
         {
-            if (identity == null)
+            var cookie = UserCookie.DecodeUserData(identity?.Ticket.UserData);
+            if (cookie.Session == null || (cookie.IsLoginByLink ?? false))
                 return null;
-            var session = UserCookie.DecodeUserData(identity.Ticket.UserData).Session;
             using (var db = new DashboardAppDataEntities())
-                return db.tbl_OnlineUsers.Where(m => m.Session == session && m.KickReason != null).Select(m => m.KickReason).FirstOrDefault();
+                if (db.tbl_OnlineUsers.Any(m => m.Session == cookie.Session))
+                    return null;
+            return kicked.TryGetValue(cookie.Session, out var reason) ? reason : "نشست شما پایان یافته است";
         }
 
         /// <summary>
@@ -90,7 +96,7 @@ namespace BLL.Process
         }
 
         /// <summary>
-        /// Ends all sign-ins of the users, logging the reason given: their rows keep it, and
+        /// Ends all sign-ins of the users, logging the reason given: their rows are removed, and
         /// each of those sign-ins is answered as signed out with it (kickReason).
         /// </summary>
         public static void kickUsers(List<int> userIds, string reason, LogManager.RouteInfo routeInfo)
@@ -100,7 +106,8 @@ namespace BLL.Process
             using (var db = new DashboardAppDataEntities())
             {
                 var rows = db.tbl_OnlineUsers.Where(m => userIds.Contains(m.UserId)).ToList();
-                rows.ForEach(m => m.KickReason = reason);
+                rows.ForEach(m => kicked[m.Session] = reason);
+                db.tbl_OnlineUsers.RemoveRange(rows);
                 db.SaveChanges();
                 LogManager.Instance.Log(routeInfo, "OnlineUsers", "Kick", "Ok", string.Join(",", userIds), reason);
             }
