@@ -741,7 +741,15 @@ public sealed class Engine : ISqlContext, IDisposable
         if (v == schemaVer) return;
         schemaVer = v;
         var s = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
-        foreach (var r in Rows("SELECT m.name, p.name, p.type FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view')", false))
+        var rows = Rows("SELECT m.name, p.name, p.type FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table'", false);
+        // a view over a dropped table fails only where it is read, as on SQL Server
+        foreach (var view in Rows("SELECT name FROM sqlite_master WHERE type = 'view'", false))
+        {
+            var name = ((string)view[0]!).Replace("'", "''");
+            try { rows.AddRange(Rows($"SELECT '{name}', name, type FROM pragma_table_info('{name}')", false)); }
+            catch (SqlError) { }
+        }
+        foreach (var r in rows)
         {
             if (!s.TryGetValue((string)r[0]!, out var cols)) s[(string)r[0]!] = cols = new(StringComparer.OrdinalIgnoreCase);
             cols[(string)r[1]!] = (string?)r[2] ?? "";

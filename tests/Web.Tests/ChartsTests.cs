@@ -30,7 +30,7 @@ namespace Web.Tests
         /// A chart on the shop's sales made by admin (with its settings, chartProp, as the
         /// designer saves them), every right on it for the role Admin.
         /// </summary>
-        static int AddChart(string name, object hierarchies, object series, object where = null, string detail = "{\"chartProp\":{}}", int? package = null)
+        internal static int AddChart(string name, object hierarchies, object series, object where = null, string detail = "{\"chartProp\":{}}", int? package = null)
         {
             var id = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Charts (Name, Uniquename, Type, IsCustom, Detail, Hierarchies, SeriesLevel, Provisions, Kpis, Measurs, DatasourceId, PackageId, PublicId, Version, Trash, ExportApi, UserId) " +
                 "VALUES (@n, @n, 1, 0, @d, @h, @s, @w, '[]', '[]', @ds, @p, @k, 1, 0, 0, (SELECT Id FROM security_Users WHERE Username = N'admin')); SELECT CAST(scope_identity() AS int)",
@@ -42,8 +42,8 @@ namespace Web.Tests
             return id;
         }
 
-        static object Level(string name, string column) => new { Name = name, UniqueName = name, formula = F(column), sortKey = "NONE", sortOrder = "asc" };
-        static object Sum(string name) => new { Name = name, formula = "sum(" + F("amount") + ")", aggregation = "SUM" };
+        internal static object Level(string name, string column) => new { Name = name, UniqueName = name, formula = F(column), sortKey = "NONE", sortOrder = "asc" };
+        internal static object Sum(string name) => new { Name = name, formula = "sum(" + F("amount") + ")", aggregation = "SUM" };
 
         [Fact]
         public void Chart_data_groups_and_sums_the_rows_of_the_source()

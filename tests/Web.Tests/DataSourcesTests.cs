@@ -248,6 +248,35 @@ namespace Web.Tests
                 var id = Convert.ToInt32(Site.Scalar("select Id from tbl_DataSources where Name = 'joined'"));
                 Assert.Equal("[[\"#\",\"k\",\"name\",\"k_" + b + "\",\"price\"],[\"1\",\"1\",\"one\",\"1\",\"100\"],[\"2\",\"2\",\"two\",\"\",\"\"]]", Rows(admin, id).ToString(Newtonsoft.Json.Formatting.None));
                 Assert.Contains(Site.Get(admin, "api/JoinDataSource/GetDatasourceList", out status), m => (long)m["Id"] == id && m["Fields"].Count() == 4);
+
+                // Deleting a joined source leaves only the join unusable; the join can then be deleted.
+                var chart = ChartsTests.AddChart("after-join-delete", new[] { ChartsTests.Level("city", "city") }, new[] { ChartsTests.Sum("total") });
+                Assert.True((bool)Site.Post(admin, "api/Datasources/Delete", new[] { new[] { b, 2 } }, out status)["success"]);
+                Assert.Contains(Site.Get(admin, "api/Datasources/Get", out status)["datasources"], m => (int)m["id"] == id);
+                Assert.Equal(3, Rows(admin, a).Count);
+                Assert.True((bool)Site.Post(admin, "api/ChartData/getData", new { chartId = chart, ChartInfo = new { Id = chart } }, out status)["result"]);
+                Assert.Contains("no such table", (string)Site.Get(admin, "api/JoinDataSource/ExploreDatasource?Id=" + id, out status)["message"]);
+                Assert.True((bool)Site.Post(admin, "api/Datasources/Delete", new[] { new[] { id, 2 } }, out status)["success"]);
+            }
+        }
+
+        [Fact]
+        public void SourcesAndFoldersAreListedUnderTheirOwnNames()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                var id = AddSource(admin, "own-name", 2, Source("own-name", "DashboardAppData", "SELECT 1 AS k"));
+                // A menu category of the same id, renamed in the page editor.
+                Site.Scalar("if not exists (select 1 from tbl_MenuCategories where Id = @i) insert into tbl_MenuCategories (Id, Name, Type, [Order]) values (@i, N'cat', 0, 0); " +
+                    "insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values (1, 3, @i, 2)", new SqlParameter("i", id));
+                Site.Post(admin, "api/DashboardPage/editMenu", new { menuName = "category-name", menuCategory = id }, out var status);
+                Assert.Equal(HttpStatusCode.OK, status);
+                var folder = (int)Site.Post(admin, "api/Package/Create", new { name = "own-folder", scope = 2 }, out status)["data"]["id"];
+                Site.Post(admin, "api/Package/Edit", new { id = folder, name = "own-folder-renamed", permissions = new[] { AllRights } }, out status);
+                Site.Scalar("update tbl_Packages set Name = N'name-of-row' where Id = " + folder);
+                var list = Site.Get(admin, "api/Datasources/Get", out status)["datasources"];
+                Assert.Equal("own-name", (string)list.Single(m => (int)m["type"] == 2 && (int)m["id"] == id)["name"]);
+                Assert.Equal("own-folder-renamed", (string)list.Single(m => (int)m["type"] == 1 && (int)m["id"] == folder)["name"]);
             }
         }
 

@@ -1,12 +1,13 @@
 namespace BLL.Process
 {
     /// <summary>
-    /// Kinds of item whose names are translated in tbl_Messages (ObjectType).
+    /// Kinds of item whose names are translated in tbl_Messages (ObjectType): packages under the
+    /// kind api/Package/Edit writes, data sources under one no other item uses.
     /// </summary>
     public enum MessageType
     {
-        Datasource = 1,
-        Package = 7
+        Datasource = 4,
+        Package = Messages.ObjectType.Package
     }
 
     /// <summary>
