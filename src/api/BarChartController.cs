@@ -275,6 +275,12 @@ namespace Web.api
 
             if (model.ChartInfo == null || String.IsNullOrEmpty(model.ChartInfo.CubeName))
                 model.ChartInfo = BLL.Process.ChartInfo.GetChartInfo(model.chartId);
+            else if (!EditPermission && !BLL.Security.Permissions.HasFunctionalPermission(BLL.Security.Permissions.BaseAccess.Design, User.Identity.Name))
+                return Ok(new
+                {
+                    hasAccess = "false",
+                    message = "Access Denied!"
+                });
 
             BLL.Log.LogManager.RouteInfo RouteInfo = BLL.Log.LogManager.GetRouteInfo(this);
             dynamic returnCheckDatasource = BLL.Process.DataSources.CheckDisableDatasource(model.ChartInfo, model.notEditMode, EditPermission, RouteInfo);
@@ -322,7 +328,7 @@ namespace Web.api
 
                 }
                 else
-                    parentSql = " = " + treeDims?.chartProp?.info?.rootId ?? "";
+                    parentSql = " = @root";
             }
 
             List<string[]> expParam = new List<string[]>();
@@ -431,6 +437,8 @@ namespace Web.api
                     param.Value = model.parent;
                     command.Parameters.Add(param);
                 }
+                else if (parentSql == " = @root")
+                    command.Parameters.AddWithValue("@root", treeDims.chartProp.info.rootId);
                 foreach (var item in expParam)
                 {
 

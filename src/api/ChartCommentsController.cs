@@ -29,7 +29,7 @@ namespace Web.api{
             var routeInfo = LogManager.GetRouteInfo(this);
             Permissions.HasPermissionForActionWithException((int)ObjectType.Chart, model.chartId, (int)Permissions.Action.Operation, User.Identity.Name, routeInfo);
 
-            EDMs.tbl_Comments old = null;
+            CommentInfo old = null;
             EDMs.tbl_Comments cmt;
             if (model.id > 0)
             {
@@ -37,7 +37,7 @@ namespace Web.api{
                 // because a null comment never matches the user id.
                 var tmp = db.tbl_Comments.Find(model.id);
                 cmt = tmp;
-                old =  tmp;
+                old = tmp == null ? null : new CommentInfo(tmp);
             }
             else
             {

@@ -279,8 +279,9 @@ namespace Web.api
         public async Task<HttpResponseMessage> getDataApi(DataApi model)
         {
             var routeInfo = LogManager.GetRouteInfo(this);
+            Permissions.HasPermissionForActionWithException(1, model.chart, 1, User.Identity.Name, routeInfo);
             var ChartInfo = BLL.Process.ChartInfo.GetChartInfo(model.chart);
-            return await exportImpl(ChartInfo, routeInfo, model.filters.Select((m) =>
+            return await exportImpl(ChartInfo, routeInfo, model.filters?.Select((m) =>
             {
                 return new UsersProperty()
                 {
@@ -367,7 +368,7 @@ namespace Web.api
 
             return new HttpResponseMessage()
             {
-                Content = new StringContent(sb.ToString(), System.Text.Encoding.UTF8, "text/html")
+                Content = new StringContent(sb.ToString(), System.Text.Encoding.UTF8, "text/plain")
             };
         }
 

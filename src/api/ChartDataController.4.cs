@@ -70,6 +70,8 @@ namespace Web.api
                         foreach (var other in config.relatedFilters)
                         {
                             tbl_Charts c = charts.FirstOrDefault(ch => ch.tbl_Menu_Chart.Any(mc => mc.Id == other.chartInPageId));
+                            if (c == null)
+                                continue;
                             var combo = JsonConvert.DeserializeAnonymousType(c.Detail, tmpCombo);
                             List<tbl_Charts> tmpList = new List<tbl_Charts>() { c };
                             // A combo-kpi chart applies the filter to each of its member charts
@@ -242,11 +244,11 @@ namespace Web.api
 
                 // If several charts tie on the largest count, the first in selection order is
                 // returned. For example, counts 5, 9, 9 give the second chart.
-                int max = AllResult.Max(m => ((object[])((dynamic)m)["series"]["data"]).Length);
+                int? max = AllResult.Where(m => m != null).Max(m => (int?)((object[])((dynamic)m)["series"]["data"]).Length);
                 return new Dictionary<string, object>()
                 {
                     {"errorMessage","" },
-                    {"chartData",AllResult.Where(m => ((object[])((dynamic)m)["series"]["data"]).Length == max).FirstOrDefault() }
+                    {"chartData",AllResult.Where(m => m != null && ((object[])((dynamic)m)["series"]["data"]).Length == max).FirstOrDefault() }
                 };
             }
         }

@@ -20,6 +20,7 @@ namespace Web.api
         /// </summary>
         public static GetTableResult result = new GetTableResult(null, null, null);
         public static List<ResultRow> results = new List<ResultRow>();
+        private static readonly object resultLock = new object();
 
         /// <summary>
         /// Numbers the chart data uses, by name.

@@ -51,8 +51,11 @@ namespace Web.api
             List<DecimalFilter> decimalFilters = new List<DecimalFilter>();
             if (dataModel.DecimalFilters != null)
             {
+                var formulas = (dataModel.ChartInfo.Hierarchies == null && dataModel.ChartInfo.SeriesLevel == null ? ChartInfo.GetChartInfo(dataModel.ChartInfo.Id) : dataModel.ChartInfo).GetAllHierarchyInfo().Select(m => m.formula).ToList();
                 dataModel.DecimalFilters.ForEach(n =>
                 {
+                    if (!formulas.Contains(n.columnName))
+                        throw new UserErrorException("دسترسی غیر مجاز: شما اجازه فیلتر کردن برخی از مقادیر وارد شده را ندارید.");
                     string fromValString = n.fromValue;
                     string toValString = n.toValue;
                     if (!string.IsNullOrEmpty(fromValString))
@@ -66,7 +69,7 @@ namespace Web.api
                     }
                     if (!string.IsNullOrEmpty(toValString) && results.Where(gt => gt.columnName.Equals(n.columnName)).Where(m => Convert.ToDouble(toValString) >= Convert.ToDouble(m.value)).Count() == 0)
                     {
-                        where += string.Format(" {0} {1} {2}", (!string.IsNullOrEmpty(where) ? "and" : ""), n.columnName, n.type == "1" ? "<=" : "<", toValString);
+                        where += string.Format(" {0} {1} {2} {3}", (!string.IsNullOrEmpty(where) ? "and" : ""), n.columnName, n.type == "1" ? "<=" : "<", toValString);
                     }
                     if (!string.IsNullOrEmpty(where))
                         decimalFilters.Add(new DecimalFilter()
@@ -81,7 +84,7 @@ namespace Web.api
             bool isOlap = dataModel.ChartInfo.selectedOption == 1;
 
             chart.SetChartInfo(dataModel.ChartInfo, cancellationToken);
-            lock (result)
+            lock (resultLock)
             {
                 if (result.Chart != null)
                 {
@@ -319,7 +322,7 @@ namespace Web.api
             {
                 datasourceId = m.dataSourceId,
                 where = string.Format(" {0} {1} {2}",
-                m.aggregationField, m.inquality == "1" ? ">=" : "<=", m.aggregationValue)
+                chartInfo.GetAllHierarchyInfo().Any(h => h.formula == m.aggregationField) ? m.aggregationField : throw new UserErrorException("دسترسی غیر مجاز: شما اجازه فیلتر کردن برخی از مقادیر وارد شده را ندارید."), m.inquality == "1" ? ">=" : "<=", Convert.ToDecimal(m.aggregationValue))
             }).ToList())
             {
                 isChart = false
@@ -398,7 +401,7 @@ namespace Web.api
             Charts charts = new Charts(username, null, data.queryParams);
             charts.isChart = true;
             charts.SetChartInfo(data.ChartInfo, cancellationToken);
-            lock (result)
+            lock (resultLock)
             {
                 if (result.Chart != null)
                 {
@@ -447,6 +450,7 @@ namespace Web.api
         [HttpPost]
         public IHttpActionResult run([FromBody] UserControlModel data)
         {
+            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, LogManager.GetRouteInfo(this));
             var query = data.query;
             var result = BLL.Process.DataProvider.DaxUtils.runDax(query);
             return Json(new

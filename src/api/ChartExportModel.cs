@@ -59,9 +59,9 @@ namespace Web.api
                     return single;
                 }).Where(d=>d != null).ToList();
                 if (IsCustom) {
-                    // Find returns null when no custom chart has this Type, and reading Name then
-                    // throws.
-                    customChartName = db.tbl_CustomCharts.Find(Type).Name;
+                    // Find returns null when no custom chart has this Type; the name is then left
+                    // unset.
+                    customChartName = db.tbl_CustomCharts.Find(Type)?.Name;
                 }
             }
             ChartInPageId = chartInPageId;

@@ -98,7 +98,7 @@ namespace Web.api
                       oldChart.CubeName,
                       oldChart.Detail,
                       oldChart.userId,
-                      (int)oldChart.dataSourceId,
+                      (int?)oldChart.dataSourceId,
                       ExportApi : oldChart.ExportApi
                     );
                 int language = BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(User.Identity.Name)?.Detail)?.Language ?? 0;
@@ -541,12 +541,13 @@ namespace Web.api
         public IHttpActionResult processFileOld()
         {
             var httpRequest = HttpContext.Current.Request;
-            using (var st = File.Create(getFileName()))
+            var fileName = getFileName();
+            using (var st = File.Create(fileName))
             {
                 httpRequest.Files[0].InputStream.Seek(0, SeekOrigin.Begin);
                 httpRequest.Files[0].InputStream.CopyTo(st);
             }
-            var allBytes = File.ReadAllBytes(getFileName());
+            var allBytes = File.ReadAllBytes(fileName);
             var charts = JsonConvert.DeserializeObject<List<ChartExportModel>>(Encoding.UTF8.GetString(allBytes));
             var mm = charts.Select(m => new
             {
@@ -734,10 +735,9 @@ namespace Web.api
                 
                 var detail = exportList.detail;
                 //udpate menu json
-                mcs.ForEach(mc => {
-                    var item = ids.FirstOrDefault(m => m.id == mc.ChartId);
-                    var newKeyInMenus = mc.Id;
-                    detail = detail.Replace($"\"chartIdPageId\":{item.oldChartInPageId}", $"\"chartIdPageId\":{newKeyInMenus}");
+                detail = Regex.Replace(detail, "\"chartIdPageId\":(\\d+)", key => {
+                    var mc = mcs.FirstOrDefault(c => ids.FirstOrDefault(m => m.id == c.ChartId)?.oldChartInPageId.ToString() == key.Groups[1].Value);
+                    return mc == null ? key.Value : $"\"chartIdPageId\":{mc.Id}";
                 });
 
                 menu.Detail = detail;
@@ -837,7 +837,7 @@ namespace Web.api
                                                                          BLL.Security.Permissions.ActionType.Delete, User.Identity.Name, routeInfo);
                         BLL.Process.Chart.Delete(chartId,User.Identity.Name, true,routeInfo);
 
-                        alMessage = String.Join("", db.tbl_Charts.Where(m => chartIds.Contains(m.Id)).Select(m=>$"<li>نمودار <b>" + m.Name + "</b></li>").ToList());
+                        alMessage = String.Join("", db.tbl_Charts.Where(m => chartIds.Contains(m.Id)).Select(m => m.Name).ToList().Select(n => "<li>نمودار <b>" + HttpUtility.HtmlEncode(n) + "</b></li>").ToList());
                         deletedIds.Add($"ChartId-{chartId}");
                     }
 
@@ -846,7 +846,7 @@ namespace Web.api
 
                     var packageIds = model.Ids.Where(m => Regex.IsMatch(m, "PackageId-\\d+")).Select(m => int.Parse(m.Replace("PackageId-", ""))).ToList();  
                     BLL.Process.Packages.DeletePackages(packageIds, User.Identity.Name, db, true, routeInfo);
-                    msg = String.Join("", db.tbl_Packages.Where(m => packageIds.Contains(m.Id)).Select(m =>$"<li>پوشه <b>" + m.Name + "</b></li>").ToList());
+                    msg = String.Join("", db.tbl_Packages.Where(m => packageIds.Contains(m.Id)).Select(m => m.Name).ToList().Select(n => "<li>پوشه <b>" + HttpUtility.HtmlEncode(n) + "</b></li>").ToList());
                     deletedIds.AddRange(model.Ids.Where(m => Regex.IsMatch(m, "PackageId-\\d+")));
 
                 }

@@ -202,7 +202,7 @@ namespace Web.api
         [WebApiConfig.ValidateAntiForgeryToken]
         public void edit(Model model)
         {
-            Permissions.HasFunctionalPermissionWithException((int)ELVIVEXEnums.functionalPermission.حذف_نقشه, User.Identity.Name, LogManager.GetRouteInfo(this));
+            Permissions.HasFunctionalPermissionWithException((int)ELVIVEXEnums.functionalPermission.ویرایش_نقشه, User.Identity.Name, LogManager.GetRouteInfo(this));
 
             using (var db = new DashboardAppDataEntities())
             {
@@ -220,7 +220,7 @@ namespace Web.api
         [WebApiConfig.ValidateAntiForgeryToken]
         public async Task<IHttpActionResult> Upload()
         {
-            Permissions.HasFunctionalPermissionWithException((int)ELVIVEXEnums.functionalPermission.مشاهده_نقشه, User.Identity.Name, LogManager.GetRouteInfo(this));
+            Permissions.HasFunctionalPermissionWithException((int)ELVIVEXEnums.functionalPermission.ویرایش_نقشه, User.Identity.Name, LogManager.GetRouteInfo(this));
 
             var id = 0;
             var root = HttpContext.Current.Server.MapPath("~/App_Data");

@@ -55,6 +55,10 @@ namespace Web.Tests
             Assert.True((bool)answer["result"], answer.ToString());
             var rows = answer["matrix"].Select((m, i) => (string)m["captions"][0] + "=" + (string)answer["series"]["data"][i][0]).ToList();
             Assert.Equal(new[] { "Qom=7", "Shiraz=20", "Tehran=15" }, rows);
+            var between = new { columnName = "sum(" + F("amount") + ")", fromValue = "8", toValue = "16", type = "1" };
+            Assert.Equal("Tehran=15", Rows(Site.Post(admin, "api/ChartData/getData", new { chartId = id, ChartInfo = new { Id = id }, DecimalFilters = new[] { between } }, out status)));
+            var other = new { columnName = F("region"), fromValue = "1", toValue = "", type = "1" };
+            Assert.Contains("اجازه فیلتر", (string)Site.Post(admin, "api/ChartData/getData", new { chartId = id, ChartInfo = new { Id = id }, DecimalFilters = new[] { other } }, out status)["desc"]);
         }
 
         /// <summary>
@@ -111,6 +115,10 @@ namespace Web.Tests
             Assert.Equal(100.0, (double)answer["percent"][0][0]);
             var filtered = Site.Post(admin, "api/ChartData/Drill", new { chartId = id, type = "combo-kpi", globalFilters = new[] { new { Key = F("city"), Value = new[] { "Tehran" } } } }, out status);
             Assert.Equal("15", (string)filtered["data"][0][0]);
+            var least = new { aggregationField = "sum(" + F("amount") + ")", inquality = "1", aggregationValue = "10" };
+            Assert.Equal("42", (string)Site.Post(admin, "api/ChartData/Drill", new { chartId = id, type = "combo-kpi", Aggregations = new[] { least } }, out status)["data"][0][0]);
+            var region = new { aggregationField = F("region"), inquality = "1", aggregationValue = "1" };
+            Assert.Contains("اجازه فیلتر", (string)Site.Post(admin, "api/ChartData/Drill", new { chartId = id, type = "combo-kpi", Aggregations = new[] { region } }, out status)["desc"]);
         }
 
         [Fact]
@@ -130,7 +138,7 @@ namespace Web.Tests
             Assert.Equal("Qom=7,Shiraz=20", Rows(data));
 
             var filter = new { chartInPageId = place, datasourceId = Source.Value, dimensionName = "city", variableType = 0, values = new[] { "Qom", "Shiraz" } };
-            var global = Site.Post(admin, "api/ChartData/getGlobalFilterData", new { token = Token("admin"), datasourceId = Source.Value, relatedFilters = new[] { filter }, userControlFilters = new[] { new { chartInPageId = -5, variableType = 8, localVariableName = "picked", values = new[] { "1" } } } }, out status);
+            var global = Site.Post(admin, "api/ChartData/getGlobalFilterData", new { token = Token("admin"), datasourceId = Source.Value, relatedFilters = new[] { filter, new { chartInPageId = -7, datasourceId = Source.Value, dimensionName = "city", variableType = 0, values = new[] { "Qom" } } }, userControlFilters = new[] { new { chartInPageId = -5, variableType = 8, localVariableName = "picked", values = new[] { "1" } } } }, out status);
             Assert.Contains(global["Result"], m => (string)m["Key"] == F("city") && m["Value"].Count() == 2);
             Assert.Contains(global["Result"], m => (string)m["Key"] == "picked");
             var bad = Site.Post(admin, "api/ChartData/getGlobalFilterData", new { token = "not-a-token", datasourceId = Source.Value }, out status);
@@ -176,6 +184,10 @@ namespace Web.Tests
             var api = Site.Post(admin, "api/ChartData/getDataApi", new { chart = id, filters = new[] { new { formula = F("city"), values = new[] { "Tehran", "Qom" }, type = 0 } } }, out status);
             Assert.Equal(new[] { "city", "total" }, api["header"].Select(m => (string)m));
             Assert.Equal("Qom=7,Tehran=15", string.Join(",", api["data"].Select(m => m["city"] + "=" + m["total"])));
+            Assert.Equal(3, Site.Post(admin, "api/ChartData/getDataApi", new { chart = id }, out status)["data"].Count());
+            var csv = admin.PostAsync("api/ChartData/getDataApi", new StringContent("{\"chart\":" + id + ",\"type\":\"csv\"}", Encoding.UTF8, "application/json")).Result;
+            Assert.Equal("text/plain", csv.Content.Headers.ContentType.MediaType);
+            Assert.Contains("\"Tehran\", \"15\"", csv.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
@@ -199,11 +211,18 @@ namespace Web.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, other.GetAsync("api/BarChart/Download?name=" + Guid.NewGuid()).Result.StatusCode);
         }
 
+        const string TreeDetail = "{\"chartProp\":{\"dimensions\":[{\"name\":\"id\",\"type\":\"id\"},{\"name\":\"parent\",\"type\":\"parent\"},{\"name\":\"name\",\"type\":\"name\"}],\"info\":{}}}";
+
+        /// <summary>
+        /// A tree chart as the designer posts it (no chart id), its root the children of 1.
+        /// </summary>
+        static object DesignedTree() => new { CubeName = "sales", DataSourceId = Source.Value, Hierarchies = new[] { Level("id", "ObjectId"), Level("parent", "parent"), Level("name", "city") }, Detail = TreeDetail.Replace("\"info\":{}", "\"info\":{\"rootId\":\"1\"}") };
+
         [Fact]
         public void Tree_charts_list_children_and_descendants()
         {
             var admin = Site.SignIn("admin", "admin");
-            var detail = "{\"chartProp\":{\"dimensions\":[{\"name\":\"id\",\"type\":\"id\"},{\"name\":\"parent\",\"type\":\"parent\"},{\"name\":\"name\",\"type\":\"name\"}],\"info\":{}}}";
+            var detail = TreeDetail;
             var id = AddChart("tree", new[] { Level("id", "ObjectId"), Level("parent", "parent"), Level("name", "city") }, new object[0], detail: detail);
             var root = Site.Post(admin, "api/BarChart/getTreeData", new { chartId = id }, out var status);
             Assert.True(status == HttpStatusCode.OK, root?.ToString());
@@ -212,6 +231,8 @@ namespace Web.Tests
             var children = Site.Post(admin, "Charts/BarChart/getTreeData", new { chartId = id, parent = "1" }, out status);
             Assert.True(status == HttpStatusCode.OK, children?.ToString());
             Assert.Equal(new[] { "2|1|Tehran|1", "3|1|Shiraz|0" }, children["ds"].Select(r => string.Join("|", r)));
+            Assert.Equal(new[] { "2|1|Tehran|1", "3|1|Shiraz|0" }, Site.Post(admin, "api/BarChart/getTreeData", new { ChartInfo = DesignedTree() }, out status)["treeData"].Select(r => string.Join("|", r)));
+            Assert.Equal(new[] { "2|1|Tehran|1", "3|1|Shiraz|0" }, Site.Post(admin, "Charts/BarChart/getTreeData", new { ChartInfo = DesignedTree() }, out status)["ds"].Select(r => string.Join("|", r)));
 
             var missing = AddChart("tree-without-parent", new[] { Level("id", "ObjectId") }, new object[0], detail: detail);
             Assert.False((bool)Site.Post(admin, "api/BarChart/getTreeData", new { chartId = missing }, out status)["hasData"]);
@@ -270,6 +291,12 @@ namespace Web.Tests
             Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Charts where Id = " + (int)copy["chartId"])));
             Assert.True(Convert.ToBoolean(Site.Scalar("select Trash from tbl_Charts where Id = " + a))); // a deleted folder's charts go to the trash
             Site.Post(admin, "api/Charts/Delete/" + b, new { }, out status);
+            Assert.Contains("<b>R&amp;D</b>", (string)Site.Post(admin, "api/Charts/DeleteCharts", new { Ids = new[] { "PackageId-" + Folder("R&D") } }, out status)["message"]);
+
+            var sourceless = AddChart("list-c", new[] { Level("city", "city") }, new[] { Sum("total") });
+            Site.Scalar("DELETE FROM tbl_DataSource_Chart WHERE ChartId = " + sourceless);
+            Site.Post(admin, "api/Charts/update", new { id = sourceless, name = "list-c2" }, out status);
+            Assert.Equal("list-c2", (string)Site.Scalar("select Name from tbl_Charts where Id = " + sourceless));
             Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from security_PermissionsInRoles where ObjectType = 1 and ObjectId = " + b)));
         }
 
@@ -278,8 +305,13 @@ namespace Web.Tests
         {
             var admin = Site.SignIn("admin", "admin");
             var id = AddChart("exported-page-chart", new[] { Level("city", "city") }, new[] { Sum("total") }, detail: "{\"datasourceId\":" + Source.Value + "}");
-            var page = Convert.ToInt32(Site.Scalar("select MenuId from tbl_Menu_Chart where Id = " + OnPage(id, "exported-page")));
+            var place = OnPage(id, "exported-page");
+            var page = Convert.ToInt32(Site.Scalar("select MenuId from tbl_Menu_Chart where Id = " + place));
             Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 1, @p, 2)", new SqlParameter("p", page));
+            var custom = AddChart("exported-custom", new[] { Level("city", "city") }, new[] { Sum("total") });
+            Site.Scalar("UPDATE tbl_Charts SET IsCustom = 1, Type = 999 WHERE Id = " + custom);
+            Site.Scalar("INSERT INTO tbl_Menu_Chart (Id, MenuId, ChartId) VALUES (@i, @m, @c); UPDATE tbl_Menus SET Detail = @d WHERE Id = @m", new SqlParameter("i", place * 10 + 1), new SqlParameter("m", page),
+                new SqlParameter("c", custom), new SqlParameter("d", "[{\"chartIdPageId\":" + place + "},{\"chartIdPageId\":" + (place * 10 + 1) + "}]"));
             var file = admin.GetAsync("api/Charts/exportByDashboard/" + page).Result.Content.ReadAsByteArrayAsync().Result;
 
             JToken Upload(string name, byte[] bytes) => JToken.Parse(admin.PostAsync("api/Charts/processFile", new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", name } }).Result.Content.ReadAsStringAsync().Result);
@@ -294,15 +326,20 @@ namespace Web.Tests
                 dashboardName = "imported-page",
                 dashboards = new int[0],
                 datasources = new object[0],
-                charts = new[] { new { Id = id, check = true, Type = 1, Datasources = new[] { new { id = Source.Value, oldId = Source.Value, isChanged = false } } } }
+                charts = new[] { id, custom }.Select(m => new { Id = m, check = true, Type = 1, Datasources = new[] { new { id = Source.Value, oldId = Source.Value, isChanged = false } } })
             }, out var status);
             Assert.True(status == HttpStatusCode.OK, imported?.ToString());
             Assert.Equal(2, Convert.ToInt32(ChartCount("exported-page-chart")));
             var copy = Convert.ToInt32(Site.Scalar("select mc.ChartId from tbl_Menu_Chart mc join tbl_Menus m on m.Id = mc.MenuId where m.Name = 'imported-page'"));
             Assert.Equal("Qom=7,Shiraz=20,Tehran=15", Rows(Site.Post(admin, "api/ChartData/getData", new { chartId = copy, ChartInfo = new { Id = copy } }, out status)));
+            string Place(string chart) => Site.Scalar("select mc.Id from tbl_Menu_Chart mc join tbl_Menus m on m.Id = mc.MenuId join tbl_Charts c on c.Id = mc.ChartId where m.Name = 'imported-page' and c.Name = @c", new SqlParameter("c", chart)).ToString();
+            Assert.Equal("[{\"chartIdPageId\":" + Place("exported-page-chart") + "},{\"chartIdPageId\":" + Place("exported-custom") + "}]", (string)Site.Scalar("select Detail from tbl_Menus where Name = 'imported-page'"));
+
+            var older = admin.PostAsync("api/Charts/processFileOld", new MultipartFormDataContent { { new StringContent("[{\"Id\":" + id + ",\"Name\":\"exported-page-chart\"}]"), "file", "charts.json" } }).Result;
+            Assert.Equal("exported-page-chart", (string)JToken.Parse(older.Content.ReadAsStringAsync().Result)["data"][0]["name"]);
         }
 
-        static string Token(HttpClient client, string url)
+        internal static string Token(HttpClient client, string url)
         {
             var html = client.GetAsync(url).Result.Content.ReadAsStringAsync().Result;
             return System.Text.RegularExpressions.Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
@@ -312,7 +349,7 @@ namespace Web.Tests
         public void Older_chart_list_edits_copies_moves_and_deletes()
         {
             var admin = Site.SignIn("admin", "admin");
-            var id = AddChart("moderated", new[] { Level("city", "city") }, new[] { Sum("total") });
+            var id = AddChart("moderated", new[] { Level("city", "city") }, new[] { Sum("total") }, detail: "{\"datasourceId\":\"" + Source.Value + "\"}");
             var page = Convert.ToInt32(Site.Scalar("select MenuId from tbl_Menu_Chart where Id = " + OnPage(id, "moderated-page")));
             var token = Token(admin, "Moderation/Charts/Edit?Id=" + id);
             Assert.NotEmpty(token);
@@ -327,7 +364,13 @@ namespace Web.Tests
             var copy = Site.Post(admin, "Moderation/Charts/CloneChart", new { Id = id, PageId = page }, out var status);
             Assert.True((bool)copy["Success"], copy.ToString());
             Assert.True((bool)Site.Get(admin, $"Moderation/Charts/CheckColumns?chartId={id}&fromDatasource={Source.Value}&toDatasource={Source.Value}", out status)["Success"]);
-            Assert.True((bool)Site.Get(admin, $"Moderation/Charts/ChangeDatasource?chartId={id}&fromDatasource={Source.Value}&toDatasource={Source.Value}", out status)["Success"]);
+            var moved = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_DataSources (Name, Type, ModelType, SystemType, Status, AutoReresh, Version, CreateDate, Trash) VALUES (N'moved-to', 2, 0, 0, 0, 0, 1, getdate(), 0); SELECT CAST(scope_identity() AS int)"));
+            Assert.Equal(HttpStatusCode.NotFound, admin.GetAsync($"Moderation/Charts/ChangeDatasource?chartId={id}&fromDatasource={Source.Value}&toDatasource={moved}").Result.StatusCode);
+            JToken Change(int from, int to) => JToken.Parse(admin.PostAsync("Moderation/Charts/ChangeDatasource", new FormUrlEncodedContent(new[] { ("__RequestVerificationToken", token), ("chartId", id.ToString()), ("fromDatasource", from.ToString()), ("toDatasource", to.ToString()) }
+                .Select(m => new System.Collections.Generic.KeyValuePair<string, string>(m.Item1, m.Item2)))).Result.Content.ReadAsStringAsync().Result);
+            Assert.True((bool)Change(Source.Value, moved)["Success"]);
+            Assert.True((bool)Change(moved, Source.Value)["Success"]);
+            Assert.Equal("{\"datasourceId\":" + Source.Value + "}", (string)Site.Scalar("select Detail from tbl_Charts where Id = " + id));
             var folder = Folder("moderated-folder");
             Assert.True((bool)Site.Post(admin, "Moderation/Charts/MoveToPackage", new { Ids = new[] { "ChartId-" + id }, packageId = folder }, out status)["Success"]);
             Assert.Equal(folder, Convert.ToInt32(Site.Scalar("select PackageId from tbl_Charts where Id = " + id)));
@@ -405,6 +448,10 @@ namespace Web.Tests
             Assert.Equal("رد دسترسی", (string)Site.Get(stranger, "api/ChartData/GetChart?Id=" + id + "&ChartInPageId=-1", out status)["title"]);
             Assert.Equal("رد دسترسی", (string)Site.Post(stranger, "api/ChartData/Drill", new { chartId = id }, out status)["title"]);
             Assert.Equal("Access Denied!", (string)Site.Post(stranger, "api/BarChart/getTreeData", new { chartId = id }, out status)["message"]);
+            Assert.Equal("Access Denied!", (string)Site.Post(stranger, "api/BarChart/getTreeData", new { ChartInfo = DesignedTree() }, out status)["message"]);
+            Assert.Equal("Access Denied!", (string)Site.Post(stranger, "Charts/BarChart/getTreeData", new { ChartInfo = DesignedTree() }, out status)["this_label_error_chart_is_not_exist"]);
+            Assert.Equal("رد دسترسی", (string)Site.Post(stranger, "api/ChartData/getDataApi", new { chart = id, filters = new object[0] }, out status)["title"]);
+            Assert.Equal("رد دسترسی", (string)Site.Post(stranger, "api/ChartData/run", new { query = "EVALUATE sales" }, out status)["title"]);
 
             var broken = AddChart("broken", new[] { Level("city", "no_such_column") }, new[] { Sum("total") });
             var answer = Site.Post(admin, "api/ChartData/getData", new { chartId = broken, ChartInfo = new { Id = broken } }, out status);

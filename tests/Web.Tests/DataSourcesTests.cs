@@ -379,9 +379,13 @@ namespace Web.Tests
                 var id = (int)up["id"];
                 var empty = JToken.Parse(admin.PostAsync("Moderation/Map/Upload", new MultipartFormDataContent { { new StringContent("none"), "name" } }).Result.Content.ReadAsStringAsync().Result);
                 Assert.Equal(0, (int)empty["id"]);
-                Site.Post(admin, "Moderation/Map/edit", new { id, name = "provinces-2" }, out var status);
-                Assert.Contains(Site.Get(admin, "Moderation/Map/GetList", out status)["list"], m => (int)m["id"] == id && (string)m["name"] == "provinces-2");
-                Site.Post(admin, "Moderation/Map/remove", new { Id = id }, out status);
+                var token = ChartsTests.Token(admin, "Moderation/Charts/Edit?Id=" + ChartsTests.AddChart("map-page-token", new object[0], new object[0]));
+                FormUrlEncodedContent Form(params (string, string)[] fields) => new FormUrlEncodedContent(fields.Concat(new[] { ("__RequestVerificationToken", token) })
+                    .Select(m => new System.Collections.Generic.KeyValuePair<string, string>(m.Item1, m.Item2)));
+                admin.PostAsync("Moderation/Map/edit", Form(("id", id.ToString()), ("name", "provinces-2"))).Wait();
+                Assert.Contains(Site.Get(admin, "Moderation/Map/GetList", out var status)["list"], m => (int)m["id"] == id && (string)m["name"] == "provinces-2");
+                Assert.Equal(HttpStatusCode.NotFound, admin.GetAsync("Moderation/Map/remove?Id=" + id).Result.StatusCode);
+                admin.PostAsync("Moderation/Map/remove", Form(("Id", id.ToString()))).Wait();
                 Assert.False((bool)Site.Get(admin, "Moderation/Map/Get?Id=" + id, out status)["success"]);
             }
         }

@@ -153,6 +153,13 @@ namespace Web.Tests
             Assert.Contains(Site.Get(admin, "api/Map/GetList", out var status)["data"], m => (string)m["Name"] == "olap-map");
             Site.Post(admin, "api/Map/edit", new { id, name = "olap-map-2" }, out status);
             Assert.Equal("olap-map-2", (string)Site.Get(admin, "api/Map/Get?Id=" + id, out status)["data"]["name"]);
+            MenusTests.AddRole(admin, "map-editors", new[] { MenusTests.AddUser(admin, "map-editor") }, new[] { 2 });
+            MenusTests.AddRole(admin, "map-viewers", new[] { MenusTests.AddUser(admin, "map-viewer") }, new[] { 3 });
+            Site.Post(Site.SignIn("map-editor", "pass"), "api/Map/edit", new { id, name = "olap-map-3" }, out status);
+            Assert.Equal("olap-map-3", (string)Site.Get(admin, "api/Map/Get?Id=" + id, out status)["data"]["name"]);
+            var refused = Site.SignIn("map-viewer", "pass").PostAsync("api/Map/Upload", new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.StringContent("viewer-map"), "name" },
+                { new System.Net.Http.StringContent("{\"type\":\"FeatureCollection\",\"features\":[]}"), "file", "iran.json" } }).Result.Content.ReadAsStringAsync().Result;
+            Assert.Equal("رد دسترسی", (string)JToken.Parse(refused)["title"]);
             Site.Post(admin, "api/Map/remove?Id=" + id, new { }, out status);
             Assert.False((bool)Site.Get(admin, "api/Map/Get?Id=" + id, out status)["success"]);
         }

@@ -7,7 +7,7 @@ namespace Web.Areas.Charts.Controllers
     {
         public override void OnActionExecuting(ActionExecutingContext filterContext)
         {
-            filterContext.RequestContext.HttpContext.Response.AddHeader("Access-Control-Allow-Origin", "127.0.0.1:8080");
+            filterContext.RequestContext.HttpContext.Response.AddHeader("Access-Control-Allow-Origin", "http://127.0.0.1:8080");
             base.OnActionExecuting(filterContext);
         }
     }

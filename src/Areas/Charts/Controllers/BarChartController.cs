@@ -269,6 +269,14 @@ namespace Web.Areas.Charts.Controllers
             {
                 ChartInfo = ChartInfo.GetChartInfo(chartId);
             }
+            else if (!EditPermission && !Permissions.HasFunctionalPermission(Permissions.BaseAccess.Design, User.Identity.Name))
+            {
+                return Json(new
+                {
+                    this_tag_error_chart_is_not_exist = "false",
+                    this_label_error_chart_is_not_exist = "Access Denied!"
+                });
+            }
 
             LogManager.RouteInfo route = LogManager.GetRouteInfo(this);
             object errorDatasource = DataSources.CheckDisableDatasource(ChartInfo, notEditMode, EditPermission, route);
@@ -313,7 +321,7 @@ namespace Web.Areas.Charts.Controllers
                 }
                 else
                 {
-                    root = " = " + treeDims?.chartProp?.info?.rootId ?? "";
+                    root = " = @root";
                 }
             }
 
@@ -424,6 +432,8 @@ namespace Web.Areas.Charts.Controllers
                 param.Value = parent;
                 cmd.Parameters.Add(param);
             }
+            else if (root == " = @root")
+                cmd.Parameters.AddWithValue("@root", treeDims.chartProp.info.rootId);
             foreach (var item in expParam)
             {
                 SqlQuery = SqlQuery.Replace(item[0], "N'" + item[1] + "'");

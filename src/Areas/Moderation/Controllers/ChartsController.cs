@@ -356,7 +356,7 @@ namespace Web.Areas.Moderation.Controllers
             });
         }
 
-        [HttpGet, Log]
+        [HttpPost, Log, ValidateAntiForgeryToken]
         public JsonResult ChangeDatasource(int chartId, int fromDatasource, int toDatasource)
         {
             LogManager.RouteInfo routeInfo = LogManager.GetRouteInfo(this);
@@ -369,7 +369,7 @@ namespace Web.Areas.Moderation.Controllers
             chart.tbl_DataSources.Add(to);
             Func<string, int, string> replace_datasource_column = (c, to_) =>
                 Regex.Replace(Regex.Replace(c,
-                    "\"datasourceId\":\"\\d+\"", string.Format("\"datasourceId\":{0}", to_)),
+                    "\"datasourceId\":\"?\\d+\"?", string.Format("\"datasourceId\":{0}", to_)),
                     "\\[id\\d+\\]\\.", string.Format("[id{0}].", to_));
             chart.Hierarchies = replace_datasource_column(chart.Hierarchies, toDatasource);
             chart.SeriesLevel = replace_datasource_column(chart.SeriesLevel, toDatasource);

@@ -59,6 +59,7 @@ namespace Web.Areas.Moderation.Controllers
             return Json(new { success = false }, JsonRequestBehavior.AllowGet);
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public void remove(int Id)
         {
             HasFunctionalPermissionWithException((byte)17, User.Identity.Name, GetRouteInfo(this));
@@ -72,9 +73,10 @@ namespace Web.Areas.Moderation.Controllers
             }
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public void edit(Model model)
         {
-            HasFunctionalPermissionWithException((byte)17, User.Identity.Name, GetRouteInfo(this));
+            HasFunctionalPermissionWithException((byte)2, User.Identity.Name, GetRouteInfo(this));
             using (Ctx ctx = new Ctx())
             {
                 // Assigning to the tracked entity is enough; SaveChanges writes only the changed
@@ -93,7 +95,7 @@ namespace Web.Areas.Moderation.Controllers
         [HttpPost]
         public async Task<ActionResult> Upload(HttpPostedFileBase file, string name)
         {
-            HasFunctionalPermissionWithException((byte)3, User.Identity.Name, GetRouteInfo(this));
+            HasFunctionalPermissionWithException((byte)2, User.Identity.Name, GetRouteInfo(this));
             int Id = 0;
             StringBuilder sb = new StringBuilder();
             if (file != null && file.ContentLength > 0)
