@@ -137,9 +137,10 @@ namespace Web.api
                     // Foreign keys on the destination are dropped before any table is synced so
                     // rows can be deleted and inserted in any table order, then recreated
                     // afterwards.
+                    var droppedKeys = new Dictionary<string, List<ComparerUtils.ForeignKey>>();
                     tables.ForEach(table =>
                     {
-                        var keys = ComparerUtils.getForiegnKey(table, dConn, dTrans);
+                        var keys = droppedKeys[table] = ComparerUtils.getForiegnKey(table, dConn, dTrans);
                         ComparerUtils.deleteForeigKeys(table, "dbo", keys, dConn, dTrans);
                     });
 
@@ -154,7 +155,7 @@ namespace Web.api
 
                     tables.ForEach(table =>
                     {
-                        var keys = ComparerUtils.getForiegnKey(table, dConn, dTrans);
+                        var keys = droppedKeys[table];
                         ComparerUtils.createForeigKeys(table, "dbo", keys, dConn, dTrans);
 
                     });

@@ -229,6 +229,8 @@ namespace Web.api
                         }
                         else
                         {
+                            db.tbl_DatasourceInterRelation.Where(m => m.DatasourceInterRelationMetaId == data.id).ToList().SelectMany(m => new[] { m.LeftDatasourceId, m.RightDatasourceId }).Distinct().ToList().ForEach(d =>
+                                Permissions.HasPermissionForActionWithException((int)PermissionItems.Content_DataSource, d, (int)PermissionValueItems.Edit, User.Identity.Name, routeInfo));
                             var p = db.tbl_DatasourceInterRelationMeta.FirstOrDefault(m => m.Id == data.id);
                             p.Name = data.name;
                             p.Data = JsonConvert.SerializeObject(data);
@@ -330,6 +332,8 @@ namespace Web.api
 
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
+                db.tbl_DatasourceInterRelation.ToList().Where(m => Ids?.Contains(m.DatasourceInterRelationMetaId) == true).SelectMany(m => new[] { m.LeftDatasourceId, m.RightDatasourceId }).Distinct().ToList().ForEach(d =>
+                    Permissions.HasPermissionForActionWithException((int)PermissionItems.Content_DataSource, d, (int)PermissionValueItems.Edit, User.Identity.Name, routeInfo));
                 var result = BLL.Process.DataSources.DeleteRelation(Ids, db, routeInfo);
 
                 return Ok(new { status = result.errors.Count == 0, deleted = result.deleted, deletedNames = result.deletedNames, notDeletedNames = result.errors });

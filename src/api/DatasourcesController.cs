@@ -323,7 +323,7 @@ namespace Web.api
             SqlCommand cmNew = new SqlCommand("DELETE FROM [" + TableName + "]", connection);
             cmNew.ExecuteNonQuery();
 
-            SqlBulkCopy bulkData = new SqlBulkCopy(connection.ConnectionString);
+            SqlBulkCopy bulkData = new SqlBulkCopy(connection);
             bulkData.BulkCopyTimeout = 0;
             bulkData.DestinationTableName = TableName;
 
@@ -363,12 +363,14 @@ namespace Web.api
         [ValidateAntiForgeryToken]
         public void changeSchema(int id, [FromBody] List<DataSources.SchemaEntry> model)
         {
+            Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, id, (int)PermissionActions.ChangeSource, User.Identity.Name, LogManager.GetRouteInfo(this));
             DataSource.Helper.changeSchemaV2(id, model);
         }
         [HttpPost]
         [ValidateAntiForgeryToken]
         public IHttpActionResult changeTableName(int id, [FromBody] Info model)
         {
+            Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, id, (int)PermissionActions.ChangeSource, User.Identity.Name, LogManager.GetRouteInfo(this));
             var n = "dsc_" + model.name;
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
@@ -389,6 +391,7 @@ namespace Web.api
         [ValidateAntiForgeryToken]
         public async Task cleanDatasource(int id)
         {
+            Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, id, (int)PermissionActions.ChangeSource, User.Identity.Name, LogManager.GetRouteInfo(this));
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 await DataSource.Helper.ClearDatasource(db, id);
@@ -594,6 +597,7 @@ namespace Web.api
                     backupDs.Schedule = ds.Schedule;
                     backupDs.Version = ds.Version;
                     backupDs.MetaInfo = ds.MetaInfo;
+                    backupDs.ModelType = ds.ModelType;
                     backupDs.FormDetail = ds.FormDetail;
                     backupDs.PackageId = ds.PackageId;
                     ds.Name = model.Name;
@@ -721,6 +725,9 @@ namespace Web.api
                             ds2.AutoReresh = backupDs.AutoReresh;
                             ds2.Detail = backupDs.Detail;
                             ds2.Schedule = backupDs.Schedule;
+                            ds2.Version = backupDs.Version;
+                            ds2.ModelType = backupDs.ModelType;
+                            ds2.Sign = BLL.Security.Integrity.Instance.CalcSign(ds2);
                         }
                         else
                             db.tbl_DataSources.Remove(ds2);
@@ -814,6 +821,8 @@ namespace Web.api
             }
             if (ModelState.IsValid)
             {
+                if (model.Id > 0)
+                    Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, (int)model.Id, (int)PermissionActions.ChangeSource, User.Identity.Name, routeInfo);
                 model.Password = DataSource.Helper.GetPassword(model.Id, model.Password, LogManager.GetRouteInfo(this));
 
                 if (model.Type == 1)
@@ -1012,7 +1021,7 @@ namespace Web.api
                 {
                     var chartIds = list.Where(m => m.type == 2).ToList();
                     var sec = db.tbl_DataSources.ToList().Where(m => chartIds.Exists(n => m.Id == n.id));
-                    chartLi = string.Join("", sec.Select(m => "<li>منبع داده <b>" + m.Name + "</b></li>").ToList());
+                    chartLi = string.Join("", sec.Select(m => "<li>منبع داده <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
                     names = sec.Select(m => m.Name).ToList();
                     foreach (var Id in chartIds)
                     {
@@ -1026,7 +1035,7 @@ namespace Web.api
                        deletedIds.Add(Id);
                     }
                     var packageIds = list.Where(m => m.type ==1).ToList();
-                    packageLi = string.Join("", db.tbl_Packages.ToList().Where(m => packageIds.Select(n => n.id).ToList().Contains(m.Id)).Select(m => "<li>پوشه <b>" + m.Name + "</b></li>").ToList());
+                    packageLi = string.Join("", db.tbl_Packages.ToList().Where(m => packageIds.Select(n => n.id).ToList().Contains(m.Id)).Select(m => "<li>پوشه <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
                     Packages.DeletePackages(packageIds.Select(n => n.id).ToList(), User.Identity.Name, db, true, routeInfo);
                     db.SaveChanges();
                     deletedIds.AddRange(packageIds);
@@ -1053,9 +1062,9 @@ namespace Web.api
             {
                 if (model.Ids != null)
                 {
-                    if (nIds.Exists(m => m.type == 1 && m.id == (model.packageId ?? -1)))
+                    if (!Packages.CanMove(nIds.Where(m => m.type == 1).Select(m => m.id).ToList(), model.packageId ?? -1))
                         return Ok(new { success = false, message = "امکان انتقال وجود ندارد" });
-                    foreach (var Id in nIds)
+                    foreach (var Id in nIds.Where(m => m.type == 2))
                     {
                         Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, Id.id, 2, User.Identity.Name, routeInfo);
                     }

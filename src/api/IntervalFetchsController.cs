@@ -55,7 +55,7 @@ namespace Web.api
         public async Task<IHttpActionResult> RefreshA(int id, string token)
         {
 
-            if (AppSettings.getAuthenticateToken() != token)
+            if (string.IsNullOrEmpty(token) || AppSettings.getAuthenticateToken() != token)
             {
                 return Ok(new
                 {
@@ -88,7 +88,7 @@ namespace Web.api
 
                 var username = User.Identity.Name;
 
-                if (isAnonymous)
+                if (isAnonymous && !User.Identity.IsAuthenticated)
                 {
                     username = Users.getUserByUserId(ds.Owner)?.Username;
                 }

@@ -88,6 +88,8 @@ namespace Web.api
             {
                 return Ok(new { result = false, msg = "شما مجوز ویرایش  منبع داده را ندارید" });
             }
+            if (!Permissions.HasPermissionForAction((int)DefinedResource.DataSource, id, (int)DefinedActions.View, User.Identity.Name))
+                return Ok(new { result = false, message = "رد دسترسی!" });
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
             using (var db = new EDMs.DashboardAppDataEntities())
             {

@@ -68,6 +68,8 @@ namespace Web.api
                     var _request = IntervalFetchHelper.getRequest((long)model.id, model.intervalFetch, routeInfo);
                     LogManager.Instance.Log(routeInfo, "WebResource", "Test", "Info", "", new { _request, model });
 
+                    if ((model.id ?? 0) > 0 && !Permissions.HasPermissionForAction((int)ActionTypes.WebSeviceItem, (long)model.id, (int)ActionElementTypes.EditElement, this.User.Identity.Name))
+                        return Ok(new { success = false, msg = "شما مجوز ویرایش این  منبع داده را ندارید" });
                     model.password = Helper.GetPasswordWep(model.password, model.id, routeInfo);
 
                     var _table = await new WebSchemaV2(model, _request, this.User.Identity.Name, routeInfo).GetDataTable(false, true);
@@ -108,7 +110,10 @@ namespace Web.api
 
                         //edit for original
                         if (!Permissions.HasPermissionForAction((int)ActionTypes.WebSeviceItem, (long)model.id, (int)ActionElementTypes.EditElement, this.User.Identity.Name) && model.isEdit)
+                        {
+                            tt1.Dispose();
                             return Ok(new { success = false, msg = "شما مجوز ویرایش این  منبع داده را ندارید" });
+                        }
 
                         original = WebResourceDetail.Decode(DataSource.Detail, routeInfo);
 

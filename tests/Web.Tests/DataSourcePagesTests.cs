@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
@@ -60,6 +61,10 @@ namespace Web.Tests
                 var test = Site.Post(admin, "Moderation/DataSource/TestMsOlap", Model(Two), out var status);
                 Assert.Equal("[[\"k\",\"name\"],[\"1\",\"one\"],[\"2\",\"two\"]]", test["result"].ToString(Formatting.None));
                 Assert.Equal("[\"k\",\"name\"]", Site.Post(admin, "Moderation/DataSource/GetColumnList", Model(Two), out status)["columns"].ToString(Formatting.None));
+                // The page's form names its fields model.*; a source given no port (its host "host,port") is read.
+                var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["model.Type"] = "2", ["model.Name"] = "t", ["model.Host"] = "127.0.0.1,14333", ["model.Database"] = "DashboardAppData", ["model.Username"] = "sa", ["model.Password"] = "sa", ["model.Query"] = Two });
+                var columns = JToken.Parse(admin.PostAsync("Moderation/DataSource/GetColumnList", form).Result.Content.ReadAsStringAsync().Result);
+                Assert.True((bool)columns["success"], columns.ToString());
                 Send(admin, "Moderation/DataSource/TestMsOlap", Model("SELECT * FROM pg_nothing"), out status);
                 Assert.Equal(HttpStatusCode.InternalServerError, status);
 
@@ -68,6 +73,12 @@ namespace Web.Tests
                 Assert.Contains("name=\"model.Password\" value=\"********\"", edit);
                 var unique = Regex.Match(edit, "data-unique-id=\"(\\w+)\"").Groups[1].Value;
                 Assert.True((bool)Site.Get(Site.Client(), "Moderation/DataSource/Refresh/" + unique + "?username=admin", out status)["status"]);
+                // An edit whose refresh fails leaves the source as it was, its signature matching.
+                var bad = new { Id = id, Name = "pg-sql-bad", Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "********", AutoRefresh = "0", Query = "SELECT * FROM pg_nothing", saveData = true };
+                Send(admin, "Moderation/DataSource/AddMsOlap", new { Type = 2, IsEdit = true, model = bad }, out status);
+                Assert.Equal(HttpStatusCode.InternalServerError, status);
+                Assert.Equal(0, Convert.ToInt32(Site.Scalar("select Version from tbl_DataSources where Id = @i", new SqlParameter("i", id))));
+                Assert.True((bool)Site.Get(admin, "api/Datasources/GetInfo?type=2&id=" + id, out status)["sign"]);
 
                 var model = new { Id = id, Name = "pg-sql-2", Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "********", AutoRefresh = "0", Query = "SELECT 5 AS k", saveData = true };
                 Assert.True((bool)Site.Post(admin, "Moderation/DataSource/AddMsOlap", new { Type = 2, IsEdit = true, model }, out status)["status"]);
@@ -94,8 +105,25 @@ namespace Web.Tests
                 var self = Site.Post(admin, "Moderation/DataSource/MoveToPackage", new { Ids = new[] { new[] { folder, 1 } }, packageId = folder }, out status);
                 Assert.Equal("امکان انتقال وجود ندارد", (string)self["message"]);
                 Assert.Equal("pg-folder - copy", (string)Site.Post(admin, "Moderation/DataSource/Clone", new { Ids = new[] { new[] { folder, 1 } } }, out status)["packages"][0]["title"]);
-                var deleted = Site.Post(admin, "Moderation/DataSource/Delete", new { Ids = new[] { new[] { id, 2 }, new[] { folder, 1 } } }, out status);
-                Assert.Equal(2, deleted["deletedIds"].Count());
+                // Folders of a user who holds no right on any source move, but not into one of their own.
+                Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "pg-mover", Password = "pass", PasswordRepeat = "pass", Properties = "[]", Roles = new int[0], active = true }, out status);
+                int Folder(string name) => Convert.ToInt32(Site.Scalar("insert into tbl_Packages (Name, Scope, Owner, Trash) values (@n, 2, (select Id from security_Users where Username = N'pg-mover'), 0); select cast(scope_identity() as int)", new SqlParameter("n", name)));
+                var (top, sub) = (Folder("pg-top"), Folder("pg-sub"));
+                using (var mover = Site.SignIn("pg-mover", "pass"))
+                {
+                    Assert.True((bool)Site.Post(mover, "Moderation/DataSource/MoveToPackage", new { Ids = new[] { new[] { sub, 1 } }, packageId = top }, out status)["status"]);
+                    Assert.Equal("امکان انتقال وجود ندارد", (string)Site.Post(mover, "Moderation/DataSource/MoveToPackage", new { Ids = new[] { new[] { top, 1 } }, packageId = sub }, out status)["message"]);
+                }
+
+                // Deleting takes a post with the anti-forgery token; the names go into the message encoded.
+                var marked = Add(admin, "pg-<i>marked</i>", "SELECT 1 AS one");
+                Send(admin, "Moderation/DataSource/Delete?Ids[0][0]=" + id + "&Ids[0][1]=2", null, out status);
+                Assert.Equal(1, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Id = @i", new SqlParameter("i", id))));
+                var token = ChartsTests.Token(admin, "Moderation/Charts/Edit?Id=" + ChartsTests.AddChart("pg-token", new object[0], new object[0]));
+                var ids = new Dictionary<string, string> { ["__RequestVerificationToken"] = token, ["Ids[0][0]"] = id.ToString(), ["Ids[0][1]"] = "2", ["Ids[1][0]"] = folder.ToString(), ["Ids[1][1]"] = "1", ["Ids[2][0]"] = marked.ToString(), ["Ids[2][1]"] = "2" };
+                var deleted = JToken.Parse(admin.PostAsync("Moderation/DataSource/Delete", new FormUrlEncodedContent(ids)).Result.Content.ReadAsStringAsync().Result);
+                Assert.Equal(3, deleted["deletedIds"].Count());
+                Assert.Contains("<b>pg-&lt;i&gt;marked&lt;/i&gt;</b>", (string)deleted["messageText"]);
                 Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Name = 'pg-copy-src'")));
             }
         }
@@ -122,7 +150,10 @@ namespace Web.Tests
                 Assert.Equal("[[\"k\",\"name\",\"k_" + b + "\",\"price\"],[\"1\",\"one\",\"1\",\"100\"],[\"2\",\"two\",\"\",\"\"]]", Rows(admin, id));
                 Send(admin, "Moderation/DataSource/EditDataSource/" + id, null, out status);
                 Assert.Equal(HttpStatusCode.Found, status);
+                var bare = Add(admin, "pg-join-bare", "SELECT 1 AS one");
+                Site.Scalar("update tbl_DataSources set [Schema] = N'<NewDataSet />' where Id = @i", new SqlParameter("i", bare));
                 Assert.Contains("\"name\":\"pg-joined\"", admin.GetStringAsync("Moderation/JoinDataSource/Index/" + id).Result);
+                Site.Scalar("delete from tbl_DataSources where Id = @i", new SqlParameter("i", bare));
                 Assert.True((bool)Site.Post(admin, "Moderation/JoinDataSource/Delete", new { id }, out status)["success"]);
                 Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Id = @i", new SqlParameter("i", id))));
             }
@@ -147,6 +178,7 @@ namespace Web.Tests
                 Assert.Equal("[[\"city\",\"people\"],[\"Tehran\",\"9000\"],[\"Karaj\",\"2000\"]]", Site.Get(admin, "Moderation/Excel/Sample?id=" + id, out status).ToString(Formatting.None));
                 Assert.Contains("value=\"pg-file\"", admin.GetStringAsync("Moderation/Excel/Index/" + id).Result);
                 Assert.Contains("ابتدا باید فایل را آپلود نمایید", Send(admin, "Moderation/Excel/Save", new { Id = 0, DataSourceName = "pg-file-2" }, out status));
+                Assert.Contains("ابتدا باید فایل را آپلود نمایید", Send(admin, "Moderation/Excel/Save", new { DataSourceName = "pg-file-3" }, out status));
             }
         }
 
@@ -168,6 +200,12 @@ namespace Web.Tests
                     model["saveData"] = true;
                     Assert.True((bool)Site.Post(admin, "Moderation/WebResource/Add", model, out status)["success"]);
                     Assert.Equal("[[\"city\",\"n\"],[\"Tabriz\",\"1\"],[\"Yazd\",\"2\"]]", Rows(admin, Id("pg-web")));
+                    // A test that names a source takes its stored password only with the edit right on it.
+                    Site.Scalar("delete from security_PermissionsInRoles where ObjectType = 6 and ObjectId = @i", new SqlParameter("i", Id("pg-web")));
+                    model["id"] = Id("pg-web");
+                    model["isTest"] = true;
+                    model["password"] = "********";
+                    Assert.False((bool)Site.Post(admin, "Moderation/WebResource/Add", model, out status)["success"]);
                 }
             }
             finally
@@ -202,6 +240,7 @@ namespace Web.Tests
                 Assert.DoesNotContain(Site.Get(admin, "Moderation/DataSource/Index", out var status)["model"], m => (int)m["id"] == id);
                 Assert.Equal("رد دسترسی!", (string)Site.Post(admin, "Moderation/JoinDataSource/ExploreDatasource", new { Id = id.ToString() }, out status)["error"]);
                 Assert.Contains("اجازه دسترسی", Send(admin, "Moderation/DataSource/EditDataSource/" + id, null, out status));
+                Assert.Contains("اجازه دسترسی", Send(admin, "Moderation/DataSource/TestMsOlap", new { Id = id, Type = 2, Name = "t", Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "********", Query = "SELECT 7 AS seven" }, out status));
                 Assert.Contains("اجازه دسترسی", Send(admin, "Moderation/Excel/Sample?id=" + id, null, out status));
 
                 Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "pg-plain", Password = "pass", PasswordRepeat = "pass", FirstName = "pg", LastName = "T", Properties = "[]", Roles = new int[0], active = true }, out status);

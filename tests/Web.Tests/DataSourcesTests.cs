@@ -137,19 +137,36 @@ namespace Web.Tests
                 Assert.Equal(4, Rows(admin, id).Count);
 
                 var model = info["model"];
-                model["Name"] = "ds-sales-renamed";
+                model["Name"] = "ds-sales-<b>renamed</b>";
                 model["Query"] = "SELECT city FROM sales WHERE amount > 15";
                 model["saveData"] = true;
                 Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = true, model }, out status);
                 Assert.Equal(HttpStatusCode.OK, status);
                 Assert.Equal("[[\"#\",\"city\"],[\"1\",\"Shiraz\"],[\"2\",\"Qom\"]]", Rows(admin, id).ToString(Newtonsoft.Json.Formatting.None));
+                // An edit whose refresh fails leaves the source as it was, its signature matching.
+                var failing = (JObject)model.DeepClone();
+                failing["Name"] = "ds-sales-failing";
+                failing["Query"] = "SELECT * FROM nothing_here";
+                Site.Post(admin, "api/Datasources/AddMsOlap", new { Type = 2, IsEdit = true, model = failing }, out status);
+                Assert.Equal(HttpStatusCode.InternalServerError, status);
+                Assert.True((bool)Site.Get(admin, "api/Datasources/GetInfo?type=2&id=" + id, out status)["sign"]);
                 Assert.Equal(1, Convert.ToInt32(Site.Scalar("select Version from tbl_DataSources where Id = @i", new SqlParameter("i", id))));
 
                 var renamed = Site.Post(admin, "api/Datasources/changeTableName?id=" + id, new { name = "sales_" + id }, out status);
                 Assert.Equal("dsc_sales_" + id, (string)renamed["tableName"]);
                 var folder = (int)Site.Post(admin, "api/Package/Create", new { name = "ds-sales-folder", scope = 2 }, out status)["data"]["id"];
+                // Folders of a user who holds no right on any source move, but not into one of their own.
+                Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "ds-mover", Password = "pass", PasswordRepeat = "pass", Properties = "[]", Roles = new int[0], active = true }, out status);
+                int Folder(string name) => Convert.ToInt32(Site.Scalar("insert into tbl_Packages (Name, Scope, Owner, Trash) values (@n, 2, (select Id from security_Users where Username = N'ds-mover'), 0); select cast(scope_identity() as int)", new SqlParameter("n", name)));
+                var (top, sub) = (Folder("ds-top"), Folder("ds-sub"));
+                using (var mover = Site.SignIn("ds-mover", "pass"))
+                {
+                    Assert.True((bool)Site.Post(mover, "api/Datasources/MoveToPackage", new { Ids = new[] { new[] { sub, 1 } }, packageId = top }, out status)["success"]);
+                    Assert.Equal("امکان انتقال وجود ندارد", (string)Site.Post(mover, "api/Datasources/MoveToPackage", new { Ids = new[] { new[] { top, 1 } }, packageId = sub }, out status)["message"]);
+                }
                 var deleted = Site.Post(admin, "api/Datasources/Delete", new[] { new[] { id, 2 }, new[] { folder, 1 } }, out status);
                 Assert.True((bool)deleted["success"]);
+                Assert.Contains("<b>ds-sales-&lt;b&gt;renamed&lt;/b&gt;</b>", (string)deleted["errorMessage"]);
                 Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_Packages where Id = " + folder)));
                 Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from INFORMATION_SCHEMA.TABLES where TABLE_NAME = @t", new SqlParameter("t", "dsc_sales_" + id))));
             }
@@ -216,6 +233,12 @@ namespace Web.Tests
                     Assert.True((bool)Site.Post(admin, "api/WebResource/Add", model, out status)["success"]);
                     var id = Convert.ToInt32(Site.Scalar("select Id from tbl_DataSources where Name = 'web-cities'"));
                     Assert.Equal(3, Rows(admin, id).Count);
+                    // A test that names a source takes its stored password only with the edit right on it.
+                    Site.Scalar("delete from security_PermissionsInRoles where ObjectType = 6 and ObjectId = @i", new SqlParameter("i", id));
+                    model["id"] = id;
+                    model["isTest"] = true;
+                    model["password"] = "********";
+                    Assert.False((bool)Site.Post(admin, "api/WebResource/Add", model, out status)["success"]);
                 }
             }
             finally
@@ -292,6 +315,10 @@ namespace Web.Tests
                 var history = Site.Get(admin, "api/IntervalFetchs/Get?id=" + id, out status);
                 Assert.Equal(new[] { "2024/02/01", "2024/01/01" }, history.Select(m => (string)m["from"]));
                 Assert.Equal(3, Rows(admin, id).Count);
+                Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "if-plain", Password = "pass", PasswordRepeat = "pass", Properties = "[]", Roles = new int[0], active = true }, out status);
+                using (var plain = Site.SignIn("if-plain", "pass"))
+                    Assert.Equal("رد دسترسی", (string)Site.Get(plain, "api/IntervalFetchs/Refresh?isAnonymous=true&id=" + (int)history[0]["id"], out status)["title"]);
+                Assert.Equal(401, (int)Site.Get(Site.Client(), "api/IntervalFetchs/RefreshA?token=&id=" + (int)history[0]["id"], out status)["status"]);
 
                 Site.Post(admin, "api/IntervalFetchs/Delete?id=" + (int)first["id"], new { }, out status);
                 Assert.Equal("[[\"#\",\"f\",\"t\",\"_IntervalId\"],[\"1\",\"2024/02/01\",\"2024/02/29\",\"" + (int)history[0]["id"] + "\"]]", Rows(admin, id).ToString(Newtonsoft.Json.Formatting.None));
@@ -398,6 +425,12 @@ namespace Web.Tests
 
                 var hidden = AddSource(admin, "rules-hidden", 2, new { Name = "rules-hidden", Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "sa", AutoRefresh = "0", Query = "SELECT 2 AS two", RolesActions = new string[0] });
                 Assert.DoesNotContain(Site.Get(admin, "api/Datasources/Get", out status)["datasources"], m => (string)m["name"] == "rules-hidden");
+                Assert.Equal("رد دسترسی!", (string)Site.Get(admin, "api/JoinDataSource/GetDatasourceColumn?id=" + hidden, out status)["message"]);
+                var masked = new { Id = hidden, Type = 2, Name = "t", Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "********", Query = "SELECT 2 AS two" };
+                Assert.Equal("رد دسترسی", (string)Site.Post(admin, "api/Datasources/TestMsOlap", masked, out status)["title"]);
+                Assert.Equal("رد دسترسی", (string)Site.Post(admin, "api/Datasources/changeTableName?id=" + hidden, new { name = "hidden_" + hidden }, out status)["title"]);
+                Assert.Equal("رد دسترسی", (string)Site.Post(admin, "api/Datasources/cleanDatasource?id=" + hidden, new { }, out status)["title"]);
+                Assert.Equal("رد دسترسی", (string)Site.Post(admin, "api/Datasources/changeSchema?id=" + hidden, new object[0], out status)["title"]);
                 var join = new JObject { ["name"] = "x", ["relationType"] = "UNION", ["selectedDs"] = new JArray(id, hidden), ["relationsList"] = new JArray() };
                 var refused = Site.Post(admin, "api/JoinDataSource/Test", join, out status);
                 Assert.Equal("رد دسترسی!", (string)refused["message"]);

@@ -82,7 +82,7 @@ namespace Web.Areas.Moderation.Controllers {
 
             var dataSource = DataSources.DeleteDataSource(Id, User.Identity.Name);
             if (dataSource != null)
-                TempData["messageInfo"] = "منبع داده <strong>" + dataSource.Name + "</strong> با موفقیت حذف شد";
+                TempData["messageInfo"] = "منبع داده <strong>" + HttpUtility.HtmlEncode(dataSource.Name) + "</strong> با موفقیت حذف شد";
             else
                 TempData["messageInfo"] = "اشکالی در روند حذف منبع داده <strong>" + Id + "</strong> به وجود آمده است";
             return Json(new { status = true }, JsonRequestBehavior.AllowGet);
@@ -199,6 +199,7 @@ namespace Web.Areas.Moderation.Controllers {
                     backupDs.Schedule = ds.Schedule;
                     backupDs.Version = ds.Version;
                     backupDs.MetaInfo= ds.MetaInfo;
+                    backupDs.ModelType = ds.ModelType;
 
                     ds.Name = model.Name;
                     ds.Type = model.Type;
@@ -316,6 +317,9 @@ namespace Web.Areas.Moderation.Controllers {
                             backUp.AutoReresh = backupDs.AutoReresh;
                             backUp.Detail = backupDs.Detail;
                             backUp.Schedule = backupDs.Schedule;
+                            backUp.Version = backupDs.Version;
+                            backUp.ModelType = backupDs.ModelType;
+                            backUp.Sign = Integrity.Instance.CalcSign(backUp);
                         } else {
                             db.tbl_DataSources.Remove(backUp);
                         }
@@ -391,6 +395,8 @@ namespace Web.Areas.Moderation.Controllers {
                 throw new UserErrorException(ControllerHelper.GetModelSatateErrorString(ModelState));
             }
 
+            if (model.Id > 0)
+                Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, model.Id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
             model.Password = DataSource.Helper.GetPassword(model.Id, model.Password, LogManager.GetRouteInfo(this));
             if (model.Type == (int)Enums.DatasourceType.MsOlap) {
                 DataSources.GetImpersonateConnection(model.Username, model.Password);
@@ -466,8 +472,8 @@ namespace Web.Areas.Moderation.Controllers {
             ModelState.Remove("model.intervalFetch.enable");
             ModelState.Remove("model.intervalFetch.dateType");
             ViewBag.Type = model.Type;
-            if (model.Type != (int)Enums.DatasourceType.MySql) ModelState.Remove("Port");
-            if (model.Type != (int)Enums.DatasourceType.MySql && model.Type != (int)Enums.DatasourceType.SqlServer) ModelState.Remove("Query");
+            if (model.Type != (int)Enums.DatasourceType.MySql) ModelState.Remove("model.Port");
+            if (model.Type != (int)Enums.DatasourceType.MySql && model.Type != (int)Enums.DatasourceType.SqlServer) ModelState.Remove("model.Query");
             if (!ModelState.IsValid) {
 
                 return Json(new {
@@ -602,6 +608,8 @@ namespace Web.Areas.Moderation.Controllers {
             });
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public async Task<ActionResult> Delete(List<int[]> Ids) {
             var routeInfo = LogManager.GetRouteInfo(this);
             Permissions.HasFunctionalPermissionWithException((int)Permissions.FunctionalRoles.DataSourceDelete, User.Identity.Name, routeInfo);
@@ -617,7 +625,7 @@ namespace Web.Areas.Moderation.Controllers {
                 var chartIds = nIds.Where(m => m.type == 2).ToList();
                 var dataSources = db.tbl_DataSources.ToList().Where(m => chartIds.Exists(n => m.Id == n.id));
 
-                result = string.Join("", dataSources.Select(m => "<li>منبع داده <b>" + m.Name + "</b></li>").ToList());
+                result = string.Join("", dataSources.Select(m => "<li>منبع داده <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
                 dbNames = dataSources.Select(m => m.Name).ToList();
 
                 foreach (var chartId in chartIds)
@@ -630,7 +638,7 @@ namespace Web.Areas.Moderation.Controllers {
                 }
 
                 var packageIds = nIds.Where(m => m.type == 1).ToList();
-                folderResult = string.Join("", db.tbl_Packages.ToList().Where(m => packageIds.Select(n => n.id).ToList().Contains(m.Id)).Select(m => "<li>پوشه <b>" + m.Name + "</b></li>").ToList());
+                folderResult = string.Join("", db.tbl_Packages.ToList().Where(m => packageIds.Select(n => n.id).ToList().Contains(m.Id)).Select(m => "<li>پوشه <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
                 Packages.DeletePackages(packageIds.Select(n => n.id).ToList(), User.Identity.Name);
                 deletedIds.AddRange(packageIds);
             }
@@ -651,9 +659,9 @@ namespace Web.Areas.Moderation.Controllers {
             });
             Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, nIds.Where(m => m.type == 2).Select(m => m.id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
             if (Ids != null) {
-                if (nIds.Exists(m => m.type == 1 && (m.id == (packageId ?? -1))))
+                if (!Packages.CanMove(nIds.Where(m => m.type == 1).Select(m => m.id).ToList(), packageId ?? -1))
                     return Json(new { status = false, message = "امکان انتقال وجود ندارد" });
-                foreach (var Id in nIds) {
+                foreach (var Id in nIds.Where(m => m.type == 2)) {
                     Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, Id.id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
                 }
                 db.tbl_DataSources.ToList().Where(m => nIds.Exists(n => n.type == (int)Enums.DatasourceType.SqlServer && n.id == m.Id)).ToList().ForEach(m => {

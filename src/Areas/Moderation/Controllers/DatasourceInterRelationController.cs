@@ -148,6 +148,8 @@ namespace Web.Areas.Moderation.Controllers
                         }
                         else
                         {
+                            db.tbl_DatasourceInterRelation.Where(k => k.DatasourceInterRelationMetaId == data.id).ToList().SelectMany(k => new[] { k.LeftDatasourceId, k.RightDatasourceId }).Distinct().ToList().ForEach(d =>
+                                BLL.Security.Permissions.HasPermissionForActionWithException(BLL.Security.Functionalities.CanChangeDatasourceDefinition, d, EDMs.DatasourceTypes.Main, User.Identity.Name, routeInfo));
                             var m = db.tbl_DatasourceInterRelationMeta.Find(data.id);
                             m.Name = data.name;
                             m.Data = serializer.Serialize(data);
@@ -254,13 +256,14 @@ namespace Web.Areas.Moderation.Controllers
                 {
                     try
                     {
+                        db.tbl_DatasourceInterRelation.Where(k => k.DatasourceInterRelationMetaId == m).ToList().SelectMany(k => new[] { k.LeftDatasourceId, k.RightDatasourceId }).Distinct().ToList().ForEach(d =>
                         BLL.Security.Permissions.HasPermissionForActionWithException(
                             BLL.Security.Functionalities.CanChangeDatasourceDefinition,
-                            m,
+                            d,
                             EDMs.DatasourceTypes.Main,
                             User.Identity.Name,
                             routeInfo
-                        );
+                        ));
 
                         db.tbl_DatasourceInterRelation.Where(k => k.DatasourceInterRelationMetaId == m).ToList().ForEach(k =>
                         {

@@ -240,9 +240,8 @@ namespace Web.Areas.Moderation.Controllers
 				Session.Remove("savedFileName");
 				Session.Remove("savedFileType");
 
-				// The "upload first" error is raised only when Id is 0; a new source posted with
-				// the default Id of -1 and no file still takes the metadata-only path.
-				if ((FilePath == null || string.IsNullOrEmpty(FilePath.ToString())) && model.Id == 0)
+				// A new source (Id 0, or the default -1) needs an uploaded file.
+				if ((FilePath == null || string.IsNullOrEmpty(FilePath.ToString())) && model.Id <= 0)
 				{
 					throw new UserErrorException("ابتدا باید فایل را آپلود نمایید");
 				}

@@ -63,7 +63,7 @@ namespace Web.Areas.Moderation.Controllers
                                                             ds.ReadXml(new StringReader(m.Schema));
 
                                                             List<string> columns =
-                                                                ds.Tables["SchemaTable"].AsEnumerable().Select(n => n["ColumnName"].ToString()).ToList();
+                                                                ds.Tables["SchemaTable"]?.AsEnumerable().Select(n => n["ColumnName"].ToString()).ToList() ?? new List<string>();
                                                             if (m.Type == (int)BLL.Process.DataSource.eType.Olap)
                                                             {
                                                                 DataSourceAddMsOlap dataSourceAddMsOlap = new DataSourceAddMsOlap(Convert.ToInt32(m.Id), routeInfo);

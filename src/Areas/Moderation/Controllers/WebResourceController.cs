@@ -40,6 +40,8 @@ namespace Web.Areas.Moderation.Controllers
                 {
                     var intervalFetch = IntervalFetchHelper.getRequest(model.id.Value, model.intervalFetch);
                     LogManager.Instance.Log(routeInfo, "WebResource", "Test", "Info", "", new { intervalFetch, model });
+                    if ((model.id ?? 0) > 0 && !Permissions.HasPermissionForAction((int)EDMs.Output._TblActions.datasource, model.id.Value, (int)EDMs.Output.TblRolesAction.edit, User.Identity.Name))
+                        return Json(new { success = false, message = "شما مجوز ویرایش این  منبع داده را ندارید" }, JsonRequestBehavior.DenyGet);
                     model.password = Helper.GetPasswordWep(model.password, model.id, routeInfo);
                     var tble = await (new WebSchemaV2(model, intervalFetch, User.Identity.Name, routeInfo)).GetDataTable();
                     var schema = tble.Columns.Cast<DataColumn>().Select(m => m.ColumnName).ToList();
