@@ -481,6 +481,10 @@ namespace Web.api
             }
 
             var routeInfo = LogManager.GetRouteInfo(this);
+            // Anonymous only for the schedule's own call from the local machine (as authenticationAlert);
+            // a signed-in caller needs the view right on the chart (getChartData).
+            if (string.IsNullOrEmpty(User.Identity.Name) && routeInfo.ip != "127.0.0.1")
+                throw new UserErrorException("اجرای بررسی هشدار از جایی غیر از سیستم لوکال");
             string defaultFormat = "[@{k} :: ][,][@{m}:@{n}]";
             ChartInfo ChartInfo = ChartInfo.GetChartInfo(chartId);
             string url = DatasourcesController.getPreLink(ActionContext.Request.RequestUri, "alert/check", "alert/check");
@@ -680,12 +684,12 @@ namespace Web.api
                         }
                     case 7:
                         {
-                            res = fInt.ToString().Contains(s);
+                            res = fStr.Contains(s);
                             break;
                         }
                     case 8:
                         {
-                            res = (!fInt.ToString().Contains(s));
+                            res = (!fStr.Contains(s));
                             break;
                         }
                 }

@@ -49,6 +49,7 @@ namespace Web.api
             Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
 
             using (DashboardAppDataEntities ctx = new DashboardAppDataEntities())
+            using (var dbTransaction = ctx.Database.BeginTransaction())
             {
                 List<kpi_Kpi_Dimention> dbModelsToDelete = ctx.kpi_Kpi_Dimention.Where(m => m.DimentionId == id).ToList();
                 var kpiListString = ctx.kpi_Kpi_Dimention.Where(m => m.DimentionId == id).Select(m => m.kpi_Kpis.Name).ToList();
@@ -64,13 +65,15 @@ namespace Web.api
 
                 ctx.kpi_Dimentions.Remove(model);
 
-                // IF EXISTS keeps the drop from failing when the column is already gone.
+                // IF EXISTS keeps the drop from failing when the column is already gone. The drop
+                // and the row's removal commit together.
                 var dropSql = string.Format("alter table dbo.kpi_Values DROP COLUMN IF EXISTS {0};", QuoteIdentifier(model.Name));
                 ctx.Database.ExecuteSqlCommand(dropSql);
 
                 try
                 {
                     ctx.SaveChanges();
+                    dbTransaction.Commit();
                 }
                 catch (Exception e)
                 {
@@ -86,6 +89,7 @@ namespace Web.api
             Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
 
             using (DashboardAppDataEntities ctx = new DashboardAppDataEntities())
+            using (var dbTransaction = ctx.Database.BeginTransaction())
             {
                 var user = BLL.Security.Users.getUserByUsername(User.Identity.Name);
 
@@ -110,8 +114,8 @@ namespace Web.api
                     sql = string.Format("EXEC sp_rename N'[kpi_Values].{0}', N'{1}', 'COLUMN';", EscapeLiteral(QuoteIdentifier(dbModel.Name)), EscapeLiteral(model.name));
                 }
 
-                // The ALTER runs at once and outside SaveChanges, so the column changes even if
-                // the later save fails.
+                // The ALTER runs in the transaction of the save, so the column changes only if
+                // the save succeeds.
                 ctx.Database.ExecuteSqlCommand(sql);
 
                 dbModel.Name = model.name;
@@ -119,6 +123,7 @@ namespace Web.api
                 dbModel.EditDate = DateTime.Now;
                 dbModel.EditUser = user.Id;
                 ctx.SaveChanges();
+                dbTransaction.Commit();
                 // For a new row the database-generated Id is only known after SaveChanges.
                 model.id = dbModel.Id;
                 return model;

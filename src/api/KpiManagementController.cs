@@ -94,7 +94,7 @@ namespace Web.api
                 var current = 0;
                 while (data.Count > 0)
                 {
-                    var item = data.First();
+                    var item = data.FirstOrDefault(m => m.parent == 0 || dic.ContainsKey(m.parent)) ?? data.First();
                     if (current++ > max)
                     {
                         throw new UserErrorException("max loop reached!");
@@ -178,6 +178,7 @@ namespace Web.api
         [HttpPost]
         public async Task<object> processChartData(int id)
         {
+            checkPermission();
             return await processChartDate_impl(id, User.Identity.Name);
         }
 

@@ -47,7 +47,7 @@ namespace Web.api
                 var n = 0;
                 while (kpis.Count > 0)
                 {
-                    var kpi = kpis.First();
+                    var kpi = kpis.FirstOrDefault(m => m.parent == 0 || dic.ContainsKey(m.parent)) ?? kpis.First();
                     if (n++ > max) throw new UserErrorException("max loop reached!");
 
                     //Root Kpi
@@ -302,6 +302,8 @@ namespace Web.api
 
                     if (emodel.detail?.schedule != null)
                     {
+                        if (kpi.Id == 0)
+                            entities.SaveChanges(); // a new KPI's id first: its job names it
 
                         var inTargetUrl = DatasourcesController.getPreLink(this.ActionContext.Request.RequestUri, "addkpi", "scheduleData");
                         var targetUrl = string.Format("{0}?id={1}&username={2}", inTargetUrl, kpi.Id, this.User.Identity.Name);
@@ -341,7 +343,9 @@ namespace Web.api
         [HttpGet]
         async public Task<IHttpActionResult> scheduleData(int id, string username)
         {
-            await KpiManagementController.processChartDate_impl(id, username);
+            checkPermission();
+            // read as the signed-in caller, as processChartData does, not as the user named in the address
+            await KpiManagementController.processChartDate_impl(id, User.Identity.Name);
             return Ok(new { data = true });
         }
 

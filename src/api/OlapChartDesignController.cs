@@ -85,6 +85,8 @@ namespace Web.api
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
             BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            // calculated fields are SQL formulas written by the chart designer: designers only, as SaveChart
+            BLL.Security.Permissions.HasFunctionalPermissionWithException(BLL.Security.ObjType.Chart, User.Identity.Name, routeInfo);
 
             try
             {
@@ -99,7 +101,7 @@ namespace Web.api
                     ds.ReadXml(new StringReader(a.Schema));
                     var Schema = ds.Tables["SchemaTable"];
 
-                    CalculatedFields = CalculatedFields.Select(m =>
+                    CalculatedFields = (CalculatedFields ?? new List<string[]>()).Select(m =>
                     {
                         var query = string.Format("SELECT {0} FROM [{1}]"
                           , BLL.Process.GetTableResult.replaceIndexByName(m[2], Schema), CubeName?.Replace("]", "]]"));

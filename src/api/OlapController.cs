@@ -65,6 +65,7 @@ namespace Web.api
             {
                 var column = db.tbl_OlapCalculatedColumn.Find(id);
                 var datasource = db.tbl_DataSources.Find(column.DatasourceId);
+                Permissions.HasPermissionForActionWithException(6, (int)datasource.Id, 2, User.Identity.Name, LogManager.GetRouteInfo(this));
                 if (datasource.ModelType == (int)EnumData.ModelType.analytical)
                 {
                     OlapHelper.checkModule();
@@ -90,6 +91,8 @@ namespace Web.api
         [ValidateAntiForgeryToken()]
         public async Task<IHttpActionResult> addColumn(OlapHelper.AddColumnModel model)
         {
+            // a column (a formula, SQL on a source of the report model) changes the source: its edit right
+            Permissions.HasPermissionForActionWithException(6, model.datasourceId, 2, User.Identity.Name, LogManager.GetRouteInfo(this));
             try
             {
                 var findColumn = await addColumnImp(model, true, LogManager.GetRouteInfo(this));
@@ -195,6 +198,8 @@ namespace Web.api
                         }
                         else
                         {
+                            // a column of the source itself is a duplicate too, as in the report model
+                            nameIsDuplicated |= AnalysisHelper.GetDatasourceDimention(model.datasourceId).Hierarchies.Any(m => m.Name == model.name && m.CalcId == 0);
                             var hasNew = model.id == 0 && dbj.Model.Tables[datasource.TableName].Columns.Contains(name);
                             if (!nameIsDuplicated & hasNew)
                             {

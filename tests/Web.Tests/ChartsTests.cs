@@ -182,7 +182,7 @@ namespace Web.Tests
         public void Bar_chart_exports_to_excel_and_downloads()
         {
             var admin = Site.SignIn("admin", "admin");
-            var id = AddChart("excel-chart", new[] { Level("city", "city") }, new[] { Sum("total") });
+            var id = AddChart("excel-chart", new[] { Level("city", "city") }, new[] { Sum("فروش\u200Cها") });
             foreach (var (export, download, field) in new[] { ("api/BarChart/ExportToExcel", "api/BarChart/Download", "response"), ("Charts/BarChart/ExportToExcel", "Charts/BarChart/Download", "guid") })
             {
                 var answer = Site.Post(admin, export, new { ChartInfo = new { Id = id }, ChartId = id }, out var status);
@@ -193,6 +193,7 @@ namespace Web.Tests
                     var sheet = new System.IO.StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml").Open()).ReadToEnd();
                     Assert.Contains("<t>Shiraz</t>", sheet);
                     Assert.Contains("<v>20</v>", sheet);
+                    Assert.Contains("<t>فروش\u200Cها</t>", sheet, StringComparison.Ordinal); // the zero-width non-joiner is kept
                 }
             }
             var other = Site.SignIn("admin", "admin");

@@ -112,6 +112,11 @@ namespace Web.Tests
                 Assert.Equal(2, Site.Get(admin, "api/Kpis/kpis?query=Treeleaf", out status)["data"].Count());
                 Assert.Equal("Treeleaf one", (string)Site.Get(admin, "api/Kpis/getname/" + leaf, out status)["data"]["name"]);
                 Assert.Single(Site.Get(admin, "api/KpiManagement/Areas/" + project, out status)["result"]);
+                // A KPI moved under a later one is listed before its parent: both trees are built all the same.
+                var branch = (int)Site.Post(admin, "api/Kpis/AddKpi", new { model = new { id = 0, name = "Treebranch", project, parent = root } }, out status)["id"];
+                Site.Post(admin, "api/Kpis/AddKpi", new { model = new { id = leaf, name = "Treeleaf one", project, parent = branch } }, out status);
+                foreach (var list in new[] { Site.Get(admin, "api/Kpis/kpiTree/" + project, out status)["list"], Site.Get(admin, "api/KpiManagement/Areas/" + project, out status)["result"] })
+                    Assert.Equal("Treeleaf one", (string)list.Single()["kpis"].Single(k => (string)k["name"] == "Treebranch")["kpis"].Single()["name"]);
 
                 Site.Post(admin, "api/Kpis/deleteKpi/" + root, new { }, out status);
                 Assert.Equal(0, MenusTests.Scalar("select count(*) from kpi_Kpis where Project = @p", new SqlParameter("p", project)));
@@ -180,6 +185,10 @@ namespace Web.Tests
                     Site.Post(viewer, "api/KpiManagement/AddProject", new { id = 0, name = "Not mine" }, out status);
                     Assert.Equal(HttpStatusCode.InternalServerError, status);
                     Assert.Equal(0, MenusTests.Scalar("select count(*) from kpi_Projects where Name = N'Not mine'"));
+                    Site.Post(viewer, "api/KpiManagement/processChartData/0", new { }, out status);
+                    Assert.Equal(HttpStatusCode.InternalServerError, status);
+                    Site.Get(viewer, "api/Kpis/scheduleData?id=0&username=admin", out status);
+                    Assert.Equal(HttpStatusCode.InternalServerError, status);
                 }
                 MenusTests.AddRole(admin, "KPI editors", new[] { (int)Site.Scalar("select Id from security_Users where Username = N'kpiviewer'") }, new[] { 44 });
                 using (var viewer = Site.SignIn("kpiviewer", "Pass1234"))
@@ -269,6 +278,16 @@ namespace Web.Tests
                 alert["chartMobileColumn"] = new JArray("City");
                 var licensed = Site.Post(admin, "api/Alert/preview", new { isPreview = true, id = chart, alert }, out status);
                 Assert.Equal("ماژول ارسال هشدار براساس داده‌های نمودار باید به برنامه اضافه شود", (string)licensed["errorMessage"]);
+
+                // Contains on a series of text searches its text.
+                var towns = Chart("Towns for alert rules");
+                Site.Scalar("update tbl_Charts set SeriesLevel = @s where Id = @c", new SqlParameter("c", towns), new SqlParameter("s", "[{\"Name\":\"Town\",\"formula\":\"max([id" + sales.Value + "].[city])\"}]"));
+                alert = JObject.FromObject(SalesAlert("sms", 1, "30"));
+                alert["selectedSeries"] = new JArray("Town");
+                alert["rules"] = JArray.FromObject(new[] { new { ifRow = new[] { new { firstField = "Town", operand = 7, secondFieldIsText = true, secondFieldInput = "hra" } } } });
+                var contains = Site.Post(admin, "api/Alert/preview", new { isPreview = true, id = towns, alert }, out status);
+                Assert.True((bool)contains["result"], contains.ToString());
+                Assert.Equal(new[] { "Tehran :: Town:Tehran" }, ((string)contains["messages"][0]["text"]).Split('\n').Where(l => l.Contains("::")));
 
                 var check = Site.Get(admin, "api/Alert/Check?chartId=" + chart + "&alertId=1", out status);
                 Assert.Equal(HttpStatusCode.InternalServerError, status);

@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -42,6 +43,7 @@ namespace Web.Tests
         public void Calculated_columns_of_a_source_are_added_read_and_deleted()
         {
             var admin = Site.SignIn("admin", "admin");
+            Reader(admin, "olap-col-reader");
             var twice = Site.Post(admin, "api/Olap/addColumn", new { datasourceId = Source.Value, name = "olap-twice", formula = F("amount") + " * 2" }, out var status);
             Assert.True(status == HttpStatusCode.OK, twice?.ToString());
             Assert.Equal(6, (int)twice["dataType"]);
@@ -54,8 +56,22 @@ namespace Web.Tests
             Assert.Equal(F("amount") + " * 2", (string)Site.Get(admin, "api/Olap/getCalculatedColumn/" + id, out status)["formula"]);
             var columns = Site.Get(admin, "api/Olap/getDatasources", out status).Single(m => (int)m["id"] == Source.Value)["columns"].Select(m => (string)m["name"]);
             Assert.Contains("olap-label", columns);
+            // A reader of the source (view right only) changes none of its columns.
+            var reader = Site.SignIn("olap-col-reader", "pass");
+            Assert.Equal("رد دسترسی", (string)Site.Post(reader, "api/Olap/addColumn", new { datasourceId = Source.Value, name = "olap-read", formula = F("amount") }, out status)["title"]);
+            Assert.Equal("رد دسترسی", (string)Site.Post(reader, "api/Olap/deleteColumn/" + id, new { }, out status)["title"]);
+            Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_OlapCalculatedColumn where Name = 'olap-read'")));
             Site.Post(admin, "api/Olap/deleteColumn/" + id, new { }, out status);
             Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_OlapCalculatedColumn where Id = " + id)));
+        }
+
+        /// <summary>
+        /// A user whose role holds the view right on the shop's source and no function.
+        /// </summary>
+        static void Reader(HttpClient admin, string name)
+        {
+            var role = MenusTests.AddRole(admin, name, new[] { MenusTests.AddUser(admin, name) }, new int[0]);
+            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (@r, 6, @s, 1)", new SqlParameter("r", role), new SqlParameter("s", Source.Value));
         }
 
         [Fact]
@@ -76,8 +92,14 @@ namespace Web.Tests
             var fields = new[] { new[] { "t", "T", F("amount") + " * 2" }, new[] { "c", "C", F("city") } };
             schema = Site.Get(admin, query + string.Concat(fields.SelectMany((f, i) => f.Select((v, j) => $"&CalculatedFields[{i}][{j}]=" + Uri.EscapeDataString(v)))), out status);
             Assert.Equal(new[] { "True", "False" }, schema["CalculatedFields"].Select(m => (string)m[3]));
-            Site.Get(admin, query, out status);
-            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Empty(Site.Get(admin, query, out status)["CalculatedFields"]);
+            Assert.Empty(Site.Post(admin, "Moderation/OlapChartDesign/GetSchema", new { CubeName = Table, DataSourceId = Source.Value }, out status)["data"]);
+            // Calculated fields are SQL: a reader of the source who is no chart designer is refused.
+            Reader(admin, "olap-field-reader");
+            var reader = Site.SignIn("olap-field-reader", "pass");
+            Assert.Equal("رد دسترسی", (string)Site.Get(reader, query + "&CalculatedFields[0][0]=t&CalculatedFields[0][1]=T&CalculatedFields[0][2]=" + Uri.EscapeDataString(F("amount")), out status)["title"]);
+            var older = reader.PostAsync("Moderation/OlapChartDesign/GetSchema", new StringContent(JToken.FromObject(new { CubeName = Table, DataSourceId = Source.Value, CalculatedFields = fields }).ToString(), System.Text.Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(HttpStatusCode.InternalServerError, older.StatusCode);
             Assert.Contains("data-datasource-id=\"" + Source.Value + "\"", admin.GetAsync("Moderation/OlapChartDesign/Index?DataSourceId=" + Source.Value).Result.Content.ReadAsStringAsync().Result);
 
             var other = Site.Get(admin, "api/OlapChartDesign/CubeList?DataSourceId=987654", out status);
@@ -166,6 +188,7 @@ namespace Web.Tests
             Assert.Equal(NoDax, (string)Site.Post(admin, "api/Olap/Rebuild", new { }, out status)["desc"]);
             Assert.Equal(NoDax, (string)Site.Post(admin, "api/Olap/addTable", new { datasourceId = Source.Value, name = "t", formula = "x" }, out status)["desc"]);
             var model = Row("olap-model", 2, 1);
+            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 6, @m, 2)", new SqlParameter("m", model));
             Assert.Equal(NoDax, (string)Site.Post(admin, "api/Olap/addColumn", new { datasourceId = model, name = "m", formula = "1" }, out status)["desc"]);
             var dax = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_OlapCalculatedColumn (DatasourceId, Name, Formula, FormulaType, ColumnType, DataType) VALUES (@d, 'olap-dax', '1', 1, 1, 6); SELECT CAST(scope_identity() AS int)", new SqlParameter("d", model)));
             Assert.Equal(NoDax, (string)Site.Get(admin, "api/Olap/getCalculatedColumn/" + dax, out status)["desc"]);

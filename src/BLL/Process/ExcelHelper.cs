@@ -81,8 +81,8 @@ namespace BLL.Process
             }
 
             // Strips characters outside the listed XML-legal and Arabic-script ranges so the
-            // workbook stays writable.
-            string RegularExp = @"[^\x09\x0A\x0D\x20-\xD7FF\xE000-\xFFFD\x10000-x10FFFF\u0600-\u0700]";
+            // workbook stays writable (U+10000-U+10FFFF as their UTF-16 surrogate halves).
+            string RegularExp = @"[^\x09\x0A\x0D\x20-\uD7FF\uE000-\uFFFD\uD800-\uDFFF\u0600-\u0700]";
             // Null rows and null cells pass through as null rather than being replaced.
             matrix = matrix.Select(m => m?.Select((rx) => rx == null ? null : Regex.Replace(rx, RegularExp, String.Empty)).ToList()).ToList();
 

@@ -124,6 +124,8 @@ namespace Web.Areas.Moderation.Controllers
 		{
 			var route = LogManager.GetRouteInfo(this);
 			Permissions.HasPermissionForActionWithException((int)Enums.ObjectType.OlapForm, DataSourceId, (int)Enums.Action.View, User.Identity.Name, route);
+			// calculated fields are SQL formulas written by the chart designer: designers only, as SaveChart
+			Permissions.HasFunctionalPermissionWithException((int)Enums.ObjectType.Chart, User.Identity.Name, route);
 
 			try {
 
@@ -134,7 +136,7 @@ namespace Web.Areas.Moderation.Controllers
 					var ds = new System.Data.DataSet();
 					ds.ReadXml(new StringReader(datasource.Schema));
 					var Schema = ds.Tables["SchemaTable"];
-					CalculatedFields = CalculatedFields.Select(m =>
+					CalculatedFields = (CalculatedFields ?? new List<string[]>()).Select(m =>
 					{
 						var sql = string.Format("SELECT {0} FROM [{1}]", BLL.Process.GetTableResult.replaceIndexByName(m[2], Schema), (CubeName ?? "").Replace("]", "]]"));
 						var connectionString = new EDMs.DashboardAppDataEntities().Database.Connection.ConnectionString;
