@@ -142,6 +142,8 @@ namespace Web.api
                     if (item.Date.AddMinutes(valid) >= DateTime.Now)
                         isValid = true;
                 }
+                if (item != null)
+                    context.tbl_Sessions.Remove(item);
                 context.SaveChanges();
                 Debugger.LogString($"[loginByAuthin] verifier_code={model.verifier_code}, Session={isValid}");
                 if (!isValid)

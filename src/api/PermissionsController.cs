@@ -39,7 +39,7 @@ namespace Web.api
             var securityDB = new DashboardAppDataEntities();
             // Actions up to ModifyObject are added into actionSum; any larger action is kept apart
             // as a list in extra, so it never alters the sum.
-            var roles = (from r in securityDB.security_PermissionsInRoles where (r.ObjectId == id && r.ObjectType == (int)ObjectType.DashboardObject) select new { roleId = r.RoleId, action = r.Action }).GroupBy(m => m.roleId).Select(m => new { roleId = m.Key, actionSum = m.Where(r => r.action <= (int)Permissions.PermissionType.ModifyObject).Sum(n => n.action),extra= m.Where(r => r.action > (int)Permissions.PermissionType.ModifyObject).Select(r=>r.action).ToList() }).ToList();
+            var roles = (from r in securityDB.security_PermissionsInRoles where (r.ObjectId == id && r.ObjectType == (int)ObjectType.DashboardObject) select new { roleId = r.RoleId, action = r.Action }).GroupBy(m => m.roleId).Select(m => new { roleId = m.Key, actionSum = m.Where(r => r.action <= (int)Permissions.PermissionType.ModifyObject).Sum(n => (int?)n.action) ?? 0,extra= m.Where(r => r.action > (int)Permissions.PermissionType.ModifyObject).Select(r=>r.action).ToList() }).ToList();
             return Ok(new { roles = roles });
         }
         [HttpGet]

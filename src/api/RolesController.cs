@@ -141,13 +141,6 @@ namespace Web.api
             var info = LogManager.GetRouteInfo(this);
             canEdit(User.Identity.Name, RolesId, info);
             var db = new DashboardAppDataEntities();
-            // The name check is case-insensitive ("Admin", "ADMIN"), and any request that includes
-            // such a role is rejected before anything is changed.
-            if (db.security_Roles.Any(m => m.RoleName.ToLower().Equals("admin") &&
-            RolesId.Contains(m.Id)))
-            {
-                throw new SolmerioException("خطا", "نقش Admin را نمی‌توان حذف کرد");
-            }
             if (withChild)
             {
                 var childRoles = Roles.getChilds(db, RolesId).Select(m => m.ParentId).ToList();
@@ -157,16 +150,23 @@ namespace Web.api
                 // posted.
                 RolesId.AddRange(childRoles);
             }
+            // The name check is case-insensitive ("Admin", "ADMIN"), and any request that includes
+            // such a role, or a branch holding it, is rejected before anything is changed.
+            if (db.security_Roles.Any(m => m.RoleName.ToLower().Equals("admin") &&
+            RolesId.Contains(m.Id)))
+            {
+                throw new SolmerioException("خطا", "نقش Admin را نمی‌توان حذف کرد");
+            }
 
-            // Without withChild, each direct child of a deleted role is re-parented to that role's
-            // own parent before removal, so the hierarchy stays connected. This runs in list
-            // order, so when a parent and its child are both deleted, the grandchildren may be
-            // moved onto a role that is also being removed.
+            // Without withChild, each direct child of a deleted role is re-parented to the nearest
+            // ancestor that is not removed too, so the hierarchy stays connected.
             if (!withChild)
                 RolesId.ForEach(r =>
                 {
                     var role = db.security_Roles.Find(r);
-                    db.security_Roles.Where(m => m.ParentRole == r).ToList().ForEach(m => m.ParentRole = role.ParentRole);
+                    var parent = role.ParentRole;
+                    for (var i = 0; i < RolesId.Count && RolesId.Contains(parent ?? 0); i++) parent = db.security_Roles.Find(parent).ParentRole;
+                    db.security_Roles.Where(m => m.ParentRole == r).ToList().ForEach(m => m.ParentRole = parent);
                 });
 
             var q = db.security_Roles.Where(r => RolesId.Contains(r.Id));

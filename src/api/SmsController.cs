@@ -20,6 +20,8 @@ namespace Web.api
     /// </summary>
     public class SmsController : ApiController
     {
+        private static readonly object certCheckLock = new object();
+
         // آزمایش ارسال پیامک و مشخص کردن مشکل
         [HttpGet]
         public IHttpActionResult VerifyUrlCert()
@@ -31,20 +33,26 @@ namespace Web.api
             // اصالت سنجی تا زمانی که تایید نگردد همیشه پیامک برگردت فالس می باشد
             X509Certificate2 cert = null;
             bool validate = false;
-            // The callback is set process-wide on ServicePointManager, so it also applies to other
-            // HTTPS calls made by this process after this request.
-            ServicePointManager.ServerCertificateValidationCallback = (s, certificate, chain, sslPolicyErrors) =>
+            bool res;
+            // The callback is set process-wide on ServicePointManager, so one check runs at a time
+            // and the previous callback is put back once the test send is over.
+            lock (certCheckLock)
             {
-                Uri site = new Uri(System.Configuration.ConfigurationManager.AppSettings["SmsUrl"]);
-                // Records the presented certificate in cert and whether it passed, checked against
-                // the host of the SmsUrl setting.
-                validate = CertificateTools.Validate(certificate, ref cert , site.Host , "", routeInfo , "SMS" , GeneralSetting.SmsInfo.GetFormWebConfig());
-                return validate;
-            };
+                var previous = ServicePointManager.ServerCertificateValidationCallback;
+                ServicePointManager.ServerCertificateValidationCallback = (s, certificate, chain, sslPolicyErrors) =>
+                {
+                    Uri site = new Uri(System.Configuration.ConfigurationManager.AppSettings["SmsUrl"]);
+                    // Records the presented certificate in cert and whether it passed, checked against
+                    // the host of the SmsUrl setting.
+                    validate = CertificateTools.Validate(certificate, ref cert , site.Host , "", routeInfo , "SMS" , GeneralSetting.SmsInfo.GetFormWebConfig());
+                    return validate;
+                };
 
-            // The test send triggers the TLS handshake that fills validate and cert; if no
-            // handshake happens both keep their initial false and null values.
-            var res = SmsUtils.SendSms(new List<string>() { "0" }, "Test", routeInfo, false);
+                // The test send triggers the TLS handshake that fills validate and cert; if no
+                // handshake happens both keep their initial false and null values.
+                try { res = SmsUtils.SendSms(new List<string>() { "0" }, "Test", routeInfo, false); }
+                finally { ServicePointManager.ServerCertificateValidationCallback = previous; }
+            }
             return Ok(new
             {
                 validation = validate,
@@ -97,10 +105,9 @@ namespace Web.api
                     newHash = xmodel.hash
                 }));
 
-                // The cached settings are reloaded before SaveChanges, so the cache may still hold
-                // the old hash.
-                GeneralSetting.GetInstance(true);
+                // The cached settings are reloaded after SaveChanges, so the cache holds the new hash.
                 db.SaveChanges();
+                GeneralSetting.GetInstance(true);
 
                 return xmodel.hash;
             }

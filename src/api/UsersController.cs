@@ -148,6 +148,7 @@ namespace Web.api
                 this.checkPermission(User.Identity.Name, id);
                 var user = db.security_Users.Find(id);
                 var details = BLL.Security.Users.UsersDetail.Decode(user.Detail);
+                details.Authentication = details.Authentication ?? new Authentication.AuthenticationModel();
                 details.Authentication.StateMobile = Authentication.AuthenticationModel.STATE_OK;
                 details.Authentication.StateName = Authentication.AuthenticationModel.STATE_OK;
                 details.Authentication.MobileVerification = new MobileVerification.Info() { response = 200 };
@@ -260,7 +261,7 @@ namespace Web.api
             if (!String.IsNullOrEmpty(model.Properties) && !"[]".Equals(model.Properties) && !ClientLicenseManager.GetInstance().License.CanUseUserVariable)
                 throw new SolmerioException("رد دسترسی", "برای استفاده از متغیر کاربری باید از ماژول «متغیرهای کاربری» استفاده کنید.");
 
-            var variableContains = JsonConvert.DeserializeObject<List<UsersProperty>>(model.Properties).FirstOrDefault(m => Users.SystemUserVaribale.Contains(m.Key));
+            var variableContains = JsonConvert.DeserializeObject<List<UsersProperty>>(model.Properties ?? "[]")?.FirstOrDefault(m => Users.SystemUserVaribale.Contains(m.Key));
             if (variableContains != null)
                 throw new SolmerioException("متغیر غیرمجاز", $"نام متغیر {variableContains.Key} را نمی‌توانید انتخاب کنید. لطفا یک نام جدید برای متغیر انتخاب کنید.");
 
@@ -318,8 +319,8 @@ namespace Web.api
             user_.Sign = Integrity.Instance.CalcSign(user_);
             db.SaveChanges();
             Roles.CheckUserPasswordPolicy(db, user_.security_Roles?.ToList());
-            var rolesToRemove = oldrolesIds.Except(model.Roles).ToList();
-            var rolesToAdd_ = model.Roles.Except(oldrolesIds).ToList();
+            var rolesToRemove = oldrolesIds.Except(model.Roles ?? oldrolesIds).ToList();
+            var rolesToAdd_ = (model.Roles ?? oldrolesIds).Except(oldrolesIds).ToList();
             var pList = new List<EDMs.security_PermissionsInRoles>();
             rolesToAdd_.ForEach(role =>
             {
@@ -618,7 +619,7 @@ namespace Web.api
 
             List<BLL.Security.RoleDetail> roleDetails = user.security_Roles.Select(m => Newtonsoft.Json.JsonConvert.DeserializeObject<BLL.Security.RoleDetail>(m.Detail)).ToList();
             Users.checkPolicyOfRoles(user, pass.passwordNew, roleDetails);
-            var detail = Newtonsoft.Json.JsonConvert.DeserializeObject<Users.UsersDetail>(user.Detail);
+            var detail = Newtonsoft.Json.JsonConvert.DeserializeObject<Users.UsersDetail>(user.Detail ?? "{}");
 
             setUserDetailPasswordPolicy(user.PasswordPolicy, roleDetails, detail);
             user.Detail = detail.Encode();

@@ -68,6 +68,13 @@ namespace Web.Tests
                 Site.SignIn("alireza", "pass-2").Dispose();
                 Assert.Equal(new[] { u1, u2 }, Site.Post(admin, "api/Users/Delete", new[] { u1, u2 }, out status).Select(m => (int)m).OrderBy(m => m));
                 Assert.Equal(0, (int)Site.Scalar("select count(*) from security_Users where Username like 'ali%'"));
+                // A user may be added without properties, and edited without a list of roles.
+                Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "sara", Password = "p", PasswordRepeat = "p", Roles = new int[0], active = true }, out status);
+                Assert.Equal(HttpStatusCode.NoContent, status);
+                var sara = (JObject)Site.Get(admin, "api/Users/GetInfo/" + (int)Site.Scalar("select Id from security_Users where Username = 'sara'"), out status)["user"];
+                sara.Remove("Roles");
+                Site.Post(admin, "api/Users/Edit", sara, out status);
+                Assert.Equal(HttpStatusCode.NoContent, status);
                 // A deleted user's sign-ins go with him: the online users' list still answers.
                 Site.Get(admin, "api/OnLineUsers/Get", out status);
                 Assert.Equal(HttpStatusCode.OK, status);
@@ -91,6 +98,9 @@ namespace Web.Tests
                 Assert.True((bool)Site.Post(mina, "api/Users/changePass", new { passwordOld = "old-pass", passwordNew = "Str0ng!Pass", passwordRepeat = "Str0ng!Pass" }, out status)["result"]);
             }
             Site.SignIn("mina", "Str0ng!Pass").Dispose();
+            // The administrator shipped with the schema, who has no detail yet, may change his too.
+            using (var admin = Site.SignIn("admin", "admin"))
+                Assert.True((bool)Site.Post(admin, "api/Users/changePass", new { passwordOld = "admin", passwordNew = "admin", passwordRepeat = "admin" }, out var status)["result"]);
         }
 
         [Fact]
@@ -123,7 +133,14 @@ namespace Web.Tests
                     Assert.Equal(new[] { "neda" }, Site.Get(neda, "api/Users/Get", out status)["result"].Select(m => (string)m["username"]));
 
                 Assert.Equal("نقش Admin را نمی‌توان حذف کرد", (string)Site.Post(admin, "api/Roles/Delete", new[] { 1 }, out status)["desc"]);
-                Site.Post(admin, "api/Roles/Delete", new[] { role, other }, out status);
+                // Nor with the branch above it; a grandchild of deleted roles goes up to theirs.
+                Site.Scalar("update security_Roles set ParentRole = " + role + " where Id = 1");
+                Assert.Equal("نقش Admin را نمی‌توان حذف کرد", (string)Site.Post(admin, "api/Roles/Delete?withChild=true", new[] { role }, out status)["desc"]);
+                Site.Scalar("update security_Roles set ParentRole = 0 where Id = 1");
+                var grandchild = AddRole(admin, "Grandchild", new int[0], new int[0]);
+                Site.Scalar($"update security_Roles set ParentRole = {role} where Id = {other}; update security_Roles set ParentRole = {other} where Id = {grandchild}");
+                Site.Post(admin, "api/Roles/Delete", new[] { other, role }, out status);
+                Assert.Equal(0, (int)Site.Scalar("select ParentRole from security_Roles where Id = " + grandchild));
                 Assert.Equal(0, (int)Site.Scalar("select count(*) from security_Roles where RoleName in ('Viewers', 'Others')"));
             }
         }
@@ -151,6 +168,10 @@ namespace Web.Tests
                     Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 2, 9007, 8), ({role}, 2, 9007, 1), ({role}, 4, 9007, 2)");
                     var rights = Site.Get(hadi, "api/Permissions/GetMenuPermissions/9007", out var s3)["roles"];
                     Assert.Equal(11, (int)rights.Single(m => (int)m["roleId"] == role)["actionSum"]);
+                    // A role holding only rights above ModifyObject on a chart sums to 0.
+                    Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 1, 9008, 8), (1, 1, 9008, 16)");
+                    var chart = Site.Get(hadi, "api/Permissions/GetChartPermissions/9008", out s3)["roles"];
+                    Assert.Equal(0, (int)chart.Single(m => (int)m["roleId"] == 1)["actionSum"]);
                 }
             }
         }
@@ -230,6 +251,7 @@ namespace Web.Tests
                 Assert.Equal(before + 1, SmsTo("0").Length);
                 Site.Post(admin, "api/Sms/ApproveCert", new { hash = "AB12" }, out status);
                 Assert.Contains("\"smsApprovedHash\":\"AB12\"", (string)Site.Scalar("select JsonProps from tbl_Settings"));
+                Assert.Equal("AB12", (string)Site.Get(admin, "api/Settings/GetGeneralInfo", out status)["general"]["smsApprovedHash"]);
             }
         }
 
@@ -253,6 +275,11 @@ namespace Web.Tests
                 Site.Post(admin, "api/Users/approve/" + due, new { }, out status);
                 Site.Get(Site.Client(), "api/authenticationAlert/exec", out status);
                 Assert.Single(SmsTo("09121110001"));
+                // So may a user whose detail holds no identity check.
+                var tina = AddUser(admin, "tina", "pass");
+                Site.Scalar("update security_Users set Detail = '{\"Authentication\":null}' where Id = " + tina);
+                Site.Post(admin, "api/Users/approve/" + tina, new { }, out status);
+                Assert.Equal(HttpStatusCode.OK, status);
             }
         }
 

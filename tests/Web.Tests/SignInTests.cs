@@ -155,6 +155,8 @@ namespace Web.Tests
             {
                 var fresh = PostJson(client, "api/account/loginByAuthin", new { verifier_code = "verifier-fresh" }, out var status);
                 Assert.Equal("اشکال در جواز استفاده برنامه", (string)fresh["desc"]);
+                // A verifier code signs in once.
+                Assert.Equal("login process failed!", (string)PostJson(client, "api/account/loginByAuthin", new { verifier_code = "verifier-fresh" }, out status)["desc"]);
                 var old = PostJson(client, "api/account/loginByAuthin", new { verifier_code = "verifier-old" }, out status);
                 Assert.Equal("login process failed!", (string)old["desc"]);
             }
