@@ -223,7 +223,7 @@ namespace Web.api
                     return Ok(new
                     {
                         success = false,
-                        StackTrace = ex.StackTrace,
+                        StackTrace = bool.Parse(System.Configuration.ConfigurationManager.AppSettings["debug"] ?? "false") ? ex.StackTrace : null,
                         message = ex.Message
                     });
                 }

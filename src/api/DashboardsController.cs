@@ -126,12 +126,9 @@ namespace Web.api
 
                 // فیلترهای دینامیک
                 var UCfters = menuChart.Where(m => m.type == 7 && !m.isCustom || (m.type == 9 && !m.isCustom)).ToList();
-                // The ForEach delegate is async void. List.ForEach does not wait for it, so each
-                // filter runs synchronously only until its first await on
-                // GlobalVariable.GetValueFromFunction. Any filter added after that point can
-                // arrive after the response has been built, or never be seen at all. The lambdas
-                // also append to one shared list without a lock.
-                UCfters.ForEach(async m =>
+                // Each filter is worked out in turn and awaited here, so every filter is in the
+                // list before the response is built.
+                foreach (var m in UCfters)
                 {
                     try
                     {
@@ -226,7 +223,7 @@ namespace Web.api
                         // and only the chart id and title are logged.
                         BLL.Process.Debugger.LogString(string.Format("### [Dashboards Get] Exception {0} - {1}", m.id, m.title));
                     }
-                });
+                }
 
                 //users language
                 var detail = Security.Users.UsersDetail.Decode(user.Detail);
@@ -380,12 +377,13 @@ namespace Web.api
         /// <summary>
         /// This collects the data sources behind a "combo-kpi" chart. Each selected chart adds its
         /// related data sources, or, if it has none, it recurses into its own combo detail. Any
-        /// other dataType returns an empty list. The recursion has no guard, so a combo that
-        /// contains itself, directly or through others, never ends. A null detail makes
-        /// DeserializeAnonymousType throw.
+        /// other dataType returns an empty list. A chart already seen (the combo itself or one
+        /// reached before) is not entered again, so a combo that contains itself, directly or
+        /// through others, ends. A null detail makes DeserializeAnonymousType throw.
         /// </summary>
-        private List<int> getComboTypeInnerDatasource(int id, string detail)
+        private List<int> getComboTypeInnerDatasource(int id, string detail, HashSet<int> seen = null)
         {
+            seen = seen ?? new HashSet<int> { id };
             using (var db = new DashboardAppDataEntities())
             {
                 var combo = JsonConvert.DeserializeAnonymousType(detail, new { combo = new BLL.Process.DataProvider.Combo(), dataType = "" });
@@ -404,7 +402,7 @@ namespace Web.api
                             var ds = chart.tbl_DataSources.FirstOrDefault();
                             // The fallback of -1 is never reached, because ds is not null in that
                             // branch.
-                            List<int> dss = ds == null ? getComboTypeInnerDatasource(chart.Id, chart.Detail) : rel.GetRelatedDatasourceNew((int)(ds?.Id ?? -1));
+                            List<int> dss = ds == null ? (seen.Add(chart.Id) ? getComboTypeInnerDatasource(chart.Id, chart.Detail, seen) : new List<int>()) : rel.GetRelatedDatasourceNew((int)(ds?.Id ?? -1));
                             res.AddRange(dss);
                         }
                     }

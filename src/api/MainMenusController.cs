@@ -325,6 +325,7 @@ namespace Web.api
         [Web.WebApiConfig.ValidateAntiForgeryToken]
         public IHttpActionResult saveLayout(int id, List<LayoutModel> list)
         {
+            checkPermission(id, Permissions.PermissionActions.AddAndEditSelection);
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var res = db.tbl_AppsLayout.FirstOrDefault(m => m.parent == id);

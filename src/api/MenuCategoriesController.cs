@@ -88,7 +88,7 @@ namespace Web.api
                             from dbo.tbl_menus m
                             inner join dbo.tbl_menuCategories mc on m.menuCategoryId = mc.id
                             inner join dbo.tbl_mainMenus mm on mc.mainMenuId = mm.id
-                            where m.Type = 4 and REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(m.name,N'ي',N'ی'),N'إ',N'ا'),N'ؤ',N'و'),N'أ',N'ا'),N'ک',N'ك')  LIKE N'%' + @p + N'%'";                              
+                            where m.Type = 4 and REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(m.name,N'ي',N'ی'),N'إ',N'ا'),N'ؤ',N'و'),N'أ',N'ا'),N'ك',N'ک')  LIKE N'%' + @p + N'%'";                              
 
                 // The search term goes in as a parameter and is concatenated into the LIKE pattern
                 // inside SQL, so user text is never spliced into the query string. Wildcard

@@ -865,7 +865,7 @@ namespace Web.api
                 duplicate.ShowWhenInactive = menu.ShowWhenInactive;
                 duplicate.UpdateDate = DateTime.Now;
 
-                var detail = JsonConvert.DeserializeObject<Menu.PageInfo>(menu.Detail);
+                var detail = JsonConvert.DeserializeObject<Menu.PageInfo>(menu.Detail ?? "{}");
 
                 duplicate.tbl_Menu_MenuCategory.Add(new tbl_Menu_MenuCategory() { MenuCategoryId = catId });
 
@@ -898,7 +898,7 @@ namespace Web.api
                     db.tbl_Menu_Chart.Add(nItem);
                     db.SaveChanges();
 
-                    duplicate.Detail = duplicate.Detail.Replace("ID" + item.Id, "ID" + nItem.Id)
+                    duplicate.Detail = duplicate.Detail.Replace("\"ID" + item.Id + "\"", "\"ID" + nItem.Id + "\"")
                     .Replace("\"chartIdPageId\":" + item.Id + ",", "\"chartIdPageId\":" + nItem.Id + ",");
                 });
 

@@ -73,6 +73,10 @@ namespace Web.api
             var packages = model.ids.Where(m => m.type == 1).Select(m => m.id).ToList();
 
             var childs = model.ids.Where(m => m.type == 2).Select(m => m.id).ToList();
+            Permissions.HasFunctionalPermissionWithException(new int[] { 9, 11, 1, 3 }, User.Identity.Name, routeInfo);
+            packages.ForEach(m => Packages.hasEditPermission(m.Value, model.scope, User.Identity.Name));
+            if (!Packages.CanMove(packages.Select(m => m.Value).ToList(), model.packageId ?? -1))
+                return Ok(new { success = false, message = "امکان انتقال وجود ندارد" });
 
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
@@ -83,6 +87,8 @@ namespace Web.api
 
                 if (model.scope == 3)
                 {
+                    if (childs.Count > 0)
+                        Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.DataSourceEdit, User.Identity.Name, routeInfo);
                     db.tbl_DatasourceInterRelationMeta.Where(m => childs.Contains((int)m.Id)).ToList().ForEach(m =>
                     {
                         m.PackageId = model.packageId;
@@ -92,6 +98,7 @@ namespace Web.api
 
                 if (model.scope == 4)
                 {
+                    Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.Form, childs.Select(m => m.Value).ToList(), (int)Permissions.PermissionType.Edit, User.Identity.Name, routeInfo);
                     db.tbl_Forms.Where(m => childs.Contains((int)m.Id)).ToList().ForEach(m =>
                     {
                         m.PackageId = model.packageId;
@@ -224,6 +231,7 @@ namespace Web.api
                 var routeInfo = LogManager.GetRouteInfo(this);
                 Permissions.HasFunctionalPermissionWithException(new int[] { 9, 11, 1, 3 },
                     User.Identity.Name, routeInfo);
+                Packages.hasEditPermission(id, db.tbl_Packages.Find(id)?.Scope ?? 0, User.Identity.Name);
 
                 db.security_PermissionsInRoles
                     .Where(m => m.ObjectType == 7

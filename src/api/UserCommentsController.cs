@@ -63,7 +63,7 @@ namespace Web.api
                             title = string.Format("کامنت روی  گردش <b>{0}</b>", engine.process.Name),
                             content = string.Format(@"<div><b>{0} <small>{1}</small></b></div>
                                      <div>{2}</div>
-                                    ", user.Username, (user.FirstName + " " + user.LastName).Trim(), model.message),
+                                    ", user.Username, System.Web.HttpUtility.HtmlEncode((user.FirstName + " " + user.LastName).Trim()), System.Web.HttpUtility.HtmlEncode(model.message)),
                         };
                         var SMSMsg = new NotificationEventManager.SendModel()
                         {
@@ -132,8 +132,8 @@ namespace Web.api
                         m.Id,
                         m.Message,
                         DateTime = CommonUtils.PersianDateString(m.DateTime),
-                        ownerUsername = user.Username,
-                        ownerName = (user.FirstName + " " + user.LastName).Trim()
+                        ownerUsername = user?.Username,
+                        ownerName = (user?.FirstName + " " + user?.LastName).Trim()
                     };
                 }).ToList();
                 result.Reverse();
@@ -179,6 +179,8 @@ namespace Web.api
                     throw new UserErrorException("Access Denied");
                 }
             }
+            else
+                throw new UserErrorException("Access Denied");
         }
 
 

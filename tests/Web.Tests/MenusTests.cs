@@ -156,11 +156,24 @@ namespace Web.Tests
                 Assert.Equal("menus-first (تکرار)", (string)copy["name"]);
                 Assert.Equal("menus-chart", (string)Site.Scalar($"select c.Name from tbl_Menu_Chart mc join tbl_Charts c on c.Id = mc.ChartId where mc.MenuId = {copyId}"));
                 Assert.NotEqual(chart, Scalar($"select ChartId from tbl_Menu_Chart where MenuId = {copyId}"));
+                // Chart ids of the page of which one begins with the other: each gets its copy's id.
+                var inPage = Scalar($"insert into tbl_Menu_Chart (MenuId, ChartId) values ({second}, {AddChart("menus-chart-a")}); select scope_identity()");
+                Site.Scalar($"insert into tbl_Menu_Chart (Id, MenuId, ChartId) values ({inPage * 10000 + 1}, {second}, {AddChart("menus-chart-b")})");
+                Site.Post(admin, "api/DashboardPage/SetChartsOrder", new { pageId = second, order = new[] { new[] { "ID" + inPage, "ID" + (inPage * 10000 + 1) } } }, out status);
+                var copied = (int)Site.Post(admin, "api/Menus/DuplicateMenu/" + second, cat2, out status)["menu"]["menu"]["id"];
+                var order = JObject.Parse((string)Site.Scalar("select Detail from tbl_Menus where Id = " + copied))["chartsOrder"][0].Select(m => int.Parse(((string)m).Substring(2)));
+                Assert.Equal(new[] { Scalar($"select min(Id) from tbl_Menu_Chart where MenuId = {copied}"), Scalar($"select max(Id) from tbl_Menu_Chart where MenuId = {copied}") }, order.OrderBy(m => m));
+                // A menu that is no dashboard page (no layout yet) is copied too.
+                var link = (int)Site.Post(admin, "api/DashboardPage/addMenu", new { menuName = "menus-link", menuCategory = app.cat }, out status)["ITEM"]["ID"];
+                Assert.Equal("menus-link (تکرار)", (string)Site.Post(admin, "api/Menus/DuplicateMenu/" + link, cat2, out status)["menu"]["menu"]["name"]);
 
                 var deleted = Site.Post(admin, "api/Menus/Delete", new[] { second, copyId, 987654 }, out status);
                 Assert.Equal(new[] { "menus-first (تکرار)", "menus-second-renamed" }, deleted["deleted"].Select(m => (string)m).OrderBy(m => m));
                 Assert.Single(deleted["errors"]);
                 Assert.Equal(0, Scalar($"select count(*) from tbl_Menu_MenuCategory where MenuId in ({second}, {copyId})"));
+                // Laying out a deleted page fails without the program's stack trace.
+                Assert.Null((string)Site.Post(admin, "api/DashboardPage/SetChartsOrder", new { pageId = second, pageLayout = "fluid" }, out status)["StackTrace"]);
+                Assert.Null((string)PostForm(admin, "Charts/DashboardPage/SetChartsOrder", ("pageId", second.ToString()), ("pageLayout", "rows"))["stack"]);
             }
         }
 
@@ -179,6 +192,8 @@ namespace Web.Tests
 
                 Assert.Equal("cats-renamed", (string)Site.Post(admin, "api/MenuCategories/save", new { id = app.cat, name = "cats-renamed", appId = app.app }, out status)["name"]);
                 Assert.Equal(new[] { "cats-page-one", "cats-page-two" }, Site.Get(admin, "api/MenuCategories/search/cats-page", out status).Select(m => (string)m["name"]).OrderBy(m => m));
+                Site.Post(admin, "api/DashboardPage/addMenu", new { menuName = "cats-کتاب", menuCategory = app.cat, isDashboardPage = true }, out status);
+                Assert.Equal(new[] { "cats-کتاب" }, Site.Get(admin, "api/MenuCategories/search/کتاب", out status).Select(m => (string)m["name"]));
                 Site.Post(admin, "api/MenuCategories/delete/" + app.cat, new { }, out status);
                 Assert.Equal(HttpStatusCode.NoContent, status);
                 Assert.Equal(0, Scalar("select count(*) from tbl_MenuCategories where Id = " + app.cat));
@@ -242,6 +257,11 @@ namespace Web.Tests
                 Assert.True((bool)Site.Post(admin, "api/DashboardPage/removeChartFromPage", new { ChartInPageId = inPage, pageId = app.pages[0] }, out status));
                 Assert.False((bool)Site.Post(admin, "api/DashboardPage/removeChartFromPage", new { ChartInPageId = inPage, pageId = app.pages[0] }, out status));
                 Assert.Equal(new[] { "charts-one" }, Site.Get(admin, "api/Dashboards/Get/" + app.pages[0], out status)["charts"].Select(m => (string)m["title"]));
+                // A combined chart that takes itself in opens with its page.
+                var combo = AddChart("charts-combo");
+                Site.Scalar("update tbl_Charts set Detail = @d where Id = " + combo, new SqlParameter("d", "{\"dataType\":\"combo-kpi\",\"combo\":{\"selectedChart\":[{\"Id\":" + combo + "}]}}"));
+                Site.Post(admin, "api/Dashboards/addChartToPage", new { chartId = combo, pageId = app.pages[0] }, out status);
+                Assert.Contains(Site.Get(admin, "api/Dashboards/Get/" + app.pages[0], out status)["charts"], m => (string)m["title"] == "charts-combo");
 
                 // The page's charts as the older page editor shows them.
                 var view = admin.GetStringAsync("Charts/DashboardPage/Index?menuId=" + app.pages[0]).Result;
@@ -287,6 +307,9 @@ namespace Web.Tests
                 Assert.Equal(HttpStatusCode.InternalServerError, empty.StatusCode);
                 Assert.True((bool)PostForm(admin, "Charts/DashboardPage/SetChartsOrder", ("pageId", ids[0].ToString()), ("pageLayout", "rows"))["result"]);
                 Assert.Equal("rows", (string)JObject.Parse((string)Site.Scalar("select Detail from tbl_Menus where Id = " + ids[0]))["pageLayout"]);
+                // A menu that is no dashboard page has no layout yet; its page opens all the same.
+                var link = (int)Site.Post(admin, "api/DashboardPage/addMenu", new { menuName = "older-link", menuCategory = app.cat }, out var status)["ITEM"]["ID"];
+                Assert.Equal(HttpStatusCode.OK, admin.GetAsync("Charts/DashboardPage/Index?menuId=" + link).Result.StatusCode);
                 var chart = AddChart("older-chart");
                 Assert.Contains(PostForm(admin, "Charts/DashboardPage/getChartList", ("type", "1")), m => (string)m["Name"] == "older-chart");
                 Assert.Equal("older-chart", (string)PostForm(admin, "Charts/DashboardPage/getChartDetails", ("chartId", chart.ToString()))["Name"]);
@@ -321,6 +344,8 @@ namespace Web.Tests
                 Site.Post(admin, "api/Package/move", new { scope = 3, packageId = one, ids = new object[] { new { id = three, type = 1 }, new { id = relations[0], type = 2 }, new { id = relations[1], type = 2 } } }, out status);
                 Assert.Equal(one, Scalar("select Parent from tbl_Packages where Id = " + three));
                 Assert.Equal(2, Scalar($"select count(*) from tbl_DatasourceInterRelationMeta where PackageId = {one}"));
+                // A package does not go into one under it.
+                Assert.False((bool)Site.Post(admin, "api/Package/move", new { scope = 3, packageId = two, ids = new[] { new { id = one, type = 1 } } }, out status)["success"]);
 
                 var deleted = Site.Post(admin, "api/Package/delete", new { scope = 3, ids = new object[] { new { id = relations[0], type = 2 }, new { id = three, type = 1 } } }, out status)["info"];
                 Assert.Equal(new[] { "pkg-rel-one", "pkg-three" }, deleted["deleted"].Select(m => (string)m).OrderBy(m => m));
@@ -379,24 +404,30 @@ namespace Web.Tests
                 var instance = Scalar($"insert into wrk_WorkflowInstances (FormId, FormRowId, StateType) values ({form}, 1, 1); select scope_identity()");
                 Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({AdminRole}, 8, {form}, 1), ({role}, 8, {form}, 1)");
 
-                foreach (var text in new[] { "first note", "second note" })
+                foreach (var text in new[] { "first note", "second note: 2 < 3" })
                     Assert.True((bool)Site.Post(admin, "api/UserComments/send", new { scope = 5, objectId = instance, message = text }, out var s)["value"]);
                 Assert.Equal(2, Scalar($"select count(*) from tbl_Notifications where UserId = {userId} and Type = 10 and Readed = 0"));
+                Assert.Contains("second note: 2 &lt; 3", (string)Site.Scalar($"select Content from tbl_Notifications where UserId = {userId} order by Id desc limit 1"));
                 using (var reader = Site.SignIn("uc-reader", "pass"))
                 {
                     var got = Site.Get(reader, $"api/UserComments/get?scope=5&objectId={instance}&skip=0&take=10", out var status);
-                    Assert.Equal(new[] { "first note", "second note" }, got["comments"].Select(m => (string)m["Message"]));
+                    Assert.Equal(new[] { "first note", "second note: 2 < 3" }, got["comments"].Select(m => (string)m["Message"]));
                     Assert.Equal("admin", (string)got["comments"][0]["ownerUsername"]);
                     Assert.Equal(0, Scalar($"select count(*) from tbl_Notifications where UserId = {userId} and Readed = 0"));
                     // Someone else's comment can't be edited.
                     var commentId = Scalar($"select min(Id) from tbl_UserComments where ObjectId = {instance}");
                     var edit = Site.Post(reader, "api/UserComments/send", new { id = commentId, scope = 5, objectId = instance, message = "changed" }, out status);
                     Assert.Equal("Access Denied", (string)edit["desc"]);
+                    Assert.Equal("Access Denied", (string)Site.Get(reader, $"api/UserComments/get?scope=1&objectId={instance}&skip=0&take=10", out status)["desc"]);
+                    Site.Post(reader, "api/UserComments/send", new { scope = 5, objectId = instance, message = "reader note" }, out status);
                 }
                 // Without the view right on the form, the comments are closed.
                 Site.Scalar($"delete from security_PermissionsInRoles where RoleId = {role} and ObjectType = 8");
                 using (var reader = Site.SignIn("uc-reader", "pass"))
                     Assert.Equal("Access Denied", (string)Site.Get(reader, $"api/UserComments/get?scope=5&objectId={instance}&skip=0&take=10", out var status)["desc"]);
+                // The comments of a deleted user are still listed.
+                Site.Post(admin, "api/Users/Delete", new[] { userId }, out var deleted);
+                Assert.Equal(3, Site.Get(admin, $"api/UserComments/get?scope=5&objectId={instance}&skip=0&take=10", out deleted)["comments"].Count());
             }
         }
 
@@ -458,6 +489,9 @@ namespace Web.Tests
                     Assert.Equal("رد دسترسی", (string)Site.Post(user, "api/DashboardPage/editMenu", new { menuName = "x", menuId = app.pages[0] }, out status)["title"]);
                     Assert.Equal("Access Denied!", (string)Site.Post(user, "api/MainMenus/save", new { id = app.app, name = "x", parent = 0 }, out status)["title"]);
                     Assert.Equal("شما اجازه ویرایش این بسته را ندارید", (string)Site.Post(user, "api/Package/Edit", new { id = package, name = "x" }, out status)["desc"]);
+                    Assert.Equal("شما اجازه ویرایش این بسته را ندارید", (string)Site.Post(user, "api/Package/move", new { scope = 1, ids = new[] { new { id = package, type = 1 } } }, out status)["desc"]);
+                    Assert.Equal("شما اجازه ویرایش این بسته را ندارید", (string)Site.Post(user, "api/Package/Delete/" + package, new { }, out status)["desc"]);
+                    Assert.Equal("Access Denied!", (string)Site.Post(user, "api/MainMenus/saveLayout/" + app.app, new[] { new { i = "a", x = 0, y = 0, w = 1, h = 1 } }, out status)["title"]);
 
                     // With the view right on the page and its category it is listed and opens, not editable.
                     Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 2, {app.pages[0]}, 1), ({role}, 3, {app.cat}, 1)");

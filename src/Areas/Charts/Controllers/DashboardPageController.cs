@@ -54,7 +54,7 @@ namespace Web.Areas.Charts.Controllers
             var time = System.DateTime.Now.Ticks - begin;
             ViewBag.time = (time / 10000) + " mili";
             ViewBag.pageId = menu.Id;
-            PageInfo pageInfo = js.Deserialize<BLL.Process.Menu.PageInfo>(menu.Detail);
+            PageInfo pageInfo = js.Deserialize<BLL.Process.Menu.PageInfo>(menu.Detail ?? "{}");
             pageInfo.layout = pageInfo.layout ?? new List<PageInfo.PageLayout>();
             ViewBag.pageInfo = new HtmlString(js.Serialize(pageInfo));
             ViewBag.arrangePer = Permissions.HasPermissionForAction((int)Modules.Pages, menuId, (int)Operations.Update, User.Identity.Name);
@@ -256,7 +256,7 @@ namespace Web.Areas.Charts.Controllers
                     return Json(new
                     {
                         result = false,
-                        stack = e.StackTrace,
+                        stack = bool.Parse(System.Configuration.ConfigurationManager.AppSettings["debug"] ?? "false") ? e.StackTrace : null,
                         message = e.Message
                     });
                 }
