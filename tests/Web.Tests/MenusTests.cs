@@ -157,10 +157,11 @@ namespace Web.Tests
                 Assert.Equal("menus-chart", (string)Site.Scalar($"select c.Name from tbl_Menu_Chart mc join tbl_Charts c on c.Id = mc.ChartId where mc.MenuId = {copyId}"));
                 Assert.NotEqual(chart, Scalar($"select ChartId from tbl_Menu_Chart where MenuId = {copyId}"));
                 // Chart ids of the page of which one begins with the other: each gets its copy's id.
-                var inPage = Scalar($"insert into tbl_Menu_Chart (MenuId, ChartId) values ({second}, {AddChart("menus-chart-a")}); select scope_identity()");
-                Site.Scalar($"insert into tbl_Menu_Chart (Id, MenuId, ChartId) values ({inPage * 10000 + 1}, {second}, {AddChart("menus-chart-b")})");
-                Site.Post(admin, "api/DashboardPage/SetChartsOrder", new { pageId = second, order = new[] { new[] { "ID" + inPage, "ID" + (inPage * 10000 + 1) } } }, out status);
-                var copied = (int)Site.Post(admin, "api/Menus/DuplicateMenu/" + second, cat2, out status)["menu"]["menu"]["id"];
+                var third = (int)Site.Post(admin, "api/Menus/save", new { id = 0, name = "menus-third", parentIds = new[] { cat2 }, rolesAction = rights, active = true }, out status)["id"];
+                var inPage = Scalar($"insert into tbl_Menu_Chart (MenuId, ChartId) values ({third}, {AddChart("menus-chart-a")}); select scope_identity()");
+                Site.Scalar($"insert into tbl_Menu_Chart (Id, MenuId, ChartId) values ({inPage * 10000 + 1}, {third}, {AddChart("menus-chart-b")})");
+                Site.Post(admin, "api/DashboardPage/SetChartsOrder", new { pageId = third, order = new[] { new[] { "ID" + inPage, "ID" + (inPage * 10000 + 1) } } }, out status);
+                var copied = (int)Site.Post(admin, "api/Menus/DuplicateMenu/" + third, cat2, out status)["menu"]["menu"]["id"];
                 var order = JObject.Parse((string)Site.Scalar("select Detail from tbl_Menus where Id = " + copied))["chartsOrder"][0].Select(m => int.Parse(((string)m).Substring(2)));
                 Assert.Equal(new[] { Scalar($"select min(Id) from tbl_Menu_Chart where MenuId = {copied}"), Scalar($"select max(Id) from tbl_Menu_Chart where MenuId = {copied}") }, order.OrderBy(m => m));
                 // A menu that is no dashboard page (no layout yet) is copied too.
@@ -172,8 +173,9 @@ namespace Web.Tests
                 Assert.Single(deleted["errors"]);
                 Assert.Equal(0, Scalar($"select count(*) from tbl_Menu_MenuCategory where MenuId in ({second}, {copyId})"));
                 // Laying out a deleted page fails without the program's stack trace.
-                Assert.Null((string)Site.Post(admin, "api/DashboardPage/SetChartsOrder", new { pageId = second, pageLayout = "fluid" }, out status)["StackTrace"]);
-                Assert.Null((string)PostForm(admin, "Charts/DashboardPage/SetChartsOrder", ("pageId", second.ToString()), ("pageLayout", "rows"))["stack"]);
+                Site.Post(admin, "api/Menus/Delete", new[] { third }, out status);
+                Assert.Null((string)Site.Post(admin, "api/DashboardPage/SetChartsOrder", new { pageId = third, pageLayout = "fluid" }, out status)["StackTrace"]);
+                Assert.Null((string)PostForm(admin, "Charts/DashboardPage/SetChartsOrder", ("pageId", third.ToString()), ("pageLayout", "rows"))["stack"]);
             }
         }
 
