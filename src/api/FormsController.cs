@@ -122,6 +122,8 @@ namespace Web.api
         [System.Web.Http.HttpPost]
         public async Task<object> query(Web.api.FormsController.QueryModel model)
         {
+            var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
+            BLL.Security.Permissions.HasFunctionalPermissionWithException((int)BLL.FunctionalPermissionType.AllowToAccessToForms, User.Identity.Name, routeInfo);
             List<List<string>> tables = await getTables(model.query);
             if (tables.Any(m => Regex.IsMatch(m[2], @"^\[(tbl_|security_|kpi_).*")))
             {
@@ -370,6 +372,7 @@ namespace Web.api
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
             BLL.Security.Permissions.HasFunctionalPermissionWithException((int)BLL.FunctionalPermissionType.AllowToAccessToForms, User.Identity.Name, routeInfo);
             var datasource = db.tbl_DataSources.Find(int.Parse(datasourceId));
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, datasource.Id, (int)BLL.AccessPermissionAction.View, User.Identity.Name, routeInfo);
             var result = prepareListFromDatasource(datasource, remoteColumnKey, remoteColumnLabel, query);
             return Ok(new { value = result });
         }
@@ -405,11 +408,11 @@ namespace Web.api
 
             if (!remoteColumnKey.Contains("["))
             {
-                remoteColumnKey = string.Format("[{0}]", getColumnName(db, datasource, remoteColumnKey));
+                remoteColumnKey = string.Format("[{0}]", getColumnName(db, datasource, remoteColumnKey).Replace("]", "]]"));
             }
             if (!remoteColumnLabel.Contains("["))
             {
-                remoteColumnLabel = string.Format("[{0}]", getColumnName(db, datasource, remoteColumnLabel));
+                remoteColumnLabel = string.Format("[{0}]", getColumnName(db, datasource, remoteColumnLabel).Replace("]", "]]"));
             }
 
             if (string.IsNullOrEmpty(remoteColumnLabel))
@@ -427,6 +430,7 @@ namespace Web.api
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
             BLL.Security.Permissions.HasFunctionalPermissionWithException((int)BLL.FunctionalPermissionType.AllowToAccessToForms, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.AccessPermissionObjectType.forms, id, (int)BLL.AccessPermissionAction.View, User.Identity.Name, routeInfo);
 
             var form = db.tbl_Forms.Find(id);
 
@@ -454,8 +458,8 @@ namespace Web.api
 
                 var filter = filters.Where(m => m.sourceField != null).Select(m =>
                 {
-                    var sourceField = m.sourceField;
-                    if(sourceField == "سفارشی...")
+                    var sourceField = "[" + m.sourceField.Replace("]", "]]") + "]";
+                    if(m.sourceField == "سفارشی...")
                     {
                         sourceField = m.sourceFieldFormula;
                     }
@@ -708,7 +712,7 @@ namespace Web.api
             {
                 EDMs.tbl_DataSources datasource = db.tbl_DataSources.Find(model.tableLookup?.id);
                 var tableSource = getColumnName(db, datasource, model.tableLookup?.lookupField);
-                var tableName = $"[id{model.tableLookup?.id}].[{tableSource}]";
+                var tableName = $"[id{model.tableLookup?.id}].[{tableSource.Replace("]", "]]")}]";
                 if (tableSource.Contains("["))
                 {
                     tableName = tableSource;
@@ -744,6 +748,8 @@ namespace Web.api
         [System.Web.Http.HttpGet]
         public IHttpActionResult getFormLookupBindValue(int id, string name, int value)
         {
+            var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
+            BLL.Security.Permissions.HasFunctionalPermissionWithException((int)BLL.FunctionalPermissionType.AllowToAccessToForms, User.Identity.Name, routeInfo);
             var form = db.tbl_Forms.Find(id);
             var formModel = Newtonsoft.Json.JsonConvert.DeserializeObject<BLL.Forms.Model>(form.Detail);
             var control = BLL.Forms.Tables.GetAllControls(formModel).SelectMany(m =>

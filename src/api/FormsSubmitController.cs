@@ -230,7 +230,7 @@ namespace Web.api
 
             var type = WorkflowHelper.TaskElement.TaskType.Rejected;
 
-            if (showWithdraw)
+            if (model.type == "withdraw")
             {
                 type = WorkflowHelper.TaskElement.TaskType.Withdrawn;
             }
@@ -255,6 +255,12 @@ namespace Web.api
         {
             var user = Users.getUserByUsername(User.Identity.Name);
             var engine = new ProccessEngine(db, model.id, user, true);
+            Permissions.HasPermissionForActionWithException(
+                 menuId: (int)Permissions.MENU_ALIAS.FORM,
+                 formId: engine.processInstance.FormId ?? 0,
+                 actionId: (int)Permissions.Action.EDIT_WORKFLOW,
+                 User.Identity.Name,
+                 routeInfo: BLL.Log.LogManager.GetRouteInfo(this));
             var wrk = db.wrk_WorkflowInstances.FirstOrDefault(m => m.Id == model.id);
 
             if (wrk != null)
@@ -320,7 +326,10 @@ namespace Web.api
         {
             var user = Users.getUserByUsername(User.Identity.Name);
             var engine = new ProccessEngine(db, model.id, user, true);
-            
+            if (engine.GetAccess()?.showReset != true)
+            {
+                throw new UserErrorException("شما اجازه شروع دوباره گردش ایجاد شده را ندارید");
+            }
             {
                 engine.setState(null, WorkflowHelper.TaskElement.TaskType.Initialization);
                 engine.NextState(null);
@@ -1056,7 +1065,7 @@ namespace Web.api
                 ids = getRowId(ids);
             }
 
-            ids?.ForEach(async rowId =>
+            foreach (var rowId in ids ?? new List<int>())
             {
                 var formModel = FormModelHelper.getBindedValueModel(form, Users.getUserByUsername(User.Identity.Name), rowId, serverValue: true);
 
@@ -1070,7 +1079,7 @@ namespace Web.api
 
                 SmsTask.checkSmsTrigger(form, formModel, User.Identity.Name, (int)SmsTrigger.Event.Delete, routeInfo);
                 deleteRow(model, form.TableName, rowId, Tables.GetAllControls(serverModel).ToList());
-            });
+            }
 
 
             var dataSource = db.tbl_DataSources.FirstOrDefault(m => m.TableName.Equals(form.TableName));
@@ -1651,8 +1660,7 @@ namespace Web.api
             }
 
             var id_col = model?.getColumnId() ?? "_id";
-            Tables.ExecSqlCommand(insertQuery, param, db, model, BLL.Log.LogManager.GetRouteInfo(this));
-            var id = int.Parse(Tables.ExecScalar($"select max([{id_col}]) from [{tableName}]", null, db, model, BLL.Log.LogManager.GetRouteInfo(this)));
+            var id = int.Parse(Tables.ExecScalar($"{insertQuery}; select isnull(cast(scope_identity() as int), (select max([{id_col}]) from [{tableName}]))", param, db, model, BLL.Log.LogManager.GetRouteInfo(this)));
 
 
             if (model?.mapTable?.enable == true)

@@ -178,6 +178,7 @@ namespace Web.Tests
                 Assert.Equal("Ali,Reza,Sara", Labels(Site.Post(admin, "api/Forms/getTableLookup", new { tableLookup = new { id = ds, type = "datasource", lookupField = "City", resultField = "Name" }, values = new[] { "Shiraz", "Tehran" } }, out status)));
                 Assert.Equal("ALI", Labels(Site.Post(admin, "api/Forms/getTableLookup", new { tableLookup = new { id = people, type = "form", resultField = "سفارشی...", resultFieldFormula = "upper([id" + ds + "].[field-1])" }, values = new[] { "1" } }, out status)));
                 Assert.Equal("Shiraz,Tehran", Labels(Site.Get(admin, "api/Forms/GetDropDownData/" + orders + "?name=field-2&query=", out status)["value"]));
+                Assert.Equal("Tehran", Labels(Site.Get(admin, "api/Forms/GetDropDownData/" + orders + "?name=field-2&query=&filters[0].type=1&filters[0].sourceField=field-2&filters[0].staticValue=Tehran", out status)["value"]));
                 Assert.Equal("Shiraz", Labels(Site.Get(admin, "api/Forms/GetDropDownDataDefault/" + orders + "?name=field-2&values=Shiraz", out status)["value"]));
                 Assert.Equal("Tehran,Tehran", Labels(Site.Get(admin, "api/Forms/GetDropDownData?datasourceId=" + ds + "&remoteColumnKey=Name&remoteColumnLabel=City&query=eh", out status)["value"]));
                 Assert.Equal("admin - admin ", Labels(Site.Get(admin, "api/Forms/getUsers/1?name=x&query=adm", out status)["value"]));
@@ -187,6 +188,14 @@ namespace Web.Tests
                 var counts = Site.Post(admin, "api/Forms/query", new { query = "select [field-2], count(*) as n from [" + Table(people) + "] group by [field-2] order by n" }, out status);
                 Assert.Equal("Shiraz:1,Tehran:2", string.Join(",", counts["Rows"].Select(r => r[0] + ":" + r[1])));
                 Assert.Equal("دسترسی به جداول غیر مجاز", (string)Site.Post(admin, "api/Forms/query", new { query = "select * from tbl_Forms" }, out status)["desc"]);
+
+                // Lookups and queries need the forms' lookups function (21).
+                Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "f-looker", Password = "pass-1", PasswordRepeat = "pass-1", Properties = "[]", Roles = new int[0], active = true }, out status);
+                using (var user = Site.SignIn("f-looker", "pass-1"))
+                {
+                    Assert.Equal("رد دسترسی", (string)Site.Get(user, "api/Forms/getFormLookupBindValue/" + orders + "?name=field-1&value=2", out status)["title"]);
+                    Assert.Equal("رد دسترسی", (string)Site.Post(user, "api/Forms/query", new { query = "select [field-1] from [" + Table(people) + "]" }, out status)["title"]);
+                }
             }
         }
 
@@ -305,8 +314,16 @@ namespace Web.Tests
                 Assert.False((bool)Site.Post(admin, "api/FormsSubmit/RejectProcess", new { id = Instance(1), type = "reject", hamesh = "no" }, out status)["success"]);
                 Assert.True((bool)Site.Post(admin, "api/FormsSubmit/RejectProcess", new { id = Instance(1), type = "withdraw", hamesh = "no" }, out status)["success"]);
                 Assert.Equal(6, (int)Site.Scalar("select StateType from wrk_WorkflowInstances where Id = " + Instance(1)));
+                using (var approver = Site.SignIn("f-approver", "pass-1"))
+                {
+                    Assert.Equal("شما اجازه شروع دوباره گردش ایجاد شده را ندارید", (string)Site.Post(approver, "api/FormsSubmit/ResetProcess", new { id = Instance(1) }, out status)["desc"]);
+                    Assert.Equal("رد دسترسی", (string)Site.Post(approver, "api/FormsSubmit/DeleteProcess", new { id = Instance(1) }, out status)["title"]);
+                }
                 Site.Post(admin, "api/FormsSubmit/ResetProcess", new { id = Instance(1) }, out status);
                 Assert.Equal("Request", State(1));
+                // The owner, assigned to the step, may both withdraw and reject: a reject is a reject.
+                Assert.True((bool)Site.Post(admin, "api/FormsSubmit/RejectProcess", new { id = Instance(1), type = "reject", hamesh = "no" }, out status)["success"]);
+                Assert.Equal(5, (int)Site.Scalar("select StateType from wrk_WorkflowInstances where Id = " + Instance(1)));
                 var added = Submit(admin, form, new { controls = Values(new[] { "Nima", "Karaj" }), process = new { id = wf, enable = true, goNext = true } });
                 Assert.Equal("done", State((int)added["byhandlink"]));
 
@@ -337,6 +354,9 @@ namespace Web.Tests
                     Assert.Equal("رد دسترسی", (string)Site.Post(user, "api/Forms/Save/0", new { name = "f-not-mine", controls = new object[0] }, out status)["title"]);
                     Assert.Equal("رد دسترسی", (string)Site.Get(user, "api/Forms/Get/" + form, out status)["title"]);
                     Assert.Empty(Site.Get(user, "api/Forms/Get?all=true", out status)["forms"]);
+                    Assert.Equal("رد دسترسی", (string)Site.Get(user, "api/Forms/GetDropDownData/" + form + "?name=field-2&query=", out status)["title"]);
+                    var ds = (long)Site.Scalar("select Id from tbl_DataSources where TableName = @t", new SqlParameter("t", Table(form)));
+                    Assert.Equal("رد دسترسی", (string)Site.Get(user, "api/Forms/GetDropDownData?datasourceId=" + ds + "&remoteColumnKey=Name&remoteColumnLabel=Name&query=", out status)["title"]);
                     foreach (var flag in new[] { 1, 16 })
                         Site.Scalar("insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values (" + role + ", 8, " + form + ", " + flag + ")");
                     Assert.Equal("f-rights", (string)Site.Get(user, "api/Forms/Get/" + form, out status)["model"]["name"]);
