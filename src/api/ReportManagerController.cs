@@ -209,6 +209,7 @@ namespace Web.api
                 if (templateId > 0)
                 {
                     template = db.tbl_ReportTemplates.FirstOrDefault(m => m.Id == templateId);
+                    checkPermission(routeInfo, (int)template.ObjectId.Value, template.Scope.Value, (int)Actions.Add);
                 }
                 else
                 {

@@ -51,7 +51,7 @@ namespace Web.api
             new ExtInfo
             {
                 types = new string[]{ "txt" },
-                head = new string[]{ "efbbbf", "fffe","feff", "fffe0000", "0000feff", "0efeff" }
+                head = new string[]{ "efbbbf", "fffe","feff", "fffe0000", "0000feff", "0efeff", "(0[9ad]|[2-7][0-9a-f]|[89a-f][0-9a-f])+$" }
             },
             new ExtInfo
             {
@@ -71,7 +71,7 @@ namespace Web.api
             new ExtInfo
             {
                 types = new string[]{ "mp4" },
-                head = new string[]{ "6674797069736f6d\t" }
+                head = new string[]{ "........6674797069736f6d" }
             },
             new ExtInfo
             {
@@ -169,8 +169,8 @@ namespace Web.api
             if (accepts.Contains("audio/*")) allowExts.AddRange(new List<string> { "mp3" });
             if (accepts.Contains("video/*")) allowExts.AddRange(new List<string> { "mp4", "mkv", "m2p", "vob", "mpg", "mpeg" });
             if (accepts.Contains(".pdf")) allowExts.AddRange(new List<string> { "pdf" });
-            if (accepts.Contains(".doc")) allowExts.AddRange(new List<string> { "docx", "pptx", "xlsx" });
-            if (accepts.Contains(".xlsx")) allowExts.AddRange(new List<string> { "doc", "xls", "ppt", "msi", "msg", "xlsx" });
+            if (accepts.Contains(".doc")) allowExts.AddRange(new List<string> { "doc", "xls", "ppt", "msi", "msg", "xlsx" });
+            if (accepts.Contains(".xlsx")) allowExts.AddRange(new List<string> { "docx", "pptx", "xlsx" });
             if (accepts.Contains(".zip")) allowExts.AddRange(new List<string> { "zip", "rar", "7z" });
             if (accepts.Contains(".txt")) allowExts.AddRange(new List<string> { "txt", "xml" });
             if (accepts.Contains("*")) allowExts.AddRange(new List<string> { "*" });
@@ -209,9 +209,7 @@ namespace Web.api
         public static bool ChechFileExtension(string headerHex, string tailHex, List<string> list)
         {
             return exts.Where(m => m.types.Intersect(list.ToArray()).Any() || list.Contains("*")).SelectMany(m => m.head).Any(head =>
-                head.Length <= headerHex.Length ?
-                headerHex.ToLower().Substring(0, head.Length) == head :
-                false);
+                System.Text.RegularExpressions.Regex.IsMatch(headerHex.ToLower(), "^(" + head + ")"));
         }
 
         [HttpGet]
@@ -254,6 +252,9 @@ namespace Web.api
         [HttpGet]
         public HttpResponseMessage Get(string path, string name)
         {
+            var routeInfo = LogManager.GetRouteInfo(this);
+            Permissions.HasFunctionalPermissionWithException(new int[] { (int)FunctionalTaskType.UploadFile, (int)FunctionalTaskType.AddPictureInOtherParts }, User.Identity.Name, routeInfo);
+
             string root = HttpContext.Current.Server.MapPath("~/App_Data");
 
             var fileName = Path.GetFileName(path);

@@ -350,14 +350,19 @@ namespace Web.Tests
 
             var frx = admin.GetAsync($"api/ReportManager/getDefaultFrx?id={form}&scope=4").Result.Content.ReadAsStringAsync().Result;
             Assert.Contains("[frm_people.fcity]", frx);
-            JToken Upload(string name, string content) => JToken.Parse(admin.PostAsync("api/ReportManager/uploadFrx", new MultipartFormDataContent
+            JToken Upload(string name, string content, int id = 0) => JToken.Parse(admin.PostAsync("api/ReportManager/uploadFrx", new MultipartFormDataContent
             {
-                { new StringContent("0"), "id" }, { new StringContent(form.ToString()), "formId" }, { new StringContent("people-card"), "name" },
+                { new StringContent(id.ToString()), "id" }, { new StringContent(form.ToString()), "formId" }, { new StringContent("people-card"), "name" },
                 { new ByteArrayContent(Encoding.UTF8.GetBytes(content)), "file", name }
             }).Result.Content.ReadAsStringAsync().Result);
             Assert.Equal("فرمت فایل انتخابی صحیح نیست", (string)Upload("card.txt", frx)["desc"]);
             Assert.Equal("فایل ارسال شده آلوده است", (string)Upload("card.frx", "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*")["desc"]);
             var template = (int)Upload("card.frx", frx.Replace("<Dictionary>", "<Dictionary><Old/>"))["id"];
+            // A template of a form without rights on it is not taken over through another form.
+            var other = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_Forms (Name, TableName, Detail, SystemType, Publish) VALUES (N'other', N'frm_people', @d, 0, 1); SELECT CAST(scope_identity() AS int)", new SqlParameter("d", "{\"controls\":[]}")));
+            var theirs = Convert.ToInt32(Site.Scalar("INSERT INTO tbl_ReportTemplates (Name, Scope, ObjectId, Data, DateTime) VALUES (N'theirs', 4, @f, @b, GETDATE()); SELECT CAST(scope_identity() AS int)", new SqlParameter("f", other), new SqlParameter("b", new byte[] { 1 })));
+            Assert.Equal("رد دسترسی", (string)Upload("card.frx", frx, theirs)["title"]);
+            Assert.Equal(other, Convert.ToInt32(Site.Scalar("SELECT ObjectId FROM tbl_ReportTemplates WHERE Id = " + theirs)));
 
             var list = Site.Get(admin, $"api/ReportManager/getTemplates?id={form}&scope=4", out var status)["templates"];
             Assert.Equal("people-card|admin", string.Join(",", list.Select(m => m["Name"] + "|" + m["Owner"])));

@@ -2,6 +2,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -367,6 +368,31 @@ namespace Web.Tests
                 }
                 var publish = Site.Post(admin, "api/Forms/publish", new { id = form, name = "f-public", publish = true }, out status);
                 Assert.Equal("ماژول انتشار عمومی داشبورد باید به برنامه اضافه شود", (string)publish["desc"]);
+            }
+        }
+
+        [Fact]
+        public void FileFieldsTakeTheFilesTheyAccept()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                object Field(string name, string accept) => new { name, type = 11, uiConfigSerialized = "{\"accept\":[\"" + accept + "\"]}" };
+                var id = SaveForm(admin, new { name = "f-files", controls = new[] { Field("field-1", ".doc"), Field("field-2", "video/*"), Field("field-3", ".txt"), Field("field-4", ".xlsx") } });
+                JToken Upload(string field, string file, byte[] data) => JToken.Parse(admin.PostAsync("api/Upload/PostFile", new MultipartFormDataContent
+                {
+                    { new StringContent(id.ToString()), "id" }, { new StringContent(field), "name" }, { new ByteArrayContent(data), "file", file }
+                }).Result.Content.ReadAsStringAsync().Result);
+                var doc = new byte[] { 0xd0, 0xcf, 0x11, 0xe0, 0xa1, 0xb1, 0x1a, 0xe1, 0, 0, 0, 0 };
+                Assert.Equal("a.doc", (string)Upload("field-1", "a.doc", doc)[0]["realName"]);
+                Assert.Equal("فایل با پسوند غیر مجاز", (string)Upload("field-4", "a.doc", doc)["desc"]);
+                Assert.Equal("a.mp4", (string)Upload("field-2", "a.mp4", new byte[] { 0, 0, 0, 0x18 }.Concat(Encoding.ASCII.GetBytes("ftypisom\0\0\x02\0isomiso2")).ToArray())[0]["realName"]);
+                var text = (string)Upload("field-3", "a.txt", Encoding.UTF8.GetBytes("plain text\n"))[0]["name"];
+
+                // The uploaded file is read back by those who may upload.
+                Assert.Equal("plain text\n", admin.GetStringAsync("api/Upload/Get?path=" + text + "&name=a.txt").Result);
+                Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "f-reader", Password = "pass-1", PasswordRepeat = "pass-1", Properties = "[]", Roles = new int[0], active = true }, out var status);
+                using (var user = Site.SignIn("f-reader", "pass-1"))
+                    Assert.Equal("رد دسترسی", (string)Site.Get(user, "api/Upload/Get?path=" + text + "&name=a.txt", out status)["title"]);
             }
         }
 
