@@ -59,9 +59,9 @@ namespace Web.api
                 {
                     var logo = FileHelper.saveFileFromBase64(model.logo, db, User.Identity.Name, 0);
 
-                    if (model.logoId > 0)
+                    if (role.LogoId > 0)
                     {
-                        var oldlogo = db.tbl_Files.Find(model.logoId);
+                        var oldlogo = db.tbl_Files.Find(role.LogoId);
                         db.tbl_Files.Remove(oldlogo);
                     }
                     role.LogoId = logo.Id;

@@ -158,6 +158,10 @@ namespace Web.Tests
                 Assert.Equal(0, (int)Site.Scalar("select count(*) from tbl_Files where Id = " + oldLogo));
                 var newLogo = (int)Site.Scalar("select LogoId from tbl_LoginPageLogo where Id = " + firstId);
                 Assert.Equal(Png(25, 25), (byte[])Site.Scalar("select Data from tbl_Files where Id = " + newLogo));
+                // A new logo replaces the record's own file, whatever old logo id the client sends.
+                int other = AddFile(Png(5, 5)), secondLogo = (int)items[1]["logoId"];
+                Site.Post(admin, "api/LoginPageLogo/Save", new { id = (int)second["id"], name = "http://two.test", loginText = "second", logo = DataUrl(Png(35, 35)), logoId = other }, out status);
+                Assert.Equal(new[] { 1, 0 }, new[] { other, secondLogo }.Select(m => (int)Site.Scalar("select count(*) from tbl_Files where Id = " + m)));
 
                 Assert.Equal(HttpStatusCode.NoContent, admin.PostAsync("api/LoginPageLogo/delete/" + (int)second["id"], null).Result.StatusCode);
                 items = Site.Get(admin, "api/LoginPageLogo/Get", out status)["items"].Where(m => ((string)m["name"]).EndsWith(".test")).ToList();
