@@ -59,11 +59,11 @@ namespace Web.api
                     ThemeModel theme = JsonConvert.DeserializeObject<ThemeModel>(m.Detail);
                     theme.name = m.Name;
                     theme.id = m.Id;
-                    // Unlike getNames, this list is not filtered by view rights; permissions may
-                    // be null when no entry matches.
+                    // As in getNames, themes with no matching permission entry, or without
+                    // ViewPermission, are dropped from the list.
                     theme.permissions = auth.FirstOrDefault(p => p.Id == m.Id);
                     return theme;
-                }).ToList();
+                }).Where(m => m.permissions?.ViewPermission ?? false).ToList();
                 return Ok(new cl<List<ThemeModel>>(Models));
             }
         }
