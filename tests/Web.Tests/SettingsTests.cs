@@ -199,6 +199,13 @@ namespace Web.Tests
                 Assert.Equal(new[] { "admin", "admin" }, list.Select(m => (string)m["username"]));
                 Assert.Equal(new[] { "ver-two", "ver-one" }, list.Select(m => (string)JObject.Parse((string)JToken.Parse(admin.GetStringAsync("api/Versions/detail/" + (int)m["id"]).Result))["name"]));
 
+                // A version's content needs the right on its own item, not on an item whose id is the version's.
+                var version = list.Select(m => (int)m["id"]).First(m => m != menu);
+                var role = MenusTests.AddRole(admin, "versions-role", new[] { SecurityTests.AddUser(admin, "versions.plain", "pass-v") }, new int[0]);
+                Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 2, {version}, 2)");
+                using (var plain = Site.SignIn("versions.plain", "pass-v"))
+                    Assert.Equal("رد دسترسی", (string)Site.Get(plain, "api/Versions/detail/" + version, out status)["title"]);
+
                 var form = new { name = "ver-form", controls = new[] { new { name = "field-1", label = "Note", type = 1 } } };
                 var formId = (int)Site.Post(admin, "api/Forms/Save/0", form, out status);
                 Site.Post(admin, "api/Forms/Save/" + formId, form, out status);
