@@ -302,7 +302,7 @@ namespace Web.Tests
             Assert.Equal("Qom=7,Shiraz=20,Tehran=15", Rows(Site.Post(admin, "api/ChartData/getData", new { chartId = copy, ChartInfo = new { Id = copy } }, out status)));
         }
 
-        static string Token(HttpClient client, string url)
+        internal static string Token(HttpClient client, string url)
         {
             var html = client.GetAsync(url).Result.Content.ReadAsStringAsync().Result;
             return System.Text.RegularExpressions.Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;

@@ -215,5 +215,26 @@ namespace Web.Tests
                 }
             }
         }
+
+        [Fact]
+        public void OlderGlobalVariablesPageDeletesByPostWithItsToken()
+        {
+            using (var admin = Site.SignIn("admin", "admin"))
+            {
+                int Variable(string name) => Convert.ToInt32(Site.Scalar("insert into tbl_GlobalVariables (Name, Scope, ValuesType, DefaultValue) values (@n, 0, 0, '[]'); select cast(scope_identity() as int)", new SqlParameter("n", name)));
+                int one = Variable("pg-variable-one"), two = Variable("pg-variable-two");
+                string Count() => Site.Scalar($"select count(*) from tbl_GlobalVariables where Id in ({one}, {two})").ToString();
+                // A link followed (GET) deletes nothing; the page posts with its anti-forgery token.
+                admin.GetAsync("Moderation/GlobalVariable/Delete?Id=" + one).Wait();
+                admin.GetAsync("Moderation/GlobalVariable/DeleteAll?ids=" + two).Wait();
+                Assert.Equal("2", Count());
+                var token = ChartsTests.Token(admin, "Moderation/Charts/Edit?Id=" + ChartsTests.AddChart("pg-token", new object[0], new object[0]));
+                FormUrlEncodedContent Form(string key, int id) => new FormUrlEncodedContent(new[] { ("__RequestVerificationToken", token), (key, id.ToString()) }
+                    .Select(m => new System.Collections.Generic.KeyValuePair<string, string>(m.Item1, m.Item2)));
+                Assert.Equal("{\"Result\":true}", admin.PostAsync("Moderation/GlobalVariable/Delete", Form("Id", one)).Result.Content.ReadAsStringAsync().Result);
+                Assert.Equal($"[{two}]", admin.PostAsync("Moderation/GlobalVariable/DeleteAll", Form("ids", two)).Result.Content.ReadAsStringAsync().Result);
+                Assert.Equal("0", Count());
+            }
+        }
     }
 }

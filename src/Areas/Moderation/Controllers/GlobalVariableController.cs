@@ -97,6 +97,7 @@ namespace Web.Areas.Moderation.Controllers
         }
 
         //permission: 17
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Delete(int Id)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
@@ -116,6 +117,7 @@ namespace Web.Areas.Moderation.Controllers
         }
 
         //permission: 17
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult DeleteAll(List<int> ids)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
