@@ -14,7 +14,7 @@ namespace Web.api
     public class TestController : ApiController
     {
         [HttpGet]
-        [AllowAnonymous]
+        [Authorize]
         public IHttpActionResult b64()
         {
             var zipBase64 = Convert.ToBase64String(System.IO.File.ReadAllBytes("D:\\dashboard\\programs\\deploy\\deploy.zip"));
@@ -23,7 +23,7 @@ namespace Web.api
         }
 
         [HttpGet]
-        [AllowAnonymous]
+        [Authorize]
         public IHttpActionResult zip()
         {
             var bin = Convert.FromBase64String(System.IO.File.ReadAllText("c:\\zip.txt"));

@@ -53,7 +53,10 @@ namespace Web.Tests
             {
                 var bytes = Encoding.UTF8.GetBytes("deploy package");
                 File.WriteAllBytes(Path.Combine(deployDir, "deploy.zip"), bytes);
-                using (var client = Site.Client())
+                using (var anonymous = Site.Client())
+                    Assert.Equal(HttpStatusCode.Unauthorized, anonymous.GetAsync("api/Test/b64").Result.StatusCode);
+                Assert.False(File.Exists(Path.Combine(deployDir, "deploy.txt")));
+                using (var client = Site.SignIn("admin", "admin"))
                 {
                     Assert.Equal(HttpStatusCode.OK, client.GetAsync("api/Test/b64").Result.StatusCode);
                     Assert.Equal(Convert.ToBase64String(bytes), File.ReadAllText(Path.Combine(deployDir, "deploy.txt")));
