@@ -215,7 +215,9 @@ namespace Web.api
         {
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
-                var logo = db.tbl_Files.Find(new object[] { id })?.Data;
+                // Only the files of logos (login-page logos, themes) are served; another id gets the default logo.
+                var logo = db.tbl_LoginPageLogo.Any(m => m.LogoId == id) || db.tbl_Files.Any(m => m.Id == id && m.Type == (int)TableEnums.Theme)
+                    ? db.tbl_Files.Find(new object[] { id })?.Data : null;
                 if (logo == null)
                 {
                     logo = System.IO.File.ReadAllBytes(System.Web.Hosting.HostingEnvironment.MapPath(id > 0 ? "~/images/icon-inverse.png" : "~/images/logo_half.png"));

@@ -162,6 +162,13 @@ namespace Web.Tests
                 int other = AddFile(Png(5, 5)), secondLogo = (int)items[1]["logoId"];
                 Site.Post(admin, "api/LoginPageLogo/Save", new { id = (int)second["id"], name = "http://two.test", loginText = "second", logo = DataUrl(Png(35, 35)), logoId = other }, out status);
                 Assert.Equal(new[] { 1, 0 }, new[] { other, secondLogo }.Select(m => (int)Site.Scalar("select count(*) from tbl_Files where Id = " + m)));
+                // Without signing in, a logo's file is served, another stored file is not.
+                var note = Convert.ToInt32(Site.Scalar("insert into tbl_Files (FileName, Type, Data) values ('note.txt', 0, @d); select cast(scope_identity() as int)", new SqlParameter("d", new byte[] { 1, 2, 3 })));
+                using (var anonymous = Site.Client())
+                {
+                    Assert.Equal(Png(25, 25), anonymous.GetByteArrayAsync("api/Settings/GetLogoFile/" + newLogo).Result);
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(Site.Root, "src/images/icon-inverse.png")), anonymous.GetByteArrayAsync("api/Settings/GetLogoFile/" + note).Result);
+                }
 
                 Assert.Equal(HttpStatusCode.NoContent, admin.PostAsync("api/LoginPageLogo/delete/" + (int)second["id"], null).Result.StatusCode);
                 items = Site.Get(admin, "api/LoginPageLogo/Get", out status)["items"].Where(m => ((string)m["name"]).EndsWith(".test")).ToList();
