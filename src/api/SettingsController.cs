@@ -153,7 +153,7 @@ namespace Web.api
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var logo = id > 0 ? db.tbl_Settings.FirstOrDefault().LogoInverse : db.tbl_Settings.FirstOrDefault().Logo;
-                if (AppSettings.uploadLogo())
+                if (!AppSettings.uploadLogo())
                 {
                     logo = null;
                 }

@@ -72,6 +72,10 @@ namespace Web.Tests
                     Assert.Equal(Png(800, 600).Length, anonymous.GetByteArrayAsync("api/Settings/GetBackgroud/" + big).Result.Length);
                     Assert.Equal(HttpStatusCode.InternalServerError, anonymous.GetAsync("api/Settings/GetBackgroud/" + small).Result.StatusCode);
                     Assert.Equal(File.ReadAllBytes(Path.Combine(Site.Root, "src/images/logo_half.png")), anonymous.GetByteArrayAsync("api/Settings/GetLogo/0").Result);
+                    // A stored logo is shown only while the settings take uploaded logos (appSettings uploadLogo, off here).
+                    Site.Scalar("update tbl_Settings set Logo = @l", new SqlParameter("l", Png(9, 9)));
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(Site.Root, "src/images/logo_half.png")), anonymous.GetByteArrayAsync("api/Settings/GetLogo/0").Result);
+                    Site.Scalar("update tbl_Settings set Logo = null");
                 }
             }
         }
