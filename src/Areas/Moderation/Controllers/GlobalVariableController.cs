@@ -77,6 +77,7 @@ namespace Web.Areas.Moderation.Controllers
                 catch (DbEntityValidationException e)
                 {
                     var er = e.EntityValidationErrors;
+                    throw;
                 }
                 return Json(new { Tag = t.Name, Id = t.Id, Value = t.DefaultValue });
             }
