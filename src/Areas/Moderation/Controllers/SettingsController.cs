@@ -27,7 +27,7 @@ namespace Web.Areas.Moderation.Controllers
             {
                 BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), out cert);
             }
-            catch (BLL.Process.SolmerioException ex)
+            catch (BLL.Process.SolmerioException ex) when (ex.type == 2)
             {
                 if (ex.type == 2)
                 {
