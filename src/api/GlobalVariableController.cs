@@ -163,9 +163,10 @@ namespace Web.api
                 }
                 catch (System.Data.Entity.Validation.DbEntityValidationException Dbex)
                 {
-                    // Validation failures on add are caught without being rethrown, so the
-                    // response still returns with the Id of an unsaved row, normally 0.
+                    // Validation failures on add are passed on, so no unsaved row (Id 0) is
+                    // answered as added.
                     var validationErrors = Dbex.EntityValidationErrors;
+                    throw;
                 }
                 return Ok(new
                 {
