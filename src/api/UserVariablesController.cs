@@ -11,6 +11,7 @@ using BLL.Security;
 using BLL;
 using EDMs;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System.Data.SqlClient;
 using static BLL.Security.Permissions;
 using static Web.api.WarehouseController;
@@ -239,11 +240,12 @@ namespace Web.api
                     chart.Provisions = changeVarName(chart.Provisions, id);
 
 
-                    // The variable's entry is cut out of the Detail JSON text by pattern, not by
-                    // parsing. The lazy match stops at the first closing brace after the name,
-                    // along with one trailing comma if present. Regex.Escape keeps special
-                    // characters in the key from being read as pattern syntax.
-                    chart.Detail = Regex.Replace(chart.Detail, "\\{\"Name\":\"" + Regex.Escape(id) + "\".*?\\},?", "");
+                    // The variable's entries (objects of an array whose Name is the key, nested
+                    // objects and all) are taken out of the parsed Detail JSON, so the arrays stay
+                    // well formed; date texts are kept as they are written.
+                    var detail = (JContainer)JsonConvert.DeserializeObject<JToken>(chart.Detail, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+                    detail.Descendants().OfType<JObject>().Where(m => m.Parent is JArray && JToken.DeepEquals(m["Name"], id)).ToList().ForEach(m => m.Remove());
+                    chart.Detail = detail.ToString(Formatting.None);
                 });
                 // The user list comes from getUsers, so it uses the same admin and role scoping as
                 // the listing. Callers without access get an exception before anything is saved.
@@ -257,9 +259,10 @@ namespace Web.api
                     var users = item.variables.FirstOrDefault(m => m.Key == id);
                     item.variables.Remove(users);
 
-                    // The whole property list is written back from the parsed copy, so the stored
-                    // value takes the serializer's format rather than its original text.
-                    user.Properties = JsonConvert.SerializeObject(item.variables);
+                    // The user's own variables (not the system ones getUsers adds) are written back
+                    // from the parsed copy, so the stored value takes the serializer's format
+                    // rather than its original text.
+                    user.Properties = JsonConvert.SerializeObject(item.variables.Where(m => !Users.SystemUserVaribale.Contains(m.Key)));
                 });
                 // Chart and user changes are saved together in one SaveChanges call on this
                 // context.
@@ -307,7 +310,7 @@ namespace Web.api
                     // FirstOrDefault call finds a match here.
                     item.variables.FirstOrDefault(m => m.Key == id).Key = name;
 
-                    user.Properties = JsonConvert.SerializeObject(item.variables);
+                    user.Properties = JsonConvert.SerializeObject(item.variables.Where(m => !Users.SystemUserVaribale.Contains(m.Key)));
 
 
                 });
