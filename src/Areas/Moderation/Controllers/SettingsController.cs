@@ -103,7 +103,7 @@ namespace Web.Areas.Moderation.Controllers
             {
                 BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), out cert);
             }
-            catch (BLL.Process.SolmerioException)
+            catch (BLL.Process.SolmerioException) when (cert?.Verify() == false)
             {
                 if (cert?.Verify() == false)
                 {
