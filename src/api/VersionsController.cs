@@ -25,7 +25,7 @@ namespace Web.api
                 Permissions.HasPermissionForActionWithException(type, id, (int)PermissionAction.Update, User.Identity.Name, routeInfo);
             using (var db = new DashboardAppDataEntities())
             {
-                var list = db.Database.SqlQuery<Model>("select v.id, v.action, v.date, v.[user], u.username " +
+                var list = db.Database.SqlQuery<Model>("select v.id, v.action, v.date, v.[user] as userId, u.username " +
                     "from dbo.tbl_versions v inner join dbo.security_users u on v.[user] = u.id " +
                     "where v.objectId = @id and v.type = @type and v.ObjectSubId = @subId " +
                     "order by v.date desc", new SqlParameter("id", id), new SqlParameter("subId", subId), new SqlParameter("type", type))

@@ -209,6 +209,8 @@ namespace Web.Tests
                 var list = Site.Get(admin, $"api/Versions/Get?id={menu}&type=2&subId=0", out status)["list"];
                 Assert.Equal(new[] { "admin", "admin" }, list.Select(m => (string)m["username"]));
                 Assert.Equal(new[] { "ver-two", "ver-one" }, list.Select(m => (string)JObject.Parse((string)JToken.Parse(admin.GetStringAsync("api/Versions/detail/" + (int)m["id"]).Result))["name"]));
+                var adminId = (int)Site.Scalar("select Id from security_Users where Username = 'admin'");
+                Assert.Equal(new[] { adminId, adminId }, list.Select(m => (int)m["userId"]));
 
                 // A version's content needs the right on its own item, not on an item whose id is the version's.
                 var version = list.Select(m => (int)m["id"]).First(m => m != menu);
