@@ -44,8 +44,8 @@ namespace Web.api
 
                 var list = db.Database.SqlQuery<TranslateItem>($"Select [{Quote(keyColumn)}] as [key], [{Quote(faColumn)}] as fa, [{Quote(enColumn)}] as en from {BLL.Process.DataSource.Helper.schema}.[{form.TableName}]");
 
-                var faa = list.Select(m => $"\t\"{m.key}\":\"{m.fa}\"").ToList();
-                var ena = list.Select(m => $"\t\"{m.key}\":\"{m.en}\"").ToList();
+                var faa = list.Select(m => $"\t\"{HttpUtility.JavaScriptStringEncode(m.key)}\":\"{HttpUtility.JavaScriptStringEncode(m.fa)}\"").ToList();
+                var ena = list.Select(m => $"\t\"{HttpUtility.JavaScriptStringEncode(m.key)}\":\"{HttpUtility.JavaScriptStringEncode(m.en)}\"").ToList();
 
                 File.WriteAllText(@"D:\web\Web\src\locales\locale-fa.js", $"{{\r\n{string.Join(",\r\n", faa)}\r\n}}");
                 File.WriteAllText(@"D:\web\Web\src\locales\locale-en.js", $"{{\r\n{string.Join(",\r\n", ena)}\r\n}}");
