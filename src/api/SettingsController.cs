@@ -263,7 +263,7 @@ namespace Web.api
             {
                 Settings.TestEmail(model, LogManager.GetRouteInfo(this), out Cert);
             }
-            catch (SolmerioException e)
+            catch (SolmerioException e) when (e.type == 2)
             {
                 if (e.type == 2)
                 {
