@@ -314,7 +314,7 @@ namespace Web.api
             {
                 Settings.TestEmail(model, LogManager.GetRouteInfo(this), out Cert);
             }
-            catch (SolmerioException e)
+            catch (SolmerioException e) when (Cert?.Verify() == false)
             {
                 if (Cert?.Verify() == false)
                 {
