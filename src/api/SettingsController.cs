@@ -351,7 +351,7 @@ namespace Web.api
 
             var mailConfig = Settings.GetSettings(db);
             var currentModel = JsonConvert.DeserializeObject<MailModel>(mailConfig.Mail ?? "{}");
-            if (currentModel != null && !string.IsNullOrEmpty(currentModel.password) && model.password.Equals("********"))
+            if (currentModel != null && !string.IsNullOrEmpty(currentModel.password) && model.password == "********")
             {
                 try
                 {

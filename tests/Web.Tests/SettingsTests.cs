@@ -105,6 +105,12 @@ namespace Web.Tests
                 var page = admin.PostAsync("Settings/Mail", new FormUrlEncodedContent(new Dictionary<string, string>
                     { { "host", "127.0.0.1" }, { "port", smtp.Port.ToString() }, { "username", "mailer" }, { "password", "guess" } })).Result;
                 Assert.Contains("535 authentication failed", page.Content.ReadAsStringAsync().Result);
+
+                // A server that takes no sign-in is saved without a password over a stored one, on both pages.
+                page = admin.PostAsync("Settings/Mail", new FormUrlEncodedContent(new Dictionary<string, string> { { "host", "127.0.0.1" }, { "port", smtp.Port.ToString() } })).Result;
+                Assert.Equal("{\"iserr\":true}", page.Content.ReadAsStringAsync().Result);
+                Site.Post(admin, "api/Settings/Mail", new { host = "127.0.0.1", port = smtp.Port, username = "mailer", password = "secret" }, out status);
+                Assert.True((bool)Site.Post(admin, "api/Settings/Mail", new { host = "127.0.0.1", port = smtp.Port }, out status)["success"]);
             }
         }
 

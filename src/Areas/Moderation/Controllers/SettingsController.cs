@@ -177,7 +177,7 @@ namespace Web.Areas.Moderation.Controllers
             var oldSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<BLL.Process.MailModel>(settings.Mail ?? "{}");
             if (oldSettings != null && !string.IsNullOrEmpty(oldSettings.password))
             {
-                if (model.password.Equals("********"))
+                if (model.password == "********")
                 {
                     try
                     {
