@@ -422,7 +422,8 @@ namespace Web.Tests
             var admin = Site.SignIn("admin", "admin");
             var id = AddChart("uv-chart", new[] { new { Name = "city", formula = F("city"), sortKey = "NONE", UserProperties = new[] { "uv-region" } } }, new[] { Sum("total") },
                 detail: "{\"chartProp\":{},\"vars\":[{\"Name\":\"uv-other\"},{\"Name\":\"uv-region\",\"range\":{\"from\":1}}]}");
-            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "uv-holder", Password = "pass-1", PasswordRepeat = "pass-1", Properties = "[{\"Key\":\"uv-region\",\"Value\":[\"North\"]}]", Roles = new int[0], active = true }, out var status);
+            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "uv-holder", Password = "pass-1", PasswordRepeat = "pass-1", Properties = "[]", Roles = new int[0], active = true }, out var status);
+            Site.Scalar("update security_Users set Properties = N'[{\"Key\":\"uv-region\",\"Value\":[\"North\"]}]' where Username = 'uv-holder'");
             Assert.Equal(HttpStatusCode.NoContent, admin.PostAsync("api/UserVariables/remove?id=uv-region", null).Result.StatusCode);
             Assert.Equal("[{\"Name\":\"uv-other\"}]", JObject.Parse((string)Site.Scalar("select Detail from tbl_Charts where Id = " + id))["vars"].ToString(Newtonsoft.Json.Formatting.None));
             Assert.Empty(JArray.Parse((string)Site.Scalar("select Hierarchies from tbl_Charts where Id = " + id))[0]["UserProperties"]);
