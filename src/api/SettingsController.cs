@@ -153,7 +153,7 @@ namespace Web.api
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var logo = id > 0 ? db.tbl_Settings.FirstOrDefault().LogoInverse : db.tbl_Settings.FirstOrDefault().Logo;
-                if (AppSettings.uploadLogo())
+                if (!AppSettings.uploadLogo())
                 {
                     logo = null;
                 }
@@ -215,7 +215,9 @@ namespace Web.api
         {
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
-                var logo = db.tbl_Files.Find(new object[] { id })?.Data;
+                // Only the files of logos (login-page logos, themes) are served; another id gets the default logo.
+                var logo = db.tbl_LoginPageLogo.Any(m => m.LogoId == id) || db.tbl_Files.Any(m => m.Id == id && m.Type == (int)TableEnums.Theme)
+                    ? db.tbl_Files.Find(new object[] { id })?.Data : null;
                 if (logo == null)
                 {
                     logo = System.IO.File.ReadAllBytes(System.Web.Hosting.HostingEnvironment.MapPath(id > 0 ? "~/images/icon-inverse.png" : "~/images/logo_half.png"));
@@ -261,7 +263,7 @@ namespace Web.api
             {
                 Settings.TestEmail(model, LogManager.GetRouteInfo(this), out Cert);
             }
-            catch (SolmerioException e)
+            catch (SolmerioException e) when (e.type == 2)
             {
                 if (e.type == 2)
                 {
@@ -312,7 +314,7 @@ namespace Web.api
             {
                 Settings.TestEmail(model, LogManager.GetRouteInfo(this), out Cert);
             }
-            catch (SolmerioException e)
+            catch (SolmerioException e) when (Cert?.Verify() == false)
             {
                 if (Cert?.Verify() == false)
                 {
@@ -349,7 +351,7 @@ namespace Web.api
 
             var mailConfig = Settings.GetSettings(db);
             var currentModel = JsonConvert.DeserializeObject<MailModel>(mailConfig.Mail ?? "{}");
-            if (currentModel != null && !string.IsNullOrEmpty(currentModel.password) && model.password.Equals("********"))
+            if (currentModel != null && !string.IsNullOrEmpty(currentModel.password) && model.password == "********")
             {
                 try
                 {

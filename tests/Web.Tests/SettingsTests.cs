@@ -72,6 +72,10 @@ namespace Web.Tests
                     Assert.Equal(Png(800, 600).Length, anonymous.GetByteArrayAsync("api/Settings/GetBackgroud/" + big).Result.Length);
                     Assert.Equal(HttpStatusCode.InternalServerError, anonymous.GetAsync("api/Settings/GetBackgroud/" + small).Result.StatusCode);
                     Assert.Equal(File.ReadAllBytes(Path.Combine(Site.Root, "src/images/logo_half.png")), anonymous.GetByteArrayAsync("api/Settings/GetLogo/0").Result);
+                    // A stored logo is shown only while the settings take uploaded logos (appSettings uploadLogo, off here).
+                    Site.Scalar("update tbl_Settings set Logo = @l", new SqlParameter("l", Png(9, 9)));
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(Site.Root, "src/images/logo_half.png")), anonymous.GetByteArrayAsync("api/Settings/GetLogo/0").Result);
+                    Site.Scalar("update tbl_Settings set Logo = null");
                 }
             }
         }
@@ -101,6 +105,12 @@ namespace Web.Tests
                 var page = admin.PostAsync("Settings/Mail", new FormUrlEncodedContent(new Dictionary<string, string>
                     { { "host", "127.0.0.1" }, { "port", smtp.Port.ToString() }, { "username", "mailer" }, { "password", "guess" } })).Result;
                 Assert.Contains("535 authentication failed", page.Content.ReadAsStringAsync().Result);
+
+                // A server that takes no sign-in is saved without a password over a stored one, on both pages.
+                page = admin.PostAsync("Settings/Mail", new FormUrlEncodedContent(new Dictionary<string, string> { { "host", "127.0.0.1" }, { "port", smtp.Port.ToString() } })).Result;
+                Assert.Equal("{\"iserr\":true}", page.Content.ReadAsStringAsync().Result);
+                Site.Post(admin, "api/Settings/Mail", new { host = "127.0.0.1", port = smtp.Port, username = "mailer", password = "secret" }, out status);
+                Assert.True((bool)Site.Post(admin, "api/Settings/Mail", new { host = "127.0.0.1", port = smtp.Port }, out status)["success"]);
             }
         }
 
@@ -158,6 +168,17 @@ namespace Web.Tests
                 Assert.Equal(0, (int)Site.Scalar("select count(*) from tbl_Files where Id = " + oldLogo));
                 var newLogo = (int)Site.Scalar("select LogoId from tbl_LoginPageLogo where Id = " + firstId);
                 Assert.Equal(Png(25, 25), (byte[])Site.Scalar("select Data from tbl_Files where Id = " + newLogo));
+                // A new logo replaces the record's own file, whatever old logo id the client sends.
+                int other = AddFile(Png(5, 5)), secondLogo = (int)items[1]["logoId"];
+                Site.Post(admin, "api/LoginPageLogo/Save", new { id = (int)second["id"], name = "http://two.test", loginText = "second", logo = DataUrl(Png(35, 35)), logoId = other }, out status);
+                Assert.Equal(new[] { 1, 0 }, new[] { other, secondLogo }.Select(m => (int)Site.Scalar("select count(*) from tbl_Files where Id = " + m)));
+                // Without signing in, a logo's file is served, another stored file is not.
+                var note = Convert.ToInt32(Site.Scalar("insert into tbl_Files (FileName, Type, Data) values ('note.txt', 0, @d); select cast(scope_identity() as int)", new SqlParameter("d", new byte[] { 1, 2, 3 })));
+                using (var anonymous = Site.Client())
+                {
+                    Assert.Equal(Png(25, 25), anonymous.GetByteArrayAsync("api/Settings/GetLogoFile/" + newLogo).Result);
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(Site.Root, "src/images/icon-inverse.png")), anonymous.GetByteArrayAsync("api/Settings/GetLogoFile/" + note).Result);
+                }
 
                 Assert.Equal(HttpStatusCode.NoContent, admin.PostAsync("api/LoginPageLogo/delete/" + (int)second["id"], null).Result.StatusCode);
                 items = Site.Get(admin, "api/LoginPageLogo/Get", out status)["items"].Where(m => ((string)m["name"]).EndsWith(".test")).ToList();
@@ -194,6 +215,15 @@ namespace Web.Tests
                 var list = Site.Get(admin, $"api/Versions/Get?id={menu}&type=2&subId=0", out status)["list"];
                 Assert.Equal(new[] { "admin", "admin" }, list.Select(m => (string)m["username"]));
                 Assert.Equal(new[] { "ver-two", "ver-one" }, list.Select(m => (string)JObject.Parse((string)JToken.Parse(admin.GetStringAsync("api/Versions/detail/" + (int)m["id"]).Result))["name"]));
+                var adminId = (int)Site.Scalar("select Id from security_Users where Username = 'admin'");
+                Assert.Equal(new[] { adminId, adminId }, list.Select(m => (int)m["userId"]));
+
+                // A version's content needs the right on its own item, not on an item whose id is the version's.
+                var version = list.Select(m => (int)m["id"]).First(m => m != menu);
+                var role = MenusTests.AddRole(admin, "versions-role", new[] { SecurityTests.AddUser(admin, "versions.plain", "pass-v") }, new int[0]);
+                Site.Scalar($"insert into security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) values ({role}, 2, {version}, 2)");
+                using (var plain = Site.SignIn("versions.plain", "pass-v"))
+                    Assert.Equal("رد دسترسی", (string)Site.Get(plain, "api/Versions/detail/" + version, out status)["title"]);
 
                 var form = new { name = "ver-form", controls = new[] { new { name = "field-1", label = "Note", type = 1 } } };
                 var formId = (int)Site.Post(admin, "api/Forms/Save/0", form, out status);

@@ -77,6 +77,7 @@ namespace Web.Areas.Moderation.Controllers
                 catch (DbEntityValidationException e)
                 {
                     var er = e.EntityValidationErrors;
+                    throw;
                 }
                 return Json(new { Tag = t.Name, Id = t.Id, Value = t.DefaultValue });
             }
@@ -97,6 +98,7 @@ namespace Web.Areas.Moderation.Controllers
         }
 
         //permission: 17
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Delete(int Id)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
@@ -116,6 +118,7 @@ namespace Web.Areas.Moderation.Controllers
         }
 
         //permission: 17
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult DeleteAll(List<int> ids)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);

@@ -27,7 +27,7 @@ namespace Web.Areas.Moderation.Controllers
             {
                 BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), out cert);
             }
-            catch (BLL.Process.SolmerioException ex)
+            catch (BLL.Process.SolmerioException ex) when (ex.type == 2)
             {
                 if (ex.type == 2)
                 {
@@ -103,7 +103,7 @@ namespace Web.Areas.Moderation.Controllers
             {
                 BLL.Process.Settings.TestEmail(model, BLL.Log.LogManager.GetRouteInfo(this), out cert);
             }
-            catch (BLL.Process.SolmerioException)
+            catch (BLL.Process.SolmerioException) when (cert?.Verify() == false)
             {
                 if (cert?.Verify() == false)
                 {
@@ -177,7 +177,7 @@ namespace Web.Areas.Moderation.Controllers
             var oldSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<BLL.Process.MailModel>(settings.Mail ?? "{}");
             if (oldSettings != null && !string.IsNullOrEmpty(oldSettings.password))
             {
-                if (model.password.Equals("********"))
+                if (model.password == "********")
                 {
                     try
                     {
