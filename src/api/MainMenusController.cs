@@ -200,11 +200,12 @@ namespace Web.api
                 {
                     var res = FileHelper.saveFileFromBase64(model.detail.pic, db, this.User.Identity.Name);
                     model.detail.pic = null;
-                    if (model.detail.picId > 0)
+                    var oldPicId = MainMenu.Detail.Decode(mainMenu.Detail).picId;
+                    if (oldPicId > 0)
                     {
                         try
                         {
-                            var file = db.tbl_Files.Find(model.detail.picId);
+                            var file = db.tbl_Files.Find(oldPicId);
                             db.tbl_Files.Remove(file);
                         }
                         catch (Exception) { }

@@ -83,7 +83,10 @@ namespace Web.Tests
                 var model = new { Id = id, Name = "pg-sql-2", Host = "127.0.0.1", Port = 14333, Database = "DashboardAppData", Username = "sa", Password = "********", AutoRefresh = "0", Query = "SELECT 5 AS k", saveData = true };
                 Assert.True((bool)Site.Post(admin, "Moderation/DataSource/AddMsOlap", new { Type = 2, IsEdit = true, model }, out status)["status"]);
                 Assert.Equal("[[\"k\"],[\"5\"]]", Rows(admin, id));
-                Assert.True((bool)Site.Get(admin, "Moderation/DataSource/DeleteDataSource/" + id, out status)["status"]);
+                Send(admin, "Moderation/DataSource/DeleteDataSource/" + id, null, out status);
+                Assert.Equal(1, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Id = @i", new SqlParameter("i", id))));
+                var token = new FormUrlEncodedContent(new Dictionary<string, string> { ["__RequestVerificationToken"] = ChartsTests.Token(admin, "Moderation/Charts/Edit?Id=" + ChartsTests.AddChart("pg-delete-token", new object[0], new object[0])) });
+                Assert.True((bool)JToken.Parse(admin.PostAsync("Moderation/DataSource/DeleteDataSource/" + id, token).Result.Content.ReadAsStringAsync().Result)["status"]);
                 Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Id = @i", new SqlParameter("i", id))));
             }
         }

@@ -93,6 +93,9 @@ namespace Web.Tests
                 var childId = (int)Site.Post(admin, "api/MainMenus/save", new { id = 0, name = "tree-child", parent = topId, detail = new { pic = "data:image/png;base64,iVBORw0KGgo=" } }, out status)["id"];
                 var picId = (int)JObject.Parse((string)Site.Scalar("select Detail from tbl_MainMenus where Id = " + childId))["picId"];
                 Assert.Equal(8, Scalar("select datalength(Data) from tbl_Files where Id = " + picId));
+                // A new picture replaces the menu's own stored file, not the one the client names.
+                Site.Post(admin, "api/MainMenus/save", new { id = topId, name = "tree-top", parent = 0, detail = new { pic = "data:image/png;base64,iVBORw0KGgo=", picId } }, out status);
+                Assert.Equal(8, Scalar("select datalength(Data) from tbl_Files where Id = " + picId));
                 var bad = Site.Post(admin, "api/MainMenus/save", new { id = 0, name = "tree-bad", parent = topId, detail = new { pic = "not base64!" } }, out status);
                 Assert.Equal("فایل ارسال شده معتبر نیست", (string)bad["desc"]);
 

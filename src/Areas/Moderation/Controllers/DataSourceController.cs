@@ -75,7 +75,7 @@ namespace Web.Areas.Moderation.Controllers {
             }, JsonRequestBehavior.AllowGet);
         }
 
-        [Log]
+        [HttpPost, Log, ValidateAntiForgeryToken]
         public ActionResult DeleteDataSource(int Id) {
             var routeInfo = LogManager.GetRouteInfo(this);
             Permissions.HasFunctionalPermissionWithException((int)Permissions.FunctionalRoles.DataSourceDelete, User.Identity.Name, routeInfo);
