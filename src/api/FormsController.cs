@@ -373,6 +373,8 @@ namespace Web.api
             BLL.Security.Permissions.HasFunctionalPermissionWithException((int)BLL.FunctionalPermissionType.AllowToAccessToForms, User.Identity.Name, routeInfo);
             var datasource = db.tbl_DataSources.Find(int.Parse(datasourceId));
             BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, datasource.Id, (int)BLL.AccessPermissionAction.View, User.Identity.Name, routeInfo);
+            remoteColumnLabel = string.Format("[{0}]", getColumnName(db, datasource, string.IsNullOrEmpty(remoteColumnLabel) ? remoteColumnKey : remoteColumnLabel).Replace("]", "]]"));
+            remoteColumnKey = string.Format("[{0}]", getColumnName(db, datasource, remoteColumnKey).Replace("]", "]]"));
             var result = prepareListFromDatasource(datasource, remoteColumnKey, remoteColumnLabel, query);
             return Ok(new { value = result });
         }

@@ -94,12 +94,12 @@ namespace Web.api
                 var current = 0;
                 while (data.Count > 0)
                 {
-                    var item = data.FirstOrDefault(m => m.parent == 0 || dic.ContainsKey(m.parent)) ?? data.First();
+                    var item = data.FirstOrDefault(m => m.parent == 0 || dic.ContainsKey(m.parent)) ?? data.FirstOrDefault(m => !data.Any(p => p.id == m.parent)) ?? data.First();
                     if (current++ > max)
                     {
                         throw new UserErrorException("max loop reached!");
                     }
-                    if (item.parent == 0)
+                    if (item.parent == 0 || !dic.ContainsKey(item.parent) && !data.Any(p => p.id == item.parent))
                     {
                         dic.Add(item.id, item);
                         ret.Add(item);

@@ -47,11 +47,11 @@ namespace Web.api
                 var n = 0;
                 while (kpis.Count > 0)
                 {
-                    var kpi = kpis.FirstOrDefault(m => m.parent == 0 || dic.ContainsKey(m.parent)) ?? kpis.First();
+                    var kpi = kpis.FirstOrDefault(m => m.parent == 0 || dic.ContainsKey(m.parent)) ?? kpis.FirstOrDefault(m => !kpis.Any(p => p.id == m.parent)) ?? kpis.First();
                     if (n++ > max) throw new UserErrorException("max loop reached!");
 
-                    //Root Kpi
-                    if (kpi.parent == 0)
+                    //Root Kpi, or one whose parent is outside the project
+                    if (kpi.parent == 0 || !dic.ContainsKey(kpi.parent) && !kpis.Any(p => p.id == kpi.parent))
                     {
                         dic.Add(kpi.id, kpi);
                         list.Add(kpi);

@@ -898,7 +898,7 @@ namespace Web.api
                     db.tbl_Menu_Chart.Add(nItem);
                     db.SaveChanges();
 
-                    duplicate.Detail = duplicate.Detail.Replace("\"ID" + item.Id + "\"", "\"ID" + nItem.Id + "\"")
+                    duplicate.Detail = duplicate.Detail?.Replace("\"ID" + item.Id + "\"", "\"ID" + nItem.Id + "\"")
                     .Replace("\"chartIdPageId\":" + item.Id + ",", "\"chartIdPageId\":" + nItem.Id + ",");
                 });
 

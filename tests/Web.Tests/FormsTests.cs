@@ -182,6 +182,11 @@ namespace Web.Tests
                 Assert.Equal("Tehran", Labels(Site.Get(admin, "api/Forms/GetDropDownData/" + orders + "?name=field-2&query=&filters[0].type=1&filters[0].sourceField=field-2&filters[0].staticValue=Tehran", out status)["value"]));
                 Assert.Equal("Shiraz", Labels(Site.Get(admin, "api/Forms/GetDropDownDataDefault/" + orders + "?name=field-2&values=Shiraz", out status)["value"]));
                 Assert.Equal("Tehran,Tehran", Labels(Site.Get(admin, "api/Forms/GetDropDownData?datasourceId=" + ds + "&remoteColumnKey=Name&remoteColumnLabel=City&query=eh", out status)["value"]));
+                // A label that holds a bracket names its column too.
+                var branches = SaveForm(admin, new { name = "f-branches", controls = new object[] { new { name = "field-1", label = "City [main]", type = 1 } } });
+                Submit(admin, branches, new { controls = Values(new[] { "Tabriz" }) });
+                var branchSource = (long)Site.Scalar("select Id from tbl_DataSources where TableName = @t", new SqlParameter("t", Table(branches)));
+                Assert.Equal("Tabriz", Labels(Site.Get(admin, "api/Forms/GetDropDownData?datasourceId=" + branchSource + "&remoteColumnKey=City%20[main]&remoteColumnLabel=City%20[main]&query=", out status)["value"]));
                 Assert.Equal("admin - admin ", Labels(Site.Get(admin, "api/Forms/getUsers/1?name=x&query=adm", out status)["value"]));
                 Assert.Equal("Admin", Labels(Site.Post(admin, "api/Forms/getRoles", new[] { 1 }, out status)["value"]));
                 Assert.Contains(Site.Get(admin, "api/Forms/getRelatedForm/1", out status)["value"], m => (string)m["label"] == "f-orders");

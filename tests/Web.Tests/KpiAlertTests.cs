@@ -118,6 +118,12 @@ namespace Web.Tests
                 foreach (var list in new[] { Site.Get(admin, "api/Kpis/kpiTree/" + project, out status)["list"], Site.Get(admin, "api/KpiManagement/Areas/" + project, out status)["result"] })
                     Assert.Equal("Treeleaf one", (string)list.Single()["kpis"].Single(k => (string)k["name"] == "Treebranch")["kpis"].Single()["name"]);
 
+                // A KPI put under one of another project heads its own project's trees.
+                var other = (int)Site.Post(admin, "api/KpiManagement/AddProject", new { id = 0, name = "Other KPIs" }, out status)["id"];
+                Site.Post(admin, "api/Kpis/AddKpi", new { model = new { id = 0, name = "Treestray", project = other, parent = root } }, out status);
+                foreach (var list in new[] { Site.Get(admin, "api/Kpis/kpiTree/" + other, out status)["list"], Site.Get(admin, "api/KpiManagement/Areas/" + other, out status)["result"] })
+                    Assert.Equal("Treestray", (string)list.Single()["name"]);
+
                 Site.Post(admin, "api/Kpis/deleteKpi/" + root, new { }, out status);
                 Assert.Equal(0, MenusTests.Scalar("select count(*) from kpi_Kpis where Project = @p", new SqlParameter("p", project)));
                 // The KPIs' links to their dimension went with them: the dimension is no longer in use.

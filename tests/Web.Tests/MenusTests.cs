@@ -167,8 +167,9 @@ namespace Web.Tests
                 var copied = (int)Site.Post(admin, "api/Menus/DuplicateMenu/" + third, cat2, out status)["menu"]["menu"]["id"];
                 var order = JObject.Parse((string)Site.Scalar("select Detail from tbl_Menus where Id = " + copied))["chartsOrder"][0].Select(m => int.Parse(((string)m).Substring(2)));
                 Assert.Equal(new[] { Scalar($"select min(Id) from tbl_Menu_Chart where MenuId = {copied}"), Scalar($"select max(Id) from tbl_Menu_Chart where MenuId = {copied}") }, order.OrderBy(m => m));
-                // A menu that is no dashboard page (no layout yet) is copied too.
+                // A menu that is no dashboard page (no layout yet) is copied too, with a chart put on it.
                 var link = (int)Site.Post(admin, "api/DashboardPage/addMenu", new { menuName = "menus-link", menuCategory = app.cat }, out status)["ITEM"]["ID"];
+                Site.Post(admin, "api/Charts/CloneChart", new { Id = AddChart("menus-link-chart"), PageId = link }, out status);
                 Assert.Equal("menus-link (تکرار)", (string)Site.Post(admin, "api/Menus/DuplicateMenu/" + link, cat2, out status)["menu"]["menu"]["name"]);
 
                 var deleted = Site.Post(admin, "api/Menus/Delete", new[] { second, copyId, 987654 }, out status);
