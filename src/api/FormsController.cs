@@ -373,8 +373,8 @@ namespace Web.api
             BLL.Security.Permissions.HasFunctionalPermissionWithException((int)BLL.FunctionalPermissionType.AllowToAccessToForms, User.Identity.Name, routeInfo);
             var datasource = db.tbl_DataSources.Find(int.Parse(datasourceId));
             BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, datasource.Id, (int)BLL.AccessPermissionAction.View, User.Identity.Name, routeInfo);
-            remoteColumnLabel = string.Format("[{0}]", getColumnName(db, datasource, string.IsNullOrEmpty(remoteColumnLabel) ? remoteColumnKey : remoteColumnLabel).Replace("]", "]]"));
-            remoteColumnKey = string.Format("[{0}]", getColumnName(db, datasource, remoteColumnKey).Replace("]", "]]"));
+            remoteColumnLabel = BLL.Process.DataSource.TableStore.Quote(getColumnName(db, datasource, string.IsNullOrEmpty(remoteColumnLabel) ? remoteColumnKey : remoteColumnLabel));
+            remoteColumnKey = BLL.Process.DataSource.TableStore.Quote(getColumnName(db, datasource, remoteColumnKey));
             var result = prepareListFromDatasource(datasource, remoteColumnKey, remoteColumnLabel, query);
             return Ok(new { value = result });
         }
@@ -410,11 +410,11 @@ namespace Web.api
 
             if (!remoteColumnKey.Contains("["))
             {
-                remoteColumnKey = string.Format("[{0}]", getColumnName(db, datasource, remoteColumnKey).Replace("]", "]]"));
+                remoteColumnKey = BLL.Process.DataSource.TableStore.Quote(getColumnName(db, datasource, remoteColumnKey));
             }
             if (!remoteColumnLabel.Contains("["))
             {
-                remoteColumnLabel = string.Format("[{0}]", getColumnName(db, datasource, remoteColumnLabel).Replace("]", "]]"));
+                remoteColumnLabel = BLL.Process.DataSource.TableStore.Quote(getColumnName(db, datasource, remoteColumnLabel));
             }
 
             if (string.IsNullOrEmpty(remoteColumnLabel))
@@ -460,7 +460,7 @@ namespace Web.api
 
                 var filter = filters.Where(m => m.sourceField != null).Select(m =>
                 {
-                    var sourceField = "[" + m.sourceField.Replace("]", "]]") + "]";
+                    var sourceField = BLL.Process.DataSource.TableStore.Quote(m.sourceField);
                     if(m.sourceField == "سفارشی...")
                     {
                         sourceField = m.sourceFieldFormula;
@@ -714,7 +714,7 @@ namespace Web.api
             {
                 EDMs.tbl_DataSources datasource = db.tbl_DataSources.Find(model.tableLookup?.id);
                 var tableSource = getColumnName(db, datasource, model.tableLookup?.lookupField);
-                var tableName = $"[id{model.tableLookup?.id}].[{tableSource.Replace("]", "]]")}]";
+                var tableName = $"[id{model.tableLookup?.id}]." + BLL.Process.DataSource.TableStore.Quote(tableSource);
                 if (tableSource.Contains("["))
                 {
                     tableName = tableSource;
