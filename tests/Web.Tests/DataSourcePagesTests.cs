@@ -108,15 +108,7 @@ namespace Web.Tests
                 var self = Site.Post(admin, "Moderation/DataSource/MoveToPackage", new { Ids = new[] { new[] { folder, 1 } }, packageId = folder }, out status);
                 Assert.Equal("امکان انتقال وجود ندارد", (string)self["message"]);
                 Assert.Equal("pg-folder - copy", (string)Site.Post(admin, "Moderation/DataSource/Clone", new { Ids = new[] { new[] { folder, 1 } } }, out status)["packages"][0]["title"]);
-                // Folders of a user who holds no right on any source move, but not into one of their own.
-                Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "pg-mover", Password = "pass", PasswordRepeat = "pass", Properties = "[]", Roles = new int[0], active = true }, out status);
-                int Folder(string name) => Convert.ToInt32(Site.Scalar("insert into tbl_Packages (Name, Scope, Owner, Trash) values (@n, 2, (select Id from security_Users where Username = N'pg-mover'), 0); select cast(scope_identity() as int)", new SqlParameter("n", name)));
-                var (top, sub) = (Folder("pg-top"), Folder("pg-sub"));
-                using (var mover = Site.SignIn("pg-mover", "pass"))
-                {
-                    Assert.True((bool)Site.Post(mover, "Moderation/DataSource/MoveToPackage", new { Ids = new[] { new[] { sub, 1 } }, packageId = top }, out status)["status"]);
-                    Assert.Equal("امکان انتقال وجود ندارد", (string)Site.Post(mover, "Moderation/DataSource/MoveToPackage", new { Ids = new[] { new[] { top, 1 } }, packageId = sub }, out status)["message"]);
-                }
+                DataSourcesTests.OwnFoldersMoveButNotIntoEachOther(admin, "pg", "Moderation/DataSource/MoveToPackage", "status");
 
                 // Deleting takes a post with the anti-forgery token; the names go into the message encoded.
                 var marked = Add(admin, "pg-<i>marked</i>", "SELECT 1 AS one");

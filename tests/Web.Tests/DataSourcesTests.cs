@@ -113,6 +113,23 @@ namespace Web.Tests
             return ms.ToArray();
         }
 
+        /// <summary>
+        /// Folders of a user (prefix-mover) who holds no right on any source move through the
+        /// given address (its answer's flag okKey), but not into one of their own sub-folders.
+        /// </summary>
+        internal static void OwnFoldersMoveButNotIntoEachOther(HttpClient admin, string prefix, string move, string okKey)
+        {
+            var user = prefix + "-mover";
+            Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = user, Password = "pass", PasswordRepeat = "pass", Properties = "[]", Roles = new int[0], active = true }, out var status);
+            int Folder(string name) => Convert.ToInt32(Site.Scalar("insert into tbl_Packages (Name, Scope, Owner, Trash) values (@n, 2, (select Id from security_Users where Username = @u), 0); select cast(scope_identity() as int)", new SqlParameter("n", prefix + name), new SqlParameter("u", user)));
+            var (top, sub) = (Folder("-top"), Folder("-sub"));
+            using (var mover = Site.SignIn(user, "pass"))
+            {
+                Assert.True((bool)Site.Post(mover, move, new { Ids = new[] { new[] { sub, 1 } }, packageId = top }, out status)[okKey]);
+                Assert.Equal("امکان انتقال وجود ندارد", (string)Site.Post(mover, move, new { Ids = new[] { new[] { top, 1 } }, packageId = sub }, out status)["message"]);
+            }
+        }
+
         [Fact]
         public void SqlServerSourceIsTestedAddedListedRefreshedEditedAndDeleted()
         {
@@ -155,15 +172,7 @@ namespace Web.Tests
                 var renamed = Site.Post(admin, "api/Datasources/changeTableName?id=" + id, new { name = "sales_" + id }, out status);
                 Assert.Equal("dsc_sales_" + id, (string)renamed["tableName"]);
                 var folder = (int)Site.Post(admin, "api/Package/Create", new { name = "ds-sales-folder", scope = 2 }, out status)["data"]["id"];
-                // Folders of a user who holds no right on any source move, but not into one of their own.
-                Site.Post(admin, "api/Users/Edit", new { Id = 0, Username = "ds-mover", Password = "pass", PasswordRepeat = "pass", Properties = "[]", Roles = new int[0], active = true }, out status);
-                int Folder(string name) => Convert.ToInt32(Site.Scalar("insert into tbl_Packages (Name, Scope, Owner, Trash) values (@n, 2, (select Id from security_Users where Username = N'ds-mover'), 0); select cast(scope_identity() as int)", new SqlParameter("n", name)));
-                var (top, sub) = (Folder("ds-top"), Folder("ds-sub"));
-                using (var mover = Site.SignIn("ds-mover", "pass"))
-                {
-                    Assert.True((bool)Site.Post(mover, "api/Datasources/MoveToPackage", new { Ids = new[] { new[] { sub, 1 } }, packageId = top }, out status)["success"]);
-                    Assert.Equal("امکان انتقال وجود ندارد", (string)Site.Post(mover, "api/Datasources/MoveToPackage", new { Ids = new[] { new[] { top, 1 } }, packageId = sub }, out status)["message"]);
-                }
+                OwnFoldersMoveButNotIntoEachOther(admin, "ds", "api/Datasources/MoveToPackage", "success");
                 var deleted = Site.Post(admin, "api/Datasources/Delete", new[] { new[] { id, 2 }, new[] { folder, 1 } }, out status);
                 Assert.True((bool)deleted["success"]);
                 Assert.Contains("<b>ds-sales-&lt;b&gt;renamed&lt;/b&gt;</b>", (string)deleted["errorMessage"]);
