@@ -79,7 +79,7 @@ namespace Web.api
         public async Task<IHttpActionResult> ExportToExcel(ExportModel model)
         {
             var RouteInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(1, model.ChartId, (int)BLL.Security.enProgs.chartContent, User.Identity.Name, RouteInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException(BLL.Security.Permissions.ContentsEnum.ReportsAndCharts, model.ChartId, (int)BLL.Security.enProgs.chartContent, User.Identity.Name, RouteInfo);
             var chartName = Messages.GetTraslate(
               BLL.Process.Session.TranslateEntityName.tbl_Charts,
               model.ChartId, User.Identity.Name) ?? "";
@@ -264,13 +264,13 @@ namespace Web.api
             bool EditPermission = false;
             if (model.chartId != -1)
             {
-                if (!BLL.Security.Permissions.HasPermissionForAction(1, model.chartId, 1, User.Identity.Name, null))
+                if (!BLL.Security.Permissions.HasPermissionForAction(BLL.Security.Permissions.ContentsEnum.ReportsAndCharts, model.chartId, BLL.Security.Permissions.ActionEnum.Show, User.Identity.Name, null))
                     return Ok(new
                     {
                         hasAccess = "false",
                         message = "Access Denied!"
                     });
-                EditPermission = BLL.Security.Permissions.HasPermissionForAction(1, model.chartId, 2, User.Identity.Name, null);
+                EditPermission = BLL.Security.Permissions.HasPermissionForAction(BLL.Security.Permissions.ContentsEnum.ReportsAndCharts, model.chartId, BLL.Security.Permissions.ActionEnum.Edit, User.Identity.Name, null);
             }
 
             if (model.ChartInfo == null || String.IsNullOrEmpty(model.ChartInfo.CubeName))

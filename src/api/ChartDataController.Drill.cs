@@ -128,7 +128,7 @@ namespace Web.api
                 var isNoSqlChart = false;
 
                 var ds = new BLL.Process.DataSource.DataSourceAddMsOlap(dataModel.ChartInfo.DataSourceId, routeInfo);
-                if (ds.Type == 1 && ds.Query == null)
+                if (ds.Type == (int)DataSourceType.Olap && ds.Query == null)
                 {
                     isNoSqlChart = true;
                 }
@@ -173,7 +173,7 @@ namespace Web.api
 
                 var gb = BLL.Security.Users.UsersDetail.GetUserGlobalVariables(user);
 
-                var localVariable = dataModel.userControlFilter?.Where(m => m.variableType == 8).ToList();
+                var localVariable = dataModel.userControlFilter?.Where(m => m.variableType == UsersProperty.ValuesTypeEnum.Local).ToList();
 
                 void cleanXmlEmbedd(List<HierarchyInfo> h)
                 {
@@ -202,7 +202,7 @@ namespace Web.api
 
                 GetTableResult gettableResult = null;
 
-                if (ds.Type == 1 && ds.Query == null)
+                if (ds.Type == (int)DataSourceType.Olap && ds.Query == null)
                 {
                     gettableResult = new BLL.Process.DataProvider.OlapForm.GetOlapResult(dataModel.variableUsername, dataModel.resultRows);
                     isNoSqlChart = true;
@@ -243,7 +243,7 @@ namespace Web.api
                         {
                             var ds3 = db.tbl_DataSources.FirstOrDefault(m => m.Id == dataModel.ChartInfo.DataSourceId);
 
-                            if (ds3.Type == 6)
+                            if (ds3.Type == (int)DataSourceType.Join)
                             {
                                 var deserializeDs = jss.Deserialize<JoinDatasourseModel>(ds3.Detail);
 

@@ -32,7 +32,7 @@ namespace Web.api
         {
             var secondUniquename = Uniquename;
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasPermissionForActionWithException(1, Id, 1, User.Identity.Name, routeInfo);
+            Permissions.HasPermissionForActionWithException(Permissions.ResouceType.Chart, Id, (int)Permissions.PermissionType.View, User.Identity.Name, routeInfo);
             var buildy = ChartInfo.GetChartInfo(Id);
             var dataSource = new EDMs.DashboardAppDataEntities().tbl_Charts.Find(Id).tbl_DataSources.First().Id;
 
@@ -60,7 +60,7 @@ namespace Web.api
             var sortby = Uniquename;
             var order = "asc";
             List<AnalysisHelper.DataObjects.Member> result; 
-            if (ds.Type != 1 || ds.Query != null)
+            if (ds.Type != (int)BLL.Process.DataSource.DataSourceType.Olap || ds.Query != null)
             {
                 var dimInfo = hierarchies.First(m => m.formula.Equals(secondUniquename));
                 exp = dimInfo.formula;
@@ -148,7 +148,7 @@ namespace Web.api
                 var chartInPage = db.tbl_Menu_Chart.Find(data.chartInPageId);
                 var menu = chartInPage?.tbl_Menus?.Name;
                 var chart = chartInPage?.tbl_Charts?.Name;
-                BLL.Security.Permissions.HasPermissionForActionWithException(1, chartInPage?.tbl_Charts?.Id ?? 0, 1, User.Identity.Name, routeInfo);
+                BLL.Security.Permissions.HasPermissionForActionWithException(Permissions.ResouceType.Chart, chartInPage?.tbl_Charts?.Id ?? 0, (int)Permissions.PermissionType.View, User.Identity.Name, routeInfo);
                 await LogManager.Instance.Log(this, "Filter", "View", "Ok", menu + " / " + chart + " / " + String.Join(", ", data.values), JsonConvert.SerializeObject(new
                 {
                     key = "user control",
@@ -279,7 +279,7 @@ namespace Web.api
         public async Task<HttpResponseMessage> getDataApi(DataApi model)
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasPermissionForActionWithException(1, model.chart, 1, User.Identity.Name, routeInfo);
+            Permissions.HasPermissionForActionWithException(Permissions.ResouceType.Chart, model.chart, (int)Permissions.PermissionType.View, User.Identity.Name, routeInfo);
             var ChartInfo = BLL.Process.ChartInfo.GetChartInfo(model.chart);
             return await exportImpl(ChartInfo, routeInfo, model.filters?.Select((m) =>
             {

@@ -450,7 +450,7 @@ namespace Web.api
         [HttpPost]
         public IHttpActionResult run([FromBody] UserControlModel data)
         {
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, LogManager.GetRouteInfo(this));
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, LogManager.GetRouteInfo(this));
             var query = data.query;
             var result = BLL.Process.DataProvider.DaxUtils.runDax(query);
             return Json(new
@@ -468,7 +468,7 @@ namespace Web.api
             .tbl_Charts.Find(Id).tbl_DataSources.First().Id,
                     routeInfo: RouteInfo);
             string json;
-            if (DS.Type == 1 && DS.Query == null)
+            if (DS.Type == (int)DataSourceType.Olap && DS.Query == null)
             {
                 OlapForm.GetOlapResult result = new OlapForm.GetOlapResult(User.Identity.Name, null);
                 result.SetChartInfo(chartInfo, cancellationToken);

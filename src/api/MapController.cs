@@ -53,8 +53,8 @@ namespace Web.api
                 int maxSymbolPerOne = dataModel.mapModel.maxSymbol / 2 / 2;
 
                 dataModel.globalFilters = dataModel.globalFilters ?? new List<UsersProperty>();
-                dataModel.globalFilters.Add(new UsersProperty { ValuesType = 1, Key = dataModel.mapModel.lat, Value = new List<string> { $"{southWestLat - step * 3}", $"{northEastLat + step * 3}" } });
-                dataModel.globalFilters.Add(new UsersProperty { ValuesType = 1, Key = dataModel.mapModel.lng, Value = new List<string> { $"{southWestLng}", $"{northEastLng}" } });
+                dataModel.globalFilters.Add(new UsersProperty { ValuesType = UsersProperty.ValuesTypeEnum.NumberRange, Key = dataModel.mapModel.lat, Value = new List<string> { $"{southWestLat - step * 3}", $"{northEastLat + step * 3}" } });
+                dataModel.globalFilters.Add(new UsersProperty { ValuesType = UsersProperty.ValuesTypeEnum.NumberRange, Key = dataModel.mapModel.lng, Value = new List<string> { $"{southWestLng}", $"{northEastLng}" } });
 
                 var latHierarchy = new HierarchyInfo
                 {

@@ -29,11 +29,11 @@ namespace Web.Areas.Charts.Controllers
 
             if (chartId != -1)
             {
-                if (!Permissions.HasPermissionForAction(1, chartId, 1, User.Identity.Name))
+                if (!Permissions.HasPermissionForAction(Permissions.ResouceType.Chart, chartId, (int)Permissions.PermissionType.View, User.Identity.Name))
                 {
                     return Json(new { success = "false", Message = "Access Denied!" });
                 }
-                canEdit_ = Permissions.HasPermissionForAction(1, chartId, 2, User.Identity.Name);
+                canEdit_ = Permissions.HasPermissionForAction(Permissions.ResouceType.Chart, chartId, (int)Permissions.PermissionType.Edit, User.Identity.Name);
             }
 
             var routeInfo = LogManager.GetRouteInfo(this);
@@ -136,7 +136,7 @@ namespace Web.Areas.Charts.Controllers
             }
 
             IData mDataSource = null;
-            if (source.Type == 1 && source.Query == null)
+            if (source.Type == (int)BLL.Process.DataSource.DataSourceType.Olap && source.Query == null)
             {
                 mDataSource = new BLL.Process.DataProvider.OlapForm.GetOlapResult(User.Identity.Name, null);
             }

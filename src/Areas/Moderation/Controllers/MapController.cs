@@ -29,7 +29,7 @@ namespace Web.Areas.Moderation.Controllers
         public JsonResult GetList()
         {
             // Throws when the user lacks the permission, so the query below never runs for them.
-            HasFunctionalPermissionWithException((byte)3, User.Identity.Name, GetRouteInfo(this));
+            HasFunctionalPermissionWithException((int)BLL.Process.ELVIVEXEnums.functionalPermission.مشاهده_نقشه, User.Identity.Name, GetRouteInfo(this));
 
             Ctx ctx = new Ctx();
 
@@ -45,7 +45,7 @@ namespace Web.Areas.Moderation.Controllers
 
         public JsonResult Get(int Id)
         {
-            HasFunctionalPermissionWithException((byte)2, User.Identity.Name, GetRouteInfo(this));
+            HasFunctionalPermissionWithException((int)BLL.Process.ELVIVEXEnums.functionalPermission.ویرایش_نقشه, User.Identity.Name, GetRouteInfo(this));
 
             Ctx ctx = new Ctx();
             tbl_MapData MapData = ctx.tbl_MapData.FirstOrDefault(m => m.Id == Id);
@@ -62,7 +62,7 @@ namespace Web.Areas.Moderation.Controllers
         [HttpPost, ValidateAntiForgeryToken]
         public void remove(int Id)
         {
-            HasFunctionalPermissionWithException((byte)17, User.Identity.Name, GetRouteInfo(this));
+            HasFunctionalPermissionWithException((int)BLL.Process.ELVIVEXEnums.functionalPermission.حذف_نقشه, User.Identity.Name, GetRouteInfo(this));
 
             using (Ctx ctx = new Ctx())
             {
@@ -76,7 +76,7 @@ namespace Web.Areas.Moderation.Controllers
         [HttpPost, ValidateAntiForgeryToken]
         public void edit(Model model)
         {
-            HasFunctionalPermissionWithException((byte)2, User.Identity.Name, GetRouteInfo(this));
+            HasFunctionalPermissionWithException((int)BLL.Process.ELVIVEXEnums.functionalPermission.ویرایش_نقشه, User.Identity.Name, GetRouteInfo(this));
             using (Ctx ctx = new Ctx())
             {
                 // Assigning to the tracked entity is enough; SaveChanges writes only the changed
@@ -95,7 +95,7 @@ namespace Web.Areas.Moderation.Controllers
         [HttpPost]
         public async Task<ActionResult> Upload(HttpPostedFileBase file, string name)
         {
-            HasFunctionalPermissionWithException((byte)2, User.Identity.Name, GetRouteInfo(this));
+            HasFunctionalPermissionWithException((int)BLL.Process.ELVIVEXEnums.functionalPermission.ویرایش_نقشه, User.Identity.Name, GetRouteInfo(this));
             int Id = 0;
             StringBuilder sb = new StringBuilder();
             if (file != null && file.ContentLength > 0)
