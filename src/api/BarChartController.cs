@@ -100,12 +100,11 @@ namespace Web.api
                 filterHierarchy = model.filterHierarchy,
                 rowCount = maxRowCount,
             };
-            var str = await new ChartDataController().getData(ChartDataModel);
+            var result = await new ChartDataController().getData(ChartDataModel);
 
 
 
-            var result = str;
-            List<BLL.Security.UsersProperty> FinalWhereList = str.ContainsKey("FinalWhereList") ? (List<BLL.Security.UsersProperty>)JsonConvert.DeserializeObject<List<BLL.Security.UsersProperty>>(JsonConvert.SerializeObject(result["FinalWhereList"]))
+            List<BLL.Security.UsersProperty> FinalWhereList = result.ContainsKey("FinalWhereList") ? JsonConvert.DeserializeObject<List<BLL.Security.UsersProperty>>(JsonConvert.SerializeObject(result["FinalWhereList"]))
                 : new List<BLL.Security.UsersProperty>();
             var where = string.Join("_", FinalWhereList.Where(m => m.ValuesType == (int)BLL.Security.propType.m2m).Select(m => string.Format("{0}_{1}", m.Caption, string.Join("_", m.Value))).ToList());
 
@@ -408,11 +407,9 @@ namespace Web.api
           );
             bool isFresh = true;
 
-            var dsrune = RefreshManager.GetInstance();
-            var refreshResponse = await dsrune.Refresh(new RefreshManager.Request() { DatasourceId = (long)model.ChartInfo.DataSourceId, Datasource = datasource, SessionUsername = User.Identity.Name }, RouteInfo: BLL.Log.LogManager.GetRouteInfo(this));
-            var refreshExceptin = refreshResponse;
+            var refreshResponse = await RefreshManager.GetInstance().Refresh(new RefreshManager.Request() { DatasourceId = (long)model.ChartInfo.DataSourceId, Datasource = datasource, SessionUsername = User.Identity.Name }, RouteInfo: BLL.Log.LogManager.GetRouteInfo(this));
 
-            if (refreshExceptin?.Times == null)
+            if (refreshResponse?.Times == null)
             {
                 isFresh = false;
             }
@@ -503,7 +500,7 @@ namespace Web.api
                 #endregion
 
                 #region tazegi
-                var cc = datasource; PersianCalendar pc = new PersianCalendar();
+                PersianCalendar pc = new PersianCalendar();
 
 
 
@@ -519,21 +516,21 @@ namespace Web.api
                     title = model.ChartInfo.Title,
                     description = model.ChartInfo.Description,
                     isFresh,
-                    time = cc.LastRefresh == null ? null : new
+                    time = datasource.LastRefresh == null ? null : new
                     {
-                        year = pc.GetYear(cc.LastRefresh ?? DateTime.Now),
-                        month = pc.GetMonth(cc.LastRefresh ?? DateTime.Now),
-                        day = pc.GetDayOfMonth(cc.LastRefresh ?? DateTime.Now),
-                        hour = pc.GetHour(cc.LastRefresh ?? DateTime.Now),
-                        min = pc.GetMinute(cc.LastRefresh ?? DateTime.Now),
-                        second = pc.GetSecond(cc.LastRefresh ?? DateTime.Now),
-                        Total = cc.LastRefresh == null ? -1 : (DateTime.Now - (cc.LastRefresh ?? DateTime.Now)).TotalSeconds,
+                        year = pc.GetYear(datasource.LastRefresh ?? DateTime.Now),
+                        month = pc.GetMonth(datasource.LastRefresh ?? DateTime.Now),
+                        day = pc.GetDayOfMonth(datasource.LastRefresh ?? DateTime.Now),
+                        hour = pc.GetHour(datasource.LastRefresh ?? DateTime.Now),
+                        min = pc.GetMinute(datasource.LastRefresh ?? DateTime.Now),
+                        second = pc.GetSecond(datasource.LastRefresh ?? DateTime.Now),
+                        Total = datasource.LastRefresh == null ? -1 : (DateTime.Now - (datasource.LastRefresh ?? DateTime.Now)).TotalSeconds,
                     },
                     name = id.Name,
                     datasourceId = datasource.Id,
                     chartId = model.ChartInfo.Id,
-                    times = refreshExceptin?.Times?.ToArray(),
-                    refreshmessage = refreshExceptin?.ExceptionMessage,
+                    times = refreshResponse?.Times?.ToArray(),
+                    refreshmessage = refreshResponse?.ExceptionMessage,
                     treeData2 = result2,
                     disableFilter = excpetion?.filterException?.disableFilter == true,
                     relatedChartsId = DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew((int)datasource.Id)

@@ -35,9 +35,8 @@ namespace Web.api{
             {
                 // Find returns null for an unknown id; the ownership check below then throws
                 // because a null comment never matches the user id.
-                var tmp = db.tbl_Comments.Find(model.id);
-                cmt = tmp;
-                old = tmp == null ? null : new CommentInfo(tmp);
+                cmt = db.tbl_Comments.Find(model.id);
+                old = cmt == null ? null : new CommentInfo(cmt);
             }
             else
             {

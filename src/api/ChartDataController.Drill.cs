@@ -120,8 +120,7 @@ namespace Web.api
                 xtimeList.Add("1.4=" + stopwatch.ElapsedMilliseconds);
                 if (dataModel.type.Equals("combo-kpi", StringComparison.CurrentCultureIgnoreCase) || "combo-kpi".Equals(query?.dataType))
                 {
-                    var comboKpiResult = await ComboKpis(dataModel.ChartInfo, cancellationToken, dataModel.filterUsername, dataModel.variableUsername, dataModel);
-                    return comboKpiResult;
+                    return await ComboKpis(dataModel.ChartInfo, cancellationToken, dataModel.filterUsername, dataModel.variableUsername, dataModel);
                 }
 
                 xtimeList.Add("1.5=" + stopwatch.ElapsedMilliseconds);

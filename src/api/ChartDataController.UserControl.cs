@@ -283,14 +283,12 @@ namespace Web.api
             }
             else
             {
-                int dat = r3["isPivot"] as int? ?? -1;
-                isPivot = dat;
+                isPivot = r3["isPivot"] as int? ?? -1;
             }
 
             if (r3.ContainsKey("result") && !(bool)r3["result"])
             {
-                var resss = r3;
-                return resss;
+                return r3;
             }
 
             if (isPivot > -1)

@@ -109,8 +109,7 @@ namespace Web.api
             if (dataModel.id != 2)
                 chart.Aggregations = null;
 
-            var output = await chart.RunChart(dataModel.chartInPageId, dataModel.dataSource, dataModel.cubeType);
-            return output;
+            return await chart.RunChart(dataModel.chartInPageId, dataModel.dataSource, dataModel.cubeType);
         }
         public static List<UsersProperty> getGlobalFilters(List<Filter> otherFilters, List<UserControlFilter> userControlFilter,
             bool isOlap, ChartInfo chartInfo, int ChartInPageId, string username, BLL.Process.DataProvider.FilterException fex, List<EtcFilter> etcFilters)

@@ -51,12 +51,11 @@ namespace Web.api
                     if (singleDatasource == null) return null;
                     // oldId starts equal to id so a later remap can tell which source the chart
                     // originally used.
-                    var single = new DatasourceInfo() {
+                    return new DatasourceInfo() {
                         id = (int)singleDatasource.Id,
                         oldId = (int)singleDatasource.Id,
                         name = singleDatasource.Name,
                     };
-                    return single;
                 }).Where(d=>d != null).ToList();
                 if (IsCustom) {
                     // Find returns null when no custom chart has this Type; the name is then left

@@ -260,7 +260,7 @@ namespace Web.api
                         {
                             pages = m.pages,
                             id = m.id,
-                            type = (int)m.type,
+                            type = m.type,
                             name = m.name,
                             chartType = m.chartType,
                             isCustom = m.isCustom,
@@ -696,7 +696,7 @@ namespace Web.api
                     var packageId = (int?)null;
                     var compress = "";
                     byte[] file = null;
-                    int chartId = await OlapChartDesignController.saveChartImpl((int?)dsId, isNew, action, type, isCustom, chartName, chartDescription, cubeName, hierarchies, measures, kpis, provisions, seriesLevels, permissions, extraPermissions, fileTItle, chartDetail, description, packageId, compress, null, routeInfo,User.Identity.Name, null,null);
+                    int chartId = await OlapChartDesignController.saveChartImpl(dsId, isNew, action, type, isCustom, chartName, chartDescription, cubeName, hierarchies, measures, kpis, provisions, seriesLevels, permissions, extraPermissions, fileTItle, chartDetail, description, packageId, compress, null, routeInfo,User.Identity.Name, null,null);
 
                     ids.Add(new { id = chartId, oldChartInPageId = chart.ChartInPageId });
                 }
@@ -1006,7 +1006,7 @@ namespace Web.api
                 //add parent menu
                 EDMs.tbl_Menu_Chart menuChart = new EDMs.tbl_Menu_Chart();
                 menuChart.ChartId = insertId.Id;
-                menuChart.MenuId = (int)model.PageId;
+                menuChart.MenuId = model.PageId;
                 db.tbl_Menu_Chart.Add(menuChart);
                 db.SaveChanges();
 

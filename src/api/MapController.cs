@@ -35,10 +35,9 @@ namespace Web.api
                 {
                     var chart = db.tbl_Charts.FirstOrDefault(m => m.Id == dataModel.chartId);
 
-                    long? someId = chart.tbl_DataSources.FirstOrDefault()?.Id;
-                    int? datasourceId = (int?)((someId == null) ? 0 : someId);
+                    int datasourceId = (int)(chart.tbl_DataSources.FirstOrDefault()?.Id ?? 0);
 
-                    dataModel.ChartInfo = ChartInfo.GetChartInfo(chart, (int)datasourceId);
+                    dataModel.ChartInfo = ChartInfo.GetChartInfo(chart, datasourceId);
                 }
 
                 var lat = new HierarchyInfo { formula = dataModel.mapModel.lat };
@@ -133,8 +132,7 @@ namespace Web.api
                 dataModel.ChartInfo.SeriesLevel.InsertRange(0, hierarchieis);
                 dataModel.ChartInfo.Hierarchies = new List<HierarchyInfo> { latHierarchy, lngHierarchy };
 
-                var rx = await new ChartDataController().getData(dataModel, cancellationToken);
-                return rx;
+                return await new ChartDataController().getData(dataModel, cancellationToken);
             }
 
         }

@@ -63,9 +63,7 @@ namespace Web.Areas.Charts.Controllers
                 rowCount=rowCount
             };
 
-            var getDataOutput = await new ChartDataController().getData(model);
-
-            var getDataOutputDic = getDataOutput;
+            var getDataOutputDic = await new ChartDataController().getData(model);
 
             List<UsersProperty> FinalWhere = !getDataOutputDic.ContainsKey("FinalWhereList")
                 ? new List<UsersProperty>()
@@ -376,8 +374,6 @@ namespace Web.Areas.Charts.Controllers
                 op = string.Join(" ", joinClauses);
             }
 
-            var tableResult = op;
-
             var extraFilter =
                 Where.Count > 0
                     ? " and " + string.Join(" and ",
@@ -392,7 +388,7 @@ namespace Web.Areas.Charts.Controllers
                 "                FROM {4}  WHERE {1} {5} {11} {8}",
                 id.formula, parent2.formula, name == null ? "" : ", " + name.formula,
                 type == null ? "" : ", " + type.formula,
-                tableResult,
+                op,
                 (parent == null ? root : " = @parent") + extraFilter, ChartInfo.DataSourceId,
                 Regex.Replace(parent2.formula, "\\[id\\d+\\]\\.", ""),
                 string.IsNullOrEmpty(sortFormula) ? "" : " ORDER BY " + sortFormula + " " + id.sortOrder, innerJoinPivot, table,
@@ -505,17 +501,16 @@ namespace Web.Areas.Charts.Controllers
 
             conn.Close();
 
-            var lt = datasource;
             var pc = new PersianCalendar();
-            var dif = lt.LastRefresh == null ? -1 : (DateTime.Now - ((DateTime)lt.LastRefresh)).TotalSeconds;
+            var dif = datasource.LastRefresh == null ? -1 : (DateTime.Now - (DateTime)datasource.LastRefresh).TotalSeconds;
             var last = new
             {
-                year = pc.GetYear((DateTime)(lt.LastRefresh == null ? DateTime.Now : lt.LastRefresh)),
-                month = pc.GetMonth((DateTime)(lt.LastRefresh == null ? DateTime.Now : lt.LastRefresh)),
-                day = pc.GetDayOfMonth((DateTime)(lt.LastRefresh == null ? DateTime.Now : lt.LastRefresh)),
-                hour = pc.GetHour((DateTime)(lt.LastRefresh == null ? DateTime.Now : lt.LastRefresh)),
-                minutes = pc.GetMinute((DateTime)(lt.LastRefresh == null ? DateTime.Now : lt.LastRefresh)),
-                second = pc.GetSecond((DateTime)(lt.LastRefresh == null ? DateTime.Now : lt.LastRefresh)),
+                year = pc.GetYear(datasource.LastRefresh ?? DateTime.Now),
+                month = pc.GetMonth(datasource.LastRefresh ?? DateTime.Now),
+                day = pc.GetDayOfMonth(datasource.LastRefresh ?? DateTime.Now),
+                hour = pc.GetHour(datasource.LastRefresh ?? DateTime.Now),
+                minutes = pc.GetMinute(datasource.LastRefresh ?? DateTime.Now),
+                second = pc.GetSecond(datasource.LastRefresh ?? DateTime.Now),
                 difBaseSecond = dif
             };
 
@@ -530,7 +525,7 @@ namespace Web.Areas.Charts.Controllers
                 title = ChartInfo.Title,
                 description = ChartInfo.Description,
                 isFresh = isFresh,
-                last = lt.LastRefresh != null ? last : null,
+                last = datasource.LastRefresh != null ? last : null,
                 treeBy = id.Name,
                 this_tag_source_name = datasource.Id,
                 this_tag_chart_Id = ChartInfo.Id,
