@@ -91,7 +91,7 @@ namespace Web.Areas.Charts.Controllers
             Guid id = Guid.Empty;
             using (var db = new DashboardAppDataEntities())
             {
-                EDMs.tbl_FileCache cls = new EDMs.tbl_FileCache()
+                EDMs.tbl_FileCache fileCache = new EDMs.tbl_FileCache()
                 {
                     Name = System.IO.Path.GetFileName(name),
                     Username = User.Identity.Name,
@@ -101,9 +101,9 @@ namespace Web.Areas.Charts.Controllers
                     GUID = Guid.NewGuid()
                 };
 
-                db.tbl_FileCache.Add(cls);
+                db.tbl_FileCache.Add(fileCache);
                 db.SaveChanges();
-                id = cls.GUID;
+                id = fileCache.GUID;
             }
             GC.Collect();
             return Json(new
@@ -117,24 +117,24 @@ namespace Web.Areas.Charts.Controllers
         {
             using (var db = new DashboardAppDataEntities())
             {
-                EDMs.tbl_FileCache field = db.tbl_FileCache.FirstOrDefault(f => f.GUID == new Guid(name));
+                EDMs.tbl_FileCache fileCache = db.tbl_FileCache.FirstOrDefault(f => f.GUID == new Guid(name));
 
-                if (field == null)
+                if (fileCache == null)
                 {
                     throw new Exception("درخواست شما نامعتبر است");
                 }
 
-                if (field.Username?.ToLower().Equals(User.Identity.Name.ToLower()) != true)
+                if (fileCache.Username?.ToLower().Equals(User.Identity.Name.ToLower()) != true)
                 {
                     throw new Exception("درخواست شما نامعتبر است");
                 }
 
-                List<EDMs.tbl_FileCache> reports = db.tbl_FileCache.Where(f => f.Date < DbFunctions.AddMinutes(DateTime.Now, -30))
+                List<EDMs.tbl_FileCache> expiredFiles = db.tbl_FileCache.Where(f => f.Date < DbFunctions.AddMinutes(DateTime.Now, -30))
                     .ToList();
 
-                db.tbl_FileCache.RemoveRange(reports);
+                db.tbl_FileCache.RemoveRange(expiredFiles);
                 db.SaveChanges();
-                return File(field.Data, "application/octet-stream", field.Name);
+                return File(fileCache.Data, "application/octet-stream", fileCache.Name);
             }
         }
 
@@ -152,17 +152,17 @@ namespace Web.Areas.Charts.Controllers
         }
         public static List<string> GetGlobalVariableInChart(ChartInfo ChartInfo, DataSourceAddMsOlap model)
         {
-            List<HierarchyInfo> cs = new List<HierarchyInfo>();
+            List<HierarchyInfo> hierarchies = new List<HierarchyInfo>();
             if (ChartInfo.Hierarchies != null)
-                cs.AddRange(ChartInfo.Hierarchies);
+                hierarchies.AddRange(ChartInfo.Hierarchies);
             if (ChartInfo.SeriesLevel != null)
-                cs.AddRange(ChartInfo.SeriesLevel);
+                hierarchies.AddRange(ChartInfo.SeriesLevel);
             if (ChartInfo.Where != null)
-                cs.AddRange(ChartInfo.Where);
+                hierarchies.AddRange(ChartInfo.Where);
 
             //فقط یکبار در کل چارت جستجو برای پیدا کردن متغیرهای گلوبال انجام شود  
             List<string> GlobalVariableInChart = new List<string>();
-            cs.Select(m => m.GlobalViariable).ToList().ForEach(m =>
+            hierarchies.Select(m => m.GlobalViariable).ToList().ForEach(m =>
             {
                 if(m!=null)
                     m.ForEach(n =>
@@ -195,23 +195,23 @@ namespace Web.Areas.Charts.Controllers
             {
                 foreach (var item in Current)
                 {
-                    HierarchyInfo chartTime = new HierarchyInfo();
-                    chartTime.Name = item.Caption;
+                    HierarchyInfo newDim = new HierarchyInfo();
+                    newDim.Name = item.Caption;
                     HierarchyInfo OrginalDim = Orginal.Where(m => m.Name.Equals(item.Uniquename)).FirstOrDefault();
                     var SessionDim = Session == null ? null : Session.Where(m => m.Name.Equals(item.Uniquename)).FirstOrDefault();
                     if (OrginalDim != null)
                     {
-                        chartTime.UniqueName = OrginalDim.UniqueName;
-                        chartTime.aggregation = OrginalDim.aggregation;
-                        chartTime.formula = OrginalDim.formula;
-                        chartTime.formula = OrginalDim.formula;
-                        chartTime.IsNumeric = OrginalDim.IsNumeric;
-                        chartTime.NumericFilter = OrginalDim.NumericFilter;
-                        chartTime.sortFormula = OrginalDim.sortFormula;
-                        chartTime.sortKey = OrginalDim.sortKey;
-                        chartTime.sortOrder = OrginalDim.sortOrder;
-                        chartTime.GlobalViariable = OrginalDim.GlobalViariable;
-                        chartTime.UserProperties = OrginalDim.UserProperties;
+                        newDim.UniqueName = OrginalDim.UniqueName;
+                        newDim.aggregation = OrginalDim.aggregation;
+                        newDim.formula = OrginalDim.formula;
+                        newDim.formula = OrginalDim.formula;
+                        newDim.IsNumeric = OrginalDim.IsNumeric;
+                        newDim.NumericFilter = OrginalDim.NumericFilter;
+                        newDim.sortFormula = OrginalDim.sortFormula;
+                        newDim.sortKey = OrginalDim.sortKey;
+                        newDim.sortOrder = OrginalDim.sortOrder;
+                        newDim.GlobalViariable = OrginalDim.GlobalViariable;
+                        newDim.UserProperties = OrginalDim.UserProperties;
                         if(OrginalDim.Members != null && OrginalDim.Members.Count > 0 )
                         {
                             if ((item.Members == null ? 0 : item.Members.Select(m => m.Uniquename).Where(m => !OrginalDim.Members.Contains(m)).Count())>0)
@@ -219,13 +219,13 @@ namespace Web.Areas.Charts.Controllers
                                 throw new Exception("دسترسی غیر مجاز: شما اجازه فیلتر کردن برخی از مقادیر وارد شده را ندارید.");
                             }
                         }
-                        chartTime.Members = !item.FilteredMemberByUser ? (SessionDim != null) ?  SessionDim.Members:   OrginalDim.Members : ( item.Members == null ? OrginalDim.Members: item.Members.Select(m => m.Uniquename).ToList() );
+                        newDim.Members = !item.FilteredMemberByUser ? (SessionDim != null) ?  SessionDim.Members:   OrginalDim.Members : ( item.Members == null ? OrginalDim.Members: item.Members.Select(m => m.Uniquename).ToList() );
                     }
                     else
                     {
-                        chartTime.Members= item.Members == null ? null : item.Members.Select((m) => { return m.Uniquename; }).ToList();
+                        newDim.Members= item.Members == null ? null : item.Members.Select((m) => { return m.Uniquename; }).ToList();
                     }
-                    list.Add(chartTime);
+                    list.Add(newDim);
                 }
                 return list;
             }
@@ -332,27 +332,27 @@ namespace Web.Areas.Charts.Controllers
             List<UsersProperty> FinalWhere = ChartDataController.getGlobalFilters(otherFilters, userControlFilter, false,
                 ChartInfo, ChartInPageId, User.Identity.Name, filterException);
 
-            List<HierarchyInfo> cs = new List<HierarchyInfo>();
+            List<HierarchyInfo> hierarchies = new List<HierarchyInfo>();
             if (ChartInfo.Hierarchies != null)
-                cs.AddRange(ChartInfo.Hierarchies);
+                hierarchies.AddRange(ChartInfo.Hierarchies);
             if (ChartInfo.SeriesLevel != null)
-                cs.AddRange(ChartInfo.SeriesLevel);
+                hierarchies.AddRange(ChartInfo.SeriesLevel);
             List<int> allDs = new List<int>();
-            cs.ForEach(m => allDs.AddRange(TableFromPivot.GetDatasourceInFormulaInt(m.formula).Item2));
+            hierarchies.ForEach(m => allDs.AddRange(TableFromPivot.GetDatasourceInFormulaInt(m.formula).Item2));
             allDs = allDs.Distinct().ToList();
             if (allDs.Count == 0) allDs.Add((int)datasource.Id);
 
-            var info = GetTableResult.GetWhereConditionsList(ChartInfo, User.Identity.Name,
+            var conditions = GetTableResult.GetWhereConditionsList(ChartInfo, User.Identity.Name,
                 new Stack<KeyValue>(), FinalWhere, userVariable, allDs);
 
-            var cssTemp = info.Select(m => new { where = m, datasources = TableFromPivot.GetDatasourceInFormulaInt(m.Key) }).ToList();
+            var conditionSources = conditions.Select(m => new { where = m, datasources = TableFromPivot.GetDatasourceInFormulaInt(m.Key) }).ToList();
 
-            var cssexcept = cssTemp.Where(m => m.datasources.Item2.Except(allDs).Count() > 0);
+            var otherSourceConditions = conditionSources.Where(m => m.datasources.Item2.Except(allDs).Count() > 0);
 
-            var cssbackend = cssTemp.Where(m => m.datasources.Item2.Except(allDs).Count() == 0);
-            var css = cssbackend.Select(m => m.where).ToList();
+            var ownSourceConditions = conditionSources.Where(m => m.datasources.Item2.Except(allDs).Count() == 0);
+            var ownConditions = ownSourceConditions.Select(m => m.where).ToList();
 
-            var fdv = cssexcept.GroupBy(m => string.Join(", ", m.datasources.Item2)).Select(m => m.Select(n => new WhereList { WhereExpression = n.where, innerDatasources = n.datasources.Item2 }).ToList()).ToList(); 
+            var otherSourceGroups = otherSourceConditions.GroupBy(m => string.Join(", ", m.datasources.Item2)).Select(m => m.Select(n => new WhereList { WhereExpression = n.where, innerDatasources = n.datasources.Item2 }).ToList()).ToList(); 
 
             var joinClauses = DatasourceColumnsInterRelation.GetInstance().GetPath(allDs).Select((m, mIndex) => string.Format("{0} {4} [{1}] as [id{2}] On {3}",
                 mIndex != 0 ? "" : "[" + db.tbl_DataSources.Find(m.Left).TableName + "] as [id" + m.Left + "]",
@@ -360,27 +360,27 @@ namespace Web.Areas.Charts.Controllers
                 string.Join(" AND ", m.Conditions.Select(n => $"{n.LeftFormula} {n.operand} {n.RightFormula}")),
                 m.JoinType)).ToList();
 
-            var Where = fdv.Select((m, i) => GetTableResult.GetFilterInnerJoin( m, allDs, db, "filter_" + i,expParam)).Where(m => m != null).ToList();
+            var filterJoins = otherSourceGroups.Select((m, i) => GetTableResult.GetFilterInnerJoin( m, allDs, db, "filter_" + i,expParam)).Where(m => m != null).ToList();
 
-            var innerJoinPivot = string.Join("", Where.Select(m => m[1]).ToList());
+            var innerJoinPivot = string.Join("", filterJoins.Select(m => m[1]).ToList());
 
-            var op = "";
+            var fromClause = "";
             if (allDs.Count == 1)
             {
-                op = "[" + db.tbl_DataSources.Find(allDs.First()).TableName + "] AS [id" + allDs.First() + "]";
+                fromClause = "[" + db.tbl_DataSources.Find(allDs.First()).TableName + "] AS [id" + allDs.First() + "]";
             }
             else
             {
-                op = string.Join(" ", joinClauses);
+                fromClause = string.Join(" ", joinClauses);
             }
 
             var extraFilter =
-                Where.Count > 0
+                filterJoins.Count > 0
                     ? " and " + string.Join(" and ",
-                          Where.Select(m => m[3]).ToList())
+                          filterJoins.Select(m => m[3]).ToList())
                       : "";
 
-            var exceptfilterslist = css.Select(m => { var tt = GetTableResult.GetUserPropertyCondition(m, expParam, m.Key, "");  return string.Join(" "+tt.op+" ",tt.list); }).Where(m => !string.IsNullOrEmpty(m?.Trim())).ToList();
+            var exceptfilterslist = ownConditions.Select(m => { var tt = GetTableResult.GetUserPropertyCondition(m, expParam, m.Key, "");  return string.Join(" "+tt.op+" ",tt.list); }).Where(m => !string.IsNullOrEmpty(m?.Trim())).ToList();
             var queryFilters = string.Join(" ) AND ( ", exceptfilterslist);
  
             var SqlQuery = string.Format(
@@ -388,7 +388,7 @@ namespace Web.Areas.Charts.Controllers
                 "                FROM {4}  WHERE {1} {5} {11} {8}",
                 id.formula, parent2.formula, name == null ? "" : ", " + name.formula,
                 type == null ? "" : ", " + type.formula,
-                op,
+                fromClause,
                 (parent == null ? root : " = @parent") + extraFilter, ChartInfo.DataSourceId,
                 Regex.Replace(parent2.formula, "\\[id\\d+\\]\\.", ""),
                 string.IsNullOrEmpty(sortFormula) ? "" : " ORDER BY " + sortFormula + " " + id.sortOrder, innerJoinPivot, table,
@@ -400,14 +400,14 @@ namespace Web.Areas.Charts.Controllers
             bool isFresh = true;
             RefreshManager manager = RefreshManager.GetInstance();
 
-            RefreshManager.Request times = await manager.Refresh(new RefreshManager.Request()
+            RefreshManager.Request refreshResponse = await manager.Refresh(new RefreshManager.Request()
             {
                 DatasourceId = (long)ChartInfo.DataSourceId,
                 Datasource = datasource,
                 SessionUsername = User.Identity.Name
             }, false, LogManager.GetRouteInfo(this));
 
-            if (times?.Times == null)
+            if (refreshResponse?.Times == null)
             {
                 isFresh = false;
             }
@@ -529,8 +529,8 @@ namespace Web.Areas.Charts.Controllers
                 treeBy = id.Name,
                 this_tag_source_name = datasource.Id,
                 this_tag_chart_Id = ChartInfo.Id,
-                dates = times?.Times,
-                this_tag_chart_lastPreperationDateException = times?.ExceptionMessage,
+                dates = refreshResponse?.Times,
+                this_tag_chart_lastPreperationDateException = refreshResponse?.ExceptionMessage,
                 ds2 = values2,
                 disableFilter = filterException?.filterException?.disableFilter ?? false,
                 relatedD = DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew((int)datasource.Id)
