@@ -332,8 +332,8 @@ namespace Web.api
 
             List<string[]> expParam = new List<string[]>();
 
-            var excpetion = new JavaScriptSerializer().Deserialize<BLL.Process.DataProvider.FilterException>(model.ChartInfo.Detail);
-            var where = ChartDataController.getGlobalFilters(model.otherFilters, model.userControlFilter, false, model.ChartInfo, model.ChartInPageId, User.Identity.Name, excpetion, null);
+            var filterException = new JavaScriptSerializer().Deserialize<BLL.Process.DataProvider.FilterException>(model.ChartInfo.Detail);
+            var where = ChartDataController.getGlobalFilters(model.otherFilters, model.userControlFilter, false, model.ChartInfo, model.ChartInPageId, User.Identity.Name, filterException, null);
 
 
 
@@ -352,12 +352,12 @@ namespace Web.api
             if (allDs.Count == 0)
                 allDs.Add((int)datasource.Id);
 
-            var att = BLL.Process.GetTableResult.GetWhereConditionsList(model.ChartInfo, User.Identity.Name, new Stack<KeyValue>(), where, model.userVariable, allDs).Select(
+            var conditions = BLL.Process.GetTableResult.GetWhereConditionsList(model.ChartInfo, User.Identity.Name, new Stack<KeyValue>(), where, model.userVariable, allDs).Select(
                 m => new { where = m, datasources = TableFromPivot.GetDatasourceInFormulaInt(m.Key) }
               ).ToList();
 
-            var havalareList = att.ToList().Where(m => m.datasources.Item2.Except(allDs).Count() == 0).Select(m => m.where).ToList();
-            var dim = att.ToList().Where(m => m.datasources.Item2.Except(allDs).Count() > 0).GroupBy(
+            var ownConditions = conditions.ToList().Where(m => m.datasources.Item2.Except(allDs).Count() == 0).Select(m => m.where).ToList();
+            var otherSourceGroups = conditions.ToList().Where(m => m.datasources.Item2.Except(allDs).Count() > 0).GroupBy(
                           m => string.Join(", ", m.datasources.Item2)
                       ).Select(m => m.Select(n => new WhereList()
                       {
@@ -370,9 +370,9 @@ namespace Web.api
              , string.Join(" AND ", m.Conditions.Select(n => string.Format("{0} {1} {2}", n.LeftFormula, n.operand, n.RightFormula))), m.JoinType)
              ).ToList();
 
-            var filters = dim.Select((m, i) => GetTableResult.GetFilterInnerJoin(m, allDs, db, "filter_" + i, expParam)).Where(m => m != null).ToList();
+            var filters = otherSourceGroups.Select((m, i) => GetTableResult.GetFilterInnerJoin(m, allDs, db, "filter_" + i, expParam)).Where(m => m != null).ToList();
 
-            var innerJoinfiltersQueroy = string.Join(
+            var innerJoinFiltersQuery = string.Join(
                    "",
                    filters.Select(m => m[1]).ToList());
             string innerJoinQuery = "";
@@ -384,7 +384,7 @@ namespace Web.api
             if (filters.Count > 0)
                 dimWhereStr = " and " + string.Join(" and ", filters.Select(m => m[3]).ToList());
 
-            string havalareStr = string.Join(" ) AND ( ", havalareList.Select(async m =>
+            string ownConditionsSql = string.Join(" ) AND ( ", ownConditions.Select(async m =>
             {
                 var res = await GetTableResult.GetUserPropertyCondition(m, expParam, key: (m.Key));
                 return string.Join(" " + res.op + " ", res.list);
@@ -401,9 +401,9 @@ namespace Web.api
               id.formula, parent.formula, name == null ? "" : ", " + name.formula, type == null ? "" : ", " + type.formula, innerJoinQuery,
               (model.parent == null ? parentSql : " = @parent") + dimWhereStr,
               model.ChartInfo.DataSourceId, Regex.Replace(parent.formula, @"\[id\d+\]\.", ""), String.IsNullOrEmpty(sortBy) ? "" : " ORDER BY " + sortBy + " " + id.sortOrder,
-              innerJoinfiltersQueroy,
+              innerJoinFiltersQuery,
               table,
-              String.IsNullOrEmpty(havalareStr) ? "" : " and (" + havalareStr + ")"
+              String.IsNullOrEmpty(ownConditionsSql) ? "" : " and (" + ownConditionsSql + ")"
           );
             bool isFresh = true;
 
@@ -532,7 +532,7 @@ namespace Web.api
                     times = refreshResponse?.Times?.ToArray(),
                     refreshmessage = refreshResponse?.ExceptionMessage,
                     treeData2 = result2,
-                    disableFilter = excpetion?.filterException?.disableFilter == true,
+                    disableFilter = filterException?.filterException?.disableFilter == true,
                     relatedChartsId = DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew((int)datasource.Id)
                 });
             }

@@ -95,11 +95,11 @@ namespace Web.api
                 #endregion
 
                 EDMs.tbl_Charts selectChart = null;
-                var securityUtilAtionId = -1;
+                var dataSourceId = -1;
                 if (dataModel.chartId != -1)
                 {
                     selectChart = (from m in db.tbl_Charts where m.Id == dataModel.chartId select m).FirstOrDefault();
-                    securityUtilAtionId = (int)(selectChart.tbl_DataSources.FirstOrDefault()?.Id ?? 0);
+                    dataSourceId = (int)(selectChart.tbl_DataSources.FirstOrDefault()?.Id ?? 0);
 
                     xtimeList.Add("1.1=" + stopwatch.ElapsedMilliseconds);
                     if(ClientLicenseManager.GetInstance().License.SecurityCert &&
@@ -108,7 +108,7 @@ namespace Web.api
                         throw new UserErrorException("نمودار به طور غیر مجاز تغییر کرده است");
 
                     xtimeList.Add("1.2=" + stopwatch.ElapsedMilliseconds);
-                    dataModel.ChartInfo = ChartInfo.GetChartInfo(selectChart, securityUtilAtionId);
+                    dataModel.ChartInfo = ChartInfo.GetChartInfo(selectChart, dataSourceId);
                     xtimeList.Add("1.3=" + stopwatch.ElapsedMilliseconds);
                 }
 
@@ -420,7 +420,7 @@ namespace Web.api
 
                 lastUpdateDiff = dsTmp.LastRefresh != null ? (DateTime.Now - (dsTmp.LastRefresh ?? DateTime.Now)).TotalSeconds : -1;
 
-                var time_x123_tmp = new
+                var lastRefresh = new
                 {
                     x = calendar.GetYear(dsTmp.LastRefresh ?? DateTime.Now),
                     m = calendar.GetMonth(dsTmp.LastRefresh ?? DateTime.Now),
@@ -443,7 +443,7 @@ namespace Web.api
                 history.Add("selectedItem", dataModel.selectedItem);
                 history.Add("Description", dataModel.ChartInfo.Description);
 
-                history.Add("LastRefresh", dsTmp.LastRefresh != null ? time_x123_tmp : null);
+                history.Add("LastRefresh", dsTmp.LastRefresh != null ? lastRefresh : null);
                 var translatedTitle = Messages.GetTraslate(lang, (int)Messages.Part.Chart, dataModel.chartId) ??
                                         dataModel.ChartInfo.Title;
                 history.Add("title", (object)translatedTitle);

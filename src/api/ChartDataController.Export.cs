@@ -33,7 +33,7 @@ namespace Web.api
             var secondUniquename = Uniquename;
             var routeInfo = LogManager.GetRouteInfo(this);
             Permissions.HasPermissionForActionWithException(Permissions.ResouceType.Chart, Id, (int)Permissions.PermissionType.View, User.Identity.Name, routeInfo);
-            var buildy = ChartInfo.GetChartInfo(Id);
+            var chartInfo = ChartInfo.GetChartInfo(Id);
             var dataSource = new EDMs.DashboardAppDataEntities().tbl_Charts.Find(Id).tbl_DataSources.First().Id;
 
             var ds = new BLL.Process.DataSource.DataSourceAddMsOlap(dataSource, LogManager.GetRouteInfo(this));
@@ -71,7 +71,7 @@ namespace Web.api
             }
 
             result =
-                (new AnalysisHelper(dataSource, User.Identity.Name, LogManager.GetRouteInfo(this))).GetMember(buildy.CubeName, exp, 500, query, sortby, order,
+                (new AnalysisHelper(dataSource, User.Identity.Name, LogManager.GetRouteInfo(this))).GetMember(chartInfo.CubeName, exp, 500, query, sortby, order,
                     additionalWhere, expParam);
 
             var orgDim = hierarchies.Where(m =>
@@ -83,15 +83,15 @@ namespace Web.api
             }
             
             var sessionDim = new List<HierarchyInfo>();
-            if (buildy.Hierarchies != null)
-                sessionDim.AddRange(buildy.Hierarchies);
-            if (buildy.SeriesLevel != null)
-                sessionDim.AddRange(buildy.SeriesLevel);
-            if (buildy.Where != null)
-                sessionDim.AddRange(buildy.Where);
+            if (chartInfo.Hierarchies != null)
+                sessionDim.AddRange(chartInfo.Hierarchies);
+            if (chartInfo.SeriesLevel != null)
+                sessionDim.AddRange(chartInfo.SeriesLevel);
+            if (chartInfo.Where != null)
+                sessionDim.AddRange(chartInfo.Where);
             var dim = sessionDim.Where(m => m.OrgFormula.Equals(secondUniquename)).FirstOrDefault();
 
-            var midRes = result.Select(
+            var members = result.Select(
                                 (m) => new FilterHierarchyInfo.Member
                                 {
                                     orgRelated = dim?.OrgRelated,
@@ -105,7 +105,7 @@ namespace Web.api
                                     isOfficial = (bool)(((IDictionary<String, object>)m.nodes)["LEVEL_IS_OFFICIAL"]),
                             }).ToList();
 
-            return Ok(midRes);
+            return Ok(members);
         }
 
         public class DataApi
@@ -297,8 +297,8 @@ namespace Web.api
         {
             var series = JsonConvert.DeserializeObject<ChartDetail>(ChartInfo.Detail);
 
-            var sss = await AlertController.getChartData(ChartInfo, series, routeInfo, null, filters);
-            var d = JsonConvert.DeserializeObject<BLL.Process.Alert.ChartResult>((JsonConvert.SerializeObject(sss)));
+            var chartData = await AlertController.getChartData(ChartInfo, series, routeInfo, null, filters);
+            var d = JsonConvert.DeserializeObject<BLL.Process.Alert.ChartResult>((JsonConvert.SerializeObject(chartData)));
             if (!d.result)
             {
                 throw new Exception(d.org["errorMessage"].ToString());

@@ -37,9 +37,9 @@ namespace Web.api
                 permission = Permissions.HasPermissionForAction((int)enums.ModuleName.chart, data.chartId, (int)enums.EnumAction.dashboard, username, null);
             }
 
-            var temp1 = DataSources.CheckDisableDatasource(data.ChartInfo, data.notEditMode, permission, routeInfo);
-            if (temp1 != null)
-                return temp1;
+            var disabledDatasource = DataSources.CheckDisableDatasource(data.ChartInfo, data.notEditMode, permission, routeInfo);
+            if (disabledDatasource != null)
+                return disabledDatasource;
 
             var varMembers = new List<string>();
             bool success = true;
@@ -242,10 +242,9 @@ namespace Web.api
                 (z as GetTableResult).setTop(top);
 
             z.SetGlobalFilters(gf);
-            var t = await z.getResult(new Stack<KeyValue>(), data.userVariable, routeInfo);
-            string k = t;
+            string resultJson = await z.getResult(new Stack<KeyValue>(), data.userVariable, routeInfo);
             var cchSeries = new List<string>();
-            cchSeries.Add(k);
+            cchSeries.Add(resultJson);
 
             var cctSeries = new List<List<KeyValueUpper>>();
 
@@ -275,7 +274,7 @@ namespace Web.api
                     cctSeries.Add(decode_2.fields);
                 }
             }
-            var r3 = (Dictionary<string, object>)serializer.DeserializeObject(k);
+            var r3 = (Dictionary<string, object>)serializer.DeserializeObject(resultJson);
             int isPivot;
             if (!r3.ContainsKey("isPivot"))
             {
@@ -298,8 +297,8 @@ namespace Web.api
                 {
                     try
                     {
-                        string num = cchSeries[i];
-                        var Row = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(num, new { matrix = new List<DimensionInfo>() });
+                        string json = cchSeries[i];
+                        var Row = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(json, new { matrix = new List<DimensionInfo>() });
 
                         var temp = Row.matrix.Select(m => new KeyValue()
                         {

@@ -334,9 +334,9 @@ namespace Web.api
             var chart = BLL.Process.Chart.GetChart(id);
 
             //chart message
-            var nn = BLL.Language.Messages.GetTraslate((int?)BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(User.Identity.Name).Detail).GetLanguage(), BLL.Process.Messages.ObjectType.Chart, chart.Id);
-            if (!String.IsNullOrEmpty(nn))
-                chart.Name = nn;
+            var translatedName = BLL.Language.Messages.GetTraslate((int?)BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(User.Identity.Name).Detail).GetLanguage(), BLL.Process.Messages.ObjectType.Chart, chart.Id);
+            if (!String.IsNullOrEmpty(translatedName))
+                chart.Name = translatedName;
 
 
 
@@ -374,7 +374,7 @@ namespace Web.api
 
             BLL.Security.Users.ResetGlobalVariables(User.Identity.Name);
 
-            var ov = new BLL.Process.ManagementOnly()
+            var management = new BLL.Process.ManagementOnly()
             {
                 notifications=BLL.Process.NotificationData.getFromDb(id,db)
             };
@@ -389,7 +389,7 @@ namespace Web.api
                 dataSourceDataType = dataType,
                 chart = chart,
                 cubeNames = cubes,
-                management=ov,
+                management=management,
                 sign = signMatch,
                 guid = chart.ApiKey,
                 api = ClientLicenseManager.GetInstance(false).License.Api
@@ -549,7 +549,7 @@ namespace Web.api
             }
             var allBytes = File.ReadAllBytes(fileName);
             var charts = JsonConvert.DeserializeObject<List<ChartExportModel>>(Encoding.UTF8.GetString(allBytes));
-            var mm = charts.Select(m => new
+            var list = charts.Select(m => new
             {
                 
                     name= m.Name,
@@ -558,7 +558,7 @@ namespace Web.api
                     type = m.Type,
                     isCustom = m.IsCustom
             }).ToList();
-            return Ok(new { data =mm});
+            return Ok(new { data =list});
         }
 
         private string getFileName(string name = null)
@@ -988,32 +988,32 @@ namespace Web.api
 
             using (EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities())
             {
-                var insertId = BLL.Process.Chart.Clone(model.Id, true);
+                var clonedChart = BLL.Process.Chart.Clone(model.Id, true);
                 db.SaveChanges();
 
 
                 var user = BLL.Security.Users.getUserByUsername(User.Identity.Name);
-                var c = db.tbl_Charts.Find(insertId.Id);
+                var c = db.tbl_Charts.Find(clonedChart.Id);
                 c.OwnerUser = user.Id;
                 c.UserId = user.Id;
                 c.LastModifiedTime = DateTime.Now;
 
 
                 //remove parent menu
-                var mcs = db.tbl_Menu_Chart.Where(m => m.ChartId == insertId.Id).ToList();
+                var mcs = db.tbl_Menu_Chart.Where(m => m.ChartId == clonedChart.Id).ToList();
                 db.tbl_Menu_Chart.RemoveRange(mcs);
 
                 //add parent menu
                 EDMs.tbl_Menu_Chart menuChart = new EDMs.tbl_Menu_Chart();
-                menuChart.ChartId = insertId.Id;
+                menuChart.ChartId = clonedChart.Id;
                 menuChart.MenuId = model.PageId;
                 db.tbl_Menu_Chart.Add(menuChart);
                 db.SaveChanges();
 
-                BLL.Process.Chart.setSign(insertId.Id);
+                BLL.Process.Chart.setSign(clonedChart.Id);
                 
 
-                return Ok(new { success = true, chartId= insertId.Id, chartInPageId = db.tbl_Menu_Chart.FirstOrDefault(m => m.ChartId == insertId.Id && m.MenuId == model.PageId)?.Id });
+                return Ok(new { success = true, chartId= clonedChart.Id, chartInPageId = db.tbl_Menu_Chart.FirstOrDefault(m => m.ChartId == clonedChart.Id && m.MenuId == model.PageId)?.Id });
 
             }
             
