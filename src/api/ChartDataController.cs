@@ -233,9 +233,10 @@ namespace Web.api
                         }
                         propKey = h == null ? null :
                         JsonConvert.SerializeObject(
-                        new ht<int, string, string>(
-                            (int)(chart.tbl_DataSources.FirstOrDefault()?.Id ?? 0),
-                            h.UniqueName, chart.CubeName));
+                        new
+                        {
+                            item1 = (int)(chart.tbl_DataSources.FirstOrDefault()?.Id ?? 0),
+                            item2 = h.UniqueName, item3 = chart.CubeName });
                     }
                     else
                     {
