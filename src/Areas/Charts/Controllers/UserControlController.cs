@@ -95,12 +95,12 @@ namespace Web.Areas.Charts.Controllers
 
             //######### Columns in Filters #########
             BLL.Security.UsersProperty global_filter = null;
-            List<HierarchyInfo> hi = new List<HierarchyInfo>();
-            if (ChartInfo.Hierarchies != null) { hi.AddRange(ChartInfo.Hierarchies); }
-            if (ChartInfo.SeriesLevel != null) { hi.AddRange(ChartInfo.SeriesLevel); }
-            if (ChartInfo.Where != null) { hi.AddRange(ChartInfo.Where); }
+            List<HierarchyInfo> hierarchies = new List<HierarchyInfo>();
+            if (ChartInfo.Hierarchies != null) { hierarchies.AddRange(ChartInfo.Hierarchies); }
+            if (ChartInfo.SeriesLevel != null) { hierarchies.AddRange(ChartInfo.SeriesLevel); }
+            if (ChartInfo.Where != null) { hierarchies.AddRange(ChartInfo.Where); }
 
-            HierarchyInfo x = hi.First(m => m.Name.Equals(dimensionName));
+            HierarchyInfo x = hierarchies.First(m => m.Name.Equals(dimensionName));
 
             if (type != -1)
             {
@@ -158,9 +158,9 @@ namespace Web.Areas.Charts.Controllers
                 var dims = exceptions?.filterException?.fields?.Select((HierarchyInfo m) => { return m.UniqueName; }).ToList();
             }
 
-            var api = await mDataSource.getResult(new Stack<BLL.Process.KeyValue>(), null, routeInfo, null);
+            var resultJson = await mDataSource.getResult(new Stack<BLL.Process.KeyValue>(), null, routeInfo, null);
 
-            var dic = new JavaScriptSerializer().DeserializeObject(api) as System.Collections.Generic.Dictionary<string, object>;
+            var dic = new JavaScriptSerializer().DeserializeObject(resultJson) as System.Collections.Generic.Dictionary<string, object>;
 
             if (((dic["isPivot"] as int?) ?? -1) > -1)
             {

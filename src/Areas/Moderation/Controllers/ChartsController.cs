@@ -49,7 +49,7 @@ namespace Web.Areas.Moderation.Controllers
             ViewBag.Permissions = rolePermissions;
             ViewBag.Pages = db.tbl_Menus.Where(m => m.Type == (int)MenuType.Chart);
             ViewBag.Roles = db.security_Roles;
-            tbl_Charts chart = db.tbl_Charts.Find(new object[] { Id });
+            tbl_Charts chart = db.tbl_Charts.Find(Id);
 
             Permissions.HasFunctionalPermissionWithException(permissions.fileEdit, User.Identity.Name, routeInfo);
             ViewBag.DataSources = DataSources.GetList(User.Identity.Name);
