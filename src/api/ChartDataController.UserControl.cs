@@ -202,12 +202,12 @@ namespace Web.api
                 };
             }
 
-            IData z;
+            IData provider;
             if (isOlap)
-                z = new GetOlapResult(username, null);
+                provider = new GetOlapResult(username, null);
             else
             {
-                z = new GetTableResult(username, null, null, data.notEditMode);
+                provider = new GetTableResult(username, null, null, data.notEditMode);
                 if (data.ChartInfo.SeriesLevel == null || data.ChartInfo.SeriesLevel.Count == 0)
                 {
                     var firstHie = data.ChartInfo.Hierarchies.FirstOrDefault();
@@ -226,7 +226,7 @@ namespace Web.api
                 {
                     if (fObj["chartProp"]["info"]["useSql"].ToString().ToLower() == "true")
                     {
-                        (z as GetTableResult).setForcedModel((int)enums.DataSourceModelType.Sql);
+                        (provider as GetTableResult).setForcedModel((int)enums.DataSourceModelType.Sql);
                     }
                 }
                 catch (Exception)
@@ -237,12 +237,12 @@ namespace Web.api
             int rows = data.top == 0 ? 100 : data.top;
             var top = rows;
 
-            z.SetChartInfo(data.ChartInfo, cancellationToken);
-            if (z is GetTableResult)
-                (z as GetTableResult).setTop(top);
+            provider.SetChartInfo(data.ChartInfo, cancellationToken);
+            if (provider is GetTableResult)
+                (provider as GetTableResult).setTop(top);
 
-            z.SetGlobalFilters(gf);
-            string resultJson = await z.getResult(new Stack<KeyValue>(), data.userVariable, routeInfo);
+            provider.SetGlobalFilters(gf);
+            string resultJson = await provider.getResult(new Stack<KeyValue>(), data.userVariable, routeInfo);
             var cchSeries = new List<string>();
             cchSeries.Add(resultJson);
 
@@ -254,7 +254,7 @@ namespace Web.api
                 for (int r = 1; r < data.ChartInfo.Hierarchies.Count; r++)
                 {
                     int? DatasourceId = TableFromPivot.GetDatasourceInFormulaInt(data.ChartInfo.Hierarchies[r].formula)?.Item2?.First();
-                    var t_1 = await GetColumnMembers_impl(new UserControlModel()
+                    var columnMembers = await GetColumnMembers_impl(new UserControlModel()
                     {
                         chartId = -1,
                         ChartInfo = new ChartInfo()
@@ -268,26 +268,26 @@ namespace Web.api
                         notEditMode = data.notEditMode
                     }, cancellationToken, username, routeInfo);
 
-                    var t_2 = JsonConvert.SerializeObject(t_1);
-                    var tt_2 = new { fields = new List<KeyValueUpper>() };
-                    var decode_2 = JsonConvert.DeserializeAnonymousType(t_2, tt_2);
-                    cctSeries.Add(decode_2.fields);
+                    var columnMembersJson = JsonConvert.SerializeObject(columnMembers);
+                    var membersShape = new { fields = new List<KeyValueUpper>() };
+                    var decodedMembers = JsonConvert.DeserializeAnonymousType(columnMembersJson, membersShape);
+                    cctSeries.Add(decodedMembers.fields);
                 }
             }
-            var r3 = (Dictionary<string, object>)serializer.DeserializeObject(resultJson);
+            var resultDic = (Dictionary<string, object>)serializer.DeserializeObject(resultJson);
             int isPivot;
-            if (!r3.ContainsKey("isPivot"))
+            if (!resultDic.ContainsKey("isPivot"))
             {
                 isPivot = (int)enums.Chart.other;
             }
             else
             {
-                isPivot = r3["isPivot"] as int? ?? -1;
+                isPivot = resultDic["isPivot"] as int? ?? -1;
             }
 
-            if (r3.ContainsKey("result") && !(bool)r3["result"])
+            if (resultDic.ContainsKey("result") && !(bool)resultDic["result"])
             {
-                return r3;
+                return resultDic;
             }
 
             if (isPivot > -1)
@@ -340,7 +340,7 @@ namespace Web.api
 
                 return new
                 {
-                    command = r3["command"],
+                    command = resultDic["command"],
                     result = true,
                     matrix = mat,
                     title = BLL.Language.Messages.GetTraslate(user.GetLanguage(), (int)enums.Translate.chart, data.chartId) ?? data.ChartInfo.Title,
