@@ -133,15 +133,15 @@ namespace Web.api
                 }
 
                 xtimeList.Add("1.6=" + stopwatch.ElapsedMilliseconds);
-                var ds1 = db.tbl_DataSources.FirstOrDefault(m => m.Id == dataModel.ChartInfo.DataSourceId);
+                var dataSourceRow = db.tbl_DataSources.FirstOrDefault(m => m.Id == dataModel.ChartInfo.DataSourceId);
                 xtimeList.Add("1.7=" + stopwatch.ElapsedMilliseconds);
                 if (!isNoSqlChart)
                 {
                     await RefreshManager.GetInstance().Refresh(
                         new BLL.Process.DataSource.RefreshManager.Request()
                         {
-                            DatasourceId = ds1.Id,
-                            Datasource = ds1,
+                            DatasourceId = dataSourceRow.Id,
+                            Datasource = dataSourceRow,
                             SessionUsername = User.Identity.Name,
                         }, false, routeInfo);
                 }
@@ -240,11 +240,11 @@ namespace Web.api
                     {
                         if ((dataModel?.ChartInfo?.DataSourceId ?? -1) > 0)
                         {
-                            var ds3 = db.tbl_DataSources.FirstOrDefault(m => m.Id == dataModel.ChartInfo.DataSourceId);
+                            var chartDataSource = db.tbl_DataSources.FirstOrDefault(m => m.Id == dataModel.ChartInfo.DataSourceId);
 
-                            if (ds3.Type == (int)DataSourceType.Join)
+                            if (chartDataSource.Type == (int)DataSourceType.Join)
                             {
-                                var deserializeDs = jss.Deserialize<JoinDatasourseModel>(ds3.Detail);
+                                var deserializeDs = jss.Deserialize<JoinDatasourseModel>(chartDataSource.Detail);
 
                                 var joinedDs = deserializeDs.selectedDs.Select(m => int.Parse(Regex.Replace(m, @"(\d+)-\d+", "$1")))
                                     .ToList();

@@ -298,31 +298,31 @@ namespace Web.api
             var series = JsonConvert.DeserializeObject<ChartDetail>(ChartInfo.Detail);
 
             var chartData = await AlertController.getChartData(ChartInfo, series, routeInfo, null, filters);
-            var d = JsonConvert.DeserializeObject<BLL.Process.Alert.ChartResult>((JsonConvert.SerializeObject(chartData)));
-            if (!d.result)
+            var chartResult = JsonConvert.DeserializeObject<BLL.Process.Alert.ChartResult>((JsonConvert.SerializeObject(chartData)));
+            if (!chartResult.result)
             {
-                throw new Exception(d.org["errorMessage"].ToString());
+                throw new Exception(chartResult.org["errorMessage"].ToString());
             }
 
             var matrix = new List<List<string>>();
-            if (d.matrix != null)
+            if (chartResult.matrix != null)
             {
-                var header = d.CurrentDimName.ToList();
-                header.AddRange(d.series.labels);
+                var header = chartResult.CurrentDimName.ToList();
+                header.AddRange(chartResult.series.labels);
                 matrix.Add(header);
 
-                for (int i = 0; i < d.matrix.Count; i++)
+                for (int i = 0; i < chartResult.matrix.Count; i++)
                 {
-                    var temp = d.matrix[i].captions.ToList();
-                    temp.AddRange(d.series.data[i]);
+                    var temp = chartResult.matrix[i].captions.ToList();
+                    temp.AddRange(chartResult.series.data[i]);
                     matrix.Add(temp);
                 }
             }
 
-            if (d.nonPivotMatrix != null)
+            if (chartResult.nonPivotMatrix != null)
             {
-                d.nonPivotMatrix.Insert(0, d.headers);
-                matrix = d.nonPivotMatrix;
+                chartResult.nonPivotMatrix.Insert(0, chartResult.headers);
+                matrix = chartResult.nonPivotMatrix;
             }
             var sb = new StringBuilder();
             matrix.ForEach(r =>

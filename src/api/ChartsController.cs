@@ -149,16 +149,16 @@ namespace Web.api
 
             var userDetail = BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(User.Identity.Name).Detail);
             t.Add($"3={sw.ElapsedMilliseconds / 1000}");
-            var l = userDetail.GetLanguage();
+            var lang = userDetail.GetLanguage();
 
 
             var packageMessages = db.tbl_Messages.Where(m =>
-                                       m.Lang == l
+                                       m.Lang == lang
                                        && m.ObjectType == (byte)BLL.Process.Messages.ObjectType.Package
                                  );
             t.Add($"4={sw.ElapsedMilliseconds / 1000}");
             var chartMessages = db.tbl_Messages.Where(m =>
-                                       m.Lang == l
+                                       m.Lang == lang
                                        && m.ObjectType == (byte)BLL.Process.Messages.ObjectType.Chart
                                  );
             t.Add($"5={sw.ElapsedMilliseconds / 1000}");
@@ -173,7 +173,7 @@ namespace Web.api
             var chartList = charts.
                                 GroupJoin(
                                     chartMessages,
-                                    c => new { Id = c.chart.Id, type = (int)BLL.Process.Messages.ObjectType.Chart, lang = l },
+                                    c => new { Id = c.chart.Id, type = (int)BLL.Process.Messages.ObjectType.Chart, lang = lang },
                                     m => new { Id = m.ObjectId, type = (int)m.ObjectType, lang = (int)m.Lang },
                                     (c, cm) => new { c = c, cm = cm }
                                 )
