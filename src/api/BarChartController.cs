@@ -79,7 +79,7 @@ namespace Web.api
         public async Task<IHttpActionResult> ExportToExcel(ExportModel model)
         {
             var RouteInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(1, model.ChartId, (int)BLL.Security.enProgs.chartContent, User.Identity.Name, RouteInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException(BLL.Security.Permissions.ContentsEnum.ReportsAndCharts, model.ChartId, (int)BLL.Security.enProgs.chartContent, User.Identity.Name, RouteInfo);
             var chartName = Messages.GetTraslate(
               BLL.Process.Session.TranslateEntityName.tbl_Charts,
               model.ChartId, User.Identity.Name) ?? "";
@@ -100,12 +100,11 @@ namespace Web.api
                 filterHierarchy = model.filterHierarchy,
                 rowCount = maxRowCount,
             };
-            var str = await new ChartDataController().getData(ChartDataModel);
+            var result = await new ChartDataController().getData(ChartDataModel);
 
 
 
-            var result = str;
-            List<BLL.Security.UsersProperty> FinalWhereList = str.ContainsKey("FinalWhereList") ? (List<BLL.Security.UsersProperty>)JsonConvert.DeserializeObject<List<BLL.Security.UsersProperty>>(JsonConvert.SerializeObject(result["FinalWhereList"]))
+            List<BLL.Security.UsersProperty> FinalWhereList = result.ContainsKey("FinalWhereList") ? JsonConvert.DeserializeObject<List<BLL.Security.UsersProperty>>(JsonConvert.SerializeObject(result["FinalWhereList"]))
                 : new List<BLL.Security.UsersProperty>();
             var where = string.Join("_", FinalWhereList.Where(m => m.ValuesType == (int)BLL.Security.propType.m2m).Select(m => string.Format("{0}_{1}", m.Caption, string.Join("_", m.Value))).ToList());
 
@@ -264,13 +263,13 @@ namespace Web.api
             bool EditPermission = false;
             if (model.chartId != -1)
             {
-                if (!BLL.Security.Permissions.HasPermissionForAction(1, model.chartId, 1, User.Identity.Name, null))
+                if (!BLL.Security.Permissions.HasPermissionForAction(BLL.Security.Permissions.ContentsEnum.ReportsAndCharts, model.chartId, BLL.Security.Permissions.ActionEnum.Show, User.Identity.Name, null))
                     return Ok(new
                     {
                         hasAccess = "false",
                         message = "Access Denied!"
                     });
-                EditPermission = BLL.Security.Permissions.HasPermissionForAction(1, model.chartId, 2, User.Identity.Name, null);
+                EditPermission = BLL.Security.Permissions.HasPermissionForAction(BLL.Security.Permissions.ContentsEnum.ReportsAndCharts, model.chartId, BLL.Security.Permissions.ActionEnum.Edit, User.Identity.Name, null);
             }
 
             if (model.ChartInfo == null || String.IsNullOrEmpty(model.ChartInfo.CubeName))
@@ -333,8 +332,8 @@ namespace Web.api
 
             List<string[]> expParam = new List<string[]>();
 
-            var excpetion = new JavaScriptSerializer().Deserialize<BLL.Process.DataProvider.FilterException>(model.ChartInfo.Detail);
-            var where = ChartDataController.getGlobalFilters(model.otherFilters, model.userControlFilter, false, model.ChartInfo, model.ChartInPageId, User.Identity.Name, excpetion, null);
+            var filterException = new JavaScriptSerializer().Deserialize<BLL.Process.DataProvider.FilterException>(model.ChartInfo.Detail);
+            var where = ChartDataController.getGlobalFilters(model.otherFilters, model.userControlFilter, false, model.ChartInfo, model.ChartInPageId, User.Identity.Name, filterException, null);
 
 
 
@@ -353,12 +352,12 @@ namespace Web.api
             if (allDs.Count == 0)
                 allDs.Add((int)datasource.Id);
 
-            var att = BLL.Process.GetTableResult.GetWhereConditionsList(model.ChartInfo, User.Identity.Name, new Stack<KeyValue>(), where, model.userVariable, allDs).Select(
+            var conditions = BLL.Process.GetTableResult.GetWhereConditionsList(model.ChartInfo, User.Identity.Name, new Stack<KeyValue>(), where, model.userVariable, allDs).Select(
                 m => new { where = m, datasources = TableFromPivot.GetDatasourceInFormulaInt(m.Key) }
               ).ToList();
 
-            var havalareList = att.ToList().Where(m => m.datasources.Item2.Except(allDs).Count() == 0).Select(m => m.where).ToList();
-            var dim = att.ToList().Where(m => m.datasources.Item2.Except(allDs).Count() > 0).GroupBy(
+            var ownConditions = conditions.ToList().Where(m => m.datasources.Item2.Except(allDs).Count() == 0).Select(m => m.where).ToList();
+            var otherSourceGroups = conditions.ToList().Where(m => m.datasources.Item2.Except(allDs).Count() > 0).GroupBy(
                           m => string.Join(", ", m.datasources.Item2)
                       ).Select(m => m.Select(n => new WhereList()
                       {
@@ -371,9 +370,9 @@ namespace Web.api
              , string.Join(" AND ", m.Conditions.Select(n => string.Format("{0} {1} {2}", n.LeftFormula, n.operand, n.RightFormula))), m.JoinType)
              ).ToList();
 
-            var filters = dim.Select((m, i) => GetTableResult.GetFilterInnerJoin(m, allDs, db, "filter_" + i, expParam)).Where(m => m != null).ToList();
+            var filters = otherSourceGroups.Select((m, i) => GetTableResult.GetFilterInnerJoin(m, allDs, db, "filter_" + i, expParam)).Where(m => m != null).ToList();
 
-            var innerJoinfiltersQueroy = string.Join(
+            var innerJoinFiltersQuery = string.Join(
                    "",
                    filters.Select(m => m[1]).ToList());
             string innerJoinQuery = "";
@@ -385,7 +384,7 @@ namespace Web.api
             if (filters.Count > 0)
                 dimWhereStr = " and " + string.Join(" and ", filters.Select(m => m[3]).ToList());
 
-            string havalareStr = string.Join(" ) AND ( ", havalareList.Select(async m =>
+            string ownConditionsSql = string.Join(" ) AND ( ", ownConditions.Select(async m =>
             {
                 var res = await GetTableResult.GetUserPropertyCondition(m, expParam, key: (m.Key));
                 return string.Join(" " + res.op + " ", res.list);
@@ -402,17 +401,15 @@ namespace Web.api
               id.formula, parent.formula, name == null ? "" : ", " + name.formula, type == null ? "" : ", " + type.formula, innerJoinQuery,
               (model.parent == null ? parentSql : " = @parent") + dimWhereStr,
               model.ChartInfo.DataSourceId, Regex.Replace(parent.formula, @"\[id\d+\]\.", ""), String.IsNullOrEmpty(sortBy) ? "" : " ORDER BY " + sortBy + " " + id.sortOrder,
-              innerJoinfiltersQueroy,
+              innerJoinFiltersQuery,
               table,
-              String.IsNullOrEmpty(havalareStr) ? "" : " and (" + havalareStr + ")"
+              String.IsNullOrEmpty(ownConditionsSql) ? "" : " and (" + ownConditionsSql + ")"
           );
             bool isFresh = true;
 
-            var dsrune = RefreshManager.GetInstance();
-            var refreshResponse = await dsrune.Refresh(new RefreshManager.Request() { DatasourceId = (long)model.ChartInfo.DataSourceId, Datasource = datasource, SessionUsername = User.Identity.Name }, RouteInfo: BLL.Log.LogManager.GetRouteInfo(this));
-            var refreshExceptin = refreshResponse;
+            var refreshResponse = await RefreshManager.GetInstance().Refresh(new RefreshManager.Request() { DatasourceId = (long)model.ChartInfo.DataSourceId, Datasource = datasource, SessionUsername = User.Identity.Name }, RouteInfo: BLL.Log.LogManager.GetRouteInfo(this));
 
-            if (refreshExceptin?.Times == null)
+            if (refreshResponse?.Times == null)
             {
                 isFresh = false;
             }
@@ -503,7 +500,7 @@ namespace Web.api
                 #endregion
 
                 #region tazegi
-                var cc = datasource; PersianCalendar pc = new PersianCalendar();
+                PersianCalendar pc = new PersianCalendar();
 
 
 
@@ -519,23 +516,23 @@ namespace Web.api
                     title = model.ChartInfo.Title,
                     description = model.ChartInfo.Description,
                     isFresh,
-                    time = cc.LastRefresh == null ? null : new
+                    time = datasource.LastRefresh == null ? null : new
                     {
-                        year = pc.GetYear(cc.LastRefresh ?? DateTime.Now),
-                        month = pc.GetMonth(cc.LastRefresh ?? DateTime.Now),
-                        day = pc.GetDayOfMonth(cc.LastRefresh ?? DateTime.Now),
-                        hour = pc.GetHour(cc.LastRefresh ?? DateTime.Now),
-                        min = pc.GetMinute(cc.LastRefresh ?? DateTime.Now),
-                        second = pc.GetSecond(cc.LastRefresh ?? DateTime.Now),
-                        Total = cc.LastRefresh == null ? -1 : (DateTime.Now - (cc.LastRefresh ?? DateTime.Now)).TotalSeconds,
+                        year = pc.GetYear(datasource.LastRefresh ?? DateTime.Now),
+                        month = pc.GetMonth(datasource.LastRefresh ?? DateTime.Now),
+                        day = pc.GetDayOfMonth(datasource.LastRefresh ?? DateTime.Now),
+                        hour = pc.GetHour(datasource.LastRefresh ?? DateTime.Now),
+                        min = pc.GetMinute(datasource.LastRefresh ?? DateTime.Now),
+                        second = pc.GetSecond(datasource.LastRefresh ?? DateTime.Now),
+                        Total = datasource.LastRefresh == null ? -1 : (DateTime.Now - (datasource.LastRefresh ?? DateTime.Now)).TotalSeconds,
                     },
                     name = id.Name,
                     datasourceId = datasource.Id,
                     chartId = model.ChartInfo.Id,
-                    times = refreshExceptin?.Times?.ToArray(),
-                    refreshmessage = refreshExceptin?.ExceptionMessage,
+                    times = refreshResponse?.Times?.ToArray(),
+                    refreshmessage = refreshResponse?.ExceptionMessage,
                     treeData2 = result2,
-                    disableFilter = excpetion?.filterException?.disableFilter == true,
+                    disableFilter = filterException?.filterException?.disableFilter == true,
                     relatedChartsId = DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew((int)datasource.Id)
                 });
             }

@@ -109,8 +109,7 @@ namespace Web.api
             if (dataModel.id != 2)
                 chart.Aggregations = null;
 
-            var output = await chart.RunChart(dataModel.chartInPageId, dataModel.dataSource, dataModel.cubeType);
-            return output;
+            return await chart.RunChart(dataModel.chartInPageId, dataModel.dataSource, dataModel.cubeType);
         }
         public static List<UsersProperty> getGlobalFilters(List<Filter> otherFilters, List<UserControlFilter> userControlFilter,
             bool isOlap, ChartInfo chartInfo, int ChartInPageId, string username, BLL.Process.DataProvider.FilterException fex, List<EtcFilter> etcFilters)
@@ -234,9 +233,10 @@ namespace Web.api
                         }
                         propKey = h == null ? null :
                         JsonConvert.SerializeObject(
-                        new ht<int, string, string>(
-                            (int)(chart.tbl_DataSources.FirstOrDefault()?.Id ?? 0),
-                            h.UniqueName, chart.CubeName));
+                        new
+                        {
+                            item1 = (int)(chart.tbl_DataSources.FirstOrDefault()?.Id ?? 0),
+                            item2 = h.UniqueName, item3 = chart.CubeName });
                     }
                     else
                     {
@@ -450,7 +450,7 @@ namespace Web.api
         [HttpPost]
         public IHttpActionResult run([FromBody] UserControlModel data)
         {
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, LogManager.GetRouteInfo(this));
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, LogManager.GetRouteInfo(this));
             var query = data.query;
             var result = BLL.Process.DataProvider.DaxUtils.runDax(query);
             return Json(new
@@ -468,7 +468,7 @@ namespace Web.api
             .tbl_Charts.Find(Id).tbl_DataSources.First().Id,
                     routeInfo: RouteInfo);
             string json;
-            if (DS.Type == 1 && DS.Query == null)
+            if (DS.Type == (int)DataSourceType.Olap && DS.Query == null)
             {
                 OlapForm.GetOlapResult result = new OlapForm.GetOlapResult(User.Identity.Name, null);
                 result.SetChartInfo(chartInfo, cancellationToken);

@@ -149,16 +149,16 @@ namespace Web.api
 
             var userDetail = BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(User.Identity.Name).Detail);
             t.Add($"3={sw.ElapsedMilliseconds / 1000}");
-            var l = userDetail.GetLanguage();
+            var lang = userDetail.GetLanguage();
 
 
             var packageMessages = db.tbl_Messages.Where(m =>
-                                       m.Lang == l
+                                       m.Lang == lang
                                        && m.ObjectType == (byte)BLL.Process.Messages.ObjectType.Package
                                  );
             t.Add($"4={sw.ElapsedMilliseconds / 1000}");
             var chartMessages = db.tbl_Messages.Where(m =>
-                                       m.Lang == l
+                                       m.Lang == lang
                                        && m.ObjectType == (byte)BLL.Process.Messages.ObjectType.Chart
                                  );
             t.Add($"5={sw.ElapsedMilliseconds / 1000}");
@@ -173,7 +173,7 @@ namespace Web.api
             var chartList = charts.
                                 GroupJoin(
                                     chartMessages,
-                                    c => new { Id = c.chart.Id, type = (int)BLL.Process.Messages.ObjectType.Chart, lang = l },
+                                    c => new { Id = c.chart.Id, type = (int)BLL.Process.Messages.ObjectType.Chart, lang = lang },
                                     m => new { Id = m.ObjectId, type = (int)m.ObjectType, lang = (int)m.Lang },
                                     (c, cm) => new { c = c, cm = cm }
                                 )
@@ -260,7 +260,7 @@ namespace Web.api
                         {
                             pages = m.pages,
                             id = m.id,
-                            type = (int)m.type,
+                            type = m.type,
                             name = m.name,
                             chartType = m.chartType,
                             isCustom = m.isCustom,
@@ -334,9 +334,9 @@ namespace Web.api
             var chart = BLL.Process.Chart.GetChart(id);
 
             //chart message
-            var nn = BLL.Language.Messages.GetTraslate((int?)BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(User.Identity.Name).Detail).GetLanguage(), BLL.Process.Messages.ObjectType.Chart, chart.Id);
-            if (!String.IsNullOrEmpty(nn))
-                chart.Name = nn;
+            var translatedName = BLL.Language.Messages.GetTraslate((int?)BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(User.Identity.Name).Detail).GetLanguage(), BLL.Process.Messages.ObjectType.Chart, chart.Id);
+            if (!String.IsNullOrEmpty(translatedName))
+                chart.Name = translatedName;
 
 
 
@@ -374,7 +374,7 @@ namespace Web.api
 
             BLL.Security.Users.ResetGlobalVariables(User.Identity.Name);
 
-            var ov = new BLL.Process.ManagementOnly()
+            var management = new BLL.Process.ManagementOnly()
             {
                 notifications=BLL.Process.NotificationData.getFromDb(id,db)
             };
@@ -389,7 +389,7 @@ namespace Web.api
                 dataSourceDataType = dataType,
                 chart = chart,
                 cubeNames = cubes,
-                management=ov,
+                management=management,
                 sign = signMatch,
                 guid = chart.ApiKey,
                 api = ClientLicenseManager.GetInstance(false).License.Api
@@ -549,7 +549,7 @@ namespace Web.api
             }
             var allBytes = File.ReadAllBytes(fileName);
             var charts = JsonConvert.DeserializeObject<List<ChartExportModel>>(Encoding.UTF8.GetString(allBytes));
-            var mm = charts.Select(m => new
+            var list = charts.Select(m => new
             {
                 
                     name= m.Name,
@@ -558,7 +558,7 @@ namespace Web.api
                     type = m.Type,
                     isCustom = m.IsCustom
             }).ToList();
-            return Ok(new { data =mm});
+            return Ok(new { data =list});
         }
 
         private string getFileName(string name = null)
@@ -696,7 +696,7 @@ namespace Web.api
                     var packageId = (int?)null;
                     var compress = "";
                     byte[] file = null;
-                    int chartId = await OlapChartDesignController.saveChartImpl((int?)dsId, isNew, action, type, isCustom, chartName, chartDescription, cubeName, hierarchies, measures, kpis, provisions, seriesLevels, permissions, extraPermissions, fileTItle, chartDetail, description, packageId, compress, null, routeInfo,User.Identity.Name, null,null);
+                    int chartId = await OlapChartDesignController.saveChartImpl(dsId, isNew, action, type, isCustom, chartName, chartDescription, cubeName, hierarchies, measures, kpis, provisions, seriesLevels, permissions, extraPermissions, fileTItle, chartDetail, description, packageId, compress, null, routeInfo,User.Identity.Name, null,null);
 
                     ids.Add(new { id = chartId, oldChartInPageId = chart.ChartInPageId });
                 }
@@ -988,32 +988,32 @@ namespace Web.api
 
             using (EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities())
             {
-                var insertId = BLL.Process.Chart.Clone(model.Id, true);
+                var clonedChart = BLL.Process.Chart.Clone(model.Id, true);
                 db.SaveChanges();
 
 
                 var user = BLL.Security.Users.getUserByUsername(User.Identity.Name);
-                var c = db.tbl_Charts.Find(insertId.Id);
+                var c = db.tbl_Charts.Find(clonedChart.Id);
                 c.OwnerUser = user.Id;
                 c.UserId = user.Id;
                 c.LastModifiedTime = DateTime.Now;
 
 
                 //remove parent menu
-                var mcs = db.tbl_Menu_Chart.Where(m => m.ChartId == insertId.Id).ToList();
+                var mcs = db.tbl_Menu_Chart.Where(m => m.ChartId == clonedChart.Id).ToList();
                 db.tbl_Menu_Chart.RemoveRange(mcs);
 
                 //add parent menu
                 EDMs.tbl_Menu_Chart menuChart = new EDMs.tbl_Menu_Chart();
-                menuChart.ChartId = insertId.Id;
-                menuChart.MenuId = (int)model.PageId;
+                menuChart.ChartId = clonedChart.Id;
+                menuChart.MenuId = model.PageId;
                 db.tbl_Menu_Chart.Add(menuChart);
                 db.SaveChanges();
 
-                BLL.Process.Chart.setSign(insertId.Id);
+                BLL.Process.Chart.setSign(clonedChart.Id);
                 
 
-                return Ok(new { success = true, chartId= insertId.Id, chartInPageId = db.tbl_Menu_Chart.FirstOrDefault(m => m.ChartId == insertId.Id && m.MenuId == model.PageId)?.Id });
+                return Ok(new { success = true, chartId= clonedChart.Id, chartInPageId = db.tbl_Menu_Chart.FirstOrDefault(m => m.ChartId == clonedChart.Id && m.MenuId == model.PageId)?.Id });
 
             }
             

@@ -32,8 +32,8 @@ namespace Web.api
         {
             var secondUniquename = Uniquename;
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasPermissionForActionWithException(1, Id, 1, User.Identity.Name, routeInfo);
-            var buildy = ChartInfo.GetChartInfo(Id);
+            Permissions.HasPermissionForActionWithException(Permissions.ResouceType.Chart, Id, (int)Permissions.PermissionType.View, User.Identity.Name, routeInfo);
+            var chartInfo = ChartInfo.GetChartInfo(Id);
             var dataSource = new EDMs.DashboardAppDataEntities().tbl_Charts.Find(Id).tbl_DataSources.First().Id;
 
             var ds = new BLL.Process.DataSource.DataSourceAddMsOlap(dataSource, LogManager.GetRouteInfo(this));
@@ -60,7 +60,7 @@ namespace Web.api
             var sortby = Uniquename;
             var order = "asc";
             List<AnalysisHelper.DataObjects.Member> result; 
-            if (ds.Type != 1 || ds.Query != null)
+            if (ds.Type != (int)BLL.Process.DataSource.DataSourceType.Olap || ds.Query != null)
             {
                 var dimInfo = hierarchies.First(m => m.formula.Equals(secondUniquename));
                 exp = dimInfo.formula;
@@ -71,7 +71,7 @@ namespace Web.api
             }
 
             result =
-                (new AnalysisHelper(dataSource, User.Identity.Name, LogManager.GetRouteInfo(this))).GetMember(buildy.CubeName, exp, 500, query, sortby, order,
+                (new AnalysisHelper(dataSource, User.Identity.Name, LogManager.GetRouteInfo(this))).GetMember(chartInfo.CubeName, exp, 500, query, sortby, order,
                     additionalWhere, expParam);
 
             var orgDim = hierarchies.Where(m =>
@@ -83,15 +83,15 @@ namespace Web.api
             }
             
             var sessionDim = new List<HierarchyInfo>();
-            if (buildy.Hierarchies != null)
-                sessionDim.AddRange(buildy.Hierarchies);
-            if (buildy.SeriesLevel != null)
-                sessionDim.AddRange(buildy.SeriesLevel);
-            if (buildy.Where != null)
-                sessionDim.AddRange(buildy.Where);
+            if (chartInfo.Hierarchies != null)
+                sessionDim.AddRange(chartInfo.Hierarchies);
+            if (chartInfo.SeriesLevel != null)
+                sessionDim.AddRange(chartInfo.SeriesLevel);
+            if (chartInfo.Where != null)
+                sessionDim.AddRange(chartInfo.Where);
             var dim = sessionDim.Where(m => m.OrgFormula.Equals(secondUniquename)).FirstOrDefault();
 
-            var midRes = result.Select(
+            var members = result.Select(
                                 (m) => new FilterHierarchyInfo.Member
                                 {
                                     orgRelated = dim?.OrgRelated,
@@ -105,7 +105,7 @@ namespace Web.api
                                     isOfficial = (bool)(((IDictionary<String, object>)m.nodes)["LEVEL_IS_OFFICIAL"]),
                             }).ToList();
 
-            return Ok(midRes);
+            return Ok(members);
         }
 
         public class DataApi
@@ -148,7 +148,7 @@ namespace Web.api
                 var chartInPage = db.tbl_Menu_Chart.Find(data.chartInPageId);
                 var menu = chartInPage?.tbl_Menus?.Name;
                 var chart = chartInPage?.tbl_Charts?.Name;
-                BLL.Security.Permissions.HasPermissionForActionWithException(1, chartInPage?.tbl_Charts?.Id ?? 0, 1, User.Identity.Name, routeInfo);
+                BLL.Security.Permissions.HasPermissionForActionWithException(Permissions.ResouceType.Chart, chartInPage?.tbl_Charts?.Id ?? 0, (int)Permissions.PermissionType.View, User.Identity.Name, routeInfo);
                 await LogManager.Instance.Log(this, "Filter", "View", "Ok", menu + " / " + chart + " / " + String.Join(", ", data.values), JsonConvert.SerializeObject(new
                 {
                     key = "user control",
@@ -279,7 +279,7 @@ namespace Web.api
         public async Task<HttpResponseMessage> getDataApi(DataApi model)
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasPermissionForActionWithException(1, model.chart, 1, User.Identity.Name, routeInfo);
+            Permissions.HasPermissionForActionWithException(Permissions.ResouceType.Chart, model.chart, (int)Permissions.PermissionType.View, User.Identity.Name, routeInfo);
             var ChartInfo = BLL.Process.ChartInfo.GetChartInfo(model.chart);
             return await exportImpl(ChartInfo, routeInfo, model.filters?.Select((m) =>
             {
@@ -297,32 +297,32 @@ namespace Web.api
         {
             var series = JsonConvert.DeserializeObject<ChartDetail>(ChartInfo.Detail);
 
-            var sss = await AlertController.getChartData(ChartInfo, series, routeInfo, null, filters);
-            var d = JsonConvert.DeserializeObject<BLL.Process.Alert.ChartResult>((JsonConvert.SerializeObject(sss)));
-            if (!d.result)
+            var chartData = await AlertController.getChartData(ChartInfo, series, routeInfo, null, filters);
+            var chartResult = JsonConvert.DeserializeObject<BLL.Process.Alert.ChartResult>((JsonConvert.SerializeObject(chartData)));
+            if (!chartResult.result)
             {
-                throw new Exception(d.org["errorMessage"].ToString());
+                throw new Exception(chartResult.org["errorMessage"].ToString());
             }
 
             var matrix = new List<List<string>>();
-            if (d.matrix != null)
+            if (chartResult.matrix != null)
             {
-                var header = d.CurrentDimName.ToList();
-                header.AddRange(d.series.labels);
+                var header = chartResult.CurrentDimName.ToList();
+                header.AddRange(chartResult.series.labels);
                 matrix.Add(header);
 
-                for (int i = 0; i < d.matrix.Count; i++)
+                for (int i = 0; i < chartResult.matrix.Count; i++)
                 {
-                    var temp = d.matrix[i].captions.ToList();
-                    temp.AddRange(d.series.data[i]);
+                    var temp = chartResult.matrix[i].captions.ToList();
+                    temp.AddRange(chartResult.series.data[i]);
                     matrix.Add(temp);
                 }
             }
 
-            if (d.nonPivotMatrix != null)
+            if (chartResult.nonPivotMatrix != null)
             {
-                d.nonPivotMatrix.Insert(0, d.headers);
-                matrix = d.nonPivotMatrix;
+                chartResult.nonPivotMatrix.Insert(0, chartResult.headers);
+                matrix = chartResult.nonPivotMatrix;
             }
             var sb = new StringBuilder();
             matrix.ForEach(r =>

@@ -95,11 +95,11 @@ namespace Web.api
                 #endregion
 
                 EDMs.tbl_Charts selectChart = null;
-                var securityUtilAtionId = -1;
+                var dataSourceId = -1;
                 if (dataModel.chartId != -1)
                 {
                     selectChart = (from m in db.tbl_Charts where m.Id == dataModel.chartId select m).FirstOrDefault();
-                    securityUtilAtionId = (int)(selectChart.tbl_DataSources.FirstOrDefault()?.Id ?? 0);
+                    dataSourceId = (int)(selectChart.tbl_DataSources.FirstOrDefault()?.Id ?? 0);
 
                     xtimeList.Add("1.1=" + stopwatch.ElapsedMilliseconds);
                     if(ClientLicenseManager.GetInstance().License.SecurityCert &&
@@ -108,7 +108,7 @@ namespace Web.api
                         throw new UserErrorException("نمودار به طور غیر مجاز تغییر کرده است");
 
                     xtimeList.Add("1.2=" + stopwatch.ElapsedMilliseconds);
-                    dataModel.ChartInfo = ChartInfo.GetChartInfo(selectChart, securityUtilAtionId);
+                    dataModel.ChartInfo = ChartInfo.GetChartInfo(selectChart, dataSourceId);
                     xtimeList.Add("1.3=" + stopwatch.ElapsedMilliseconds);
                 }
 
@@ -120,29 +120,28 @@ namespace Web.api
                 xtimeList.Add("1.4=" + stopwatch.ElapsedMilliseconds);
                 if (dataModel.type.Equals("combo-kpi", StringComparison.CurrentCultureIgnoreCase) || "combo-kpi".Equals(query?.dataType))
                 {
-                    var comboKpiResult = await ComboKpis(dataModel.ChartInfo, cancellationToken, dataModel.filterUsername, dataModel.variableUsername, dataModel);
-                    return comboKpiResult;
+                    return await ComboKpis(dataModel.ChartInfo, cancellationToken, dataModel.filterUsername, dataModel.variableUsername, dataModel);
                 }
 
                 xtimeList.Add("1.5=" + stopwatch.ElapsedMilliseconds);
                 var isNoSqlChart = false;
 
                 var ds = new BLL.Process.DataSource.DataSourceAddMsOlap(dataModel.ChartInfo.DataSourceId, routeInfo);
-                if (ds.Type == 1 && ds.Query == null)
+                if (ds.Type == (int)DataSourceType.Olap && ds.Query == null)
                 {
                     isNoSqlChart = true;
                 }
 
                 xtimeList.Add("1.6=" + stopwatch.ElapsedMilliseconds);
-                var ds1 = db.tbl_DataSources.FirstOrDefault(m => m.Id == dataModel.ChartInfo.DataSourceId);
+                var dataSourceRow = db.tbl_DataSources.FirstOrDefault(m => m.Id == dataModel.ChartInfo.DataSourceId);
                 xtimeList.Add("1.7=" + stopwatch.ElapsedMilliseconds);
                 if (!isNoSqlChart)
                 {
                     await RefreshManager.GetInstance().Refresh(
                         new BLL.Process.DataSource.RefreshManager.Request()
                         {
-                            DatasourceId = ds1.Id,
-                            Datasource = ds1,
+                            DatasourceId = dataSourceRow.Id,
+                            Datasource = dataSourceRow,
                             SessionUsername = User.Identity.Name,
                         }, false, routeInfo);
                 }
@@ -173,7 +172,7 @@ namespace Web.api
 
                 var gb = BLL.Security.Users.UsersDetail.GetUserGlobalVariables(user);
 
-                var localVariable = dataModel.userControlFilter?.Where(m => m.variableType == 8).ToList();
+                var localVariable = dataModel.userControlFilter?.Where(m => m.variableType == UsersProperty.ValuesTypeEnum.Local).ToList();
 
                 void cleanXmlEmbedd(List<HierarchyInfo> h)
                 {
@@ -202,7 +201,7 @@ namespace Web.api
 
                 GetTableResult gettableResult = null;
 
-                if (ds.Type == 1 && ds.Query == null)
+                if (ds.Type == (int)DataSourceType.Olap && ds.Query == null)
                 {
                     gettableResult = new BLL.Process.DataProvider.OlapForm.GetOlapResult(dataModel.variableUsername, dataModel.resultRows);
                     isNoSqlChart = true;
@@ -241,11 +240,11 @@ namespace Web.api
                     {
                         if ((dataModel?.ChartInfo?.DataSourceId ?? -1) > 0)
                         {
-                            var ds3 = db.tbl_DataSources.FirstOrDefault(m => m.Id == dataModel.ChartInfo.DataSourceId);
+                            var chartDataSource = db.tbl_DataSources.FirstOrDefault(m => m.Id == dataModel.ChartInfo.DataSourceId);
 
-                            if (ds3.Type == 6)
+                            if (chartDataSource.Type == (int)DataSourceType.Join)
                             {
-                                var deserializeDs = jss.Deserialize<JoinDatasourseModel>(ds3.Detail);
+                                var deserializeDs = jss.Deserialize<JoinDatasourseModel>(chartDataSource.Detail);
 
                                 var joinedDs = deserializeDs.selectedDs.Select(m => int.Parse(Regex.Replace(m, @"(\d+)-\d+", "$1")))
                                     .ToList();
@@ -421,7 +420,7 @@ namespace Web.api
 
                 lastUpdateDiff = dsTmp.LastRefresh != null ? (DateTime.Now - (dsTmp.LastRefresh ?? DateTime.Now)).TotalSeconds : -1;
 
-                var time_x123_tmp = new
+                var lastRefresh = new
                 {
                     x = calendar.GetYear(dsTmp.LastRefresh ?? DateTime.Now),
                     m = calendar.GetMonth(dsTmp.LastRefresh ?? DateTime.Now),
@@ -444,7 +443,7 @@ namespace Web.api
                 history.Add("selectedItem", dataModel.selectedItem);
                 history.Add("Description", dataModel.ChartInfo.Description);
 
-                history.Add("LastRefresh", dsTmp.LastRefresh != null ? time_x123_tmp : null);
+                history.Add("LastRefresh", dsTmp.LastRefresh != null ? lastRefresh : null);
                 var translatedTitle = Messages.GetTraslate(lang, (int)Messages.Part.Chart, dataModel.chartId) ??
                                         dataModel.ChartInfo.Title;
                 history.Add("title", (object)translatedTitle);
