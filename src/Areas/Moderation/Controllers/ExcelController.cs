@@ -11,9 +11,6 @@ using BLL.Process;
 using System.Text;
 using BLL.Process.DataSource;
 using BLL.Process.OLAP;
-using LogDetail = jh<string, long, string, string>;
-using BoolResult = cu<bool>;
-using BoolMessageResult = cv<bool, string>;
 using BLL.Process.DataProvider.DTO;
 using BLL.Process.DataProvider.TableForm;
 using BLL.Security;
@@ -266,7 +263,7 @@ namespace Web.Areas.Moderation.Controllers
 					{
 						Permissions.HasFunctionalPermissionWithException((int)Permissions.Function.ModifyDataSource, User.Identity.Name, LogManager.GetRouteInfo(this));
 						if (!Permissions.HasPermissionForAction(6, model.Id, (int)Permissions.Action.Modify, User.Identity.Name, null))
-							return Json(new BoolMessageResult(false, "شما مجوز ویرایش این  منبع داده را ندارید"), JsonRequestBehavior.AllowGet);
+							return Json(Tuple.Create(false, "شما مجوز ویرایش این  منبع داده را ندارید"), JsonRequestBehavior.AllowGet);
 
 						ds = db.tbl_DataSources.Find(model.Id);
 						oldName = ds.Name;
@@ -404,10 +401,10 @@ namespace Web.Areas.Moderation.Controllers
 				// the scope skips it too.
 				await LogManager.Instance.LogAsync(this, "Datasources", model.Id > 0 ? "Edit" : "New", "Ok",
 															  model.DataSourceName + " - file",
-															  Newtonsoft.Json.JsonConvert.SerializeObject(new LogDetail("file", timer.ElapsedMilliseconds, model.DataSourceName, oldName)));
+															  Newtonsoft.Json.JsonConvert.SerializeObject(Tuple.Create("file", timer.ElapsedMilliseconds, model.DataSourceName, oldName)));
 
 				DatasourceColumns.Instance.Reset(model.Id);
-				return Json(new BoolResult(true));
+				return Json(Tuple.Create(true));
 			}
 			catch (Exception ex)
 			{
