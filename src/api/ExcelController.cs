@@ -43,7 +43,7 @@ namespace Web.api
         {
 
 
-            Permissions.HasFunctionalPermissionWithException(9, User.Identity.Name, LogManager.GetRouteInfo(this));
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.DataSourceAdd, User.Identity.Name, LogManager.GetRouteInfo(this));
             string type = HttpContext.Current.Request.Form["type"];
             string aceProvider = HttpContext.Current.Request.Form["aceProvider"];
             // The digit-only check stops form input from changing the provider string beyond its
@@ -168,7 +168,7 @@ namespace Web.api
         public IHttpActionResult Data(string sheetName = "", string AceProvider = "12",
             string file = "", string name = "")
         {
-            Permissions.HasFunctionalPermissionWithException(9, User.Identity.Name, LogManager.GetRouteInfo(this));
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.DataSourceAdd, User.Identity.Name, LogManager.GetRouteInfo(this));
             // The preview is limited to 200 rows from the named sheet.
             var res = DataSources.getListOfExcelSheet(getPath(file), sheetName, 200, AceProvider, name);
             return Ok(res);
@@ -179,7 +179,7 @@ namespace Web.api
         [HttpGet]
         public IHttpActionResult Sample(int id)
         {
-            Permissions.HasPermissionForActionWithException(6, id, 1, User.Identity.Name, LogManager.GetRouteInfo(this));
+            Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, id, (int)Permissions.PermissionType.View, User.Identity.Name, LogManager.GetRouteInfo(this));
             var db = new DashboardAppDataEntities();
             var ds = db.tbl_DataSources.Find(id);
             string query = $"SELECT * FROM [{ds.TableName}]";
@@ -279,8 +279,8 @@ namespace Web.api
                         // Editing needs functional permission 11 plus edit rights (action 2) on
                         // this data source; without the action right the method returns a failure
                         // body rather than throwing.
-                        Permissions.HasFunctionalPermissionWithException(11, User.Identity.Name, LogManager.GetRouteInfo(this));
-                        if (!Permissions.HasPermissionForAction(6, model.Id, 2, User.Identity.Name))
+                        Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.DataSourceEdit, User.Identity.Name, LogManager.GetRouteInfo(this));
+                        if (!Permissions.HasPermissionForAction((int)BLL.Dashboard.ObjectType.DataSource, model.Id, (int)Permissions.PermissionType.Edit, User.Identity.Name))
                         {
                             return Ok(new
                             {
@@ -296,7 +296,7 @@ namespace Web.api
                     }
                     else
                     {
-                        Permissions.HasFunctionalPermissionWithException(9, User.Identity.Name, LogManager.GetRouteInfo(this));
+                        Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.DataSourceAdd, User.Identity.Name, LogManager.GetRouteInfo(this));
                         ds = new tbl_DataSources();
                         ds.Owner = user.Id;
                         ds.Name = model.DataSourceName;
@@ -315,7 +315,7 @@ namespace Web.api
                     // Turning history off on a source that keeps it needs functional permission
                     // 15; the transaction is rolled back before the error is thrown.
                     if ((oldSetail?.KeepHistory == true) &&
-                        !model.KeepHistory && !Permissions.HasFunctionalPermission(15, user.Username))
+                        !model.KeepHistory && !Permissions.HasFunctionalPermission((int)FunctionalPermission.DataSourceHistory, user.Username))
                     {
                         trans.Rollback();
                         throw new UserErrorException("تنها مدیریت اجازه لغو ذخیره تاریخه تغییرات را دارد");
@@ -428,7 +428,7 @@ namespace Web.api
                     // Role actions are written only for the owner, for users with functional
                     // permission 17, or for a new source (Id -1).
                     if (db.tbl_DataSources.Count(m => m.Id == model.Id && m.Owner == user.Id) > 0 ||
-                        Permissions.HasFunctionalPermission(17, User.Identity.Name) ||
+                        Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name) ||
                         model.Id == -1)
                     {
                         Permissions.AddRoleActios(model.RolesActions, (int)ds.Id, (int)Structure.ModulesProccessConstants.Datasources);

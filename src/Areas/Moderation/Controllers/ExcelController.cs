@@ -36,10 +36,9 @@ namespace Web.Areas.Moderation.Controllers
 			EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities();
 			if (Id != -1)
 			{
-				// Object type 6 is the one used for data sources throughout this controller.
-				Permissions.HasPermissionForActionWithException(6, Id, (int)Permissions.Action.Modify, User.Identity.Name, routeInfo);
+				Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, Id, (int)Permissions.Action.Modify, User.Identity.Name, routeInfo);
 				target = db.tbl_DataSources.Find(Id);
-				ViewBag.Permissions = db.security_PermissionsInRoles.Where(r => r.ObjectId == Id && r.ObjectType == 6);
+				ViewBag.Permissions = db.security_PermissionsInRoles.Where(r => r.ObjectId == Id && r.ObjectType == (int)BLL.Dashboard.ObjectType.DataSource);
 				var user = db.security_Users.Where(m => m.Username.ToLower().Equals(User.Identity.Name.ToLower())).FirstOrDefault();
 				// Throws if the current user has no row in security_Users, because user is null.
 				ViewBag.IsOwner = db.tbl_DataSources.Where(m => m.Id == Id && m.Owner == user.Id).Count() > 0;
@@ -187,7 +186,7 @@ namespace Web.Areas.Moderation.Controllers
 		[LogAttribute]
 		public ActionResult Sample(int id)
 		{
-			Permissions.HasPermissionForActionWithException(6, id, 1, User.Identity.Name, LogManager.GetRouteInfo(this));
+			Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, id, (int)Permissions.PermissionType.View, User.Identity.Name, LogManager.GetRouteInfo(this));
 			EDMs.DashboardAppDataEntities dc = new EDMs.DashboardAppDataEntities();
 
 			var dataSource = dc.tbl_DataSources.Find(id);
@@ -262,7 +261,7 @@ namespace Web.Areas.Moderation.Controllers
 					if (model.Id > 0)
 					{
 						Permissions.HasFunctionalPermissionWithException((int)Permissions.Function.ModifyDataSource, User.Identity.Name, LogManager.GetRouteInfo(this));
-						if (!Permissions.HasPermissionForAction(6, model.Id, (int)Permissions.Action.Modify, User.Identity.Name, null))
+						if (!Permissions.HasPermissionForAction((int)BLL.Dashboard.ObjectType.DataSource, model.Id, (int)Permissions.Action.Modify, User.Identity.Name, null))
 							return Json(Tuple.Create(false, "شما مجوز ویرایش این  منبع داده را ندارید"), JsonRequestBehavior.AllowGet);
 
 						ds = db.tbl_DataSources.Find(model.Id);
@@ -390,7 +389,7 @@ namespace Web.Areas.Moderation.Controllers
 					// permissions.
 					if (isOwner || HasGrantPermission || model.Id == -1)
 					{
-						Permissions.AddRoleActios(model.RolesActions, (int)ds.Id, 6);
+						Permissions.AddRoleActios(model.RolesActions, (int)ds.Id, (int)BLL.Dashboard.ObjectType.DataSource);
 					}
 
 				}
