@@ -281,7 +281,7 @@ namespace Web.Areas.Moderation.Controllers
 							Name = model.DataSourceName,
 							ModelType = model.ModelType,
 							MetaInfo = model.metainfo.Encode(),
-							Type = (int)Framework.Data.DatabaseTypes.File,
+							Type = (int)DataSourceType.File,
 							Schema = "",
 							PackageId = model.PackageId,
 							AutoReresh = int.MaxValue//so big :|
