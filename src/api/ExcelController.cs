@@ -309,12 +309,12 @@ namespace Web.api
                         ds.AutoReresh = int.MaxValue;
                         db.tbl_DataSources.Add(ds);
                     }
-                    // For a new source Detail is still empty, so oldSetail is null and this check
+                    // For a new source Detail is still empty, so oldDetail is null and this check
                     // is skipped.
-                    var oldSetail = FileDatasourceDetail.Decode(ds.Detail);
+                    var oldDetail = FileDatasourceDetail.Decode(ds.Detail);
                     // Turning history off on a source that keeps it needs functional permission
                     // 15; the transaction is rolled back before the error is thrown.
-                    if ((oldSetail?.KeepHistory == true) &&
+                    if ((oldDetail?.KeepHistory == true) &&
                         !model.KeepHistory && !Permissions.HasFunctionalPermission((int)FunctionalPermission.DataSourceHistory, user.Username))
                     {
                         trans.Rollback();
@@ -415,8 +415,7 @@ namespace Web.api
                         // deletion fails it is logged and the save still succeeds.
                         try
                         {
-                            object o = FilePath;
-                            System.IO.File.Delete(o.ToString());
+                            System.IO.File.Delete(FilePath.ToString());
 
                         }
                         catch (Exception err3)

@@ -75,8 +75,7 @@ namespace Web.Areas.Moderation.Controllers
 					return null;
 				try
 				{
-					var item = Newtonsoft.Json.JsonConvert.DeserializeObject<FileDatasourceDetail>(i);
-					return item;
+					return Newtonsoft.Json.JsonConvert.DeserializeObject<FileDatasourceDetail>(i);
 				}
 				catch (Exception)
 				{
@@ -144,16 +143,16 @@ namespace Web.Areas.Moderation.Controllers
 			{
 				var length = 0;
 				string line;
-				StreamReader file2 = new StreamReader(savedFileName);
+				StreamReader reader = new StreamReader(savedFileName);
 				StringBuilder fileContent = new StringBuilder();
 				// At most 500 lines are read for the CSV preview; the full file is read later by
 				// FileSchema.
-				while ((line = file2.ReadLine()) != null && length < 500)
+				while ((line = reader.ReadLine()) != null && length < 500)
 				{
 					fileContent.Append(line + System.Environment.NewLine);
 					length++;
 				}
-				file2.Close();
+				reader.Close();
 				var data = DataSources.GetListOfCsvString(fileContent.ToString());
 				return Json(data, JsonRequestBehavior.AllowGet);
 			}
