@@ -47,12 +47,12 @@ namespace Web.api
                 var emptyList = new[] { new { name = "", id = 0 } }.ToList();
                 emptyList.Clear();
                 var packages = !packageId.HasValue ? new System.Collections.Generic.List<tbl_Packages>() : Packages.getParentsPath(packageId);
-                var lst = db.tbl_Packages.Where(m => m.Scope == 2 && !m.Trash).Where(m => string.IsNullOrEmpty(q) ? m.Parent == packageId : true).ToList().Where(m => string.IsNullOrEmpty(q) || CommonUtils.NormilizePersian(m.Name.ToLower()).Contains(CommonUtils.NormilizePersian(q.ToLowerInvariant())))
+                var lst = db.tbl_Packages.Where(m => m.Scope == (int)ScopeList.DATA_SOURCE && !m.Trash).Where(m => string.IsNullOrEmpty(q) ? m.Parent == packageId : true).ToList().Where(m => string.IsNullOrEmpty(q) || CommonUtils.NormilizePersian(m.Name.ToLower()).Contains(CommonUtils.NormilizePersian(q.ToLowerInvariant())))
                     .ToList().Select(m => new
                     {
                         charts = emptyList,
                         id = m.Id,
-                        type = 1,
+                        type = (int)TreeType.Package,
                         name = m.Name,
                         dsType = 0,
                         systemType = 0,
@@ -87,7 +87,7 @@ namespace Web.api
                      {
                          charts = m.datasource.tbl_Charts.Where(mx => !mx.LastVersionChartId.HasValue).Select(n => new { name = n.Name, id = n.Id }).ToList(),
                          id = (int)m.datasource.Id,
-                         type = 2,
+                         type = (int)TreeType.Datasource,
                          name =  m.datasource.Name,
                          dsType = m.datasource.Type,
                          systemType = m.datasource.SystemType,
@@ -144,12 +144,12 @@ namespace Web.api
         {
             var routeInfo = LogManager.GetRouteInfo(this);
             Security.Permissions.HasFunctionalPermissionWithException(FunctionalPermissions.DataSourceEditCount, User.Identity.Name, routeInfo);
-            Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, id, 2, User.Identity.Name, routeInfo);
+            Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, id, (int)PermissionActions.ChangeSource, User.Identity.Name, routeInfo);
 
             var ds = DataSources.GetDataSourceById(id);
             var tablename = ds.TableName;
             var sign = Security.Integrity.Instance.CheckSign(ds, LogManager.GetRouteInfo(this));
-            if (ds.Type == 4)
+            if (ds.Type == (int)DataSourceType.File)
             {
                 bool keephistory = false;
                 try
@@ -160,7 +160,7 @@ namespace Web.api
                 catch (Exception e) { }
                 return Ok(new { name = ds.Name, type = ds.ModelType, keephistory, metainfo = DatasourceMetainfo.Decoder(ds.MetaInfo), sign, tablename });
             }
-            else if (ds.Type == 5)
+            else if (ds.Type == (int)DataSourceType.WebService)
             {
                 var model = new DataSource.WebResourceModel(WebResourceDetail.Decode(ds.Detail, routeInfo), ds);
                 return Ok(new { model, sign, tablename });
@@ -221,13 +221,13 @@ namespace Web.api
                 var tableName = DateTimeDatasourceHelper.createDatetimeDatasource(db, name, pId, type, id, false, routeInfo, User.Identity.Name, null);
                 return Ok(new
                 {
-                    categoryId = 2,
+                    categoryId = (int)CategortType.DataSource,
                     subCategoryId = (int)DataSourceSubCategory.Datasource,
                     type = type,
                     id = tableName.Id,
                     lastRefresh = CommonUtils.getTimeDiff(tableName.LastRefresh),
                     name = name,
-                    dsType = 2,
+                    dsType = (int)DataSourceType.SqlServer,
                     refresh = true
                 });
             }
@@ -244,7 +244,7 @@ namespace Web.api
             if (id > 0)
             {
                 var existing = db.tbl_DataSources.Find(id);
-                if (existing.SystemType != 6)
+                if (existing.SystemType != (int)DataSourceType.DateTime)
                     throw new Exception("Wrong id");
                 existing.Name = name;
                 existing.ModelType = type;
@@ -252,7 +252,7 @@ namespace Web.api
                 db.SaveChanges();
                 OlapHelper.AddTableWithProcess(db, existing, routeInfo);
                 DatasourceColumns.Instance.Reset(existing.Id);
-                return Ok(new { categoryId = 2, subCategoryId = (int)DataSourceSubCategory.Datasource, type = type, id = existing.Id, lastRefresh = CommonUtils.getTimeDiff(existing.LastRefresh, null, userDetail.GetLanguage()), name = name, dsType = 2, refresh = true });
+                return Ok(new { categoryId = (int)CategortType.DataSource, subCategoryId = (int)DataSourceSubCategory.Datasource, type = type, id = existing.Id, lastRefresh = CommonUtils.getTimeDiff(existing.LastRefresh, null, userDetail.GetLanguage()), name = name, dsType = (int)DataSourceType.SqlServer, refresh = true });
             }
 
             DataTable tb = new DataTable();
@@ -344,8 +344,8 @@ namespace Web.api
             StringWriter sw = new StringWriter();
             dtTable.WriteXml(sw);
             ds.Schema = sw.GetStringBuilder().ToString();
-            ds.Type = 2;
-            ds.SystemType = 6;
+            ds.Type = (int)DataSourceType.SqlServer;
+            ds.SystemType = (int)DataSourceType.DateTime;
             ds.ModelType = type;
             db.tbl_DataSources.Add(ds);
             ds.LastRefresh = DateTime.Now;
@@ -356,7 +356,7 @@ namespace Web.api
 
             OlapHelper.AddTableWithProcess(db, ds, routeInfo);
             DatasourceColumns.Instance.Reset(ds.Id);
-            return Ok(new { categoryId = 2, subCategoryId = (int)DataSourceSubCategory.Datasource, type = type, id = ds.Id, lastRefresh = CommonUtils.getTimeDiff(ds.LastRefresh, null, userDetail.GetLanguage()), name = name, dsType = 2, refresh = true });
+            return Ok(new { categoryId = (int)CategortType.DataSource, subCategoryId = (int)DataSourceSubCategory.Datasource, type = type, id = ds.Id, lastRefresh = CommonUtils.getTimeDiff(ds.LastRefresh, null, userDetail.GetLanguage()), name = name, dsType = (int)DataSourceType.SqlServer, refresh = true });
         }
 
         [HttpPost]
@@ -509,9 +509,9 @@ namespace Web.api
             ModelState.Remove("addmodel.model.intervalFetch.hasId");
             if (ModelState.ContainsKey("addmodel.model.fetchLoop.enable"))
                 ModelState.Remove("addmodel.model.fetchLoop.enable");
-            if (model.Type != 3)
+            if (model.Type != (int)DataSourceType.MySql)
                 ModelState.Remove("addmodel.model.Port");
-            if (model.Type != 3 && model.Type != 2)
+            if (model.Type != (int)DataSourceType.MySql && model.Type != (int)DataSourceType.SqlServer)
                 ModelState.Remove("addmodel.model.Query");
 
             ModelState.Remove("addmodel.PackageId");
@@ -807,9 +807,9 @@ namespace Web.api
             ModelState.Remove("model.intervalFetch.dateType");
                 ModelState.Remove("model.fetchLoop");
                 ModelState.Remove("model.fetchLoop.enable");
-            if (model.Type != 3)
+            if (model.Type != (int)DataSourceType.MySql)
                 ModelState.Remove("model.Port");
-            if (model.Type != 3 && model.Type!=2)
+            if (model.Type != (int)DataSourceType.MySql && model.Type != (int)DataSourceType.SqlServer)
                 ModelState.Remove("model.Query");
             if (model.metainfo?.useDefaultDb ?? false)
             {
@@ -825,7 +825,7 @@ namespace Web.api
                     Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, (int)model.Id, (int)PermissionActions.ChangeSource, User.Identity.Name, routeInfo);
                 model.Password = DataSource.Helper.GetPassword(model.Id, model.Password, LogManager.GetRouteInfo(this));
 
-                if (model.Type == 1)
+                if (model.Type == (int)DataSourceType.Olap)
                 {
                     DataSources.GetImpersonateConnection(model.Username, model.Password);
 
@@ -852,7 +852,7 @@ namespace Web.api
                     }
 
                 }
-                else if (model.Type == 2)
+                else if (model.Type == (int)DataSourceType.SqlServer)
                 {
                     var query = model.Query;
                     if (model != null && !string.IsNullOrEmpty(model.AutoRefresh) && model.AutoRefresh.Equals("-2"))
@@ -884,7 +884,7 @@ namespace Web.api
                     var result = DataSources.GetTableResultOfQuery(model.GetConnectionString(0), query, User.Identity.Name, isMdx: true, timeout: 200,windowsAuth: model.Authentication == 1, username: model.Username, password: model.Password);
                     return Ok(new { result = result });
                 }
-                else if (model.Type == 3)
+                else if (model.Type == (int)DataSourceType.MySql)
                 {
                     var connection = new MySqlConnection(model.GetConnectionString(0));
                     try
@@ -1120,9 +1120,9 @@ namespace Web.api
 
                 var newDatasource = DateTimeDatasourceHelper.createDatetimeDatasource(db,
             string.Format("{0} | زمان | {1}", ds.Name, model.name),
-            (int)0,
-            (int)ds.ModelType,
-            (int)0, true, routeInfo, User.Identity.Name,
+            0,
+            ds.ModelType,
+            0, true, routeInfo, User.Identity.Name,
             new DateTimeColumn
             {
                 datasource = id,
