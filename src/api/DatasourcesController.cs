@@ -80,7 +80,7 @@ namespace Web.api
                 }
                 var userDetail = BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(User.Identity.Name).Detail);
                 var pemittedIds = permissions.Select(m => m.Id).ToList();
-                var chartList = datasources.Where(m => pemittedIds.Contains((int)m.Id)).ToList()
+                var datasourceList = datasources.Where(m => pemittedIds.Contains((int)m.Id)).ToList()
                     .GroupJoin(db.security_Users, m => m.Owner, m => (int?)m.Id, (x, y) => new { datasource = x, user = y })
                     .SelectMany(m => m.user.DefaultIfEmpty(), (x, y) => new { datasource = x.datasource, user = y })
                      .Select(m => new
@@ -102,7 +102,7 @@ namespace Web.api
 
                 var detail = BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(User.Identity.Name).Detail);
 
-                chartList = chartList.GroupJoin(db.tbl_Messages, c => new { objectId = c.id, type = (int)MessageType.Datasource, lang = detail.GetLanguage() }, m => new { objectId = m.ObjectId, type = m.ObjectType, lang = m.Lang }, (c, cm) => new { c = c, cm = cm }).SelectMany(c => c.cm.DefaultIfEmpty(), (a, f) => new
+                datasourceList = datasourceList.GroupJoin(db.tbl_Messages, c => new { objectId = c.id, type = (int)MessageType.Datasource, lang = detail.GetLanguage() }, m => new { objectId = m.ObjectId, type = m.ObjectType, lang = m.Lang }, (c, cm) => new { c = c, cm = cm }).SelectMany(c => c.cm.DefaultIfEmpty(), (a, f) => new
                 {
                     charts = a.c.charts,
                     id = a.c.id,
@@ -133,7 +133,7 @@ namespace Web.api
                     sign = a.c.sign,
                     user = a.c.user
                 }).ToList();
-                packagesList.AddRange(chartList);
+                packagesList.AddRange(datasourceList);
 
                 return Ok(new { datasources = packagesList,path=packages.Select(m=>new { m.Id, m.Name }).ToList(),sec = BLL.ApplicationLicense.ClientLicenseManager.GetInstance(false).License.SecurityCert}); 
             }
@@ -969,9 +969,9 @@ namespace Web.api
             {
                 if (Ids != null)
                 {
-                    var chartIds = list.Where(m => m.Type == 2).Select(m => m.Id).ToList();
-                    names = db.tbl_DataSources.Where(m => chartIds.Contains((int)m.Id)).Select(m => m.Name).ToList();
-                    foreach (var Id in chartIds)
+                    var datasourceIds = list.Where(m => m.Type == (int)TreeType.Datasource).Select(m => m.Id).ToList();
+                    names = db.tbl_DataSources.Where(m => datasourceIds.Contains((int)m.Id)).Select(m => m.Name).ToList();
+                    foreach (var Id in datasourceIds)
                     {
                         Ids.ForEach(m => Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, Id, (int)PermissionActions.ChangeSource, User.Identity.Name, routeInfo));
                         var ds = DataSources.Clone(Id, User.Identity.Name);
@@ -979,12 +979,12 @@ namespace Web.api
                         db.SaveChanges();
                     }
 
-                    var packageIds = list.Where(m => m.Type == 1).Select(m => m.Id).ToList();
+                    var packageIds = list.Where(m => m.Type == (int)TreeType.Package).Select(m => m.Id).ToList();
                     packageIds
                     .ForEach(m =>
                     {
                         var package = db.tbl_Packages.Find(m);
-                        var newPackage = Packages.ClonePackage(package.Id, package.Parent, Security.Permissions.ScopeAccess.Personal, User.Identity.Name);
+                        var newPackage = Packages.ClonePackage(package.Id, package.Parent, (int)ScopeList.DATA_SOURCE, User.Identity.Name);
                         listPk.Add(newPackage);
                     });
                 }
@@ -1010,7 +1010,7 @@ namespace Web.api
             var routeInfo = LogManager.GetRouteInfo(this);
             BLL.Security.Permissions.HasFunctionalPermissionWithException(FunctionalPermissions.DataSourceDelete, User.Identity.Name, routeInfo);
             var list = Ids.Select(m => new { id = m[0], type = m[1] }).ToList();
-            var chartLi = "";
+            var datasourceLi = "";
             var packageLi = "";
             var deletedIds = new [] {new { id = 1 ,type=1 } }.ToList();
             deletedIds.Clear();
@@ -1019,28 +1019,28 @@ namespace Web.api
             {
                 if (Ids != null)
                 {
-                    var chartIds = list.Where(m => m.type == 2).ToList();
-                    var sec = db.tbl_DataSources.ToList().Where(m => chartIds.Exists(n => m.Id == n.id));
-                    chartLi = string.Join("", sec.Select(m => "<li>منبع داده <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
-                    names = sec.Select(m => m.Name).ToList();
-                    foreach (var Id in chartIds)
+                    var datasourceIds = list.Where(m => m.type == (int)TreeType.Datasource).ToList();
+                    var datasources = db.tbl_DataSources.ToList().Where(m => datasourceIds.Exists(n => m.Id == n.id));
+                    datasourceLi = string.Join("", datasources.Select(m => "<li>منبع داده <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
+                    names = datasources.Select(m => m.Name).ToList();
+                    foreach (var Id in datasourceIds)
                     {
                         Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, Id.id, (int)PermissionActions.Remove, User.Identity.Name, routeInfo);
                     }
                    
-                     foreach (var Id in chartIds)
+                     foreach (var Id in datasourceIds)
                     {
                         DataSources.DeleteDataSource(Id.id, User.Identity.Name, true, routeInfo);
                         db.SaveChanges();
                        deletedIds.Add(Id);
                     }
-                    var packageIds = list.Where(m => m.type ==1).ToList();
+                    var packageIds = list.Where(m => m.type == (int)TreeType.Package).ToList();
                     packageLi = string.Join("", db.tbl_Packages.ToList().Where(m => packageIds.Select(n => n.id).ToList().Contains(m.Id)).Select(m => "<li>پوشه <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
                     Packages.DeletePackages(packageIds.Select(n => n.id).ToList(), User.Identity.Name, db, true, routeInfo);
                     db.SaveChanges();
                     deletedIds.AddRange(packageIds);
                 }
-                var message = "موارد زیر با موفقیت حذف شدند <ul>" + chartLi + packageLi + "</ul>";
+                var message = "موارد زیر با موفقیت حذف شدند <ul>" + datasourceLi + packageLi + "</ul>";
                 await LogManager.Instance.Log(this, "Datasources", "Delete", "Ok", string.Join(", ", names), JsonConvert.SerializeObject(names));
                 return Ok(new { success = true, deleted = deletedIds, errorMessage = message });
             }
@@ -1056,20 +1056,20 @@ namespace Web.api
         {
             var nIds = model.Ids.Select(m => new { id = m[0], type = m[1] }).ToList();
             var routeInfo = LogManager.GetRouteInfo(this);
-            nIds.Where(m => m.type == 1).ToList().ForEach(m => Packages.hasEditPermission(m.id, 2, User.Identity.Name));
-            Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, nIds.Where(m => m.type == 2).Select(m => m.id).ToList(), 2, User.Identity.Name);
+            nIds.Where(m => m.type == (int)TreeType.Package).ToList().ForEach(m => Packages.hasEditPermission(m.id, (int)ScopeList.DATA_SOURCE, User.Identity.Name));
+            Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, nIds.Where(m => m.type == (int)TreeType.Datasource).Select(m => m.id).ToList(), (int)PermissionActions.ChangeSource, User.Identity.Name);
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 if (model.Ids != null)
                 {
-                    if (!Packages.CanMove(nIds.Where(m => m.type == 1).Select(m => m.id).ToList(), model.packageId ?? -1))
+                    if (!Packages.CanMove(nIds.Where(m => m.type == (int)TreeType.Package).Select(m => m.id).ToList(), model.packageId ?? -1))
                         return Ok(new { success = false, message = "امکان انتقال وجود ندارد" });
-                    foreach (var Id in nIds.Where(m => m.type == 2))
+                    foreach (var Id in nIds.Where(m => m.type == (int)TreeType.Datasource))
                     {
-                        Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, Id.id, 2, User.Identity.Name, routeInfo);
+                        Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, Id.id, (int)PermissionActions.ChangeSource, User.Identity.Name, routeInfo);
                     }
-                    db.tbl_DataSources.ToList().Where(m => nIds.Exists(n => n.type == 2 && n.id == m.Id)).ToList().ForEach(m => { m.PackageId = model.packageId; m.Sign = BLL.Security.Integrity.Instance.CalcSign(m); });
-                    db.tbl_Packages.ToList().Where(m => nIds.Exists(n => n.type == 1 && n.id == m.Id)).ToList().ForEach(m => { m.Parent = model.packageId; });
+                    db.tbl_DataSources.ToList().Where(m => nIds.Exists(n => n.type == (int)TreeType.Datasource && n.id == m.Id)).ToList().ForEach(m => { m.PackageId = model.packageId; m.Sign = BLL.Security.Integrity.Instance.CalcSign(m); });
+                    db.tbl_Packages.ToList().Where(m => nIds.Exists(n => n.type == (int)TreeType.Package && n.id == m.Id)).ToList().ForEach(m => { m.Parent = model.packageId; });
                     db.SaveChanges();
                 }
                 return Ok(new { success = true, nIds = nIds });
