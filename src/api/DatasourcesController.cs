@@ -218,14 +218,14 @@ namespace Web.api
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var routeInfo = LogManager.GetRouteInfo(this);
-                var tableName = DateTimeDatasourceHelper.createDatetimeDatasource(db, name, pId, type, id, false, routeInfo, User.Identity.Name, null);
+                var datasource = DateTimeDatasourceHelper.createDatetimeDatasource(db, name, pId, type, id, false, routeInfo, User.Identity.Name, null);
                 return Ok(new
                 {
                     categoryId = (int)CategortType.DataSource,
                     subCategoryId = (int)DataSourceSubCategory.Datasource,
                     type = type,
-                    id = tableName.Id,
-                    lastRefresh = CommonUtils.getTimeDiff(tableName.LastRefresh),
+                    id = datasource.Id,
+                    lastRefresh = CommonUtils.getTimeDiff(datasource.LastRefresh),
                     name = name,
                     dsType = (int)DataSourceType.SqlServer,
                     refresh = true
@@ -331,9 +331,9 @@ namespace Web.api
             bulkData.Close();
 
             comm.CommandText = "Select * from " + TableName;
-            var dt2 = await comm.ExecuteReaderAsync(CommandBehavior.SchemaOnly);
-            var dtTable = dt2.GetSchemaTable();
-            dt2.Close();
+            var reader = await comm.ExecuteReaderAsync(CommandBehavior.SchemaOnly);
+            var dtTable = reader.GetSchemaTable();
+            reader.Close();
 
             var ds = new tbl_DataSources();
             ds.CreateDate = DateTime.Now;
@@ -406,9 +406,9 @@ namespace Web.api
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var form = db.tbl_Forms.Find(id);
-                var dataSourceId = db.tbl_DataSources.Where(m => m.TableName == form.TableName).FirstOrDefault();
-                Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, (int)dataSourceId.Id, (int)PermissionActions.See, User.Identity.Name, routeInfo);
-                var relatedIds = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew((int)dataSourceId.Id);
+                var dataSource = db.tbl_DataSources.Where(m => m.TableName == form.TableName).FirstOrDefault();
+                Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, (int)dataSource.Id, (int)PermissionActions.See, User.Identity.Name, routeInfo);
+                var relatedIds = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew((int)dataSource.Id);
                 var list = db.tbl_DataSources.ToList().Where(m => relatedIds.Contains((int)m.Id) && !string.IsNullOrEmpty(m.Schema)).Select(m => new
                 {
                     name = m.Name,
