@@ -38,14 +38,14 @@ namespace Web.Areas.Moderation.Controllers {
             emptyList.Clear();
             var openPackages = packageId == null ? new List<tbl_Packages>() : Packages.getParentsPath(packageId);
             if (String.IsNullOrEmpty(q)) {
-                var resultPackage = db.tbl_Packages.Where(m => m.Scope == 2 && !m.Trash && m.Parent == packageId).ToList().Select(m => new { charts = emptyList, id = m.Id, type = 1, name = m.Name, source = 0, time = "" }).ToList();
+                var resultPackage = db.tbl_Packages.Where(m => m.Scope == (int)ScopeList.DATA_SOURCE && !m.Trash && m.Parent == packageId).ToList().Select(m => new { charts = emptyList, id = m.Id, type = (int)Enums.ReportType.Package, name = m.Name, source = 0, time = "" }).ToList();
                 var dataSources = db.tbl_DataSources.Where(m => (packageId == null && (m.PackageId == 0 || m.PackageId == null) || m.PackageId == packageId) && !m.Trash);
 
                 var dataSourcesPermited = Permissions.HasPermissionForAction((int)Permissions.SubjectType.DataSou, dataSources.Select(d => d.Id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
                 var resultDatasource = db.tbl_DataSources.Where(d => dataSourcesPermited.Contains(d.Id)).ToList().Select(m => new {
                     charts = m.tbl_Charts.Select(n => new { title = n.Name, id = n.Id }).ToList(),
                     id = (int)m.Id,
-                    type = 2,
+                    type = (int)Enums.ReportSources.DataSource,
                     name = m.Name,
                     source = m.Type,
                     time = CommonUtils.getTimeDiff(m.LastRefresh)
@@ -57,13 +57,13 @@ namespace Web.Areas.Moderation.Controllers {
                 };
                 return Json(jsonData, JsonRequestBehavior.AllowGet);
             }
-            var packagesSearch = db.tbl_Packages.Where(m => m.Scope == 2 && !m.Trash && m.Name.ToLower().Contains(q)).ToList().Select(m => new { charts = emptyList, id = m.Id, type = 1, name = m.Name, source = 0, time = "" }).ToList();
+            var packagesSearch = db.tbl_Packages.Where(m => m.Scope == (int)ScopeList.DATA_SOURCE && !m.Trash && m.Name.ToLower().Contains(q)).ToList().Select(m => new { charts = emptyList, id = m.Id, type = (int)Enums.ReportType.Package, name = m.Name, source = 0, time = "" }).ToList();
             var dataSourcesQuery = db.tbl_DataSources.Where(m => m.Name.ToLower().Contains(q) && m.Trash == false);
             var dataSourcesPermitedQ = Permissions.HasPermissionForAction((int)Permissions.SubjectType.DataSou, dataSourcesQuery.Select(d => d.Id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
             var resultDatasourceSearch = db.tbl_DataSources.Where(m => dataSourcesPermitedQ.Contains(m.Id)).ToList().Select(m => new {
                 charts = m.tbl_Charts.Select(n => new { title = n.Name, id = n.Id }).ToList(),
                 id = (int)m.Id,
-                type = 2,
+                type = (int)Enums.ReportSources.DataSource,
                 name = m.Name,
                 source = m.Type,
                 time = CommonUtils.getTimeDiff(m.LastRefresh)
@@ -268,11 +268,11 @@ namespace Web.Areas.Moderation.Controllers {
                         throw new UserErrorException("برای استفاده از قابلیت تقسیم کردن باید از «ماژول تقسیم کردن منابع داده بزرگ» استفاده کنید.");
                     }
 
-                    var partiotions = serializer.Deserialize<List<DataSource.PartitionMetaData>>(model.schedulePartition);
+                    var partitions = serializer.Deserialize<List<DataSource.PartitionMetaData>>(model.schedulePartition);
                     var curlPath = Server.MapPath("~/curl/curl.exe");
-                    for (int i = 0; i < partiotions.Count; i++)
+                    for (int i = 0; i < partitions.Count; i++)
                     {
-                        var p = partiotions[i];
+                        var p = partitions[i];
                         if (p.autoRefresh == (int)Enums.DatasourceAutoRefresh.Schduale)
                         {
                             var schedule = serializer.Serialize(p.schedule);
