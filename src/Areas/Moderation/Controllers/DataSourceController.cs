@@ -581,10 +581,10 @@ namespace Web.Areas.Moderation.Controllers {
             List<tbl_Packages> listPk = new List<tbl_Packages>();
             var result = new List<String>();
             if (Ids != null) {
-                var chartIds = nIds.Where(m => m.type == 2).Select(m => m.id).ToList();
-                result = db.tbl_DataSources.Where(m => chartIds.Contains((int)m.Id)).Select(m => m.Name).ToList();
+                var datasourceIds = nIds.Where(m => m.type == (int)Enums.ReportSources.DataSource).Select(m => m.id).ToList();
+                result = db.tbl_DataSources.Where(m => datasourceIds.Contains((int)m.Id)).Select(m => m.Name).ToList();
                 var t = $"<ul><li>{string.Join("</li><li>", result)}</li></ul>";
-                foreach (var Id in chartIds) {
+                foreach (var Id in datasourceIds) {
                     Ids.ForEach(m => {
                         Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, Id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
                     });
@@ -592,9 +592,9 @@ namespace Web.Areas.Moderation.Controllers {
                     listDs.Add(detachedDs);
                     db.SaveChanges();
                 }
-                nIds.Where(m => m.type == 1).Select(m => m.id).ToList().ForEach(m => {
-                    var x = db.tbl_Packages.Find(m);
-                    var package = Packages.ClonePackage(x.Id, x.Parent, 2, User.Identity.Name);
+                nIds.Where(m => m.type == (int)Enums.ReportType.Package).Select(m => m.id).ToList().ForEach(m => {
+                    var original = db.tbl_Packages.Find(m);
+                    var package = Packages.ClonePackage(original.Id, original.Parent, (int)ScopeList.DATA_SOURCE, User.Identity.Name);
                     listPk.Add(package);
                 });
             }
@@ -622,22 +622,22 @@ namespace Web.Areas.Moderation.Controllers {
             var dbNames = new List<String>();
 
             if (Ids != null) {
-                var chartIds = nIds.Where(m => m.type == 2).ToList();
-                var dataSources = db.tbl_DataSources.ToList().Where(m => chartIds.Exists(n => m.Id == n.id));
+                var datasourceIds = nIds.Where(m => m.type == (int)Enums.ReportSources.DataSource).ToList();
+                var dataSources = db.tbl_DataSources.ToList().Where(m => datasourceIds.Exists(n => m.Id == n.id));
 
                 result = string.Join("", dataSources.Select(m => "<li>منبع داده <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
                 dbNames = dataSources.Select(m => m.Name).ToList();
 
-                foreach (var chartId in chartIds)
-                    Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, chartId.id, (int)Permissions.Action.Delete, User.Identity.Name, routeInfo);
+                foreach (var datasourceId in datasourceIds)
+                    Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, datasourceId.id, (int)Permissions.Action.Delete, User.Identity.Name, routeInfo);
 
-                foreach (var Id in chartIds) {
+                foreach (var Id in datasourceIds) {
                     DataSources.DeleteDataSource(Id.id, User.Identity.Name);
                     db.SaveChanges();
                     deletedIds.Add(Id);
                 }
 
-                var packageIds = nIds.Where(m => m.type == 1).ToList();
+                var packageIds = nIds.Where(m => m.type == (int)Enums.ReportType.Package).ToList();
                 folderResult = string.Join("", db.tbl_Packages.ToList().Where(m => packageIds.Select(n => n.id).ToList().Contains(m.Id)).Select(m => "<li>پوشه <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
                 Packages.DeletePackages(packageIds.Select(n => n.id).ToList(), User.Identity.Name);
                 deletedIds.AddRange(packageIds);
@@ -654,21 +654,21 @@ namespace Web.Areas.Moderation.Controllers {
         public ActionResult MoveToPackage(List<int[]> Ids, int? packageId) {
             var nIds = Ids.Select(m => new { id = m[0], type = m[1] }).ToList();
             var routeInfo = LogManager.GetRouteInfo(this);
-            nIds.Where(m => m.type == 1).ToList().ForEach(m => {
-                Packages.hasEditPermission(m.id, (int)Permissions.Action.Edit, User.Identity.Name);
+            nIds.Where(m => m.type == (int)Enums.ReportType.Package).ToList().ForEach(m => {
+                Packages.hasEditPermission(m.id, (int)ScopeList.DATA_SOURCE, User.Identity.Name);
             });
-            Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, nIds.Where(m => m.type == 2).Select(m => m.id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
+            Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, nIds.Where(m => m.type == (int)Enums.ReportSources.DataSource).Select(m => m.id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
             if (Ids != null) {
-                if (!Packages.CanMove(nIds.Where(m => m.type == 1).Select(m => m.id).ToList(), packageId ?? -1))
+                if (!Packages.CanMove(nIds.Where(m => m.type == (int)Enums.ReportType.Package).Select(m => m.id).ToList(), packageId ?? -1))
                     return Json(new { status = false, message = "امکان انتقال وجود ندارد" });
-                foreach (var Id in nIds.Where(m => m.type == 2)) {
+                foreach (var Id in nIds.Where(m => m.type == (int)Enums.ReportSources.DataSource)) {
                     Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, Id.id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
                 }
-                db.tbl_DataSources.ToList().Where(m => nIds.Exists(n => n.type == (int)Enums.DatasourceType.SqlServer && n.id == m.Id)).ToList().ForEach(m => {
+                db.tbl_DataSources.ToList().Where(m => nIds.Exists(n => n.type == (int)Enums.ReportSources.DataSource && n.id == m.Id)).ToList().ForEach(m => {
                     m.PackageId = packageId;
                     m.Sign = Integrity.Instance.CalcSign(m);
                 });
-                db.tbl_Packages.ToList().Where(m => nIds.Exists(n => n.type == 1 && n.id == m.Id)).ToList().ForEach(m => m.Parent = packageId);
+                db.tbl_Packages.ToList().Where(m => nIds.Exists(n => n.type == (int)Enums.ReportType.Package && n.id == m.Id)).ToList().ForEach(m => m.Parent = packageId);
                 db.SaveChanges();
             }
             return Json(new { status = true, nIds = nIds });
