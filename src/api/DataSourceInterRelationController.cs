@@ -24,11 +24,11 @@ namespace Web.api
         {
             using (var db = new DashboardAppDataEntities())
             {
-                var userdefalutdatasourceInterRelationIdd = db.tbl_DatasourceInterRelation.Select(m => m.LeftDatasourceId).ToList();
-                userdefalutdatasourceInterRelationIdd = userdefalutdatasourceInterRelationIdd.Where(m => filter == 0 ? true : m == filter).ToList();
-                var userdefalutMetaRelationIdd = db.tbl_DatasourceInterRelation.Select(m => m.RightDatasourceId).ToList();
-                userdefalutMetaRelationIdd = userdefalutMetaRelationIdd.Where(m => filter == 0 ? true : m == filter).ToList();
-                userdefalutMetaRelationIdd.AddRange(userdefalutdatasourceInterRelationIdd);
+                var leftIds = db.tbl_DatasourceInterRelation.Select(m => m.LeftDatasourceId).ToList();
+                leftIds = leftIds.Where(m => filter == 0 ? true : m == filter).ToList();
+                var datasourceIds = db.tbl_DatasourceInterRelation.Select(m => m.RightDatasourceId).ToList();
+                datasourceIds = datasourceIds.Where(m => filter == 0 ? true : m == filter).ToList();
+                datasourceIds.AddRange(leftIds);
                 if (!ClientLicenseManager.GetInstance().License.CanUseDynamicRelation)
                     throw new UserErrorException("برای دسترسی به این قابلیت باید از «ماژول ارتباط بین منابع داده به صورت پویا» استفاده کنید.");
 
@@ -40,15 +40,15 @@ namespace Web.api
                     else
                         packages = db.tbl_Packages.Where(m => m.Scope == (int)ScopeList.USER_DEFINED_RELATION && m.Trash == false && m.Name.ToLower().Contains(q.ToLower())).ToList();
                 }
-                var allPer = Permissions.HasPermissionForAction(
+                var permittedIds = Permissions.HasPermissionForAction(
                     (int)PermissionItems.Content_DataSource,
-                    userdefalutMetaRelationIdd.Distinct().ToList(),
+                    datasourceIds.Distinct().ToList(),
                      (int)PermissionValueItems.View,
                     User.Identity.Name);
 
-                var perMeta = db.tbl_DatasourceInterRelation.Where(m => allPer.Contains(m.LeftDatasourceId) || allPer.Contains(m.RightDatasourceId)).Select(m => m.DatasourceInterRelationMetaId).ToList();
+                var permittedMetaIds = db.tbl_DatasourceInterRelation.Where(m => permittedIds.Contains(m.LeftDatasourceId) || permittedIds.Contains(m.RightDatasourceId)).Select(m => m.DatasourceInterRelationMetaId).ToList();
                 var rule = db.tbl_DatasourceInterRelationMeta
-                    .Where(m => perMeta.Contains((int)m.Id) &&  (filter!=0 ? true: packageId > 0 ? m.PackageId == packageId : m.PackageId == 0 || m.PackageId == null))
+                    .Where(m => permittedMetaIds.Contains((int)m.Id) &&  (filter!=0 ? true: packageId > 0 ? m.PackageId == packageId : m.PackageId == 0 || m.PackageId == null))
                     .Select(m => new { id = m.Id, data = m.Data, isPackage = 2, name="" })
                     .OrderByDescending(m => m.id).ToList()
                     .Select(m => new { id = m.id, data = m.data, type = m.isPackage, name = "" })
@@ -102,10 +102,8 @@ namespace Web.api
         public static List<TableColumn> GetColumnInFormula(string formula, DataTable schema)
         {
             var sqlFormula = Regex.Replace(formula.Replace("''", ""), "'[^']*'", "");
-            var result = schema.AsEnumerable().Where(n => Regex.IsMatch(sqlFormula, n["ColumnName"].ToString())).Select(n =>
+            return schema.AsEnumerable().Where(n => Regex.IsMatch(sqlFormula, n["ColumnName"].ToString())).Select(n =>
             { return new TableColumn { Name = n["ColumnName"].ToString(), SqlType = n["DataTypeName"].ToString(), Size = int.Parse(n["ColumnSize"].ToString()) };  }).ToList();
-
-            return result;
         }
 
         [HttpPost]
@@ -144,13 +142,13 @@ namespace Web.api
                     var left = db.tbl_DataSources.Find(data.left);
                     var right = db.tbl_DataSources.Find(data.right);
 
-                    var xds = new System.Data.DataSet();
-                    xds.ReadXml(new StringReader(left.Schema));
-                    var leftColumnList = xds.Tables["SchemaTable"];
+                    var leftSchema = new System.Data.DataSet();
+                    leftSchema.ReadXml(new StringReader(left.Schema));
+                    var leftColumnList = leftSchema.Tables["SchemaTable"];
 
-                    var xds2 = new System.Data.DataSet();
-                    xds2.ReadXml(new StringReader(right.Schema));
-                    var rightColumnList = xds2.Tables["SchemaTable"];
+                    var rightSchema = new System.Data.DataSet();
+                    rightSchema.ReadXml(new StringReader(right.Schema));
+                    var rightColumnList = rightSchema.Tables["SchemaTable"];
 
 
 
@@ -159,10 +157,10 @@ namespace Web.api
                         var left_formula = item.left.isText ? item.left.formula : item.left.column;
                         var right_formula = item.right.isText ? item.right.formula : item.right.column;
 
-                        var params1 = GetColumnInFormula(left_formula, leftColumnList).Select(m => new { isLeft = true, Column = m }).ToList();
-                        params1.AddRange(GetColumnInFormula(right_formula, rightColumnList).Select(m => new { isLeft = false, Column = m }).ToList());
+                        var formulaColumns = GetColumnInFormula(left_formula, leftColumnList).Select(m => new { isLeft = true, Column = m }).ToList();
+                        formulaColumns.AddRange(GetColumnInFormula(right_formula, rightColumnList).Select(m => new { isLeft = false, Column = m }).ToList());
 
-                        var filtered = params1.Where(m => Regex.IsMatch(m.Column.SqlType, "ntext|text|varchar|nvarchar|varbinary|xml|image", RegexOptions.IgnoreCase) && m.Column.Size == int.MaxValue).ToList();
+                        var filtered = formulaColumns.Where(m => Regex.IsMatch(m.Column.SqlType, "ntext|text|varchar|nvarchar|varbinary|xml|image", RegexOptions.IgnoreCase) && m.Column.Size == int.MaxValue).ToList();
                         if (filtered.Count > 0)
                         {
                             return Ok(new
