@@ -17,8 +17,8 @@ namespace Web.Areas.Moderation.Controllers
         {
             BLL.Log.LogManager.GetRouteInfo(this);
             List<int> allIds = db.tbl_DatasourceInterRelation.Select(m => m.LeftDatasourceId).ToList();
-            List<int> allIds1 = db.tbl_DatasourceInterRelation.Select(m => m.RightDatasourceId).ToList();
-            allIds.AddRange(allIds1);
+            List<int> rightIds = db.tbl_DatasourceInterRelation.Select(m => m.RightDatasourceId).ToList();
+            allIds.AddRange(rightIds);
             List<int> allPer = BLL.Security.Permissions.HasPermissionForAction(
                  BLL.Security.Functionalities.CanChangeDatasourceDefinition, allIds.Distinct().ToList(), EDMs.DatasourceTypes.Main,
                  User.Identity.Name, null
@@ -35,8 +35,8 @@ namespace Web.Areas.Moderation.Controllers
         public JsonResult Get()
         {
             List<int> allIds = db.tbl_DatasourceInterRelation.Select(m => m.LeftDatasourceId).ToList();
-            List<int> allIds1 = db.tbl_DatasourceInterRelation.Select(m => m.RightDatasourceId).ToList();
-            allIds.AddRange(allIds1);
+            List<int> rightIds = db.tbl_DatasourceInterRelation.Select(m => m.RightDatasourceId).ToList();
+            allIds.AddRange(rightIds);
             if (!BLL.ApplicationLicense.ClientLicenseManager.GetInstance().CanUseDynamicRelation)
                 throw new BLL.Process.UserErrorException("برای دسترسی به این قابلیت باید از «ماژول ارتباط بین منابع داده به صورت پویا» استفاده کنید.");
 
@@ -60,9 +60,8 @@ namespace Web.Areas.Moderation.Controllers
         }
         public static List<TableColumn> GetColumnInFormula(string formula, DataTable schema)
         {
-            var schemaTable = schema;
             var strippedFormula = Regex.Replace(formula.Replace("''", ""), @"'[^']*'", "");
-            return schemaTable.AsEnumerable().Where(n => Regex.IsMatch(strippedFormula, n["ColumnName"].ToString())).Select(n => new TableColumn
+            return schema.AsEnumerable().Where(n => Regex.IsMatch(strippedFormula, n["ColumnName"].ToString())).Select(n => new TableColumn
             {
                 Name = n["ColumnName"].ToString(),
                 SqlType = n["DataTypeName"].ToString(),
@@ -110,24 +109,24 @@ namespace Web.Areas.Moderation.Controllers
                     var rformula = item.right.isText ? item.right.formula : item.right.column;
                     var lTableColumns = GetColumnInFormula(lformula, leftTable).Select(m => new { isLeft = true, Column = m }).ToList();
                     lTableColumns.AddRange(GetColumnInFormula(rformula, rightTable).Select(m => new { isLeft = false, Column = m }).ToList());
-                    var outofSsizeColumns = lTableColumns.Where(m => Regex.IsMatch(m.Column.SqlType, "ntext|text|varchar|nvarchar|varbinary|xml|image", RegexOptions.IgnoreCase) && m.Column.Size == Int32.MaxValue).ToList();
-                    if (outofSsizeColumns.Count > 0)
+                    var oversizedColumns = lTableColumns.Where(m => Regex.IsMatch(m.Column.SqlType, "ntext|text|varchar|nvarchar|varbinary|xml|image", RegexOptions.IgnoreCase) && m.Column.Size == Int32.MaxValue).ToList();
+                    if (oversizedColumns.Count > 0)
                         return Json(new
                         {
                             isSuccess = false,
-                            message = string.Format("ستون‌های معرفی شده در ارتباط نمی‌توانند به عنوان ایندکس معرفی شوند. ستون‌هایی را به عنوان ارتباط معرفی کنید که حجم کمی داشته باشند. <br/>لیست ستون‌هایی که نوع آن‌ها اشکال دارد:{0}", "<ul><li>" + string.Join("</li><li>", outofSsizeColumns.Select(m => m.Column.Name + " :: <small><b>" + (m.isLeft ? leftSource.Name : rightSource.Name) + "</b></small>").ToList()) + "</li></ul>")
+                            message = string.Format("ستون‌های معرفی شده در ارتباط نمی‌توانند به عنوان ایندکس معرفی شوند. ستون‌هایی را به عنوان ارتباط معرفی کنید که حجم کمی داشته باشند. <br/>لیست ستون‌هایی که نوع آن‌ها اشکال دارد:{0}", "<ul><li>" + string.Join("</li><li>", oversizedColumns.Select(m => m.Column.Name + " :: <small><b>" + (m.isLeft ? leftSource.Name : rightSource.Name) + "</b></small>").ToList()) + "</li></ul>")
                         });
                 }
 
-                var badForumla = data.conditions.Where(m => !Regex.IsMatch(m.right.formula ?? "", @".*\[id\d+\].*") && m.right.isText || !Regex.IsMatch(m.left.formula ?? "", @".*\[id\d+\].*") && m.left.isText).ToList();
-                if (badForumla.Count > 0)
+                var badFormula = data.conditions.Where(m => !Regex.IsMatch(m.right.formula ?? "", @".*\[id\d+\].*") && m.right.isText || !Regex.IsMatch(m.left.formula ?? "", @".*\[id\d+\].*") && m.left.isText).ToList();
+                if (badFormula.Count > 0)
                     return Json(new
                     {
                         isSuccess = false,
                         message = string.Format("شماره ID منبع داده باید در نام فیلد مورد نظر وارد شود." +
                              "<br/>" +
                              @"برای مثال: name باید به صورت [id23].[name]" +
-                             "<br/> لیست فرمول‌هایی که باید تصحیح شوند: <br/> {0}", "<ul><li>" + string.Join("</li><li>", badForumla.Select(m => (Regex.IsMatch(m.right.formula ?? "", @".*\[id\d+\].*") || !m.right.isText) || (Regex.IsMatch(m.left.formula ?? "", @".*\[id\d+\].*") || !m.left.isText) ? ((Regex.IsMatch(m.right.formula ?? "", @".*\[id\d+\].*") || !m.right.isText) ? m.left.formula : m.right.formula) : m.left.formula + " و " + m.right.formula).ToList()) + "</li></ul>")
+                             "<br/> لیست فرمول‌هایی که باید تصحیح شوند: <br/> {0}", "<ul><li>" + string.Join("</li><li>", badFormula.Select(m => (Regex.IsMatch(m.right.formula ?? "", @".*\[id\d+\].*") || !m.right.isText) || (Regex.IsMatch(m.left.formula ?? "", @".*\[id\d+\].*") || !m.left.isText) ? ((Regex.IsMatch(m.right.formula ?? "", @".*\[id\d+\].*") || !m.right.isText) ? m.left.formula : m.right.formula) : m.left.formula + " و " + m.right.formula).ToList()) + "</li></ul>")
                     });
 
                 using (var transaction = db.Database.BeginTransaction())
@@ -197,7 +196,7 @@ namespace Web.Areas.Moderation.Controllers
             {
                 var leftSource = db.tbl_DataSources.Find((long)data.left);
                 var rightSource = db.tbl_DataSources.Find((long)data.right);
-                EDMs.tbl_DatasourceInterRelation old = null;
+                EDMs.tbl_DatasourceInterRelation first = null;
                 data.conditions.ForEach(m =>
                 {
                     var r = new EDMs.tbl_DatasourceInterRelation();
@@ -208,8 +207,8 @@ namespace Web.Areas.Moderation.Controllers
                     r.RightColumnName = m.right.isText ? m.right.formula : string.Format("[id{0}].[{1}]", data.right, m.right.column);
                     r.Cardinality = data.cardinality;
                     db.tbl_DatasourceInterRelation.Add(r);
-                    if (old == null)
-                        old = r;
+                    if (first == null)
+                        first = r;
                     r.Operand = m.op ?? "=";
                     r.JoinType = data.includeLeft && data.includeRight ? "FULL JOIN"
                         : data.includeLeft && !data.includeRight ? "LEFT JOIN"
@@ -217,7 +216,7 @@ namespace Web.Areas.Moderation.Controllers
                         : "INNER JOIN";
                 });
                 db.SaveChanges();
-                BLL.Process.OLAP.OlapHelper.AddRelationWithProcess(old);
+                BLL.Process.OLAP.OlapHelper.AddRelationWithProcess(first);
             }
         }
         void deleterelation(int id)
