@@ -102,9 +102,9 @@ namespace Web.api
         {
 
             var serializer = new JavaScriptSerializer();
-            var dataTbl = new DataSet();
-            dataTbl.ReadXml(new StringReader(m.Schema));
-            var table = dataTbl.Tables["SchemaTable"];
+            var dataSet = new DataSet();
+            dataSet.ReadXml(new StringReader(m.Schema));
+            var table = dataSet.Tables["SchemaTable"];
 
 
             if (table == null)
@@ -119,14 +119,14 @@ namespace Web.api
                     ModelType=m.ModelType
                 };
             }
-            var dsds = table.AsEnumerable().Where(n => !n.IsNull("ColumnName")).Select(n => n["ColumnName"].ToString()).ToList();
+            var fields = table.AsEnumerable().Where(n => !n.IsNull("ColumnName")).Select(n => n["ColumnName"].ToString()).ToList();
 
             var formulaType = m.ModelType == 1? BLL.Process.OLAP.CalculateColumnHelper.FormulaType.ColOrMes: BLL.Process.OLAP.CalculateColumnHelper.FormulaType.Datasource;
             var primCalculate = db.tbl_OlapCalculatedColumn.Where(g => g.DatasourceId == m.Id && g.FormulaType == (int)formulaType).ToList();
             primCalculate.ForEach(item =>
             {
                 var h = Hierarchy.getFromCalculate(item);
-                dsds.Add(h.Name);
+                fields.Add(h.Name);
             });
 
             if (m.Type == (int)DashSourcesType.SSAS)
@@ -134,7 +134,7 @@ namespace Web.api
                 var manageDs = new DataSourceAddMsOlap((int)m.Id, routeInfo);
                 if (!string.IsNullOrEmpty(manageDs.schedulePartition))
                 {
-                    var pds = serializer.Deserialize<List<PartitionMetaData>>(manageDs.schedulePartition);
+                    var partitions = serializer.Deserialize<List<PartitionMetaData>>(manageDs.schedulePartition);
 
                     {
                         return new ColumnInfo
@@ -142,8 +142,8 @@ namespace Web.api
                             Id = m.Id,
                             Name = m.Name,
                             Type = m.Type,
-                            Fields = dsds,
-                            PartitionCount = pds.Count,
+                            Fields = fields,
+                            PartitionCount = partitions.Count,
                             ModelType=m.ModelType
                         };
                     }
@@ -161,7 +161,7 @@ namespace Web.api
                             Id = m.Id,
                             Name = m.Name,
                             Type = m.Type,
-                            Fields = dsds,
+                            Fields = fields,
                             PartitionCount = detail?.partitions?.Count,
                             ModelType=m.ModelType
                         };
@@ -175,7 +175,7 @@ namespace Web.api
                 Id = m.Id,
                 Name = m.Name,
                 Type = m.Type,
-                Fields = dsds,
+                Fields = fields,
                 PartitionCount = null,
                 ModelType=m.ModelType
             };
@@ -186,18 +186,18 @@ namespace Web.api
         {
             try
             {
-                var pk = Regex.Replace(Id, @"(\d+)-\d+", "$1");
+                var datasourceId = Regex.Replace(Id, @"(\d+)-\d+", "$1");
                 var pd = Regex.Replace(Id, @"\d+(-(\d+))?", "$1");
                 if (!Permissions.HasPermissionForAction(
                     (int)DefinedResource.DataSource,
-                    int.Parse(pk),
+                    int.Parse(datasourceId),
                     (int)DefinedActions.View,
    User.Identity.Name))
                 {
                     return Ok(new { result = false, message = "رد دسترسی!" });
                 }
 
-                var ds = new EDMs.DashboardAppDataEntities().tbl_DataSources.Find(int.Parse(pk));
+                var ds = new EDMs.DashboardAppDataEntities().tbl_DataSources.Find(int.Parse(datasourceId));
                 var query = $"SELECT * FROM {ds.TableName}";
                 var list = BLL.Process.DataSources.GetTableResultOfQuery(
                     new EDMs.DashboardAppDataEntities().Database.Connection.ConnectionString,
@@ -368,8 +368,8 @@ namespace Web.api
                 BLL.Process.Alert.JobManager.DropAllDatasourceJobs(ds.Id);
                 if (model.isSchedule)
                 {
-                    var md5 = DatasourcesController.getPreLink(ActionContext.Request.RequestUri, "joindatasource/saverelation", "datasources/refresh");
-                    DatasourcesController.deleteAndSetSchedule(ds, md5, User.Identity.Name);
+                    var preLink = DatasourcesController.getPreLink(ActionContext.Request.RequestUri, "joindatasource/saverelation", "datasources/refresh");
+                    DatasourcesController.deleteAndSetSchedule(ds, preLink, User.Identity.Name);
                 }
 
 
