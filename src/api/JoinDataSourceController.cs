@@ -121,7 +121,7 @@ namespace Web.api
             }
             var fields = table.AsEnumerable().Where(n => !n.IsNull("ColumnName")).Select(n => n["ColumnName"].ToString()).ToList();
 
-            var formulaType = m.ModelType == 1? BLL.Process.OLAP.CalculateColumnHelper.FormulaType.ColOrMes: BLL.Process.OLAP.CalculateColumnHelper.FormulaType.Datasource;
+            var formulaType = m.ModelType == (int)BLL.Process.OLAP.ConnectionStringHelper.SourceType.MultiDimensional? BLL.Process.OLAP.CalculateColumnHelper.FormulaType.ColOrMes: BLL.Process.OLAP.CalculateColumnHelper.FormulaType.Datasource;
             var primCalculate = db.tbl_OlapCalculatedColumn.Where(g => g.DatasourceId == m.Id && g.FormulaType == (int)formulaType).ToList();
             primCalculate.ForEach(item =>
             {

@@ -1,7 +1,6 @@
 using BLL.Log;
 using BLL.Process;
 using static BLL.Process.AnalysisHelper.Proccessor;
-using BLL.Process.DataCalculation;
 using BLL.Process.DataProvider.TableForm;
 using BLL.Process.DataSource;
 using BLL.Process.OLAP;
@@ -21,7 +20,6 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
-using Utilities.Enums;
 
 namespace Web.Areas.Moderation.Controllers
 {
@@ -44,9 +42,9 @@ namespace Web.Areas.Moderation.Controllers
                     return Json(new { success = false, error = "شما مجوز کلی ویرایش منبع داده را ندارید" }, JsonRequestBehavior.AllowGet);
                 if (!Permissions.HasPermissionForAction((int)Enums.eObjectTypes.JoinDataSource, Id, (int)Enums.ePermissionType.Edit, User.Identity.Name))
                     return Json(new { success = false, error = "شما مجوز ویرایش این منبع داده را ندارید" }, JsonRequestBehavior.AllowGet);
-                var temp = db.tbl_DataSources.Find(Id);
+                var datasource = db.tbl_DataSources.Find(Id);
 
-                ViewBag.model = new HtmlString(temp.Detail.Replace(@"\", @"\\").Replace(@"'", @"\'"));
+                ViewBag.model = new HtmlString(datasource.Detail.Replace(@"\", @"\\").Replace(@"'", @"\'"));
 
                 var allDS = from m in db.tbl_DataSources.Where(m => m.Schema!=null && m.Schema!="")
                             select new
@@ -75,10 +73,10 @@ namespace Web.Areas.Moderation.Controllers
                                                             }
                                                             else if (m.Type == (int)eType.Join)
                                                             {
-                                                                var ints = db.tbl_DataSources.Find(m.Id);
-                                                                if (ints != null && !String.IsNullOrEmpty(ints.Detail))
+                                                                var joinSource = db.tbl_DataSources.Find(m.Id);
+                                                                if (joinSource != null && !String.IsNullOrEmpty(joinSource.Detail))
                                                                 {
-                                                                    var joinModel = js.Deserialize<JoinDatasourseModel>(ints.Detail);
+                                                                    var joinModel = js.Deserialize<JoinDatasourseModel>(joinSource.Detail);
                                                                     return new { m.Id, m.Name, cols = columns, partitionCount = joinModel?.partitions?.Count };
                                                                 }
                                                             }
@@ -131,7 +129,7 @@ namespace Web.Areas.Moderation.Controllers
                             return new { Id = 0L, m.Name, cols = new List<string>(), partitionCount = (int?)0 };
                         List<string> columns =
                             schemaTable.AsEnumerable().Where(n => !n.IsNull("ColumnName")).Select(n => n["ColumnName"].ToString()).ToList();
-                        var formulaType = m.ModelType == 1 ? CalculateColumnHelper.FormulaType.MDX : CalculateColumnHelper.FormulaType.DAX;
+                        var formulaType = m.ModelType == (int)ConnectionStringHelper.SourceType.MultiDimensional ? CalculateColumnHelper.FormulaType.MDX : CalculateColumnHelper.FormulaType.DAX;
                         db.tbl_OlapCalculatedColumn.Where(g => g.DatasourceId == m.Id && g.FormulaType == (int)formulaType).ToList()
                             .ForEach(item => columns.Add(BLL.Process.AnalysisHelper.DataObjects.Hierarchy.getFromCalculate(item).Name));
                         if (m.Type == (int)BLL.Process.DataSource.eType.Olap)
@@ -145,11 +143,11 @@ namespace Web.Areas.Moderation.Controllers
                         }
                         else if (m.Type == (int)eType.Join)
                         {
-                            var ints = db.tbl_DataSources.Find(m.Id);
-                            if (ints != null)
+                            var joinSource = db.tbl_DataSources.Find(m.Id);
+                            if (joinSource != null)
                             {
-                                var temp = js.Deserialize<JoinDatasourseModel>(ints.Detail);
-                                return new { m.Id, m.Name, cols = columns, partitionCount = (temp != null && temp.partitions != null) ? (int?)temp.partitions.Count : null };
+                                var joinModel = js.Deserialize<JoinDatasourseModel>(joinSource.Detail);
+                                return new { m.Id, m.Name, cols = columns, partitionCount = (joinModel != null && joinModel.partitions != null) ? (int?)joinModel.partitions.Count : null };
                             }
                         }
                         return new { m.Id, m.Name, cols = columns, partitionCount = (int?)null };
@@ -163,10 +161,10 @@ namespace Web.Areas.Moderation.Controllers
         {
             try
             {
-                String temp = Regex.Replace(Id, @"(\d+)-\d+", "$1");
-                if (!Permissions.HasPermissionForAction((int)Enums.eObjectTypes.JoinDataSource, Int32.Parse(temp), (int)Enums.ePermissionType.Fetch, User.Identity.Name))
+                String datasourceId = Regex.Replace(Id, @"(\d+)-\d+", "$1");
+                if (!Permissions.HasPermissionForAction((int)Enums.eObjectTypes.JoinDataSource, Int32.Parse(datasourceId), (int)Enums.ePermissionType.Fetch, User.Identity.Name))
                     return Json(new { success = false, error = "رد دسترسی!"});
-                var ds = new DashboardAppDataEntities().tbl_DataSources.Find(Int32.Parse(temp));
+                var ds = new DashboardAppDataEntities().tbl_DataSources.Find(Int32.Parse(datasourceId));
                 String querystr = String.Format("SELECT * FROM {0}", ds.TableName);
                 var dt = BLL.Process.DataSources.GetTableResultOfQuery(new DashboardAppDataEntities().Database.Connection.ConnectionString, querystr, User.Identity.Name,true,100);
                 return Json(new { success = true, result = dt});
