@@ -5,7 +5,6 @@ using BLL.Process.OLAP;
 using solmerio.BLL.Process;
 using BLL.Process.DataSource;
 using BLL.Process.DataProvider.TableForm;
-using BLL.Process.OLAP;
 using BLL.Security;
 using System;
 using System.Collections.Generic;
@@ -94,7 +93,7 @@ namespace Web.api
                 WebResourceDetail original = null;
 
                 //try section            
-                var tt1 = db.Database.BeginTransaction();
+                var transaction = db.Database.BeginTransaction();
 
                 try
                 {
@@ -111,23 +110,23 @@ namespace Web.api
                         //edit for original
                         if (!Permissions.HasPermissionForAction((int)ActionTypes.WebSeviceItem, (long)model.id, (int)ActionElementTypes.EditElement, this.User.Identity.Name) && model.isEdit)
                         {
-                            tt1.Dispose();
+                            transaction.Dispose();
                             return Ok(new { success = false, msg = "شما مجوز ویرایش این  منبع داده را ندارید" });
                         }
 
                         original = WebResourceDetail.Decode(DataSource.Detail, routeInfo);
 
                         //جدول ادیت
-                        var dsp = new tbl_Versions();
-                        dsp.Type = (int)EDMs.VersionObjectType.Datasource;
-                        dsp.ObjectId = (long)model.id;
-                        dsp.user = user.Id;
-                        dsp.Action = (int)EDMs.VersionActionType.Edit;
-                        dsp.date = System.DateTime.Now;
+                        var version = new tbl_Versions();
+                        version.Type = (int)EDMs.VersionObjectType.Datasource;
+                        version.ObjectId = (long)model.id;
+                        version.user = user.Id;
+                        version.Action = (int)EDMs.VersionActionType.Edit;
+                        version.date = System.DateTime.Now;
 
 
                         //content
-                        dsp.Content = Newtonsoft.Json.JsonConvert.SerializeObject(new
+                        version.Content = Newtonsoft.Json.JsonConvert.SerializeObject(new
                         {
                             DataSource.Name,
                             DataSource.TableName,
@@ -148,7 +147,7 @@ namespace Web.api
 
 
 
-                        db.tbl_Versions.Add(dsp);
+                        db.tbl_Versions.Add(version);
                     }
                     else
                     {
@@ -209,11 +208,11 @@ namespace Web.api
                         await Helper.ClearDatasource(db, (long)model.id);
                     }
 
-                    tt1.Commit();
+                    transaction.Commit();
                 }
                 catch (System.Exception e)
                 {
-                    tt1.Rollback();
+                    transaction.Rollback();
                     throw new UserErrorException(e);
                 }
 

@@ -43,9 +43,9 @@ namespace Web.Areas.Moderation.Controllers
                     if ((model.id ?? 0) > 0 && !Permissions.HasPermissionForAction((int)EDMs.Output._TblActions.datasource, model.id.Value, (int)EDMs.Output.TblRolesAction.edit, User.Identity.Name))
                         return Json(new { success = false, message = "شما مجوز ویرایش این  منبع داده را ندارید" }, JsonRequestBehavior.DenyGet);
                     model.password = Helper.GetPasswordWep(model.password, model.id, routeInfo);
-                    var tble = await (new WebSchemaV2(model, intervalFetch, User.Identity.Name, routeInfo)).GetDataTable();
-                    var schema = tble.Columns.Cast<DataColumn>().Select(m => m.ColumnName).ToList();
-                    var data = tble.AsEnumerable().Select(m => m.ItemArray.Select(n => n.ToString()).ToList()).Skip(0).Take(tble.Rows.Count > 100 ? 100 : tble.Rows.Count).ToList();
+                    var table = await (new WebSchemaV2(model, intervalFetch, User.Identity.Name, routeInfo)).GetDataTable();
+                    var schema = table.Columns.Cast<DataColumn>().Select(m => m.ColumnName).ToList();
+                    var data = table.AsEnumerable().Select(m => m.ItemArray.Select(n => n.ToString()).ToList()).Skip(0).Take(table.Rows.Count > 100 ? 100 : table.Rows.Count).ToList();
                     data.Insert(0, schema);
                     return Json(new { success = true, data = data });
                 }
