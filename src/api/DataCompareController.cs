@@ -94,7 +94,7 @@ namespace Web.api
                 db.SaveChanges();
             }
 
-            var sdatasource = new DataSourceAddMsOlap()
+            var destination = new DataSourceAddMsOlap()
             {
                 Host = model.host,
                 Database = model.database,
@@ -105,7 +105,7 @@ namespace Web.api
             };
 
             using (SqlConnection sConn = new SqlConnection(cnn))
-            using (SqlConnection dConn = new SqlConnection(sdatasource.GetConnectionString((int)DataSourceConnectionType.sql)))
+            using (SqlConnection dConn = new SqlConnection(destination.GetConnectionString((int)DataSourceConnectionType.sql)))
             {
 
                 await sConn.OpenAsync(cancellationToken).ConfigureAwait(false);

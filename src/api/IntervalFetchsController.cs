@@ -26,11 +26,11 @@ namespace Web.api
         public IHttpActionResult Get(int id, int offset = 0, int count = 20)
         {
 
-            var request = LogManager.GetRouteInfo(this);
+            var routeInfo = LogManager.GetRouteInfo(this);
 
             Permissions.HasPermissionForActionWithException((int)Permissions.Page.FetchDatasource,
 
-                id, (int)Permissions.Actions.View, User.Identity.Name, request);
+                id, (int)Permissions.Actions.View, User.Identity.Name, routeInfo);
 
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
@@ -128,7 +128,7 @@ namespace Web.api
         {
 
 
-            var request = LogManager.GetRouteInfo(this);
+            var routeInfo = LogManager.GetRouteInfo(this);
 
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
@@ -137,7 +137,7 @@ namespace Web.api
 
                 Permissions.HasPermissionForActionWithException((int)Permissions.Page.FetchDatasource,
 
-                model.id, (int)Permissions.Actions.View, User.Identity.Name, request);
+                model.id, (int)Permissions.Actions.View, User.Identity.Name, routeInfo);
 
                 var history = new tbl_IntervalFetchHistory()
                 {
@@ -251,7 +251,7 @@ namespace Web.api
                 while (requests.Count > 0)
                 {
 
-                    var idx = requests.Dequeue();
+                    var range = requests.Dequeue();
 
                     if (requestToken.IsCancellationRequested)
                     {
@@ -261,7 +261,7 @@ namespace Web.api
 
                     await semaphore.WaitAsync();
 
-                    Debugger.LogString($"### Exe Task {String.Join("-", idx)}/{count}");
+                    Debugger.LogString($"### Exe Task {String.Join("-", range)}/{count}");
 
                     var t = Task.Run(async () =>
                     {
@@ -273,8 +273,8 @@ namespace Web.api
                             var newModel = new Model()
                             {
                                 id = model.id,
-                                from = idx[0],
-                                to = idx[1]
+                                from = range[0],
+                                to = range[1]
                             };
 
 
