@@ -146,7 +146,7 @@ namespace BLL.Security
         /// </summary>
         public enum SubjectType
         {
-            DataSou = Dashboard.ObjectType.DataSource
+            DataSource = Dashboard.ObjectType.DataSource
         }
     }
 

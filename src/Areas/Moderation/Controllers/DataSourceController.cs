@@ -41,7 +41,7 @@ namespace Web.Areas.Moderation.Controllers {
                 var resultPackage = db.tbl_Packages.Where(m => m.Scope == (int)ScopeList.DATA_SOURCE && !m.Trash && m.Parent == packageId).ToList().Select(m => new { charts = emptyList, id = m.Id, type = (int)Enums.ReportType.Package, name = m.Name, source = 0, time = "" }).ToList();
                 var dataSources = db.tbl_DataSources.Where(m => (packageId == null && (m.PackageId == 0 || m.PackageId == null) || m.PackageId == packageId) && !m.Trash);
 
-                var dataSourcesPermited = Permissions.HasPermissionForAction((int)Permissions.SubjectType.DataSou, dataSources.Select(d => d.Id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
+                var dataSourcesPermited = Permissions.HasPermissionForAction((int)Permissions.SubjectType.DataSource, dataSources.Select(d => d.Id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
                 var resultDatasource = db.tbl_DataSources.Where(d => dataSourcesPermited.Contains(d.Id)).ToList().Select(m => new {
                     charts = m.tbl_Charts.Select(n => new { title = n.Name, id = n.Id }).ToList(),
                     id = (int)m.Id,
@@ -59,7 +59,7 @@ namespace Web.Areas.Moderation.Controllers {
             }
             var packagesSearch = db.tbl_Packages.Where(m => m.Scope == (int)ScopeList.DATA_SOURCE && !m.Trash && m.Name.ToLower().Contains(q)).ToList().Select(m => new { charts = emptyList, id = m.Id, type = (int)Enums.ReportType.Package, name = m.Name, source = 0, time = "" }).ToList();
             var dataSourcesQuery = db.tbl_DataSources.Where(m => m.Name.ToLower().Contains(q) && m.Trash == false);
-            var dataSourcesPermitedQ = Permissions.HasPermissionForAction((int)Permissions.SubjectType.DataSou, dataSourcesQuery.Select(d => d.Id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
+            var dataSourcesPermitedQ = Permissions.HasPermissionForAction((int)Permissions.SubjectType.DataSource, dataSourcesQuery.Select(d => d.Id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
             var resultDatasourceSearch = db.tbl_DataSources.Where(m => dataSourcesPermitedQ.Contains(m.Id)).ToList().Select(m => new {
                 charts = m.tbl_Charts.Select(n => new { title = n.Name, id = n.Id }).ToList(),
                 id = (int)m.Id,
@@ -121,7 +121,7 @@ namespace Web.Areas.Moderation.Controllers {
                 Permissions.HasFunctionalPermissionWithException((int)Permissions.FunctionalRoles.DataSourceAdd, User.Identity.Name, routeInfo);
             else {
                 Permissions.HasFunctionalPermissionWithException((int)Permissions.FunctionalRoles.DataSourceEdit, User.Identity.Name, routeInfo);
-                Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, model.Id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
+                Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSource, model.Id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
             }
 
             if (!BLL.ApplicationLicense.ClientLicenseManager.GetInstance().CanUseOlap && Type == 1) {
@@ -289,7 +289,7 @@ namespace Web.Areas.Moderation.Controllers {
                 var isOwner = db.tbl_DataSources.Where(m => m.Id == (int)model.Id && m.Owner == user2.Id).Count() > 0;
                 if (isOwner | Permissions.HasFunctionalPermission((int)Permissions.FunctionalRoles.PermissionGrant, User.Identity.Name) || !IsEdit)
                 {
-                    Permissions.AddRoleActios(model.RolesActions, (int)model.Id, (int)Permissions.SubjectType.DataSou);
+                    Permissions.AddRoleActios(model.RolesActions, (int)model.Id, (int)Permissions.SubjectType.DataSource);
                 }
                 if (model.Query != null) {
                     try {
@@ -350,7 +350,7 @@ namespace Web.Areas.Moderation.Controllers {
         public ActionResult EditDataSource(int Id, int? PackageId) {
             ViewBag.PackageId = PackageId;
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, Id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
+            Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSource, Id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
             Permissions.HasFunctionalPermissionWithException((int)Permissions.FunctionalRoles.DataSourceEdit, User.Identity.Name, routeInfo);
             ViewBag.IsEdit = true;
             var ds = DataSources.GetDataSourceById(Id);
@@ -366,7 +366,7 @@ namespace Web.Areas.Moderation.Controllers {
             ViewBag.Type = dataSourceModel.Type;
 
             ViewBag.Roles = db.security_Roles;
-            ViewBag.Permissions = db.security_PermissionsInRoles.Where(r => r.ObjectId == Id && r.ObjectType == (int)Permissions.SubjectType.DataSou);
+            ViewBag.Permissions = db.security_PermissionsInRoles.Where(r => r.ObjectId == Id && r.ObjectType == (int)Permissions.SubjectType.DataSource);
 
             var user = db.security_Users.Where(m => m.Username.ToLower().Equals(User.Identity.Name.ToLower())).FirstOrDefault();
             ViewBag.IsOwner = db.tbl_DataSources.Where(m => m.Id == Id && m.Owner == user.Id).Count() > 0;
@@ -396,21 +396,21 @@ namespace Web.Areas.Moderation.Controllers {
             }
 
             if (model.Id > 0)
-                Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, model.Id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
+                Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSource, model.Id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
             model.Password = DataSource.Helper.GetPassword(model.Id, model.Password, LogManager.GetRouteInfo(this));
             if (model.Type == (int)Enums.DatasourceType.MsOlap) {
                 DataSources.GetImpersonateConnection(model.Username, model.Password);
                 var connection = new AdomdConnection(model.GetConnectionString());
                 try {
                     connection.Open();
-                    var startUpCatalog = connection.Cubes.Count;
+                    var cubeCount = connection.Cubes.Count;
                     connection.Close();
                     var result = new List<List<String>>();
                     if (String.IsNullOrEmpty(model.Query)) {
                         return Json(new {
                             success = true
                             , result
-                            , message = $"اتصال با موفقیت انجام شد. تعداد موجودیت‌های فعال پایگاه داده شما برابر {startUpCatalog} می‌باشد."
+                            , message = $"اتصال با موفقیت انجام شد. تعداد موجودیت‌های فعال پایگاه داده شما برابر {cubeCount} می‌باشد."
                         });
                     } else {
                         var resultRows = DataSources.getMdxResult(model, User.Identity.Name).Split(new String[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
@@ -586,7 +586,7 @@ namespace Web.Areas.Moderation.Controllers {
                 var t = $"<ul><li>{string.Join("</li><li>", result)}</li></ul>";
                 foreach (var Id in datasourceIds) {
                     Ids.ForEach(m => {
-                        Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, Id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
+                        Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSource, Id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
                     });
                     var detachedDs = DataSources.Clone(Id, User.Identity.Name);
                     listDs.Add(detachedDs);
@@ -629,7 +629,7 @@ namespace Web.Areas.Moderation.Controllers {
                 dbNames = dataSources.Select(m => m.Name).ToList();
 
                 foreach (var datasourceId in datasourceIds)
-                    Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, datasourceId.id, (int)Permissions.Action.Delete, User.Identity.Name, routeInfo);
+                    Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSource, datasourceId.id, (int)Permissions.Action.Delete, User.Identity.Name, routeInfo);
 
                 foreach (var Id in datasourceIds) {
                     DataSources.DeleteDataSource(Id.id, User.Identity.Name);
@@ -657,12 +657,12 @@ namespace Web.Areas.Moderation.Controllers {
             nIds.Where(m => m.type == (int)Enums.ReportType.Package).ToList().ForEach(m => {
                 Packages.hasEditPermission(m.id, (int)ScopeList.DATA_SOURCE, User.Identity.Name);
             });
-            Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, nIds.Where(m => m.type == (int)Enums.ReportSources.DataSource).Select(m => m.id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
+            Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSource, nIds.Where(m => m.type == (int)Enums.ReportSources.DataSource).Select(m => m.id).ToList(), (int)Permissions.Action.Edit, User.Identity.Name);
             if (Ids != null) {
                 if (!Packages.CanMove(nIds.Where(m => m.type == (int)Enums.ReportType.Package).Select(m => m.id).ToList(), packageId ?? -1))
                     return Json(new { status = false, message = "امکان انتقال وجود ندارد" });
                 foreach (var Id in nIds.Where(m => m.type == (int)Enums.ReportSources.DataSource)) {
-                    Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSou, Id.id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
+                    Permissions.HasPermissionForActionWithException((int)Permissions.SubjectType.DataSource, Id.id, (int)Permissions.Action.Edit, User.Identity.Name, routeInfo);
                 }
                 db.tbl_DataSources.ToList().Where(m => nIds.Exists(n => n.type == (int)Enums.ReportSources.DataSource && n.id == m.Id)).ToList().ForEach(m => {
                     m.PackageId = packageId;
