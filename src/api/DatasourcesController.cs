@@ -47,12 +47,12 @@ namespace Web.api
                 var emptyList = new[] { new { name = "", id = 0 } }.ToList();
                 emptyList.Clear();
                 var packages = !packageId.HasValue ? new System.Collections.Generic.List<tbl_Packages>() : Packages.getParentsPath(packageId);
-                var lst = db.tbl_Packages.Where(m => m.Scope == 2 && !m.Trash).Where(m => string.IsNullOrEmpty(q) ? m.Parent == packageId : true).ToList().Where(m => string.IsNullOrEmpty(q) || CommonUtils.NormilizePersian(m.Name.ToLower()).Contains(CommonUtils.NormilizePersian(q.ToLowerInvariant())))
+                var lst = db.tbl_Packages.Where(m => m.Scope == (int)ScopeList.DATA_SOURCE && !m.Trash).Where(m => string.IsNullOrEmpty(q) ? m.Parent == packageId : true).ToList().Where(m => string.IsNullOrEmpty(q) || CommonUtils.NormilizePersian(m.Name.ToLower()).Contains(CommonUtils.NormilizePersian(q.ToLowerInvariant())))
                     .ToList().Select(m => new
                     {
                         charts = emptyList,
                         id = m.Id,
-                        type = 1,
+                        type = (int)TreeType.Package,
                         name = m.Name,
                         dsType = 0,
                         systemType = 0,
@@ -80,14 +80,14 @@ namespace Web.api
                 }
                 var userDetail = BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(User.Identity.Name).Detail);
                 var pemittedIds = permissions.Select(m => m.Id).ToList();
-                var chartList = datasources.Where(m => pemittedIds.Contains((int)m.Id)).ToList()
+                var datasourceList = datasources.Where(m => pemittedIds.Contains((int)m.Id)).ToList()
                     .GroupJoin(db.security_Users, m => m.Owner, m => (int?)m.Id, (x, y) => new { datasource = x, user = y })
                     .SelectMany(m => m.user.DefaultIfEmpty(), (x, y) => new { datasource = x.datasource, user = y })
                      .Select(m => new
                      {
                          charts = m.datasource.tbl_Charts.Where(mx => !mx.LastVersionChartId.HasValue).Select(n => new { name = n.Name, id = n.Id }).ToList(),
                          id = (int)m.datasource.Id,
-                         type = 2,
+                         type = (int)TreeType.Datasource,
                          name =  m.datasource.Name,
                          dsType = m.datasource.Type,
                          systemType = m.datasource.SystemType,
@@ -102,7 +102,7 @@ namespace Web.api
 
                 var detail = BLL.Security.Users.UsersDetail.Decode(BLL.Security.Users.getUserByUsername(User.Identity.Name).Detail);
 
-                chartList = chartList.GroupJoin(db.tbl_Messages, c => new { objectId = c.id, type = (int)MessageType.Datasource, lang = detail.GetLanguage() }, m => new { objectId = m.ObjectId, type = m.ObjectType, lang = m.Lang }, (c, cm) => new { c = c, cm = cm }).SelectMany(c => c.cm.DefaultIfEmpty(), (a, f) => new
+                datasourceList = datasourceList.GroupJoin(db.tbl_Messages, c => new { objectId = c.id, type = (int)MessageType.Datasource, lang = detail.GetLanguage() }, m => new { objectId = m.ObjectId, type = m.ObjectType, lang = m.Lang }, (c, cm) => new { c = c, cm = cm }).SelectMany(c => c.cm.DefaultIfEmpty(), (a, f) => new
                 {
                     charts = a.c.charts,
                     id = a.c.id,
@@ -133,7 +133,7 @@ namespace Web.api
                     sign = a.c.sign,
                     user = a.c.user
                 }).ToList();
-                packagesList.AddRange(chartList);
+                packagesList.AddRange(datasourceList);
 
                 return Ok(new { datasources = packagesList,path=packages.Select(m=>new { m.Id, m.Name }).ToList(),sec = BLL.ApplicationLicense.ClientLicenseManager.GetInstance(false).License.SecurityCert}); 
             }
@@ -144,12 +144,12 @@ namespace Web.api
         {
             var routeInfo = LogManager.GetRouteInfo(this);
             Security.Permissions.HasFunctionalPermissionWithException(FunctionalPermissions.DataSourceEditCount, User.Identity.Name, routeInfo);
-            Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, id, 2, User.Identity.Name, routeInfo);
+            Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, id, (int)PermissionActions.ChangeSource, User.Identity.Name, routeInfo);
 
             var ds = DataSources.GetDataSourceById(id);
             var tablename = ds.TableName;
             var sign = Security.Integrity.Instance.CheckSign(ds, LogManager.GetRouteInfo(this));
-            if (ds.Type == 4)
+            if (ds.Type == (int)DataSourceType.File)
             {
                 bool keephistory = false;
                 try
@@ -160,7 +160,7 @@ namespace Web.api
                 catch (Exception e) { }
                 return Ok(new { name = ds.Name, type = ds.ModelType, keephistory, metainfo = DatasourceMetainfo.Decoder(ds.MetaInfo), sign, tablename });
             }
-            else if (ds.Type == 5)
+            else if (ds.Type == (int)DataSourceType.WebService)
             {
                 var model = new DataSource.WebResourceModel(WebResourceDetail.Decode(ds.Detail, routeInfo), ds);
                 return Ok(new { model, sign, tablename });
@@ -218,16 +218,16 @@ namespace Web.api
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var routeInfo = LogManager.GetRouteInfo(this);
-                var tableName = DateTimeDatasourceHelper.createDatetimeDatasource(db, name, pId, type, id, false, routeInfo, User.Identity.Name, null);
+                var datasource = DateTimeDatasourceHelper.createDatetimeDatasource(db, name, pId, type, id, false, routeInfo, User.Identity.Name, null);
                 return Ok(new
                 {
-                    categoryId = 2,
+                    categoryId = (int)CategortType.DataSource,
                     subCategoryId = (int)DataSourceSubCategory.Datasource,
                     type = type,
-                    id = tableName.Id,
-                    lastRefresh = CommonUtils.getTimeDiff(tableName.LastRefresh),
+                    id = datasource.Id,
+                    lastRefresh = CommonUtils.getTimeDiff(datasource.LastRefresh),
                     name = name,
-                    dsType = 2,
+                    dsType = (int)DataSourceType.SqlServer,
                     refresh = true
                 });
             }
@@ -244,7 +244,7 @@ namespace Web.api
             if (id > 0)
             {
                 var existing = db.tbl_DataSources.Find(id);
-                if (existing.SystemType != 6)
+                if (existing.SystemType != (int)DataSourceType.DateTime)
                     throw new Exception("Wrong id");
                 existing.Name = name;
                 existing.ModelType = type;
@@ -252,7 +252,7 @@ namespace Web.api
                 db.SaveChanges();
                 OlapHelper.AddTableWithProcess(db, existing, routeInfo);
                 DatasourceColumns.Instance.Reset(existing.Id);
-                return Ok(new { categoryId = 2, subCategoryId = (int)DataSourceSubCategory.Datasource, type = type, id = existing.Id, lastRefresh = CommonUtils.getTimeDiff(existing.LastRefresh, null, userDetail.GetLanguage()), name = name, dsType = 2, refresh = true });
+                return Ok(new { categoryId = (int)CategortType.DataSource, subCategoryId = (int)DataSourceSubCategory.Datasource, type = type, id = existing.Id, lastRefresh = CommonUtils.getTimeDiff(existing.LastRefresh, null, userDetail.GetLanguage()), name = name, dsType = (int)DataSourceType.SqlServer, refresh = true });
             }
 
             DataTable tb = new DataTable();
@@ -331,9 +331,9 @@ namespace Web.api
             bulkData.Close();
 
             comm.CommandText = "Select * from " + TableName;
-            var dt2 = await comm.ExecuteReaderAsync(CommandBehavior.SchemaOnly);
-            var dtTable = dt2.GetSchemaTable();
-            dt2.Close();
+            var reader = await comm.ExecuteReaderAsync(CommandBehavior.SchemaOnly);
+            var dtTable = reader.GetSchemaTable();
+            reader.Close();
 
             var ds = new tbl_DataSources();
             ds.CreateDate = DateTime.Now;
@@ -344,8 +344,8 @@ namespace Web.api
             StringWriter sw = new StringWriter();
             dtTable.WriteXml(sw);
             ds.Schema = sw.GetStringBuilder().ToString();
-            ds.Type = 2;
-            ds.SystemType = 6;
+            ds.Type = (int)DataSourceType.SqlServer;
+            ds.SystemType = (int)DataSourceType.DateTime;
             ds.ModelType = type;
             db.tbl_DataSources.Add(ds);
             ds.LastRefresh = DateTime.Now;
@@ -356,7 +356,7 @@ namespace Web.api
 
             OlapHelper.AddTableWithProcess(db, ds, routeInfo);
             DatasourceColumns.Instance.Reset(ds.Id);
-            return Ok(new { categoryId = 2, subCategoryId = (int)DataSourceSubCategory.Datasource, type = type, id = ds.Id, lastRefresh = CommonUtils.getTimeDiff(ds.LastRefresh, null, userDetail.GetLanguage()), name = name, dsType = 2, refresh = true });
+            return Ok(new { categoryId = (int)CategortType.DataSource, subCategoryId = (int)DataSourceSubCategory.Datasource, type = type, id = ds.Id, lastRefresh = CommonUtils.getTimeDiff(ds.LastRefresh, null, userDetail.GetLanguage()), name = name, dsType = (int)DataSourceType.SqlServer, refresh = true });
         }
 
         [HttpPost]
@@ -406,9 +406,9 @@ namespace Web.api
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var form = db.tbl_Forms.Find(id);
-                var dataSourceId = db.tbl_DataSources.Where(m => m.TableName == form.TableName).FirstOrDefault();
-                Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, (int)dataSourceId.Id, (int)PermissionActions.See, User.Identity.Name, routeInfo);
-                var relatedIds = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew((int)dataSourceId.Id);
+                var dataSource = db.tbl_DataSources.Where(m => m.TableName == form.TableName).FirstOrDefault();
+                Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, (int)dataSource.Id, (int)PermissionActions.See, User.Identity.Name, routeInfo);
+                var relatedIds = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew((int)dataSource.Id);
                 var list = db.tbl_DataSources.ToList().Where(m => relatedIds.Contains((int)m.Id) && !string.IsNullOrEmpty(m.Schema)).Select(m => new
                 {
                     name = m.Name,
@@ -509,9 +509,9 @@ namespace Web.api
             ModelState.Remove("addmodel.model.intervalFetch.hasId");
             if (ModelState.ContainsKey("addmodel.model.fetchLoop.enable"))
                 ModelState.Remove("addmodel.model.fetchLoop.enable");
-            if (model.Type != 3)
+            if (model.Type != (int)DataSourceType.MySql)
                 ModelState.Remove("addmodel.model.Port");
-            if (model.Type != 3 && model.Type != 2)
+            if (model.Type != (int)DataSourceType.MySql && model.Type != (int)DataSourceType.SqlServer)
                 ModelState.Remove("addmodel.model.Query");
 
             ModelState.Remove("addmodel.PackageId");
@@ -807,9 +807,9 @@ namespace Web.api
             ModelState.Remove("model.intervalFetch.dateType");
                 ModelState.Remove("model.fetchLoop");
                 ModelState.Remove("model.fetchLoop.enable");
-            if (model.Type != 3)
+            if (model.Type != (int)DataSourceType.MySql)
                 ModelState.Remove("model.Port");
-            if (model.Type != 3 && model.Type!=2)
+            if (model.Type != (int)DataSourceType.MySql && model.Type != (int)DataSourceType.SqlServer)
                 ModelState.Remove("model.Query");
             if (model.metainfo?.useDefaultDb ?? false)
             {
@@ -825,7 +825,7 @@ namespace Web.api
                     Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, (int)model.Id, (int)PermissionActions.ChangeSource, User.Identity.Name, routeInfo);
                 model.Password = DataSource.Helper.GetPassword(model.Id, model.Password, LogManager.GetRouteInfo(this));
 
-                if (model.Type == 1)
+                if (model.Type == (int)DataSourceType.Olap)
                 {
                     DataSources.GetImpersonateConnection(model.Username, model.Password);
 
@@ -852,7 +852,7 @@ namespace Web.api
                     }
 
                 }
-                else if (model.Type == 2)
+                else if (model.Type == (int)DataSourceType.SqlServer)
                 {
                     var query = model.Query;
                     if (model != null && !string.IsNullOrEmpty(model.AutoRefresh) && model.AutoRefresh.Equals("-2"))
@@ -884,7 +884,7 @@ namespace Web.api
                     var result = DataSources.GetTableResultOfQuery(model.GetConnectionString(0), query, User.Identity.Name, isMdx: true, timeout: 200,windowsAuth: model.Authentication == 1, username: model.Username, password: model.Password);
                     return Ok(new { result = result });
                 }
-                else if (model.Type == 3)
+                else if (model.Type == (int)DataSourceType.MySql)
                 {
                     var connection = new MySqlConnection(model.GetConnectionString(0));
                     try
@@ -969,9 +969,9 @@ namespace Web.api
             {
                 if (Ids != null)
                 {
-                    var chartIds = list.Where(m => m.Type == 2).Select(m => m.Id).ToList();
-                    names = db.tbl_DataSources.Where(m => chartIds.Contains((int)m.Id)).Select(m => m.Name).ToList();
-                    foreach (var Id in chartIds)
+                    var datasourceIds = list.Where(m => m.Type == (int)TreeType.Datasource).Select(m => m.Id).ToList();
+                    names = db.tbl_DataSources.Where(m => datasourceIds.Contains((int)m.Id)).Select(m => m.Name).ToList();
+                    foreach (var Id in datasourceIds)
                     {
                         Ids.ForEach(m => Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, Id, (int)PermissionActions.ChangeSource, User.Identity.Name, routeInfo));
                         var ds = DataSources.Clone(Id, User.Identity.Name);
@@ -979,12 +979,12 @@ namespace Web.api
                         db.SaveChanges();
                     }
 
-                    var packageIds = list.Where(m => m.Type == 1).Select(m => m.Id).ToList();
+                    var packageIds = list.Where(m => m.Type == (int)TreeType.Package).Select(m => m.Id).ToList();
                     packageIds
                     .ForEach(m =>
                     {
                         var package = db.tbl_Packages.Find(m);
-                        var newPackage = Packages.ClonePackage(package.Id, package.Parent, Security.Permissions.ScopeAccess.Personal, User.Identity.Name);
+                        var newPackage = Packages.ClonePackage(package.Id, package.Parent, (int)ScopeList.DATA_SOURCE, User.Identity.Name);
                         listPk.Add(newPackage);
                     });
                 }
@@ -1010,7 +1010,7 @@ namespace Web.api
             var routeInfo = LogManager.GetRouteInfo(this);
             BLL.Security.Permissions.HasFunctionalPermissionWithException(FunctionalPermissions.DataSourceDelete, User.Identity.Name, routeInfo);
             var list = Ids.Select(m => new { id = m[0], type = m[1] }).ToList();
-            var chartLi = "";
+            var datasourceLi = "";
             var packageLi = "";
             var deletedIds = new [] {new { id = 1 ,type=1 } }.ToList();
             deletedIds.Clear();
@@ -1019,28 +1019,28 @@ namespace Web.api
             {
                 if (Ids != null)
                 {
-                    var chartIds = list.Where(m => m.type == 2).ToList();
-                    var sec = db.tbl_DataSources.ToList().Where(m => chartIds.Exists(n => m.Id == n.id));
-                    chartLi = string.Join("", sec.Select(m => "<li>منبع داده <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
-                    names = sec.Select(m => m.Name).ToList();
-                    foreach (var Id in chartIds)
+                    var datasourceIds = list.Where(m => m.type == (int)TreeType.Datasource).ToList();
+                    var datasources = db.tbl_DataSources.ToList().Where(m => datasourceIds.Exists(n => m.Id == n.id));
+                    datasourceLi = string.Join("", datasources.Select(m => "<li>منبع داده <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
+                    names = datasources.Select(m => m.Name).ToList();
+                    foreach (var Id in datasourceIds)
                     {
                         Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, Id.id, (int)PermissionActions.Remove, User.Identity.Name, routeInfo);
                     }
                    
-                     foreach (var Id in chartIds)
+                     foreach (var Id in datasourceIds)
                     {
                         DataSources.DeleteDataSource(Id.id, User.Identity.Name, true, routeInfo);
                         db.SaveChanges();
                        deletedIds.Add(Id);
                     }
-                    var packageIds = list.Where(m => m.type ==1).ToList();
+                    var packageIds = list.Where(m => m.type == (int)TreeType.Package).ToList();
                     packageLi = string.Join("", db.tbl_Packages.ToList().Where(m => packageIds.Select(n => n.id).ToList().Contains(m.Id)).Select(m => "<li>پوشه <b>" + HttpUtility.HtmlEncode(m.Name) + "</b></li>").ToList());
                     Packages.DeletePackages(packageIds.Select(n => n.id).ToList(), User.Identity.Name, db, true, routeInfo);
                     db.SaveChanges();
                     deletedIds.AddRange(packageIds);
                 }
-                var message = "موارد زیر با موفقیت حذف شدند <ul>" + chartLi + packageLi + "</ul>";
+                var message = "موارد زیر با موفقیت حذف شدند <ul>" + datasourceLi + packageLi + "</ul>";
                 await LogManager.Instance.Log(this, "Datasources", "Delete", "Ok", string.Join(", ", names), JsonConvert.SerializeObject(names));
                 return Ok(new { success = true, deleted = deletedIds, errorMessage = message });
             }
@@ -1056,20 +1056,20 @@ namespace Web.api
         {
             var nIds = model.Ids.Select(m => new { id = m[0], type = m[1] }).ToList();
             var routeInfo = LogManager.GetRouteInfo(this);
-            nIds.Where(m => m.type == 1).ToList().ForEach(m => Packages.hasEditPermission(m.id, 2, User.Identity.Name));
-            Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, nIds.Where(m => m.type == 2).Select(m => m.id).ToList(), 2, User.Identity.Name);
+            nIds.Where(m => m.type == (int)TreeType.Package).ToList().ForEach(m => Packages.hasEditPermission(m.id, (int)ScopeList.DATA_SOURCE, User.Identity.Name));
+            Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, nIds.Where(m => m.type == (int)TreeType.Datasource).Select(m => m.id).ToList(), (int)PermissionActions.ChangeSource, User.Identity.Name);
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 if (model.Ids != null)
                 {
-                    if (!Packages.CanMove(nIds.Where(m => m.type == 1).Select(m => m.id).ToList(), model.packageId ?? -1))
+                    if (!Packages.CanMove(nIds.Where(m => m.type == (int)TreeType.Package).Select(m => m.id).ToList(), model.packageId ?? -1))
                         return Ok(new { success = false, message = "امکان انتقال وجود ندارد" });
-                    foreach (var Id in nIds.Where(m => m.type == 2))
+                    foreach (var Id in nIds.Where(m => m.type == (int)TreeType.Datasource))
                     {
-                        Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, Id.id, 2, User.Identity.Name, routeInfo);
+                        Security.Permissions.HasPermissionForActionWithException((int)PermissionSubSection.Datasources, Id.id, (int)PermissionActions.ChangeSource, User.Identity.Name, routeInfo);
                     }
-                    db.tbl_DataSources.ToList().Where(m => nIds.Exists(n => n.type == 2 && n.id == m.Id)).ToList().ForEach(m => { m.PackageId = model.packageId; m.Sign = BLL.Security.Integrity.Instance.CalcSign(m); });
-                    db.tbl_Packages.ToList().Where(m => nIds.Exists(n => n.type == 1 && n.id == m.Id)).ToList().ForEach(m => { m.Parent = model.packageId; });
+                    db.tbl_DataSources.ToList().Where(m => nIds.Exists(n => n.type == (int)TreeType.Datasource && n.id == m.Id)).ToList().ForEach(m => { m.PackageId = model.packageId; m.Sign = BLL.Security.Integrity.Instance.CalcSign(m); });
+                    db.tbl_Packages.ToList().Where(m => nIds.Exists(n => n.type == (int)TreeType.Package && n.id == m.Id)).ToList().ForEach(m => { m.Parent = model.packageId; });
                     db.SaveChanges();
                 }
                 return Ok(new { success = true, nIds = nIds });
@@ -1120,9 +1120,9 @@ namespace Web.api
 
                 var newDatasource = DateTimeDatasourceHelper.createDatetimeDatasource(db,
             string.Format("{0} | زمان | {1}", ds.Name, model.name),
-            (int)0,
-            (int)ds.ModelType,
-            (int)0, true, routeInfo, User.Identity.Name,
+            0,
+            ds.ModelType,
+            0, true, routeInfo, User.Identity.Name,
             new DateTimeColumn
             {
                 datasource = id,

@@ -11,9 +11,6 @@ using BLL.Process;
 using System.Text;
 using BLL.Process.DataSource;
 using BLL.Process.OLAP;
-using LogDetail = jh<string, long, string, string>;
-using BoolResult = cu<bool>;
-using BoolMessageResult = cv<bool, string>;
 using BLL.Process.DataProvider.DTO;
 using BLL.Process.DataProvider.TableForm;
 using BLL.Security;
@@ -39,10 +36,9 @@ namespace Web.Areas.Moderation.Controllers
 			EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities();
 			if (Id != -1)
 			{
-				// Object type 6 is the one used for data sources throughout this controller.
-				Permissions.HasPermissionForActionWithException(6, Id, (int)Permissions.Action.Modify, User.Identity.Name, routeInfo);
+				Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, Id, (int)Permissions.Action.Modify, User.Identity.Name, routeInfo);
 				target = db.tbl_DataSources.Find(Id);
-				ViewBag.Permissions = db.security_PermissionsInRoles.Where(r => r.ObjectId == Id && r.ObjectType == 6);
+				ViewBag.Permissions = db.security_PermissionsInRoles.Where(r => r.ObjectId == Id && r.ObjectType == (int)BLL.Dashboard.ObjectType.DataSource);
 				var user = db.security_Users.Where(m => m.Username.ToLower().Equals(User.Identity.Name.ToLower())).FirstOrDefault();
 				// Throws if the current user has no row in security_Users, because user is null.
 				ViewBag.IsOwner = db.tbl_DataSources.Where(m => m.Id == Id && m.Owner == user.Id).Count() > 0;
@@ -79,8 +75,7 @@ namespace Web.Areas.Moderation.Controllers
 					return null;
 				try
 				{
-					var item = Newtonsoft.Json.JsonConvert.DeserializeObject<FileDatasourceDetail>(i);
-					return item;
+					return Newtonsoft.Json.JsonConvert.DeserializeObject<FileDatasourceDetail>(i);
 				}
 				catch (Exception)
 				{
@@ -148,16 +143,16 @@ namespace Web.Areas.Moderation.Controllers
 			{
 				var length = 0;
 				string line;
-				StreamReader file2 = new StreamReader(savedFileName);
+				StreamReader reader = new StreamReader(savedFileName);
 				StringBuilder fileContent = new StringBuilder();
 				// At most 500 lines are read for the CSV preview; the full file is read later by
 				// FileSchema.
-				while ((line = file2.ReadLine()) != null && length < 500)
+				while ((line = reader.ReadLine()) != null && length < 500)
 				{
 					fileContent.Append(line + System.Environment.NewLine);
 					length++;
 				}
-				file2.Close();
+				reader.Close();
 				var data = DataSources.GetListOfCsvString(fileContent.ToString());
 				return Json(data, JsonRequestBehavior.AllowGet);
 			}
@@ -190,7 +185,7 @@ namespace Web.Areas.Moderation.Controllers
 		[LogAttribute]
 		public ActionResult Sample(int id)
 		{
-			Permissions.HasPermissionForActionWithException(6, id, 1, User.Identity.Name, LogManager.GetRouteInfo(this));
+			Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, id, (int)Permissions.PermissionType.View, User.Identity.Name, LogManager.GetRouteInfo(this));
 			EDMs.DashboardAppDataEntities dc = new EDMs.DashboardAppDataEntities();
 
 			var dataSource = dc.tbl_DataSources.Find(id);
@@ -265,8 +260,8 @@ namespace Web.Areas.Moderation.Controllers
 					if (model.Id > 0)
 					{
 						Permissions.HasFunctionalPermissionWithException((int)Permissions.Function.ModifyDataSource, User.Identity.Name, LogManager.GetRouteInfo(this));
-						if (!Permissions.HasPermissionForAction(6, model.Id, (int)Permissions.Action.Modify, User.Identity.Name, null))
-							return Json(new BoolMessageResult(false, "شما مجوز ویرایش این  منبع داده را ندارید"), JsonRequestBehavior.AllowGet);
+						if (!Permissions.HasPermissionForAction((int)BLL.Dashboard.ObjectType.DataSource, model.Id, (int)Permissions.Action.Modify, User.Identity.Name, null))
+							return Json(Tuple.Create(false, "شما مجوز ویرایش این  منبع داده را ندارید"), JsonRequestBehavior.AllowGet);
 
 						ds = db.tbl_DataSources.Find(model.Id);
 						oldName = ds.Name;
@@ -285,7 +280,7 @@ namespace Web.Areas.Moderation.Controllers
 							Name = model.DataSourceName,
 							ModelType = model.ModelType,
 							MetaInfo = model.metainfo.Encode(),
-							Type = (int)Framework.Data.DatabaseTypes.File,
+							Type = (int)DataSourceType.File,
 							Schema = "",
 							PackageId = model.PackageId,
 							AutoReresh = int.MaxValue//so big :|
@@ -393,7 +388,7 @@ namespace Web.Areas.Moderation.Controllers
 					// permissions.
 					if (isOwner || HasGrantPermission || model.Id == -1)
 					{
-						Permissions.AddRoleActios(model.RolesActions, (int)ds.Id, 6);
+						Permissions.AddRoleActios(model.RolesActions, (int)ds.Id, (int)BLL.Dashboard.ObjectType.DataSource);
 					}
 
 				}
@@ -404,10 +399,10 @@ namespace Web.Areas.Moderation.Controllers
 				// the scope skips it too.
 				await LogManager.Instance.LogAsync(this, "Datasources", model.Id > 0 ? "Edit" : "New", "Ok",
 															  model.DataSourceName + " - file",
-															  Newtonsoft.Json.JsonConvert.SerializeObject(new LogDetail("file", timer.ElapsedMilliseconds, model.DataSourceName, oldName)));
+															  Newtonsoft.Json.JsonConvert.SerializeObject(Tuple.Create("file", timer.ElapsedMilliseconds, model.DataSourceName, oldName)));
 
 				DatasourceColumns.Instance.Reset(model.Id);
-				return Json(new BoolResult(true));
+				return Json(Tuple.Create(true));
 			}
 			catch (Exception ex)
 			{
