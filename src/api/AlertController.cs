@@ -48,9 +48,9 @@ namespace Web.api
             }
 
 
-            dynamic anonVar = serializer.DeserializeObject(ChartInfo.Detail);
+            dynamic detail = serializer.DeserializeObject(ChartInfo.Detail);
 
-            if (anonVar.ContainsKey("chartProp") == false)
+            if (detail.ContainsKey("chartProp") == false)
             {
                 return null;
             }
@@ -64,15 +64,15 @@ namespace Web.api
             if (filters == null) { 
                 foreach (var m in filtersChart)
                 {
-                    dynamic anonVarTemp = serializer.DeserializeObject(m.Detail);
+                    dynamic filterDetail = serializer.DeserializeObject(m.Detail);
                     try
                     {
-                        BLL.Process.UserControlProperties info = serializer.Deserialize<BLL.Process.UserControlProperties>(serializer.Serialize(anonVarTemp["chartProp"]["info"]));
+                        BLL.Process.UserControlProperties info = serializer.Deserialize<BLL.Process.UserControlProperties>(serializer.Serialize(filterDetail["chartProp"]["info"]));
 
 
-                        var datasourceId = int.Parse(anonVarTemp["datasourceId"].ToString());
-                        var dimensionName = anonVarTemp["dimensions"][0]["Name"];
-                        var dimensionFormula = anonVarTemp["dimensions"][0]["formula"];
+                        var datasourceId = int.Parse(filterDetail["datasourceId"].ToString());
+                        var dimensionName = filterDetail["dimensions"][0]["Name"];
+                        var dimensionFormula = filterDetail["dimensions"][0]["formula"];
 
                         if (info.variableId == -1)
                         {
@@ -106,8 +106,7 @@ namespace Web.api
                                     Key = dimensionFormula,
                                     Value = info.variableDefault.values
                                 };
-                                var temp = await GlobalVariable.GetValueFromFunction(row, "", "");
-                                orgFunctionCondition = temp;
+                                orgFunctionCondition = await GlobalVariable.GetValueFromFunction(row, "", "");
                             }
 
                             if (!userControlFilter.Any(n => (n.datasourceId + n.dimensionName).Equals(datasourceId + dimensionName)) && info.type != "kpi-change")
@@ -154,7 +153,7 @@ namespace Web.api
         }
 
 
-        private List<NameResult> getNames(ChartResult anonVar, string detail)
+        private List<NameResult> getNames(ChartResult chartData, string detail)
         {
             var chartTypeInfo = JsonConvert.DeserializeAnonymousType(detail, new
             {
@@ -164,7 +163,7 @@ namespace Web.api
                     series = new JObject { },
                 }
             });
-            return anonVar.series.labels.Select(m =>
+            return chartData.series.labels.Select(m =>
             {
                 return new NameResult()
                 {
@@ -179,7 +178,7 @@ namespace Web.api
                 };
             }).ToList();
         }
-        private Result checkSingleAlert(int chartId, AlertInfo alertJs, ChartResult anonVar, List<NameResult> names, bool isPreview)
+        private Result checkSingleAlert(int chartId, AlertInfo alertJs, ChartResult chartData, List<NameResult> names, bool isPreview)
         {
             string defaultFormat = "[@{k} :: ][,][@{m}:@{n}]";
             bool isSendAlert = false;
@@ -202,18 +201,18 @@ namespace Web.api
                     Debugger.LogString("### checkAlertIndex ", JsonConvert.SerializeObject(new
                     {
                         item,
-                        d = anonVar.series.data,
-                        l = anonVar.series.labels
+                        d = chartData.series.data,
+                        l = chartData.series.labels
                     }));
-                    var a = checkAlertIndex(item, anonVar.series.data, anonVar.series.labels);
-                    if (a == null || a.Count == 0)
+                    var matchedRows = checkAlertIndex(item, chartData.series.data, chartData.series.labels);
+                    if (matchedRows == null || matchedRows.Count == 0)
                     {
                         target = false;
                         break;
                     }
-                    if (a != null)
+                    if (matchedRows != null)
                     {
-                        list.Add(a);
+                        list.Add(matchedRows);
                     }
                 }
                 var res = new List<int>();
@@ -229,13 +228,13 @@ namespace Web.api
             }
             if (!isSendAlert)
             {
-                var filtersAnonVar = anonVar.FinalWhereList?.Select(m => $"{m.Key}={string.Join(", ", m.Value)}").ToList();
+                var filterTexts = chartData.FinalWhereList?.Select(m => $"{m.Key}={string.Join(", ", m.Value)}").ToList();
 
                 return new Result
                 {
                     result = false,
-                    errorMessage = "هیچ شرط درستی در نمودار پیدا نشد. فیلترهای اعمال شده " + string.Join(", \n", filtersAnonVar == null ? new List<string>() { } : filtersAnonVar),
-                    extraInfo = anonVar
+                    errorMessage = "هیچ شرط درستی در نمودار پیدا نشد. فیلترهای اعمال شده " + string.Join(", \n", filterTexts == null ? new List<string>() { } : filterTexts),
+                    extraInfo = chartData
                 };
             }
 
@@ -254,8 +253,8 @@ namespace Web.api
             {
                 var temp = new AlertResultRow()
                 {
-                    Name = anonVar.matrix[m].captions,
-                    Data = anonVar.series.data[m].Where((n, i) => selectedSeries.Contains(anonVar.series.labels[i])).Select(n => n == null ? null : n.ToString()).ToList()
+                    Name = chartData.matrix[m].captions,
+                    Data = chartData.series.data[m].Where((n, i) => selectedSeries.Contains(chartData.series.labels[i])).Select(n => n == null ? null : n.ToString()).ToList()
                 };
                 temp.Labels = names.Where(n => selectedSeries.Contains(n.label)).Select(n => n.name ?? n.label).ToList();
                 temp.props = names.Where(n => selectedSeries.Contains(n.label)).Select(n => n.props).ToList();
@@ -335,7 +334,7 @@ namespace Web.api
                     }
                     var dimIndex = alertJs.chartMobileColumn.Select(m =>
                     {
-                        return anonVar.CurrentDimName.IndexOf(m);
+                        return chartData.CurrentDimName.IndexOf(m);
 
                     }).ToList();
                     parts = resultRows.Select(m =>
@@ -359,12 +358,12 @@ namespace Web.api
                             errorMessage = "ماژول ارسال هشدار براساس داده‌های نمودار باید به برنامه اضافه شود"
                         };
                     }
-                    var res = Task.Run(() => AlertUtils.GetContacts(alertJs, User.Identity.Name, anonVar.matrix, routeInfo, anonVar.CurrentDimName));
+                    var res = Task.Run(() => AlertUtils.GetContacts(alertJs, User.Identity.Name, chartData.matrix, routeInfo, chartData.CurrentDimName));
                     res.Wait();
                     var contacts = res.Result;
 
 
-                    var dimIndex = alertJs.chartCaptionsColumn.Select(m => anonVar.CurrentDimName.IndexOf(m)).ToList();
+                    var dimIndex = alertJs.chartCaptionsColumn.Select(m => chartData.CurrentDimName.IndexOf(m)).ToList();
 
 
                     parts = contacts.Select(m =>
@@ -411,7 +410,7 @@ namespace Web.api
                 }
                 #endregion
 
-                var filterList = anonVar.FinalWhereList.Select(m => m + "").ToList();
+                var filterList = chartData.FinalWhereList.Select(m => m + "").ToList();
                 var messages = new List<AlertResultModel>();
                 parts.ForEach(part =>
                 {
@@ -423,7 +422,7 @@ namespace Web.api
                         if (alertJs.sendDataAsFile)
                         {
                             var captionsInPart = part.resultRowsPart.Select(n => n.Name).ToList();
-                            var newM = anonVar.matrix.Select((m, i) => new
+                            var newM = chartData.matrix.Select((m, i) => new
                             {
                                 m,
                                 i,
@@ -431,17 +430,17 @@ namespace Web.api
                             }).Where(m => m.result).ToList();
                             BLL.Process.Alert.ChartResult.SeriesInfoResult sendData = new BLL.Process.Alert.ChartResult.SeriesInfoResult()
                             {
-                                data = anonVar.series.data.Where((m, i) => newM.Any(r => r.i == i)).ToList(),
-                                labels = anonVar.series.labels.ToList()
+                                data = chartData.series.data.Where((m, i) => newM.Any(r => r.i == i)).ToList(),
+                                labels = chartData.series.labels.ToList()
                             };
                             var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                             serializer.MaxJsonLength = int.MaxValue;
 
-                            ((Dictionary<string, object>)anonVar.org).Remove("series");
-                            ((Dictionary<string, object>)anonVar.org).Remove("matrix");
-                            ((Dictionary<string, object>)anonVar.org).Add("series", serializer.DeserializeObject(JsonConvert.SerializeObject(sendData)));
-                            ((Dictionary<string, object>)anonVar.org).Add("matrix", serializer.DeserializeObject(JsonConvert.SerializeObject(newM.Select(m => m.m).ToList())));
-                            file = BLL.Process.ExcelHelper.getFile((Dictionary<string, object>)anonVar.org, name);
+                            ((Dictionary<string, object>)chartData.org).Remove("series");
+                            ((Dictionary<string, object>)chartData.org).Remove("matrix");
+                            ((Dictionary<string, object>)chartData.org).Add("series", serializer.DeserializeObject(JsonConvert.SerializeObject(sendData)));
+                            ((Dictionary<string, object>)chartData.org).Add("matrix", serializer.DeserializeObject(JsonConvert.SerializeObject(newM.Select(m => m.m).ToList())));
+                            file = BLL.Process.ExcelHelper.getFile((Dictionary<string, object>)chartData.org, name);
                             ((BLL.Process.Alert.SendEmail)action).setData(file);
                         }
                     }
@@ -492,12 +491,12 @@ namespace Web.api
             AlertManager.SaveSchedule(ChartInfo.Id, ChartInfo.Detail, curl, url);
 
             var chartDetail = Newtonsoft.Json.JsonConvert.DeserializeObject<ChartDetail>(ChartInfo.Detail);
-            var anonVar = await getChartData(ChartInfo, chartDetail, routeInfo, User.Identity.Name);
+            var chartData = await getChartData(ChartInfo, chartDetail, routeInfo, User.Identity.Name);
 
 
-            var names = getNames(anonVar, ChartInfo.Detail);
+            var names = getNames(chartData, ChartInfo.Detail);
             var file = BLL.Process.ExcelHelper.getName(ChartInfo.Title);
-            BLL.Process.ExcelHelper.getFile(JsonConvert.DeserializeObject<Dictionary<string, object>>(JsonConvert.SerializeObject(anonVar)), file);
+            BLL.Process.ExcelHelper.getFile(JsonConvert.DeserializeObject<Dictionary<string, object>>(JsonConvert.SerializeObject(chartData)), file);
             bool isSendAlert = false;
             var dataSourceIds = new List<AlertRow>();
             var retList = new List<Result>();
@@ -505,7 +504,7 @@ namespace Web.api
             {
                 if (m.Id > 0 && m.rules != null && alertId == m.Id)
                 {
-                    var ret = checkSingleAlert(ChartInfo.Id, m, anonVar, names, false);
+                    var ret = checkSingleAlert(ChartInfo.Id, m, chartData, names, false);
                     retList.Add(ret);
 
                 }
@@ -532,12 +531,12 @@ namespace Web.api
                 ChartInfo ChartInfo = ChartInfo.GetChartInfo(model.id);
 
                 var chartDetail = Newtonsoft.Json.JsonConvert.DeserializeObject<ChartDetail>(ChartInfo.Detail);
-                var anonVar = await getChartData(ChartInfo, chartDetail, routeInfo, User.Identity.Name);
-                Debugger.LogString(anonVar);
-                var names = getNames(anonVar, ChartInfo.Detail);
+                var chartData = await getChartData(ChartInfo, chartDetail, routeInfo, User.Identity.Name);
+                Debugger.LogString(chartData);
+                var names = getNames(chartData, ChartInfo.Detail);
 
                 var alert = model.alert;
-                var message = checkSingleAlert(model.id, alert, anonVar, names, model.isPreview);
+                var message = checkSingleAlert(model.id, alert, chartData, names, model.isPreview);
 
                 return Ok(message);
             }
@@ -547,15 +546,15 @@ namespace Web.api
             }
 
         }
-        private List<int> checkAlertIndex(AlertIfRow a, List<List<string>> data, List<string> labels)
+        private List<int> checkAlertIndex(AlertIfRow condition, List<List<string>> data, List<string> labels)
         {
             if (data == null || labels == null)
             {
                 return null;
             }
-            var f = labels.IndexOf(a.firstField);
+            var firstIndex = labels.IndexOf(condition.firstField);
 
-            if (f == -1)
+            if (firstIndex == -1)
             {
                 return null;
             }
@@ -565,30 +564,30 @@ namespace Web.api
             for (int i = 0; i < data.Count; i++)
             {
                 var m = data[i];
-                if (m.Count <= f)
+                if (m.Count <= firstIndex)
                 {
                     return null;
                 }
 
-                string fStr = m[f]?.ToString();
+                string fStr = m[firstIndex]?.ToString();
                 if (string.IsNullOrEmpty(fStr))
                 {
                     fStr = "0";
                 }
-                double fInt = 0.0;
-                var isFInt = double.TryParse(fStr, NumberStyles.Any, CultureInfo.InvariantCulture, out fInt);
+                double firstNumber = 0.0;
+                var firstIsNumber = double.TryParse(fStr, NumberStyles.Any, CultureInfo.InvariantCulture, out firstNumber);
 
 
-                double sInt = 0.0;
-                string s = a.secondFieldInput;
+                double secondNumber = 0.0;
+                string s = condition.secondFieldInput;
 
-                if (a.secondFieldIsText)
+                if (condition.secondFieldIsText)
                 {
-                    double.TryParse(a.secondFieldInput, out sInt);
+                    double.TryParse(condition.secondFieldInput, out secondNumber);
                 }
                 else
                 {
-                    int index = labels.IndexOf(a.secondFieldSelect);
+                    int index = labels.IndexOf(condition.secondFieldSelect);
                     if (index == -1)
                     {
                         return null;
@@ -600,85 +599,85 @@ namespace Web.api
                         temp = "0";
                     }
 
-                    double.TryParse(temp, NumberStyles.Any, CultureInfo.InvariantCulture, out sInt);
+                    double.TryParse(temp, NumberStyles.Any, CultureInfo.InvariantCulture, out secondNumber);
                     s = temp;
                 }
                
                 bool res = false;
-                switch (a.operand)
+                switch (condition.operand)
                 {
                     case 1:
                         {
-                            if (!isFInt)
+                            if (!firstIsNumber)
                             {
                                 res = (string.Compare(fStr, s) == 0);
                             }
                             else
                             {
-                                res = (fInt == sInt);
+                                res = (firstNumber == secondNumber);
                             }
                             break;
                         }
 
                     case 2:
                         {
-                            if (!isFInt)
+                            if (!firstIsNumber)
                             {
                                 res = (string.Compare(fStr, s) != 0);
                             }
                             else
                             {
-                                res = (fInt != sInt);
+                                res = (firstNumber != secondNumber);
                             }
                             break;
                         }
 
                     case 3:
                         {
-                            if (!isFInt)
+                            if (!firstIsNumber)
                             {
                                 res = (string.Compare(fStr, s) > 0);
                             }
                             else
                             {
-                                res = (fInt > sInt);
+                                res = (firstNumber > secondNumber);
                             }
                             break;
                         }
                     case 4:
                         {
-                            if (!isFInt)
+                            if (!firstIsNumber)
                             {
                                 res = (string.Compare(fStr, s) >= 0);
                             }
                             else
                             {
-                                res = (fInt >= sInt);
+                                res = (firstNumber >= secondNumber);
                             }
                             break;
                         }
 
                     case 5:
                         {
-                            if (!isFInt)
+                            if (!firstIsNumber)
                             {
                                 res = (string.Compare(fStr, s) < 0);
                             }
                             else
                             {
-                                res = (fInt < sInt);
+                                res = (firstNumber < secondNumber);
                             }
                             break;
                         }
                     case 6:
                         {
-                            if (!isFInt)
+                            if (!firstIsNumber)
                             {
                                 res = (string.Compare(fStr, s) <= 0);
                             }
                             else
                             {
-                                res = (fInt <= sInt);
+                                res = (firstNumber <= secondNumber);
                             }
                             break;
                         }
@@ -707,15 +706,15 @@ namespace Web.api
         public List<int> getDatasources(int chartId)
         {
             ChartInfo ChartInfo = ChartInfo.GetChartInfo(chartId);
-            var id = JsonConvert.DeserializeAnonymousType(ChartInfo.Detail, new
+            var detail = JsonConvert.DeserializeAnonymousType(ChartInfo.Detail, new
             {
                 combo = new BLL.Process.DataProvider.Combo(),
                 dataType = ""
             });
 
-            if ("combo-kpi".Equals(id?.dataType))
+            if ("combo-kpi".Equals(detail?.dataType))
             {
-                var list = id?.combo?.selectedChart;
+                var list = detail?.combo?.selectedChart;
                 var AllDatasources = new List<int>();
                 if (list != null)
                 {
