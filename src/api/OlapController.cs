@@ -29,7 +29,7 @@ namespace Web.api
         public void Rebuild()
         {
             var rinfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, rinfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, rinfo);
             var licenseManager = ClientLicenseManager.GetInstance(false);
             if (licenseManager?.License?.Dax != true)
             {
@@ -44,14 +44,14 @@ namespace Web.api
         {
             using (var db = new DashboardAppDataEntities())
             {
-                var finding = db.tbl_OlapCalculatedColumn.Find(id);
-                if (finding.FormulaType == (int)OlapHelper.ColumnType.dax)
+                var column = db.tbl_OlapCalculatedColumn.Find(id);
+                if (column.FormulaType == (int)OlapHelper.ColumnType.dax)
                     OlapHelper.checkModule();
                 return Ok(new
                 {
-                    name = finding.Name,
-                    formula = finding.Formula,
-                    dateSegmentation = AnalysisHelper.DataObjects.Hierarchy.getFromCalculate(finding)
+                    name = column.Name,
+                    formula = column.Formula,
+                    dateSegmentation = AnalysisHelper.DataObjects.Hierarchy.getFromCalculate(column)
                 });
             }
         }
@@ -65,7 +65,7 @@ namespace Web.api
             {
                 var column = db.tbl_OlapCalculatedColumn.Find(id);
                 var datasource = db.tbl_DataSources.Find(column.DatasourceId);
-                Permissions.HasPermissionForActionWithException(6, (int)datasource.Id, 2, User.Identity.Name, LogManager.GetRouteInfo(this));
+                Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, (int)datasource.Id, (int)Permissions.PermissionType.Edit, User.Identity.Name, LogManager.GetRouteInfo(this));
                 if (datasource.ModelType == (int)EnumData.ModelType.analytical)
                 {
                     OlapHelper.checkModule();
@@ -92,7 +92,7 @@ namespace Web.api
         public async Task<IHttpActionResult> addColumn(OlapHelper.AddColumnModel model)
         {
             // a column (a formula, SQL on a source of the report model) changes the source: its edit right
-            Permissions.HasPermissionForActionWithException(6, model.datasourceId, 2, User.Identity.Name, LogManager.GetRouteInfo(this));
+            Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, model.datasourceId, (int)Permissions.PermissionType.Edit, User.Identity.Name, LogManager.GetRouteInfo(this));
             try
             {
                 var findColumn = await addColumnImp(model, true, LogManager.GetRouteInfo(this));
@@ -229,16 +229,16 @@ namespace Web.api
 
                         if (model.isMeasure)
                         {
-                            var measures = dbj.Model.Tables[datasource.TableName].Measures[model.name];
-                            findColumn.DataType = (int)measures.DataType;
-                            if (!String.IsNullOrEmpty(measures.ErrorMessage))
+                            var measure = dbj.Model.Tables[datasource.TableName].Measures[model.name];
+                            findColumn.DataType = (int)measure.DataType;
+                            if (!String.IsNullOrEmpty(measure.ErrorMessage))
                             {
                                 var found = dbj.Model.Tables[datasource.TableName].Measures[model.name];
                                 dbj.Model.Tables[datasource.TableName].Measures.Remove(found);
                                 dbj.Model.Tables[datasource.TableName].RequestRefresh(RefreshType.Automatic);
                                 dbj.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
 
-                                throw new UserErrorException(measures.ErrorMessage);
+                                throw new UserErrorException(measure.ErrorMessage);
                             }
                         }
                         else
@@ -273,11 +273,11 @@ namespace Web.api
                 if (model == null)
                     throw new System.Exception("شناسه نامعتبر است");
                 string message = "";
-                using (var tabServer = new Server())
+                using (var server = new Server())
                 {
-                    var table = OlapHelper.getDatabase(tabServer, db);
+                    var dbModel = OlapHelper.getDatabase(server, db);
                     string tableName = $"{model.Id}_{model.Name}";
-                    message = table.Model.Tables.FirstOrDefault(m => m.Name == tableName)?.Partitions?.FirstOrDefault()?.ErrorMessage;
+                    message = dbModel.Model.Tables.FirstOrDefault(m => m.Name == tableName)?.Partitions?.FirstOrDefault()?.ErrorMessage;
                 }
                 return Ok(new
                 {
@@ -293,14 +293,13 @@ namespace Web.api
         [ValidateAntiForgeryToken]
         public IHttpActionResult addTable(OlapHelper.AddColumnModel model)
         {
-            var retValue = OlapHelper.addCalculatedTableImpl(model, User.Identity.Name);
-            return Ok(retValue);
+            return Ok(OlapHelper.addCalculatedTableImpl(model, User.Identity.Name));
         }
 
         [HttpGet]
         public IHttpActionResult getDatasources()
         {
-            var findDs = from m in DataProvider.TableForm.DatasourceColumns.Instance.datasources
+            var datasources = from m in DataProvider.TableForm.DatasourceColumns.Instance.datasources
                          select new
                          {
                              id = m.datasource.Id,
@@ -313,7 +312,7 @@ namespace Web.api
                                             dataType = c.type
                                         }).ToList()
                          };
-            return Ok(findDs);
+            return Ok(datasources);
         }
 
     }
