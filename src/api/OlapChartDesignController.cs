@@ -39,7 +39,7 @@ namespace Web.api
         public IHttpActionResult CubeList(int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             try
             { var Helper = GetAnalysisHelper(DataSourceId);
                 return Ok(new { result = true, data = Helper.CubeList() });
@@ -58,7 +58,7 @@ namespace Web.api
         public IHttpActionResult GetMember(MemberClass model)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, model.DataSourceId, BLL.Security.Permissions.ActionList.View,
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, model.DataSourceId, BLL.Security.Permissions.ActionList.View,
                 User.Identity.Name, routeInfo);
             var Helper = GetAnalysisHelper(model.DataSourceId);
 
@@ -84,7 +84,7 @@ namespace Web.api
         public IHttpActionResult GetSchema(string CubeName, int DataSourceId, string Uniquename, [FromUri] List<string[]> CalculatedFields = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             // calculated fields are SQL formulas written by the chart designer: designers only, as SaveChart
             BLL.Security.Permissions.HasFunctionalPermissionWithException(BLL.Security.ObjType.Chart, User.Identity.Name, routeInfo);
 
@@ -92,13 +92,13 @@ namespace Web.api
             {
 
 
-                var cm = new BLL.Process.DataSource.DataSourceAddMsOlap(DataSourceId, BLL.Log.LogManager.GetRouteInfo(this));
-                if (cm.Type != 1 || cm.Query != null)
+                var source = new BLL.Process.DataSource.DataSourceAddMsOlap(DataSourceId, BLL.Log.LogManager.GetRouteInfo(this));
+                if (source.Type != (int)BLL.Process.DataSource.DataSourceType.Olap || source.Query != null)
                 {
                     var db = new DashboardAppDataEntities();
-                    var a = db.tbl_DataSources.Find(DataSourceId);
+                    var datasource = db.tbl_DataSources.Find(DataSourceId);
                     var ds = new System.Data.DataSet();
-                    ds.ReadXml(new StringReader(a.Schema));
+                    ds.ReadXml(new StringReader(datasource.Schema));
                     var Schema = ds.Tables["SchemaTable"];
 
                     CalculatedFields = (CalculatedFields ?? new List<string[]>()).Select(m =>
@@ -136,7 +136,7 @@ namespace Web.api
         public async System.Threading.Tasks.Task<IHttpActionResult> GetCubeInnerData(string CubeName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
 
             var Helper = GetAnalysisHelper(DataSourceId);
             if (!Helper.IsOlapCube())
@@ -156,7 +156,7 @@ namespace Web.api
         public async System.Threading.Tasks.Task<IHttpActionResult> ResetCube(string CubeName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
 
 
             CubeCacher.Instance.ClearCache(DataSourceId ?? 0, CubeName);
@@ -178,7 +178,7 @@ namespace Web.api
         public async Task<IHttpActionResult> CubeInformation(int? DataSourceId = null, string CubeName = "")
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             var Helper = GetAnalysisHelper(DataSourceId);
             var db = new EDMs.DashboardAppDataEntities();
             var globalVariables = db.tbl_GlobalVariables.Select(m => new { m.Id, m.Name }).ToList();
@@ -222,13 +222,13 @@ namespace Web.api
         public IHttpActionResult GetRelatedDatasource(int DataSourceId)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             var db = new EDMs.DashboardAppDataEntities();
             var data = BLL.Process.DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew(DataSourceId);
             data.Remove(DataSourceId);
             var list = data.Select(m => db.tbl_DataSources.Find(m))
                 .Where(m => m != null)
-                .Where(ds => ds.SystemType != 3)
+                .Where(ds => ds.SystemType != (int)BLL.Process.DataSource.SystemDataSourceType.ManagementOnly)
                 .Select(ds => new { ds.Id, ds.Name, ds.Type })
                 .ToList();
             return Ok(list);
@@ -245,7 +245,7 @@ namespace Web.api
         public IHttpActionResult MemberList(string CubeName, string DimensionName, string HierarchyName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
 
             var Helper = GetAnalysisHelper(DataSourceId);
             using (AdomdConnection Connection = new AdomdConnection(Helper.olapCs))
@@ -262,7 +262,7 @@ namespace Web.api
         public IHttpActionResult UserHierarchyMemberList(string CubeName, string LevelUniqueName, int? DataSourceId = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            BLL.Security.Permissions.HasPermissionForActionWithException(6, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.DataSource, DataSourceId ?? 0, BLL.Security.Permissions.ActionList.View, User.Identity.Name, routeInfo);
             AnalysisHelper Helper = GetAnalysisHelper(DataSourceId);
             using (AdomdConnection Connection = new AdomdConnection(Helper.olapCs))
             {
@@ -356,38 +356,38 @@ namespace Web.api
                 var isExportApi = chartDetail?.chartProp?.info?.exportApi ?? false;
 
 
-                if (xChartType == 7 && !isCustom)
+                if (xChartType == (int)BLL.Process.Enums.ChartType.countlist && !isCustom)
                 {
-                    var oo = JsonConvert.DeserializeObject<BLL.Process.UserControlProperties>(
+                    var info = JsonConvert.DeserializeObject<BLL.Process.UserControlProperties>(
                         ((object)((dynamic)JsonConvert.DeserializeObject(detail))["chartProp"]["info"]).ToString());
 
-                    if (oo.variableId != -1)
+                    if (info.variableId != -1)
                     {
-                        if (string.IsNullOrEmpty(oo.variableDefaultType))
+                        if (string.IsNullOrEmpty(info.variableDefaultType))
                         {
-                            if (oo.variableDefaultFunction.Equals("NONE"))
+                            if (info.variableDefaultFunction.Equals("NONE"))
                             {
-                                oo.variableDefaultType = "NONE";
+                                info.variableDefaultType = "NONE";
                             }
                             else
                             {
-                                oo.variableDefaultType = "function";
+                                info.variableDefaultType = "function";
                             }
                         }
 
-                        if (!oo.variableDefaultFunction.Equals("NONE"))
+                        if (!info.variableDefaultFunction.Equals("NONE"))
                         {
-                            oo.variableDefault = new BLL.Process.UserControlProperties.DefaultValue
+                            info.variableDefault = new BLL.Process.UserControlProperties.DefaultValue
                             {
-                                type = 3,
-                                values = new List<string> { oo.variableDefaultFunction, oo.functionDateFormat }
+                                type = (int)BLL.Process.Enums.ValueType.Function,
+                                values = new List<string> { info.variableDefaultFunction, info.functionDateFormat }
                             };
                         }
 
 
-                        var gloabalVariable = db.tbl_GlobalVariables.Find(oo.variableId);
-                        gloabalVariable.DefaultValue = JsonConvert.SerializeObject(oo.variableDefault?.values ?? new List<string> { });
-                        gloabalVariable.ValuesType = oo.variableDefault?.type ?? 0;
+                        var globalVariable = db.tbl_GlobalVariables.Find(info.variableId);
+                        globalVariable.DefaultValue = JsonConvert.SerializeObject(info.variableDefault?.values ?? new List<string> { });
+                        globalVariable.ValuesType = info.variableDefault?.type ?? 0;
                         db.SaveChanges();
                     }
                 }
@@ -424,7 +424,7 @@ namespace Web.api
 
 
                 log.Add($"3={watch.ElapsedMilliseconds / 1000}");
-                var roles = db.security_PermissionsInRoles.Where(m => m.ObjectType == 1 && m.ObjectId == id).ToList();
+                var roles = db.security_PermissionsInRoles.Where(m => m.ObjectType == (int)BLL.Security.ObjType.Chart && m.ObjectId == id).ToList();
                 db.security_PermissionsInRoles.RemoveRange(roles);
                 db.SaveChanges();
 
@@ -448,26 +448,26 @@ namespace Web.api
                        var roleIds = allParentRoles.Where(m => m.RoleId == item.roleId).Select(m => m.ParentId).ToList();
                        roleIds.Add(item.roleId);
                        var distinctRoleIds = roleIds.Distinct().ToList();
-                       var l = new List<int>();
+                       var actionIds = new List<int>();
                        if (item.action == 4)
                        {
-                           l = new List<int>() { 1, 2, 4 };
+                           actionIds = new List<int>() { 1, 2, 4 };
                        }
                        if (item.action == 2)
                        {
-                           l = new List<int>() { 1, 2 };
+                           actionIds = new List<int>() { 1, 2 };
                        }
                        if (item.action == 1)
                        {
-                           l = new List<int>() { 1 };
+                           actionIds = new List<int>() { 1 };
                        }
 
-                       return distinctRoleIds.SelectMany(r => l.Select(m => new security_PermissionsInRoles
+                       return distinctRoleIds.SelectMany(r => actionIds.Select(m => new security_PermissionsInRoles
                        {
                            Action = m,
                            RoleId = r,
                            ObjectId = id,
-                           ObjectType = 1
+                           ObjectType = (int)BLL.Security.ObjType.Chart
                        }).ToList()).ToList();
                    }).ToList();
                 Actions = Actions?.GroupBy(m => new { m.Action, m.ObjectId, m.ObjectType, m.RoleId })
@@ -490,7 +490,7 @@ namespace Web.api
                                 Action = p,
                                 RoleId = r,
                                 ObjectId = id,
-                                ObjectType = 1
+                                ObjectType = (int)BLL.Security.ObjType.Chart
                             }
                             ).ToList())
                             .Where(m => m != null)
@@ -505,7 +505,7 @@ namespace Web.api
                 log.Add($"6={watch.ElapsedMilliseconds / 1000}");
                 //extra end
 
-                var roles1 = db.security_PermissionsInRoles.Where(m => m.ObjectType == 1 && m.ObjectId == id).ToList();
+                var roles1 = db.security_PermissionsInRoles.Where(m => m.ObjectType == (int)BLL.Security.ObjType.Chart && m.ObjectId == id).ToList();
 
 
                 BLL.Security.Roles.removeFromChildeRoles(db, roles, roles1);
@@ -523,16 +523,16 @@ namespace Web.api
 
                 db.tbl_Menu_Chart.RemoveRange(db.tbl_Menu_Chart.ToList().Where(m => mustDelete.Contains(m.MenuId) && m.ChartId == id && BLL.Security.Permissions.HasPermissionForAction(BLL.Security.ObjType.Page, m.MenuId, BLL.Security.Permissions.ActionList.Edit, username, null)).ToList());
                 log.Add($"8={watch.ElapsedMilliseconds / 1000}");
-                foreach (var ds in mustAdd)
+                foreach (var menuId in mustAdd)
                 {
 
-                    if (BLL.Security.Permissions.HasPermissionForAction(BLL.Security.ObjType.Page, ds, BLL.Security.Permissions.ActionList.Edit, username, null))
+                    if (BLL.Security.Permissions.HasPermissionForAction(BLL.Security.ObjType.Page, menuId, BLL.Security.Permissions.ActionList.Edit, username, null))
                     {
 
-                        var tmp = new EDMs.tbl_Menu_Chart();
-                        tmp.ChartId = id;
-                        tmp.MenuId = ds;
-                        db.tbl_Menu_Chart.Add(tmp);
+                        var menuChart = new EDMs.tbl_Menu_Chart();
+                        menuChart.ChartId = id;
+                        menuChart.MenuId = menuId;
+                        db.tbl_Menu_Chart.Add(menuChart);
                     }
                 }
                 db.SaveChanges();
@@ -550,8 +550,8 @@ namespace Web.api
                     });
                 }
 
-                var a = oldChartDetail?.chartType?.Equals(chartDetail?.chartType);
-                if (!(a ?? false))
+                var sameChartType = oldChartDetail?.chartType?.Equals(chartDetail?.chartType);
+                if (!(sameChartType ?? false))
                 {
                     BLL.Process.NotificationMnagaer.NotificationEventManager.Instance.notifyEvent(id, BLL.Process.NotificationMnagaer.NotificationEventManager.Event.EditChartEvent,
                          new BLL.Process.NotificationMnagaer.NotificationEventManager.GetChartMessage(savedChart), routeInfo);
