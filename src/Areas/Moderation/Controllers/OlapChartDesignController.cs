@@ -93,8 +93,8 @@ namespace Web.Areas.Moderation.Controllers
 			Permissions.HasPermissionForActionWithException((int)Enums.ObjectType.OlapForm, DataSourceId ?? 0, (int)Enums.Action.View, User.Identity.Name, route);
 
 			try {
-				AnalysisHelper param = this.GetAnalysisHelper(DataSourceId);
-				var cubes = param.CubeList();
+				AnalysisHelper helper = this.GetAnalysisHelper(DataSourceId);
+				var cubes = helper.CubeList();
 				return Json(new { success = true, data = cubes }, contentType: "text/x-json", contentEncoding: Encoding.UTF8, behavior: JsonRequestBehavior.AllowGet);
 			} catch(AdomdConnectionException) {
 				return Json(new { success = false, msg = "اتصال به منبع داده با مشکل مواجه شد. مشخصات اتصال خود را بررسی کنید" }, contentType: "text/x-json", contentEncoding: Encoding.UTF8, behavior: JsonRequestBehavior.AllowGet);
@@ -106,14 +106,14 @@ namespace Web.Areas.Moderation.Controllers
 			var route = LogManager.GetRouteInfo(this);
 			Permissions.HasPermissionForActionWithException((int)Enums.ObjectType.OlapForm, DataSourceId, (int)Enums.Action.View, User.Identity.Name, route);
 
-			var param = this.GetAnalysisHelper(DataSourceId);
+			var helper = this.GetAnalysisHelper(DataSourceId);
 			// we have numeric type hierarchies that have type of level is datetime and add
 			// time not date on lower level we should deal with it this way or add more translation feature to AnalysisHelper layer
-			var isNumeric = param.IsNumeric(CubeName, Uniquename) || (!string.IsNullOrEmpty(aggregation) && aggregation != "NONE");
+			var isNumeric = helper.IsNumeric(CubeName, Uniquename) || (!string.IsNullOrEmpty(aggregation) && aggregation != "NONE");
             List<AnalysisHelper.DataObjects.Member> lst = new List<BLL.Process.AnalysisHelper.DataObjects.Member>();
             if (!isNumeric)
             {  
-                lst = param.GetMember(CubeName, Uniquename, 500, where: null, orderBy: orderBy, orderType: orderType);
+                lst = helper.GetMember(CubeName, Uniquename, 500, where: null, orderBy: orderBy, orderType: orderType);
             }
             var actReturn = Json(new { success = true, isNumeric, data = lst }, contentType: "text/x-json", contentEncoding: Encoding.UTF8, behavior: JsonRequestBehavior.AllowGet);
             actReturn.MaxJsonLength = Int32.MaxValue;
@@ -129,8 +129,8 @@ namespace Web.Areas.Moderation.Controllers
 
 			try {
 
-				var param = new BLL.Process.DataSource.DataSourceAddMsOlap(DataSourceId, LogManager.GetRouteInfo(this));
-				if (param.Type != (int)BLL.Process.DataSource.DataSourceType.cube || param.Query != null)
+				var source = new BLL.Process.DataSource.DataSourceAddMsOlap(DataSourceId, LogManager.GetRouteInfo(this));
+				if (source.Type != (int)BLL.Process.DataSource.DataSourceType.cube || source.Query != null)
 				{
 					var datasource = new EDMs.DashboardAppDataEntities().tbl_DataSources.Find(DataSourceId);
 					var ds = new System.Data.DataSet();
@@ -169,12 +169,12 @@ namespace Web.Areas.Moderation.Controllers
 			var route = LogManager.GetRouteInfo(this);
 			Permissions.HasPermissionForActionWithException((int)Enums.ObjectType.OlapForm, DataSourceId ?? 0, (int)Enums.Action.View, User.Identity.Name, route);
 
-			var param = GetAnalysisHelper(DataSourceId);
-			if(!param.IsOlapCube()) {
+			var helper = GetAnalysisHelper(DataSourceId);
+			if(!helper.IsOlapCube()) {
 				return null;
 			}
 
-			using(AdomdConnection con = new AdomdConnection(param.olapCs)) {
+			using(AdomdConnection con = new AdomdConnection(helper.olapCs)) {
 				con.Open();
 				var cube = await BLL.Process.DataProvider.OlapForm.CubeCacher.Instance.getCube(con, DataSourceId ?? 0, CubeName, User.Identity.Name, LogManager.GetRouteInfo(this));
 				var actReturn = Json(new {
@@ -191,13 +191,13 @@ namespace Web.Areas.Moderation.Controllers
 			var route = LogManager.GetRouteInfo(this);
 			Permissions.HasPermissionForActionWithException((int)Enums.ObjectType.OlapForm, DataSourceId ?? 0, (int)Enums.Action.View, User.Identity.Name, route);
 			BLL.Process.DataProvider.OlapForm.CubeCacher.Instance.ClearCache(DataSourceId ?? 0, CubeName);
-			var param = GetAnalysisHelper(DataSourceId);
-			if (!param.IsOlapCube())
+			var helper = GetAnalysisHelper(DataSourceId);
+			if (!helper.IsOlapCube())
 			{
 				return null;
 			}
 
-			using (AdomdConnection con = new AdomdConnection(param.olapCs))
+			using (AdomdConnection con = new AdomdConnection(helper.olapCs))
 			{
 				con.Open();
 				var cube = await BLL.Process.DataProvider.OlapForm.CubeCacher.Instance.getCube(con, DataSourceId ?? 0, CubeName, User.Identity.Name, LogManager.GetRouteInfo(this));
@@ -216,20 +216,20 @@ namespace Web.Areas.Moderation.Controllers
 			var route = LogManager.GetRouteInfo(this);
 			Permissions.HasPermissionForActionWithException((int)Enums.ObjectType.OlapForm, DataSourceId ?? 0, (int)Enums.Action.View, User.Identity.Name, route);
 
-			var param = GetAnalysisHelper(DataSourceId);
+			var helper = GetAnalysisHelper(DataSourceId);
 
             EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities();
-            var exclude_global_variables = db.tbl_GlobalVariables.Select(m => new { m.Id, m.Name }).ToList();
+            var globalVariables = db.tbl_GlobalVariables.Select(m => new { m.Id, m.Name }).ToList();
 
 			var cubes = new List<CubeInfo>();
 
-			if(param.IsOlapCube()) {
-				var allcubes = param.CubeList();
+			if(helper.IsOlapCube()) {
+				var allcubes = helper.CubeList();
 				for(var i = 0; i < allcubes.Count; i++) {
 					var c = allcubes[i];
 					CubeInfo calcfield = null;
 					if(i == 0) {
-						calcfield = await param.CubeInfo(c[0], false);
+						calcfield = await helper.CubeInfo(c[0], false);
 					} else {
 						calcfield = new CubeInfo { Caption = c[1], Name = c[0] };
 					}
@@ -237,13 +237,13 @@ namespace Web.Areas.Moderation.Controllers
 				}
 			}
 
-			CubeInfo cubeInfo = await param.CubeInfo(CubeName, false);
+			CubeInfo cubeInfo = await helper.CubeInfo(CubeName, false);
 
 			var actReturn = Json(new {
 				data = cubeInfo,
 				keys = BLL.Security.Users.GetAllUserPropertiesKey(),
-                global = exclude_global_variables,
-                olapcube = param.IsOlapCube(), //check data source is olap or flat
+                global = globalVariables,
+                olapcube = helper.IsOlapCube(), //check data source is olap or flat
                 cubes = cubes
 			}, contentType: "text/x-json", contentEncoding: Encoding.UTF8, behavior: JsonRequestBehavior.AllowGet);
 			actReturn.MaxJsonLength = Int32.MaxValue;
@@ -371,29 +371,29 @@ namespace Web.Areas.Moderation.Controllers
 				if (xChartType == (int)Enums.ChartType.countlist && !isCustom)
                 {
                     dynamic Obj = JsonConvert.DeserializeObject(detail);
-                    UserControlProperties GlobalVariable = Newtonsoft.Json.JsonConvert.DeserializeObject<UserControlProperties>(Newtonsoft.Json.JsonConvert.SerializeObject(Obj["chartProp"]["info"]));
-                    if (GlobalVariable.variableId != -1)
+                    UserControlProperties info = Newtonsoft.Json.JsonConvert.DeserializeObject<UserControlProperties>(Newtonsoft.Json.JsonConvert.SerializeObject(Obj["chartProp"]["info"]));
+                    if (info.variableId != -1)
                     {
-                        if (String.IsNullOrEmpty(GlobalVariable.variableDefaultType))
+                        if (String.IsNullOrEmpty(info.variableDefaultType))
                         {
-                            if (GlobalVariable.variableDefaultFunction.Equals("NONE") == true)
-                                GlobalVariable.variableDefaultType = "NONE";
+                            if (info.variableDefaultFunction.Equals("NONE") == true)
+                                info.variableDefaultType = "NONE";
                             else
-                                GlobalVariable.variableDefaultType = "function";
+                                info.variableDefaultType = "function";
                         }
                         // if function is from list create value in variableDefault to save it in snippet
-                        if (!GlobalVariable.variableDefaultFunction.Equals("NONE"))
+                        if (!info.variableDefaultFunction.Equals("NONE"))
                         {
-                            GlobalVariable.variableDefault = new DefaultValue();
-                            GlobalVariable.variableDefault.type = (int)Enums.ValueType.Function;
-                            GlobalVariable.variableDefault.values = new List<string> {
-                                GlobalVariable.variableDefaultFunction,
-                                GlobalVariable.functionDateFormat
+                            info.variableDefault = new DefaultValue();
+                            info.variableDefault.type = (int)Enums.ValueType.Function;
+                            info.variableDefault.values = new List<string> {
+                                info.variableDefaultFunction,
+                                info.functionDateFormat
                             };
                         }
-                        var entry = db.tbl_GlobalVariables.Find(GlobalVariable.variableId);
-                        entry.DefaultValue = JsonConvert.SerializeObject(GlobalVariable.variableDefault?.values ?? new List<string>());
-                        entry.ValuesType = GlobalVariable.variableDefault?.type ?? (int)Enums.ValueType.None;
+                        var entry = db.tbl_GlobalVariables.Find(info.variableId);
+                        entry.DefaultValue = JsonConvert.SerializeObject(info.variableDefault?.values ?? new List<string>());
+                        entry.ValuesType = info.variableDefault?.type ?? (int)Enums.ValueType.None;
                         db.SaveChanges();
                     }
                 }
@@ -403,14 +403,14 @@ namespace Web.Areas.Moderation.Controllers
 				Chart savedChart = null;
 				if(editMode) {
 					savedChart = Chart.Update(id, xTitleFarsi, Desc, xChartType, isCustom, JsonConvert.SerializeObject(measures), JsonConvert.SerializeObject(seriesLevel), JsonConvert.SerializeObject(kpis), JsonConvert.SerializeObject(hierarchy), JsonConvert.SerializeObject(where), cubeName, detail, user?.Id, DataSourceId, exportApi);
-					BLL.Language.Messages.SetMessage(langId, (int)BLL.Language.Messages.Type.Updated, id, xTitleFarsi);
+					BLL.Language.Messages.SetMessage(langId, (int)BLL.Language.Module.chart, id, xTitleFarsi);
 				} else {
 
 					savedChart = Chart.Insert(xChartType, isCustom, xTitleFarsi, JsonConvert.SerializeObject(measures), JsonConvert.SerializeObject(seriesLevel), JsonConvert.SerializeObject(kpis), JsonConvert.SerializeObject(hierarchy), JsonConvert.SerializeObject(where), cubeName, detail, DataSourceId ?? -1, Desc, user?.Id, chartUniquename, PackageId, exportApi);
 					db.SaveChanges();
 					id = savedChart.Id;
 
-					BLL.Language.Messages.SetMessage(langId, (int)BLL.Language.Messages.Type.Updated, id, xTitleFarsi);
+					BLL.Language.Messages.SetMessage(langId, (int)BLL.Language.Module.chart, id, xTitleFarsi);
 				}
 
 				// Method to add actions in security_PermissionsInRoles table for Charts
@@ -575,10 +575,10 @@ namespace Web.Areas.Moderation.Controllers
 					{
 						var fr = db.tbl_Forms.Find(oldDet.chartProp.info.form);
 						var fd = JsonConvert.DeserializeObject<BLL.Forms.Model>(fr.Detail);
-						var dsIndex = fd.mapTable?.datasources?.FirstOrDefault(m=>m == DataSourceId);
-						if(dsIndex.HasValue)
+						var removeId = fd.mapTable?.datasources?.FirstOrDefault(m=>m == DataSourceId);
+						if(removeId.HasValue)
                         {
-							fd.mapTable?.datasources?.Remove(dsIndex.Value);
+							fd.mapTable?.datasources?.Remove(removeId.Value);
 							fr.Detail = JsonConvert.SerializeObject(fd);
 							fr.Sign = BLL.Security.Integrity.Instance.CalcSign(fr);
 							db.SaveChanges();
