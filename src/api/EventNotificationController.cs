@@ -126,7 +126,7 @@ namespace Web.api
                 // above may have no object.
                 if (model.objectType < 3 && model.objectId == 0)
                 {
-                    throw new UserErrorException((model.objectType == 1 ? "صفحه داشبورد" : "نمودار") + " را انتخاب کنید");
+                    throw new UserErrorException((model.objectType == (int)NotificationEventManager.ObjectType.Dasboard ? "صفحه داشبورد" : "نمودار") + " را انتخاب کنید");
                 }
 
                 // An id of 0 creates a new rule. Any other id edits the stored rule, but its
@@ -156,11 +156,11 @@ namespace Web.api
 
                 // Only the first item is stored. Extra items are ignored, and an empty list gives
                 // a null that throws on the next line.
-                var items = model.data.items.FirstOrDefault();
+                var item = model.data.items.FirstOrDefault();
 
-                notification.color = items.color;
+                notification.color = item.color;
 
-                items.types?.ForEach(t =>
+                item.types?.ForEach(t =>
                {
                    notification.tbl_NotificationEvents_AlertTypes.Add(new tbl_NotificationEvents_AlertTypes()
                    {
@@ -168,7 +168,7 @@ namespace Web.api
                    });
                });
 
-                items.events?.ForEach(t =>
+                item.events?.ForEach(t =>
                 {
                     notification.tbl_NotificationEvents_EventsTypes.Add(new tbl_NotificationEvents_EventsTypes()
                     {
@@ -176,14 +176,14 @@ namespace Web.api
                     });
                 });
 
-                items.users?.ForEach(t =>
+                item.users?.ForEach(t =>
                 {
                     // Each user and role id is looked up one by one. An unknown id makes Find
                     // return null, and that null is added to the collection.
                     notification.security_Users.Add(db.security_Users.Find(t));
                 });
 
-                items.roles?.ForEach(t =>
+                item.roles?.ForEach(t =>
                 {
                     notification.security_Roles.Add(db.security_Roles.Find(t));
                 });
@@ -284,7 +284,7 @@ namespace Web.api
         private void checkPermission()
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
             if (!CommonUtils.AppSettings.eventNotification())
                 throw new UserErrorException("ماژول اعلان‌ها در دسترس نیست");
