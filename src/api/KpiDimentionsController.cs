@@ -16,7 +16,7 @@ namespace Web.api
         public object get()
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
             using (DashboardAppDataEntities ctx = new DashboardAppDataEntities())
             {
@@ -32,7 +32,7 @@ namespace Web.api
         public object getKpiDimentions(int id)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
             using (DashboardAppDataEntities ctx = new DashboardAppDataEntities())
             {
@@ -46,7 +46,7 @@ namespace Web.api
         public void delete(int id)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
             using (DashboardAppDataEntities ctx = new DashboardAppDataEntities())
             using (var dbTransaction = ctx.Database.BeginTransaction())
@@ -86,7 +86,7 @@ namespace Web.api
         public object save(DimentionModel model)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
             using (DashboardAppDataEntities ctx = new DashboardAppDataEntities())
             using (var dbTransaction = ctx.Database.BeginTransaction())

@@ -203,8 +203,8 @@ namespace Web.api
                     rowCount = 10000000
                 });
 
-                var ret_str = JsonConvert.SerializeObject(chartResult);
-                var ret = JsonConvert.DeserializeObject<ChartResult>(ret_str);
+                var json = JsonConvert.SerializeObject(chartResult);
+                var ret = JsonConvert.DeserializeObject<ChartResult>(json);
 
                 var dimIds = detail.columnMap.dims.Select(m => m.dim).ToList();
                 var dbDims = db.kpi_Dimentions.Where(m => dimIds.Contains(m.Id)).Select(m => new { Name = m.Name, Id = m.Id }).ToList();

@@ -361,9 +361,7 @@ namespace Web.api
                 if (kpi == null)
                     return null;
 
-                var obj = JsonConvert.DeserializeObject<KpiDetail>(kpi.Detail);
-
-                return obj;
+                return JsonConvert.DeserializeObject<KpiDetail>(kpi.Detail);
             }
 
 
