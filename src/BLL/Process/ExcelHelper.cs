@@ -25,14 +25,13 @@ namespace BLL.Process
         /// Builds an xlsx from a chart or table payload; the first matrix row is always the header
         /// row and numbersRowMask flags which columns hold numbers.
         /// </summary>
-        internal static byte[] getFile(Dictionary<string, object> r, string name)
+        internal static byte[] getFile(Dictionary<string, object> chartData, string name)
         {
             // Round-trips through JSON so the loosely typed dictionary can be read back into the
             // typed anonymous shape below.
-            string json = JsonConvert.SerializeObject(r);
-            var cname = JsonConvert.DeserializeObject(json);
+            string json = JsonConvert.SerializeObject(chartData);
             var matrix = new List<List<string>>();
-            var xx = new
+            var template = new
             {
                 title = "",
                 isPivot = -1,
@@ -45,39 +44,39 @@ namespace BLL.Process
             };
             // Missing JSON fields keep the template defaults, so isPivot stays -1 and the payload
             // is treated as a plain table.
-            var file1 = JsonConvert.DeserializeAnonymousType(json, xx);
-            var title = file1.title;
+            var payload = JsonConvert.DeserializeAnonymousType(json, template);
+            var title = payload.title;
             List<bool> numbersRowMask;
-            if (file1.isPivot > -1)
+            if (payload.isPivot > -1)
             {
                 // Each data row gets its dimension captions prepended; captions are reversed first
                 // so inserting at index 0 keeps their original order. Assumes matrix has one entry
                 // per series row.
-                matrix = file1.series?.data?.Select((m, i) =>
+                matrix = payload.series?.data?.Select((m, i) =>
                 {
-                    var names = file1.matrix[i].captions.ToList();
+                    var names = payload.matrix[i].captions.ToList();
                     names.Reverse();
                     foreach (var k in names)
                         m.Insert(0, k);
                     return m;
                 }).ToList();
-                var headers = file1.series.labels.ToList();
-                var dimNames = file1.CurrentDimName.ToList();
+                var headers = payload.series.labels.ToList();
+                var dimNames = payload.CurrentDimName.ToList();
                 dimNames.Reverse();
                 foreach (var k in dimNames)
                     headers.Insert(0, k);
                 matrix.Insert(0,headers);
                 // Columns after the caption columns are numeric; e.g. 2 captions and 3 labels give
                 // the mask false,false,true,true,true.
-                numbersRowMask = headers.Select((m, i) => i >= file1.matrix[0].captions.Count).ToList();
+                numbersRowMask = headers.Select((m, i) => i >= payload.matrix[0].captions.Count).ToList();
             }
             else
             {
-                matrix = file1.nonPivotMatrix;
+                matrix = payload.nonPivotMatrix;
                 // Inserts into the deserialized list itself, so nonPivotMatrix also gains the
                 // header row.
-                matrix.Insert(0, file1.headers);
-                numbersRowMask = file1.ColumnIsNumeric;
+                matrix.Insert(0, payload.headers);
+                numbersRowMask = payload.ColumnIsNumeric;
             }
 
             // Strips characters outside the listed XML-legal and Arabic-script ranges so the
@@ -86,8 +85,7 @@ namespace BLL.Process
             // Null rows and null cells pass through as null rather than being replaced.
             matrix = matrix.Select(m => m?.Select((rx) => rx == null ? null : Regex.Replace(rx, RegularExp, String.Empty)).ToList()).ToList();
 
-            var fbytes = Spreadsheet.CreateSpreadsheetWorkbook(name, matrix,title, numbersRowMask);
-            return fbytes;
+            return Spreadsheet.CreateSpreadsheetWorkbook(name, matrix,title, numbersRowMask);
         }
 
         /// <summary>
@@ -107,10 +105,10 @@ namespace BLL.Process
             // Appends today's Persian-calendar date, month and day zero-padded, e.g.
             // "Sales-1402-03-07.xlsx"; files for one chart on one day share a name.
             name += $"-{pc.GetYear(DateTime.Now)}-{pc.GetMonth(DateTime.Now):00}-{pc.GetDayOfMonth(DateTime.Now):00}.xlsx";
-            var xx = Path.Combine(StaticSettings.ServerRootPath, "tmp");
-            if (!Directory.Exists(xx))
-                Directory.CreateDirectory(xx);
-            return Path.Combine(xx,name);
+            var folder = Path.Combine(StaticSettings.ServerRootPath, "tmp");
+            if (!Directory.Exists(folder))
+                Directory.CreateDirectory(folder);
+            return Path.Combine(folder,name);
         }
     }
 }
