@@ -179,10 +179,10 @@ namespace Web.api
         public async Task<object> processChartData(int id)
         {
             checkPermission();
-            return await processChartDate_impl(id, User.Identity.Name);
+            return await processChartDataImpl(id, User.Identity.Name);
         }
 
-        public static async Task<object> processChartDate_impl(int id, string username)
+        public static async Task<object> processChartDataImpl(int id, string username)
         {
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
@@ -241,7 +241,7 @@ namespace Web.api
                     db.Database.ExecuteSqlCommand(cmdStr, values.ToArray());
 
                     var outputStr = Regex.Replace(cmdStr, @"@p(\d+)", (Match m) => { return "'" + values[int.Parse(m.Groups[1].Value)]?.Value.ToString() + "'"; });
-                    Debugger.LogString($"[KPI processChartDate_impl] {outputStr}");
+                    Debugger.LogString($"[KPI processChartDataImpl] {outputStr}");
                 }
 
                 return ret;

@@ -170,12 +170,12 @@ namespace Web.api
                 //load dims
 
                     var dims = db.kpi_Kpi_Dimention.Where(m => m.kpiId == id).Select(m => "[" + m.kpi_Dimentions.Name.Replace("]", "]]") + "]").ToList();
-                string s = string.Join(", ", dims);
+                string dimColumns = string.Join(", ", dims);
 
-                if (!string.IsNullOrEmpty(s))
-                    s = ", " + s;
+                if (!string.IsNullOrEmpty(dimColumns))
+                    dimColumns = ", " + dimColumns;
 
-                var result = EfCoreHelper.RawSqlQueryDic(string.Format("Select [Id] as [#], [Value]as [مقدار],[PersianDate] as [تاریخ] {0} from [dbo].[kpi_Values] where KpiId=@id", s), db, new SqlParameter("@id", id));
+                var result = EfCoreHelper.RawSqlQueryDic(string.Format("Select [Id] as [#], [Value]as [مقدار],[PersianDate] as [تاریخ] {0} from [dbo].[kpi_Values] where KpiId=@id", dimColumns), db, new SqlParameter("@id", id));
                 var values = result.Select(m => m.Select(d => d.Value?.ToString())).ToList();
                 var header = result.Select(m => m.Select(d => d.Key?.ToString()).ToList()).FirstOrDefault();
 
@@ -345,7 +345,7 @@ namespace Web.api
         {
             checkPermission();
             // read as the signed-in caller, as processChartData does, not as the user named in the address
-            await KpiManagementController.processChartDate_impl(id, User.Identity.Name);
+            await KpiManagementController.processChartDataImpl(id, User.Identity.Name);
             return Ok(new { data = true });
         }
 
