@@ -49,7 +49,7 @@ namespace Web.Controllers
 
             // Type 2 users are sent back to the login page. The public Form and Dashboard actions
             // treat this same type as having no usable sign-in and replace it with a guest.
-            if (user.Type == 2)
+            if (user.Type == (int)BLL.Security.Users.UserTypes.SystemUser)
                 return this.Redirect(this.Url.Action("Login", "Account"));
 
             // A user who only has a profile, or who must change password, is held on the profile
@@ -442,7 +442,7 @@ namespace Web.Controllers
             // A visitor with no account, or a type 2 user, is signed in as the form's
             // AlternateSystemUser. Everything that user is allowed becomes reachable through the
             // link.
-            if (_user == null || _user.Type == 2)
+            if (_user == null || _user.Type == (int)BLL.Security.Users.UserTypes.SystemUser)
             {
                 //با _user2 یک کاربر مهمان لاگین میگیریم
                 var _user2 = BLL.Security.Users.getUserByUserId(m.AlternateSystemUser);
@@ -509,7 +509,7 @@ namespace Web.Controllers
             ViewBag.id = m.Id;
 
             var _user = BLL.Security.Users.getUserByUsername(User.Identity.Name);
-            if (_user == null || _user.Type == 2)
+            if (_user == null || _user.Type == (int)BLL.Security.Users.UserTypes.SystemUser)
             {
                 //با _user2 یک کاربر مهمان لاگین میگیریم
                 var _user2 = BLL.Security.Users.getUserByUserId(m.AlternateSystemUser);

@@ -65,7 +65,7 @@ namespace Web.api
             var user = Users.getUserByUsername(info.username);
             if (ClientLicenseManager.GetInstance(false).License.SecurityCert)
                 if (user != null && !Integrity.Instance.CheckSign(user, routeInfo))
-                    if (GeneralSetting.GetInstance(false).integrityFailActions?.Contains(0) ?? false)
+                    if (GeneralSetting.GetInstance(false).integrityFailActions?.Contains(GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
                         throw new SadafException("خطا", "کاربر به طور غیر مجاز تغییر کرده است");
 
             var rInfo = LogManager.GetRouteInfo(this);

@@ -113,7 +113,7 @@ namespace Web.api
       {
         throw new SolmerioException("ارتقا نسخه", "نسخه‌ای از داشبورد صدف که شما استفاده می‌کنید شامل این امکان نمی‌باشد. لطفا نسخه‌های کامل‌تر برنامه را تهیه کنید.");
       }
-      Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, route);
+      Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, route);
       if (data == null) return Ok();
       var db = new DashboardAppDataEntities();
       var invalidUsers = new List<ActiveDirectoryHelper.Model>();
@@ -140,7 +140,7 @@ namespace Web.api
         // known; the account is only usable through directory login.
         user.Password = Convert.ToBase64String(new SHA256CryptoServiceProvider().ComputeHash(Encoding.UTF8.GetBytes(BLL.Process.CommonUtils.RandomString(10, true, true, false) + user.PAsswordSalt)));
         user.FirstName = m.pass;
-        user.Type = 1;
+        user.Type = (int)UserTypes.ActiveDirectory;
         user.AccessType = m.@readonly ? (int)(AccessTypes.ReadOnly) : (int)(AccessTypes.Normal);
         user.Detail = new UsersDetail { ActiveDirectoryServerName = m.server, ActiveDirectoryCertHash = m.approveHash, ActiveDirectorySsl = m.ssl }.Encode();
         db.security_Users.Add(user);

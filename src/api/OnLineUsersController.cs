@@ -16,7 +16,7 @@ namespace Web.api
     public IHttpActionResult Get()
     {
       var route = LogManager.GetRouteInfo(this);
-      Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, route);
+      Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, route);
       // Stale sessions are purged before listing so only current users are shown.
       OnlineUsersHelper.cleanOnlineUsers();
       using (var db = new DashboardAppDataEntities())
@@ -70,7 +70,7 @@ namespace Web.api
     public IHttpActionResult Kick(int id)
     {
       var route = LogManager.GetRouteInfo(this);
-      Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, route);
+      Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, route);
       // Uses the same kick path as a batch of one user, with a fixed reason text shown to the
       // removed user.
       OnlineUsersHelper.kickUsers(new System.Collections.Generic.List<int> { id }, "خروج توسط مدیر سیستم", LogManager.GetRouteInfo(this));

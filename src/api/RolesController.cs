@@ -226,7 +226,7 @@ namespace Web.api
             var info = LogManager.GetRouteInfo(this);
             canEdit(User.Identity.Name, new List<int> { id }, info);
 
-            var fn = EditRoleModel.putActionIntLists(id, 5);
+            var fn = EditRoleModel.putActionIntLists(id, Permissions.FunctionObjectType);
             return Ok(fn);
         }
 

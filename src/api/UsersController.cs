@@ -27,10 +27,10 @@ namespace Web.api
             var routeData = LogManager.GetRouteInfo(this);
             bool userIsParent = db.security_RoleAdmins.Any(m => m.UserId == user.Id);
 
-            var canManageUsers = Permissions.HasFunctionalPermission(17/*PermissionActions.Users_ChangeData*/, User.Identity.Name);
-            var canViewUserList = Permissions.HasFunctionalPermission(38, User.Identity.Name);
+            var canManageUsers = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
+            var canViewUserList = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ViewList, User.Identity.Name);
 
-            var users = db.security_Users.Where(m => m.Type != 2 /*SystemUser*/);
+            var users = db.security_Users.Where(m => m.Type != (int)Users.UserTypes.SystemUser);
             if (!String.IsNullOrEmpty(query))
             {
                 users = users.Where(r => r.FirstName.ToLower().Contains(query.ToLower()) || r.LastName.ToLower().Contains(query.ToLower()) || r.Username.ToLower().Contains(query.ToLower()));
@@ -87,7 +87,7 @@ namespace Web.api
                 lastLogin = history.FirstOrDefault(c => c.username == r.Username)?.lastDate
             });
 
-            var canManageLicense = Permissions.HasFunctionalPermission(17/*PermissionActions.Users_ChangeData*/, User.Identity.Name);
+            var canManageLicense = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
             return Ok(new { result = res.ToList(), canManageLicense, canViewLicense = ClientLicenseManager.GetInstance().License.SecurityCert });
         }
 
@@ -163,7 +163,7 @@ namespace Web.api
         {
             using (var db = new DashboardAppDataEntities())
             {
-                bool canManageUsers = Permissions.HasFunctionalPermission(17, User.Identity.Name);
+                bool canManageUsers = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
                 var user = Users.getUserByUsername(User.Identity.Name);
                 List<int> rolesWhereUserIsMember = user.security_Roles.Select(m => m.Id).ToList();
                 List<int> subRoles = Roles.getSubRoleAdmin(db, rolesWhereUserIsMember);
@@ -182,8 +182,8 @@ namespace Web.api
         public async Task Edit(Users.EditUserModel model)
         {
             var routeData = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(new int[] { 27 /*PermissionActions.Users_ChangeUser*/,
-                17/*PermissionActions.Users_ChangeData*/ }, User.Identity.Name, routeData);
+            Permissions.HasFunctionalPermissionWithException(new int[] { (int)FunctionalPermission.Users_ChangeUser,
+                (int)FunctionalPermission.Users_ChangeData }, User.Identity.Name, routeData);
             DashboardAppDataEntities db = new DashboardAppDataEntities();
             var user = Users.getUserByUsername(User.Identity.Name);
             var oldModel = model.Id == 0 ? null : new Users.EditUserModel(Users.getUserByUserId((int)model.Id));
@@ -265,7 +265,7 @@ namespace Web.api
             if (variableContains != null)
                 throw new SolmerioException("متغیر غیرمجاز", $"نام متغیر {variableContains.Key} را نمی‌توانید انتخاب کنید. لطفا یک نام جدید برای متغیر انتخاب کنید.");
 
-            bool canManageUsers = Permissions.HasFunctionalPermission(17, User.Identity.Name);
+            bool canManageUsers = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
             List<int> rolesCanChange = db.security_Roles.Select(m => m.Id).ToList();
             if (!canManageUsers)
             {
@@ -292,8 +292,8 @@ namespace Web.api
             }
             if (!string.IsNullOrEmpty(model.Password))
             {
-                Permissions.HasFunctionalPermissionWithException(new int[] { 28 /*PermissionActions.Users_ChangePassword*/ ,
-                17/*PermissionActions.Users_ChangeData*/}, User.Identity.Name, routeData);
+                Permissions.HasFunctionalPermissionWithException(new int[] { (int)FunctionalPermission.Users_ChangePassword,
+                (int)FunctionalPermission.Users_ChangeData}, User.Identity.Name, routeData);
                 if (model.PasswordPolicy)
                 {
                     Users.checkPolicy(model.Password, true, true, true, true, 8);
@@ -328,12 +328,12 @@ namespace Web.api
                 foreach (int parent in parents)
                 {
                     if (!db.security_PermissionsInRoles.Any(m => m.ObjectId == user_.Id &&
-                             m.ObjectType == 9/* DashboardAppSecurity.ObjectType.User*/ && m.Action == 1 && m.RoleId == parent))
+                             m.ObjectType == (int)BLL.Dashboard.ObjectType.User && m.Action == 1 && m.RoleId == parent))
                     {
                         pList.Add(new security_PermissionsInRoles()
                         {
                             ObjectId = user_.Id,
-                            ObjectType = 9/* DashboardAppSecurity.ObjectType.User*/,
+                            ObjectType = (int)BLL.Dashboard.ObjectType.User,
                             Action = 1,
                             RoleId = parent
                         });
@@ -352,12 +352,12 @@ namespace Web.api
             add.ForEach(k =>
             {
                 if (!db.security_PermissionsInRoles.Any(m => m.ObjectId == user_.Id &&
-                            m.ObjectType == 9/* DashboardAppSecurity.ObjectType.User*/ && m.Action == 1 && m.RoleId == k))
+                            m.ObjectType == (int)BLL.Dashboard.ObjectType.User && m.Action == 1 && m.RoleId == k))
                 {
                     pList.Add(new security_PermissionsInRoles()
                     {
                         ObjectId = user_.Id,
-                        ObjectType = 9/* DashboardAppSecurity.ObjectType.User*/,
+                        ObjectType = (int)BLL.Dashboard.ObjectType.User,
                         Action = 1,
                         RoleId = k
                     });
@@ -366,7 +366,7 @@ namespace Web.api
             all.Where(m => !pList.Any(k => k.RoleId == m) && rolesCanChange.Any(x => x == m)).ToList().ForEach(d =>
             {
                 var pm = db.security_PermissionsInRoles.FirstOrDefault(m => m.ObjectId == user_.Id &&
-                            m.ObjectType == 9/* DashboardAppSecurity.ObjectType.User*/ && m.Action == 1 && m.RoleId == d);
+                            m.ObjectType == (int)BLL.Dashboard.ObjectType.User && m.Action == 1 && m.RoleId == d);
                 if (pm != null) db.security_PermissionsInRoles.Remove(pm);
 
                 var childs = Roles.getChilds(db, new List<int> { d });
@@ -420,7 +420,7 @@ namespace Web.api
         public async Task<IHttpActionResult> Delete(List<int> UserId)
         {
             var routeData = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, this.User.Identity.Name, routeData);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, this.User.Identity.Name, routeData);
 
             DashboardAppDataEntities db = new DashboardAppDataEntities();
             if (db.security_Users.Any(m => m.Username.ToLower().Equals("admin") && UserId.Contains(m.Id)))
@@ -698,7 +698,7 @@ namespace Web.api
             using (var db = new DashboardAppDataEntities())
             {
                 var routeData = LogManager.GetRouteInfo(this);
-                Permissions.HasFunctionalPermissionWithException(17, this.User.Identity.Name, routeData);
+                Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, this.User.Identity.Name, routeData);
                 if (model == null)
                     return null;
                 var duplicates = new List<BulkInsertUser>();
@@ -822,8 +822,8 @@ namespace Web.api
         {
             var user = Users.getUserByUsername(User.Identity.Name);
             var checkage = user.security_RoleAdmins.Any();
-            var canManageUsers = Permissions.HasFunctionalPermission(17, User.Identity.Name);
-            var canViewUserList = Permissions.HasFunctionalPermission(38, User.Identity.Name);
+            var canManageUsers = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
+            var canViewUserList = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ViewList, User.Identity.Name);
             if (!checkage && !canManageUsers && !canViewUserList) throw new UserErrorException("Access Denied");
 
             var users = new DashboardAppDataEntities().security_Users.Select(m => m).ToList();
