@@ -470,8 +470,7 @@ namespace Web.Controllers
                     // The current request's User is replaced straight away, so code later in this
                     // request runs as the guest. The response cookie alone would take effect only
                     // on the next request.
-                    var newUser = new System.Web.Security.RolePrincipal(new System.Web.Security.FormsIdentity(System.Web.Security.FormsAuthentication.Decrypt(cookie.Value)));
-                    System.Web.HttpContext.Current.User = newUser;
+                    System.Web.HttpContext.Current.User = new System.Web.Security.RolePrincipal(new System.Web.Security.FormsIdentity(System.Web.Security.FormsAuthentication.Decrypt(cookie.Value)));
                 }
             }
 
@@ -532,8 +531,7 @@ namespace Web.Controllers
                     HttpCookie cookie = Sadaf.Controllers.AccountController.GetCookie(_user2, false, c);
                     Response.Cookies.Add(cookie);
                     Response.Cookies.Add(new HttpCookie("solmerio-session-id", BLL.Process.CommonUtils.RandomString(24, true, true)));
-                    var newUser = new System.Web.Security.RolePrincipal(new System.Web.Security.FormsIdentity(System.Web.Security.FormsAuthentication.Decrypt(cookie.Value)));
-                    System.Web.HttpContext.Current.User = newUser;
+                    System.Web.HttpContext.Current.User = new System.Web.Security.RolePrincipal(new System.Web.Security.FormsIdentity(System.Web.Security.FormsAuthentication.Decrypt(cookie.Value)));
                 }
             }
 

@@ -226,8 +226,7 @@ namespace Web.api
             var info = LogManager.GetRouteInfo(this);
             canEdit(User.Identity.Name, new List<int> { id }, info);
 
-            var fn = EditRoleModel.putActionIntLists(id, Permissions.FunctionObjectType);
-            return Ok(fn);
+            return Ok(EditRoleModel.putActionIntLists(id, Permissions.FunctionObjectType));
         }
 
         [HttpPost, Web.WebApiConfig.ValidateAntiForgeryToken()]

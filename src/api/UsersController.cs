@@ -298,8 +298,7 @@ namespace Web.api
                 {
                     Users.checkPolicy(model.Password, true, true, true, true, 8);
                 }
-                string passwordHash = Convert.ToBase64String(((System.Security.Cryptography.HashAlgorithm)System.Security.Cryptography.HashAlgorithm.Create("SHA256")).ComputeHash(Encoding.UTF8.GetBytes(model.Password + user_.PAsswordSalt)));
-                user_.Password = passwordHash;
+                user_.Password = Convert.ToBase64String(System.Security.Cryptography.HashAlgorithm.Create("SHA256").ComputeHash(Encoding.UTF8.GetBytes(model.Password + user_.PAsswordSalt)));
             }
 
             var userDetail = Newtonsoft.Json.JsonConvert.DeserializeObject<Users.UsersDetail>(user_.Detail ?? "{}");
@@ -624,8 +623,7 @@ namespace Web.api
             setUserDetailPasswordPolicy(user.PasswordPolicy, roleDetails, detail);
             user.Detail = detail.Encode();
             user.ForceChangePass = false;
-            string passwordHash = Convert.ToBase64String(((System.Security.Cryptography.HashAlgorithm)System.Security.Cryptography.HashAlgorithm.Create("SHA256")).ComputeHash(Encoding.UTF8.GetBytes(pass.passwordNew + user.PAsswordSalt)));
-            user.Password = passwordHash;
+            user.Password = Convert.ToBase64String(System.Security.Cryptography.HashAlgorithm.Create("SHA256").ComputeHash(Encoding.UTF8.GetBytes(pass.passwordNew + user.PAsswordSalt)));
             user.Sign = Integrity.Instance.CalcSign(user);
             db.SaveChanges();
             await LogManager.Instance.Log(this, "Users", "ChangePassword", "Ok", null, Newtonsoft.Json.JsonConvert.SerializeObject(new { username = User.Identity.Name, isValid = isValid }));
@@ -666,10 +664,10 @@ namespace Web.api
             }
             var detail = BLL.Security.Users.UsersDetail.Decode(user.Detail);
             detail.IsFullScreen = isFullscreen;
-            var r = BLL.Security.Users.UsersDetail.Encode(detail);
+            var encodedDetail = BLL.Security.Users.UsersDetail.Encode(detail);
             DashboardAppDataEntities db = new DashboardAppDataEntities();
             var u = db.security_Users.Find(user.Id);
-            u.Detail = r;
+            u.Detail = encodedDetail;
             u.Sign = Integrity.Instance.CalcSign(u);
             db.SaveChanges();
         }
@@ -717,7 +715,7 @@ namespace Web.api
                     var user = new security_Users();
                     user.Username = usr.username;
                     user.PAsswordSalt = CommonUtils.RandomString(10, true, true);
-                    user.Password = Convert.ToBase64String(((System.Security.Cryptography.HashAlgorithm)System.Security.Cryptography.HashAlgorithm.Create("SHA256")).ComputeHash(Encoding.UTF8.GetBytes(usr.password + user.PAsswordSalt)));
+                    user.Password = Convert.ToBase64String(System.Security.Cryptography.HashAlgorithm.Create("SHA256").ComputeHash(Encoding.UTF8.GetBytes(usr.password + user.PAsswordSalt)));
                     user.FirstName = usr.name;
                     user.LastName = usr.family;
                     user.Type = (int)Users.UserTypes.Ordinary;
@@ -826,7 +824,7 @@ namespace Web.api
             var canViewUserList = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ViewList, User.Identity.Name);
             if (!checkage && !canManageUsers && !canViewUserList) throw new UserErrorException("Access Denied");
 
-            var users = new DashboardAppDataEntities().security_Users.Select(m => m).ToList();
+            var users = new DashboardAppDataEntities().security_Users.ToList();
 
             var dics = new Dictionary<string,List<string>>();
             var keys = new List<string>();
