@@ -37,7 +37,7 @@ namespace Web.api
             var info = LogManager.GetRouteInfo(this);
             // Only roles with Type 0 are listed. The search lower-cases the role name but not the
             // query, so a query containing capitals matches nothing.
-            var Model = db.security_Roles.Where(m => m.Type == 0).Where(m => string.IsNullOrEmpty(query) || m.RoleName.ToLower().Contains(query)).ToList().Select(m =>
+            var roles = db.security_Roles.Where(m => m.Type == 0).Where(m => string.IsNullOrEmpty(query) || m.RoleName.ToLower().Contains(query)).ToList().Select(m =>
                 new
                 {
                     id = m.Id,
@@ -52,8 +52,8 @@ namespace Web.api
             // narrowed per role, and the client decides what to do with them.
             if (!adminUser)
             {
-                List<RolePermission> permissions = getPermissions(User.Identity.Name, Model.Select(m => m.id).ToList());
-                Model = Model.Select(m =>
+                List<RolePermission> permissions = getPermissions(User.Identity.Name, roles.Select(m => m.id).ToList());
+                roles = roles.Select(m =>
                 {
                     bool canEdit = adminUser ? true : permissions.FirstOrDefault(p => p.Id == m.id)?.CanEdit ?? false;
                     bool isAdmin = adminUser ? true : permissions.FirstOrDefault(p => p.Id == m.id)?.IsAdmin ?? false;
@@ -72,7 +72,7 @@ namespace Web.api
 
             return Ok(new
             {
-                Data = Model,
+                Data = roles,
                 adminUser = adminUser,
                 certificate = ClientLicenseManager.GetInstance(false).License.SecurityCert,
                 color = ClientLicenseManager.GetInstance(false).License.Theme,
@@ -89,7 +89,7 @@ namespace Web.api
             // Each row carries the count of its direct children (childs), so the client can tell
             // which nodes can be expanded. Rows are returned newest id first. Like Get, only Type
             // 0 roles are included.
-            var Model = db.Database.SqlQuery<RoleModel>(@"SELECT r1.Id as id, r1.RoleName as name, r1.Type as [type], count(r2.Id) as childs
+            var roles = db.Database.SqlQuery<RoleModel>(@"SELECT r1.Id as id, r1.RoleName as name, r1.Type as [type], count(r2.Id) as childs
                                         FROM [dbo].[security_Roles] r1
                                         left join [dbo].[security_Roles] r2 on r1.Id= r2.ParentRole
                                         where ( r1.ParentRole = @p) and r1.[type] = 0
@@ -108,8 +108,8 @@ namespace Web.api
 
             if (!adminUser)
             {
-                List<RolePermission> permissions = getPermissions(User.Identity.Name, Model.Select(m => m.id).ToList());
-                Model = Model.Select(m =>
+                List<RolePermission> permissions = getPermissions(User.Identity.Name, roles.Select(m => m.id).ToList());
+                roles = roles.Select(m =>
                 {
                     bool canEdit = adminUser ? true : permissions.FirstOrDefault(p => p.Id == m.id)?.CanEdit ?? false;
                     bool isAdmin = adminUser ? true : permissions.FirstOrDefault(p => p.Id == m.id)?.IsAdmin ?? false;
@@ -127,7 +127,7 @@ namespace Web.api
 
             return Ok(new
             {
-                Data = Model,
+                Data = roles,
                 adminUser = adminUser,
                 certificate = ClientLicenseManager.GetInstance(false).License.SecurityCert,
                 color = ClientLicenseManager.GetInstance(false).License.Theme,
@@ -146,7 +146,7 @@ namespace Web.api
                 var childRoles = Roles.getChilds(db, RolesId).Select(m => m.ParentId).ToList();
                 // With withChild, descendants returned by Roles.getChilds are appended to RolesId
                 // (their ids are read from ParentId), so the whole branch is deleted in one
-                // RemoveRange; the permission check on line 138 covered only the ids originally
+                // RemoveRange; the permission check above covered only the ids originally
                 // posted.
                 RolesId.AddRange(childRoles);
             }
@@ -169,12 +169,12 @@ namespace Web.api
                     db.security_Roles.Where(m => m.ParentRole == r).ToList().ForEach(m => m.ParentRole = parent);
                 });
 
-            var q = db.security_Roles.Where(r => RolesId.Contains(r.Id));
-            var ids = q.Select(m => m.Id).ToList();
-            var name = q.Select(m => m.RoleName).ToList();
-            db.security_Roles.RemoveRange(q.ToList());
+            var roles = db.security_Roles.Where(r => RolesId.Contains(r.Id));
+            var ids = roles.Select(m => m.Id).ToList();
+            var names = roles.Select(m => m.RoleName).ToList();
+            db.security_Roles.RemoveRange(roles.ToList());
             db.SaveChanges();
-            await LogManager.Instance.Log(this, "Roles", "Delete", "Ok", String.Join(", ", name), JsonConvert.SerializeObject(name));
+            await LogManager.Instance.Log(this, "Roles", "Delete", "Ok", String.Join(", ", names), JsonConvert.SerializeObject(names));
             return Ok(ids);
         }
 
@@ -190,12 +190,12 @@ namespace Web.api
             canEdit(User.Identity.Name, new List<int>() { id }, info);
             times.Add($"1={timer.ElapsedMilliseconds / 1000}");
             var db = new DashboardAppDataEntities();
-            var q = db.security_Roles.Find(id);
+            var role = db.security_Roles.Find(id);
             times.Add($"2={timer.ElapsedMilliseconds / 1000}");
             var childRoles = Roles.getChilds(db, new List<int>() { id });
             var childIds = childRoles.Select(m => m.ParentId).ToList();
             times.Add($"3={timer.ElapsedMilliseconds / 1000}");
-            var model = new EditRoleModel(q, User.Identity.Name);
+            var model = new EditRoleModel(role, User.Identity.Name);
             times.Add($"4={timer.ElapsedMilliseconds / 1000}");
             return Ok(new
             {
@@ -217,10 +217,10 @@ namespace Web.api
             // without any permission check.
             if (id == 0)
             {
-                var r = new List<int>();
+                var allIds = new List<int>();
                 for (int i = 1; i < 50; i++)
-                    r.Add(i);
-                return Ok(r);
+                    allIds.Add(i);
+                return Ok(allIds);
             }
             var db = new DashboardAppDataEntities();
             var info = LogManager.GetRouteInfo(this);
@@ -240,7 +240,7 @@ namespace Web.api
                 // Role edit, user kicks, logging and notification all run inside one transaction;
                 // any exception rolls back the role changes, though kicks or notifications already
                 // sent are not undone.
-                var t = db.Database.BeginTransaction();
+                var transaction = db.Database.BeginTransaction();
                 try
                 {
                     if (model.ParentRole != 0 && !ClientLicenseManager.GetInstance(false).License.HierarchicalRole)
@@ -273,10 +273,10 @@ namespace Web.api
                     ModelState.Remove("FirstMenuId");
                     if (!ModelState.IsValid)
                     {
-                        var lst = ModelState.Keys.SelectMany(key => ModelState[key].Errors).Where(m => !string.IsNullOrEmpty(m.ErrorMessage)).ToList();
+                        var errors = ModelState.Keys.SelectMany(key => ModelState[key].Errors).Where(m => !string.IsNullOrEmpty(m.ErrorMessage)).ToList();
                         string error = "<ul>";
-                        foreach (var k in lst)
-                            error += "<li>" + k.ErrorMessage + "</li>" + Environment.NewLine;
+                        foreach (var modelError in errors)
+                            error += "<li>" + modelError.ErrorMessage + "</li>" + Environment.NewLine;
                         error += "</ul>";
                         throw new SolmerioException("خطا", error);
                     }
@@ -323,12 +323,12 @@ namespace Web.api
                         new NotificationEventManager.GetRoleMessage(editRole), routeInfo);
                     times.Add($"t10={timer.ElapsedMilliseconds:000}");
                     Debugger.LogString("Role Controller", String.Join(", ", times));
-                    t.Commit();
+                    transaction.Commit();
                     return editRole.Id;
                 }
                 catch (Exception ex)
                 {
-                    t.Rollback();
+                    transaction.Rollback();
                     Debugger.LogException(ex, true);
                     throw ex;
                 }
@@ -379,25 +379,25 @@ namespace Web.api
         /// Throws on the first id the user cannot edit, after logging a failed check. On success
         /// only the first id's name is logged; an empty list passes silently.
         /// </summary>
-        private void canEdit(string name, List<int> id, LogManager.RouteInfo routeInfo)
+        private void canEdit(string name, List<int> ids, LogManager.RouteInfo routeInfo)
         {
-            var lst = getPermissions(name, id);
-            string has = "";
-            var cantEdit = lst.FirstOrDefault(m => !m.CanEdit);
+            var permissions = getPermissions(name, ids);
+            string roleName = "";
+            var cantEdit = permissions.FirstOrDefault(m => !m.CanEdit);
             if (cantEdit != null)
             {
-                has = new DashboardAppDataEntities().security_Roles.FirstOrDefault(m => m.Id == cantEdit.Id)?.RoleName;
+                roleName = new DashboardAppDataEntities().security_Roles.FirstOrDefault(m => m.Id == cantEdit.Id)?.RoleName;
                 // The log call is not awaited, so the exception is thrown without waiting for the
                 // log write.
-                LogManager.Instance.Log(routeInfo, "Permission", "Check", "Failed", has, routeInfo.path);
-                throw new Exception("رد دسترسی جهت ویرایش نقش " + has);
+                LogManager.Instance.Log(routeInfo, "Permission", "Check", "Failed", roleName, routeInfo.path);
+                throw new Exception("رد دسترسی جهت ویرایش نقش " + roleName);
             }
 
-            if (id.Count > 0)
+            if (ids.Count > 0)
             {
-                int id2 = id[0];
-                has = new DashboardAppDataEntities().security_Roles.FirstOrDefault(m => m.Id == id2)?.RoleName;
-                LogManager.Instance.Log(routeInfo, "Permission", "Check", "Ok", has, routeInfo.path);
+                int firstId = ids[0];
+                roleName = new DashboardAppDataEntities().security_Roles.FirstOrDefault(m => m.Id == firstId)?.RoleName;
+                LogManager.Instance.Log(routeInfo, "Permission", "Check", "Ok", roleName, routeInfo.path);
             }
         }
     }
