@@ -341,7 +341,7 @@ namespace Web.api
             });
 
             if (model.ManagebleRoles == null) model.ManagebleRoles = new List<int>();
-            var all = (oldModel?.ManagebleRoles ?? new List<int>()).Except(model.ManagebleRoles);
+            var unmanagedRoles = (oldModel?.ManagebleRoles ?? new List<int>()).Except(model.ManagebleRoles);
             var rolesToAdd = model.ManagebleRoles.Except(oldModel?.ManagebleRoles ?? new List<int>());
 
             var add = rolesCanChange.Intersect(rolesToAdd).ToList();
@@ -362,7 +362,7 @@ namespace Web.api
                     });
                 }
             });
-            all.Where(m => !pList.Any(k => k.RoleId == m) && rolesCanChange.Any(x => x == m)).ToList().ForEach(d =>
+            unmanagedRoles.Where(m => !pList.Any(k => k.RoleId == m) && rolesCanChange.Any(x => x == m)).ToList().ForEach(d =>
             {
                 var pm = db.security_PermissionsInRoles.FirstOrDefault(m => m.ObjectId == user_.Id &&
                             m.ObjectType == (int)BLL.Dashboard.ObjectType.User && m.Action == 1 && m.RoleId == d);
@@ -525,8 +525,8 @@ namespace Web.api
 
             if (ClientLicenseManager.GetInstance().License.SecurityCert && user != null && !Integrity.Instance.CheckSign(login, LogManager.GetRouteInfo(this)))
             {
-                var solmerioSetting = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
-                if (solmerioSetting?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
+                var failActions = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
+                if (failActions?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
                 {
                     throw new UserErrorException("کاربر به طور غیر مجاز تغییر کرده است");
                 }
@@ -605,8 +605,8 @@ namespace Web.api
             var user = db.security_Users.First(m => m.Username.Equals(User.Identity.Name, StringComparison.InvariantCultureIgnoreCase));
             if (ClientLicenseManager.GetInstance().License.SecurityCert && user != null && !Integrity.Instance.CheckSign(user, LogManager.GetRouteInfo(this)))
             {
-                var solmerioSetting = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
-                if (solmerioSetting?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
+                var failActions = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
+                if (failActions?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
                 {
                     return new Result() { result = false, message = "کاربر به طور غیر مجاز تغییر کرده است" };
                 }
@@ -656,8 +656,8 @@ namespace Web.api
             var user = Users.getUserByUsername(User.Identity.Name);
             if (ClientLicenseManager.GetInstance().License.SecurityCert && user != null && !Integrity.Instance.CheckSign(user, LogManager.GetRouteInfo(this)))
             {
-                var solmerioSetting = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
-                if (solmerioSetting?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
+                var failActions = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
+                if (failActions?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
                 {
                     throw new UserErrorException("کاربر به طور غیر مجاز تغییر کرده است");
                 }
@@ -771,14 +771,14 @@ namespace Web.api
             {
                 var all = db.tbl_LoginHistory.Where(m => m.username.ToLower().Equals(User.Identity.Name.ToLower()))
                     .OrderByDescending(m => m.Date).Take(10).ToList();
-                var take = 10;
+                var taken = 10;
                 while (all.LastOrDefault()?.Date > DateTime.Now.AddMinutes(-30) && all.Count < 200)
                 {
-                    var fe = db.tbl_LoginHistory.Where(m => m.username.ToLower().Equals(User.Identity.Name.ToLower()))
-                    .OrderByDescending(m => m.Date).Skip(take).Take(10).ToList();
-                    if (fe.Count == 0) break;
-                    take += fe.Count;
-                    all.AddRange(fe);
+                    var nextPage = db.tbl_LoginHistory.Where(m => m.username.ToLower().Equals(User.Identity.Name.ToLower()))
+                    .OrderByDescending(m => m.Date).Skip(taken).Take(10).ToList();
+                    if (nextPage.Count == 0) break;
+                    taken += nextPage.Count;
+                    all.AddRange(nextPage);
                 }
 
                 return all;
@@ -806,11 +806,11 @@ namespace Web.api
             var user = Users.getUserByUsername(User.Identity.Name);
             using (var db = new DashboardAppDataEntities())
             {
-                var all = db.tbl_OnlineUsers.FirstOrDefault(m => m.Id == id);
-                if (all == null) return;
+                var session = db.tbl_OnlineUsers.FirstOrDefault(m => m.Id == id);
+                if (session == null) return;
                 else
-                if (all.UserId != user.Id) throw new UserErrorException("Access Denied");
-                db.tbl_OnlineUsers.Remove(all);
+                if (session.UserId != user.Id) throw new UserErrorException("Access Denied");
+                db.tbl_OnlineUsers.Remove(session);
                 db.SaveChanges();
             }
         }
@@ -819,10 +819,10 @@ namespace Web.api
         public IHttpActionResult getPropertyAutoCompleteEntries()
         {
             var user = Users.getUserByUsername(User.Identity.Name);
-            var checkage = user.security_RoleAdmins.Any();
+            var isRoleAdmin = user.security_RoleAdmins.Any();
             var canManageUsers = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
             var canViewUserList = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ViewList, User.Identity.Name);
-            if (!checkage && !canManageUsers && !canViewUserList) throw new UserErrorException("Access Denied");
+            if (!isRoleAdmin && !canManageUsers && !canViewUserList) throw new UserErrorException("Access Denied");
 
             var users = new DashboardAppDataEntities().security_Users.ToList();
 
