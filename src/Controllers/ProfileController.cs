@@ -24,10 +24,10 @@ namespace Web.Controllers
                 // Users without a matching record are logged off before their detail is decoded.
                 return RedirectToAction("LogOff", "Account");
             }
-            var userdetail = BLL.Security.Users.UsersDetail.Decode(user.Detail).Language;
+            var language = BLL.Security.Users.UsersDetail.Decode(user.Detail).Language;
             // Only language value 0 turns on right-to-left layout.
-            ViewBag.isRtl = userdetail == 0;
-            ViewBag.lang = userdetail;
+            ViewBag.isRtl = language == 0;
+            ViewBag.lang = language;
             ViewBag.Title = settingsModel.Brand;
             ViewBag.securityCertPatch = ClientLicenseManager.GetInstance(false).License.SecurityCert;
             return View();

@@ -135,11 +135,11 @@ namespace Web.api
             {
                 bool isValid = false;
                 var item = context.tbl_Sessions.FirstOrDefault(s => s.session == model.verifier_code);
-                var valid = GeneralSetting.GetInstance(false).sessionTime;
-                Debugger.LogString($"[loginByAuthin] verifier_code={model.verifier_code}, item.date={item?.Date} validDuration={valid} model={item?.Model}");
+                var sessionTime = GeneralSetting.GetInstance(false).sessionTime;
+                Debugger.LogString($"[loginByAuthin] verifier_code={model.verifier_code}, item.date={item?.Date} validDuration={sessionTime} model={item?.Model}");
                 if (item != null && item.Model?.Length > 2)
                 {
-                    if (item.Date.AddMinutes(valid) >= DateTime.Now)
+                    if (item.Date.AddMinutes(sessionTime) >= DateTime.Now)
                         isValid = true;
                 }
                 if (item != null)

@@ -33,7 +33,7 @@ namespace Web.api
             // اصالت سنجی تا زمانی که تایید نگردد همیشه پیامک برگردت فالس می باشد
             X509Certificate2 cert = null;
             bool validate = false;
-            bool res;
+            bool smsSent;
             // The callback is set process-wide on ServicePointManager, so one check runs at a time
             // and the previous callback is put back once the test send is over.
             lock (certCheckLock)
@@ -50,7 +50,7 @@ namespace Web.api
 
                 // The test send triggers the TLS handshake that fills validate and cert; if no
                 // handshake happens both keep their initial false and null values.
-                try { res = SmsUtils.SendSms(new List<string>() { "0" }, "Test", routeInfo, false); }
+                try { smsSent = SmsUtils.SendSms(new List<string>() { "0" }, "Test", routeInfo, false); }
                 finally { ServicePointManager.ServerCertificateValidationCallback = previous; }
             }
             return Ok(new
@@ -68,7 +68,7 @@ namespace Web.api
                 },
                 hash = cert == null ? null : CertificateTools.computeHash(cert),
                 hashSaved = "",
-                smsStatus = res
+                smsStatus = smsSent
             });
 
 
