@@ -25,10 +25,10 @@ namespace Web.Controllers
         /// Picks the view variant. Index, Print, Management, Form, Dashboard and Main each test
         /// this flag.
         /// </summary>
-        private bool userWebpack = true;
+        private bool useWebpack = true;
         /// <summary>
         /// When true, Index and Management return their newest views ("index-t4", "management-v3")
-        /// before userWebpack is checked. The same value is also passed to the view.
+        /// before useWebpack is checked. The same value is also passed to the view.
         /// </summary>
         private bool dualBoot = true;
         
@@ -91,9 +91,9 @@ namespace Web.Controllers
 
             // Element 0 is the default page id and element 1 is the app id. TempData["defaultApp"]
             // may replace the app id further down.
-            var v = BLL.Security.Users.getDefaultPage(_user);
-            ViewBag.defaultId = v[0];
-            ViewBag.appId = v[1];
+            var defaultPage = BLL.Security.Users.getDefaultPage(_user);
+            ViewBag.defaultId = defaultPage[0];
+            ViewBag.appId = defaultPage[1];
             ViewBag.ReturnUrlHash = TempData["ReturnUrlHash"];
 
             var detail = BLL.Security.Users.UsersDetail.Decode(_user.Detail);
@@ -115,20 +115,20 @@ namespace Web.Controllers
             {
                 // Find returns null for an unknown menu id, and reading .Detail on that null
                 // throws. Only the decoded model's null is absorbed by "?.".
-                MainMenuModel mdl = BLL.Process.MainMenu.Detail.Decode(db.tbl_MainMenus.Find(id).Detail);
-                themeId = mdl?.theme ?? 0;
+                MainMenuModel menuDetail = BLL.Process.MainMenu.Detail.Decode(db.tbl_MainMenus.Find(id).Detail);
+                themeId = menuDetail?.theme ?? 0;
             }
             setTheme(ViewBag, db, detail, _user, themeId);
 
 
             // The forms-auth cookie is read here without a null check. A request that is signed in
             // by some other means throws at this line.
-            var c = UserCookie.DecodeUserData(FormsAuthentication.Decrypt(Request.Cookies[FormsAuthentication.FormsCookieName].Value).UserData);
-            ViewBag.isLoginByLink = c.IsLoginByLink ?? false;
+            var userCookie = UserCookie.DecodeUserData(FormsAuthentication.Decrypt(Request.Cookies[FormsAuthentication.FormsCookieName].Value).UserData);
+            ViewBag.isLoginByLink = userCookie.IsLoginByLink ?? false;
             // Assigned a second time with the same TempData value. Any change should be made in
             // both places.
             ViewBag.ReturnUrlHash = TempData["ReturnUrlHash"];
-            ViewBag.noframe = c.NoFrame;
+            ViewBag.noframe = userCookie.NoFrame;
             ViewBag.userVariable = TempData["userVariable"];
 
             ViewBag.customChartVersion = db.tbl_Settings.First().CustomChartVersion;
@@ -173,10 +173,10 @@ namespace Web.Controllers
 
             ViewBag.dualBoot = dualBoot;
 
-            // Order of precedence: dualBoot, then userWebpack, then the oldest view.
+            // Order of precedence: dualBoot, then useWebpack, then the oldest view.
             if (dualBoot)
                 return View("index-t4");
-            return userWebpack ? View("index-t3") : View("index-t2");
+            return useWebpack ? View("index-t3") : View("index-t2");
         }
 
 
@@ -204,9 +204,9 @@ namespace Web.Controllers
                 }
             }
 
-            var v = BLL.Security.Users.getDefaultPage(_user);
-            ViewBag.defaultId = v[0];
-            ViewBag.appId = v[1];
+            var defaultPage = BLL.Security.Users.getDefaultPage(_user);
+            ViewBag.defaultId = defaultPage[0];
+            ViewBag.appId = defaultPage[1];
             ViewBag.ReturnUrlHash = TempData["ReturnUrlHash"];
 
             var detail = BLL.Security.Users.UsersDetail.Decode(_user.Detail);
@@ -235,9 +235,9 @@ namespace Web.Controllers
                 if (detail.urlbaseActiveRole?.enable == true)
                 {
                     var host = ControllerContext.HttpContext.Request.Url.Host?.ToLower();
-                    var fk = detail.urlbaseActiveRole?.items?.FirstOrDefault(m => m.host == host);
-                    if (fk?.role > 0)
-                        role = db.security_Roles.Find(fk.role);
+                    var hostRole = detail.urlbaseActiveRole?.items?.FirstOrDefault(m => m.host == host);
+                    if (hostRole?.role > 0)
+                        role = db.security_Roles.Find(hostRole.role);
                 }
                 themeId = RoleDetail.Decode(role?.Detail).activeTheme;
             }
@@ -252,10 +252,10 @@ namespace Web.Controllers
             }
 
 
-            var c = UserCookie.DecodeUserData(FormsAuthentication.Decrypt(Request.Cookies[FormsAuthentication.FormsCookieName].Value).UserData);
-            ViewBag.isLoginByLink = c.IsLoginByLink ?? false;
+            var userCookie = UserCookie.DecodeUserData(FormsAuthentication.Decrypt(Request.Cookies[FormsAuthentication.FormsCookieName].Value).UserData);
+            ViewBag.isLoginByLink = userCookie.IsLoginByLink ?? false;
             ViewBag.ReturnUrlHash = TempData["ReturnUrlHash"];
-            ViewBag.noframe = c.NoFrame;
+            ViewBag.noframe = userCookie.NoFrame;
             ViewBag.userVariable = TempData["userVariable"];
 
             ViewBag.customChartVersion = db.tbl_Settings.First().CustomChartVersion;
@@ -286,7 +286,7 @@ namespace Web.Controllers
             ViewBag.cdn = GeneralSetting.GetInstance().cdn ?? new GeneralSetting.CDN { items = new List<GeneralSetting.CDN.CdnItem>() };
             ViewBag.license = BLL.ApplicationLicense.ClientLicenseManager.getSerializedForUi();
 
-            return userWebpack ? View("print-v2") : View();
+            return useWebpack ? View("print-v2") : View();
         }
 
         public ActionResult Management()
@@ -317,9 +317,9 @@ namespace Web.Controllers
 
             // ViewBag.isLoginByLink is not set on this page. Only NoFrame is taken from the
             // cookie.
-            var c = UserCookie.DecodeUserData(FormsAuthentication.Decrypt(Request.Cookies[FormsAuthentication.FormsCookieName].Value).UserData);
+            var userCookie = UserCookie.DecodeUserData(FormsAuthentication.Decrypt(Request.Cookies[FormsAuthentication.FormsCookieName].Value).UserData);
             ViewBag.ReturnUrlHash = TempData["ReturnUrlHash"];
-            ViewBag.noframe = c.NoFrame;
+            ViewBag.noframe = userCookie.NoFrame;
 
             ViewBag.customChartVersion = db.tbl_Settings.First().CustomChartVersion;
             ViewBag.cdn = GeneralSetting.GetInstance().cdn ?? new GeneralSetting.CDN { items = new List<GeneralSetting.CDN.CdnItem>() };
@@ -330,7 +330,7 @@ namespace Web.Controllers
 
             if (dualBoot)
                 return View("management-v3");
-            if (userWebpack)
+            if (useWebpack)
                 return View("management-v2");
 
             return View("management");
@@ -432,11 +432,11 @@ namespace Web.Controllers
         public ActionResult Form(string id)
         {
             EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities();
-            var m = db.tbl_PublishForm.FirstOrDefault(m2 => m2.Url.Equals(id, StringComparison.InvariantCultureIgnoreCase));
-            if (m == null || !m.Enable)
+            var publishedForm = db.tbl_PublishForm.FirstOrDefault(m => m.Url.Equals(id, StringComparison.InvariantCultureIgnoreCase));
+            if (publishedForm == null || !publishedForm.Enable)
                 return Content("آدرس صفحه داشبورد عوض شده یا از حالت انتشار خارج شده است");
 
-            ViewBag.id = m.FormId;
+            ViewBag.id = publishedForm.FormId;
 
             var _user = BLL.Security.Users.getUserByUsername(User.Identity.Name);
             // A visitor with no account, or a type 2 user, is signed in as the form's
@@ -444,27 +444,27 @@ namespace Web.Controllers
             // link.
             if (_user == null || _user.Type == (int)BLL.Security.Users.UserTypes.SystemUser)
             {
-                //با _user2 یک کاربر مهمان لاگین میگیریم
-                var _user2 = BLL.Security.Users.getUserByUserId(m.AlternateSystemUser);
-                if (_user2 == null)
+                //با guest یک کاربر مهمان لاگین میگیریم
+                var guest = BLL.Security.Users.getUserByUserId(publishedForm.AlternateSystemUser);
+                if (guest == null)
                     return Content("یک کاربر با عنوان Guest ایجاد کرده و دسترسی‌های مورد نظر خود را به آن بدهید");
                 else
                 {
-                    BLL.Log.LogManager.RouteInfo r = BLL.Log.LogManager.GetRouteInfo(this);
-                    r.username = _user2.Username;
-                    BLL.Security.UserCookie c = new BLL.Security.UserCookie()
+                    BLL.Log.LogManager.RouteInfo route = BLL.Log.LogManager.GetRouteInfo(this);
+                    route.username = guest.Username;
+                    BLL.Security.UserCookie userCookie = new BLL.Security.UserCookie()
                     {
                         IsLoginByLink = true,
                         NoFrame = false,
-                        RouteInfoHash = r.GetHash(),
-                        Name = _user2.Username,
-                        UserId = _user2.Id,
-                        UserType = _user2.Type
+                        RouteInfoHash = route.GetHash(),
+                        Name = guest.Username,
+                        UserId = guest.Id,
+                        UserType = guest.Type
                     };
                     // sessionTime is set to int.MaxValue before the cookie is built, so the guest
                     // session is not cut short by the usual session time.
-                    _user2.sessionTime = int.MaxValue;
-                    HttpCookie cookie = Sadaf.Controllers.AccountController.GetCookie(_user2, false, c);
+                    guest.sessionTime = int.MaxValue;
+                    HttpCookie cookie = Sadaf.Controllers.AccountController.GetCookie(guest, false, userCookie);
                     Response.Cookies.Add(cookie);
                     Response.Cookies.Add(new HttpCookie("solmerio-session-id", BLL.Process.CommonUtils.RandomString(24, true, true)));
                     // The current request's User is replaced straight away, so code later in this
@@ -487,7 +487,7 @@ namespace Web.Controllers
             ViewBag.cdn = GeneralSetting.GetInstance().cdn ?? new GeneralSetting.CDN { items = new List<GeneralSetting.CDN.CdnItem>() };
             ViewBag.license = BLL.ApplicationLicense.ClientLicenseManager.getSerializedForUi();
 
-            return userWebpack ? View("Form-v2") : View();
+            return useWebpack ? View("Form-v2") : View();
         }
 
 
@@ -500,35 +500,35 @@ namespace Web.Controllers
         public ActionResult Dashboard(string id)
         {
             EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities();
-            var m = db.tbl_PublishDashboard.FirstOrDefault(m2 => m2.Url.Equals(id, StringComparison.InvariantCultureIgnoreCase));
-            if (m == null || !m.Enable)
+            var publishedDashboard = db.tbl_PublishDashboard.FirstOrDefault(m => m.Url.Equals(id, StringComparison.InvariantCultureIgnoreCase));
+            if (publishedDashboard == null || !publishedDashboard.Enable)
                 throw new Exception("");
 
             // ViewBag.id is the publish record's Id, whereas Form passes FormId.
-            ViewBag.id = m.Id;
+            ViewBag.id = publishedDashboard.Id;
 
             var _user = BLL.Security.Users.getUserByUsername(User.Identity.Name);
             if (_user == null || _user.Type == (int)BLL.Security.Users.UserTypes.SystemUser)
             {
-                //با _user2 یک کاربر مهمان لاگین میگیریم
-                var _user2 = BLL.Security.Users.getUserByUserId(m.AlternateSystemUser);
-                if (_user2 == null)
+                //با guest یک کاربر مهمان لاگین میگیریم
+                var guest = BLL.Security.Users.getUserByUserId(publishedDashboard.AlternateSystemUser);
+                if (guest == null)
                     throw new Exception("");
                 else
                 {
-                    BLL.Log.LogManager.RouteInfo r = BLL.Log.LogManager.GetRouteInfo(this);
-                    r.username = _user2.Username;
-                    BLL.Security.UserCookie c = new BLL.Security.UserCookie()
+                    BLL.Log.LogManager.RouteInfo route = BLL.Log.LogManager.GetRouteInfo(this);
+                    route.username = guest.Username;
+                    BLL.Security.UserCookie userCookie = new BLL.Security.UserCookie()
                     {
                         IsLoginByLink = true,
                         NoFrame = false,
-                        RouteInfoHash = r.GetHash(),
-                        Name = _user2.Username,
-                        UserId = _user2.Id,
-                        UserType = _user2.Type
+                        RouteInfoHash = route.GetHash(),
+                        Name = guest.Username,
+                        UserId = guest.Id,
+                        UserType = guest.Type
                     };
-                    _user2.sessionTime = int.MaxValue;
-                    HttpCookie cookie = Sadaf.Controllers.AccountController.GetCookie(_user2, false, c);
+                    guest.sessionTime = int.MaxValue;
+                    HttpCookie cookie = Sadaf.Controllers.AccountController.GetCookie(guest, false, userCookie);
                     Response.Cookies.Add(cookie);
                     Response.Cookies.Add(new HttpCookie("solmerio-session-id", BLL.Process.CommonUtils.RandomString(24, true, true)));
                     System.Web.HttpContext.Current.User = new System.Web.Security.RolePrincipal(new System.Web.Security.FormsIdentity(System.Web.Security.FormsAuthentication.Decrypt(cookie.Value)));
@@ -541,16 +541,16 @@ namespace Web.Controllers
             var setting = BLL.Process.Settings.GetSettings(db);
             // Takes the main-menu id through the menu's first category. If the menu does not
             // exist, Find returns null and this throws. A menu with no category gives null.
-            ViewBag.appId = db.tbl_Menus.Find(m.MenuId).tbl_Menu_MenuCategory?.FirstOrDefault()?.tbl_MenuCategories?.MainMenuId;
+            ViewBag.appId = db.tbl_Menus.Find(publishedDashboard.MenuId).tbl_Menu_MenuCategory?.FirstOrDefault()?.tbl_MenuCategories?.MainMenuId;
 
             ViewBag.isRtl = 0 == (setting.Language ?? 0);
             ViewBag.lang = setting.Language;
             ViewBag.Title = setting.Brand;
-            ViewBag.MenuId = m.MenuId;
+            ViewBag.MenuId = publishedDashboard.MenuId;
 
             ViewBag.cdn = GeneralSetting.GetInstance().cdn ?? new GeneralSetting.CDN { items = new List<GeneralSetting.CDN.CdnItem>() };
 
-            return userWebpack ? View("Dashboard-v2") : View();
+            return useWebpack ? View("Dashboard-v2") : View();
         }
 
 
@@ -599,10 +599,10 @@ namespace Web.Controllers
             ViewBag.Title = settings.Brand;
 
 
-            var c = UserCookie.DecodeUserData(FormsAuthentication.Decrypt(Request.Cookies[FormsAuthentication.FormsCookieName].Value).UserData);
-            ViewBag.isLoginByLink = c.IsLoginByLink ?? false;
+            var userCookie = UserCookie.DecodeUserData(FormsAuthentication.Decrypt(Request.Cookies[FormsAuthentication.FormsCookieName].Value).UserData);
+            ViewBag.isLoginByLink = userCookie.IsLoginByLink ?? false;
             ViewBag.ReturnUrlHash = TempData["ReturnUrlHash"];
-            ViewBag.noframe = c.NoFrame;
+            ViewBag.noframe = userCookie.NoFrame;
             ViewBag.userVariable = TempData["userVariable"];
 
             ViewBag.customChartVersion = db.tbl_Settings.First().CustomChartVersion;
@@ -630,7 +630,7 @@ namespace Web.Controllers
 
             ViewBag.license = BLL.ApplicationLicense.ClientLicenseManager.getSerializedForUi();
 
-            return userWebpack ? View("main-v2") : View("main");
+            return useWebpack ? View("main-v2") : View("main");
         }
 
 
@@ -652,9 +652,9 @@ namespace Web.Controllers
                 if (detail.urlbaseActiveRole?.enable == true)
                 {
                     var host = ControllerContext.HttpContext.Request.Url.Host?.ToLower();
-                    var fk = detail.urlbaseActiveRole?.items?.FirstOrDefault(m => m.host == host);
-                    if (fk?.role > 0)
-                        role = db.security_Roles.Find(fk.role);
+                    var hostRole = detail.urlbaseActiveRole?.items?.FirstOrDefault(m => m.host == host);
+                    if (hostRole?.role > 0)
+                        role = db.security_Roles.Find(hostRole.role);
                 }
                 themeId = RoleDetail.Decode(role?.Detail).activeTheme;
             }
