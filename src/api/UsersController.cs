@@ -37,8 +37,8 @@ namespace Web.api
             }
             if (parentRole != 0)
             {
-                var parents_ = Roles.getParents(new List<int> { parentRole });
-                var parents = parents_.Select(m => m.ParentId).ToList(); parents.Add(parentRole);
+                var parentLinks = Roles.getParents(new List<int> { parentRole });
+                var parents = parentLinks.Select(m => m.ParentId).ToList(); parents.Add(parentRole);
                 if (!db.security_RoleAdmins.Any(m => m.UserId == user.Id && parents.Contains(m.RoleId)) && !canManageUsers)
                 {
                     throw new Exception("Access Denied!");
@@ -319,9 +319,9 @@ namespace Web.api
             db.SaveChanges();
             Roles.CheckUserPasswordPolicy(db, user_.security_Roles?.ToList());
             var rolesToRemove = oldrolesIds.Except(model.Roles ?? oldrolesIds).ToList();
-            var rolesToAdd_ = (model.Roles ?? oldrolesIds).Except(oldrolesIds).ToList();
+            var joinedRoles = (model.Roles ?? oldrolesIds).Except(oldrolesIds).ToList();
             var pList = new List<EDMs.security_PermissionsInRoles>();
-            rolesToAdd_.ForEach(role =>
+            joinedRoles.ForEach(role =>
             {
                 var parents = Roles.getParents(new List<int> { role }).Select(m => m.ParentId).ToList();
                 foreach (int parent in parents)
