@@ -65,7 +65,7 @@ namespace Web.api
             var user = Users.getUserByUsername(info.username);
             if (ClientLicenseManager.GetInstance(false).License.SecurityCert)
                 if (user != null && !Integrity.Instance.CheckSign(user, routeInfo))
-                    if (GeneralSetting.GetInstance(false).integrityFailActions?.Contains(0) ?? false)
+                    if (GeneralSetting.GetInstance(false).integrityFailActions?.Contains(GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
                         throw new SadafException("خطا", "کاربر به طور غیر مجاز تغییر کرده است");
 
             var rInfo = LogManager.GetRouteInfo(this);
@@ -135,11 +135,11 @@ namespace Web.api
             {
                 bool isValid = false;
                 var item = context.tbl_Sessions.FirstOrDefault(s => s.session == model.verifier_code);
-                var valid = GeneralSetting.GetInstance(false).sessionTime;
-                Debugger.LogString($"[loginByAuthin] verifier_code={model.verifier_code}, item.date={item?.Date} validDuration={valid} model={item?.Model}");
+                var sessionTime = GeneralSetting.GetInstance(false).sessionTime;
+                Debugger.LogString($"[loginByAuthin] verifier_code={model.verifier_code}, item.date={item?.Date} validDuration={sessionTime} model={item?.Model}");
                 if (item != null && item.Model?.Length > 2)
                 {
-                    if (item.Date.AddMinutes(valid) >= DateTime.Now)
+                    if (item.Date.AddMinutes(sessionTime) >= DateTime.Now)
                         isValid = true;
                 }
                 if (item != null)

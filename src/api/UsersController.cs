@@ -27,18 +27,18 @@ namespace Web.api
             var routeData = LogManager.GetRouteInfo(this);
             bool userIsParent = db.security_RoleAdmins.Any(m => m.UserId == user.Id);
 
-            var canManageUsers = Permissions.HasFunctionalPermission(17/*PermissionActions.Users_ChangeData*/, User.Identity.Name);
-            var canViewUserList = Permissions.HasFunctionalPermission(38, User.Identity.Name);
+            var canManageUsers = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
+            var canViewUserList = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ViewList, User.Identity.Name);
 
-            var users = db.security_Users.Where(m => m.Type != 2 /*SystemUser*/);
+            var users = db.security_Users.Where(m => m.Type != (int)Users.UserTypes.SystemUser);
             if (!String.IsNullOrEmpty(query))
             {
                 users = users.Where(r => r.FirstName.ToLower().Contains(query.ToLower()) || r.LastName.ToLower().Contains(query.ToLower()) || r.Username.ToLower().Contains(query.ToLower()));
             }
             if (parentRole != 0)
             {
-                var parents_ = Roles.getParents(new List<int> { parentRole });
-                var parents = parents_.Select(m => m.ParentId).ToList(); parents.Add(parentRole);
+                var parentLinks = Roles.getParents(new List<int> { parentRole });
+                var parents = parentLinks.Select(m => m.ParentId).ToList(); parents.Add(parentRole);
                 if (!db.security_RoleAdmins.Any(m => m.UserId == user.Id && parents.Contains(m.RoleId)) && !canManageUsers)
                 {
                     throw new Exception("Access Denied!");
@@ -87,7 +87,7 @@ namespace Web.api
                 lastLogin = history.FirstOrDefault(c => c.username == r.Username)?.lastDate
             });
 
-            var canManageLicense = Permissions.HasFunctionalPermission(17/*PermissionActions.Users_ChangeData*/, User.Identity.Name);
+            var canManageLicense = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
             return Ok(new { result = res.ToList(), canManageLicense, canViewLicense = ClientLicenseManager.GetInstance().License.SecurityCert });
         }
 
@@ -163,7 +163,7 @@ namespace Web.api
         {
             using (var db = new DashboardAppDataEntities())
             {
-                bool canManageUsers = Permissions.HasFunctionalPermission(17, User.Identity.Name);
+                bool canManageUsers = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
                 var user = Users.getUserByUsername(User.Identity.Name);
                 List<int> rolesWhereUserIsMember = user.security_Roles.Select(m => m.Id).ToList();
                 List<int> subRoles = Roles.getSubRoleAdmin(db, rolesWhereUserIsMember);
@@ -182,8 +182,8 @@ namespace Web.api
         public async Task Edit(Users.EditUserModel model)
         {
             var routeData = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(new int[] { 27 /*PermissionActions.Users_ChangeUser*/,
-                17/*PermissionActions.Users_ChangeData*/ }, User.Identity.Name, routeData);
+            Permissions.HasFunctionalPermissionWithException(new int[] { (int)FunctionalPermission.Users_ChangeUser,
+                (int)FunctionalPermission.Users_ChangeData }, User.Identity.Name, routeData);
             DashboardAppDataEntities db = new DashboardAppDataEntities();
             var user = Users.getUserByUsername(User.Identity.Name);
             var oldModel = model.Id == 0 ? null : new Users.EditUserModel(Users.getUserByUserId((int)model.Id));
@@ -265,7 +265,7 @@ namespace Web.api
             if (variableContains != null)
                 throw new SolmerioException("متغیر غیرمجاز", $"نام متغیر {variableContains.Key} را نمی‌توانید انتخاب کنید. لطفا یک نام جدید برای متغیر انتخاب کنید.");
 
-            bool canManageUsers = Permissions.HasFunctionalPermission(17, User.Identity.Name);
+            bool canManageUsers = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
             List<int> rolesCanChange = db.security_Roles.Select(m => m.Id).ToList();
             if (!canManageUsers)
             {
@@ -292,14 +292,13 @@ namespace Web.api
             }
             if (!string.IsNullOrEmpty(model.Password))
             {
-                Permissions.HasFunctionalPermissionWithException(new int[] { 28 /*PermissionActions.Users_ChangePassword*/ ,
-                17/*PermissionActions.Users_ChangeData*/}, User.Identity.Name, routeData);
+                Permissions.HasFunctionalPermissionWithException(new int[] { (int)FunctionalPermission.Users_ChangePassword,
+                (int)FunctionalPermission.Users_ChangeData}, User.Identity.Name, routeData);
                 if (model.PasswordPolicy)
                 {
                     Users.checkPolicy(model.Password, true, true, true, true, 8);
                 }
-                string passwordHash = Convert.ToBase64String(((System.Security.Cryptography.HashAlgorithm)System.Security.Cryptography.HashAlgorithm.Create("SHA256")).ComputeHash(Encoding.UTF8.GetBytes(model.Password + user_.PAsswordSalt)));
-                user_.Password = passwordHash;
+                user_.Password = Convert.ToBase64String(System.Security.Cryptography.HashAlgorithm.Create("SHA256").ComputeHash(Encoding.UTF8.GetBytes(model.Password + user_.PAsswordSalt)));
             }
 
             var userDetail = Newtonsoft.Json.JsonConvert.DeserializeObject<Users.UsersDetail>(user_.Detail ?? "{}");
@@ -320,20 +319,20 @@ namespace Web.api
             db.SaveChanges();
             Roles.CheckUserPasswordPolicy(db, user_.security_Roles?.ToList());
             var rolesToRemove = oldrolesIds.Except(model.Roles ?? oldrolesIds).ToList();
-            var rolesToAdd_ = (model.Roles ?? oldrolesIds).Except(oldrolesIds).ToList();
+            var joinedRoles = (model.Roles ?? oldrolesIds).Except(oldrolesIds).ToList();
             var pList = new List<EDMs.security_PermissionsInRoles>();
-            rolesToAdd_.ForEach(role =>
+            joinedRoles.ForEach(role =>
             {
                 var parents = Roles.getParents(new List<int> { role }).Select(m => m.ParentId).ToList();
                 foreach (int parent in parents)
                 {
                     if (!db.security_PermissionsInRoles.Any(m => m.ObjectId == user_.Id &&
-                             m.ObjectType == 9/* DashboardAppSecurity.ObjectType.User*/ && m.Action == 1 && m.RoleId == parent))
+                             m.ObjectType == (int)BLL.Dashboard.ObjectType.User && m.Action == 1 && m.RoleId == parent))
                     {
                         pList.Add(new security_PermissionsInRoles()
                         {
                             ObjectId = user_.Id,
-                            ObjectType = 9/* DashboardAppSecurity.ObjectType.User*/,
+                            ObjectType = (int)BLL.Dashboard.ObjectType.User,
                             Action = 1,
                             RoleId = parent
                         });
@@ -342,7 +341,7 @@ namespace Web.api
             });
 
             if (model.ManagebleRoles == null) model.ManagebleRoles = new List<int>();
-            var all = (oldModel?.ManagebleRoles ?? new List<int>()).Except(model.ManagebleRoles);
+            var unmanagedRoles = (oldModel?.ManagebleRoles ?? new List<int>()).Except(model.ManagebleRoles);
             var rolesToAdd = model.ManagebleRoles.Except(oldModel?.ManagebleRoles ?? new List<int>());
 
             var add = rolesCanChange.Intersect(rolesToAdd).ToList();
@@ -352,21 +351,21 @@ namespace Web.api
             add.ForEach(k =>
             {
                 if (!db.security_PermissionsInRoles.Any(m => m.ObjectId == user_.Id &&
-                            m.ObjectType == 9/* DashboardAppSecurity.ObjectType.User*/ && m.Action == 1 && m.RoleId == k))
+                            m.ObjectType == (int)BLL.Dashboard.ObjectType.User && m.Action == 1 && m.RoleId == k))
                 {
                     pList.Add(new security_PermissionsInRoles()
                     {
                         ObjectId = user_.Id,
-                        ObjectType = 9/* DashboardAppSecurity.ObjectType.User*/,
+                        ObjectType = (int)BLL.Dashboard.ObjectType.User,
                         Action = 1,
                         RoleId = k
                     });
                 }
             });
-            all.Where(m => !pList.Any(k => k.RoleId == m) && rolesCanChange.Any(x => x == m)).ToList().ForEach(d =>
+            unmanagedRoles.Where(m => !pList.Any(k => k.RoleId == m) && rolesCanChange.Any(x => x == m)).ToList().ForEach(d =>
             {
                 var pm = db.security_PermissionsInRoles.FirstOrDefault(m => m.ObjectId == user_.Id &&
-                            m.ObjectType == 9/* DashboardAppSecurity.ObjectType.User*/ && m.Action == 1 && m.RoleId == d);
+                            m.ObjectType == (int)BLL.Dashboard.ObjectType.User && m.Action == 1 && m.RoleId == d);
                 if (pm != null) db.security_PermissionsInRoles.Remove(pm);
 
                 var childs = Roles.getChilds(db, new List<int> { d });
@@ -420,7 +419,7 @@ namespace Web.api
         public async Task<IHttpActionResult> Delete(List<int> UserId)
         {
             var routeData = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, this.User.Identity.Name, routeData);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, this.User.Identity.Name, routeData);
 
             DashboardAppDataEntities db = new DashboardAppDataEntities();
             if (db.security_Users.Any(m => m.Username.ToLower().Equals("admin") && UserId.Contains(m.Id)))
@@ -526,8 +525,8 @@ namespace Web.api
 
             if (ClientLicenseManager.GetInstance().License.SecurityCert && user != null && !Integrity.Instance.CheckSign(login, LogManager.GetRouteInfo(this)))
             {
-                var solmerioSetting = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
-                if (solmerioSetting?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
+                var failActions = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
+                if (failActions?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
                 {
                     throw new UserErrorException("کاربر به طور غیر مجاز تغییر کرده است");
                 }
@@ -606,8 +605,8 @@ namespace Web.api
             var user = db.security_Users.First(m => m.Username.Equals(User.Identity.Name, StringComparison.InvariantCultureIgnoreCase));
             if (ClientLicenseManager.GetInstance().License.SecurityCert && user != null && !Integrity.Instance.CheckSign(user, LogManager.GetRouteInfo(this)))
             {
-                var solmerioSetting = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
-                if (solmerioSetting?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
+                var failActions = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
+                if (failActions?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
                 {
                     return new Result() { result = false, message = "کاربر به طور غیر مجاز تغییر کرده است" };
                 }
@@ -624,8 +623,7 @@ namespace Web.api
             setUserDetailPasswordPolicy(user.PasswordPolicy, roleDetails, detail);
             user.Detail = detail.Encode();
             user.ForceChangePass = false;
-            string passwordHash = Convert.ToBase64String(((System.Security.Cryptography.HashAlgorithm)System.Security.Cryptography.HashAlgorithm.Create("SHA256")).ComputeHash(Encoding.UTF8.GetBytes(pass.passwordNew + user.PAsswordSalt)));
-            user.Password = passwordHash;
+            user.Password = Convert.ToBase64String(System.Security.Cryptography.HashAlgorithm.Create("SHA256").ComputeHash(Encoding.UTF8.GetBytes(pass.passwordNew + user.PAsswordSalt)));
             user.Sign = Integrity.Instance.CalcSign(user);
             db.SaveChanges();
             await LogManager.Instance.Log(this, "Users", "ChangePassword", "Ok", null, Newtonsoft.Json.JsonConvert.SerializeObject(new { username = User.Identity.Name, isValid = isValid }));
@@ -658,18 +656,18 @@ namespace Web.api
             var user = Users.getUserByUsername(User.Identity.Name);
             if (ClientLicenseManager.GetInstance().License.SecurityCert && user != null && !Integrity.Instance.CheckSign(user, LogManager.GetRouteInfo(this)))
             {
-                var solmerioSetting = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
-                if (solmerioSetting?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
+                var failActions = BLL.Process.GeneralSetting.GetInstance().integrityFailActions;
+                if (failActions?.Contains(BLL.Process.GeneralSetting.IntegrityFailActions.BlockUser) ?? false)
                 {
                     throw new UserErrorException("کاربر به طور غیر مجاز تغییر کرده است");
                 }
             }
             var detail = BLL.Security.Users.UsersDetail.Decode(user.Detail);
             detail.IsFullScreen = isFullscreen;
-            var r = BLL.Security.Users.UsersDetail.Encode(detail);
+            var encodedDetail = BLL.Security.Users.UsersDetail.Encode(detail);
             DashboardAppDataEntities db = new DashboardAppDataEntities();
             var u = db.security_Users.Find(user.Id);
-            u.Detail = r;
+            u.Detail = encodedDetail;
             u.Sign = Integrity.Instance.CalcSign(u);
             db.SaveChanges();
         }
@@ -698,7 +696,7 @@ namespace Web.api
             using (var db = new DashboardAppDataEntities())
             {
                 var routeData = LogManager.GetRouteInfo(this);
-                Permissions.HasFunctionalPermissionWithException(17, this.User.Identity.Name, routeData);
+                Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, this.User.Identity.Name, routeData);
                 if (model == null)
                     return null;
                 var duplicates = new List<BulkInsertUser>();
@@ -717,7 +715,7 @@ namespace Web.api
                     var user = new security_Users();
                     user.Username = usr.username;
                     user.PAsswordSalt = CommonUtils.RandomString(10, true, true);
-                    user.Password = Convert.ToBase64String(((System.Security.Cryptography.HashAlgorithm)System.Security.Cryptography.HashAlgorithm.Create("SHA256")).ComputeHash(Encoding.UTF8.GetBytes(usr.password + user.PAsswordSalt)));
+                    user.Password = Convert.ToBase64String(System.Security.Cryptography.HashAlgorithm.Create("SHA256").ComputeHash(Encoding.UTF8.GetBytes(usr.password + user.PAsswordSalt)));
                     user.FirstName = usr.name;
                     user.LastName = usr.family;
                     user.Type = (int)Users.UserTypes.Ordinary;
@@ -773,14 +771,14 @@ namespace Web.api
             {
                 var all = db.tbl_LoginHistory.Where(m => m.username.ToLower().Equals(User.Identity.Name.ToLower()))
                     .OrderByDescending(m => m.Date).Take(10).ToList();
-                var take = 10;
+                var taken = 10;
                 while (all.LastOrDefault()?.Date > DateTime.Now.AddMinutes(-30) && all.Count < 200)
                 {
-                    var fe = db.tbl_LoginHistory.Where(m => m.username.ToLower().Equals(User.Identity.Name.ToLower()))
-                    .OrderByDescending(m => m.Date).Skip(take).Take(10).ToList();
-                    if (fe.Count == 0) break;
-                    take += fe.Count;
-                    all.AddRange(fe);
+                    var nextPage = db.tbl_LoginHistory.Where(m => m.username.ToLower().Equals(User.Identity.Name.ToLower()))
+                    .OrderByDescending(m => m.Date).Skip(taken).Take(10).ToList();
+                    if (nextPage.Count == 0) break;
+                    taken += nextPage.Count;
+                    all.AddRange(nextPage);
                 }
 
                 return all;
@@ -808,11 +806,11 @@ namespace Web.api
             var user = Users.getUserByUsername(User.Identity.Name);
             using (var db = new DashboardAppDataEntities())
             {
-                var all = db.tbl_OnlineUsers.FirstOrDefault(m => m.Id == id);
-                if (all == null) return;
+                var session = db.tbl_OnlineUsers.FirstOrDefault(m => m.Id == id);
+                if (session == null) return;
                 else
-                if (all.UserId != user.Id) throw new UserErrorException("Access Denied");
-                db.tbl_OnlineUsers.Remove(all);
+                if (session.UserId != user.Id) throw new UserErrorException("Access Denied");
+                db.tbl_OnlineUsers.Remove(session);
                 db.SaveChanges();
             }
         }
@@ -821,12 +819,12 @@ namespace Web.api
         public IHttpActionResult getPropertyAutoCompleteEntries()
         {
             var user = Users.getUserByUsername(User.Identity.Name);
-            var checkage = user.security_RoleAdmins.Any();
-            var canManageUsers = Permissions.HasFunctionalPermission(17, User.Identity.Name);
-            var canViewUserList = Permissions.HasFunctionalPermission(38, User.Identity.Name);
-            if (!checkage && !canManageUsers && !canViewUserList) throw new UserErrorException("Access Denied");
+            var isRoleAdmin = user.security_RoleAdmins.Any();
+            var canManageUsers = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
+            var canViewUserList = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ViewList, User.Identity.Name);
+            if (!isRoleAdmin && !canManageUsers && !canViewUserList) throw new UserErrorException("Access Denied");
 
-            var users = new DashboardAppDataEntities().security_Users.Select(m => m).ToList();
+            var users = new DashboardAppDataEntities().security_Users.ToList();
 
             var dics = new Dictionary<string,List<string>>();
             var keys = new List<string>();
