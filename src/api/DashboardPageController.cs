@@ -27,13 +27,13 @@ namespace Web.api
             // menu; the first field that is not -1 wins.
             if (model.menuId != -1)//منو
             {
-                Permissions.HasPermissionForActionWithException(2, model.menuId, 4, User.Identity.Name, route);
+                Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.Menu, model.menuId, (int)Permissions.PermissionType.Delete, User.Identity.Name, route);
                 if (model.deletePermanent)
                 {
                     tbl_Menus menu = db.tbl_Menus.Find(model.menuId);
                     db.tbl_Menus.Remove(menu);
                     db.SaveChanges();
-                    BLL.Language.Messages.DeleteMessages(0, model.menuId);
+                    BLL.Language.Messages.DeleteMessages((int)BLL.Language.Messages.Section.Page, model.menuId);
                     // The name is read from the entity after it was removed and saved, so it comes
                     // from the object still held in memory.
                     await LogManager.Instance.Log(this, "Menu", "Delete", "Ok", menu.Name, "Delete Permanent");
@@ -57,20 +57,20 @@ namespace Web.api
             {
                 if (model.menuCategory != -1)//گروه منو
                 {
-                    Permissions.HasPermissionForActionWithException(3, model.menuCategory, 4, User.Identity.Name, route);
+                    Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.MenuCategory, model.menuCategory, (int)Permissions.PermissionType.Delete, User.Identity.Name, route);
                     tbl_MenuCategories item = db.tbl_MenuCategories.Find(model.menuCategory);
                     db.tbl_MenuCategories.Remove(item);
                     db.SaveChanges();
-                    BLL.Language.Messages.DeleteMessages(1, model.menuCategory);
+                    BLL.Language.Messages.DeleteMessages((int)BLL.Language.Messages.Section.Divider, model.menuCategory);
                     return Ok(item);
                 }
                 else if (model.mainMenu != -1)//منوی اصلی
                 {
-                    Permissions.HasPermissionForActionWithException(4, model.mainMenu, 4, User.Identity.Name, route);
+                    Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.MainMenu, model.mainMenu, (int)Permissions.PermissionType.Delete, User.Identity.Name, route);
                     tbl_MainMenus item = db.tbl_MainMenus.Find(model.mainMenu);
                     db.tbl_MainMenus.Remove(item);
                     db.SaveChanges();
-                    BLL.Language.Messages.DeleteMessages(2, model.mainMenu);
+                    BLL.Language.Messages.DeleteMessages((int)BLL.Language.Messages.Section.MainMenu, model.mainMenu);
                     return Ok(item);
                 }
 
@@ -91,15 +91,15 @@ namespace Web.api
         {
             LogManager.RouteInfo route = LogManager.GetRouteInfo(this);
             object item = Menu.addMenu(model.menuName, model.menulink, model.menuCategory, model.mainMenu, model.isDashboardPage, User.Identity.Name, route);
-            object cat = item;
+            object addedItem = item;
             // A menu added to a group comes back as the tbl_Menus entity and is reduced here to
             // id, name and link; otherwise the result of addMenu is returned as it is.
             if (model.menuCategory != -1)
             {
-                tbl_Menus iteml = (tbl_Menus)item;
-                cat = new { ID = iteml.Id, NAME = iteml.Name, LINK = iteml.Link, IsReport = true };
+                tbl_Menus menu = (tbl_Menus)item;
+                addedItem = new { ID = menu.Id, NAME = menu.Name, LINK = menu.Link, IsReport = true };
             }
-            return Ok(new { ITEM = cat, result = true, ok = true, constant = true });
+            return Ok(new { ITEM = addedItem, result = true, ok = true, constant = true });
         }
 
         [System.Web.Http.HttpPost]
@@ -124,32 +124,32 @@ namespace Web.api
 
             if (model.menuId != -1)//منو
             {
-                Permissions.HasPermissionForActionWithException(2, model.menuId, 2, User.Identity.Name, route);
+                Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.Menu, model.menuId, (int)Permissions.PermissionType.Edit, User.Identity.Name, route);
 
                 var item = Menu.EditMenu(model.menuName, model.menuId, route);
 
-                BLL.Language.Messages.SetMessage(lang, 0, model.menuId, model.menuName);
+                BLL.Language.Messages.SetMessage(lang, (int)BLL.Language.Messages.Section.Page, model.menuId, model.menuName);
                 return Ok(item);
             }
             else //گروه منو
             {
                 if (model.menuCategory != -1)//گروه منو
                 {
-                    Permissions.HasPermissionForActionWithException(3, model.menuCategory, 2, User.Identity.Name, route);
+                    Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.MenuCategory, model.menuCategory, (int)Permissions.PermissionType.Edit, User.Identity.Name, route);
 
-                    var item1 = MenuCategory.Edit(model.menuName, model.menuCategory, route);
+                    var item = MenuCategory.Edit(model.menuName, model.menuCategory, route);
 
-                    BLL.Language.Messages.SetMessage(lang, 1, model.menuCategory, model.menuName);
-                    return Ok(item1);
+                    BLL.Language.Messages.SetMessage(lang, (int)BLL.Language.Messages.Section.Divider, model.menuCategory, model.menuName);
+                    return Ok(item);
                 }
                 else if (model.mainMenu != -1)//منوی اصلی
                 {
-                    Permissions.HasPermissionForActionWithException(4, model.mainMenu, 2, User.Identity.Name, route);
+                    Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.MainMenu, model.mainMenu, (int)Permissions.PermissionType.Edit, User.Identity.Name, route);
 
-                    var item2 = MainMenu.Edit(model.menuName, model.mainMenu);
+                    var item = MainMenu.Edit(model.menuName, model.mainMenu);
 
-                    BLL.Language.Messages.SetMessage(lang, 2, model.mainMenu, model.menuName);
-                    return Ok(item2);
+                    BLL.Language.Messages.SetMessage(lang, (int)BLL.Language.Messages.Section.MainMenu, model.mainMenu, model.menuName);
+                    return Ok(item);
                 }
                 return Ok(new { result = false });
 
@@ -164,7 +164,7 @@ namespace Web.api
         {
             // This check returns false instead of throwing, so a missing permission ends in the
             // message below rather than in an exception.
-            if (Permissions.HasPermissionForAction(2, model.pageId, 2, User.Identity.Name))
+            if (Permissions.HasPermissionForAction((int)BLL.Dashboard.ObjectType.Menu, model.pageId, (int)Permissions.PermissionType.Edit, User.Identity.Name))
             {
                 try
                 {
@@ -238,12 +238,12 @@ namespace Web.api
             LogManager.RouteInfo route = LogManager.GetRouteInfo(this);
             // Changing charts on a page needs the same permission that editing the page menu
             // needs.
-            Permissions.HasPermissionForActionWithException(2, model.pageId, 2, User.Identity.Name, route);
+            Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.Menu, model.pageId, (int)Permissions.PermissionType.Edit, User.Identity.Name, route);
             int removedId = Chart.removeChartToPage(model.ChartInPageId, model.pageId);
             // Subscribers on channel 2 get a message marked as a removal; channel 1 subscribers
             // get a plain dashboard message for the same chart.
-            NotificationEventManager.Instance.notifyEvent(model.pageId, 2, new NotificationEventManager.GetDashboardMessage(model.pageId, removedId) { IsAdd = false }, route);
-            NotificationEventManager.Instance.notifyEvent(model.pageId, 1, new NotificationEventManager.GetDashboardMessage(model.pageId, removedId), route);
+            NotificationEventManager.Instance.notifyEvent(model.pageId, NotificationEventManager.EventType.LinkedChart, new NotificationEventManager.GetDashboardMessage(model.pageId, removedId) { IsAdd = false }, route);
+            NotificationEventManager.Instance.notifyEvent(model.pageId, NotificationEventManager.EventType.Dashboard, new NotificationEventManager.GetDashboardMessage(model.pageId, removedId), route);
             // A removed id of 0 is reported as false, though both notifications have already been
             // sent.
             return Ok(removedId != 0);
