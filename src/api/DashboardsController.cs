@@ -43,9 +43,9 @@ namespace Web.api
 
             // The view check, action 1, throws on failure. The edit check, action 2, only yields a
             // flag that is returned as "edit".
-            Permissions.HasPermissionForActionWithException(Permissions.ObjectType.Menu, Id, 1, User.Identity.Name, routeInfo);
+            Permissions.HasPermissionForActionWithException(Permissions.ObjectType.Menu, Id, (int)Permissions.ActionType.View, User.Identity.Name, routeInfo);
 
-            bool canEdit = Permissions.HasPermissionForAction(Permissions.ObjectType.Menu, Id, 2, User.Identity.Name, null);
+            bool canEdit = Permissions.HasPermissionForAction(Permissions.ObjectType.Menu, Id, (int)Permissions.ActionType.Edit, User.Identity.Name, null);
 
             if (menu == null)
             {
@@ -125,10 +125,10 @@ namespace Web.api
                 var js = new System.Web.Script.Serialization.JavaScriptSerializer();
 
                 // فیلترهای دینامیک
-                var UCfters = menuChart.Where(m => m.type == 7 && !m.isCustom || (m.type == 9 && !m.isCustom)).ToList();
+                var userControlCharts = menuChart.Where(m => m.type == 7 && !m.isCustom || (m.type == 9 && !m.isCustom)).ToList();
                 // Each filter is worked out in turn and awaited here, so every filter is in the
                 // list before the response is built.
-                foreach (var m in UCfters)
+                foreach (var m in userControlCharts)
                 {
                     try
                     {
@@ -234,7 +234,7 @@ namespace Web.api
                 // runs in memory against the whole tbl_Messages set. Note that
                 // detail.GetLanguage() is called without a null check here, unlike lang.
                 var chartData = (from c in menuChart
-                                 join lng in db.tbl_Messages on new { c.id, type = 3, lang = detail.GetLanguage() } equals new { id = lng.ObjectId, type = lng.ObjectType, lang = lng.Lang } into outer
+                                 join lng in db.tbl_Messages on new { c.id, type = (int)BLL.Language.Messages.Section.Chart, lang = detail.GetLanguage() } equals new { id = lng.ObjectId, type = lng.ObjectType, lang = lng.Lang } into outer
                                  from x in outer.DefaultIfEmpty()
                                  select new { c, x })
                                  .Select(m =>
@@ -330,24 +330,24 @@ namespace Web.api
                                      id = m.FormId,
                                      type = "form",
                                  }).ToList();
-                var auththForms = Permissions.getObjectPemissions(Permissions.ObjectType.Form, menuForms.Select(m => m.id).ToList(), User.Identity.Name);
+                var formPermissions = Permissions.getObjectPemissions(Permissions.ObjectType.Form, menuForms.Select(m => m.id).ToList(), User.Identity.Name);
 
                 // Forms need only to be present in the permission list. No view flag is checked,
                 // unlike for charts.
                 var formList = (from m in menuForms
-                                where auththForms.Any(a => a.Id == m.id)
+                                where formPermissions.Any(a => a.Id == m.id)
                                 select new
                                 {
                                     name = m.name,
                                     id = m.id,
                                     type = "form",
-                                    canEdit = auththForms.FirstOrDefault(a => a.Id == m.id),
+                                    canEdit = formPermissions.FirstOrDefault(a => a.Id == m.id),
                                 })
                                 .ToList();
 
 
                 // A published URL is returned only when this same user published the dashboard.
-                var pSrc = db.tbl_PublishDashboard.FirstOrDefault(m => m.MenuId == Id && m.UserId == user.Id);
+                var published = db.tbl_PublishDashboard.FirstOrDefault(m => m.MenuId == Id && m.UserId == user.Id);
 
                 tbl_MenuCategories theMenuCategory = db.tbl_MenuCategories.Find(menu.MenuCategoryId);
                 await LogManager.Instance.Log(this, "Menu", "View", "Ok", menu.Name, JsonConvert.SerializeObject(new { MenuName = menu.Name, CategoryName = theMenuCategory?.Name }));
@@ -366,7 +366,7 @@ namespace Web.api
                     lang = lang,
                     page = user.ForceChangePass,
                     title = menu.Name,
-                    url = pSrc?.Url,
+                    url = published?.Url,
                     pageSwiching = detail.PageSwiching,
                     showTitle = menu.showTitle,
                     showTitleFullscreen = menu.showTitleFullscreen,
@@ -428,9 +428,9 @@ namespace Web.api
 
                 var ds = chart.tbl_DataSources.FirstOrDefault();
 
-                var calendar = Security.Users.getUserByUsername(User.Identity.Name)?.Detail;
+                var detail = Security.Users.getUserByUsername(User.Identity.Name)?.Detail;
                 Calendar nowCalendar;
-                var userDetail = calendar != null ? Security.Users.UsersDetail.Decode(calendar) : null;
+                var userDetail = detail != null ? Security.Users.UsersDetail.Decode(detail) : null;
                 var lang = userDetail?.GetLanguage();
                 if (lang == Security.Users.UsersDetail.Languages.Persian)
                 {
