@@ -41,7 +41,7 @@ namespace Web.api
                                         where (@p=-1 or mm.Parent = @p) and mm.[type] = 2 and (m.active=1 or m.ShowWhenInactive=1)
                                         order by mc.[Order], m_mc.[Order]", new SqlParameter("p", id)).ToList();
 
-                var menus = Permissions.HasPermissionForAction(Permissions.ApplicationActions.ViewMenus, resAuth.Select(m => m.first).ToList(), Permissions.PermissionTypeView, this.User.Identity.Name);
+                var menus = Permissions.HasPermissionForAction(BLL.Dashboard.ObjectType.Menu, resAuth.Select(m => m.first).ToList(), (int)Permissions.PermissionType.View, this.User.Identity.Name);
 
                 resAuth = resAuth.Where(m => menus.Contains(m.first)).ToList();
                 items.ForEach(main =>
@@ -53,7 +53,7 @@ namespace Web.api
 
                 var parents = getParents(new List<int> { id });
 
-                var auth = Permissions.getObjectPemissions(Permissions.PermissionActions.ManagePermissions, items.Select(m => m.id).ToList(), this.User.Identity.Name);
+                var auth = Permissions.getObjectPemissions(BLL.Dashboard.ObjectType.MainMenu, items.Select(m => m.id).ToList(), this.User.Identity.Name);
 
                 items.ForEach(m =>
                  {
@@ -74,9 +74,7 @@ namespace Web.api
 
                 var user = Users.getUserByUsername(this.User.Identity.Name);
 
-                var admin = false;
-
-                admin = Permissions.showAdminMenu(user, db);
+                var admin = Permissions.showAdminMenu(user, db);
 
                 var hasEditPermission = Permissions.HasFunctionalPermission(Permissions.ApplicationFunctionalFeature.EditUserUI, user.Username, route);
                 var res = JsonConvert.DeserializeAnonymousType(db.tbl_AppsLayout.FirstOrDefault(m => m.parent == id)?.layout ?? "{}", new { list = new List<LayoutModel>(), version = 0 });
@@ -98,12 +96,12 @@ namespace Web.api
 
             checkModule();
 
-            var menuCategory = LogManager.GetRouteInfo(this);
-            var createMenu = Permissions.HasFunctionalPermission(Permissions.ApplicationFunctionalFeature.EditMainMenu, this.User.Identity.Name, menuCategory);
+            var route = LogManager.GetRouteInfo(this);
+            var createMenu = Permissions.HasFunctionalPermission(Permissions.ApplicationFunctionalFeature.EditMainMenu, this.User.Identity.Name, route);
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var items = db.tbl_MainMenus.Where(m => m.Type == 2).Select(m => new { id = m.Id, name = m.Name }).ToList();
-                var pers = Permissions.getObjectPemissions(Permissions.PermissionActions.ManagePermissions, items.Select(m => m.id).ToList(), this.User.Identity.Name);
+                var pers = Permissions.getObjectPemissions(BLL.Dashboard.ObjectType.MainMenu, items.Select(m => m.id).ToList(), this.User.Identity.Name);
                 items = items.Where(m => pers.Any(p => p.Id == m.id && p.ViewPermission)).ToList();
                 return Ok(new { mainMenu = items, createMenu = createMenu });
             }
@@ -173,7 +171,7 @@ namespace Web.api
         [Web.WebApiConfig.ValidateAntiForgeryToken]
         public Model save(Model model)
         {
-            checkPermission(model.id, Permissions.PermissionActions.AddAndEditSelection);
+            checkPermission(model.id, Permissions.PermissionType.Edit);
             var user = Users.getUserByUsername(this.User.Identity.Name);
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
@@ -224,12 +222,12 @@ namespace Web.api
         [Web.WebApiConfig.ValidateAntiForgeryToken]
         public void savePermissions(int id, [FromBody] List<BLL.Security.Permissions.RoleAction> model)
         {
-            checkPermission(id, Permissions.PermissionActions.AddAndEditSelection);
+            checkPermission(id, Permissions.PermissionType.Edit);
 
-            Permissions.AddRoleActios(model.Select(m => $"{m.action}-{m.id}").ToList(), id, Permissions.PermissionActions.ManagePermissions);
+            Permissions.AddRoleActios(model.Select(m => $"{m.action}-{m.id}").ToList(), id, BLL.Dashboard.ObjectType.MainMenu);
         }
 
-        private void checkPermission(int id, Permissions.PermissionActions action)
+        private void checkPermission(int id, Permissions.PermissionType action)
         {
             checkModule();
             var route = LogManager.GetRouteInfo(this);
@@ -238,20 +236,20 @@ namespace Web.api
                 Permissions.HasFunctionalPermissionWithException(Permissions.ApplicationFunctionalFeature.EditUserUI, this.User.Identity.Name, route);
                 return;
             }
-            var permission = Permissions.getObjectPemissions(BLL.Security.Permissions.PermissionActions.ManagePermissions, new List<int> { id }, this.User.Identity.Name).FirstOrDefault();
+            var permission = Permissions.getObjectPemissions(BLL.Dashboard.ObjectType.MainMenu, new List<int> { id }, this.User.Identity.Name).FirstOrDefault();
             if (permission != null)
             {
                 permission.ViewPermission = permission.ViewPermission || permission.EditPermission || permission.DeletePermission;
                 permission.EditPermission = permission.EditPermission || permission.DeletePermission;
             }
             if (permission?.EditPermission != true)
-                if (action == BLL.Security.Permissions.PermissionActions.AddAndEditSelection)
+                if (action == Permissions.PermissionType.Edit)
                     throw new SolmerioException("Access Denied!", "id = " + id);
             if (permission?.DeletePermission != true)
-                if (action == BLL.Security.Permissions.PermissionActions.DeleteSelection)
+                if (action == Permissions.PermissionType.Delete)
                     throw new SolmerioException("Access Denied!", "id = " + id);
             if (permission?.ViewPermission != true)
-                if (action == BLL.Security.Permissions.PermissionActions.ViewSelection)
+                if (action == Permissions.PermissionType.View)
                     throw new SolmerioException("Access Denied!", "id = " + id);
 
         }
@@ -270,7 +268,7 @@ namespace Web.api
                             left join dbo.tbl_mainMenus mm on mc.mainMenuId = mm.id
                             where mm.id > 0 and (m.Active=1 or m.[ShowWhenInactive]=1) and m.Type = 4 and REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(m.name,N'ي',N'ی'),N'إ',N'ا'),N'ؤ',N'و'),N'أ',N'ا'),N'ک',N'ك')  LIKE N'%' + @p + N'%'";
                 var items = db.Database.SqlQuery<Model>(str, new SqlParameter("p", id)).ToList();
-                var pers = Permissions.getObjectPemissions(Permissions.PermissionActions.AddAndEditSelection, items.Select(m => m.id).ToList(), this.User.Identity.Name);
+                var pers = Permissions.getObjectPemissions(BLL.Dashboard.ObjectType.Menu, items.Select(m => m.id).ToList(), this.User.Identity.Name);
                 items = items.Where(m => pers.Any(p => p.Id == m.id && p.ViewPermission)).ToList();
                 return Ok(items);
             }
@@ -280,7 +278,7 @@ namespace Web.api
         [Web.WebApiConfig.ValidateAntiForgeryToken]
         public void delete(int id)
         {
-            checkPermission(id, Permissions.PermissionActions.DeleteSelection);
+            checkPermission(id, Permissions.PermissionType.Delete);
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var childs = db.Database.SqlQuery<Packages.ParentInfo>($@"WITH CTE AS (SELECT id AS x, *
@@ -326,7 +324,7 @@ namespace Web.api
         [Web.WebApiConfig.ValidateAntiForgeryToken]
         public IHttpActionResult saveLayout(int id, List<LayoutModel> list)
         {
-            checkPermission(id, Permissions.PermissionActions.AddAndEditSelection);
+            checkPermission(id, Permissions.PermissionType.Edit);
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var res = db.tbl_AppsLayout.FirstOrDefault(m => m.parent == id);
