@@ -58,7 +58,7 @@ namespace Web.api
                       .Where(m => m.parentId != null && m.parentId > 0)
                       .Select(m => m.parentId.Value).ToList();
 
-                var cat = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.category, parentIds, JustEdit ? 2 : 1, User.Identity.Name);
+                var cat = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.category, parentIds, JustEdit ? (int)PermissionType.Edit : (int)PermissionType.View, User.Identity.Name);
 
                 menusWithPer = menusWithPer.Where(m => (m.parentId == null || cat.Contains(m.parentId.Value))).ToList();
 
@@ -79,14 +79,13 @@ namespace Web.api
                 if (per.FirstOrDefault()?.EditPermission != true)
                     throw new Exception("Access Denied");
 
-                var pe = per.FirstOrDefault(p => p.Id == menu.Id);
                 var model = new Model(menu);
 
                 var dataSourceMetadata = ClientLicenseManager.GetInstance(false).License.DatasourceMetadata;
 
-                var queryVersion = LogManager.GetRouteInfo(this);
+                var routeInfo = LogManager.GetRouteInfo(this);
 
-                var signed = BLL.Security.Integrity.Instance.CheckSign(menu, queryVersion);
+                var signed = BLL.Security.Integrity.Instance.CheckSign(menu, routeInfo);
 
                 return Ok(new
                 {
@@ -125,7 +124,7 @@ namespace Web.api
                 var parentIds = menusWithPer.Where(m => m.parentId != null)
                       .Select(m => m.parentId.Value).ToList();
 
-                var cat = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.category, parentIds, JustEdit ? 2 : 1, User.Identity.Name);
+                var cat = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.category, parentIds, JustEdit ? (int)PermissionType.Edit : (int)PermissionType.View, User.Identity.Name);
 
                 menusWithPer = menusWithPer.Where(m => cat.Contains(m.parentId ?? 0)).ToList();
 
@@ -190,7 +189,7 @@ namespace Web.api
                     menu.Type = 4;
                     db.tbl_Menus.Add(menu);
 
-                    Permissions.HasFunctionalPermissionWithException(5, User.Identity.Name, routeInfo);
+                    Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Dashboard, User.Identity.Name, routeInfo);
                 }
                 else
                 {
@@ -207,7 +206,7 @@ namespace Web.api
                     createVersion.date = DateTime.Now;
                     createVersion.Content = JsonConvert.SerializeObject(new Model(menu));
 
-                    Permissions.HasPermissionForActionWithException((int)OBJECTPERMISIION_OBJECTTYPE.menu, model.id, 2, User.Identity.Name, routeInfo);
+                    Permissions.HasPermissionForActionWithException((int)OBJECTPERMISIION_OBJECTTYPE.menu, model.id, (int)PermissionType.Edit, User.Identity.Name, routeInfo);
                 }
 
                 menu.Name = model.name;
@@ -244,7 +243,7 @@ namespace Web.api
                 db.SaveChanges();
 
                 BLL.Language.Messages.SetMessage(
-                    UsersDetail.Decode(Users.getUserByUsername(User.Identity.Name)?.Detail)?.Language ?? 0, 0,
+                    UsersDetail.Decode(Users.getUserByUsername(User.Identity.Name)?.Detail)?.Language ?? 0, (int)BLL.Language.Messages.Section.Page,
                     menu.Id, menu.Name);
 
                 Permissions.AddRoleActios(model.rolesAction.Select(m => m.action + "-" + m.id).ToList(), menu.Id, (int)OBJECTPERMISIION_OBJECTTYPE.menu);
@@ -261,14 +260,14 @@ namespace Web.api
 
                 if (model.active != oldModel.active && model.active)
                 {
-                    NotificationEventManager.Instance.notifyEvent(menu.Id, 3,
+                    NotificationEventManager.Instance.notifyEvent(menu.Id, NotificationEventManager.EventType.Activated,
                         new NotificationEventManager.GetDashboardMessage(menu.Id, 0), routeInfo);
                 }
 
 
                 if (model.active != oldModel.active && !model.active)
                 {
-                    NotificationEventManager.Instance.notifyEvent(menu.Id, 4,
+                    NotificationEventManager.Instance.notifyEvent(menu.Id, NotificationEventManager.EventType.Deactivated,
                         new NotificationEventManager.GetDashboardMessage(menu.Id, 0), routeInfo);
                 }
 
@@ -299,23 +298,23 @@ namespace Web.api
 
             var routeInfo = LogManager.GetRouteInfo(this);
 
-            check.Add($"1.1={(stp.ElapsedMilliseconds / 1)}");
-            Permissions.HasFunctionalPermissionWithException(6, User.Identity.Name, routeInfo);
-            check.Add($"1.2={(stp.ElapsedMilliseconds / 1)}");
+            check.Add($"1.1={stp.ElapsedMilliseconds}");
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.MenuCategories, User.Identity.Name, routeInfo);
+            check.Add($"1.2={stp.ElapsedMilliseconds}");
             var db = new DashboardAppDataEntities();
             var user = Users.getUserByUsername(User.Identity.Name);
-            check.Add($"1.3={(stp.ElapsedMilliseconds / 1)}");
+            check.Add($"1.3={stp.ElapsedMilliseconds}");
 
             if (user == null)
                 return null;
 
             var def = Users.getDefaultPage(user);
-            check.Add($"1.4={(stp.ElapsedMilliseconds / 1)}");
+            check.Add($"1.4={stp.ElapsedMilliseconds}");
             var defaultMainMenu = def[0];
             var defaultMenu = def[1];
 
             var accessAdminMenu = Permissions.showAdminMenu(user, db);
-            check.Add($"1={(stp.ElapsedMilliseconds / 1)}");
+            check.Add($"1={stp.ElapsedMilliseconds}");
             var details = UsersDetail.Decode(user.Detail);
 
             var mainmenu = db.tbl_MainMenus.Find(id);
@@ -326,17 +325,17 @@ namespace Web.api
                 id = mainmenu.Id;
             }
 
-            check.Add($"2={(stp.ElapsedMilliseconds / 1)}");
+            check.Add($"2={stp.ElapsedMilliseconds}");
 
             var cats = MenuCategory.List(id);
 
             var lang = details?.GetLanguage() ?? 0;
 
-            check.Add($"3={(stp.ElapsedMilliseconds / 1)}");
+            check.Add($"3={stp.ElapsedMilliseconds}");
 
             var categories = (from c in cats
                        join m in db.tbl_Messages
-                           on new { id = c.Id, t = 1, lang }
+                           on new { id = c.Id, t = (int)BLL.Language.Messages.Section.Divider, lang }
                       equals new { id = m.ObjectId, t = m.ObjectType, lang = m.Lang } into g1
                        from cm in g1.DefaultIfEmpty()
                        select new
@@ -349,10 +348,10 @@ namespace Web.api
                        }).ToList();
 
             var addNewApp = mainmenu.Type == 2 &&
-                Permissions.HasFunctionalPermission(5, User.Identity.Name);
+                Permissions.HasFunctionalPermission((int)FunctionalPermission.Dashboard, User.Identity.Name);
 
-            var editMain = mainmenu.Type == 2 && Permissions.HasFunctionalPermission(19, User.Identity.Name);
-            check.Add($"4={(stp.ElapsedMilliseconds / 1)}");
+            var editMain = mainmenu.Type == 2 && Permissions.HasFunctionalPermission((int)FunctionalPermission.MainMenu, User.Identity.Name);
+            check.Add($"4={stp.ElapsedMilliseconds}");
             if (cats == null || cats.Count == 0)
             {
 
@@ -397,7 +396,7 @@ namespace Web.api
             var accessTypeMenu = Permissions.HasFunctionalPermission(17, User.Identity.Name);
             var accessCategoryType = Permissions.HasFunctionalPermission(38, User.Identity.Name);
 
-            check.Add($"5={(stp.ElapsedMilliseconds / 1)}");
+            check.Add($"5={stp.ElapsedMilliseconds}");
             //access to app and category
             if (mainmenu.Type == 2)
             {
@@ -421,7 +420,7 @@ namespace Web.api
 
                     var items = (from m in BLL.Process.Menu.List(c.Id)
                                  join cm in db.tbl_Messages on
-                         new { id = m.Id, t = 0, lang = details.GetLanguage() }
+                         new { id = m.Id, t = (int)BLL.Language.Messages.Section.Page, lang = details.GetLanguage() }
                     equals new { id = cm.ObjectId, t = cm.ObjectType, lang = cm.Lang } into g1
                                  from m1 in g1.DefaultIfEmpty()
                                  select new
@@ -459,9 +458,9 @@ namespace Web.api
                     appDetail.Clear();
                     foreach (var m in items)
                     {
-                        var per1 = menuPer.FirstOrDefault(n => n.Id == m.Id);
+                        var menuPermission = menuPer.FirstOrDefault(n => n.Id == m.Id);
 
-                        if (per1 == null)
+                        if (menuPermission == null)
                             continue;
 
                         appDetail.Add(new
@@ -473,8 +472,8 @@ namespace Web.api
                                 m.Link,
                                 m.sign
                             },
-                            edit = per1.EditPermission,
-                            delete = per1.DeletePermission,
+                            edit = menuPermission.EditPermission,
+                            delete = menuPermission.DeletePermission,
 
                         });
                     }
@@ -545,23 +544,23 @@ namespace Web.api
                 else if (item.Type == 3)
                 {
                     add = accessTypeMenu ||
-                        Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.category, item.Id, 1, User.Identity.Name);
+                        Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.category, item.Id, (int)PermissionType.View, User.Identity.Name);
 
-                    delete = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.category, item.Id, 4, User.Identity.Name);
+                    delete = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.category, item.Id, (int)PermissionType.Delete, User.Identity.Name);
 
-                    edit = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.category, item.Id, 2, User.Identity.Name);
+                    edit = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.category, item.Id, (int)PermissionType.Edit, User.Identity.Name);
 
-                    manage = manager.HasFunctionalPermission(5, User.Identity.Name);
+                    manage = manager.HasFunctionalPermission((int)FunctionalPermission.Dashboard, User.Identity.Name);
                 }
 
                 if (add == false)
                     continue;
 
-                check.Add($"6={(stp.ElapsedMilliseconds / 1)}");
+                check.Add($"6={stp.ElapsedMilliseconds}");
 
                 var items = (from m in BLL.Process.Menu.List(item.Id)
                              join cm in db.tbl_Messages on
-                    new { id = m.Id, t = 0, lang = details.GetLanguage() }
+                    new { id = m.Id, t = (int)BLL.Language.Messages.Section.Page, lang = details.GetLanguage() }
                 equals new { id = cm.ObjectId, t = cm.ObjectType, lang = cm.Lang } into g1
                              from m1 in g1.DefaultIfEmpty()
                              select new
@@ -590,7 +589,7 @@ namespace Web.api
                         };
 
                 itemInMenu.Clear();
-                check.Add($"7={(stp.ElapsedMilliseconds / 1)}");
+                check.Add($"7={stp.ElapsedMilliseconds}");
                 //کتگوری ها و زیر منوهای داخل هر کدام
                 foreach (var menu in items)
                 {
@@ -663,13 +662,13 @@ namespace Web.api
                     }
                     else if (type == 4)
                     {
-                        add = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.menu, menu.Id, 1, User.Identity.Name);
+                        add = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.menu, menu.Id, (int)PermissionType.View, User.Identity.Name);
 
 
-                        menuEdit = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.menu, menu.Id, 2, User.Identity.Name);
+                        menuEdit = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.menu, menu.Id, (int)PermissionType.Edit, User.Identity.Name);
 
 
-                        menuDelete = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.menu, menu.Id, 4, User.Identity.Name);
+                        menuDelete = Permissions.HasPermissionForAction((int)OBJECTPERMISIION_OBJECTTYPE.menu, menu.Id, (int)PermissionType.Delete, User.Identity.Name);
                     }
 
                     if (add == false)
@@ -699,7 +698,7 @@ namespace Web.api
                 });
             }
 
-            check.Add($"8={(stp.ElapsedMilliseconds / 1)}");
+            check.Add($"8={stp.ElapsedMilliseconds}");
             return Ok(new
             {
                 check,
@@ -731,22 +730,22 @@ namespace Web.api
             var menuRouteInfo = LogManager.GetRouteInfo(this);
 
             Permissions.HasFunctionalPermissionWithException(
-                19,
+                (int)FunctionalPermission.MainMenu,
                 User.Identity.Name, menuRouteInfo);
 
             var db = new DashboardAppDataEntities();
 
-            var list1 = db.tbl_MenuCategories
+            var categories = db.tbl_MenuCategories
                             .Where(m => list.Contains(m.Id))
                             .OrderBy(m => m.Order).ToList();
 
-            var order = list1.Select(m => m.Order).ToList();
+            var order = categories.Select(m => m.Order).ToList();
 
             for (int i = 0; i < list.Count; i++)
             {
                 try
                 {
-                    list1.First(m => m.Id == list[i]).Order = order[i];
+                    categories.First(m => m.Id == list[i]).Order = order[i];
                 }
                 catch (Exception)
                 {
@@ -784,7 +783,7 @@ namespace Web.api
             var menuRouteInfo = LogManager.GetRouteInfo(this);
 
             Permissions.HasFunctionalPermissionWithException(
-                19,
+                (int)FunctionalPermission.MainMenu,
                 User.Identity.Name, menuRouteInfo);
 
             var db = new DashboardAppDataEntities();
@@ -839,7 +838,7 @@ namespace Web.api
             var routeInfo = LogManager.GetRouteInfo(this);
 
             Permissions.HasFunctionalPermissionWithException(7, User.Identity.Name, routeInfo);
-            Permissions.HasPermissionForActionWithException((int)OBJECTPERMISIION_OBJECTTYPE.menu, Id, 2, User.Identity.Name, routeInfo);
+            Permissions.HasPermissionForActionWithException((int)OBJECTPERMISIION_OBJECTTYPE.menu, Id, (int)PermissionType.Edit, User.Identity.Name, routeInfo);
 
             try
             {
@@ -873,7 +872,7 @@ namespace Web.api
 
                 db.SaveChanges();
 
-                var permissions = db.security_PermissionsInRoles.Where(m => m.ObjectType == 2 &&
+                var permissions = db.security_PermissionsInRoles.Where(m => m.ObjectType == (int)OBJECTPERMISIION_OBJECTTYPE.menu &&
                                     m.ObjectId == menu.Id).ToList()
                                     .Select(m => new security_PermissionsInRoles()
                                     {
@@ -885,12 +884,12 @@ namespace Web.api
 
                 db.security_PermissionsInRoles.AddRange(permissions);
 
-                var lt = menu.tbl_Menu_Chart.ToList();
+                var menuCharts = menu.tbl_Menu_Chart.ToList();
 
                 var permissionCharts = Permissions.getObjectPemissions((int)OBJECTPERMISIION_OBJECTTYPE.chart,
-                lt.Select(m => m.ChartId).ToList(), User.Identity.Name);
+                menuCharts.Select(m => m.ChartId).ToList(), User.Identity.Name);
 
-                lt.Where(m => permissionCharts.FirstOrDefault(r => r.Id == m.ChartId)?.EditPermission == true)
+                menuCharts.Where(m => permissionCharts.FirstOrDefault(r => r.Id == m.ChartId)?.EditPermission == true)
                     .ToList().ForEach(item =>
                 {
                     var chart = BLL.Process.Chart.Clone(item.ChartId, false);
@@ -991,7 +990,7 @@ namespace Web.api
                 {
                     rolesAction = db.security_PermissionsInRoles.Where(r => r.ObjectId == id &&
                         (r.ObjectType == (int)OBJECTPERMISIION_OBJECTTYPE.menu
-                        || r.ObjectType == 4
+                        || r.ObjectType == (int)BLL.Dashboard.ObjectType.MainMenu
                         || r.ObjectType == (int)OBJECTPERMISIION_OBJECTTYPE.category)).Select(r => new
                         {
                             roleId = r.RoleId,
