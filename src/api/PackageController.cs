@@ -24,28 +24,28 @@ namespace Web.api
             int[] functions = new int[] { };
 
             if (scope == 2)
-                functions = new int[] { 9, 11 };
+                functions = new int[] { (int)FunctionalPermission.DataSourceAdd, (int)FunctionalPermission.DataSourceEdit };
 
             if (scope == 3)
-                functions = new int[] { 9, 11 };
+                functions = new int[] { (int)FunctionalPermission.DataSourceAdd, (int)FunctionalPermission.DataSourceEdit };
 
             if (scope == 1)
-                functions = new int[] { 1, 3 };
+                functions = new int[] { (int)FunctionalPermission.ChartAdd, (int)FunctionalPermission.ChartEdit };
 
             Permissions.HasFunctionalPermissionWithException(functions, User.Identity.Name, routeInfo);
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
-                var _PackagesQuery = db.tbl_Packages
+                var packagesQuery = db.tbl_Packages
                     .Where(m => m.Scope == scope);
 
                 if (!String.IsNullOrEmpty(q))
                 {
-                    _PackagesQuery = _PackagesQuery
+                    packagesQuery = packagesQuery
                         .Where(m => m.Name.ToLower().Contains(q.ToLower()));
                 }
                 else
                 {
-                    _PackagesQuery = _PackagesQuery
+                    packagesQuery = packagesQuery
                         .Where(m => parent == 0 ? m.Parent == null || m.Parent == 0 : m.Parent == parent);
                 }
 
@@ -54,14 +54,15 @@ namespace Web.api
                                                                           where Scope = @p0 
                                                                           group by parent
                                                                         ", scope).ToList();
-                var result = _PackagesQuery.ToList().Select(m => new dm<int, string, int, int>(
-                        1,
-                        m.Name,
-                        m.Id,
-                        childCount.FirstOrDefault(x => x.id == m.Id)?.type ?? 0)
-                ).ToList();
+                var result = packagesQuery.ToList().Select(m => new
+                {
+                    type = 1,
+                    name = m.Name,
+                    id = m.Id,
+                    childs = childCount.FirstOrDefault(x => x.id == m.Id)?.type ?? 0
+                }).ToList();
 
-                return Ok(new cs<bool, List<dm<int, string, int, int>>>(true, result));
+                return Ok(new { result = true, data = result });
             }
         }
 
@@ -73,7 +74,7 @@ namespace Web.api
             var packages = model.ids.Where(m => m.type == 1).Select(m => m.id).ToList();
 
             var childs = model.ids.Where(m => m.type == 2).Select(m => m.id).ToList();
-            Permissions.HasFunctionalPermissionWithException(new int[] { 9, 11, 1, 3 }, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException(new int[] { (int)FunctionalPermission.DataSourceAdd, (int)FunctionalPermission.DataSourceEdit, (int)FunctionalPermission.ChartAdd, (int)FunctionalPermission.ChartEdit }, User.Identity.Name, routeInfo);
             packages.ForEach(m => Packages.hasEditPermission(m.Value, model.scope, User.Identity.Name));
             if (!Packages.CanMove(packages.Select(m => m.Value).ToList(), model.packageId ?? -1))
                 return Ok(new { success = false, message = "امکان انتقال وجود ندارد" });
@@ -107,7 +108,7 @@ namespace Web.api
 
                 db.SaveChanges();
 
-                return Ok(new dn<List<PackageInfoModel.Item>>(model.ids));
+                return Ok(new { items = model.ids });
             }
         }
 
@@ -131,11 +132,11 @@ namespace Web.api
 
                 db.SaveChanges();
 
-                return Ok(new dp<List<PackageInfoModel.Item>, DeleteItemInfo>(model.ids, new DeleteItemInfo
+                return Ok(new { items = model.ids, info = new DeleteItemInfo
                 {
                     deleted = list.SelectMany(m => m.deleted).ToList(),
                     errors = list.SelectMany(m => m.errors).ToList()
-                }));
+                } });
             }
         }
 
@@ -148,12 +149,12 @@ namespace Web.api
                 {
                     if (db.tbl_Packages.Count(m => m.Id == model.parentId) == 0)
                     {
-                        return Ok(new bo<bool, string>(false, "شناسه پدر اشتباه است"));
+                        return Ok(new { result = false, message = "شناسه پدر اشتباه است" });
                     }
                 }
 
                 var routeInfo = LogManager.GetRouteInfo(this);
-                Permissions.HasFunctionalPermissionWithException(new int[] { 9, 11, 1, 3 },
+                Permissions.HasFunctionalPermissionWithException(new int[] { (int)FunctionalPermission.DataSourceAdd, (int)FunctionalPermission.DataSourceEdit, (int)FunctionalPermission.ChartAdd, (int)FunctionalPermission.ChartEdit },
                     User.Identity.Name, routeInfo);
 
                 var tbl = new tbl_Packages();
@@ -171,12 +172,11 @@ namespace Web.api
                         string[] permInfo = item.Split('-');
                         int perm = int.Parse(permInfo[0]);
                         int grp = int.Parse(permInfo[1]);
-                        int tip = 7;
-                        Roles.AddPermissionToRole(grp, perm, tbl.Id, tip);
+                        Roles.AddPermissionToRole(grp, perm, tbl.Id, (int)BLL.Dashboard.ObjectType.Package);
                     }
                 }
 
-                return Ok(new dq<bool, cq<string, int>>(true, new cq<string, int>(tbl.Name, tbl.Id)));
+                return Ok(new { result = true, data = new { name = tbl.Name, id = tbl.Id } });
             }
         }
 
@@ -187,19 +187,19 @@ namespace Web.api
             {
                 var tbl = db.tbl_Packages.Find(model.id);
                 var routeInfo = LogManager.GetRouteInfo(this);
-                Permissions.HasFunctionalPermissionWithException(new int[] { 9, 11, 1, 3 },
+                Permissions.HasFunctionalPermissionWithException(new int[] { (int)FunctionalPermission.DataSourceAdd, (int)FunctionalPermission.DataSourceEdit, (int)FunctionalPermission.ChartAdd, (int)FunctionalPermission.ChartEdit },
                     User.Identity.Name, routeInfo);
 
                 Packages.hasEditPermission(model.id, tbl.Scope, User.Identity.Name);
 
                 tbl.Name = model.name;
                 db.SaveChanges();
-                Messages.SetMessageForUser(6, model.id, model.name, User.Identity.Name);
+                Messages.SetMessageForUser(BLL.Language.ObjectType.Package, model.id, model.name, User.Identity.Name);
 
                 //remove all previous permissions
                 db.security_PermissionsInRoles
                     .Where(m =>
-                    m.ObjectType == 7
+                    m.ObjectType == (int)BLL.Dashboard.ObjectType.Package
                     && m.ObjectId == model.id
                     )
                     .ToList()
@@ -213,13 +213,14 @@ namespace Web.api
                         string[] permInfo = item.Split('-');
                         int perm = int.Parse(permInfo[0]);
                         int grp = int.Parse(permInfo[1]);
-                        int tip = 7;
-                        Roles.AddPermissionToRole(grp, perm, tbl.Id, tip);
+                        Roles.AddPermissionToRole(grp, perm, tbl.Id, (int)BLL.Dashboard.ObjectType.Package);
                     }
                 }
-                return Ok(new dq<bool, cq<string, int>>(
-                    true,
-                    new cq<string, int>(tbl.Name, tbl.Id)));
+                return Ok(new
+                {
+                    result = true,
+                    data = new { name = tbl.Name, id = tbl.Id }
+                });
             }
         }
 
@@ -229,19 +230,19 @@ namespace Web.api
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var routeInfo = LogManager.GetRouteInfo(this);
-                Permissions.HasFunctionalPermissionWithException(new int[] { 9, 11, 1, 3 },
+                Permissions.HasFunctionalPermissionWithException(new int[] { (int)FunctionalPermission.DataSourceAdd, (int)FunctionalPermission.DataSourceEdit, (int)FunctionalPermission.ChartAdd, (int)FunctionalPermission.ChartEdit },
                     User.Identity.Name, routeInfo);
                 Packages.hasEditPermission(id, db.tbl_Packages.Find(id)?.Scope ?? 0, User.Identity.Name);
 
                 db.security_PermissionsInRoles
-                    .Where(m => m.ObjectType == 7
+                    .Where(m => m.ObjectType == (int)BLL.Dashboard.ObjectType.Package
                     && m.ObjectId == id)
                     .ToList().ForEach(n => { db.security_PermissionsInRoles.Remove(n); });
 
                 db.tbl_Packages.Remove(db.tbl_Packages.Find(id));
                 db.SaveChanges();
 
-                return Ok(new bh<bool>(true));
+                return Ok(new { result = true });
             }
         }
 
