@@ -65,13 +65,13 @@ namespace Web.api
                                      <div>{2}</div>
                                     ", user.Username, System.Web.HttpUtility.HtmlEncode((user.FirstName + " " + user.LastName).Trim()), System.Web.HttpUtility.HtmlEncode(model.message)),
                         };
-                        var SMSMsg = new NotificationEventManager.SendModel()
+                        var smsMsg = new NotificationEventManager.SendModel()
                         {
                             title = string.Format("کامنت روی  گردش {0}", engine.process.Name),
                             content = string.Format("{0}-{1}\\n{2}", user.Username, (user.FirstName + " " + user.LastName).Trim(), model.message),
                         };
 
-                        var alertMsg = notif.alertType == 2 ? SMSMsg : normalMsg;
+                        var alertMsg = notif.alertType == 2 ? smsMsg : normalMsg;
 
                         NotificationEventManager.Instance.sendNotify
                         (
@@ -100,7 +100,7 @@ namespace Web.api
 
 
             }
-            return Ok(new result<bool>(true));
+            return Ok(new { value = true });
         }
 
 
@@ -115,9 +115,7 @@ namespace Web.api
                 var comments = db.tbl_UserComments.Where(m => m.Scope == model.scope && m.ObjectId == model.objectId).OrderByDescending(m => m.DateTime).Skip(model.skip).Take(model.take).ToList();
                 var userIds = comments.Select(x => x.Owner).ToList();
 
-                var userquery = db.security_Users.Where(u => userIds.Contains(u.Id));
-
-                var users = userquery.Select(m => new
+                var users = db.security_Users.Where(u => userIds.Contains(u.Id)).Select(m => new
                 {
                     m.Id,
                     m.Username,
@@ -172,7 +170,7 @@ namespace Web.api
                     m.Id
                     
                 }).FirstOrDefault(m => m.Id == objectId).FormId; 
-                var userFormPemission = Permissions.getObjectPemissions(8, new List<int>() { (int)formId.Value }, routeinfo.username)
+                var userFormPemission = Permissions.getObjectPemissions((int)BLL.Dashboard.ObjectType.Form, new List<int>() { formId.Value }, routeinfo.username)
                 .FirstOrDefault();
                 if (userFormPemission?.ViewPermission != true)
                 {
