@@ -73,7 +73,7 @@ namespace Web.api
 
                 // Permission filtering runs after the ten-row cut, so fewer than ten items can
                 // come back even when more permitted favourites exist.
-                var auth = Permissions.HasPermissionForAction((int)PermissionDefinition.conducted, result.Select(m => m.id).ToList(), (int)PermissionItem.menu, User.Identity.Name, routeInfo);
+                var auth = Permissions.HasPermissionForAction((int)BLL.Dashboard.ObjectType.Menu, result.Select(m => m.id).ToList(), (int)Permissions.PermissionType.View, User.Identity.Name, routeInfo);
                 result = result.Where(m => auth.Contains(m.id)).ToList();
 
                 return Ok(new { data = result });
@@ -94,8 +94,8 @@ namespace Web.api
             {
                 // All existing rows for this user and menu are removed first, so repeated calls
                 // never leave duplicates and fav false simply clears them.
-                var ex = db.tbl_FavoriteMenus.Where(m => m.MenuId == model.id && m.userId == user.Id).ToList();
-                db.tbl_FavoriteMenus.RemoveRange(ex);
+                var existing = db.tbl_FavoriteMenus.Where(m => m.MenuId == model.id && m.userId == user.Id).ToList();
+                db.tbl_FavoriteMenus.RemoveRange(existing);
                 if (model.fav)
                 {
                     var newMenu = new tbl_FavoriteMenus();

@@ -73,7 +73,7 @@ namespace Web.api
 
                 // Filtering happens after TOP 10, so a user without permission on some of those
                 // menus gets fewer than ten back.
-                var auth = Permissions.HasPermissionForAction((int)PermissionDefinition.conducted, result.Select(m => m.id).ToList(), (int)PermissionItem.menu, User.Identity.Name, routeInfo);
+                var auth = Permissions.HasPermissionForAction((int)BLL.Dashboard.ObjectType.Menu, result.Select(m => m.id).ToList(), (int)Permissions.PermissionType.View, User.Identity.Name, routeInfo);
                 result = result.Where(m => auth.Contains(m.id)).ToList();
 
                 return Ok(new { data = result });
