@@ -16,7 +16,7 @@ namespace Web.Areas.Moderation.Controllers
 {
     public class PackageController : Controller
     {
-        private const int PackageObjectType = 7;
+        private const int PackageObjectType = (int)BLL.Dashboard.ObjectType.Package;
         EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities();
         public JsonResult Create(string name, int scope, int? parentId = null, List<string> permissions = null)
         {
@@ -37,10 +37,9 @@ namespace Web.Areas.Moderation.Controllers
                 foreach (var per in permissions)
                 {
                     var spl = per.Split('-');
-                    var roleId = int.Parse(spl[0]);
-                    var action = int.Parse(spl[1]);
-                    var objectType = PackageObjectType;
-                    Roles.AddPermissionToRole(action, roleId, pack.Id, objectType);
+                    var action = int.Parse(spl[0]);
+                    var roleId = int.Parse(spl[1]);
+                    Roles.AddPermissionToRole(roleId, action, pack.Id, PackageObjectType);
                 }
             }
             return Json(new { iserr = true, value = new { name = pack.Name, id = pack.Id } });
@@ -65,10 +64,9 @@ namespace Web.Areas.Moderation.Controllers
                 foreach (var per in permissions)
                 {
                     var spl = per.Split('-');
-                    var roleId = int.Parse(spl[0]);
-                    var action = int.Parse(spl[1]);
-                    var objectType = PackageObjectType;
-                    Roles.AddPermissionToRole(action, roleId, pack.Id, objectType);
+                    var action = int.Parse(spl[0]);
+                    var roleId = int.Parse(spl[1]);
+                    Roles.AddPermissionToRole(roleId, action, pack.Id, PackageObjectType);
                 }
             }
             return Json(new { iserr = true, value = new { name = pack.Name, id = pack.Id } });
