@@ -87,29 +87,29 @@ namespace Web.Areas.Charts.Controllers
         [HttpPost, Log]
         public JsonResult deleteMenu(int menuId = -1, int menuCategory = -1, int mainMenu = -1, bool deletePermanent = false)
         {
-            var iii = new EDMs.DashboardAppDataEntities();
+            var db = new EDMs.DashboardAppDataEntities();
             var routeInfo = GetRouteInfo(this);
             if (menuId != -1)
             {
                 Permissions.HasPermissionForActionWithException((int)Modules.Pages, menuId, (int)Operations.Delete, User.Identity.Name, routeInfo);
                 if (deletePermanent)
                 {
-                    var chartInPage = iii.tbl_Menus.Find(menuId);
-                    iii.tbl_Menus.Remove(chartInPage);
-                    iii.SaveChanges();
+                    var menu = db.tbl_Menus.Find(menuId);
+                    db.tbl_Menus.Remove(menu);
+                    db.SaveChanges();
 
                     BLL.Language.Messages.DeleteMessages((int)BLL.Language.Messages.Section.Page, menuId);
 
-                    BLL.Log.LogManager.Instance.Log(this, "Menu", "Delete", "Ok", chartInPage.Name, "Delete Permanent");
-                    return Json(chartInPage);
+                    BLL.Log.LogManager.Instance.Log(this, "Menu", "Delete", "Ok", menu.Name, "Delete Permanent");
+                    return Json(menu);
                 }
                 else
                 {
-                    var deleteMenuCategory = iii.tbl_Menu_MenuCategory.FirstOrDefault(m => m.MenuCategoryId == menuCategory && m.MenuId == menuId);
+                    var deleteMenuCategory = db.tbl_Menu_MenuCategory.FirstOrDefault(m => m.MenuCategoryId == menuCategory && m.MenuId == menuId);
                     if (deleteMenuCategory != null)
                     {
-                        iii.tbl_Menu_MenuCategory.Remove(deleteMenuCategory);
-                        iii.SaveChanges();
+                        db.tbl_Menu_MenuCategory.Remove(deleteMenuCategory);
+                        db.SaveChanges();
                         return Json(new
                         {
                             MenuId = deleteMenuCategory.MenuId,
@@ -123,9 +123,9 @@ namespace Web.Areas.Charts.Controllers
                 if (menuCategory != -1)
                 {
                     Permissions.HasPermissionForActionWithException((int)Modules.Divider, menuCategory, (int)Operations.Delete, User.Identity.Name, routeInfo);
-                    var menuCate = iii.tbl_MenuCategories.Find(menuCategory);
-                    iii.tbl_MenuCategories.Remove(menuCate);
-                    iii.SaveChanges();
+                    var menuCate = db.tbl_MenuCategories.Find(menuCategory);
+                    db.tbl_MenuCategories.Remove(menuCate);
+                    db.SaveChanges();
 
                     BLL.Language.Messages.DeleteMessages((int)BLL.Language.Messages.Section.Divider, menuCategory);
 
@@ -134,9 +134,9 @@ namespace Web.Areas.Charts.Controllers
                 else if (mainMenu != -1)
                 {
                     Permissions.HasPermissionForActionWithException((int)Modules.MainMenu, mainMenu, (int)Operations.Delete, User.Identity.Name, routeInfo);
-                    var mainMenuTbl = iii.tbl_MainMenus.Find(mainMenu);
-                    iii.tbl_MainMenus.Remove(mainMenuTbl);
-                    iii.SaveChanges();
+                    var mainMenuTbl = db.tbl_MainMenus.Find(mainMenu);
+                    db.tbl_MainMenus.Remove(mainMenuTbl);
+                    db.SaveChanges();
 
                     BLL.Language.Messages.DeleteMessages((int)BLL.Language.Messages.Section.MainMenu, mainMenu);
 
