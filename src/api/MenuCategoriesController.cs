@@ -47,12 +47,12 @@ namespace Web.api
             var ri = LogManager.GetRouteInfo(this);
             using (var db = new DashboardAppDataEntities()) 
             {
-                var menu = new tbl_MenuCategories();
+                var category = new tbl_MenuCategories();
                 if (model.id > 0)
                 {
                     //edit
                     Permissions.HasPermissionForActionWithException(FeatureName.MenuCategory, model.id, UserAction.Action.Edit, User.Identity.Name, ri);
-                    menu = db.tbl_MenuCategories.Find(model.id);
+                    category = db.tbl_MenuCategories.Find(model.id);
 
                 }
                 else
@@ -60,18 +60,18 @@ namespace Web.api
                     Permissions.HasFunctionalPermissionWithException(FeatureName.NewMenuCategory, User.Identity.Name, ri);
                     // The entity is added before its fields are set; that still works because
                     // nothing is stored until SaveChanges.
-                    db.tbl_MenuCategories.Add(menu);
-                    menu.Type = 3;
+                    db.tbl_MenuCategories.Add(category);
+                    category.Type = 3;
 
                 }
-                menu.Name = model.name;
-                menu.MainMenuId = model.appId;
+                category.Name = model.name;
+                category.MainMenuId = model.appId;
                 db.SaveChanges();
                 // For a new category the Id is read after SaveChanges, when the database has
                 // assigned it.
-                LogManager.Instance.Log(LogManager.GetRouteInfo(this), "MenuCategories", model.id > 0 ? "Edit" : "New", "Ok", menu.Name, new { id = menu.Id, name = menu.Name, mainMenuId = menu.MainMenuId}, null);
+                LogManager.Instance.Log(LogManager.GetRouteInfo(this), "MenuCategories", model.id > 0 ? "Edit" : "New", "Ok", category.Name, new { id = category.Id, name = category.Name, mainMenuId = category.MainMenuId}, null);
 
-                return new Model(menu);
+                return new Model(category);
             }
         }
         private void checkPermission()
@@ -93,9 +93,7 @@ namespace Web.api
                 // The search term goes in as a parameter and is concatenated into the LIKE pattern
                 // inside SQL, so user text is never spliced into the query string. Wildcard
                 // characters typed by the user still act as LIKE wildcards.
-                var q = db.Database.SqlQuery<Model>(sql, new SqlParameter("p", id));
-                
-                var list = q.ToList();
+                var list = db.Database.SqlQuery<Model>(sql, new SqlParameter("p", id)).ToList();
                 var ri = LogManager.GetRouteInfo(this);
                 // Rows are fetched first and filtered afterwards, so the query itself ignores
                 // rights; only ids returned by the permission check survive. An empty result list
@@ -115,11 +113,11 @@ namespace Web.api
             Permissions.HasPermissionForActionWithException(FeatureName.MenuCategory, id, UserAction.Action.Delete, User.Identity.Name, ri);
             using (var db = new DashboardAppDataEntities())
             {
-                var menu = db.tbl_MenuCategories.Find(id);
-                db.tbl_MenuCategories.Remove(menu);
+                var category = db.tbl_MenuCategories.Find(id);
+                db.tbl_MenuCategories.Remove(category);
                 // The log entry is written before SaveChanges, so a delete that later fails to
                 // save has already been logged as Ok.
-                LogManager.Instance.Log(LogManager.GetRouteInfo(this), "MenuCategories", "Delete", "Ok", menu.Name, new { id = menu.Id, name = menu.Name, mainMenuId = menu.MainMenuId }, null);
+                LogManager.Instance.Log(LogManager.GetRouteInfo(this), "MenuCategories", "Delete", "Ok", category.Name, new { id = category.Id, name = category.Name, mainMenuId = category.MainMenuId }, null);
                 db.SaveChanges();
             }
 
