@@ -241,7 +241,7 @@ namespace Web.api
                                  {
                                      try
                                      {
-                                         var detal = serializers.Deserialize<IDictionary<string, object>>((m.c.detail ?? "{}"));
+                                         var chartDetail = serializers.Deserialize<IDictionary<string, object>>((m.c.detail ?? "{}"));
                                          // Each chart opens its own context to read its data
                                          // source. A null datasoutceId is looked up as id 0.
                                          var ds = new DashboardAppDataEntities().tbl_DataSources.Find(m.c.datasoutceId ?? 0);
@@ -280,11 +280,11 @@ namespace Web.api
                                              pageId = m.c.pageId,
                                              detail = serializers.Serialize(new
                                              {
-                                                 chartProp = detal.ContainsKey("chartProp") == true ? detal["chartProp"] : null,
-                                                 calculatedFields = detal.ContainsKey("calculatedFields") == true ? detal["calculatedFields"] : null,
-                                                 dataType = detal.ContainsKey("dataType") == true ? detal["dataType"] : null,
-                                                 combo = detal.ContainsKey("combo") == true ? detal["combo"] : null,
-                                                 tableInfo = detal.ContainsKey("tableInfo") == true ? detal["tableInfo"] : null,
+                                                 chartProp = chartDetail.ContainsKey("chartProp") == true ? chartDetail["chartProp"] : null,
+                                                 calculatedFields = chartDetail.ContainsKey("calculatedFields") == true ? chartDetail["calculatedFields"] : null,
+                                                 dataType = chartDetail.ContainsKey("dataType") == true ? chartDetail["dataType"] : null,
+                                                 combo = chartDetail.ContainsKey("combo") == true ? chartDetail["combo"] : null,
+                                                 tableInfo = chartDetail.ContainsKey("tableInfo") == true ? chartDetail["tableInfo"] : null,
                                              }),
                                              title = m.x?.Message ?? m.c.title,
                                              datasoutceId = m.c.datasoutceId,

@@ -226,8 +226,8 @@ namespace Web.Areas.Charts.Controllers
                     {
                         if (detail.layout == null)
                             detail.layout = new List<PageInfo.PageLayout>();
-                        var exixtsItem = detail.layout.Where(n => n.media == media).FirstOrDefault();
-                        if (exixtsItem == null)
+                        var existingLayout = detail.layout.Where(n => n.media == media).FirstOrDefault();
+                        if (existingLayout == null)
                             detail.layout.Add(new PageInfo.PageLayout
                             {
                                 media = media,
@@ -236,8 +236,8 @@ namespace Web.Areas.Charts.Controllers
                             });
                         else
                         {
-                            exixtsItem.chartsPosition = chartsPosition;
-                            exixtsItem.maxCol = maxCol;
+                            existingLayout.chartsPosition = chartsPosition;
+                            existingLayout.maxCol = maxCol;
                         }
                     }
 
