@@ -22,11 +22,11 @@ namespace Web.api
         [System.Web.Http.HttpGet]
         public IHttpActionResult Get(int? packageId = null, string q = null, bool all = false)
         {
-            List<EDMs.tbl_Packages> Packages = new List<EDMs.tbl_Packages>();
+            List<EDMs.tbl_Packages> packages = new List<EDMs.tbl_Packages>();
             if (string.IsNullOrEmpty(q))
-                Packages = db.tbl_Packages.Where(m => m.Scope == (int)BLL.Scope.Form && !m.Trash && (packageId == null ? (m.Parent == null || m.Parent == 0) : m.Parent == packageId)).ToList();
+                packages = db.tbl_Packages.Where(m => m.Scope == (int)BLL.Scope.Form && !m.Trash && (packageId == null ? (m.Parent == null || m.Parent == 0) : m.Parent == packageId)).ToList();
             else
-                Packages = db.tbl_Packages.Where(m => m.Scope == (int)BLL.Scope.Form && !m.Trash && m.Name.ToLower().Contains(q.ToLower())).ToList();
+                packages = db.tbl_Packages.Where(m => m.Scope == (int)BLL.Scope.Form && !m.Trash && m.Name.ToLower().Contains(q.ToLower())).ToList();
 
             var forms = db.tbl_Forms.Where(m => packageId > 0 ? m.PackageId == packageId : (m.PackageId == 0 || m.PackageId == null || all)).ToList();
 
@@ -48,8 +48,8 @@ namespace Web.api
                 var currentDataNotSavedQuery = db.tbl_FormBackups.Where(m => ids.Contains((int)m.FormId)).Select(m => new { form = m.FormId, id = m.Id, date = m.Date, Model=m.Model}).ToList();
 
                 groups = currentDataNotSavedQuery.Select(m=> {
-                    var xx = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(m.Model, new {row_count=0, table_count=0 });
-                    return new { form = m.form, id = m.id, date = m.date, row_count = xx.row_count, table_count = xx.table_count };
+                    var counts = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(m.Model, new {row_count=0, table_count=0 });
+                    return new { form = m.form, id = m.id, date = m.date, row_count = counts.row_count, table_count = counts.table_count };
                 }).ToList()
                 .GroupBy(m => m.form).ToList();
 
@@ -57,8 +57,8 @@ namespace Web.api
                 dates = db.tbl_FormBackups.Where(m => m.FormId == null && m.Parent == null)
                     .Select(m => new { id = m.Id, date = m.Date ,Model=m.Model}).ToList()
                     .Select(m=> {
-                        var xx = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(m.Model, new {row_count=0, table_count=0 });
-                        return new { id= m.id, date= m.date , row_count = xx.row_count, table_count = xx.table_count };
+                        var counts = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(m.Model, new {row_count=0, table_count=0 });
+                        return new { id= m.id, date= m.date , row_count = counts.row_count, table_count = counts.table_count };
                     }).OrderByDescending(m=>m.date).ToList();
             }
             catch (Exception ex)
@@ -71,7 +71,7 @@ namespace Web.api
             {
                 id = m.Id,
                 name = m.Name,
-                type = 2,
+                type = (int)BLL.PackageType.Forms,
                 date = BLL.Process.CommonUtils.getTimeDiff(m.EditedDate, null, userDetail.GetLanguage()),
                 permissions = authforms.FirstOrDefault(a => a.Id == m.Id),
                 dsid = db.tbl_DataSources.Where(d => d.TableName.Equals(m.TableName)).FirstOrDefault()?.Id,
@@ -81,7 +81,7 @@ namespace Web.api
             }).Where(m => m.permissions != null).ToList();
             
 
-            var parents = Packages.Select(m => new
+            var parents = packages.Select(m => new
             {
                 id = m.Id,
                 name = m.Name,
@@ -103,10 +103,10 @@ namespace Web.api
                 parents.AddRange(result);
             }
 
-            var ps = packageId == null ? new List<EDMs.tbl_Packages>() : BLL.Process.Packages.getParentsPath(packageId);
+            var parentsPath = packageId == null ? new List<EDMs.tbl_Packages>() : BLL.Process.Packages.getParentsPath(packageId);
             return Ok(new
             {
-                packages = ps,
+                packages = parentsPath,
                 forms = parents,
                 dates = dates,
                 kpi= BLL.ApplicationLicense.ClientLicenseManager.GetInstance(false).License.Forms ? 1 :0,
@@ -249,7 +249,7 @@ namespace Web.api
 
             if (!fromEditor)
             {
-                controls.Where(m => m.type == 13).ToList().ForEach(m =>
+                controls.Where(m => m.type == (int)BLL.Forms.Control.ControlType.MultiRowForm).ToList().ForEach(m =>
                 {
                     m.multiRowForm.emptyRow = m.multiRowForm?.rows?.FirstOrDefault();
                     m.multiRowForm?.rows?.Clear();
@@ -306,9 +306,9 @@ namespace Web.api
 
             var formModel = Newtonsoft.Json.JsonConvert.DeserializeObject<BLL.Forms.Model>(form.Detail);
             formModel.name = "تکرار " + formModel.name;
-            var fromId = BLL.Forms.Tables.SaveForm(0, formModel, routeInfo, workflowId: 0);
+            var formId = BLL.Forms.Tables.SaveForm(0, formModel, routeInfo, workflowId: 0);
 
-            return Ok(new { id = fromId, name = formModel.name });
+            return Ok(new { id = formId, name = formModel.name });
         }
 
         [System.Web.Http.HttpPost]
@@ -361,8 +361,8 @@ namespace Web.api
         public IHttpActionResult Save(int id, [FromBody] BLL.Forms.Model model)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            var fromId = BLL.Forms.Tables.SaveForm(id, model, routeInfo, workflowId: 0);
-            return Ok(fromId);
+            var formId = BLL.Forms.Tables.SaveForm(id, model, routeInfo, workflowId: 0);
+            return Ok(formId);
         }
 
 
@@ -385,8 +385,8 @@ namespace Web.api
             {
                 var form = db.tbl_Forms.FirstOrDefault(m => datasource.TableName.Contains(m.TableName));
                 var frmodel = Newtonsoft.Json.JsonConvert.DeserializeObject<BLL.Forms.Model>(form?.Detail);
-                var temp = BLL.Forms.FormModelHelper.FindControlByCaption(BLL.Forms.Tables.GetAllControls(frmodel).ToList(), caption);
-                return temp?.columnName ?? caption;
+                var control = BLL.Forms.FormModelHelper.FindControlByCaption(BLL.Forms.Tables.GetAllControls(frmodel).ToList(), caption);
+                return control?.columnName ?? caption;
             }
 
             return caption;
@@ -422,9 +422,8 @@ namespace Web.api
                 remoteColumnLabel = remoteColumnKey;
             }
 
-            var result = BLL.Forms.FormModelHelper.getDataFromLocalTables(datasource.TableName, remoteColumnKey, remoteColumnLabel, query: query, where: where
+            return BLL.Forms.FormModelHelper.getDataFromLocalTables(datasource.TableName, remoteColumnKey, remoteColumnLabel, query: query, where: where
                 , idCol: "[id" + datasource.Id + "]", createFormula: false, suffix: "_id" , search :false , sqlParams: sqlParams);
-            return result;
         }
 
         [System.Web.Http.HttpGet]
@@ -509,10 +508,10 @@ namespace Web.api
             return Ok(new { value = result });
         }
 
-        public static string getRemoteColumnFormula(BLL.Forms.DropDown dropdown, string v)
+        public static string getRemoteColumnFormula(BLL.Forms.DropDown dropdown, string part)
         {
             var formula = dropdown.remoteColumnKey;
-            if (v == "label")
+            if (part == "label")
             {
                 formula = dropdown.remoteColumnLabel;
                 if (formula == "سفارشی...")
@@ -520,7 +519,7 @@ namespace Web.api
                     formula = dropdown.remoteColumnLabelFormula;
                 }
             }
-            if (v == "key")
+            if (part == "key")
             {
                 formula = dropdown.remoteColumnKey;
                 if (formula == "سفارشی...")
@@ -577,24 +576,24 @@ namespace Web.api
             var remoteColumnLabel2 = getRemoteColumnFormula(control.dropdown, "label");
             var remoteColumnKey2 = getRemoteColumnFormula(control.dropdown, "key");
 
-            var isKeyFromula = false;
+            var isKeyFormula = false;
             if(control.dropdown.remoteColumnKey == "سفارشی...")
             {
                 remoteColumnKey = remoteColumnKey2;
-                isKeyFromula = true;
+                isKeyFormula = true;
             }
 
-            var isLabelFromula = false;
+            var isLabelFormula = false;
             if (control.dropdown.remoteColumnLabel == "سفارشی...")
             {
                 remoteColumnLabel = remoteColumnLabel2;
-                isLabelFromula = true;
+                isLabelFormula = true;
             }
 
             string where = "";
             if (values != null && values.Count> 0) {
                 var columnKey = remoteColumnKey;
-                if (!isKeyFromula)
+                if (!isKeyFormula)
                 {
                     columnKey = $"[{columnKey}]";
                 }
@@ -628,7 +627,7 @@ namespace Web.api
 
                     var frmodel = Newtonsoft.Json.JsonConvert.DeserializeObject<BLL.Forms.Model>(form.Detail);
                     var columnIdName = BLL.Forms.Tables.getColumnIdName(frmodel);
-                    var email_control = BLL.Forms.Tables.GetAllControls(frmodel).ToList().FirstOrDefault(m => m.columnName == model.tableLookup.resultField );
+                    var resultControl = BLL.Forms.Tables.GetAllControls(frmodel).ToList().FirstOrDefault(m => m.columnName == model.tableLookup.resultField );
                     var resultField = model.tableLookup?.resultField;
 
                     var isFormula = false;
@@ -665,8 +664,7 @@ namespace Web.api
 
                         var kpi = await ChartDataController.GetColumnMembers_impl(chartModel , cancellationToken, User.Identity.Name, routeInfo);
 
-                        dynamic kk = kpi;
-                        object fields = kk.GetType().GetProperty("fields").GetValue(kk, null);
+                        object fields = kpi.GetType().GetProperty("fields").GetValue(kpi, null);
 
                         var objects = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(Newtonsoft.Json.JsonConvert.SerializeObject(fields), new[] { new { Key = "", Value = "" } });
 
@@ -679,9 +677,9 @@ namespace Web.api
                         , where: $"[{columnIdName}] = N'" + sqlEscape(model.values?.FirstOrDefault()) + "'"
                         , suffix: columnIdName, idCol: "", createFormula: true, search: true);
 
-                    if (email_control?.type == (int)BLL.Cmd.DataType.SdDropSown)
+                    if (resultControl?.type == (int)BLL.Cmd.DataType.SdDropSown)
                     {
-                        if (email_control?.dropdown.isRole == true)
+                        if (resultControl?.dropdown.isRole == true)
                         {
                             List<int> ids = datalist.Select(m => int.Parse(m.value)).ToList();
                             datalist = db1.security_Roles.Where(m => ids.Contains(m.Id)).Select(m => new BLL.Forms.LabelValue() { label = m.RoleName, value = m.Id + "" }).ToList();
@@ -704,10 +702,7 @@ namespace Web.api
                     var where = new List<string>();
                     where.Add(columnIdName2 + " = N'" + sqlEscape(model.values?.FirstOrDefault()) + "'");
 
-                    var result = this.getList(fm, db1, where, formModel, formula, null);
-
-
-                    return result;
+                    return this.getList(fm, db1, where, formModel, formula, null);
                 }
             }
             else if (model.tableLookup?.type?.Equals("datasource") == true)
@@ -738,9 +733,7 @@ namespace Web.api
                     resultFieldName = model.tableLookup?.resultFieldFormula;
                 }
 
-                var temp = prepareListFromDatasource(datasource, resultFieldName, resultFieldName, "", where, sqlParams);
-
-                return temp;
+                return prepareListFromDatasource(datasource, resultFieldName, resultFieldName, "", where, sqlParams);
             }
 
             return null;
@@ -795,8 +788,8 @@ namespace Web.api
                 if (string.IsNullOrEmpty(columnName))
                 {
                     var selectedName = formLookup?.keyControls.FirstOrDefault();
-                    var temp = BLL.Forms.Tables.GetAllControls(formModel).FirstOrDefault(m => m.name == selectedName);
-                    columnName = $"[{temp.columnName}]";
+                    var keyControl = BLL.Forms.Tables.GetAllControls(formModel).FirstOrDefault(m => m.name == selectedName);
+                    columnName = $"[{keyControl.columnName}]";
                 }
             }
 
