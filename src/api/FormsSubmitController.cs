@@ -64,7 +64,7 @@ namespace Web.api
             workflows.Clear();
             if (!isProcess)
             {
-                hasWorkflow = db.wrk_WorkflowInstances.Where(m => m.FormId == id && m.FormRowId == rowId && m.StateType != 3).Any();
+                hasWorkflow = db.wrk_WorkflowInstances.Where(m => m.FormId == id && m.FormRowId == rowId && m.StateType != (int)WorkflowHelper.TaskElement.TaskType.EndEvent).Any();
 
 
                 workflows.AddRange(db.wrk_Workflows.Where(m => m.Form == id).ToList().Select(m =>
@@ -236,8 +236,7 @@ namespace Web.api
             }
 
             engine.setState(model.hamesh?.Trim(), type);
-            var temp = DatasourceColumnsInterRelation.GetInstance(null);
-            var RefreshDatasource = temp.GetRelatedDatasourceNew(engine.process.Datasource ?? -1).ToList();
+            var RefreshDatasource = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew(engine.process.Datasource ?? -1).ToList();
             db.SaveChanges();
 
             return Ok(new
@@ -268,8 +267,7 @@ namespace Web.api
                 db.wrk_WorkflowInstances.Remove(wrk);
             }
             db.SaveChanges();
-            var temp = DatasourceColumnsInterRelation.GetInstance(null);
-            var RefreshDatasource = temp.GetRelatedDatasourceNew(engine.process.Datasource ?? -1).ToList();
+            var RefreshDatasource = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew(engine.process.Datasource ?? -1).ToList();
 
             return Ok(new { success = true, RefreshDatasource = RefreshDatasource});
         }
@@ -285,7 +283,7 @@ namespace Web.api
          
 
             if (db.wrk_WorkflowInstances.Any(m =>
-                    m.FormId == engine.process.Form && m.FormRowId == model.rowId && m.StateType != 3)
+                    m.FormId == engine.process.Form && m.FormRowId == model.rowId && m.StateType != (int)WorkflowHelper.TaskElement.TaskType.EndEvent)
                     )
             {
                 throw new UserErrorException("فرم جاری در حال گردش است و نمیتوان دوباره گردش داده شود.");
@@ -300,8 +298,7 @@ namespace Web.api
                 engine.NextState("");
             }
             db.SaveChanges();
-            var temp = DatasourceColumnsInterRelation.GetInstance(null);
-            var RefreshDatasource = temp.GetRelatedDatasourceNew(engine.process.Datasource ?? -1).ToList();
+            var RefreshDatasource = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew(engine.process.Datasource ?? -1).ToList();
 
             return Ok(new { success = true, RefreshDatasource = RefreshDatasource });
 
@@ -335,8 +332,7 @@ namespace Web.api
                 engine.NextState(null);
             }
 
-            var temp = DatasourceColumnsInterRelation.GetInstance(null);
-            var RefreshDatasource = temp.GetRelatedDatasourceNew(engine.process.Datasource ?? -1).ToList();
+            var RefreshDatasource = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew(engine.process.Datasource ?? -1).ToList();
 
             db.SaveChanges();
 
@@ -450,8 +446,7 @@ namespace Web.api
             }
 
             var dataSource = db.tbl_DataSources.FirstOrDefault(m => m.TableName.Equals(form.TableName));
-            var temp = DatasourceColumnsInterRelation.GetInstance(null);
-            var RefreshDatasource = temp.GetRelatedDatasourceNew((int?)dataSource?.Id ?? -1).ToList();
+            var RefreshDatasource = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew((int?)dataSource?.Id ?? -1).ToList();
             RefreshDatasource.AddRange(processDs);
 
             if (model.mapTable?.enable == true)
@@ -655,7 +650,7 @@ namespace Web.api
                     }
 
                     var hasRole = user.security_Roles.Any(m => m.Id == int.Parse(roleId));
-                    if (!Permissions.HasFunctionalPermission(17, user.Username, routeInfo) && !hasRole)
+                    if (!Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, user.Username, routeInfo) && !hasRole)
                     {
                         throw new UserErrorException("رد دسترسی - دسترسی بر اساس تنظیمات پویا رد شده است");
                     }
@@ -669,7 +664,7 @@ namespace Web.api
                 c.CalcValueIfNeeded();
             });
 
-            updateCalulationControl(serverControls, serverControls);
+            updateCalculationControl(serverControls, serverControls);
 
             var savedRowId = 0;
             EDMs.tbl_Versions versionTable = null;
@@ -791,8 +786,7 @@ namespace Web.api
             }
 
             var dataSource = db.tbl_DataSources.FirstOrDefault(m => m.TableName.Equals(form.TableName));
-            var temp = DatasourceColumnsInterRelation.GetInstance(null);
-            var RefreshDatasource = temp.GetRelatedDatasourceNew((int?)dataSource?.Id ?? -1).ToList();
+            var RefreshDatasource = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew((int?)dataSource?.Id ?? -1).ToList();
             await serverModel.clearCacheIfNeed(routeInfo);
 
             return Ok(new
@@ -801,7 +795,7 @@ namespace Web.api
             });
         }
 
-        void updateCalulationControl(List<Control> serverControls, List<Control> all)
+        void updateCalculationControl(List<Control> serverControls, List<Control> all)
         {
             var calculateControl = serverControls.SelectMany(x => x.controlGroup?.controls ?? new List<Control>() { x })
                .Where(m => m.type == (int)Forms.Control.ControlType.calculate || m.type == (int)Forms.Control.ControlType.reverse_calculate).ToList();
@@ -825,7 +819,7 @@ namespace Web.api
             {
                 foreach (var row in x.multiRowForm.rows)
                 {
-                    updateCalulationControl(row, all);
+                    updateCalculationControl(row, all);
                 }
             }
         }
@@ -853,10 +847,10 @@ namespace Web.api
 
                 if (control.type == (int)Control.ControlType.DateShamsi)
                 {
-                    var ee = DateTime.ParseExact(control.value, "yyyy/MM/dd", CultureInfo.InvariantCulture);
-                    var eeli = new PersianCalendar().ToDateTime(ee.Year, ee.Month, ee.Day, ee.Hour, ee.Minute, ee.Second, ee.Millisecond);
+                    var shamsi = DateTime.ParseExact(control.value, "yyyy/MM/dd", CultureInfo.InvariantCulture);
+                    var date = new PersianCalendar().ToDateTime(shamsi.Year, shamsi.Month, shamsi.Day, shamsi.Hour, shamsi.Minute, shamsi.Second, shamsi.Millisecond);
 
-                    var milisec = (eeli - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+                    var milisec = (date - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
 
 
                     paramsList.Add(new FlatFormulaItem() { type = "milisecond", value = milisec });
@@ -967,8 +961,7 @@ namespace Web.api
 
 
             var dataSource = db.tbl_DataSources.FirstOrDefault(m => m.TableName.Equals(form.TableName));
-            var temp = DatasourceColumnsInterRelation.GetInstance(null);
-            var RefreshDatasource = temp.GetRelatedDatasourceNew((int?)dataSource?.Id ?? -1).ToList();
+            var RefreshDatasource = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew((int?)dataSource?.Id ?? -1).ToList();
 
             if (serverModel.mapTable?.enable == true)
             {
@@ -1030,8 +1023,7 @@ namespace Web.api
             deleteRow(formModel, tableName, rowId, Tables.GetAllControls(formModel).ToList());
 
             var dataSource = db.tbl_DataSources.FirstOrDefault(m => m.TableName.Equals(form.TableName));
-            var temp = DatasourceColumnsInterRelation.GetInstance(null);
-            var RefreshDatasource = temp.GetRelatedDatasourceNew((int?)dataSource?.Id ?? -1).ToList();
+            var RefreshDatasource = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew((int?)dataSource?.Id ?? -1).ToList();
 
             if (serverModel.mapTable?.enable == true)
             {
@@ -1083,8 +1075,7 @@ namespace Web.api
 
 
             var dataSource = db.tbl_DataSources.FirstOrDefault(m => m.TableName.Equals(form.TableName));
-            var temp = DatasourceColumnsInterRelation.GetInstance(null);
-            var RefreshDatasource = temp.GetRelatedDatasourceNew((int?)dataSource?.Id ?? -1).ToList();
+            var RefreshDatasource = DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew((int?)dataSource?.Id ?? -1).ToList();
 
             await serverModel.clearCacheIfNeed(routeInfo);
 
@@ -1285,9 +1276,9 @@ namespace Web.api
                 }
 
                 var subTablename = Tables.getTablenameBaseOnMultiRowForm(tableName, m);
-                var forienColumnName = Tables.getForeignKeyNameBaseOnMultiRowForm(tableName);
+                var foreignColumnName = Tables.getForeignKeyNameBaseOnMultiRowForm(tableName);
 
-                var q = $@"Delete from [{subTablename}] where [{forienColumnName}] IN( {string.Join(",", ids)} )";
+                var q = $@"Delete from [{subTablename}] where [{foreignColumnName}] IN( {string.Join(",", ids)} )";
                 db.Database.ExecuteSqlCommand(q);
 
                 m.dropdown?.listValue?.ForEach(row =>
@@ -1301,10 +1292,10 @@ namespace Web.api
                         },
                     }, subTablename, formId, null, new Control
                     {
-                        name = forienColumnName,
+                        name = foreignColumnName,
                         value = xid.ToString(),
                         type = -1,
-                        columnName = forienColumnName
+                        columnName = foreignColumnName
                     }));
                 });
             });
@@ -1317,7 +1308,7 @@ namespace Web.api
                 }
 
                 var subTablename = Tables.getTablenameBaseOnMultiRowForm(tableName, m);
-                var forienColumnName = Tables.getForeignKeyNameBaseOnMultiRowForm(tableName);
+                var foreignColumnName = Tables.getForeignKeyNameBaseOnMultiRowForm(tableName);
                 List<int> list = m.attachment?.uploadList?.Where(f => f.serverDbId > 0).Select(f => f.serverDbId).ToList();
                 if (list == null)
                 {
@@ -1329,9 +1320,9 @@ namespace Web.api
                     listinQuery.Add(-1);
                 }
 
-                var q = $@"delete from tbl_files where Id in ( select FileId from [{subTablename}] where [{forienColumnName}] = {id} and FileId not in ({string.Join(", ", listinQuery)}))";
+                var q = $@"delete from tbl_files where Id in ( select FileId from [{subTablename}] where [{foreignColumnName}] = {id} and FileId not in ({string.Join(", ", listinQuery)}))";
                 db.Database.ExecuteSqlCommand(q);
-                var qq = $@"Delete from [{subTablename}] where [{forienColumnName}] = {id} and FileId not in ({string.Join(", ", listinQuery)})";
+                var qq = $@"Delete from [{subTablename}] where [{foreignColumnName}] = {id} and FileId not in ({string.Join(", ", listinQuery)})";
                 db.Database.ExecuteSqlCommand(qq);
 
                 m.attachment?.uploadList.ForEach(file =>
@@ -1343,10 +1334,10 @@ namespace Web.api
                         }
 
                         var saveToPath = System.Web.HttpContext.Current.Server.MapPath("~/App_Data");
-                        byte[] xBytes = null;
+                        byte[] fileBytes = null;
                         try
                         {
-                            xBytes = System.IO.File.ReadAllBytes(Path.Combine(saveToPath, Path.GetFileName(file.serverPath)));
+                            fileBytes = System.IO.File.ReadAllBytes(Path.Combine(saveToPath, Path.GetFileName(file.serverPath)));
                         }
                         catch (Exception)
                         {
@@ -1355,7 +1346,7 @@ namespace Web.api
                         EDMs.tbl_Files tbl = new EDMs.tbl_Files();
                         tbl.Username = User.Identity.Name;
                         tbl.FileName = file.fileName;
-                        tbl.Data = xBytes;
+                        tbl.Data = fileBytes;
                         tbl.DateTime = DateTime.Now;
                         tbl.GUID = Guid.NewGuid();
                         db.tbl_Files.Add(tbl);
@@ -1373,10 +1364,10 @@ namespace Web.api
                         {
                             InsertToDatabase(db, tempControls, subTablename, formId, null, new Control
                             {
-                                name = forienColumnName,
+                                name = foreignColumnName,
                                 value = idx.ToString(),
                                 type = -1,
-                                columnName = forienColumnName
+                                columnName = foreignColumnName
                             });
                         });
 
@@ -1533,15 +1524,14 @@ namespace Web.api
             }
         }
 
-        private List<int> getRowId(List<int> rowId)
+        private List<int> getRowId(List<int> instanceIds)
         {
             using (var context = new DashboardAppDataEntities())
             {
-                rowId = context.wrk_WorkflowInstances
-                    .Where(m => rowId.Contains((int)m.Id))
+                return context.wrk_WorkflowInstances
+                    .Where(m => instanceIds.Contains((int)m.Id))
                     .Select(m => m.FormRowId == null ? 0 : (int)m.FormRowId)
                     .ToList();
-                return rowId;
             }
         }
 
@@ -1554,13 +1544,13 @@ namespace Web.api
 
 
             sqlControl = insertSystemControls(sqlControl, false, model);
-            var p = string.Join(", ", sqlControl.Select((m, i) => $"[{m.columnName}] = @p{i}").ToArray());
-            var sql = $"Update [{tableName}] Set {p} WHERE [{ model?.getColumnId() ?? "_id"}] IN( {string.Join(",", ids)} )";
+            var assignments = string.Join(", ", sqlControl.Select((m, i) => $"[{m.columnName}] = @p{i}").ToArray());
+            var sql = $"Update [{tableName}] Set {assignments} WHERE [{ model?.getColumnId() ?? "_id"}] IN( {string.Join(",", ids)} )";
 
             var param = new List<SqlParameter>();
             var index = 0;
 
-            string sqlwp = sql;
+            string sqlWithValues = sql;
             foreach (var m in sqlControl)
             {
                 if (m.type == (int)Control.ControlType.number && m.getValue() != null)
@@ -1581,7 +1571,7 @@ namespace Web.api
 
             param.Select((c, i) =>
             {
-                sqlwp = sqlwp.Replace("@p" + (param.Count - i - 1), string.IsNullOrEmpty(c.Value.ToString()) ? "null" : $"N'{c.Value.ToString()}'");
+                sqlWithValues = sqlWithValues.Replace("@p" + (param.Count - i - 1), string.IsNullOrEmpty(c.Value.ToString()) ? "null" : $"N'{c.Value.ToString()}'");
                 return "";
             }).ToList();
             param.Reverse();
@@ -1594,7 +1584,7 @@ namespace Web.api
             }
             catch (Exception e)
             {
-                throw new Exception(e.Message + " " + sqlwp);
+                throw new Exception(e.Message + " " + sqlWithValues);
             }
 
             return ids.First();
@@ -1618,10 +1608,10 @@ namespace Web.api
                 var isNumberingColumn = m.type == (int)Forms.Control.ControlType.numbering;
                 var hasParam = !(isIdentityColumn || isNumberingColumn);
 
-                var param1 = "@p" + i;
+                var valueSql = "@p" + i;
                 if (isIdentityColumn)
                 {
-                    param1 = $"isnull( (select max(cast([{m.columnName}] as int)) + 1 from [{tableName}]) , {m.validations.autoIncrementSeed} )";
+                    valueSql = $"isnull( (select max(cast([{m.columnName}] as int)) + 1 from [{tableName}]) , {m.validations.autoIncrementSeed} )";
                 }
 
 
@@ -1634,13 +1624,13 @@ namespace Web.api
                         where = string.Join(" and ", matchedControls.Select(mx => $"[{mx.columnName}] {(mx.value == null ? " is null" : $" = N'{mx.value.Replace("'", "''")}'")}").ToList());
                     }
 
-                    param1 = $"isnull( (select max(cast([{m.numbering.getCounterFieldName(m)}] as bigint)) + 1 from [{tableName}] where {where}) , {m.numbering.start} )";
+                    valueSql = $"isnull( (select max(cast([{m.numbering.getCounterFieldName(m)}] as bigint)) + 1 from [{tableName}] where {where}) , {m.numbering.start} )";
                 }
 
                 return new
                 {
                     hasParam,
-                    sql = param1,
+                    sql = valueSql,
                     control = m
                 };
             }).ToList();
@@ -1714,8 +1704,8 @@ namespace Web.api
         private int CopyRow(BLL.Forms.Model model, string tableName, List<Control> sqlControl, List<Control> allControl, List<MergeModel> mergeModel, string idColumn = "_id", bool haveMap = false)
         {
             sqlControl = insertSystemControls(sqlControl, true, model);
-            var param2 = string.Join(", ", sqlControl.Select((m, i) => $"[{m.columnName}]").ToArray());
-            var param3 = string.Join(", ", sqlControl.Select((m, i) => string.IsNullOrEmpty(m.value) ? "src.[" + m.columnName + "]" : "@p" + i).ToArray());
+            var insertColumns = string.Join(", ", sqlControl.Select((m, i) => $"[{m.columnName}]").ToArray());
+            var insertValues = string.Join(", ", sqlControl.Select((m, i) => string.IsNullOrEmpty(m.value) ? "src.[" + m.columnName + "]" : "@p" + i).ToArray());
 
             var dropSql = "";
             var mapSql = "";
@@ -1743,7 +1733,7 @@ namespace Web.api
                           where [{idColumn}] IN ({string.Join(",", ids)}) )as src
 	               on 1=0
 	               when not matched then 
-	               insert({param2} {mapSqlWith})values({param3} {mapColum})
+	               insert({insertColumns} {mapSqlWith})values({insertValues} {mapColum})
 	               output src._id as sourceId, inserted._id as destinationId into #ids;
 	               select * from #ids;
                 ";
@@ -1763,7 +1753,7 @@ namespace Web.api
             allControl.Where(m => m.type == (int)Forms.Control.ControlType.dropdown && m.dropdown.multiSelectDropdown).ToList().ForEach(m =>
             {
                 var subTablename = Tables.getTablenameBaseOnMultiRowForm(tableName, m);
-                var forienColumnName = Tables.getForeignKeyNameBaseOnMultiRowForm(tableName);
+                var foreignColumnName = Tables.getForeignKeyNameBaseOnMultiRowForm(tableName);
 
                 var row = new List<Control>() {
                         new Control()
@@ -1774,16 +1764,16 @@ namespace Web.api
                         }
                     };
 
-                CopyRow(model, subTablename, row, row, map, forienColumnName, true);
+                CopyRow(model, subTablename, row, row, map, foreignColumnName, true);
             });
 
             allControl.Where(m => m.type == (int)Forms.Control.ControlType.MultiRowForm).ToList().ForEach(m =>
             {
                 var subTablename = Tables.getTablenameBaseOnMultiRowForm(tableName, m);
-                var forienColumnName = Tables.getForeignKeyNameBaseOnMultiRowForm(tableName);
+                var foreignColumnName = Tables.getForeignKeyNameBaseOnMultiRowForm(tableName);
                 var row = m?.multiRowForm?.rows?.FirstOrDefault();
-                var cnfg = JsonConvert.DeserializeAnonymousType(m.uiConfigSerialized, new { matrixMode = (bool?)false });
-                if (cnfg.matrixMode == true)
+                var uiConfig = JsonConvert.DeserializeAnonymousType(m.uiConfigSerialized, new { matrixMode = (bool?)false });
+                if (uiConfig.matrixMode == true)
                 {
                     row[0].value = null;
                     row[1].value = null;
@@ -1791,7 +1781,7 @@ namespace Web.api
 
                 var newRow = row.SelectMany(x => x.controlGroup?.controls ?? new List<Control>() { x }).ToList();
 
-                CopyRow(model, subTablename, newRow, newRow, map, forienColumnName, true);
+                CopyRow(model, subTablename, newRow, newRow, map, foreignColumnName, true);
             });
 
             return ids.First();
@@ -1818,10 +1808,10 @@ namespace Web.api
         {
             var chartInPage = db.tbl_Menu_Chart.Find(filters.chartInPageId);
 
-            Dictionary<string, dynamic> r = null;
+            Dictionary<string, dynamic> chartData = null;
             Task.Run(async delegate
             {
-                r = await new ChartDataController().getData(new BLL.Process.ChartDataModel()
+                chartData = await new ChartDataController().getData(new BLL.Process.ChartDataModel()
                 {
                     chartId = chartInPage.ChartId,
                     filterUsername = User.Identity.Name,
@@ -1836,7 +1826,7 @@ namespace Web.api
                 });
             }).Wait();
 
-            return ((object[])r["formIds"]).Select(m => (int)m).Distinct().ToList();
+            return ((object[])chartData["formIds"]).Select(m => (int)m).Distinct().ToList();
         }
     }
 }
