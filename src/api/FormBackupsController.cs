@@ -88,9 +88,7 @@ namespace Web.api
                     var wfLogs = workflowTables.Select(m =>
                     {
 
-                        var item = getInfoFromTable(db, m);
-
-                        return item;
+                        return getInfoFromTable(db, m);
 
                     }).ToList();
                     var store = backupQuery(wfLogs, db, null, allItem.Date, allItem.Id);
@@ -160,7 +158,7 @@ namespace Web.api
 
             var tables = new List<BackupModelItem>();
             tables.Clear();
-            action(controls, form.TableName, tables);
+            addBackupTables(controls, form.TableName, tables);
 
             return backupQuery(tables, db, formId, date, parent);
         }
@@ -268,13 +266,13 @@ namespace Web.api
                 throw new Exception("شناسه نامعتبر");
             }
 
-            var Form = db.tbl_Forms.FirstOrDefault(m => m.Id == item.FormId);
+            var form = db.tbl_Forms.FirstOrDefault(m => m.Id == item.FormId);
 
-            var controls = Tables.GetAllControls(JsonConvert.DeserializeObject<BLL.Forms.Model>(Form.Detail)).ToList();
+            var controls = Tables.GetAllControls(JsonConvert.DeserializeObject<BLL.Forms.Model>(form.Detail)).ToList();
 
 
             var tables = new List<BackupModelItem>();
-            action(controls, Form.TableName, tables);
+            addBackupTables(controls, form.TableName, tables);
 
             restoreQuery(db, tables, item);
         }
@@ -309,9 +307,9 @@ namespace Web.api
 
 
                        var table = find.table;
-                       var foriegnKeys = ComparerUtils.getForiegnKey(table, db);
+                       var foreignKeys = ComparerUtils.getForiegnKey(table, db);
 
-                       ComparerUtils.deleteForeigKeys(table, "dbo", foriegnKeys, db);
+                       ComparerUtils.deleteForeigKeys(table, "dbo", foreignKeys, db);
 
                        string query = $@"TRUNCATE TABLE [{table}] ;
                                      SET IDENTITY_INSERT [{table}] ON;
@@ -319,7 +317,7 @@ namespace Web.api
                                      SET IDENTITY_INSERT [{table}] OFF";
                        db.Database.ExecuteSqlCommand(query);
 
-                       ComparerUtils.createForeigKeys(table, "dbo", foriegnKeys, db);
+                       ComparerUtils.createForeigKeys(table, "dbo", foreignKeys, db);
                    }
 
                });
@@ -404,10 +402,10 @@ namespace Web.api
             db.SaveChanges();
         }
 
-        private void action(List<BLL.Forms.Control> cnts, string baseTableName, List<BackupModelItem> tables)
+        private void addBackupTables(List<BLL.Forms.Control> controls, string baseTableName, List<BackupModelItem> tables)
         {
 
-            var clientControls = cnts.Where(c => BLL.Forms.Model.MapTypeToSql(c) != null
+            var clientControls = controls.Where(c => BLL.Forms.Model.MapTypeToSql(c) != null
                                               && c.type != (int)MyFormControl.DataType.Grid
                                               && !(c.type == (int)MyFormControl.DataType.DropDown && c.dropdown.multiSelectDropdown)
                                               && c.type != (int)MyFormControl.DataType.File).ToList();
@@ -433,12 +431,12 @@ namespace Web.api
 
 
 
-            cnts.Where(c => c.type == (int)MyFormControl.DataType.Grid
+            controls.Where(c => c.type == (int)MyFormControl.DataType.Grid
                          || (c.type == (int)MyFormControl.DataType.DropDown && c.dropdown.multiSelectDropdown)
                          || c.type == (int)MyFormControl.DataType.File
                       ).ToList().ForEach(m =>
                       {
-                          string cName = baseTableName + "-" + m.name;
+                          string subTableName = baseTableName + "-" + m.name;
 
                           List<BLL.Forms.Control> grid = null;
 
@@ -481,7 +479,7 @@ namespace Web.api
                               columnName = baseTableName + "-FK"
                           });
 
-                          action(grid, cName, tables);
+                          addBackupTables(grid, subTableName, tables);
 
 
                       });
