@@ -141,19 +141,19 @@ namespace Web.api
             string[] accepts = null;
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
-                int fid = 0;
+                int formId = 0;
                 try
                 {
-                    fid = int.Parse(id);
+                    formId = int.Parse(id);
                 }
                 catch (Exception)
                 {
                     throw extNotAllow;
                 }
-                var model2 = JsonConvert.DeserializeObject<BLL.Forms.Model>(db.tbl_Forms.FirstOrDefault(f => f.Id == fid).Detail);
+                var formModel = JsonConvert.DeserializeObject<BLL.Forms.Model>(db.tbl_Forms.FirstOrDefault(f => f.Id == formId).Detail);
 
-                var aallControls = Tables.GetAllControls(model2).ToList();
-                var currentField = FormModelHelper.FindControl(aallControls, name);
+                var allControls = Tables.GetAllControls(formModel).ToList();
+                var currentField = FormModelHelper.FindControl(allControls, name);
 
                 var uiConfigSerialized = currentField?.uiConfigSerialized ?? "{}";
 
@@ -194,7 +194,7 @@ namespace Web.api
                 var headerStr = BitConverter.ToString(bytes.Take(take).ToArray()).Replace("-", "");
                 var tailStr = BitConverter.ToString(tail).Replace("-", "");
 
-                if (!ChechFileExtension(headerStr, tailStr, allowExts))
+                if (!CheckFileExtension(headerStr, tailStr, allowExts))
                 {
                     throw extNotAllow;
                 }
@@ -206,7 +206,7 @@ namespace Web.api
             }).ToList());
         }
 
-        public static bool ChechFileExtension(string headerHex, string tailHex, List<string> list)
+        public static bool CheckFileExtension(string headerHex, string tailHex, List<string> list)
         {
             return exts.Where(m => m.types.Intersect(list.ToArray()).Any() || list.Contains("*")).SelectMany(m => m.head).Any(head =>
                 System.Text.RegularExpressions.Regex.IsMatch(headerHex.ToLower(), "^(" + head + ")"));
