@@ -31,7 +31,7 @@ namespace Web.api
 
         public void checkPermission(LogManager.RouteInfo info, int id, int scope, int action)
         {
-            if (scope == 4)
+            if (scope == ScopeAccess.Form)
                 Permissions.HasPermissionForActionWithException((int)PermissionItemAccess.Inbox, id, action, info.username, info);
         }
 
@@ -51,7 +51,7 @@ namespace Web.api
                     .Select(m => new {m.FirstName,m.LastName,m.Username,m.Id}).ToList();
 
 
-                var lst2 = lst.Select(m => new
+                var templates = lst.Select(m => new
                 {
                     m.Id,
                     m.Name,
@@ -61,7 +61,7 @@ namespace Web.api
                 }).ToList();
 
 
-                return Ok(new { templates = lst2 });
+                return Ok(new { templates = templates });
             }
 
         }
@@ -77,7 +77,7 @@ namespace Web.api
                 string fileName = "file";
                 byte[] data = new byte[0];
 
-                if (scope == 4)
+                if (scope == ScopeAccess.Form)
                 {
                     tbl_Forms form = db.tbl_Forms.Find(id);
                     data = exportPdf.createfrxBaseOnForm(routeInfo, form);
@@ -108,17 +108,17 @@ namespace Web.api
 
                 data = t.Data;
 
-                checkPermission(routeInfo, (int)t.ObjectId.Value, t.Scope.Value, (int)Actions.Add);
+                checkPermission(routeInfo, t.ObjectId.Value, t.Scope.Value, (int)Actions.Add);
 
 
-                if (t.Scope == 4)
+                if (t.Scope == ScopeAccess.Form)
                 {
                     var form = db.tbl_Forms.Find(t.ObjectId);
-                    var dt = exportPdf.createfrxBaseOnForm(routeInfo, form);
+                    var formFrx = exportPdf.createfrxBaseOnForm(routeInfo, form);
 
                     try
                     {
-                        data = exportPdf.updateDataConnection(dt, data);
+                        data = exportPdf.updateDataConnection(formFrx, data);
                     }
                     catch (Exception ex)
                     {
@@ -155,17 +155,17 @@ namespace Web.api
                 var templateId = int.Parse(req.Form["id"]?.ToString() ?? "0");
                 int formId = int.Parse(req.Form["formId"]?.ToString() ?? "0");
                 var templateName = req.Form["name"]?.ToString();
-                checkPermission(routeInfo, formId, (int)ScopeAccess.Form, (int)Actions.Add);
+                checkPermission(routeInfo, formId, ScopeAccess.Form, (int)Actions.Add);
 
                 var form = db.tbl_Forms.FirstOrDefault(m => m.Id == formId);
 
-                var _user = Users.getUserByUsername(User.Identity.Name);
+                var user = Users.getUserByUsername(User.Identity.Name);
                 Permissions.HasPermissionForActionWithException((int)PermissionItemAccess.Inbox, formId, (int)Actions.Add, User.Identity.Name, routeInfo);
 
-                Permissions.HasPermissionForActionWithException((int)PermissionItemAccess.Inbox, formId, (int)Actions.WriteAccess, _user.Username, null);
+                Permissions.HasPermissionForActionWithException((int)PermissionItemAccess.Inbox, formId, (int)Actions.WriteAccess, user.Username, null);
 
 
-                var userRoles = _user.security_Roles.Select(m => m.Id).ToList();
+                var userRoles = user.security_Roles.Select(m => m.Id).ToList();
 
                 var model = JsonConvert.DeserializeObject<Model>(form.Detail);
 
@@ -209,19 +209,19 @@ namespace Web.api
                 if (templateId > 0)
                 {
                     template = db.tbl_ReportTemplates.FirstOrDefault(m => m.Id == templateId);
-                    checkPermission(routeInfo, (int)template.ObjectId.Value, template.Scope.Value, (int)Actions.Add);
+                    checkPermission(routeInfo, template.ObjectId.Value, template.Scope.Value, (int)Actions.Add);
                 }
                 else
                 {
                     db.tbl_ReportTemplates.Add(template);
                     template.DateTime = DateTime.Now;
-                    template.Owner = _user.Id;
+                    template.Owner = user.Id;
                 }
 
 
                 template.Name = templateName;
                 template.Data = data;
-                template.Scope = (int)ScopeAccess.Form;
+                template.Scope = ScopeAccess.Form;
                 template.ObjectId = formId;
                 template.UpdateDateTime = DateTime.Now;
 
@@ -242,7 +242,7 @@ namespace Web.api
             {
 
                 var template = db.tbl_ReportTemplates.FirstOrDefault(m=>m.Id == id);
-                checkPermission(routeInfo, (int)template.ObjectId.Value, template.Scope.Value, (int)Actions.Add);
+                checkPermission(routeInfo, template.ObjectId.Value, template.Scope.Value, (int)Actions.Add);
 
 
                 db.tbl_ReportTemplates.Remove(template);
@@ -262,7 +262,7 @@ namespace Web.api
 
                 var t = (from m in db.tbl_ReportTemplates where m.Id == model.id select m).FirstOrDefault();
 
-                checkPermission(routeInfo, (int)t.ObjectId.Value, t.Scope.Value, (int)Actions.Add);
+                checkPermission(routeInfo, t.ObjectId.Value, t.Scope.Value, (int)Actions.Add);
 
                 t.Name = model.name;
 
@@ -281,7 +281,7 @@ namespace Web.api
                 var data = exportPdf.createPdfOnFormRow(routeInfo, form, rowId, templateId);
 
 
-                checkPermission(routeInfo, (int)formId, (int)ScopeAccess.Form, (int)Actions.Detail);
+                checkPermission(routeInfo, formId, ScopeAccess.Form, (int)Actions.Detail);
 
                 var result = new System.Net.Http.HttpResponseMessage(System.Net.HttpStatusCode.OK);
                 result.Content = new System.Net.Http.ByteArrayContent(data);
