@@ -93,19 +93,19 @@ namespace Web.api
                 try
                 {
                     var processModel = ProcessModel.Parse(model.model);
-                    var d = WorkflowHelper.getModelElements(processModel?.xml);
+                    var elements = WorkflowHelper.getModelElements(processModel?.xml);
                     
 
-                    WorkflowHelper.SetInitiators(db, w, processModel, d);
+                    WorkflowHelper.SetInitiators(db, w, processModel, elements);
 
-                    if (d.tasks.Any(m=>m.type == WorkflowHelper.TaskElement.TaskType.UserTask && String.IsNullOrEmpty(m.name)))
+                    if (elements.tasks.Any(m=>m.type == WorkflowHelper.TaskElement.TaskType.UserTask && String.IsNullOrEmpty(m.name)))
                     {
                         throw new Exception("تمام وظایفی که تعریف کرده‌اید باید دارای نام باشند. برای ایجاد نام روی وظیفه دوباره کلیک کنید.");
                     }
 
 
                     db.SaveChanges();
-                    WorkflowHelper.addStateNames(db, w, d);
+                    WorkflowHelper.addStateNames(db, w, elements);
 
                     //create universal datasource
                     var universaldatasourceid = WorkflowHelper.CreateDatasourceFromForm(db, "کارتابل جامع", user.Id, null, w, true);
@@ -136,7 +136,7 @@ namespace Web.api
             {
                 var user = Users.getUserByUsername(User.Identity.Name);
 
-                var w1 = db.wrk_Workflows.FirstOrDefault(m => m.Id == id);
+                var source = db.wrk_Workflows.FirstOrDefault(m => m.Id == id);
 
                 var w = new wrk_Workflows();
                 w.CreateDate = DateTime.Now;
@@ -144,9 +144,9 @@ namespace Web.api
                 db.wrk_Workflows.Add(w);
                 w.EditDate = DateTime.Now;
                 w.EditUser = user.Id;
-                w.Name = "تکرار " + w1.Name;
-                w.Model = w1.Model;
-                w.Form = w1.Form;
+                w.Name = "تکرار " + source.Name;
+                w.Model = source.Model;
+                w.Form = source.Form;
 
                 db.SaveChanges();
                 DatasourceColumnsInterRelation.GetInstance(null).CalculateRules(null);
@@ -168,7 +168,7 @@ namespace Web.api
 
                 if (w == null) return;
 
-                DataSources.DeleteDataSource((int)(w.Datasource ?? 0), user.Username, false, route);
+                DataSources.DeleteDataSource(w.Datasource ?? 0, user.Username, false, route);
                 WorkflowHelper.DeleteAssigneesDatasource(db, w);
 
                 db.wrk_Workflows.Remove(w);
