@@ -677,7 +677,7 @@ namespace Web.api
                         , where: $"[{columnIdName}] = N'" + sqlEscape(model.values?.FirstOrDefault()) + "'"
                         , suffix: columnIdName, idCol: "", createFormula: true, search: true);
 
-                    if (resultControl?.type == (int)BLL.Cmd.DataType.SdDropSown)
+                    if (resultControl?.type == (int)BLL.Forms.Control.ControlType.dropdown)
                     {
                         if (resultControl?.dropdown.isRole == true)
                         {
@@ -749,7 +749,7 @@ namespace Web.api
             var formModel = Newtonsoft.Json.JsonConvert.DeserializeObject<BLL.Forms.Model>(form.Detail);
             var control = BLL.Forms.Tables.GetAllControls(formModel).SelectMany(m =>
             {
-                if (m.type != (int)BLL.Cmd.DataType.SdMultiRow)
+                if (m.type != (int)BLL.Forms.Control.ControlType.MultiRowForm)
                     return new List<BLL.Forms.Control>() { m };
                 else
                 {
@@ -770,7 +770,7 @@ namespace Web.api
             var formModel = Newtonsoft.Json.JsonConvert.DeserializeObject<BLL.Forms.Model>(form.Detail);
             var control = BLL.Forms.Tables.GetAllControls(formModel).SelectMany(m =>
             {
-                if (m.type != (int)BLL.Cmd.DataType.SdMultiRow)
+                if (m.type != (int)BLL.Forms.Control.ControlType.MultiRowForm)
                     return new List<BLL.Forms.Control>() { m };
                 else
                 {
@@ -780,7 +780,7 @@ namespace Web.api
 
             var columnName = string.IsNullOrEmpty(control.columnName) ? control.name : control.columnName;
 
-            if (control.type == (int)BLL.Cmd.DataType.SdAttachment)
+            if (control.type == (int)BLL.Forms.Control.ControlType.FormLookup)
             {
                 BLL.Forms.FormLookup formLookup = control.formLookup;
                 columnName = formLookup?.keyFormula;
