@@ -45,9 +45,9 @@ namespace Web.api
 
             try
             {
-                var currentDataNotSavedQuery = db.tbl_FormBackups.Where(m => ids.Contains((int)m.FormId)).Select(m => new { form = m.FormId, id = m.Id, date = m.Date, Model=m.Model}).ToList();
+                var backups = db.tbl_FormBackups.Where(m => ids.Contains((int)m.FormId)).Select(m => new { form = m.FormId, id = m.Id, date = m.Date, Model=m.Model}).ToList();
 
-                groups = currentDataNotSavedQuery.Select(m=> {
+                groups = backups.Select(m=> {
                     var counts = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(m.Model, new {row_count=0, table_count=0 });
                     return new { form = m.form, id = m.id, date = m.date, row_count = counts.row_count, table_count = counts.table_count };
                 }).ToList()

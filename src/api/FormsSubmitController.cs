@@ -40,7 +40,7 @@ namespace Web.api
         [HttpGet]
         public IHttpActionResult getData(int id, int rowId, bool isProcess = false)
         {
-            var tempRowId = rowId;
+            var instanceId = rowId;
             WorkflowHelper.WorkflowAccessModelInfo access = null;
             ProccessEngine engine = null;
             var form = db.tbl_Forms.Find(id);
@@ -49,7 +49,7 @@ namespace Web.api
             {
                 rowId = getRowId(new List<int> { rowId }).FirstOrDefault();
 
-                engine = new ProccessEngine(db, tempRowId, user, true);
+                engine = new ProccessEngine(db, instanceId, user, true);
                 engine.checkSeen();
 
                 access = engine.GetAccess();

@@ -104,16 +104,16 @@ namespace Web.api
             {
                 string fileName = "file";
                 byte[] data = new byte[0];
-                var t = (from m in db.tbl_ReportTemplates where m.Id == id select m).FirstOrDefault();
+                var template = (from m in db.tbl_ReportTemplates where m.Id == id select m).FirstOrDefault();
 
-                data = t.Data;
+                data = template.Data;
 
-                checkPermission(routeInfo, t.ObjectId.Value, t.Scope.Value, (int)Actions.Add);
+                checkPermission(routeInfo, template.ObjectId.Value, template.Scope.Value, (int)Actions.Add);
 
 
-                if (t.Scope == ScopeAccess.Form)
+                if (template.Scope == ScopeAccess.Form)
                 {
-                    var form = db.tbl_Forms.Find(t.ObjectId);
+                    var form = db.tbl_Forms.Find(template.ObjectId);
                     var formFrx = exportPdf.createfrxBaseOnForm(routeInfo, form);
 
                     try
@@ -126,7 +126,7 @@ namespace Web.api
                 }
 
 
-                fileName = t.Name;
+                fileName = template.Name;
 
                 if (string.IsNullOrEmpty(fileName?.Trim()))
                     fileName = "template";
@@ -260,14 +260,14 @@ namespace Web.api
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
 
-                var t = (from m in db.tbl_ReportTemplates where m.Id == model.id select m).FirstOrDefault();
+                var template = (from m in db.tbl_ReportTemplates where m.Id == model.id select m).FirstOrDefault();
 
-                checkPermission(routeInfo, t.ObjectId.Value, t.Scope.Value, (int)Actions.Add);
+                checkPermission(routeInfo, template.ObjectId.Value, template.Scope.Value, (int)Actions.Add);
 
-                t.Name = model.name;
+                template.Name = model.name;
 
                 db.SaveChanges();
-                return Ok(new { id = t.Id });
+                return Ok(new { id = template.Id });
             }
         }
 
