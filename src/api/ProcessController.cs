@@ -36,17 +36,17 @@ namespace Web.api
                 var user = Users.getUserByUsername(User.Identity.Name);
 
 
-                var t = db.Database.BeginTransaction();
+                var transaction = db.Database.BeginTransaction();
 
                 try
                 {
                     await ProcessStartHelper.startProcess(routeInfo, db, user, model);
 
-                    t.Commit();
+                    transaction.Commit();
                 }
                 catch (Exception ex)
                 {
-                    t.Rollback();
+                    transaction.Rollback();
                     throw;
                 }
 
@@ -70,17 +70,17 @@ namespace Web.api
             FormModelHelper.FormCacher.clear();
             var user = Users.getUserByUsername(User.Identity.Name);
 
-            var t = db.Database.BeginTransaction();
+            var transaction = db.Database.BeginTransaction();
 
             try
             {
                 await Task.WhenAll(model.Select(async item => await ProcessStartHelper.startProcess(routeInfo, db, user, item)).ToList());
 
-                t.Commit();
+                transaction.Commit();
             }
             catch (Exception ex)
             {
-                t.Rollback();
+                transaction.Rollback();
                 throw;
             }
 
