@@ -97,11 +97,11 @@ namespace Web.api
                 modules.Add("ماژول فرم\u200Cساز");
             }
 
-            return Ok(new mi<bool, string, string, string, string, string, string, string, string, List<string>>(true, license.CustomerId, pc.GetDayOfMonth(license.EndTime) + " " + month + " ماه " + pc.GetYear(license.EndTime),
-                license.UserCount <= 0 ? "نامحدود" : license.UserCount + " نفر",
-                license.UserCountReadonly <= 0 ? "نامحدود" : license.UserCountReadonly + " نفر",
-                license.CanUseUserVariable ? "دارد" : "ندارد",
-                string.Join(", ", license.DataSourceTypes.Select(m =>
+            return Ok(new { Item1 = true, Item2 = license.CustomerId, Item3 = pc.GetDayOfMonth(license.EndTime) + " " + month + " ماه " + pc.GetYear(license.EndTime),
+                Item4 = license.UserCount <= 0 ? "نامحدود" : license.UserCount + " نفر",
+                Item5 = license.UserCountReadonly <= 0 ? "نامحدود" : license.UserCountReadonly + " نفر",
+                Item6 = license.CanUseUserVariable ? "دارد" : "ندارد",
+                Item7 = string.Join(", ", license.DataSourceTypes.Select(m =>
                 {
                     switch (m)
                     {
@@ -119,7 +119,7 @@ namespace Web.api
                             return "وب سرویس";
                     }
                 })),
-                license.Organization, license.OrganizationUnit, modules));
+                Item8 = license.Organization, Item9 = license.OrganizationUnit, Item10 = modules });
 
         }
 

@@ -19,7 +19,7 @@ namespace Web.api
         {
             var zipBase64 = Convert.ToBase64String(System.IO.File.ReadAllBytes("D:\\dashboard\\programs\\deploy\\deploy.zip"));
             System.IO.File.WriteAllText("D:\\dashboard\\programs\\deploy\\deploy.txt", zipBase64);
-            return Ok(new bh<bool>(true));
+            return Ok(new { result = true });
         }
 
         [HttpGet]
@@ -28,7 +28,7 @@ namespace Web.api
         {
             var bin = Convert.FromBase64String(System.IO.File.ReadAllText("c:\\zip.txt"));
             System.IO.File.WriteAllBytes("D:\\dashboard\\programs\\deploy\\deploy.txt", bin);
-            return Ok(new bh<bool>(true));
+            return Ok(new { result = true });
         }
 
         [HttpGet]

@@ -35,7 +35,7 @@ namespace Web.api
                 // Themes with no matching permission entry, or without ViewPermission, are dropped
                 // from the list.
                 var Models = l.Select(m => new { id = m.id, name = m.name, permissions = auth.FirstOrDefault(p => p.Id == m.id) }).Where(m=>m.permissions?.ViewPermission ?? false).ToList<dynamic>();
-                return Ok(new cl<List<dynamic>>(Models));
+                return Ok(new { Item1 = Models });
             }
         }
 
@@ -64,7 +64,7 @@ namespace Web.api
                     theme.permissions = auth.FirstOrDefault(p => p.Id == m.Id);
                     return theme;
                 }).Where(m => m.permissions?.ViewPermission ?? false).ToList();
-                return Ok(new cl<List<ThemeModel>>(Models));
+                return Ok(new { Item1 = Models });
             }
         }
 
