@@ -122,7 +122,7 @@ namespace Web.api
         public IHttpActionResult GetList()
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
             var data = this.db.tbl_GlobalVariables.Select(m =>
                 new
@@ -139,7 +139,7 @@ namespace Web.api
         {
 
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
             if (String.IsNullOrEmpty(model.Name))
                 throw new UserErrorException("نام متغیر نمی‌تواند خالی باشد");
             if (model.Id == null)
@@ -195,7 +195,7 @@ namespace Web.api
         public IHttpActionResult Delete(int Id)
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
             var globalVariable = db.tbl_GlobalVariables.Find(Id);
             if (globalVariable != null)
             {
@@ -216,7 +216,7 @@ namespace Web.api
         public IHttpActionResult DeleteAll(List<int> ids)
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
             var da = new List<int>();
             // Unknown ids are skipped. Only the ids actually removed are returned, all in one
             // SaveChanges.
@@ -239,7 +239,7 @@ namespace Web.api
         public IHttpActionResult SetDefalutValue(int Id, List<string> DefaultValue, int VariableType = 0)
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
             // An Id of -1 means no stored variable, and success is reported without writing
             // anything.
             if (Id == -1)

@@ -22,8 +22,8 @@ namespace Web.api
         private async Task CheckPermission(ApiController c, bool edit = false)
         {
             bool isOk = ClientLicenseManager.GetInstance(false).License.Log;
-            bool isAdmin = Permissions.HasFunctionalPermission(17, User.Identity.Name, null);
-            bool hasAccess = isAdmin || Permissions.HasFunctionalPermission(29, User.Identity.Name, null);
+            bool isAdmin = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, null);
+            bool hasAccess = isAdmin || Permissions.HasFunctionalPermission((int)FunctionalPermission.Logs, User.Identity.Name, null);
 
             if (!isOk)
             {

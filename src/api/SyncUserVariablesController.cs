@@ -50,7 +50,7 @@ namespace Web.api
     public IHttpActionResult Get(int id)
     {
       var routeInfo = LogManager.GetRouteInfo(this);
-      Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+      Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
       var db = new DashboardAppDataEntities();
       var userDetail = UsersDetail.Decode(Users.getUserByUsername(User.Identity.Name).Detail);
@@ -117,7 +117,7 @@ namespace Web.api
     public void checkPermission()
     {
       var routeInfo = LogManager.GetRouteInfo(this);
-      Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+      Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
       if (!BLL.ApplicationLicense.ClientLicenseManager.GetInstance(false).License.CanUseUserVariable)
         throw new SolmerioException("رد دسترسی", "برای استفاده از متغیر کاربری باید از ماژول «متغیرهای کاربری» استفاده کنید.");
@@ -128,7 +128,7 @@ namespace Web.api
     public async Task<IHttpActionResult> Sync(int id)
     {
       var routeInfo = LogManager.GetRouteInfo(this);
-      Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+      Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
       var userDetail = UsersDetail.Decode(Users.getUserByUsername(User.Identity.Name).Detail);
 
@@ -237,7 +237,7 @@ namespace Web.api
     public async Task Delete(int id)
     {
       var routeInfo = LogManager.GetRouteInfo(this);
-      Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+      Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
       DashboardAppDataEntities db = new DashboardAppDataEntities();
       var entity = db.tbl_SyncUserVariables.FirstOrDefault(m => m.Id == id);

@@ -16,7 +16,7 @@ namespace Web.api
         public IHttpActionResult Get(int id, int type, int subId)
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            if (type == 8)
+            if (type == (int)BLL.Dashboard.ObjectType.Form)
             {
                 Permissions.HasPermissionForActionWithException(type, id, (int)PermissionAction.Design, User.Identity.Name, routeInfo);
                 Permissions.HasPermissionForActionWithException(type, id, (int)PermissionAction.View, User.Identity.Name, routeInfo);
@@ -48,7 +48,7 @@ namespace Web.api
             {
                 var model = db.tbl_Versions.Find(id);
 
-                if (model.Type == 8)
+                if (model.Type == (int)BLL.Dashboard.ObjectType.Form)
                 {
                     Permissions.HasPermissionForActionWithException(model.Type, (int)model.ObjectId, (int)PermissionAction.Design, User.Identity.Name, routeInfo);
                     Permissions.HasPermissionForActionWithException(model.Type, (int)model.ObjectId, (int)PermissionAction.View, User.Identity.Name, routeInfo);

@@ -34,7 +34,7 @@ namespace Web.api
                 throw new Exception("Add key in appSettings: updateEnable");
             }
             var r = GetRouteInfo(this);
-            BLL.Security.Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, r);
+            BLL.Security.Permissions.HasFunctionalPermissionWithException((int)BLL.Security.FunctionalPermission.Users_ChangeData, User.Identity.Name, r);
 
             string Quote(string name) => name?.Replace("]", "]]");
 
@@ -106,7 +106,7 @@ namespace Web.api
                 throw new Exception("Add key in appSettings: updateEnable");
             }
             var r = GetRouteInfo(this);
-            BLL.Security.Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, r);
+            BLL.Security.Permissions.HasFunctionalPermissionWithException((int)BLL.Security.FunctionalPermission.Users_ChangeData, User.Identity.Name, r);
 
             using (EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities())
             {

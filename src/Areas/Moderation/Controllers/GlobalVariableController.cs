@@ -21,7 +21,7 @@ namespace Web.Areas.Moderation.Controllers
         public ActionResult GetList()
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
 
 
@@ -53,7 +53,7 @@ namespace Web.Areas.Moderation.Controllers
         public ActionResult Add(string Name, int Scope, List<string> DefaultValue = null, int? Id = null)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
             if (string.IsNullOrEmpty(Name))
                 throw new UserErrorException("نام متغیر نمی‌تواند خالی باشد");
@@ -102,7 +102,7 @@ namespace Web.Areas.Moderation.Controllers
         public ActionResult Delete(int Id)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
             tbl_GlobalVariables temp = db.tbl_GlobalVariables.Find(Id);
             if (temp != null)
@@ -122,7 +122,7 @@ namespace Web.Areas.Moderation.Controllers
         public ActionResult DeleteAll(List<int> ids)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
             List<int> temp = new List<int>();
             foreach (int item in ids)
@@ -145,7 +145,7 @@ namespace Web.Areas.Moderation.Controllers
         public ActionResult SetDefalutValue(int Id, List<string> DefaultValue, int VariableType = 0)
         {
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
             if (Id == -1)
                 return Json(new { Result = true });
