@@ -108,19 +108,17 @@ namespace Web.api
                     if (!string.IsNullOrEmpty(model.logo))
                     {
                         string mime = Regex.Replace(model.logo, @"data:(.*?);base64,.*", "$1");
-                        var l1 = Regex.Replace(model.logo, @"data:.*?;base64,", "");
-                        var l = l1;
+                        var base64 = Regex.Replace(model.logo, @"data:.*?;base64,", "");
                         FileHelper.checkName(mime);
-                        settings.Logo = System.Convert.FromBase64String(l);
+                        settings.Logo = System.Convert.FromBase64String(base64);
 
                     }
                     if (!string.IsNullOrEmpty(model.logoInverse))
                     {
                         string mime = Regex.Replace(model.logoInverse, @"data:(.*?);base64,.*", "$1");
-                        var l1 = Regex.Replace(model.logoInverse, @"data:.*?;base64,", "");
-                        var l = l1;
+                        var base64 = Regex.Replace(model.logoInverse, @"data:.*?;base64,", "");
                         FileHelper.checkName(mime);
-                        settings.LogoInverse = System.Convert.FromBase64String(l);
+                        settings.LogoInverse = System.Convert.FromBase64String(base64);
                     }
 
                 }
