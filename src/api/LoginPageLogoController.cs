@@ -35,8 +35,8 @@ namespace Web.api
             Permissions.HasFunctionalPermissionWithException((int)BLL.Common.Dictionaries.ApplicationFunctionality.UserPage, User.Identity.Name, route);
             using (var db = new DashboardAppDataEntities())
             {
-                var role = db.tbl_LoginPageLogo.Find(id);
-                db.tbl_LoginPageLogo.Remove(role);
+                var loginPageLogo = db.tbl_LoginPageLogo.Find(id);
+                db.tbl_LoginPageLogo.Remove(loginPageLogo);
                 db.SaveChanges();
             }
         }
@@ -48,33 +48,33 @@ namespace Web.api
             Permissions.HasFunctionalPermissionWithException((int)BLL.Common.Dictionaries.ApplicationFunctionality.UserPage, User.Identity.Name, route);
             using (var db = new DashboardAppDataEntities())
             {
-                var role = new tbl_LoginPageLogo();
+                var loginPageLogo = new tbl_LoginPageLogo();
                 if (model.id > 0)
                 {
-                    role = db.tbl_LoginPageLogo.Find(model.id);
+                    loginPageLogo = db.tbl_LoginPageLogo.Find(model.id);
                 }
-                else db.tbl_LoginPageLogo.Add(role);
+                else db.tbl_LoginPageLogo.Add(loginPageLogo);
 
                 if (!string.IsNullOrEmpty(model.logo))
                 {
                     var logo = FileHelper.saveFileFromBase64(model.logo, db, User.Identity.Name, 0);
 
-                    if (role.LogoId > 0)
+                    if (loginPageLogo.LogoId > 0)
                     {
-                        var oldlogo = db.tbl_Files.Find(role.LogoId);
+                        var oldlogo = db.tbl_Files.Find(loginPageLogo.LogoId);
                         db.tbl_Files.Remove(oldlogo);
                     }
-                    role.LogoId = logo.Id;
+                    loginPageLogo.LogoId = logo.Id;
                     model.logo = null;
                 }
 
 
-                role.Description = model.loginText;
-                role.Url = model.name;
-                role.date = DateTime.Now;
-                role.userId = Users.getUserByUsername(User.Identity.Name).Id; ;
+                loginPageLogo.Description = model.loginText;
+                loginPageLogo.Url = model.name;
+                loginPageLogo.date = DateTime.Now;
+                loginPageLogo.userId = Users.getUserByUsername(User.Identity.Name).Id; ;
                 db.SaveChanges();
-                model.id = role.Id;
+                model.id = loginPageLogo.Id;
 
 
                 return Ok(model);
