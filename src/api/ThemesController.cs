@@ -29,12 +29,12 @@ namespace Web.api
 
             using (DashboardAppDataEntities context = new DashboardAppDataEntities())
             {
-                var l = context.tbl_Themes.Select(m => new { id = m.Id, name = m.Name, permissions = new ObjectPemission() }).ToList();
+                var themes = context.tbl_Themes.Select(m => new { id = m.Id, name = m.Name, permissions = new ObjectPemission() }).ToList();
                 List<ObjectPemission> auth = BLL.Security.Permissions
-                    .getObjectPemissions((int)SystemObjects.theme, l.Select(m => m.id).ToList(), User.Identity.Name);
+                    .getObjectPemissions((int)SystemObjects.theme, themes.Select(m => m.id).ToList(), User.Identity.Name);
                 // Themes with no matching permission entry, or without ViewPermission, are dropped
                 // from the list.
-                var Models = l.Select(m => new { id = m.id, name = m.name, permissions = auth.FirstOrDefault(p => p.Id == m.id) }).Where(m=>m.permissions?.ViewPermission ?? false).ToList<dynamic>();
+                var Models = themes.Select(m => new { id = m.id, name = m.name, permissions = auth.FirstOrDefault(p => p.Id == m.id) }).Where(m=>m.permissions?.ViewPermission ?? false).ToList<dynamic>();
                 return Ok(new { Item1 = Models });
             }
         }
@@ -48,11 +48,11 @@ namespace Web.api
 
             using (DashboardAppDataEntities context = new DashboardAppDataEntities())
             {
-                var l = context.tbl_Themes.ToList();
+                var themes = context.tbl_Themes.ToList();
                 List<ObjectPemission> auth = BLL.Security.Permissions
-                    .getObjectPemissions((int)SystemObjects.theme, l.Select(m => m.Id).ToList(), User.Identity.Name);
+                    .getObjectPemissions((int)SystemObjects.theme, themes.Select(m => m.Id).ToList(), User.Identity.Name);
 
-                var Models = l.Select(m =>
+                var Models = themes.Select(m =>
                 {
                     // Detail holds the serialised ThemeModel; name, id and permissions come from
                     // the row and the permission lookup, not from the JSON.
