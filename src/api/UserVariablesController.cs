@@ -256,8 +256,8 @@ namespace Web.api
 
                     // getUsers returns only users that hold this key, so this lookup finds the
                     // entry that is then removed.
-                    var users = item.variables.FirstOrDefault(m => m.Key == id);
-                    item.variables.Remove(users);
+                    var variable = item.variables.FirstOrDefault(m => m.Key == id);
+                    item.variables.Remove(variable);
 
                     // The user's own variables (not the system ones getUsers adds) are written back
                     // from the parsed copy, so the stored value takes the serializer's format
@@ -332,13 +332,13 @@ namespace Web.api
             if (hierarchies == null)
                 return hierarchies;
 
-            var settign_Hierarchies = JsonConvert.DeserializeObject<List<HierarchyInfo>>(hierarchies ?? "[]");
+            var hierarchyList = JsonConvert.DeserializeObject<List<HierarchyInfo>>(hierarchies ?? "[]");
 
             // Deserializing the text "null" yields null, so that value is also kept as it stands.
-            if (settign_Hierarchies == null)
+            if (hierarchyList == null)
                 return hierarchies;
 
-            settign_Hierarchies.ForEach(item =>
+            hierarchyList.ForEach(item =>
             {
                 // A missing UserProperties list is replaced with an empty one. Every entry is
                 // therefore serialized with an empty array instead of null, even when nothing
@@ -347,17 +347,17 @@ namespace Web.api
 
                 // Only the first exact match is handled in each entry, so a duplicated key would
                 // leave one copy behind.
-                var hr = item.UserProperties.FirstOrDefault(m => m == name);
-                if (hr != null)
+                var match = item.UserProperties.FirstOrDefault(m => m == name);
+                if (match != null)
                 {
-                    item.UserProperties.Remove(hr);
+                    item.UserProperties.Remove(match);
                     // With no rename given this removes the key. When renaming, the new name goes
                     // to the end of the list rather than taking the old position.
                     if (rename != null)
                         item.UserProperties.Add(rename);
                 }
             });
-            return JsonConvert.SerializeObject(settign_Hierarchies);
+            return JsonConvert.SerializeObject(hierarchyList);
         }
 
 
