@@ -146,8 +146,8 @@ namespace Web.api
             {
                 // A duplicate-name check runs only when adding. An edit may rename a variable to a
                 // name that is already taken.
-                var tedad = this.db.tbl_GlobalVariables.Where(m => m.Name.Equals(model.Name)).Count();
-                if (tedad != 0)
+                var count = this.db.tbl_GlobalVariables.Where(m => m.Name.Equals(model.Name)).Count();
+                if (count != 0)
                     throw new UserErrorException("متغیری با این نام قبلا ثبت شده است");
                 var data = new tbl_GlobalVariables();
                 data.Name = model.Name;
@@ -217,7 +217,7 @@ namespace Web.api
         {
             var routeInfo = LogManager.GetRouteInfo(this);
             Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
-            var da = new List<int>();
+            var removedIds = new List<int>();
             // Unknown ids are skipped. Only the ids actually removed are returned, all in one
             // SaveChanges.
             foreach (var Id in ids)
@@ -226,12 +226,12 @@ namespace Web.api
                 if (globalVariable != null)
                 {
                     db.tbl_GlobalVariables.Remove(globalVariable);
-                    da.Add(Id);
+                    removedIds.Add(Id);
                 }
 
             }
             db.SaveChanges();
-            return Ok(da);
+            return Ok(removedIds);
 
         }
         [HttpPost]
@@ -251,11 +251,11 @@ namespace Web.api
             }
             try
             {
-                // An unknown Id leaves Variable null, and the resulting exception is reported as
+                // An unknown Id leaves variable null, and the resulting exception is reported as
                 // success false with its message.
-                var Variable = db.tbl_GlobalVariables.Find(Id);
-                Variable.DefaultValue = (new JavaScriptSerializer()).Serialize(DefaultValue);
-                Variable.ValuesType = VariableType;
+                var variable = db.tbl_GlobalVariables.Find(Id);
+                variable.DefaultValue = (new JavaScriptSerializer()).Serialize(DefaultValue);
+                variable.ValuesType = VariableType;
                 db.SaveChanges();
                 return Ok(new
                 {
