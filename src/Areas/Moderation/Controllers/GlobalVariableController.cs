@@ -64,11 +64,11 @@ namespace Web.Areas.Moderation.Controllers
                     throw new UserErrorException("متغیری با این نام قبلا ثبت شده است");
                 }
 
-                tbl_GlobalVariables t = new tbl_GlobalVariables();
-                t.Name = Name;
-                t.Scope = Scope;
-                t.DefaultValue = new JavaScriptSerializer().Serialize(DefaultValue);
-                db.tbl_GlobalVariables.Add(t);
+                tbl_GlobalVariables newVariable = new tbl_GlobalVariables();
+                newVariable.Name = Name;
+                newVariable.Scope = Scope;
+                newVariable.DefaultValue = new JavaScriptSerializer().Serialize(DefaultValue);
+                db.tbl_GlobalVariables.Add(newVariable);
 
                 try
                 {
@@ -79,19 +79,19 @@ namespace Web.Areas.Moderation.Controllers
                     var er = e.EntityValidationErrors;
                     throw;
                 }
-                return Json(new { Tag = t.Name, Id = t.Id, Value = t.DefaultValue });
+                return Json(new { Tag = newVariable.Name, Id = newVariable.Id, Value = newVariable.DefaultValue });
             }
-            tbl_GlobalVariables temp = db.tbl_GlobalVariables.Find(Id);
-            temp.Name = Name;
-            temp.Scope = Scope;
-            temp.DefaultValue = new JavaScriptSerializer().Serialize(DefaultValue);
+            tbl_GlobalVariables variable = db.tbl_GlobalVariables.Find(Id);
+            variable.Name = Name;
+            variable.Scope = Scope;
+            variable.DefaultValue = new JavaScriptSerializer().Serialize(DefaultValue);
             db.SaveChanges();
             return Json(new
             {
-                Name = temp.Name,
-                Id = temp.Id,
-                Value = temp.DefaultValue,
-                Scope = temp.Scope
+                Name = variable.Name,
+                Id = variable.Id,
+                Value = variable.DefaultValue,
+                Scope = variable.Scope
             }
              );
 
@@ -104,10 +104,10 @@ namespace Web.Areas.Moderation.Controllers
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
             Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
-            tbl_GlobalVariables temp = db.tbl_GlobalVariables.Find(Id);
-            if (temp != null)
+            tbl_GlobalVariables variable = db.tbl_GlobalVariables.Find(Id);
+            if (variable != null)
             {
-                db.tbl_GlobalVariables.Remove(temp);
+                db.tbl_GlobalVariables.Remove(variable);
                 db.SaveChanges();
                 return Json(new { Result = true }, JsonRequestBehavior.AllowGet);
             }
@@ -124,20 +124,20 @@ namespace Web.Areas.Moderation.Controllers
             var routeInfo = BLL.Log.LogManager.GetRouteInfo(this);
             Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
-            List<int> temp = new List<int>();
+            List<int> removedIds = new List<int>();
             foreach (int item in ids)
             {
 
-                tbl_GlobalVariables tmp = db.tbl_GlobalVariables.Find(item);
-                if (tmp != null)
+                tbl_GlobalVariables variable = db.tbl_GlobalVariables.Find(item);
+                if (variable != null)
                 {
-                    db.tbl_GlobalVariables.Remove(tmp);
-                    temp.Add(item);
+                    db.tbl_GlobalVariables.Remove(variable);
+                    removedIds.Add(item);
 
                 }
             }
             db.SaveChanges();
-            return Json(temp, JsonRequestBehavior.AllowGet);
+            return Json(removedIds, JsonRequestBehavior.AllowGet);
         }
 
         //permission: 17
@@ -151,9 +151,9 @@ namespace Web.Areas.Moderation.Controllers
                 return Json(new { Result = true });
             try
             {
-                tbl_GlobalVariables temp = db.tbl_GlobalVariables.Find(Id);
-                temp.DefaultValue = new JavaScriptSerializer().Serialize(DefaultValue);
-                temp.ValuesType = VariableType;
+                tbl_GlobalVariables variable = db.tbl_GlobalVariables.Find(Id);
+                variable.DefaultValue = new JavaScriptSerializer().Serialize(DefaultValue);
+                variable.ValuesType = VariableType;
                 db.SaveChanges();
                 return Json(new { Result = true });
             }
