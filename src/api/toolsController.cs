@@ -44,11 +44,11 @@ namespace Web.api
 
                 var list = db.Database.SqlQuery<TranslateItem>($"Select [{Quote(keyColumn)}] as [key], [{Quote(faColumn)}] as fa, [{Quote(enColumn)}] as en from {BLL.Process.DataSource.Helper.schema}.[{form.TableName}]");
 
-                var faa = list.Select(m => $"\t\"{HttpUtility.JavaScriptStringEncode(m.key)}\":\"{HttpUtility.JavaScriptStringEncode(m.fa)}\"").ToList();
-                var ena = list.Select(m => $"\t\"{HttpUtility.JavaScriptStringEncode(m.key)}\":\"{HttpUtility.JavaScriptStringEncode(m.en)}\"").ToList();
+                var faLines = list.Select(m => $"\t\"{HttpUtility.JavaScriptStringEncode(m.key)}\":\"{HttpUtility.JavaScriptStringEncode(m.fa)}\"").ToList();
+                var enLines = list.Select(m => $"\t\"{HttpUtility.JavaScriptStringEncode(m.key)}\":\"{HttpUtility.JavaScriptStringEncode(m.en)}\"").ToList();
 
-                File.WriteAllText(@"D:\web\Web\src\locales\locale-fa.js", $"{{\r\n{string.Join(",\r\n", faa)}\r\n}}");
-                File.WriteAllText(@"D:\web\Web\src\locales\locale-en.js", $"{{\r\n{string.Join(",\r\n", ena)}\r\n}}");
+                File.WriteAllText(@"D:\web\Web\src\locales\locale-fa.js", $"{{\r\n{string.Join(",\r\n", faLines)}\r\n}}");
+                File.WriteAllText(@"D:\web\Web\src\locales\locale-en.js", $"{{\r\n{string.Join(",\r\n", enLines)}\r\n}}");
             }
         }
 
@@ -122,9 +122,9 @@ namespace Web.api
 
                 // DELETE all files in directories
                 DirectoryInfo di = new DirectoryInfo(dir);
-                foreach (FileInfo file2 in di.GetFiles())
+                foreach (FileInfo oldFile in di.GetFiles())
                 {
-                    file2.Delete();
+                    oldFile.Delete();
                 }
                 foreach (DirectoryInfo subDirectory in di.GetDirectories())
                 {
