@@ -136,7 +136,7 @@ namespace Web.api
                 if (!string.IsNullOrEmpty(model.ip)) select = select.Where(m => m.ClientIp.ToLower().Contains(model.ip.ToLower()));
                 if (!string.IsNullOrEmpty(model.username)) select = select.Where(m => m.Username.ToLower().Contains(model.username.ToLower()));
                 if (!string.IsNullOrEmpty(model.date) && DateTime.TryParse(model.date, out DateTime date)) select = select.Where(m => m.Date == date);
-                if (!string.IsNullOrEmpty(model.time) && TimeSpan.TryParse(model.time, out TimeSpan timez)) select = select.Where(m => m.Time >= timez);
+                if (!string.IsNullOrEmpty(model.time) && TimeSpan.TryParse(model.time, out TimeSpan fromTime)) select = select.Where(m => m.Time >= fromTime);
 
                 if (!string.IsNullOrEmpty(model.subject)) select = select.Where(m => m.Subject.ToLower().Contains(model.subject.ToLower()));
                 if (!string.IsNullOrEmpty(model.useragent)) select = select.Where(m => m.ClientAgent.ToLower().Contains(model.useragent.ToLower()));
@@ -308,9 +308,9 @@ namespace Web.api
                 }
 
 
-                var apps = select.Skip(model.page * model.rowCount).Take(model.rowCount).ToList();
+                var logs = select.Skip(model.page * model.rowCount).Take(model.rowCount).ToList();
 
-                var resDec = apps.Select(m => new
+                var resDec = logs.Select(m => new
                 {
                     id = m.Id,
                     date = m.Date?.ToString("yyyy/MM/dd"),
@@ -327,7 +327,7 @@ namespace Web.api
 
                 new BLL.Process.DataSource.Logger().Enabled = false;
 
-                var certs = apps.Select(m => m.Sign != null && LogManager.Instance.CheckSign(m)).ToList();
+                var certs = logs.Select(m => m.Sign != null && LogManager.Instance.CheckSign(m)).ToList();
 
                 var count = Math.Floor((double)(select.Count() - 1) / model.rowCount) + 1;
 
