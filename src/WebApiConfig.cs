@@ -211,9 +211,9 @@ namespace Web
                     // validation; the request path is lowercased before comparison.
                     if (requestHeaderToken == null && requestCookieToken == null)
                     {
-                        var xb = Users.whitePaths.Select(m => "/api/" + string.Join("/", m)).ToList();
+                        var whitePathPrefixes = Users.whitePaths.Select(m => "/api/" + string.Join("/", m)).ToList();
 
-                        if (xb.Any(m => actionContext.Request.RequestUri.LocalPath.ToLower().StartsWith(m)))
+                        if (whitePathPrefixes.Any(m => actionContext.Request.RequestUri.LocalPath.ToLower().StartsWith(m)))
                             return continuation();
                     }
                     // Throws when the tokens are missing or don't match, which the catch turns
@@ -288,7 +288,7 @@ namespace Web
                 var hbAction = controllerName.Equals("Onlineusers") &&
                     actionName.Equals("Heartbeat");
                 // Any method other than GET, POST or PUT is logged as "DeLETE".
-                var m = request?.Method == HttpMethod.Get ? "GET" :
+                var methodName = request?.Method == HttpMethod.Get ? "GET" :
                     request?.Method == HttpMethod.Post ? "POST" :
                     request?.Method == HttpMethod.Put ? "PUT" : "DeLETE";
                 var routeInfo = new LogManager.RouteInfo()
@@ -297,7 +297,7 @@ namespace Web
                     agent = agent,
                     ip = GetClientIp(request),
                     path = request?.RequestUri?.AbsolutePath,
-                    method = m,
+                    method = methodName,
                     port = request.RequestUri.Port,
                     query = request?.RequestUri?.Query
                 };
