@@ -162,12 +162,12 @@ namespace Web.api
       // The column and table names come from stored configuration and are spliced into SQL text,
       // so each is bracket-quoted with any "]" doubled; a name like a]b becomes [a]]b]. A null
       // name stays null and yields empty brackets.
-      var exec = string.Format(@"Select distinct [{0}], [{1}] From " + Helper.schema + ".[{2}]", QuoteIdentifier(syncEntity.UsernameColumn), QuoteIdentifier(syncEntity.VariableValueColumn), QuoteIdentifier(dataSource.TableName));
+      var query = string.Format(@"Select distinct [{0}], [{1}] From " + Helper.schema + ".[{2}]", QuoteIdentifier(syncEntity.UsernameColumn), QuoteIdentifier(syncEntity.VariableValueColumn), QuoteIdentifier(dataSource.TableName));
       var conn = new SqlConnection(db.Database.Connection.ConnectionString);
       if (conn.State != ConnectionState.Open)
         conn.Open();
       var cmd = conn.CreateCommand();
-      cmd.CommandText = exec;
+      cmd.CommandText = query;
       var reader = await cmd.ExecuteReaderAsync();
 
       var data = new List<string[]>();
@@ -200,16 +200,16 @@ namespace Web.api
         if (!string.IsNullOrEmpty(user.Properties))
           properties = JsonConvert.DeserializeObject<List<UsersProperty>>(user.Properties);
 
-        UsersProperty userV = properties.FirstOrDefault(m => m.Key.Equals(syncEntity.VariableName));
-        if (userV == null)
+        UsersProperty variable = properties.FirstOrDefault(m => m.Key.Equals(syncEntity.VariableName));
+        if (variable == null)
         {
-          userV = new UsersProperty();
-          userV.Key = syncEntity.VariableName;
-          properties.Add(userV);
+          variable = new UsersProperty();
+          variable.Key = syncEntity.VariableName;
+          properties.Add(variable);
         }
         // The variable holds every distinct value found for the user as a list, replacing any
         // earlier value rather than merging with it.
-        userV.Value = values;
+        variable.Value = values;
 
         effectedUsers.Add(new UsersProperty() { Key = username, Value = values });
 
