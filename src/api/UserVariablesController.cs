@@ -14,13 +14,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Data.SqlClient;
 using static BLL.Security.Permissions;
-using static Web.api.WarehouseController;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Microsoft.AnalysisServices.Tabular;
 using MySql.Data.MySqlClient;
 using System.Web;
-using static BLL.Security.Permissions.Resource;
 using System.Web.SessionState;
 
 namespace Web.api
@@ -82,7 +80,7 @@ namespace Web.api
             {
                 var user = Users.getUserByUsername(User.Identity.Name);
                 var isAdmin = db.security_RoleAdmins.Any(m => m.UserId == user.Id);
-                var hasTotalAccess = Permissions.HasFunctionalPermission(binding_PUG_LimitUserCreatorToGroup_Functional, User.Identity.Name);
+                var hasTotalAccess = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
                 // Access requires either the functional permission or being an administrator of at
                 // least one role.
                 if (!hasTotalAccess && !isAdmin)
@@ -209,8 +207,8 @@ namespace Web.api
                 // The SQL match ignores permissions, so the result is narrowed afterwards to
                 // charts the caller may read. Remove and rename therefore only touch charts the
                 // caller can read.
-                var permitedIds = Permissions.HasPermissionForAction(Enum_PUG_Actions_ReadChart, charts.Select(m => m.id).ToList()
-                    , Resource_Control_7_Reports, User.Identity.Name);
+                var permitedIds = Permissions.HasPermissionForAction((int)BLL.Dashboard.ObjectType.DashboardObject, charts.Select(m => m.id).ToList()
+                    , (int)PermissionType.View, User.Identity.Name);
                 charts = charts.Where(m => permitedIds.Contains(m.id)).ToList();
 
                 return charts;

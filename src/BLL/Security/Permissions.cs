@@ -78,19 +78,6 @@ namespace BLL.Security
             public const int Personal = 2;
         }
 
-        /// <summary>
-        /// Actions under the names the user variables page uses.
-        /// </summary>
-        public static class Resource
-        {
-            public const int Resource_Control_7_Reports = (int)PermissionType.View;
-        }
-
-        /// <summary>
-        /// The function that lets a user see every user, not only those of the roles they administer.
-        /// </summary>
-        public const int binding_PUG_LimitUserCreatorToGroup_Functional = (int)FunctionalPermission.Users_ChangeData;
-
         private static List<int> RoleIds(string username)
         {
             return Users.getUserByUsername(username)?.security_Roles.Select(m => m.Id).ToList() ?? new List<int>();
