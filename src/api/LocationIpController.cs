@@ -20,8 +20,7 @@ namespace Web.api
             using (var db = new DashboardAppDataEntities())
             {
                 // Distinct runs in the database, so each country appears once.
-                var res = db.tbl_Location_Ip.Select(m => m.Country).Distinct().ToList();
-                return res;
+                return db.tbl_Location_Ip.Select(m => m.Country).Distinct().ToList();
             }
         }
     }

@@ -50,12 +50,9 @@ namespace Web.api
         {
             await CheckPermission(this);
 
-            Log.Model model;
             using (EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities())
             {
-                model = Log.Model.Decode(BLL.Process.Settings.GetSettings(db).Log);
-
-                return Ok(model);
+                return Ok(Log.Model.Decode(BLL.Process.Settings.GetSettings(db).Log));
             }
         }
 

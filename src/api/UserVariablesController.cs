@@ -103,16 +103,13 @@ namespace Web.api
                 // The first ToList brings rows into memory so that GetUserProperties can run.
                 // Filtering by key therefore happens after every user with properties has been
                 // loaded.
-                var result = _users.Where(m => !string.IsNullOrEmpty(m.Properties)).Select(m => new { m, m.Username, m.Id, name = m.FirstName + " " + m.LastName }).ToList().Select(m => new UserModel()
+                return _users.Where(m => !string.IsNullOrEmpty(m.Properties)).Select(m => new { m, m.Username, m.Id, name = m.FirstName + " " + m.LastName }).ToList().Select(m => new UserModel()
                 {
                     Id = m.Id,
                     Username = m.Username,
                     variables = Users.GetUserProperties(m.m, true),
                     name = m.name
                 }).Where(m=>m.variables.Any(k=>k.Key==id)).ToList();
-
-
-                return result;
             }
         }
 
