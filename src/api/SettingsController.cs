@@ -184,14 +184,14 @@ namespace Web.api
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var setting = GeneralSetting.GetInstance();
-                var logo = db.tbl_Files.FirstOrDefault(m => m.Id == id);
-                if (setting.pics == null || !setting.pics.Select(m => m.name).Contains(id) || logo == null)
+                var background = db.tbl_Files.FirstOrDefault(m => m.Id == id);
+                if (setting.pics == null || !setting.pics.Select(m => m.name).Contains(id) || background == null)
                 {
                     throw new Exception("invalid id");
                 }
                 var response = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
-                response.Content = new ByteArrayContent(logo.Data);
-                response.Content.Headers.ContentLength = logo.Data.Length;
+                response.Content = new ByteArrayContent(background.Data);
+                response.Content.Headers.ContentLength = background.Data.Length;
                 response.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("inline")
                 {
                     FileName = "back",
