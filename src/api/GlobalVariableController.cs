@@ -122,7 +122,7 @@ namespace Web.api
         public IHttpActionResult GetList()
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
 
             var data = this.db.tbl_GlobalVariables.Select(m =>
                 new
@@ -139,15 +139,15 @@ namespace Web.api
         {
 
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
             if (String.IsNullOrEmpty(model.Name))
                 throw new UserErrorException("نام متغیر نمی‌تواند خالی باشد");
             if (model.Id == null)
             {
                 // A duplicate-name check runs only when adding. An edit may rename a variable to a
                 // name that is already taken.
-                var tedad = this.db.tbl_GlobalVariables.Where(m => m.Name.Equals(model.Name)).Count();
-                if (tedad != 0)
+                var count = this.db.tbl_GlobalVariables.Where(m => m.Name.Equals(model.Name)).Count();
+                if (count != 0)
                     throw new UserErrorException("متغیری با این نام قبلا ثبت شده است");
                 var data = new tbl_GlobalVariables();
                 data.Name = model.Name;
@@ -195,7 +195,7 @@ namespace Web.api
         public IHttpActionResult Delete(int Id)
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
             var globalVariable = db.tbl_GlobalVariables.Find(Id);
             if (globalVariable != null)
             {
@@ -216,8 +216,8 @@ namespace Web.api
         public IHttpActionResult DeleteAll(List<int> ids)
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
-            var da = new List<int>();
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
+            var removedIds = new List<int>();
             // Unknown ids are skipped. Only the ids actually removed are returned, all in one
             // SaveChanges.
             foreach (var Id in ids)
@@ -226,12 +226,12 @@ namespace Web.api
                 if (globalVariable != null)
                 {
                     db.tbl_GlobalVariables.Remove(globalVariable);
-                    da.Add(Id);
+                    removedIds.Add(Id);
                 }
 
             }
             db.SaveChanges();
-            return Ok(da);
+            return Ok(removedIds);
 
         }
         [HttpPost]
@@ -239,7 +239,7 @@ namespace Web.api
         public IHttpActionResult SetDefalutValue(int Id, List<string> DefaultValue, int VariableType = 0)
         {
             var routeInfo = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(17, User.Identity.Name, routeInfo);
+            Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, routeInfo);
             // An Id of -1 means no stored variable, and success is reported without writing
             // anything.
             if (Id == -1)
@@ -251,11 +251,11 @@ namespace Web.api
             }
             try
             {
-                // An unknown Id leaves Variable null, and the resulting exception is reported as
+                // An unknown Id leaves variable null, and the resulting exception is reported as
                 // success false with its message.
-                var Variable = db.tbl_GlobalVariables.Find(Id);
-                Variable.DefaultValue = (new JavaScriptSerializer()).Serialize(DefaultValue);
-                Variable.ValuesType = VariableType;
+                var variable = db.tbl_GlobalVariables.Find(Id);
+                variable.DefaultValue = (new JavaScriptSerializer()).Serialize(DefaultValue);
+                variable.ValuesType = VariableType;
                 db.SaveChanges();
                 return Ok(new
                 {

@@ -22,8 +22,8 @@ namespace Web.api
         private async Task CheckPermission(ApiController c, bool edit = false)
         {
             bool isOk = ClientLicenseManager.GetInstance(false).License.Log;
-            bool isAdmin = Permissions.HasFunctionalPermission(17, User.Identity.Name, null);
-            bool hasAccess = isAdmin || Permissions.HasFunctionalPermission(29, User.Identity.Name, null);
+            bool isAdmin = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name, null);
+            bool hasAccess = isAdmin || Permissions.HasFunctionalPermission((int)FunctionalPermission.Logs, User.Identity.Name, null);
 
             if (!isOk)
             {
@@ -50,12 +50,9 @@ namespace Web.api
         {
             await CheckPermission(this);
 
-            Log.Model model;
             using (EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities())
             {
-                model = Log.Model.Decode(BLL.Process.Settings.GetSettings(db).Log);
-
-                return Ok(model);
+                return Ok(Log.Model.Decode(BLL.Process.Settings.GetSettings(db).Log));
             }
         }
 
@@ -136,7 +133,7 @@ namespace Web.api
                 if (!string.IsNullOrEmpty(model.ip)) select = select.Where(m => m.ClientIp.ToLower().Contains(model.ip.ToLower()));
                 if (!string.IsNullOrEmpty(model.username)) select = select.Where(m => m.Username.ToLower().Contains(model.username.ToLower()));
                 if (!string.IsNullOrEmpty(model.date) && DateTime.TryParse(model.date, out DateTime date)) select = select.Where(m => m.Date == date);
-                if (!string.IsNullOrEmpty(model.time) && TimeSpan.TryParse(model.time, out TimeSpan timez)) select = select.Where(m => m.Time >= timez);
+                if (!string.IsNullOrEmpty(model.time) && TimeSpan.TryParse(model.time, out TimeSpan fromTime)) select = select.Where(m => m.Time >= fromTime);
 
                 if (!string.IsNullOrEmpty(model.subject)) select = select.Where(m => m.Subject.ToLower().Contains(model.subject.ToLower()));
                 if (!string.IsNullOrEmpty(model.useragent)) select = select.Where(m => m.ClientAgent.ToLower().Contains(model.useragent.ToLower()));
@@ -308,9 +305,9 @@ namespace Web.api
                 }
 
 
-                var apps = select.Skip(model.page * model.rowCount).Take(model.rowCount).ToList();
+                var logs = select.Skip(model.page * model.rowCount).Take(model.rowCount).ToList();
 
-                var resDec = apps.Select(m => new
+                var resDec = logs.Select(m => new
                 {
                     id = m.Id,
                     date = m.Date?.ToString("yyyy/MM/dd"),
@@ -327,7 +324,7 @@ namespace Web.api
 
                 new BLL.Process.DataSource.Logger().Enabled = false;
 
-                var certs = apps.Select(m => m.Sign != null && LogManager.Instance.CheckSign(m)).ToList();
+                var certs = logs.Select(m => m.Sign != null && LogManager.Instance.CheckSign(m)).ToList();
 
                 var count = Math.Floor((double)(select.Count() - 1) / model.rowCount) + 1;
 

@@ -108,19 +108,17 @@ namespace Web.api
                     if (!string.IsNullOrEmpty(model.logo))
                     {
                         string mime = Regex.Replace(model.logo, @"data:(.*?);base64,.*", "$1");
-                        var l1 = Regex.Replace(model.logo, @"data:.*?;base64,", "");
-                        var l = l1;
+                        var base64 = Regex.Replace(model.logo, @"data:.*?;base64,", "");
                         FileHelper.checkName(mime);
-                        settings.Logo = System.Convert.FromBase64String(l);
+                        settings.Logo = System.Convert.FromBase64String(base64);
 
                     }
                     if (!string.IsNullOrEmpty(model.logoInverse))
                     {
                         string mime = Regex.Replace(model.logoInverse, @"data:(.*?);base64,.*", "$1");
-                        var l1 = Regex.Replace(model.logoInverse, @"data:.*?;base64,", "");
-                        var l = l1;
+                        var base64 = Regex.Replace(model.logoInverse, @"data:.*?;base64,", "");
                         FileHelper.checkName(mime);
-                        settings.LogoInverse = System.Convert.FromBase64String(l);
+                        settings.LogoInverse = System.Convert.FromBase64String(base64);
                     }
 
                 }
@@ -186,14 +184,14 @@ namespace Web.api
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
                 var setting = GeneralSetting.GetInstance();
-                var logo = db.tbl_Files.FirstOrDefault(m => m.Id == id);
-                if (setting.pics == null || !setting.pics.Select(m => m.name).Contains(id) || logo == null)
+                var background = db.tbl_Files.FirstOrDefault(m => m.Id == id);
+                if (setting.pics == null || !setting.pics.Select(m => m.name).Contains(id) || background == null)
                 {
                     throw new Exception("invalid id");
                 }
                 var response = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
-                response.Content = new ByteArrayContent(logo.Data);
-                response.Content.Headers.ContentLength = logo.Data.Length;
+                response.Content = new ByteArrayContent(background.Data);
+                response.Content.Headers.ContentLength = background.Data.Length;
                 response.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("inline")
                 {
                     FileName = "back",

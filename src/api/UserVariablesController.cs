@@ -14,13 +14,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Data.SqlClient;
 using static BLL.Security.Permissions;
-using static Web.api.WarehouseController;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Microsoft.AnalysisServices.Tabular;
 using MySql.Data.MySqlClient;
 using System.Web;
-using static BLL.Security.Permissions.Resource;
 using System.Web.SessionState;
 
 namespace Web.api
@@ -82,7 +80,7 @@ namespace Web.api
             {
                 var user = Users.getUserByUsername(User.Identity.Name);
                 var isAdmin = db.security_RoleAdmins.Any(m => m.UserId == user.Id);
-                var hasTotalAccess = Permissions.HasFunctionalPermission(binding_PUG_LimitUserCreatorToGroup_Functional, User.Identity.Name);
+                var hasTotalAccess = Permissions.HasFunctionalPermission((int)FunctionalPermission.Users_ChangeData, User.Identity.Name);
                 // Access requires either the functional permission or being an administrator of at
                 // least one role.
                 if (!hasTotalAccess && !isAdmin)
@@ -105,16 +103,13 @@ namespace Web.api
                 // The first ToList brings rows into memory so that GetUserProperties can run.
                 // Filtering by key therefore happens after every user with properties has been
                 // loaded.
-                var result = _users.Where(m => !string.IsNullOrEmpty(m.Properties)).Select(m => new { m, m.Username, m.Id, name = m.FirstName + " " + m.LastName }).ToList().Select(m => new UserModel()
+                return _users.Where(m => !string.IsNullOrEmpty(m.Properties)).Select(m => new { m, m.Username, m.Id, name = m.FirstName + " " + m.LastName }).ToList().Select(m => new UserModel()
                 {
                     Id = m.Id,
                     Username = m.Username,
                     variables = Users.GetUserProperties(m.m, true),
                     name = m.name
                 }).Where(m=>m.variables.Any(k=>k.Key==id)).ToList();
-
-
-                return result;
             }
         }
 
@@ -209,8 +204,8 @@ namespace Web.api
                 // The SQL match ignores permissions, so the result is narrowed afterwards to
                 // charts the caller may read. Remove and rename therefore only touch charts the
                 // caller can read.
-                var permitedIds = Permissions.HasPermissionForAction(Enum_PUG_Actions_ReadChart, charts.Select(m => m.id).ToList()
-                    , Resource_Control_7_Reports, User.Identity.Name);
+                var permitedIds = Permissions.HasPermissionForAction((int)BLL.Dashboard.ObjectType.DashboardObject, charts.Select(m => m.id).ToList()
+                    , (int)PermissionType.View, User.Identity.Name);
                 charts = charts.Where(m => permitedIds.Contains(m.id)).ToList();
 
                 return charts;
@@ -256,8 +251,8 @@ namespace Web.api
 
                     // getUsers returns only users that hold this key, so this lookup finds the
                     // entry that is then removed.
-                    var users = item.variables.FirstOrDefault(m => m.Key == id);
-                    item.variables.Remove(users);
+                    var variable = item.variables.FirstOrDefault(m => m.Key == id);
+                    item.variables.Remove(variable);
 
                     // The user's own variables (not the system ones getUsers adds) are written back
                     // from the parsed copy, so the stored value takes the serializer's format
@@ -332,13 +327,13 @@ namespace Web.api
             if (hierarchies == null)
                 return hierarchies;
 
-            var settign_Hierarchies = JsonConvert.DeserializeObject<List<HierarchyInfo>>(hierarchies ?? "[]");
+            var hierarchyList = JsonConvert.DeserializeObject<List<HierarchyInfo>>(hierarchies ?? "[]");
 
             // Deserializing the text "null" yields null, so that value is also kept as it stands.
-            if (settign_Hierarchies == null)
+            if (hierarchyList == null)
                 return hierarchies;
 
-            settign_Hierarchies.ForEach(item =>
+            hierarchyList.ForEach(item =>
             {
                 // A missing UserProperties list is replaced with an empty one. Every entry is
                 // therefore serialized with an empty array instead of null, even when nothing
@@ -347,17 +342,17 @@ namespace Web.api
 
                 // Only the first exact match is handled in each entry, so a duplicated key would
                 // leave one copy behind.
-                var hr = item.UserProperties.FirstOrDefault(m => m == name);
-                if (hr != null)
+                var match = item.UserProperties.FirstOrDefault(m => m == name);
+                if (match != null)
                 {
-                    item.UserProperties.Remove(hr);
+                    item.UserProperties.Remove(match);
                     // With no rename given this removes the key. When renaming, the new name goes
                     // to the end of the list rather than taking the old position.
                     if (rename != null)
                         item.UserProperties.Add(rename);
                 }
             });
-            return JsonConvert.SerializeObject(settign_Hierarchies);
+            return JsonConvert.SerializeObject(hierarchyList);
         }
 
 
