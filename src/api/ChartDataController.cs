@@ -192,7 +192,7 @@ namespace Web.api
             });
             userControlFilter?.ForEach(m =>
             {
-                ht<List<HierarchyInfo>, List<UserControlMembers>> d = serializer.Deserialize<ht<List<HierarchyInfo>, List<UserControlMembers>>>(m.detail);
+                UserControlDetail d = serializer.Deserialize<UserControlDetail>(m.detail);
                 addToGlobalFilter(m, gf, d.data, charts.FirstOrDefault(mm => mm.tbl_Menu_Chart.Any(
                     n => n.Id == m.chartInPageId)), isOlap, cubeName);
             });
@@ -204,7 +204,7 @@ namespace Web.api
                 {
                     detail = filter.detail
                 }, gf,
-                    JsonConvert.DeserializeObject<ht<List<HierarchyInfo>, List<UserControlMembers>>>(
+                    JsonConvert.DeserializeObject<UserControlDetail>(
                     filter.detail).data, chart, isOlap, cubeName);
             });
             return gf;
