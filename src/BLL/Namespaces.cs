@@ -44,9 +44,7 @@ namespace DTO.ResultModel { }
 namespace BLL.cube { }
 namespace BLL.Filter { }
 namespace BLL.Process.DataProvider.Exceptions { }
-namespace BLL.Process.DataCalculation { }
 namespace BLL.Process.DataProvider.DTO { }
-namespace Utilities.Enums { }
 namespace BLL.Email { }
 namespace BLL.Integrations { }
 namespace BLL.Utilities { }

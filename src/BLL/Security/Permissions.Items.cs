@@ -92,32 +92,6 @@ namespace BLL.Security
         }
 
         /// <summary>
-        /// The item kind of the menus listed under a main menu.
-        /// </summary>
-        public enum ApplicationActions
-        {
-            ViewMenus = Dashboard.ObjectType.Menu
-        }
-
-        /// <summary>
-        /// The main menu's choices: ManagePermissions is the item kind of a main menu,
-        /// AddAndEditSelection that of a menu (dashboard page); as the action a main menu edit
-        /// asks for, the three selections mean edit, delete and view.
-        /// </summary>
-        public enum PermissionActions
-        {
-            ViewSelection = 1,
-            DeleteSelection = 3,
-            AddAndEditSelection = Dashboard.ObjectType.Menu,
-            ManagePermissions = Dashboard.ObjectType.MainMenu
-        }
-
-        /// <summary>
-        /// The view action, as a number.
-        /// </summary>
-        public const int PermissionTypeView = (int)PermissionType.View;
-
-        /// <summary>
         /// What a user may do with one item.
         /// </summary>
         public class ObjectPemission

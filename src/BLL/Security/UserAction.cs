@@ -23,12 +23,4 @@ namespace BLL.Security
         Update = Permissions.PermissionType.Edit,
         Delete = Permissions.PermissionType.Delete
     }
-
-    /// <summary>
-    /// The action the favourite and recent menu lists ask for.
-    /// </summary>
-    public enum PermissionItem
-    {
-        menu = Permissions.PermissionType.View
-    }
 }
