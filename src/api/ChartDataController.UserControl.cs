@@ -45,10 +45,10 @@ namespace Web.api
             bool success = true;
             int varId = -1;
 
-            DataSourceAddMsOlap ds3 = new DataSourceAddMsOlap(data.ChartInfo.DataSourceId, routeInfo);
-            var globalVariable = BarChartController.GetGlobalVariableInChart(data.ChartInfo, ds3);
+            DataSourceAddMsOlap dataSource = new DataSourceAddMsOlap(data.ChartInfo.DataSourceId, routeInfo);
+            var globalVariable = BarChartController.GetGlobalVariableInChart(data.ChartInfo, dataSource);
             var hieName = data.ChartInfo.Hierarchies[0].Name;
-            var isOlap = ds3.Type == (int)enums.DataSource.olap && ds3.Query == null ? true : false;
+            var isOlap = dataSource.Type == (int)enums.DataSource.olap && dataSource.Query == null ? true : false;
             var detection = false;
 
             var gf = new List<BLL.Security.UsersProperty>();
@@ -72,12 +72,12 @@ namespace Web.api
             {
                 chartInfo = data.ChartInfo.Detail;
             }
-            dynamic fObj = serializer.DeserializeObject(chartInfo ?? "{}");
+            dynamic chartDetail = serializer.DeserializeObject(chartInfo ?? "{}");
 
             bool disableNormalize = false;
             try
             {
-                if (fObj["chartProp"]["info"]["disableNormalize"].ToString().ToLower() == "true")
+                if (chartDetail["chartProp"]["info"]["disableNormalize"].ToString().ToLower() == "true")
                 {
                     disableNormalize = true;
                 }
@@ -103,13 +103,13 @@ namespace Web.api
 
             try
             {
-                UserControlProperties chartProp = serializer.Deserialize<UserControlProperties>(serializer.Serialize(fObj["chartProp"]["info"]));
+                UserControlProperties chartProp = serializer.Deserialize<UserControlProperties>(serializer.Serialize(chartDetail["chartProp"]["info"]));
                 bool useDataMinMax = chartProp.dateLimit?.enable == true && chartProp.dateLimit?.useDataMinMax == true;
                 if ((chartProp.type == "slider" || useDataMinMax) && !isOlap)
                 {
                     try
                     {
-                        if (ds3.ModelType == (int)enums.DataSourceModelType.Pivot)
+                        if (dataSource.ModelType == (int)enums.DataSourceModelType.Pivot)
                         {
                             var minMax = await TableFromPivotDax.getMinMax(new UsersProperty() { Key = data.ChartInfo.Hierarchies.FirstOrDefault().formula }, gf);
                             dateLimit = new { min = minMax[0], max = minMax[1] };
@@ -128,7 +128,7 @@ namespace Web.api
 
                 try
                 {
-                    success = (bool)fObj["needServerData"];
+                    success = (bool)chartDetail["needServerData"];
                 }
                 catch (Exception)
                 {
@@ -136,12 +136,12 @@ namespace Web.api
 
                 try
                 {
-                    var type = fObj["chartProp"]["info"]["type"];
+                    var type = chartDetail["chartProp"]["info"]["type"];
                     if (type.ToString() == "text")
                     {
                         success = true;
                     }
-                    if (fObj["chartProp"]["info"]["showAllDimentionData"].ToString().ToLower() == "true")
+                    if (chartDetail["chartProp"]["info"]["showAllDimentionData"].ToString().ToLower() == "true")
                     {
                         detection = true;
                     }
@@ -224,7 +224,7 @@ namespace Web.api
 
                 try
                 {
-                    if (fObj["chartProp"]["info"]["useSql"].ToString().ToLower() == "true")
+                    if (chartDetail["chartProp"]["info"]["useSql"].ToString().ToLower() == "true")
                     {
                         (provider as GetTableResult).setForcedModel((int)enums.DataSourceModelType.Sql);
                     }
@@ -243,10 +243,10 @@ namespace Web.api
 
             provider.SetGlobalFilters(gf);
             string resultJson = await provider.getResult(new Stack<KeyValue>(), data.userVariable, routeInfo);
-            var cchSeries = new List<string>();
-            cchSeries.Add(resultJson);
+            var resultJsons = new List<string>();
+            resultJsons.Add(resultJson);
 
-            var cctSeries = new List<List<KeyValueUpper>>();
+            var columnMemberLists = new List<List<KeyValueUpper>>();
 
             #region Get Series
             if (data.ChartInfo.Hierarchies.Count > 1 && detection)
@@ -271,7 +271,7 @@ namespace Web.api
                     var columnMembersJson = JsonConvert.SerializeObject(columnMembers);
                     var membersShape = new { fields = new List<KeyValueUpper>() };
                     var decodedMembers = JsonConvert.DeserializeAnonymousType(columnMembersJson, membersShape);
-                    cctSeries.Add(decodedMembers.fields);
+                    columnMemberLists.Add(decodedMembers.fields);
                 }
             }
             var resultDic = (Dictionary<string, object>)serializer.DeserializeObject(resultJson);
@@ -293,11 +293,11 @@ namespace Web.api
             if (isPivot > -1)
             {
                 var Captions = new List<List<KeyValue>>();
-                for (var i = 0; i < cchSeries.Count; i++)
+                for (var i = 0; i < resultJsons.Count; i++)
                 {
                     try
                     {
-                        string json = cchSeries[i];
+                        string json = resultJsons[i];
                         var Row = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(json, new { matrix = new List<DimensionInfo>() });
 
                         var temp = Row.matrix.Select(m => new KeyValue()
@@ -328,7 +328,7 @@ namespace Web.api
                     value = m.value,
                 }).ToList();
 
-                cctSeries.ForEach(f =>
+                columnMemberLists.ForEach(f =>
                 {
                     mat.AddRange(f.Select(m => new
                     {
