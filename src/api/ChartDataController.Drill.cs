@@ -277,8 +277,8 @@ namespace Web.api
                         }
                     }
                 }
-                var jss1 = new JavaScriptSerializer();
-                jss1.MaxJsonLength = Int32.MaxValue;
+                var cacheSerializer = new JavaScriptSerializer();
+                cacheSerializer.MaxJsonLength = Int32.MaxValue;
                 xtimeList.Add("7=" + stopwatch.ElapsedMilliseconds);
                 var filterException =
                     JsonConvert.DeserializeObject<FilterException>(dataModel.ChartInfo.Detail);
@@ -432,7 +432,7 @@ namespace Web.api
                 };
 
 
-                var history = (Dictionary<string, object>)jss1.DeserializeObject(cacheJson);
+                var history = (Dictionary<string, object>)cacheSerializer.DeserializeObject(cacheJson);
 
                 if (!history.ContainsKey("EditPermission"))
                 {
