@@ -25,7 +25,7 @@ namespace Web.Areas.Charts.Controllers
                 ChartInfo = ChartInfo.GetChartInfo(chartId);
             }
 
-            bool canEdit_ = false;
+            bool canEdit = false;
 
             if (chartId != -1)
             {
@@ -33,11 +33,11 @@ namespace Web.Areas.Charts.Controllers
                 {
                     return Json(new { success = "false", Message = "Access Denied!" });
                 }
-                canEdit_ = Permissions.HasPermissionForAction(Permissions.ResouceType.Chart, chartId, (int)Permissions.PermissionType.Edit, User.Identity.Name);
+                canEdit = Permissions.HasPermissionForAction(Permissions.ResouceType.Chart, chartId, (int)Permissions.PermissionType.Edit, User.Identity.Name);
             }
 
             var routeInfo = LogManager.GetRouteInfo(this);
-            var reloadData = BLL.Process.DataSources.CheckDisableDatasource(ChartInfo, notEditMode, canEdit_, routeInfo);
+            var reloadData = BLL.Process.DataSources.CheckDisableDatasource(ChartInfo, notEditMode, canEdit, routeInfo);
             if (reloadData != null)
             {
                 return Json(reloadData);
@@ -91,7 +91,7 @@ namespace Web.Areas.Charts.Controllers
 
             //######### Available Next Datasources #########
             var dimensionName = ChartInfo.Hierarchies[0].Name;
-            List<int> list_adjusts = BLL.Process.DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew(ChartInfo.DataSourceId ?? -1);
+            List<int> relatedDatasources = BLL.Process.DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew(ChartInfo.DataSourceId ?? -1);
 
             //######### Columns in Filters #########
             BLL.Security.UsersProperty global_filter = null;
@@ -104,15 +104,15 @@ namespace Web.Areas.Charts.Controllers
 
             if (type != -1)
             {
-                list_adjusts.Clear();
+                relatedDatasources.Clear();
             }
 
             if (global_filter != null && global_filter.ValuesType == 3)
             {
-                var x1 = GlobalVariable.GetValueFromFunction(global_filter, "", "");
-                UsersProperty p1 = new UsersProperty() { ValuesType = 3 };
-                p1.Value = (x1.Parameters.Select((string[] m) => { return m[1]; })).ToList();
-                global_filter = p1;
+                var condition = GlobalVariable.GetValueFromFunction(global_filter, "", "");
+                UsersProperty parameterFilter = new UsersProperty() { ValuesType = 3 };
+                parameterFilter.Value = (condition.Parameters.Select((string[] m) => { return m[1]; })).ToList();
+                global_filter = parameterFilter;
             }
 
             //################### Canculate now ######################
@@ -123,11 +123,11 @@ namespace Web.Areas.Charts.Controllers
                 {
                     success = true,
                     name = ChartInfo.Title,
-                    editMode = canEdit_,
+                    editMode = canEdit,
                     global_variables = global_variables,
                     global_variables_chart = global_variables_chart,
                     dataSourceId = dataSourceId,
-                    relatedList = list_adjusts.ToList(),
+                    relatedList = relatedDatasources.ToList(),
                     dim = dimensionName,
                     gvar = global_filter,
                     chartId = chartId,
@@ -169,7 +169,7 @@ namespace Web.Areas.Charts.Controllers
                     return new { Key = ((m as Dictionary<string, object>)["captions"] as object[])[0] as string, Value = ((m as Dictionary<string, object>)["values"] as object[])[0] as string };
                 }).Take(200).ToList();
 
-                return Json(new { data = dic["command"], success = true, matrixx = matrixx, name = ChartInfo.Title, editMode = canEdit_, global_variables = global_variables, global_variables_chart = global_variables_chart, dataSourceId = dataSourceId, relatedList = list_adjusts.ToList(), dim = dimensionName, gvar = global_filter, chartId = chartId, columns = ChartInfo.Hierarchies.Select((BLL.Process.HierarchyInfo m) => { return m.Name; }).ToList() });
+                return Json(new { data = dic["command"], success = true, matrixx = matrixx, name = ChartInfo.Title, editMode = canEdit, global_variables = global_variables, global_variables_chart = global_variables_chart, dataSourceId = dataSourceId, relatedList = relatedDatasources.ToList(), dim = dimensionName, gvar = global_filter, chartId = chartId, columns = ChartInfo.Hierarchies.Select((BLL.Process.HierarchyInfo m) => { return m.Name; }).ToList() });
             }
             else
             {
