@@ -107,10 +107,10 @@ namespace Web.Areas.Charts.Controllers
                 relatedDatasources.Clear();
             }
 
-            if (global_filter != null && global_filter.ValuesType == 3)
+            if (global_filter != null && global_filter.ValuesType == UsersProperty.ValuesTypeEnum.Formula)
             {
                 var condition = GlobalVariable.GetValueFromFunction(global_filter, "", "");
-                UsersProperty parameterFilter = new UsersProperty() { ValuesType = 3 };
+                UsersProperty parameterFilter = new UsersProperty() { ValuesType = UsersProperty.ValuesTypeEnum.Formula };
                 parameterFilter.Value = (condition.Parameters.Select((string[] m) => { return m[1]; })).ToList();
                 global_filter = parameterFilter;
             }
