@@ -422,15 +422,15 @@ namespace Web.api
                 SqlCommand command = new SqlCommand(SqlQuery, connection);
                 foreach (var item in expParam)
                 {
-                    SqlDbType type2 = (item.Length == 3 && item[2].Equals("float")) ? System.Data.SqlDbType.Float : System.Data.SqlDbType.NVarChar;
-                    var param = new SqlParameter(item[0], type2);
+                    SqlDbType paramType = (item.Length == 3 && item[2].Equals("float")) ? System.Data.SqlDbType.Float : System.Data.SqlDbType.NVarChar;
+                    var param = new SqlParameter(item[0], paramType);
                     param.Value = item[1];
                     command.Parameters.Add(param);
                 }
                 if (model.parent != null)
                 {
-                    SqlDbType type2 = parent.IsNumeric ? System.Data.SqlDbType.Float : System.Data.SqlDbType.NVarChar;
-                    var param = new SqlParameter("@parent", type2);
+                    SqlDbType paramType = parent.IsNumeric ? System.Data.SqlDbType.Float : System.Data.SqlDbType.NVarChar;
+                    var param = new SqlParameter("@parent", paramType);
                     param.Value = model.parent;
                     command.Parameters.Add(param);
                 }
@@ -477,8 +477,8 @@ namespace Web.api
                 command = new SqlCommand(query2, connection);
                 if (model.parent != null)
                 {
-                    SqlDbType type3 = parent.IsNumeric ? System.Data.SqlDbType.Float : System.Data.SqlDbType.NVarChar;
-                    var param = new SqlParameter("@parent", type3);
+                    SqlDbType paramType = parent.IsNumeric ? System.Data.SqlDbType.Float : System.Data.SqlDbType.NVarChar;
+                    var param = new SqlParameter("@parent", paramType);
                     param.Value = model.parent;
                     command.Parameters.Add(param);
                 }

@@ -286,11 +286,11 @@ namespace Web.Areas.Charts.Controllers
 
             var treeDims = new JavaScriptSerializer().Deserialize<TreeDimentions>(ChartInfo.Detail);
             var id = ChartInfo.Hierarchies.FirstOrDefault(m => m.Name.Equals(treeDims.chartProp.dimensions.FirstOrDefault(n => n.type.Equals("id"))?.name));
-            var parent2 = ChartInfo.Hierarchies.FirstOrDefault(m => m.Name.Equals(treeDims.chartProp.dimensions.FirstOrDefault(n => n.type.Equals("parent"))?.name));
+            var parentHierarchy = ChartInfo.Hierarchies.FirstOrDefault(m => m.Name.Equals(treeDims.chartProp.dimensions.FirstOrDefault(n => n.type.Equals("parent"))?.name));
             var name = ChartInfo.Hierarchies.FirstOrDefault(m => m.Name.Equals(treeDims.chartProp.dimensions.FirstOrDefault(n => n.type.Equals("name"))?.name));
             var type = ChartInfo.Hierarchies.FirstOrDefault(m => m.Name.Equals(treeDims.chartProp.dimensions.FirstOrDefault(n => n.type.Equals("type"))?.name));
 
-            if (id == null || parent2 == null)
+            if (id == null || parentHierarchy == null)
             {
                 return Json(new
                     { Edit = EditPermission, this_tag_error_chart_is_not_exist = false, error = "id or parent is null" });
@@ -386,11 +386,11 @@ namespace Web.Areas.Charts.Controllers
             var SqlQuery = string.Format(
                 "{9};SELECT {0}, {1} {2} {3} ,(SELECT COUNT(*) FROM {10} WHERE {7} = {0}) \r\n" +
                 "                FROM {4}  WHERE {1} {5} {11} {8}",
-                id.formula, parent2.formula, name == null ? "" : ", " + name.formula,
+                id.formula, parentHierarchy.formula, name == null ? "" : ", " + name.formula,
                 type == null ? "" : ", " + type.formula,
                 fromClause,
                 (parent == null ? root : " = @parent") + extraFilter, ChartInfo.DataSourceId,
-                Regex.Replace(parent2.formula, "\\[id\\d+\\]\\.", ""),
+                Regex.Replace(parentHierarchy.formula, "\\[id\\d+\\]\\.", ""),
                 string.IsNullOrEmpty(sortFormula) ? "" : " ORDER BY " + sortFormula + " " + id.sortOrder, innerJoinPivot, table,
                 string.IsNullOrEmpty(queryFilters) ? "" : " and (" + queryFilters + ")"
             );
@@ -424,7 +424,7 @@ namespace Web.Areas.Charts.Controllers
 
             if (parent != null)
             {
-                var param = new SqlParameter("@parent", parent2.IsNumeric ? System.Data.SqlDbType.Float : System.Data.SqlDbType.NVarChar);
+                var param = new SqlParameter("@parent", parentHierarchy.IsNumeric ? System.Data.SqlDbType.Float : System.Data.SqlDbType.NVarChar);
                 param.Value = parent;
                 cmd.Parameters.Add(param);
             }
@@ -462,7 +462,7 @@ namespace Web.Areas.Charts.Controllers
                                                 ")\r\n" +
                                                 "SELECT root, id\r\n" +
                                                 "FROM cte",
-                id.formula, parent2.formula, table, ChartInfo.DataSourceId,
+                id.formula, parentHierarchy.formula, table, ChartInfo.DataSourceId,
                 values?.Count == 0 ? "''" : string.Join(", ", values.Where(m => !string.IsNullOrEmpty(m[0])).Select(m => "N'" + m[0].Replace("'", "''") + "'").Distinct().ToList())
             );
             if (treeDims?.chartProp?.info?.justFilterDirectChild == true)
@@ -470,14 +470,14 @@ namespace Web.Areas.Charts.Controllers
                 SqlQueryJustId = string.Format("\r\n" +
                                                 "SELECT  {1} root, {0} id \r\n" +
                                                 "FROM {2} AS [id{3}] where {1} IN({4})\r\n",
-                id.formula, parent2.formula, table, ChartInfo.DataSourceId,
+                id.formula, parentHierarchy.formula, table, ChartInfo.DataSourceId,
                 values?.Count == 0 ? "''" : string.Join(", ", values.Where(m => !string.IsNullOrEmpty(m[0])).Select(m => "N'" + m[0].Replace("'", "''") + "'").Distinct().ToList())
             );
             }
             cmd = new SqlCommand(SqlQueryJustId, conn);
             if (parent != null)
             {
-                var param = new SqlParameter("@parent", parent2.IsNumeric ? System.Data.SqlDbType.Float : System.Data.SqlDbType.NVarChar);
+                var param = new SqlParameter("@parent", parentHierarchy.IsNumeric ? System.Data.SqlDbType.Float : System.Data.SqlDbType.NVarChar);
                 param.Value = parent;
                 cmd.Parameters.Add(param);
             }
