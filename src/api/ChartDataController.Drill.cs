@@ -382,15 +382,15 @@ namespace Web.api
                             cacheJsonAnomynos.result == true)
                         {
 
-                            var cache1 = new tbl_Cache()
+                            var cache = new tbl_Cache()
                             {
                                 createDate = DateTime.Now,
                                 Hash = cacheHash,
                                 Result = cacheJson,
                             };
-                            relateDs.ForEach(m => cache1.tbl_Cache_Datasource.Add(new tbl_Cache_Datasource() { DatasourceId = m })); ;
-                            cache1.ChartId = dataModel.chartId;
-                            db.tbl_Cache.Add(cache1);
+                            relateDs.ForEach(m => cache.tbl_Cache_Datasource.Add(new tbl_Cache_Datasource() { DatasourceId = m })); ;
+                            cache.ChartId = dataModel.chartId;
+                            db.tbl_Cache.Add(cache);
 
                             try
                             {
@@ -398,7 +398,7 @@ namespace Web.api
                             }
                             catch (Exception)
                             {
-                                BLL.Process.Debugger.LogString($"### Exception cache insert, DatasourceId={String.Join("-", relateDs)} cache.ChartId={cache1.ChartId} hash={cacheHash}");
+                                BLL.Process.Debugger.LogString($"### Exception cache insert, DatasourceId={String.Join("-", relateDs)} cache.ChartId={cache.ChartId} hash={cacheHash}");
                                 throw;
                             }
                         }

@@ -139,11 +139,11 @@ namespace Web.api
                             Model model = JsonConvert.DeserializeObject<Model>(c.Detail);
                             var control = Tables.GetAllControls(model).ToList().FindControl(f.control);
                             var uiConfigSerialized = control.uiConfigSerialized;
-                            var config2 = JsonConvert.DeserializeAnonymousType(uiConfigSerialized, new { chartParams = new[] { new { chartFormula = "", chartId = 0, chartName = "" } } }).chartParams;
+                            var chartParams = JsonConvert.DeserializeAnonymousType(uiConfigSerialized, new { chartParams = new[] { new { chartFormula = "", chartId = 0, chartName = "" } } }).chartParams;
 
                             // A form filter is added only when the control's chartParams list its
                             // formula.
-                            if (config2.Any(m => m.chartFormula == f.formula))
+                            if (chartParams.Any(m => m.chartFormula == f.formula))
                                 gf.Add(new UsersProperty() { Key = f.formula, Value = f.values, ValuesType = f.valueType });
                         }
                         return new Dictionary<string, object>() { { "Result", gf } };
