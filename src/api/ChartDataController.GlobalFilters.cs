@@ -205,16 +205,16 @@ namespace Web.api
 
                 await Task.WhenAll(selectedCharts.Select((m, idx) =>
                 {
-                    EDMs.tbl_Charts t = db.tbl_Charts.First(c => c.Id == m.Id);
-                    var combo = JsonConvert.DeserializeAnonymousType(t.Detail, new { combo = new Combo(), dataType = "" });
+                    EDMs.tbl_Charts memberChart = db.tbl_Charts.First(c => c.Id == m.Id);
+                    var combo = JsonConvert.DeserializeAnonymousType(memberChart.Detail, new { combo = new Combo(), dataType = "" });
                     // A chart without a datasource gets id 0.
-                    var cDs = Convert.ToInt32(t.tbl_DataSources.FirstOrDefault()?.Id ?? 0);
+                    var cDs = Convert.ToInt32(memberChart.tbl_DataSources.FirstOrDefault()?.Id ?? 0);
                     // Passes on only user-control filters from the same datasource or from one
                     // related to it through a column path.
-                    var f = dataModel?.userControlFilter?.Where(u => cDs == u.datasourceId || relations.GetPath(new List<int>() { cDs, u.datasourceId }, null, db).Any()).ToList();
+                    var memberFilters = dataModel?.userControlFilter?.Where(u => cDs == u.datasourceId || relations.GetPath(new List<int>() { cDs, u.datasourceId }, null, db).Any()).ToList();
                     // A combo-kpi member receives every user-control filter unfiltered.
                     if (combo?.dataType.Equals("combo-kpi") == true)
-                        f = dataModel?.userControlFilter;
+                        memberFilters = dataModel?.userControlFilter;
                     return Task.Run(async () =>
                     {
                         try
@@ -227,7 +227,7 @@ namespace Web.api
                                 ChartInPageId = dataModel?.ChartInPageId ?? -1,
                                 filterUsername = filterUsername,
                                 variableUsername = variableUsername,
-                                userControlFilter = f,
+                                userControlFilter = memberFilters,
                                 drillDown = dataModel?.drillDown,
                                 otherFilters = dataModel?.otherFilters,
                                 globalFilters = dataModel?.globalFilters
