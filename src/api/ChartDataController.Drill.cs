@@ -248,9 +248,8 @@ namespace Web.api
 
                                 var joinedDs = deserializeDs.selectedDs.Select(m => int.Parse(Regex.Replace(m, @"(\d+)-\d+", "$1")))
                                     .ToList();
-                                var t = joinedDs.Distinct();
 
-                                relateDs.AddRange(t);
+                                relateDs.AddRange(joinedDs.Distinct());
                             }
                         }
                     }
