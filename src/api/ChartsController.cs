@@ -943,7 +943,7 @@ namespace Web.api
                     pages.Clear();
                     var addedPackages = packageIds.Select(m => {
                         var package = db.tbl_Packages.Find(m);
-                        return BLL.Process.Packages.ClonePackage(package.Id, package.Parent,1,User.Identity.Name, makeCopy: true);
+                        return BLL.Process.Packages.ClonePackage(package.Id, package.Parent,(int)ScopeList.CHART,User.Identity.Name, makeCopy: true);
                     }).Select(m=> new { pages=pages,id=m.Id,type=1,name=m.Name,chartType="",isCustom="",user="",time="" }).ToList();
                     db.SaveChanges();
 

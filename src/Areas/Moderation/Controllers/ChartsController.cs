@@ -292,7 +292,7 @@ namespace Web.Areas.Moderation.Controllers
                 var packages = packageIds.Select(m =>
                 {
                     tbl_Packages p = db.tbl_Packages.Find(m);
-                    return Packages.ClonePackage(p.Id, p.Parent, 1, User.Identity.Name);
+                    return Packages.ClonePackage(p.Id, p.Parent, (int)ScopeList.CHART, User.Identity.Name);
                 })
                 .Select(m => new { Pages = pages, PackageId = m.Id, hasPackage = 1, PackageName = m.Name, Desc = "", UniqueName = "", Owner = "" }).ToList();
 
