@@ -706,7 +706,7 @@ namespace Web.api
 
                 menu.Active = true;
                 menu.Name = model.dashboardName;
-                menu.Type = 4;
+                menu.Type = (int)MenuType.Chart;
 
                 menu.Link = "#";
                 menu.Detail = exportList.detail;
