@@ -34,9 +34,9 @@ namespace Web.api
             var routeInfo = LogManager.GetRouteInfo(this);
             Permissions.HasPermissionForActionWithException(Permissions.ResouceType.Chart, Id, (int)Permissions.PermissionType.View, User.Identity.Name, routeInfo);
             var chartInfo = ChartInfo.GetChartInfo(Id);
-            var dataSource = new EDMs.DashboardAppDataEntities().tbl_Charts.Find(Id).tbl_DataSources.First().Id;
+            var dataSourceId = new EDMs.DashboardAppDataEntities().tbl_Charts.Find(Id).tbl_DataSources.First().Id;
 
-            var ds = new BLL.Process.DataSource.DataSourceAddMsOlap(dataSource, LogManager.GetRouteInfo(this));
+            var ds = new BLL.Process.DataSource.DataSourceAddMsOlap(dataSourceId, LogManager.GetRouteInfo(this));
 
             var orgChartInfo = ChartInfo.GetChartInfo(Id);
 
@@ -71,7 +71,7 @@ namespace Web.api
             }
 
             result =
-                (new AnalysisHelper(dataSource, User.Identity.Name, LogManager.GetRouteInfo(this))).GetMember(chartInfo.CubeName, exp, 500, query, sortby, order,
+                (new AnalysisHelper(dataSourceId, User.Identity.Name, LogManager.GetRouteInfo(this))).GetMember(chartInfo.CubeName, exp, 500, query, sortby, order,
                     additionalWhere, expParam);
 
             var orgDim = hierarchies.Where(m =>
