@@ -135,14 +135,14 @@ namespace Web.Areas.Charts.Controllers
                 });
             }
 
-            IData mDataSource = null;
+            IData provider = null;
             if (source.Type == (int)BLL.Process.DataSource.DataSourceType.Olap && source.Query == null)
             {
-                mDataSource = new BLL.Process.DataProvider.OlapForm.GetOlapResult(User.Identity.Name, null);
+                provider = new BLL.Process.DataProvider.OlapForm.GetOlapResult(User.Identity.Name, null);
             }
             else
             {
-                mDataSource = new BLL.Process.GetTableResult(User.Identity.Name, null, null, notEditMode, false);
+                provider = new BLL.Process.GetTableResult(User.Identity.Name, null, null, notEditMode, false);
             }
 
             if (ChartInfo.SeriesLevel == null || ChartInfo.SeriesLevel.Count == 0)
@@ -150,7 +150,7 @@ namespace Web.Areas.Charts.Controllers
                 ChartInfo.SeriesLevel = new List<BLL.Process.HierarchyInfo>() { new BLL.Process.HierarchyInfo() { Name = "fake", formula = "0", aggregation = "SUM" } };
             }
 
-            mDataSource.SetChartInfo(ChartInfo, cancellationToken);
+            provider.SetChartInfo(ChartInfo, cancellationToken);
 
             var exceptions = new JavaScriptSerializer().Deserialize<BLL.Process.DataProvider.FilterException>(ChartInfo.Detail);
             if (!(exceptions?.filterException?.disableFilter ?? false))
@@ -158,7 +158,7 @@ namespace Web.Areas.Charts.Controllers
                 var dims = exceptions?.filterException?.fields?.Select((HierarchyInfo m) => { return m.UniqueName; }).ToList();
             }
 
-            var resultJson = await mDataSource.getResult(new Stack<BLL.Process.KeyValue>(), null, routeInfo, null);
+            var resultJson = await provider.getResult(new Stack<BLL.Process.KeyValue>(), null, routeInfo, null);
 
             var dic = new JavaScriptSerializer().DeserializeObject(resultJson) as System.Collections.Generic.Dictionary<string, object>;
 
