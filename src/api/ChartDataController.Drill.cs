@@ -248,9 +248,8 @@ namespace Web.api
 
                                 var joinedDs = deserializeDs.selectedDs.Select(m => int.Parse(Regex.Replace(m, @"(\d+)-\d+", "$1")))
                                     .ToList();
-                                var t = joinedDs.Distinct();
 
-                                relateDs.AddRange(t);
+                                relateDs.AddRange(joinedDs.Distinct());
                             }
                         }
                     }
@@ -277,8 +276,8 @@ namespace Web.api
                         }
                     }
                 }
-                var jss1 = new JavaScriptSerializer();
-                jss1.MaxJsonLength = Int32.MaxValue;
+                var cacheSerializer = new JavaScriptSerializer();
+                cacheSerializer.MaxJsonLength = Int32.MaxValue;
                 xtimeList.Add("7=" + stopwatch.ElapsedMilliseconds);
                 var filterException =
                     JsonConvert.DeserializeObject<FilterException>(dataModel.ChartInfo.Detail);
@@ -382,15 +381,15 @@ namespace Web.api
                             cacheJsonAnomynos.result == true)
                         {
 
-                            var cache1 = new tbl_Cache()
+                            var cache = new tbl_Cache()
                             {
                                 createDate = DateTime.Now,
                                 Hash = cacheHash,
                                 Result = cacheJson,
                             };
-                            relateDs.ForEach(m => cache1.tbl_Cache_Datasource.Add(new tbl_Cache_Datasource() { DatasourceId = m })); ;
-                            cache1.ChartId = dataModel.chartId;
-                            db.tbl_Cache.Add(cache1);
+                            relateDs.ForEach(m => cache.tbl_Cache_Datasource.Add(new tbl_Cache_Datasource() { DatasourceId = m })); ;
+                            cache.ChartId = dataModel.chartId;
+                            db.tbl_Cache.Add(cache);
 
                             try
                             {
@@ -398,7 +397,7 @@ namespace Web.api
                             }
                             catch (Exception)
                             {
-                                BLL.Process.Debugger.LogString($"### Exception cache insert, DatasourceId={String.Join("-", relateDs)} cache.ChartId={cache1.ChartId} hash={cacheHash}");
+                                BLL.Process.Debugger.LogString($"### Exception cache insert, DatasourceId={String.Join("-", relateDs)} cache.ChartId={cache.ChartId} hash={cacheHash}");
                                 throw;
                             }
                         }
@@ -432,7 +431,7 @@ namespace Web.api
                 };
 
 
-                var history = (Dictionary<string, object>)jss1.DeserializeObject(cacheJson);
+                var history = (Dictionary<string, object>)cacheSerializer.DeserializeObject(cacheJson);
 
                 if (!history.ContainsKey("EditPermission"))
                 {

@@ -25,7 +25,7 @@ namespace Web.Areas.Charts.Controllers
                 ChartInfo = ChartInfo.GetChartInfo(chartId);
             }
 
-            bool canEdit_ = false;
+            bool canEdit = false;
 
             if (chartId != -1)
             {
@@ -33,11 +33,11 @@ namespace Web.Areas.Charts.Controllers
                 {
                     return Json(new { success = "false", Message = "Access Denied!" });
                 }
-                canEdit_ = Permissions.HasPermissionForAction(Permissions.ResouceType.Chart, chartId, (int)Permissions.PermissionType.Edit, User.Identity.Name);
+                canEdit = Permissions.HasPermissionForAction(Permissions.ResouceType.Chart, chartId, (int)Permissions.PermissionType.Edit, User.Identity.Name);
             }
 
             var routeInfo = LogManager.GetRouteInfo(this);
-            var reloadData = BLL.Process.DataSources.CheckDisableDatasource(ChartInfo, notEditMode, canEdit_, routeInfo);
+            var reloadData = BLL.Process.DataSources.CheckDisableDatasource(ChartInfo, notEditMode, canEdit, routeInfo);
             if (reloadData != null)
             {
                 return Json(reloadData);
@@ -91,7 +91,7 @@ namespace Web.Areas.Charts.Controllers
 
             //######### Available Next Datasources #########
             var dimensionName = ChartInfo.Hierarchies[0].Name;
-            List<int> list_adjusts = BLL.Process.DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew(ChartInfo.DataSourceId ?? -1);
+            List<int> relatedDatasources = BLL.Process.DatasourceColumnsInterRelation.GetInstance().GetRelatedDatasourceNew(ChartInfo.DataSourceId ?? -1);
 
             //######### Columns in Filters #########
             BLL.Security.UsersProperty global_filter = null;
@@ -104,15 +104,15 @@ namespace Web.Areas.Charts.Controllers
 
             if (type != -1)
             {
-                list_adjusts.Clear();
+                relatedDatasources.Clear();
             }
 
-            if (global_filter != null && global_filter.ValuesType == 3)
+            if (global_filter != null && global_filter.ValuesType == UsersProperty.ValuesTypeEnum.Formula)
             {
-                var x1 = GlobalVariable.GetValueFromFunction(global_filter, "", "");
-                UsersProperty p1 = new UsersProperty() { ValuesType = 3 };
-                p1.Value = (x1.Parameters.Select((string[] m) => { return m[1]; })).ToList();
-                global_filter = p1;
+                var condition = GlobalVariable.GetValueFromFunction(global_filter, "", "");
+                UsersProperty parameterFilter = new UsersProperty() { ValuesType = UsersProperty.ValuesTypeEnum.Formula };
+                parameterFilter.Value = (condition.Parameters.Select((string[] m) => { return m[1]; })).ToList();
+                global_filter = parameterFilter;
             }
 
             //################### Canculate now ######################
@@ -123,11 +123,11 @@ namespace Web.Areas.Charts.Controllers
                 {
                     success = true,
                     name = ChartInfo.Title,
-                    editMode = canEdit_,
+                    editMode = canEdit,
                     global_variables = global_variables,
                     global_variables_chart = global_variables_chart,
                     dataSourceId = dataSourceId,
-                    relatedList = list_adjusts.ToList(),
+                    relatedList = relatedDatasources.ToList(),
                     dim = dimensionName,
                     gvar = global_filter,
                     chartId = chartId,
@@ -135,14 +135,14 @@ namespace Web.Areas.Charts.Controllers
                 });
             }
 
-            IData mDataSource = null;
+            IData provider = null;
             if (source.Type == (int)BLL.Process.DataSource.DataSourceType.Olap && source.Query == null)
             {
-                mDataSource = new BLL.Process.DataProvider.OlapForm.GetOlapResult(User.Identity.Name, null);
+                provider = new BLL.Process.DataProvider.OlapForm.GetOlapResult(User.Identity.Name, null);
             }
             else
             {
-                mDataSource = new BLL.Process.GetTableResult(User.Identity.Name, null, null, notEditMode, false);
+                provider = new BLL.Process.GetTableResult(User.Identity.Name, null, null, notEditMode, false);
             }
 
             if (ChartInfo.SeriesLevel == null || ChartInfo.SeriesLevel.Count == 0)
@@ -150,7 +150,7 @@ namespace Web.Areas.Charts.Controllers
                 ChartInfo.SeriesLevel = new List<BLL.Process.HierarchyInfo>() { new BLL.Process.HierarchyInfo() { Name = "fake", formula = "0", aggregation = "SUM" } };
             }
 
-            mDataSource.SetChartInfo(ChartInfo, cancellationToken);
+            provider.SetChartInfo(ChartInfo, cancellationToken);
 
             var exceptions = new JavaScriptSerializer().Deserialize<BLL.Process.DataProvider.FilterException>(ChartInfo.Detail);
             if (!(exceptions?.filterException?.disableFilter ?? false))
@@ -158,7 +158,7 @@ namespace Web.Areas.Charts.Controllers
                 var dims = exceptions?.filterException?.fields?.Select((HierarchyInfo m) => { return m.UniqueName; }).ToList();
             }
 
-            var resultJson = await mDataSource.getResult(new Stack<BLL.Process.KeyValue>(), null, routeInfo, null);
+            var resultJson = await provider.getResult(new Stack<BLL.Process.KeyValue>(), null, routeInfo, null);
 
             var dic = new JavaScriptSerializer().DeserializeObject(resultJson) as System.Collections.Generic.Dictionary<string, object>;
 
@@ -169,7 +169,7 @@ namespace Web.Areas.Charts.Controllers
                     return new { Key = ((m as Dictionary<string, object>)["captions"] as object[])[0] as string, Value = ((m as Dictionary<string, object>)["values"] as object[])[0] as string };
                 }).Take(200).ToList();
 
-                return Json(new { data = dic["command"], success = true, matrixx = matrixx, name = ChartInfo.Title, editMode = canEdit_, global_variables = global_variables, global_variables_chart = global_variables_chart, dataSourceId = dataSourceId, relatedList = list_adjusts.ToList(), dim = dimensionName, gvar = global_filter, chartId = chartId, columns = ChartInfo.Hierarchies.Select((BLL.Process.HierarchyInfo m) => { return m.Name; }).ToList() });
+                return Json(new { data = dic["command"], success = true, matrixx = matrixx, name = ChartInfo.Title, editMode = canEdit, global_variables = global_variables, global_variables_chart = global_variables_chart, dataSourceId = dataSourceId, relatedList = relatedDatasources.ToList(), dim = dimensionName, gvar = global_filter, chartId = chartId, columns = ChartInfo.Hierarchies.Select((BLL.Process.HierarchyInfo m) => { return m.Name; }).ToList() });
             }
             else
             {
