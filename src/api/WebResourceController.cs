@@ -87,7 +87,7 @@ namespace Web.api
                 }
 
 
-                tbl_DataSources DataSource = model.isEdit ? db.tbl_DataSources.Find(model.id)
+                tbl_DataSources dataSource = model.isEdit ? db.tbl_DataSources.Find(model.id)
                                                           : new tbl_DataSources();
 
                 WebResourceDetail original = null;
@@ -114,7 +114,7 @@ namespace Web.api
                             return Ok(new { success = false, msg = "شما مجوز ویرایش این  منبع داده را ندارید" });
                         }
 
-                        original = WebResourceDetail.Decode(DataSource.Detail, routeInfo);
+                        original = WebResourceDetail.Decode(dataSource.Detail, routeInfo);
 
                         //جدول ادیت
                         var version = new tbl_Versions();
@@ -128,21 +128,21 @@ namespace Web.api
                         //content
                         version.Content = Newtonsoft.Json.JsonConvert.SerializeObject(new
                         {
-                            DataSource.Name,
-                            DataSource.TableName,
-                            DataSource.AutoReresh,
-                            DataSource.Detail,
-                            DataSource.FormDetail,
-                            DataSource.LastRefresh,
-                            DataSource.MetaInfo,
-                            DataSource.ModelType,
-                            DataSource.PackageId,
-                            DataSource.Schedule,
-                            DataSource.Schema,
-                            DataSource.SystemType,
-                            DataSource.Trash,
-                            DataSource.Type,
-                            DataSource.Version
+                            dataSource.Name,
+                            dataSource.TableName,
+                            dataSource.AutoReresh,
+                            dataSource.Detail,
+                            dataSource.FormDetail,
+                            dataSource.LastRefresh,
+                            dataSource.MetaInfo,
+                            dataSource.ModelType,
+                            dataSource.PackageId,
+                            dataSource.Schedule,
+                            dataSource.Schema,
+                            dataSource.SystemType,
+                            dataSource.Trash,
+                            dataSource.Type,
+                            dataSource.Version
                         });
 
 
@@ -152,47 +152,47 @@ namespace Web.api
                     else
                     {
                         //owner and pakcage id
-                        DataSource.Owner = user.Id;
-                        DataSource.PackageId = model.packageId;
+                        dataSource.Owner = user.Id;
+                        dataSource.PackageId = model.packageId;
                     }
                     #endregion
-                    DataSource.Name = model.name;
+                    dataSource.Name = model.name;
                     if (!model.isEdit)
                     {
-                        DataSource.Schema = "";
+                        dataSource.Schema = "";
                     }
-                    if (string.IsNullOrEmpty(DataSource.TableName))
+                    if (string.IsNullOrEmpty(dataSource.TableName))
                     {
-                        DataSource.TableName = Helper.GetRandomTableName();
+                        dataSource.TableName = Helper.GetRandomTableName();
                     }
                     if (model.isEdit)
                     {
-                        DataSource.UpdateDate = DateTime.Now;
+                        dataSource.UpdateDate = DateTime.Now;
                     }
                     else
                     {
-                        DataSource.CreateDate = DateTime.Now;
+                        dataSource.CreateDate = DateTime.Now;
                     }
 
-                    DataSource.Type = (int)DatasourceType.WebResource;
-                    DataSource.ModelType = model.ModelType;
-                    DataSource.AutoReresh = model.autoRefresh;
-                    DataSource.Schedule = model.Schedule;
-                    DataSource.UniqueId = CommonUtils.RandomString(32, true, true);
-                    DataSource.Detail = new WebResourceDetail(model).GetEncoded(routeInfo);
-                    DataSource.MetaInfo = model.metainfo.Encode();
+                    dataSource.Type = (int)DatasourceType.WebResource;
+                    dataSource.ModelType = model.ModelType;
+                    dataSource.AutoReresh = model.autoRefresh;
+                    dataSource.Schedule = model.Schedule;
+                    dataSource.UniqueId = CommonUtils.RandomString(32, true, true);
+                    dataSource.Detail = new WebResourceDetail(model).GetEncoded(routeInfo);
+                    dataSource.MetaInfo = model.metainfo.Encode();
 
                     if (!model.isEdit)
                     {
-                        db.tbl_DataSources.Add(DataSource);
+                        db.tbl_DataSources.Add(dataSource);
                         db.SaveChanges();
                     }
 
-                    DataSource.Sign = Integrity.Instance.CalcSign(DataSource);
+                    dataSource.Sign = Integrity.Instance.CalcSign(dataSource);
                     db.SaveChanges();
 
                     //prepare for making datasource
-                    ds = DataSource;
+                    ds = dataSource;
 
 
                     //if interval fetch enablity change then user should fetch data again 
@@ -230,12 +230,12 @@ namespace Web.api
                                                 .FirstOrDefault();
 
 
-                var accessible = db.tbl_DataSources.Count(m => m.Id == DataSource.Id && m.Owner == user2.Id) > 0;
+                var accessible = db.tbl_DataSources.Count(m => m.Id == dataSource.Id && m.Owner == user2.Id) > 0;
                 var hasGlobalPermission = Permissions.HasFunctionalPermission(FunctionalPermissions.DatasourceDefinitionAccessPermissions, this.User.Identity.Name);
                 //if ((not have access permission) and (is edit)) then do not change roles
                 if ((accessible || !model.isEdit) || hasGlobalPermission)
                 {
-                    Permissions.AddRoleActios(model.RolesActions, (int)DataSource.Id, ((int)ActionTypes.WebSeviceItem));
+                    Permissions.AddRoleActios(model.RolesActions, (int)dataSource.Id, ((int)ActionTypes.WebSeviceItem));
                 }
 
 
@@ -243,9 +243,9 @@ namespace Web.api
                 {
                     if (model.saveData)
                     {
-                        await Helper.RefreshDataTable(DataSource.Id, this.User.Identity.Name, false, null, null, routeInfo);
-                        db.Entry(DataSource).Reload();
-                        DataSource.Sign = Integrity.Instance.CalcSign(DataSource);
+                        await Helper.RefreshDataTable(dataSource.Id, this.User.Identity.Name, false, null, null, routeInfo);
+                        db.Entry(dataSource).Reload();
+                        dataSource.Sign = Integrity.Instance.CalcSign(dataSource);
                         db.SaveChanges();
                     }
                     else if (model.ColumnStoreIndex != (old?.ColumnStoreIndex ?? false))
@@ -253,13 +253,13 @@ namespace Web.api
                         SqlServerSchema.CreateIndex((int)ds.Id, null, null, null, routeInfo);
                     }
 
-                    OlapHelper.AddTableWithProcess(db, DataSource, routeInfo);
+                    OlapHelper.AddTableWithProcess(db, dataSource, routeInfo);
                 }
                 catch (System.Exception ex)
                 {
                     if (!model.isEdit)
                     {
-                        db.tbl_DataSources.Remove(DataSource);
+                        db.tbl_DataSources.Remove(dataSource);
                         db.SaveChanges();
                     }
                     throw new UserErrorException(ex);

@@ -51,7 +51,7 @@ namespace Web.Areas.Moderation.Controllers
                 }
                 if (!Permissions.HasFunctionalPermission(model.isEdit ? (int)EDMs.Output.Datasource.EditBackup : (int)EDMs.Output.Datasource.NewBackup, User.Identity.Name))
                     return Json(new { success = false, message = "شما مجوز کلی ویرایش منبع داده را ندارید" }, JsonRequestBehavior.DenyGet);
-                var DataSource = model.isEdit ? db.tbl_DataSources.Find(model.id) : new EDMs.tbl_DataSources();
+                var dataSource = model.isEdit ? db.tbl_DataSources.Find(model.id) : new EDMs.tbl_DataSources();
                 WebResourceDetail originalModel = null;
                 using (var tr = db.Database.BeginTransaction())
                 {
@@ -62,34 +62,34 @@ namespace Web.Areas.Moderation.Controllers
                             model.password = Helper.GetPasswordWep(model.password, model.id, routeInfo);
                             if (!Permissions.HasPermissionForAction((int)EDMs.Output._TblActions.datasource, model.id.Value, (int)EDMs.Output.TblRolesAction.edit, User.Identity.Name) && model.isEdit)
                                 return Json(new { success = false, message = "شما مجوز ویرایش این  منبع داده را ندارید" }, JsonRequestBehavior.DenyGet);
-                            originalModel = WebResourceDetail.Decode(DataSource.Detail, routeInfo);
+                            originalModel = WebResourceDetail.Decode(dataSource.Detail, routeInfo);
                         }
                         else
                         {
                             var user = db.security_Users.Where(m => m.Username.ToLower().Equals(User.Identity.Name.ToLower())).FirstOrDefault();
-                            DataSource.Owner = user.Id;
-                            DataSource.PackageId = model.packageId;
+                            dataSource.Owner = user.Id;
+                            dataSource.PackageId = model.packageId;
                         }
-                        DataSource.Name = model.name;
+                        dataSource.Name = model.name;
                         if (!model.isEdit)
-                            DataSource.Schema = "";
-                        if (string.IsNullOrEmpty(DataSource.TableName))
-                            DataSource.TableName = Helper.GetRandomTableName();
-                        DataSource.Type = (int)EDMs.Output.DataSourceType.WEB;
-                        DataSource.ModelType = model.ModelType;
-                        DataSource.AutoReresh = model.autoRefresh;
-                        DataSource.Schedule = model.Schedule;
-                        DataSource.UniqueId = BLL.Process.CommonUtils.RandomString(32);
-                        DataSource.Detail = (new WebResourceDetail(model)).GetEncoded(routeInfo);
-                        DataSource.MetaInfo = model.metainfo.Encode();
+                            dataSource.Schema = "";
+                        if (string.IsNullOrEmpty(dataSource.TableName))
+                            dataSource.TableName = Helper.GetRandomTableName();
+                        dataSource.Type = (int)EDMs.Output.DataSourceType.WEB;
+                        dataSource.ModelType = model.ModelType;
+                        dataSource.AutoReresh = model.autoRefresh;
+                        dataSource.Schedule = model.Schedule;
+                        dataSource.UniqueId = BLL.Process.CommonUtils.RandomString(32);
+                        dataSource.Detail = (new WebResourceDetail(model)).GetEncoded(routeInfo);
+                        dataSource.MetaInfo = model.metainfo.Encode();
                         if (!model.isEdit)
                         {
-                            db.tbl_DataSources.Add(DataSource);
+                            db.tbl_DataSources.Add(dataSource);
                             db.SaveChanges();
                         }
-                        DataSource.Sign = Integrity.Instance.CalcSign(DataSource);
+                        dataSource.Sign = Integrity.Instance.CalcSign(dataSource);
                         db.SaveChanges();
-                        ds = DataSource;
+                        ds = dataSource;
                         if (originalModel != null)
                         {
                             if ((originalModel.intervalFetch?.enable ?? false) != (model.intervalFetch?.enable ?? false))
@@ -107,34 +107,34 @@ namespace Web.Areas.Moderation.Controllers
                         throw new BLL.Process.UserErrorException(ex);
                     }
                 }
-                string callbackUrl = Url.Action("Refresh", "DataSource", new { area = "Moderation", id = DataSource.UniqueId, username = User.Identity.Name }, protocol: Request.Url.Scheme);
+                string callbackUrl = Url.Action("Refresh", "DataSource", new { area = "Moderation", id = dataSource.UniqueId, username = User.Identity.Name }, protocol: Request.Url.Scheme);
                 string curlPath = Server.MapPath("~/curl/curl.exe");
-                BLL.Process.DataSources.SaveSchedule(DataSource.Id, DataSource.Schedule, callbackUrl, curlPath);
+                BLL.Process.DataSources.SaveSchedule(dataSource.Id, dataSource.Schedule, callbackUrl, curlPath);
                 var user2 = db.security_Users.Where(m => m.Username.ToLower().Equals(User.Identity.Name.ToLower())).FirstOrDefault();
-                bool isOwnerOrCreate = db.tbl_DataSources.Where(m => m.Id == DataSource.Id && m.Owner == user2.Id).Count() > 0 || !model.isEdit;
+                bool isOwnerOrCreate = db.tbl_DataSources.Where(m => m.Id == dataSource.Id && m.Owner == user2.Id).Count() > 0 || !model.isEdit;
                 bool haveFP = Permissions.HasFunctionalPermission((int)EDMs.Output.Setting.ManageDatasourcesRoleActions, User.Identity.Name);
                 if (isOwnerOrCreate || haveFP)
-                    Permissions.AddRoleActios(model.RolesActions, (int)DataSource.Id, (int)EDMs.Output._TblActions.datasource);
+                    Permissions.AddRoleActios(model.RolesActions, (int)dataSource.Id, (int)EDMs.Output._TblActions.datasource);
                 try
                 {
                     if (model.saveData)
                     {
-                        await Helper.RefreshDataTable(DataSource.Id, User.Identity.Name, false, null, null, routeInfo);
-                        db.Entry(DataSource).Reload();
-                        DataSource.Sign = Integrity.Instance.CalcSign(DataSource);
+                        await Helper.RefreshDataTable(dataSource.Id, User.Identity.Name, false, null, null, routeInfo);
+                        db.Entry(dataSource).Reload();
+                        dataSource.Sign = Integrity.Instance.CalcSign(dataSource);
                         db.SaveChanges();
                     }
                     else if (model.ColumnStoreIndex != (old?.ColumnStoreIndex ?? false))
                     {
                         SqlServerSchema.CreateIndex((int)ds.Id, null, null, null, routeInfo);
                     }
-                    OlapHelper.AddTableWithProcess(DataSource, routeInfo);
+                    OlapHelper.AddTableWithProcess(dataSource, routeInfo);
                 }
                 catch (Exception ex)
                 {
                     if (!model.isEdit)
                     {
-                        db.tbl_DataSources.Remove(DataSource);
+                        db.tbl_DataSources.Remove(dataSource);
                         db.SaveChanges();
                     }
                     throw new BLL.Process.UserErrorException(ex);
