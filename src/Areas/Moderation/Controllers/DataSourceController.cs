@@ -485,8 +485,8 @@ namespace Web.Areas.Moderation.Controllers {
                 DataSources.GetImpersonateConnection(model.Username, model.Password);
 
                 var user = Users.getUserByUsername(User.Identity.Name);
-                var userTemp = new Users.EditUserModel(user);
-                var connection = new AdomdConnection(model.GetConnectionString(userTemp.Lang));
+                var userModel = new Users.EditUserModel(user);
+                var connection = new AdomdConnection(model.GetConnectionString(userModel.Lang));
                 try {
 
                     connection.Open();

@@ -190,9 +190,9 @@ namespace Web.Areas.Moderation.Controllers
                 using (var conn = new SqlConnection(db.Database.Connection.ConnectionString))
                 {
                     conn.Open();
-                    var command2 = conn.CreateCommand();
-                    command2.CommandText = string.Format("DROP VIEW {0} ", ds.TableName);
-                    command2.ExecuteNonQuery();
+                    var command = conn.CreateCommand();
+                    command.CommandText = string.Format("DROP VIEW {0} ", ds.TableName);
+                    command.ExecuteNonQuery();
                     conn.Close();
                 }
 
