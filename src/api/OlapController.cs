@@ -171,26 +171,26 @@ namespace Web.api
                     OlapHelper.checkModule();
                     using (var server = new Server())
                     {
-                        var dbj = OlapHelper.getDatabase(server, db);
+                        var dbModel = OlapHelper.getDatabase(server, db);
                         if (model.isMeasure)
                         {
-                            var hasNew = model.id == 0 && dbj.Model.Tables[datasource.TableName].Measures.Contains(name);
+                            var hasNew = model.id == 0 && dbModel.Model.Tables[datasource.TableName].Measures.Contains(name);
                             if (!nameIsDuplicated & hasNew)
                             {
-                                var found = dbj.Model.Tables[datasource.TableName].Measures[name];
-                                dbj.Model.Tables[datasource.TableName].Measures.Remove(found);
+                                var found = dbModel.Model.Tables[datasource.TableName].Measures[name];
+                                dbModel.Model.Tables[datasource.TableName].Measures.Remove(found);
                             }
 
                             if (nameIsDuplicated)
                                 throw new UserErrorException("نام ستون تکراری است");
 
-                            if (dbj.Model.Tables[datasource.TableName].Measures.Contains(name))
+                            if (dbModel.Model.Tables[datasource.TableName].Measures.Contains(name))
                             {
-                                var found = dbj.Model.Tables[datasource.TableName].Measures[name];
-                                dbj.Model.Tables[datasource.TableName].Measures.Remove(found);
+                                var found = dbModel.Model.Tables[datasource.TableName].Measures[name];
+                                dbModel.Model.Tables[datasource.TableName].Measures.Remove(found);
                             }
 
-                            dbj.Model.Tables[datasource.TableName].Measures.Add(new Measure
+                            dbModel.Model.Tables[datasource.TableName].Measures.Add(new Measure
                             {
                                 Name = model.name,
                                 Expression = DataProvider.DaxUtils.replaceToDaxFormat(model.formula, null)
@@ -200,57 +200,57 @@ namespace Web.api
                         {
                             // a column of the source itself is a duplicate too, as in the report model
                             nameIsDuplicated |= AnalysisHelper.GetDatasourceDimention(model.datasourceId).Hierarchies.Any(m => m.Name == model.name && m.CalcId == 0);
-                            var hasNew = model.id == 0 && dbj.Model.Tables[datasource.TableName].Columns.Contains(name);
+                            var hasNew = model.id == 0 && dbModel.Model.Tables[datasource.TableName].Columns.Contains(name);
                             if (!nameIsDuplicated & hasNew)
                             {
-                                var found = dbj.Model.Tables[datasource.TableName].Columns[name];
-                                dbj.Model.Tables[datasource.TableName].Columns.Remove(found);
+                                var found = dbModel.Model.Tables[datasource.TableName].Columns[name];
+                                dbModel.Model.Tables[datasource.TableName].Columns.Remove(found);
                             }
 
                             if (nameIsDuplicated)
                                 throw new UserErrorException("نام ستون تکراری است");
 
-                            if (dbj.Model.Tables[datasource.TableName].Columns.Contains(name))
+                            if (dbModel.Model.Tables[datasource.TableName].Columns.Contains(name))
                             {
-                                var found = dbj.Model.Tables[datasource.TableName].Columns[name];
-                                dbj.Model.Tables[datasource.TableName].Columns.Remove(found);
+                                var found = dbModel.Model.Tables[datasource.TableName].Columns[name];
+                                dbModel.Model.Tables[datasource.TableName].Columns.Remove(found);
                             }
 
-                            dbj.Model.Tables[datasource.TableName].Columns.Add(new CalculatedColumn
+                            dbModel.Model.Tables[datasource.TableName].Columns.Add(new CalculatedColumn
                             {
                                 Name = model.name,
                                 Expression = DataProvider.DaxUtils.replaceToDaxFormat(model.formula, null),
                             });
                         }
-                        OlapHelper.DeleteRelationsWithoutProcess(db, dbj, datasource.Id);
-                        OlapHelper.DeleteAndAddRelations(db, dbj, datasource.Id);
-                        dbj.Model.Tables[datasource.TableName].RequestRefresh(RefreshType.Full);
-                        dbj.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
+                        OlapHelper.DeleteRelationsWithoutProcess(db, dbModel, datasource.Id);
+                        OlapHelper.DeleteAndAddRelations(db, dbModel, datasource.Id);
+                        dbModel.Model.Tables[datasource.TableName].RequestRefresh(RefreshType.Full);
+                        dbModel.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
 
                         if (model.isMeasure)
                         {
-                            var measure = dbj.Model.Tables[datasource.TableName].Measures[model.name];
+                            var measure = dbModel.Model.Tables[datasource.TableName].Measures[model.name];
                             findColumn.DataType = (int)measure.DataType;
                             if (!String.IsNullOrEmpty(measure.ErrorMessage))
                             {
-                                var found = dbj.Model.Tables[datasource.TableName].Measures[model.name];
-                                dbj.Model.Tables[datasource.TableName].Measures.Remove(found);
-                                dbj.Model.Tables[datasource.TableName].RequestRefresh(RefreshType.Automatic);
-                                dbj.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
+                                var found = dbModel.Model.Tables[datasource.TableName].Measures[model.name];
+                                dbModel.Model.Tables[datasource.TableName].Measures.Remove(found);
+                                dbModel.Model.Tables[datasource.TableName].RequestRefresh(RefreshType.Automatic);
+                                dbModel.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
 
                                 throw new UserErrorException(measure.ErrorMessage);
                             }
                         }
                         else
                         {
-                            var col = dbj.Model.Tables[datasource.TableName].Columns[model.name];
+                            var col = dbModel.Model.Tables[datasource.TableName].Columns[model.name];
                             findColumn.DataType = (int)col.DataType;
                             if (!String.IsNullOrEmpty(col.ErrorMessage))
                             {
-                                var found = dbj.Model.Tables[datasource.TableName].Columns[model.name];
-                                dbj.Model.Tables[datasource.TableName].Columns.Remove(found);
-                                dbj.Model.Tables[datasource.TableName].RequestRefresh(RefreshType.Automatic);
-                                dbj.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
+                                var found = dbModel.Model.Tables[datasource.TableName].Columns[model.name];
+                                dbModel.Model.Tables[datasource.TableName].Columns.Remove(found);
+                                dbModel.Model.Tables[datasource.TableName].RequestRefresh(RefreshType.Automatic);
+                                dbModel.Update(Microsoft.AnalysisServices.UpdateOptions.ExpandFull);
                                 throw new UserErrorException(col.ErrorMessage);
                             }
                         }
