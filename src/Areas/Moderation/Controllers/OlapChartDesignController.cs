@@ -227,13 +227,13 @@ namespace Web.Areas.Moderation.Controllers
 				var allcubes = helper.CubeList();
 				for(var i = 0; i < allcubes.Count; i++) {
 					var c = allcubes[i];
-					CubeInfo calcfield = null;
+					CubeInfo info = null;
 					if(i == 0) {
-						calcfield = await helper.CubeInfo(c[0], false);
+						info = await helper.CubeInfo(c[0], false);
 					} else {
-						calcfield = new CubeInfo { Caption = c[1], Name = c[0] };
+						info = new CubeInfo { Caption = c[1], Name = c[0] };
 					}
-					cubes.Add(calcfield);
+					cubes.Add(info);
 				}
 			}
 
@@ -312,7 +312,7 @@ namespace Web.Areas.Moderation.Controllers
 
 
 		[BLL.Log.Log, HttpPost, MvcApplication.ValidateAntiForgeryHeader()]
-		public async Task<ActionResult> SaveChart(int? DataSourceId, bool editMode = false, int id = -1, int xChartType = 1, bool isCustom = false, string xTitleFarsi = "", string chartUniquename = "",
+		public async Task<ActionResult> SaveChart(int? DataSourceId, bool editMode = false, int id = -1, int xChartType = TYPE_OLAP_CHART, bool isCustom = false, string xTitleFarsi = "", string chartUniquename = "",
 			string cubeName = "", List<BLL.Process.HierarchyInfo> hierarchy = null, List<string> measures = null, List<string> kpis = null, List<BLL.Process.HierarchyInfo> where = null,
 			List<BLL.Process.HierarchyInfo> seriesLevel = null, List<string> ChartActions = null, List<BLL.Security.Roles.ExtraPermission> chartExtraActions = null,
 			List<string> Menus = null, string detail = "", string Desc = "", int? PackageId = null, string type = "", ManagementOnly managementOnly = null)
@@ -333,7 +333,7 @@ namespace Web.Areas.Moderation.Controllers
 
 		}
 
-		public static async Task<int> saveChartImpl(int? DataSourceId, bool editMode = false, int id = -1, int xChartType = 1, bool isCustom = false, string xTitleFarsi = "", string chartUniquename = "",
+		public static async Task<int> saveChartImpl(int? DataSourceId, bool editMode = false, int id = -1, int xChartType = TYPE_OLAP_CHART, bool isCustom = false, string xTitleFarsi = "", string chartUniquename = "",
 			string cubeName = "", List<BLL.Process.HierarchyInfo> hierarchy = null, List<string> measures = null, List<string> kpis = null, List<BLL.Process.HierarchyInfo> where = null,
 			List<BLL.Process.HierarchyInfo> seriesLevel = null, List<string> ChartActions = null, List<BLL.Security.Roles.ExtraPermission> chartExtraActions = null,
 			List<string> Menus = null, string detail = "", string Desc = "", int? PackageId = null, string type = "", ManagementOnly managementOnly = null, LogManager.RouteInfo routeInfo = null,
