@@ -449,17 +449,17 @@ namespace Web.api
                        roleIds.Add(item.roleId);
                        var distinctRoleIds = roleIds.Distinct().ToList();
                        var actionIds = new List<int>();
-                       if (item.action == 4)
+                       if (item.action == (int)BLL.Security.Permissions.PermissionType.Delete)
                        {
-                           actionIds = new List<int>() { 1, 2, 4 };
+                           actionIds = new List<int>() { (int)BLL.Security.Permissions.PermissionType.View, (int)BLL.Security.Permissions.PermissionType.Edit, (int)BLL.Security.Permissions.PermissionType.Delete };
                        }
-                       if (item.action == 2)
+                       if (item.action == (int)BLL.Security.Permissions.PermissionType.Edit)
                        {
-                           actionIds = new List<int>() { 1, 2 };
+                           actionIds = new List<int>() { (int)BLL.Security.Permissions.PermissionType.View, (int)BLL.Security.Permissions.PermissionType.Edit };
                        }
-                       if (item.action == 1)
+                       if (item.action == (int)BLL.Security.Permissions.PermissionType.View)
                        {
-                           actionIds = new List<int>() { 1 };
+                           actionIds = new List<int>() { (int)BLL.Security.Permissions.PermissionType.View };
                        }
 
                        return distinctRoleIds.SelectMany(r => actionIds.Select(m => new security_PermissionsInRoles
@@ -505,10 +505,10 @@ namespace Web.api
                 log.Add($"6={watch.ElapsedMilliseconds / 1000}");
                 //extra end
 
-                var roles1 = db.security_PermissionsInRoles.Where(m => m.ObjectType == (int)BLL.Security.ObjType.Chart && m.ObjectId == id).ToList();
+                var savedRoles = db.security_PermissionsInRoles.Where(m => m.ObjectType == (int)BLL.Security.ObjType.Chart && m.ObjectId == id).ToList();
 
 
-                BLL.Security.Roles.removeFromChildeRoles(db, roles, roles1);
+                BLL.Security.Roles.removeFromChildeRoles(db, roles, savedRoles);
 
 
 

@@ -420,9 +420,9 @@ namespace Web.Areas.Moderation.Controllers
 					{
 						foreach (var actions in srcRoles)
 						{
-							var newstring = actions.Split('-');
-							int ActionId = Int32.Parse(newstring[0]);
-							int senderRoleId = Int32.Parse(newstring[1]);
+							var actionAndRole = actions.Split('-');
+							int ActionId = Int32.Parse(actionAndRole[0]);
+							int senderRoleId = Int32.Parse(actionAndRole[1]);
 							int objectType = (int)Enums.ObjectType.Chart;
 							BLL.Security.Roles.AddPermissionToRole(senderRoleId, ActionId, id, objectType);
 							var parents = BLL.Security.Roles.getParents(new List<int> { senderRoleId });
@@ -458,8 +458,8 @@ namespace Web.Areas.Moderation.Controllers
 					});
 				});
 
-				var removedFromRole = db.security_PermissionsInRoles.Where(m => m.ObjectType == (int)Enums.ObjectType.Chart && m.ObjectId == id).ToList();
-				BLL.Security.Roles.removeFromChildeRoles(db, removedPermissions, removedFromRole);
+				var savedPermissions = db.security_PermissionsInRoles.Where(m => m.ObjectType == (int)Enums.ObjectType.Chart && m.ObjectId == id).ToList();
+				BLL.Security.Roles.removeFromChildeRoles(db, removedPermissions, savedPermissions);
 
 				// Add Chart attachment into menues in tbl_Menu_Chart Table 
 				var oldMenu = db.tbl_Menu_Chart.Where(m => m.ChartId == id).Select(m => m.MenuId).ToList();
