@@ -251,14 +251,14 @@ namespace Web.api
 
             var resultRows = index.Select(m =>
             {
-                var temp = new AlertResultRow()
+                var row = new AlertResultRow()
                 {
                     Name = chartData.matrix[m].captions,
                     Data = chartData.series.data[m].Where((n, i) => selectedSeries.Contains(chartData.series.labels[i])).Select(n => n == null ? null : n.ToString()).ToList()
                 };
-                temp.Labels = names.Where(n => selectedSeries.Contains(n.label)).Select(n => n.name ?? n.label).ToList();
-                temp.props = names.Where(n => selectedSeries.Contains(n.label)).Select(n => n.props).ToList();
-                return temp;
+                row.Labels = names.Where(n => selectedSeries.Contains(n.label)).Select(n => n.name ?? n.label).ToList();
+                row.props = names.Where(n => selectedSeries.Contains(n.label)).Select(n => n.props).ToList();
+                return row;
             }).ToList();
 
             IAction action = null;
@@ -422,7 +422,7 @@ namespace Web.api
                         if (alertJs.sendDataAsFile)
                         {
                             var captionsInPart = part.resultRowsPart.Select(n => n.Name).ToList();
-                            var newM = chartData.matrix.Select((m, i) => new
+                            var rowsInPart = chartData.matrix.Select((m, i) => new
                             {
                                 m,
                                 i,
@@ -430,7 +430,7 @@ namespace Web.api
                             }).Where(m => m.result).ToList();
                             BLL.Process.Alert.ChartResult.SeriesInfoResult sendData = new BLL.Process.Alert.ChartResult.SeriesInfoResult()
                             {
-                                data = chartData.series.data.Where((m, i) => newM.Any(r => r.i == i)).ToList(),
+                                data = chartData.series.data.Where((m, i) => rowsInPart.Any(r => r.i == i)).ToList(),
                                 labels = chartData.series.labels.ToList()
                             };
                             var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
@@ -439,7 +439,7 @@ namespace Web.api
                             ((Dictionary<string, object>)chartData.org).Remove("series");
                             ((Dictionary<string, object>)chartData.org).Remove("matrix");
                             ((Dictionary<string, object>)chartData.org).Add("series", serializer.DeserializeObject(JsonConvert.SerializeObject(sendData)));
-                            ((Dictionary<string, object>)chartData.org).Add("matrix", serializer.DeserializeObject(JsonConvert.SerializeObject(newM.Select(m => m.m).ToList())));
+                            ((Dictionary<string, object>)chartData.org).Add("matrix", serializer.DeserializeObject(JsonConvert.SerializeObject(rowsInPart.Select(m => m.m).ToList())));
                             file = BLL.Process.ExcelHelper.getFile((Dictionary<string, object>)chartData.org, name);
                             ((BLL.Process.Alert.SendEmail)action).setData(file);
                         }
@@ -592,15 +592,15 @@ namespace Web.api
                     {
                         return null;
                     }
-                    string temp = m[index]?.ToString();
+                    string secondStr = m[index]?.ToString();
 
-                    if (string.IsNullOrEmpty(temp))
+                    if (string.IsNullOrEmpty(secondStr))
                     {
-                        temp = "0";
+                        secondStr = "0";
                     }
 
-                    double.TryParse(temp, NumberStyles.Any, CultureInfo.InvariantCulture, out secondNumber);
-                    s = temp;
+                    double.TryParse(secondStr, NumberStyles.Any, CultureInfo.InvariantCulture, out secondNumber);
+                    s = secondStr;
                 }
                
                 bool res = false;
@@ -738,10 +738,10 @@ namespace Web.api
                 {
                     list.ForEach(m =>
                     {
-                        var ids = Regex.Replace(m.formula.Replace("''", " "), "'[^']+'", " ");
+                        var formulaWithoutStrings = Regex.Replace(m.formula.Replace("''", " "), "'[^']+'", " ");
 
 
-                        var sources = Regex.Matches(ids, @"\[id(\d+)\].\[?[^\]]*\]?").Cast<Match>().Select(match => int.Parse(match.Groups[1].Value)).ToList();
+                        var sources = Regex.Matches(formulaWithoutStrings, @"\[id(\d+)\].\[?[^\]]*\]?").Cast<Match>().Select(match => int.Parse(match.Groups[1].Value)).ToList();
                         if (sources != null)
                         {
                             AllDatasources.AddRange(sources);
