@@ -652,10 +652,10 @@ namespace Web.api
                 }
 
                 log.Add($"13={watch.ElapsedMilliseconds / 1000}");
-                var c = id == 0 ? null : BLL.Process.Chart.GetChart(id);
-                await BLL.Log.LogManager.Instance.LogAsync(routeInfo, "Charts", id == 0 ? "New" : "Edit", "Ok", c.Name, JsonConvert.SerializeObject(new
+                var chartAfter = id == 0 ? null : BLL.Process.Chart.GetChart(id);
+                await BLL.Log.LogManager.Instance.LogAsync(routeInfo, "Charts", id == 0 ? "New" : "Edit", "Ok", chartAfter.Name, JsonConvert.SerializeObject(new
                 {
-                    model = c,
+                    model = chartAfter,
                     modelBefore = chart,
                 }));
                 log.Add($"14={watch.ElapsedMilliseconds / 1000}");

@@ -588,8 +588,8 @@ namespace Web.Areas.Moderation.Controllers
 				}
 
 
-				Chart c = id == 0 ? null : BLL.Process.Chart.GetChart(id);
-				await BLL.Log.LogManager.Instance.LogAsync(routeInfo, "Charts", id == 0 ? "New" : "Edit", "Ok", c.Name, Newtonsoft.Json.JsonConvert.SerializeObject(new { chart = c, chartBefore = oldChart }));
+				Chart chartAfter = id == 0 ? null : BLL.Process.Chart.GetChart(id);
+				await BLL.Log.LogManager.Instance.LogAsync(routeInfo, "Charts", id == 0 ? "New" : "Edit", "Ok", chartAfter.Name, Newtonsoft.Json.JsonConvert.SerializeObject(new { chart = chartAfter, chartBefore = oldChart }));
 
 				return id;
 			} catch(Exception ex) {
