@@ -17,10 +17,10 @@ namespace Web.api
         [HttpGet]
         public IHttpActionResult Get()
         {
-            var ri = LogManager.GetRouteInfo(this);
+            var routeInfo = LogManager.GetRouteInfo(this);
             // The feature flag is returned to the caller rather than enforced, so the list is
             // served even when it is false.
-            bool hasFeature = Permissions.HasFunctionalPermission(FeatureName.MenuCategories, User.Identity.Name, ri);
+            bool hasFeature = Permissions.HasFunctionalPermission(FeatureName.MenuCategories, User.Identity.Name, routeInfo);
             using (var db = new DashboardAppDataEntities()) 
             {
                 
@@ -44,20 +44,20 @@ namespace Web.api
         [WebApiConfig.ValidateAntiForgeryToken]
         public Model save(Model model)
         {
-            var ri = LogManager.GetRouteInfo(this);
+            var routeInfo = LogManager.GetRouteInfo(this);
             using (var db = new DashboardAppDataEntities()) 
             {
                 var category = new tbl_MenuCategories();
                 if (model.id > 0)
                 {
                     //edit
-                    Permissions.HasPermissionForActionWithException(FeatureName.MenuCategory, model.id, UserAction.Action.Edit, User.Identity.Name, ri);
+                    Permissions.HasPermissionForActionWithException(FeatureName.MenuCategory, model.id, UserAction.Action.Edit, User.Identity.Name, routeInfo);
                     category = db.tbl_MenuCategories.Find(model.id);
 
                 }
                 else
                 {
-                    Permissions.HasFunctionalPermissionWithException(FeatureName.NewMenuCategory, User.Identity.Name, ri);
+                    Permissions.HasFunctionalPermissionWithException(FeatureName.NewMenuCategory, User.Identity.Name, routeInfo);
                     // The entity is added before its fields are set; that still works because
                     // nothing is stored until SaveChanges.
                     db.tbl_MenuCategories.Add(category);
@@ -76,8 +76,8 @@ namespace Web.api
         }
         private void checkPermission()
         {
-            var ri = LogManager.GetRouteInfo(this);
-            Permissions.HasFunctionalPermissionWithException(FeatureName.MenuCategories, User.Identity.Name, ri);
+            var routeInfo = LogManager.GetRouteInfo(this);
+            Permissions.HasFunctionalPermissionWithException(FeatureName.MenuCategories, User.Identity.Name, routeInfo);
         }
         [HttpGet]
         public List<Model> search(string id) 
@@ -94,11 +94,11 @@ namespace Web.api
                 // inside SQL, so user text is never spliced into the query string. Wildcard
                 // characters typed by the user still act as LIKE wildcards.
                 var list = db.Database.SqlQuery<Model>(sql, new SqlParameter("p", id)).ToList();
-                var ri = LogManager.GetRouteInfo(this);
+                var routeInfo = LogManager.GetRouteInfo(this);
                 // Rows are fetched first and filtered afterwards, so the query itself ignores
                 // rights; only ids returned by the permission check survive. An empty result list
                 // still goes through the check with no ids.
-                var auth = Permissions.HasPermissionForAction(FeatureName.Menu, list.Select(m => m.id).ToList(), UserAction.Action.View, User.Identity.Name, ri);  
+                var auth = Permissions.HasPermissionForAction(FeatureName.Menu, list.Select(m => m.id).ToList(), UserAction.Action.View, User.Identity.Name, routeInfo);  
                 list = list.Where(m => auth.Contains(m.id)).ToList();
                 return list;
             }
@@ -108,9 +108,9 @@ namespace Web.api
         [WebApiConfig.ValidateAntiForgeryToken]
         public void delete(int id) 
         {
-            var ri = LogManager.GetRouteInfo(this);
+            var routeInfo = LogManager.GetRouteInfo(this);
             
-            Permissions.HasPermissionForActionWithException(FeatureName.MenuCategory, id, UserAction.Action.Delete, User.Identity.Name, ri);
+            Permissions.HasPermissionForActionWithException(FeatureName.MenuCategory, id, UserAction.Action.Delete, User.Identity.Name, routeInfo);
             using (var db = new DashboardAppDataEntities())
             {
                 var category = db.tbl_MenuCategories.Find(id);

@@ -339,15 +339,15 @@ namespace Web.Areas.Charts.Controllers
         [HttpPost, Log]
         public JsonResult removeChartFromPage(int ChartInPageId, int pageId)
         {
-            var routInfo = GetRouteInfo(this);
-            Permissions.HasPermissionForActionWithException((int)Modules.Pages, pageId, (int)Operations.Update, User.Identity.Name, routInfo);
+            var routeInfo = GetRouteInfo(this);
+            Permissions.HasPermissionForActionWithException((int)Modules.Pages, pageId, (int)Operations.Update, User.Identity.Name, routeInfo);
             var result = Chart.removeChartToPage(ChartInPageId, pageId);
             NotificationEventManager.Instance.notifyEvent(pageId,
                 NotificationEventManager.EventType.LinkedChart,
-                new NotificationEventManager.GetDashboardMessage(pageId, result) { IsAdd = false }, routInfo);
+                new NotificationEventManager.GetDashboardMessage(pageId, result) { IsAdd = false }, routeInfo);
             NotificationEventManager.Instance.notifyEvent(pageId,
                 NotificationEventManager.EventType.Dashboard,
-                new NotificationEventManager.GetDashboardMessage(pageId, result), routInfo);
+                new NotificationEventManager.GetDashboardMessage(pageId, result), routeInfo);
             return Json(result != 0);
         }
 
