@@ -84,11 +84,11 @@ namespace Web.api
                 string deleteQuery = $"delete from dbo.tbl_mostRecentMenus where menuId = @m and UserId = @u and [date] < @d";
                 var user = Security.Users.getUserByUsername(User.Identity.Name);
                 db.Database.ExecuteSqlCommand(deleteQuery, new SqlParameter("m", menu.Id), new SqlParameter("u", user.Id), new SqlParameter("d", DateTime.Now.AddDays(-30)));
-                var newMenu = new EDMs.tbl_MostRecentMenus();
-                newMenu.MenuId = menu.Id;
-                newMenu.userId = user.Id;
-                newMenu.date = DateTime.Now;
-                db.tbl_MostRecentMenus.Add(newMenu);
+                var visit = new EDMs.tbl_MostRecentMenus();
+                visit.MenuId = menu.Id;
+                visit.userId = user.Id;
+                visit.date = DateTime.Now;
+                db.tbl_MostRecentMenus.Add(visit);
                 db.SaveChanges();
 
                 // Each row is one chart placed on this page. The lastRefresh value set here is

@@ -68,7 +68,6 @@ namespace Web.api
                                         OFFSET 0 ROWS FETCH NEXT 10 ROWS ONLY;; 
                                         ", new SqlParameter("u", user.Id)).ToList();
 
-                /// Security Access
                 var routeInfo = LogManager.GetRouteInfo(this);
 
                 // Permission filtering runs after the ten-row cut, so fewer than ten items can
@@ -98,13 +97,13 @@ namespace Web.api
                 db.tbl_FavoriteMenus.RemoveRange(existing);
                 if (model.fav)
                 {
-                    var newMenu = new tbl_FavoriteMenus();
+                    var favorite = new tbl_FavoriteMenus();
                     // The new row's date sets its place in the listing, so re-favouriting moves a
                     // menu to the top.
-                    newMenu.date = DateTime.Now;
-                    newMenu.MenuId = model.id;
-                    newMenu.userId = user.Id;
-                    db.tbl_FavoriteMenus.Add(newMenu);
+                    favorite.date = DateTime.Now;
+                    favorite.MenuId = model.id;
+                    favorite.userId = user.Id;
+                    db.tbl_FavoriteMenus.Add(favorite);
                 }
                 // Removal and insert are saved together in one SaveChanges call.
                 db.SaveChanges();

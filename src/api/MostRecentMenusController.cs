@@ -68,7 +68,6 @@ namespace Web.api
                                                         ORDER BY 8 desc;
                                                     ", new SqlParameter("u", user.Id)).ToList();
 
-                /// Security Access
                 var routeInfo = LogManager.GetRouteInfo(this);
 
                 // Filtering happens after TOP 10, so a user without permission on some of those
