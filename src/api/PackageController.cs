@@ -90,7 +90,7 @@ namespace Web.api
                 {
                     if (childs.Count > 0)
                         Permissions.HasFunctionalPermissionWithException((int)FunctionalPermission.DataSourceEdit, User.Identity.Name, routeInfo);
-                    db.tbl_DatasourceInterRelationMeta.Where(m => childs.Contains((int)m.Id)).ToList().ForEach(m =>
+                    db.tbl_DatasourceInterRelationMeta.Where(m => childs.Contains(m.Id)).ToList().ForEach(m =>
                     {
                         m.PackageId = model.packageId;
                     });
@@ -100,7 +100,7 @@ namespace Web.api
                 if (model.scope == 4)
                 {
                     Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.Form, childs.Select(m => m.Value).ToList(), (int)Permissions.PermissionType.Edit, User.Identity.Name, routeInfo);
-                    db.tbl_Forms.Where(m => childs.Contains((int)m.Id)).ToList().ForEach(m =>
+                    db.tbl_Forms.Where(m => childs.Contains(m.Id)).ToList().ForEach(m =>
                     {
                         m.PackageId = model.packageId;
                     });
@@ -157,12 +157,12 @@ namespace Web.api
                 Permissions.HasFunctionalPermissionWithException(new int[] { (int)FunctionalPermission.DataSourceAdd, (int)FunctionalPermission.DataSourceEdit, (int)FunctionalPermission.ChartAdd, (int)FunctionalPermission.ChartEdit },
                     User.Identity.Name, routeInfo);
 
-                var tbl = new tbl_Packages();
-                tbl.Name = model.name;
-                tbl.Scope = model.scope;
-                tbl.Parent = model.parentId;
-                tbl.Owner = Users.getUserByUsername(User.Identity.Name).Id;
-                db.tbl_Packages.Add(tbl);
+                var package = new tbl_Packages();
+                package.Name = model.name;
+                package.Scope = model.scope;
+                package.Parent = model.parentId;
+                package.Owner = Users.getUserByUsername(User.Identity.Name).Id;
+                db.tbl_Packages.Add(package);
                 db.SaveChanges();
 
                 if (model.permissions != null)
@@ -170,13 +170,13 @@ namespace Web.api
                     foreach (string item in model.permissions)
                     {
                         string[] permInfo = item.Split('-');
-                        int perm = int.Parse(permInfo[0]);
-                        int grp = int.Parse(permInfo[1]);
-                        Roles.AddPermissionToRole(grp, perm, tbl.Id, (int)BLL.Dashboard.ObjectType.Package);
+                        int action = int.Parse(permInfo[0]);
+                        int roleId = int.Parse(permInfo[1]);
+                        Roles.AddPermissionToRole(roleId, action, package.Id, (int)BLL.Dashboard.ObjectType.Package);
                     }
                 }
 
-                return Ok(new { result = true, data = new { name = tbl.Name, id = tbl.Id } });
+                return Ok(new { result = true, data = new { name = package.Name, id = package.Id } });
             }
         }
 
@@ -185,14 +185,14 @@ namespace Web.api
         {
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
-                var tbl = db.tbl_Packages.Find(model.id);
+                var package = db.tbl_Packages.Find(model.id);
                 var routeInfo = LogManager.GetRouteInfo(this);
                 Permissions.HasFunctionalPermissionWithException(new int[] { (int)FunctionalPermission.DataSourceAdd, (int)FunctionalPermission.DataSourceEdit, (int)FunctionalPermission.ChartAdd, (int)FunctionalPermission.ChartEdit },
                     User.Identity.Name, routeInfo);
 
-                Packages.hasEditPermission(model.id, tbl.Scope, User.Identity.Name);
+                Packages.hasEditPermission(model.id, package.Scope, User.Identity.Name);
 
-                tbl.Name = model.name;
+                package.Name = model.name;
                 db.SaveChanges();
                 Messages.SetMessageForUser(BLL.Language.ObjectType.Package, model.id, model.name, User.Identity.Name);
 
@@ -211,15 +211,15 @@ namespace Web.api
                     foreach (string item in model.permissions)
                     {
                         string[] permInfo = item.Split('-');
-                        int perm = int.Parse(permInfo[0]);
-                        int grp = int.Parse(permInfo[1]);
-                        Roles.AddPermissionToRole(grp, perm, tbl.Id, (int)BLL.Dashboard.ObjectType.Package);
+                        int action = int.Parse(permInfo[0]);
+                        int roleId = int.Parse(permInfo[1]);
+                        Roles.AddPermissionToRole(roleId, action, package.Id, (int)BLL.Dashboard.ObjectType.Package);
                     }
                 }
                 return Ok(new
                 {
                     result = true,
-                    data = new { name = tbl.Name, id = tbl.Id }
+                    data = new { name = package.Name, id = package.Id }
                 });
             }
         }
