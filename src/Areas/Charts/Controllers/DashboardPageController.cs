@@ -318,14 +318,14 @@ namespace Web.Areas.Charts.Controllers
             bool hasPerm = Permissions.HasPermissionForAction((int)Modules.Charts, chartId, (int)Operations.Read, User.Identity.Name);
             if (hasFun && hasPerm)
             {
-                var Chart = new EDMs.DashboardAppDataEntities().tbl_Charts.Find(chartId);
+                var chart = new EDMs.DashboardAppDataEntities().tbl_Charts.Find(chartId);
                 return Json(new
                 {
-                    Id = Chart.Id,
-                    Type = Chart.Type,
-                    IsCustom = Chart.IsCustom,
-                    Detail = Chart.Detail,
-                    Name = Chart.Name
+                    Id = chart.Id,
+                    Type = chart.Type,
+                    IsCustom = chart.IsCustom,
+                    Detail = chart.Detail,
+                    Name = chart.Name
                 });
             }
             else
@@ -417,8 +417,8 @@ namespace Web.Areas.Charts.Controllers
                     foreach (var menu in rows)
                     {
                         page = false;
-                        var ed = false;
-                        var de = false;
+                        var menuEdit = false;
+                        var menuDelete = false;
                         if (menu.Type == 3 || menu.Type == 2)
                             page = Permissions.HasFunctionalPermission((int)Modules.PagesManagement, User.Identity.Name);
                         else if (menu.Type == 1)
@@ -426,16 +426,16 @@ namespace Web.Areas.Charts.Controllers
                         else if (menu.Type == 4)
                         {
                             page = Permissions.HasPermissionForAction((int)Modules.Pages, menu.Id, (int)Operations.Read, User.Identity.Name);
-                            ed = Permissions.HasPermissionForAction((int)Modules.Pages, menu.Id, (int)Operations.Update, User.Identity.Name);
-                            de = Permissions.HasPermissionForAction((int)Modules.Pages, menu.Id, (int)Operations.Delete, User.Identity.Name);
+                            menuEdit = Permissions.HasPermissionForAction((int)Modules.Pages, menu.Id, (int)Operations.Update, User.Identity.Name);
+                            menuDelete = Permissions.HasPermissionForAction((int)Modules.Pages, menu.Id, (int)Operations.Delete, User.Identity.Name);
                         }
 
                         if (page)
                             innerRows.Add(new
                             {
                                 menu = menu,
-                                edit = ed,
-                                delete = de
+                                edit = menuEdit,
+                                delete = menuDelete
                             });
                     }
 
