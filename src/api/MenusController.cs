@@ -177,7 +177,7 @@ namespace Web.api
 
             using (var db = new DashboardAppDataEntities())
             {
-                var u = Users.getUserByUsername(User.Identity.Name, db);
+                var user = Users.getUserByUsername(User.Identity.Name, db);
 
                 tbl_Menus menu;
 
@@ -202,7 +202,7 @@ namespace Web.api
                     createVersion.Action = 0;
                     createVersion.Type = (int)OBJECTPERMISIION_OBJECTTYPE.menu;
                     createVersion.ObjectId = menu.Id;
-                    createVersion.security_Users = u;
+                    createVersion.security_Users = user;
                     createVersion.date = DateTime.Now;
                     createVersion.Content = JsonConvert.SerializeObject(new Model(menu));
 
@@ -283,9 +283,7 @@ namespace Web.api
         {
             var routeInfo = LogManager.GetRouteInfo(this);
 
-            var res = Menu.Delete(ids, routeInfo);
-
-            return Ok(res);
+            return Ok(Menu.Delete(ids, routeInfo));
         }
 
         [HttpGet]
@@ -818,9 +816,7 @@ namespace Web.api
             db.tbl_Menu_MenuCategory.Where(m => m.MenuCategoryId == model.parentCategoryId).ToList()
                 .ForEach(m =>
                 {
-                    var i = model.list.FindIndex(l => l == m.MenuId);
-
-                    m.Order = i;
+                    m.Order = model.list.FindIndex(l => l == m.MenuId);
                 });
 
             db.SaveChanges();
