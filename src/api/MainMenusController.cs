@@ -77,16 +77,16 @@ namespace Web.api
                 var admin = Permissions.showAdminMenu(user, db);
 
                 var hasEditPermission = Permissions.HasFunctionalPermission(Permissions.ApplicationFunctionalFeature.EditUserUI, user.Username, route);
-                var res = JsonConvert.DeserializeAnonymousType(db.tbl_AppsLayout.FirstOrDefault(m => m.parent == id)?.layout ?? "{}", new { list = new List<LayoutModel>(), version = 0 });
+                var layout = JsonConvert.DeserializeAnonymousType(db.tbl_AppsLayout.FirstOrDefault(m => m.parent == id)?.layout ?? "{}", new { list = new List<LayoutModel>(), version = 0 });
                 var isHidden = db.security_RoleAdmins.Any(m => m.UserId == user.Id);
                 var appVersion = CommonUtils.getVersion();
                 var chartVersion = CommonUtils.getCustomChartVersion();
                 var cdn = CommonUtils.getCdn();
                 var notificationCount = db.tbl_Notifications.Where(m => m.UserId == user.Id && !m.Readed).Count();
                 if (!CommonUtils.AppSettings.useApp())
-                    return Ok(new { view = false, authorities = new List<int>(), editMainMenu = editMainMenu, brand = brand, breadcrumb = parents, hasAdmin = admin || isHidden, userName = String.IsNullOrEmpty($"{user.FirstName}{user.LastName}") ? user.Username : $"{user.FirstName} {user.LastName}", layout = res.list, layoutVersion = res.version, chartVersion, hasEditPermission, appVersion, cdn = cdn, notificationCount = notificationCount });
+                    return Ok(new { view = false, authorities = new List<int>(), editMainMenu = editMainMenu, brand = brand, breadcrumb = parents, hasAdmin = admin || isHidden, userName = String.IsNullOrEmpty($"{user.FirstName}{user.LastName}") ? user.Username : $"{user.FirstName} {user.LastName}", layout = layout.list, layoutVersion = layout.version, chartVersion, hasEditPermission, appVersion, cdn = cdn, notificationCount = notificationCount });
 
-                return Ok(new { view = true, mainMenu = items.ToList(), editMainMenu = editMainMenu, brand = brand, breadcrumb = parents, hasEditPermission, admin = admin || isHidden, userName = String.IsNullOrEmpty($"{user.FirstName}{user.LastName}") ? user.Username : $"{user.FirstName} {user.LastName}", layout = res.list, layoutVersion = res.version, chartVersion, appVersion, cdn = cdn, notificationCount = notificationCount });
+                return Ok(new { view = true, mainMenu = items.ToList(), editMainMenu = editMainMenu, brand = brand, breadcrumb = parents, hasEditPermission, admin = admin || isHidden, userName = String.IsNullOrEmpty($"{user.FirstName}{user.LastName}") ? user.Username : $"{user.FirstName} {user.LastName}", layout = layout.list, layoutVersion = layout.version, chartVersion, appVersion, cdn = cdn, notificationCount = notificationCount });
             }
         }
 
@@ -196,7 +196,7 @@ namespace Web.api
 
                 if (!String.IsNullOrEmpty(model.detail.pic))
                 {
-                    var res = FileHelper.saveFileFromBase64(model.detail.pic, db, this.User.Identity.Name);
+                    var picture = FileHelper.saveFileFromBase64(model.detail.pic, db, this.User.Identity.Name);
                     model.detail.pic = null;
                     var oldPicId = MainMenu.Detail.Decode(mainMenu.Detail).picId;
                     if (oldPicId > 0)
@@ -208,7 +208,7 @@ namespace Web.api
                         }
                         catch (Exception) { }
                     }
-                    model.detail.picId = res.Id;
+                    model.detail.picId = picture.Id;
 
                 }
 
@@ -294,16 +294,16 @@ namespace Web.api
 
                 childs.ForEach(child =>
                 {
-                    var res = db.tbl_MainMenus.Find(child.ChiledId);
-                    var detail = MainMenu.Detail.Decode(res.Detail);
+                    var mainMenu = db.tbl_MainMenus.Find(child.ChiledId);
+                    var detail = MainMenu.Detail.Decode(mainMenu.Detail);
                     if (detail.picId > 0)
                     {
                         var file = db.tbl_Files.Find(detail.picId);
                         db.tbl_Files.Remove(file);
                     }
-                    db.tbl_MainMenus.Remove(res);
+                    db.tbl_MainMenus.Remove(mainMenu);
                     LogManager.Instance.Log(LogManager.GetRouteInfo(this), "MainMenu",
-                    "Delete", "Ok", res.Name, new { res.Id, res.Name, res.Parent });
+                    "Delete", "Ok", mainMenu.Name, new { mainMenu.Id, mainMenu.Name, mainMenu.Parent });
                 });
                 db.SaveChanges();
             }
