@@ -31,14 +31,6 @@ namespace BLL.Language
         }
 
         /// <summary>
-        /// The kind of item whose name the older chart designer stores: a chart.
-        /// </summary>
-        public enum Type
-        {
-            Updated = Process.Messages.ObjectType.Chart
-        }
-
-        /// <summary>
         /// Kinds of item under the names the bar charts use.
         /// </summary>
         public enum MessagesEnum

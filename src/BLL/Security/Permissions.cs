@@ -70,14 +70,6 @@ namespace BLL.Security
             View = PermissionType.View
         }
 
-        /// <summary>
-        /// The scope (tbl_Packages.Scope) of the folders of data sources.
-        /// </summary>
-        public static class ScopeAccess
-        {
-            public const int Personal = 2;
-        }
-
         private static List<int> RoleIds(string username)
         {
             return Users.getUserByUsername(username)?.security_Roles.Select(m => m.Id).ToList() ?? new List<int>();
