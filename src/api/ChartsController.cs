@@ -424,7 +424,7 @@ namespace Web.api
         public HttpResponseMessage exportByDashboard(int id)
         {
 
-            BLL.Security.Permissions.HasPermissionForActionWithException(BLL.Security.Permissions.BaseAccess.Design,
+            BLL.Security.Permissions.HasPermissionForActionWithException((int)BLL.Dashboard.ObjectType.Menu,
                                                                    id,
                                                                    BLL.Security.Permissions.ActionType.Modify,
                                                                    User.Identity.Name);

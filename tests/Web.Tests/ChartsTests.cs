@@ -306,14 +306,17 @@ namespace Web.Tests
         {
             var admin = Site.SignIn("admin", "admin");
             var id = AddChart("exported-page-chart", new[] { Level("city", "city") }, new[] { Sum("total") }, detail: "{\"datasourceId\":" + Source.Value + "}");
-            var place = OnPage(id, "exported-page");
-            var page = Convert.ToInt32(Site.Scalar("select MenuId from tbl_Menu_Chart where Id = " + place));
-            Site.Scalar("INSERT INTO security_PermissionsInRoles (RoleId, ObjectType, ObjectId, Action) VALUES (1, 1, @p, 2)", new SqlParameter("p", page));
+            // The page's id is set above every chart's, so that no chart's right on the same id stands in for the page's.
+            Site.Scalar("INSERT INTO tbl_Menus (Id, Name, Type, [Order], MenuCategoryId, Active, ShowWhenInactive, showTitle, showTitleFullscreen) SELECT MAX(Id) + 100, N'skipped', 4, 0, 0, 0, 0, 1, 1 FROM tbl_Charts; DELETE FROM tbl_Menus WHERE Name = N'skipped'");
+            var page = MenusTests.AddApp(admin, "exported-app", "exported-page").pages[0];
+            var place = (int)Site.Post(admin, "api/Dashboards/addChartToPage", new { chartId = id, pageId = page }, out var status)["pageId"];
             var custom = AddChart("exported-custom", new[] { Level("city", "city") }, new[] { Sum("total") });
             Site.Scalar("UPDATE tbl_Charts SET IsCustom = 1, Type = 999 WHERE Id = " + custom);
             Site.Scalar("INSERT INTO tbl_Menu_Chart (Id, MenuId, ChartId) VALUES (@i, @m, @c); UPDATE tbl_Menus SET Detail = @d WHERE Id = @m", new SqlParameter("i", place * 10 + 1), new SqlParameter("m", page),
                 new SqlParameter("c", custom), new SqlParameter("d", "[{\"chartIdPageId\":" + place + "},{\"chartIdPageId\":" + (place * 10 + 1) + "}]"));
             var file = admin.GetAsync("api/Charts/exportByDashboard/" + page).Result.Content.ReadAsByteArrayAsync().Result;
+            SecurityTests.AddUser(admin, "export-stranger", "pass-1");
+            Assert.Equal("رد دسترسی", (string)Site.Get(Site.SignIn("export-stranger", "pass-1"), "api/Charts/exportByDashboard/" + page, out status)["title"]);
 
             JToken Upload(string name, byte[] bytes) => JToken.Parse(admin.PostAsync("api/Charts/processFile", new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", name } }).Result.Content.ReadAsStringAsync().Result);
             Assert.Equal("فرمت فایل انتخابی صحیح نیست", (string)Upload("page.txt", file)["desc"]);
@@ -328,7 +331,7 @@ namespace Web.Tests
                 dashboards = new int[0],
                 datasources = new object[0],
                 charts = new[] { id, custom }.Select(m => new { Id = m, check = true, Type = 1, Datasources = new[] { new { id = Source.Value, oldId = Source.Value, isChanged = false } } })
-            }, out var status);
+            }, out status);
             Assert.True(status == HttpStatusCode.OK, imported?.ToString());
             Assert.Equal(2, Convert.ToInt32(ChartCount("exported-page-chart")));
             var copy = Convert.ToInt32(Site.Scalar("select mc.ChartId from tbl_Menu_Chart mc join tbl_Menus m on m.Id = mc.MenuId where m.Name = 'imported-page'"));

@@ -85,7 +85,7 @@ namespace Web.Tests
                 Assert.Equal("[[\"k\"],[\"5\"]]", Rows(admin, id));
                 Send(admin, "Moderation/DataSource/DeleteDataSource/" + id, null, out status);
                 Assert.Equal(1, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Id = @i", new SqlParameter("i", id))));
-                var token = new FormUrlEncodedContent(new Dictionary<string, string> { ["__RequestVerificationToken"] = ChartsTests.Token(admin, "Moderation/Charts/Edit?Id=" + ChartsTests.AddChart("pg-delete-token", new object[0], new object[0])) });
+                var token = new FormUrlEncodedContent(new Dictionary<string, string> { ["__RequestVerificationToken"] = ChartsTests.Token(admin, "Solmerio/Management") });
                 Assert.True((bool)JToken.Parse(admin.PostAsync("Moderation/DataSource/DeleteDataSource/" + id, token).Result.Content.ReadAsStringAsync().Result)["status"]);
                 Assert.Equal(0, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Id = @i", new SqlParameter("i", id))));
             }
@@ -114,7 +114,7 @@ namespace Web.Tests
                 var marked = Add(admin, "pg-<i>marked</i>", "SELECT 1 AS one");
                 Send(admin, "Moderation/DataSource/Delete?Ids[0][0]=" + id + "&Ids[0][1]=2", null, out status);
                 Assert.Equal(1, Convert.ToInt32(Site.Scalar("select count(*) from tbl_DataSources where Id = @i", new SqlParameter("i", id))));
-                var token = ChartsTests.Token(admin, "Moderation/Charts/Edit?Id=" + ChartsTests.AddChart("pg-token", new object[0], new object[0]));
+                var token = ChartsTests.Token(admin, "Solmerio/Management");
                 var ids = new Dictionary<string, string> { ["__RequestVerificationToken"] = token, ["Ids[0][0]"] = id.ToString(), ["Ids[0][1]"] = "2", ["Ids[1][0]"] = folder.ToString(), ["Ids[1][1]"] = "1", ["Ids[2][0]"] = marked.ToString(), ["Ids[2][1]"] = "2" };
                 var deleted = JToken.Parse(admin.PostAsync("Moderation/DataSource/Delete", new FormUrlEncodedContent(ids)).Result.Content.ReadAsStringAsync().Result);
                 Assert.Equal(3, deleted["deletedIds"].Count());
@@ -262,7 +262,7 @@ namespace Web.Tests
                 admin.GetAsync("Moderation/GlobalVariable/Delete?Id=" + one).Wait();
                 admin.GetAsync("Moderation/GlobalVariable/DeleteAll?ids=" + two).Wait();
                 Assert.Equal("2", Count());
-                var token = ChartsTests.Token(admin, "Moderation/Charts/Edit?Id=" + ChartsTests.AddChart("pg-token", new object[0], new object[0]));
+                var token = ChartsTests.Token(admin, "Solmerio/Management");
                 FormUrlEncodedContent Form(string key, int id) => new FormUrlEncodedContent(new[] { ("__RequestVerificationToken", token), (key, id.ToString()) }
                     .Select(m => new System.Collections.Generic.KeyValuePair<string, string>(m.Item1, m.Item2)));
                 Assert.Equal("{\"Result\":true}", admin.PostAsync("Moderation/GlobalVariable/Delete", Form("Id", one)).Result.Content.ReadAsStringAsync().Result);

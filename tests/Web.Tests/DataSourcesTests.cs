@@ -415,7 +415,7 @@ namespace Web.Tests
                 var id = (int)up["id"];
                 var empty = JToken.Parse(admin.PostAsync("Moderation/Map/Upload", new MultipartFormDataContent { { new StringContent("none"), "name" } }).Result.Content.ReadAsStringAsync().Result);
                 Assert.Equal(0, (int)empty["id"]);
-                var token = ChartsTests.Token(admin, "Moderation/Charts/Edit?Id=" + ChartsTests.AddChart("map-page-token", new object[0], new object[0]));
+                var token = ChartsTests.Token(admin, "Moderation/Map/Index");
                 FormUrlEncodedContent Form(params (string, string)[] fields) => new FormUrlEncodedContent(fields.Concat(new[] { ("__RequestVerificationToken", token) })
                     .Select(m => new System.Collections.Generic.KeyValuePair<string, string>(m.Item1, m.Item2)));
                 admin.PostAsync("Moderation/Map/edit", Form(("id", id.ToString()), ("name", "provinces-2"))).Wait();

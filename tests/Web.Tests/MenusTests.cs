@@ -26,7 +26,7 @@ namespace Web.Tests
         /// A main menu, a category in it and pages in the category, made through the page editor
         /// (the admin owns them; the category's rights go to the admin's roles).
         /// </summary>
-        static (int app, int cat, int[] pages) AddApp(HttpClient admin, string name, params string[] pages)
+        internal static (int app, int cat, int[] pages) AddApp(HttpClient admin, string name, params string[] pages)
         {
             var app = (int)Site.Post(admin, "api/DashboardPage/addMenu", new { menuName = name }, out var status)["ITEM"]["Id"];
             var cat = (int)Site.Post(admin, "api/DashboardPage/addMenu", new { menuName = name + " cat", mainMenu = app }, out status)["ITEM"]["Id"];
